@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace PRIRONOR.Potencias.Components
+{
+    public sealed class PotenciaModeloPropio : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace PRIRONOR.Core
+{
+    /// <summary>
+    /// Fuentes del juego para los menús. Sólo se usan con idiomas de alfabeto latino.
+    /// </summary>
+    public static class Fuentes
+    {
+        // Orden de preferencia por prefijo del nombre de la fuente.
+        private static readonly string[] PrefijosAveria = { "AveriaSerifLibre-Bold", "Averia", "Norse" };
+        private static readonly string[] PrefijosNorse = { "Norsebold", "Norse", "AveriaSerifLibre-Bold" };
+        private static readonly string[] SinLatinas =
+        {
+            "Russian", "Ukrainian",
+            "Chinese", "Chinese_Trad",
+            "Japanese", "Korean"
+        };
+
+        private static readonly Dictionary<string, Font> Halladas = new Dictionary<string, Font>();
+        private static float _reintento;
+
+        public static bool Latinas
+        {
+            get { return Array.IndexOf(SinLatinas, I18n.Tr.Current) < 0; }
+        }
+
+        /// <summary>Cuerpo de las hojas, o null si el idioma no lo cubre.</summary>
+        public static Font Averia()
+        {
+            if (!Latinas)
+                return null;
+            return Primera(PrefijosAveria);
+        }
+
+        /// <summary>Rótulos de columna y vocablos de oficio, o null si el idioma no los cubre.</summary>
+        public static Font Norse()
+        {
+            if (!Latinas)
+                return null;
+            return Primera(PrefijosNorse);
+        }
+
+        /// <summary>La primera fuente cargada de la lista, por prefijo.</summary>
+        public static Font Primera(params string[] prefijos)
+        {
+            for (int i = 0; i < prefijos.Length; i++)
+            {
+                Font f;
+                if (Halladas.TryGetValue(prefijos[i], out f) && f != null)
+                    return f;
+            }
+
+            // Búsqueda completa como mucho cada cinco segundos, por si la fuente se carga después.
+            if (Time.unscaledTime < _reintento)
+                return null;
+            _reintento = Time.unscaledTime + 5f;
+
+            Font[] todas = Resources.FindObjectsOfTypeAll<Font>();
+            for (int i = 0; i < prefijos.Length; i++)
+                foreach (Font f in todas)
+                    if (f != null && f.name.StartsWith(prefijos[i], StringComparison.Ordinal))
+                    {
+                        Halladas[prefijos[i]] = f;
+                        return f;
+                    }
+
+            return null;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace PRIRONOR.Core
+{
+    public enum AfinidadCamino { Libre, Mago, Guerrero }
+}

@@ -1,0 +1,4 @@
+namespace PRIRONOR.Core.Touki
+{
+    public enum Hito { Reflejo, Natural, Maestria }
+}

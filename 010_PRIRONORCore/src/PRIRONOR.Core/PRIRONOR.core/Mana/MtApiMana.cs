@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace PRIRONOR.Core.Mana
+{
+    public enum TipoTalento { Normal, GranReserva, Laplace }
+}

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using PRIRONOR.Core.Debug;
 using PRIRONOR.Core.I18n;
 using PRIRONOR.Core.Modelos;
 using System;

@@ -1,0 +1,8 @@
+// Stand-in for BepInEx's BaseUnityPlugin (small working replacement).
+using UnityEngine;
+namespace BepInEx
+{
+    public class BaseUnityPlugin : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for BepInEx's AcceptableValueBase.
+namespace BepInEx.Configuration
+{
+    public class AcceptableValueBase
+    {
+    }
+}

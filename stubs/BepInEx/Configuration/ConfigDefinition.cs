@@ -1,0 +1,7 @@
+// Stand-in for BepInEx's ConfigDefinition.
+namespace BepInEx.Configuration
+{
+    public class ConfigDefinition
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for BepInEx's ConfigDescription.
+namespace BepInEx.Configuration
+{
+    public class ConfigDescription
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for BepInEx's ConfigEntryBase.
+namespace BepInEx.Configuration
+{
+    public class ConfigEntryBase
+    {
+    }
+}

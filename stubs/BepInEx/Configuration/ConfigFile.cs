@@ -1,0 +1,7 @@
+// Stand-in for BepInEx's ConfigFile.
+namespace BepInEx.Configuration
+{
+    public class ConfigFile
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for BepInEx's ManualLogSource.
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for BepInEx's Paths.
+namespace BepInEx
+{
+    public static class Paths
+    {
+    }
+}

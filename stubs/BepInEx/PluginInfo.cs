@@ -1,0 +1,7 @@
+// Stand-in for BepInEx's PluginInfo.
+namespace BepInEx
+{
+    public class PluginInfo
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's ButtonConfig.
+namespace Jotunn.Configs
+{
+    public class ButtonConfig
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CreatureConfig.
+namespace Jotunn.Configs
+{
+    public class CreatureConfig
+    {
+    }
+}

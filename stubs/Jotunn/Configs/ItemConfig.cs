@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's ItemConfig.
+namespace Jotunn.Configs
+{
+    public class ItemConfig
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's LocationConfig.
+namespace Jotunn.Configs
+{
+    public class LocationConfig
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's PieceConfig.
+namespace Jotunn.Configs
+{
+    public class PieceConfig
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's RequirementConfig.
+namespace Jotunn.Configs
+{
+    public class RequirementConfig
+    {
+    }
+}

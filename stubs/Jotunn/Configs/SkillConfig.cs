@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's SkillConfig.
+namespace Jotunn.Configs
+{
+    public class SkillConfig
+    {
+    }
+}

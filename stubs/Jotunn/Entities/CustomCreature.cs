@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CustomCreature.
+namespace Jotunn.Entities
+{
+    public class CustomCreature
+    {
+    }
+}

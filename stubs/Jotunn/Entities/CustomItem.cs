@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CustomItem.
+namespace Jotunn.Entities
+{
+    public class CustomItem
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CustomLocation.
+namespace Jotunn.Entities
+{
+    public class CustomLocation
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CustomPiece.
+namespace Jotunn.Entities
+{
+    public class CustomPiece
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CustomPrefab.
+namespace Jotunn.Entities
+{
+    public class CustomPrefab
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CustomStatusEffect.
+namespace Jotunn.Entities
+{
+    public class CustomStatusEffect
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CommandManager.
+namespace Jotunn.Managers
+{
+    public class CommandManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's CreatureManager.
+namespace Jotunn.Managers
+{
+    public class CreatureManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's GUIManager.
+namespace Jotunn.Managers
+{
+    public class GUIManager
+    {
+    }
+}

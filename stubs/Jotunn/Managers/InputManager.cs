@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's InputManager.
+namespace Jotunn.Managers
+{
+    public class InputManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's ItemManager.
+namespace Jotunn.Managers
+{
+    public class ItemManager
+    {
+    }
+}

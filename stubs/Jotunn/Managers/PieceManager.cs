@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's PieceManager.
+namespace Jotunn.Managers
+{
+    public class PieceManager
+    {
+    }
+}

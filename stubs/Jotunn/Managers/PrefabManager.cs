@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's PrefabManager.
+namespace Jotunn.Managers
+{
+    public class PrefabManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's SkillManager.
+namespace Jotunn.Managers
+{
+    public class SkillManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's ZoneManager.
+namespace Jotunn.Managers
+{
+    public class ZoneManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Jotunn's AssetUtils.
+namespace Jotunn.Utils
+{
+    public static class AssetUtils
+    {
+    }
+}

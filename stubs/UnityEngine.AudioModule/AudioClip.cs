@@ -1,0 +1,7 @@
+// Stand-in for Unity's AudioClip.
+namespace UnityEngine
+{
+    public class AudioClip : Object
+    {
+    }
+}

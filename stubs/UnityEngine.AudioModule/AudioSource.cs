@@ -1,0 +1,7 @@
+// Stand-in for Unity's AudioSource.
+namespace UnityEngine
+{
+    public class AudioSource : Behaviour
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Animator.
+namespace UnityEngine
+{
+    public class Animator : Behaviour
+    {
+    }
+}

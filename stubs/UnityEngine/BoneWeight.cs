@@ -1,0 +1,7 @@
+// Stand-in for Unity's BoneWeight.
+namespace UnityEngine
+{
+    public struct BoneWeight
+    {
+    }
+}

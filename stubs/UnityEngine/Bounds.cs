@@ -1,0 +1,7 @@
+// Stand-in for Unity's Bounds.
+namespace UnityEngine
+{
+    public struct Bounds
+    {
+    }
+}

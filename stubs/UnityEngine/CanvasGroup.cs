@@ -1,0 +1,7 @@
+// Stand-in for Unity's CanvasGroup.
+namespace UnityEngine
+{
+    public class CanvasGroup : Behaviour
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's CapsuleCollider.
+namespace UnityEngine
+{
+    public class CapsuleCollider : Collider
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Collider.
+namespace UnityEngine
+{
+    public class Collider : Component
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Color32.
+namespace UnityEngine
+{
+    public struct Color32
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Component.
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Event.
+namespace UnityEngine
+{
+    public class Event
+    {
+    }
+}

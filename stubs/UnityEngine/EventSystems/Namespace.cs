@@ -1,0 +1,4 @@
+// Stand-in for Unity's EventSystems namespace.
+namespace UnityEngine.EventSystems
+{
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's EventType.
+namespace UnityEngine
+{
+    public enum EventType
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Font.
+namespace UnityEngine
+{
+    public class Font : Object
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's GUIContent.
+namespace UnityEngine
+{
+    public class GUIContent
+    {
+    }
+}

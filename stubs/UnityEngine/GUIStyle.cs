@@ -1,0 +1,7 @@
+// Stand-in for Unity's GUIStyle.
+namespace UnityEngine
+{
+    public class GUIStyle
+    {
+    }
+}

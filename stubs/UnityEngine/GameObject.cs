@@ -1,0 +1,7 @@
+// Stand-in for Unity's GameObject.
+namespace UnityEngine
+{
+    public class GameObject : Object
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's KeyCode.
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+    }
+}

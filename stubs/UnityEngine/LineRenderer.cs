@@ -1,0 +1,7 @@
+// Stand-in for Unity's LineRenderer.
+namespace UnityEngine
+{
+    public class LineRenderer : Renderer
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Material.
+namespace UnityEngine
+{
+    public class Material : Object
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Object.
+namespace UnityEngine
+{
+    public class Object
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's ParticleSystem.
+namespace UnityEngine
+{
+    public class ParticleSystem : Component
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Rect.
+namespace UnityEngine
+{
+    public struct Rect
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Renderer.
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Rigidbody.
+namespace UnityEngine
+{
+    public class Rigidbody : Component
+    {
+    }
+}

@@ -1,0 +1,4 @@
+// Stand-in for Unity's SceneManagement namespace.
+namespace UnityEngine.SceneManagement
+{
+}

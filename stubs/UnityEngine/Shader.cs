@@ -1,0 +1,7 @@
+// Stand-in for Unity's Shader.
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's SphereCollider.
+namespace UnityEngine
+{
+    public class SphereCollider : Collider
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Sprite.
+namespace UnityEngine
+{
+    public class Sprite : Object
+    {
+    }
+}

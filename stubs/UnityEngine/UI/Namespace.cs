@@ -1,0 +1,4 @@
+// Stand-in for Unity's UI namespace (uGUI).
+namespace UnityEngine.UI
+{
+}

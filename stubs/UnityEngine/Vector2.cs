@@ -1,0 +1,7 @@
+// Stand-in for Unity's Vector2.
+namespace UnityEngine
+{
+    public struct Vector2
+    {
+    }
+}

@@ -1,0 +1,6 @@
+// Stand-in for Valheim's CookingStation (assembly_valheim): the members the project calls or patches.
+using UnityEngine;
+
+public class CookingStation : MonoBehaviour
+{
+}

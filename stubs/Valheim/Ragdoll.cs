@@ -1,0 +1,6 @@
+// Stand-in for Valheim's Ragdoll (assembly_valheim): the members the project calls or patches.
+using UnityEngine;
+
+public class Ragdoll : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for Valheim's ZSyncAnimation (assembly_valheim): the members the project calls or patches.
+using UnityEngine;
+
+public class ZSyncAnimation : MonoBehaviour
+{
+}

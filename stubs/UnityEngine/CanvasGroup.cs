@@ -1,7 +1,8 @@
-// Stand-in for Unity's CanvasGroup.
+// Stand-in for Unity's CanvasGroup: keeps the alpha set on a UI group.
 namespace UnityEngine
 {
     public class CanvasGroup : Behaviour
     {
+        public float alpha { get; set; } = 1f;
     }
 }

@@ -1,4 +1,0 @@
-// Stand-in for Unity's EventSystems namespace.
-namespace UnityEngine.EventSystems
-{
-}

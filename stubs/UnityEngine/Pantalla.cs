@@ -1,0 +1,153 @@
+// The screen as the host sees it (our own, no Unity API): runs the OnGUI passes, keeps what they drew, takes the host's clicks.
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace UnityEngine
+{
+    public static class Pantalla
+    {
+        private sealed class Elemento
+        {
+            internal string m_tipo;
+            internal string m_texto;
+            internal Rect m_rect;      // on screen
+            internal string m_linea;
+        }
+
+        private static readonly Regex s_etiquetas = new Regex("<[^<>]*>");
+        private static List<Elemento> s_anteriores = new List<Elemento>();
+        private static List<Elemento> s_nuevos = new List<Elemento>();
+        private static string s_pedido;
+        private static string s_clic;       // the click being handled this frame
+        private static bool s_porTexto;     // the click names a button/toggle/field (else: whatever is under the mouse)
+        internal static Vector2 s_raton = new Vector2(Screen.width / 2f, Screen.height / 2f);
+        internal static MonoBehaviour s_actual;
+
+        /// <summary>What OnGUI drew last frame, one line per label, button, box, field, toggle or slider.</summary>
+        public static List<string> Lineas = new List<string>();
+
+        /// <summary>Next frame, clicks the control showing this text: the mouse goes to it, then is pressed and released.</summary>
+        public static void Clic(string texto) { s_pedido = texto; }
+
+        internal static void Dibujar(List<MonoBehaviour> scripts)
+        {
+            s_nuevos = new List<Elemento>();
+            var eventos = new List<Event>();
+            if (s_pedido != null)
+            {
+                s_clic = s_pedido;
+                s_pedido = null;
+                Elemento e = Buscar(s_clic);
+                s_porTexto = e == null || e.m_tipo != "Label" && e.m_tipo != "Box";
+                if (e != null) s_raton = e.m_rect.center;
+                eventos.Add(new Event(EventType.MouseDown) { button = 0 });
+                eventos.Add(new Event(EventType.MouseUp) { button = 0 });
+            }
+            foreach (var c in Teclado.s_cambios)
+            {
+                if (c.Key >= KeyCode.Mouse0 && c.Key <= KeyCode.Mouse6)
+                    eventos.Add(new Event(c.Value ? EventType.MouseDown : EventType.MouseUp) { button = c.Key - KeyCode.Mouse0 });
+                else
+                    eventos.Add(new Event(c.Value ? EventType.KeyDown : EventType.KeyUp) { keyCode = c.Key });
+            }
+            eventos.Add(new Event(EventType.Repaint));
+
+            // Repaint from the back (higher GUI.depth) to the front; input from the front.
+            var atras = new List<MonoBehaviour>(scripts);
+            OrdenEstable(atras, (a, b) => b.m_profundidadGui.CompareTo(a.m_profundidadGui));
+            var delante = new List<MonoBehaviour>(atras);
+            delante.Reverse();
+            OrdenEstable(delante, (a, b) => a.m_profundidadGui.CompareTo(b.m_profundidadGui));
+
+            foreach (Event ev in eventos)
+            {
+                foreach (MonoBehaviour mb in ev.type == EventType.Repaint ? atras : delante)
+                {
+                    if (mb.m_destruido || !mb.isActiveAndEnabled) continue;
+                    if (mb.useGUILayout) Pasar(mb, new Event(EventType.Layout));
+                    Pasar(mb, ev);
+                    if (ev.type == EventType.Used) break;
+                }
+            }
+            s_clic = null;
+
+            s_anteriores = s_nuevos;
+            var lineas = new List<string>();
+            foreach (Elemento e in s_nuevos) lineas.Add(e.m_linea);
+            Lineas = lineas;
+        }
+
+        private static void OrdenEstable(List<MonoBehaviour> lista, System.Comparison<MonoBehaviour> comparar)
+        {
+            var indices = new Dictionary<MonoBehaviour, int>();
+            for (int i = 0; i < lista.Count; i++) indices[lista[i]] = i;
+            lista.Sort((a, b) =>
+            {
+                int r = comparar(a, b);
+                return r != 0 ? r : indices[a].CompareTo(indices[b]);
+            });
+        }
+
+        private static void Pasar(MonoBehaviour mb, Event ev)
+        {
+            Event.current = ev;
+            s_actual = mb;
+            GUI.Reiniciar();
+            try
+            {
+                Bucle.Llamar(mb, "OnGUI");
+            }
+            finally
+            {
+                Event.current = null;
+                s_actual = null;
+            }
+        }
+
+        private static string Limpio(string texto)
+        {
+            return s_etiquetas.Replace(texto ?? "", "").Replace("\r", "").Replace("\n", " / ").Trim();
+        }
+
+        private static bool Coincide(string texto, string objetivo)
+        {
+            return texto == objetivo || Limpio(texto) == Limpio(objetivo);
+        }
+
+        private static Elemento Buscar(string texto)
+        {
+            Elemento otro = null;
+            foreach (Elemento e in s_anteriores)
+            {
+                if (!Coincide(e.m_texto, texto)) continue;
+                if (e.m_tipo != "Label" && e.m_tipo != "Box") return e;
+                if (otro == null) otro = e;
+            }
+            return otro;
+        }
+
+        internal static void Anotar(string tipo, string texto, Rect rect, string valor, bool habilitado)
+        {
+            string limpio = Limpio(texto);
+            if (limpio.Length == 0 && valor == null) return;
+            // A shadow drawn under the same text is one thing on screen.
+            if (s_nuevos.Count > 0)
+            {
+                Elemento u = s_nuevos[s_nuevos.Count - 1];
+                if (u.m_tipo == tipo && u.m_texto == texto && (u.m_rect.center - rect.center).magnitude <= 4f) return;
+            }
+            string linea = tipo + (habilitado ? "" : " (disabled)") + (valor != null ? " [" + valor + "]" : "") + ": " + limpio;
+            s_nuevos.Add(new Elemento { m_tipo = tipo, m_texto = texto, m_rect = rect, m_linea = linea });
+        }
+
+        /// <summary>Is the control with this text (or, for a click on a label, under the mouse) the one being clicked?</summary>
+        internal static bool Apunta(string texto, Rect local, Event ev)
+        {
+            if (s_clic == null) return false;
+            if (s_porTexto) return Coincide(texto, s_clic);
+            return local.Contains(ev.mousePosition);
+        }
+
+        internal static void ClicHecho() { s_clic = null; }
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for Unity's PrimitiveType.
+namespace UnityEngine
+{
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+}

@@ -1,4 +1,0 @@
-// Stand-in for Unity's SceneManagement namespace.
-namespace UnityEngine.SceneManagement
-{
-}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's UI MaskableGraphic.
+namespace UnityEngine.UI
+{
+    public abstract class MaskableGraphic : Graphic
+    {
+    }
+}

@@ -1,4 +1,0 @@
-// Stand-in for Unity's UI namespace (uGUI).
-namespace UnityEngine.UI
-{
-}

@@ -15,6 +15,7 @@ namespace UnityEngine
         private static readonly List<Object> s_porDestruir = new List<Object>();
         private static readonly List<KeyValuePair<Object, float>> s_diferidos = new List<KeyValuePair<Object, float>>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_metodos = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, int> s_ordenes = new Dictionary<Type, int>();
         private const int MaxPasosFijos = 17; // Unity caps a frame at maximumDeltaTime (1/3 s) of fixed steps
 
         internal sealed class Invocacion
@@ -36,7 +37,7 @@ namespace UnityEngine
             for (int vuelta = 0; vuelta < 10; vuelta++)
             {
                 bool alguno = false;
-                foreach (MonoBehaviour mb in Comportamientos.ToArray())
+                foreach (MonoBehaviour mb in Instantanea())
                 {
                     if (mb.m_iniciado || mb.m_destruido || !mb.isActiveAndEnabled) continue;
                     mb.m_iniciado = true;
@@ -94,7 +95,7 @@ namespace UnityEngine
 
             // WaitForEndOfFrame.
             foreach (Coroutine c in Corrutinas.ToArray())
-                if (!c.m_terminada && c.m_espera == Coroutine.Espera.FinFotograma && c.m_fotograma < Time.frameCount + 1) c.Avanzar();
+                if (!c.m_terminada && c.m_espera == Coroutine.Espera.FinFotograma) c.Avanzar();
 
             // Destroys due this frame.
             foreach (var d in s_diferidos.ToArray())
@@ -109,9 +110,38 @@ namespace UnityEngine
             Teclado.FinFotograma();
         }
 
+        /// <summary>The scripts in the order Unity runs them: by [DefaultExecutionOrder], then as they were added.</summary>
+        private static MonoBehaviour[] Instantanea()
+        {
+            MonoBehaviour[] todos = Comportamientos.ToArray();
+            var ordenes = new int[todos.Length];
+            bool alguno = false;
+            for (int i = 0; i < todos.Length; i++)
+            {
+                ordenes[i] = Orden(todos[i].GetType());
+                alguno |= ordenes[i] != 0;
+            }
+            if (!alguno) return todos;
+            var indices = new int[todos.Length];
+            for (int i = 0; i < indices.Length; i++) indices[i] = i;
+            Array.Sort(indices, (a, b) => ordenes[a] != ordenes[b] ? ordenes[a].CompareTo(ordenes[b]) : a.CompareTo(b));
+            var r = new MonoBehaviour[todos.Length];
+            for (int i = 0; i < r.Length; i++) r[i] = todos[indices[i]];
+            return r;
+        }
+
+        private static int Orden(Type t)
+        {
+            if (s_ordenes.TryGetValue(t, out int o)) return o;
+            var a = (DefaultExecutionOrder)Attribute.GetCustomAttribute(t, typeof(DefaultExecutionOrder), true);
+            o = a != null ? a.order : 0;
+            s_ordenes[t] = o;
+            return o;
+        }
+
         private static void Cada(string metodo)
         {
-            foreach (MonoBehaviour mb in Comportamientos.ToArray())
+            foreach (MonoBehaviour mb in Instantanea())
             {
                 if (!mb.m_iniciado || mb.m_destruido || !mb.isActiveAndEnabled) continue;
                 Llamar(mb, metodo);

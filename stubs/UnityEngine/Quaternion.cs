@@ -80,6 +80,7 @@ namespace UnityEngine
             a %= 360f;
             if (a < 0f) a += 360f;
             if (a >= 360f) a -= 360f;
+            if (a == 0f) a = 0f;
             return a;
         }
 

@@ -1,0 +1,13 @@
+// Stand-in for Unity's LightType.
+namespace UnityEngine
+{
+    public enum LightType
+    {
+        Spot = 0,
+        Directional = 1,
+        Point = 2,
+        Area = 3,
+        Rectangle = 3,
+        Disc = 4
+    }
+}

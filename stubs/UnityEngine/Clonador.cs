@@ -158,7 +158,7 @@ namespace UnityEngine
                         continue;
                     foreach (FieldInfo f in t.GetFields(b))
                     {
-                        if (f.IsLiteral || f.IsNotSerialized) continue;
+                        if (f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                         if (typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
                         if (t.Assembly == s_motor)
                         {
@@ -200,7 +200,7 @@ namespace UnityEngine
             if (t.Assembly == s_motor) return true;
             if (t.IsAbstract || t.IsGenericTypeDefinition) return false;
             if (t.Namespace != null && t.Namespace.StartsWith("System")) return false;
-            return t.IsSerializable || t.IsDefined(typeof(SerializableAttribute), false);
+            return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         /// <summary>The copy of one field value: scene references remapped, assets shared, plain data copied deeply.</summary>

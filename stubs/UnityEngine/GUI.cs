@@ -178,6 +178,8 @@ namespace UnityEngine
             if (ev != null && ev.type == EventType.MouseDown && s_enabled && Pantalla.Apunta(text, position, ev))
             {
                 s_foco = nombre ?? "";
+                GUIUtility.keyboardControl = 1 + (s_foco.GetHashCode() & 0x3fffffff);
+                Pantalla.s_campoTocado = true;
                 ev.Use();
             }
             Anotar("TextField", text, position);
@@ -233,5 +235,11 @@ namespace UnityEngine
         public static void SetNextControlName(string name) { s_siguienteNombre = name; }
 
         public static string GetNameOfFocusedControl() { return s_foco ?? ""; }
+
+        internal static void QuitarFoco()
+        {
+            s_foco = null;
+            GUIUtility.keyboardControl = 0;
+        }
     }
 }

@@ -22,6 +22,7 @@ namespace UnityEngine
         private static bool s_porTexto;     // the click names a button/toggle/field (else: whatever is under the mouse)
         internal static Vector2 s_raton = new Vector2(Screen.width / 2f, Screen.height / 2f);
         internal static MonoBehaviour s_actual;
+        internal static bool s_campoTocado;  // a mouse down landed on a text field (else it takes the keyboard focus away)
 
         /// <summary>What OnGUI drew last frame, one line per label, button, box, field, toggle or slider.</summary>
         public static List<string> Lineas = new List<string>();
@@ -61,6 +62,7 @@ namespace UnityEngine
 
             foreach (Event ev in eventos)
             {
+                s_campoTocado = false;
                 foreach (MonoBehaviour mb in ev.type == EventType.Repaint ? atras : delante)
                 {
                     if (mb.m_destruido || !mb.isActiveAndEnabled) continue;
@@ -68,6 +70,7 @@ namespace UnityEngine
                     Pasar(mb, ev);
                     if (ev.type == EventType.Used) break;
                 }
+                if (ev.rawType == EventType.MouseDown && !s_campoTocado) GUI.QuitarFoco();
             }
             s_clic = null;
 

@@ -236,6 +236,16 @@ namespace UnityEngine
 
         public static string GetNameOfFocusedControl() { return s_foco ?? ""; }
 
+        public static void FocusControl(string name)
+        {
+            if (string.IsNullOrEmpty(name)) QuitarFoco();
+            else
+            {
+                s_foco = name;
+                GUIUtility.keyboardControl = 1 + (name.GetHashCode() & 0x3fffffff);
+            }
+        }
+
         internal static void QuitarFoco()
         {
             s_foco = null;

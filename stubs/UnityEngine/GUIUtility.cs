@@ -9,6 +9,8 @@ namespace UnityEngine
 
         public static Vector2 GUIToScreenPoint(Vector2 guiPoint) { return GUI.LocalAPantalla(guiPoint); }
 
+        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) { return GUI.PantallaALocal(screenPoint); }
+
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
             Matrix4x4 mat = GUI.matrix;

@@ -1,7 +1,49 @@
-// Stand-in for Unity's Animator.
+// Stand-in for Unity's Animator: keeps its parameters (by name hash), speed and modes; plays nothing.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class Animator : Behaviour
     {
+        private readonly Tabla<int, float> m_numeros = new Tabla<int, float>();
+        private readonly Tabla<int, int> m_enteros = new Tabla<int, int>();
+        private readonly Tabla<int, bool> m_bools = new Tabla<int, bool>();
+        private readonly List<int> m_disparos = new List<int>();
+
+        public float speed { get; set; } = 1f;
+        public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
+        public AnimatorUpdateMode updateMode { get; set; } = AnimatorUpdateMode.Normal;
+
+        // Como Unity: CRC-32 del nombre.
+        public static int StringToHash(string name)
+        {
+            uint crc = 0xFFFFFFFFu;
+            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name ?? ""))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+            }
+            return (int)~crc;
+        }
+
+        public void SetFloat(string name, float value) { SetFloat(StringToHash(name), value); }
+        public void SetFloat(int id, float value) { m_numeros.Poner(id, value); }
+        public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
+        public float GetFloat(int id) { return m_numeros.TryGetValue(id, out float v) ? v : 0f; }
+
+        public void SetInteger(string name, int value) { SetInteger(StringToHash(name), value); }
+        public void SetInteger(int id, int value) { m_enteros.Poner(id, value); }
+        public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
+        public int GetInteger(int id) { return m_enteros.TryGetValue(id, out int v) ? v : 0; }
+
+        public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
+        public void SetBool(int id, bool value) { m_bools.Poner(id, value); }
+        public bool GetBool(string name) { return GetBool(StringToHash(name)); }
+        public bool GetBool(int id) { return m_bools.TryGetValue(id, out bool v) && v; }
+
+        public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
+        public void SetTrigger(int id) { if (!m_disparos.Contains(id)) m_disparos.Add(id); }
+        public void ResetTrigger(string name) { ResetTrigger(StringToHash(name)); }
+        public void ResetTrigger(int id) { m_disparos.Remove(id); }
     }
 }

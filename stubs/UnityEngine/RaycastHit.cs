@@ -1,7 +1,26 @@
-// Stand-in for Unity's RaycastHit.
+// Stand-in for Unity's RaycastHit: what a physics query hit (collider, point, normal, distance).
 namespace UnityEngine
 {
     public struct RaycastHit
     {
+        private Collider m_Collider;
+        private Vector3 m_Point;
+        private Vector3 m_Normal;
+        private float m_Distance;
+
+        internal RaycastHit(Collider collider, Vector3 point, Vector3 normal, float distance)
+        {
+            m_Collider = collider;
+            m_Point = point;
+            m_Normal = normal;
+            m_Distance = distance;
+        }
+
+        public Collider collider { get { return m_Collider; } }
+        public Vector3 point { get { return m_Point; } set { m_Point = value; } }
+        public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
+        public float distance { get { return m_Distance; } set { m_Distance = value; } }
+        public Transform transform { get { return m_Collider != null ? m_Collider.transform : null; } }
+        public Rigidbody rigidbody { get { return m_Collider != null ? m_Collider.attachedRigidbody : null; } }
     }
 }

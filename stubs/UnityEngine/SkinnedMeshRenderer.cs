@@ -1,7 +1,31 @@
-// Stand-in for Unity's SkinnedMeshRenderer.
+// Stand-in for Unity's SkinnedMeshRenderer: mesh, bones, root bone and local bounds, kept as set; draws nothing.
 namespace UnityEngine
 {
     public class SkinnedMeshRenderer : Renderer
     {
+        private Bounds? m_limitesLocales;
+
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform rootBone { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+
+        public Bounds localBounds
+        {
+            get
+            {
+                if (m_limitesLocales.HasValue) return m_limitesLocales.Value;
+                return sharedMesh != null ? sharedMesh.bounds : new Bounds();
+            }
+            set { m_limitesLocales = value; }
+        }
+
+        internal override Bounds? LimitesLocales()
+        {
+            if (m_limitesLocales == null && sharedMesh == null) return null;
+            return localBounds;
+        }
+
+        internal override Transform TransformDeLimites() { return rootBone != null ? rootBone : transform; }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
         private int m_canales = 1;
         private int m_frecuencia = 44100;
 
-        public int samples { get { return m_muestrasPorCanal; } }
         public int channels { get { return m_canales; } }
         public int frequency { get { return m_frecuencia; } }
         public float length { get { return m_frecuencia > 0 ? (float)m_muestrasPorCanal / m_frecuencia : 0f; } }
@@ -39,12 +38,5 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || m_muestras.Length == 0) return false;
-            int inicio = offsetSamples * m_canales;
-            for (int i = 0; i < data.Length; i++) data[i] = m_muestras[(inicio + i) % m_muestras.Length];
-            return true;
-        }
     }
 }

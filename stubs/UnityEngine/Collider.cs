@@ -13,8 +13,6 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
 
-        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
-
         // Escala mayor del transform (las formas redondas crecen con ella, como en PhysX).
         internal float EscalaMayor()
         {

@@ -5,11 +5,7 @@ namespace UnityEngine
 {
     public static class GL
     {
-        public const int LINES = 1;
-        public const int LINE_STRIP = 2;
         public const int TRIANGLES = 4;
-        public const int TRIANGLE_STRIP = 5;
-        public const int QUADS = 7;
 
         private static Matrix4x4 s_proyeccion = Matrix4x4.identity;
         private static Matrix4x4 s_modelo = Matrix4x4.identity;

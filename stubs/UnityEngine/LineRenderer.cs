@@ -48,14 +48,6 @@ namespace UnityEngine
             Array.Copy(positions, m_puntos, n);
         }
 
-        public int GetPositions(Vector3[] positions)
-        {
-            if (positions == null) return 0;
-            int n = Math.Min(positions.Length, m_puntos.Length);
-            Array.Copy(m_puntos, positions, n);
-            return n;
-        }
-
         // Los puntos en espacio local (si no useWorldSpace) dan la caja local.
         internal override Bounds? LimitesLocales()
         {

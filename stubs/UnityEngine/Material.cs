@@ -99,13 +99,6 @@ namespace UnityEngine
 
         public void SetVector(string name, Vector4 value) { m_vectores.Poner(name, value); }
 
-        public Vector4 GetVector(string name)
-        {
-            if (m_vectores.TryGetValue(name, out Vector4 v)) return v;
-            if (m_colores.TryGetValue(name, out Color c)) return c;
-            return Vector4.zero;
-        }
-
         public void SetFloat(string name, float value) { m_numeros.Poner(name, value); }
 
         public float GetFloat(string name) { return m_numeros.TryGetValue(name, out float f) ? f : 0f; }
@@ -117,12 +110,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { m_texturas.Poner(name, value); }
 
         public Texture GetTexture(string name) { return m_texturas.TryGetValue(name, out Texture t) ? t : null; }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat is null) return;
-            CopiarDe(mat);
-        }
 
         // Sin GPU: el pase se "activa" si hay shader.
         public bool SetPass(int pass) { return m_shader != null && pass == 0; }

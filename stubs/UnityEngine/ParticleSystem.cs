@@ -44,7 +44,6 @@ namespace UnityEngine
         private readonly Datos m_datos = new Datos();
         private bool m_reproduciendo;
         private bool m_emitiendo;
-        private int m_particulas;
 
         public ParticleSystem()
         {
@@ -55,8 +54,6 @@ namespace UnityEngine
 
         public bool isPlaying { get { return m_reproduciendo; } }
         public bool isEmitting { get { return m_emitiendo; } }
-        public bool isStopped { get { return !m_reproduciendo && m_particulas == 0; } }
-        public int particleCount { get { return m_particulas; } }
 
         public MainModule main { get { return new MainModule(m_datos); } }
         public EmissionModule emission { get { return new EmissionModule(m_datos); } }
@@ -92,20 +89,7 @@ namespace UnityEngine
             {
                 ps.m_emitiendo = false;
                 ps.m_reproduciendo = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.m_particulas = 0;
             }
-        }
-
-        public void Clear() { Clear(true); }
-
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Sistemas(withChildren)) ps.m_particulas = 0;
-        }
-
-        public void Emit(int count)
-        {
-            if (count > 0) m_particulas = Math.Min(m_datos.maxParticles, m_particulas + count);
         }
 
         public struct MainModule
@@ -132,7 +116,6 @@ namespace UnityEngine
 
             public bool enabled { get { return d.emisionActiva; } set { d.emisionActiva = value; } }
             public MinMaxCurve rateOverTime { get { return d.rateOverTime; } set { d.rateOverTime = value; } }
-            public int burstCount { get { return d.rafagas.Length; } }
 
             public void SetBursts(Burst[] bursts)
             {
@@ -263,15 +246,11 @@ namespace UnityEngine
         {
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public int cycleCount { get; set; }
-            public float repeatInterval { get; set; }
 
             public Burst(float _time, short _count)
             {
                 time = _time;
                 count = _count;
-                cycleCount = 1;
-                repeatInterval = 0.01f;
             }
         }
     }

@@ -190,12 +190,6 @@ namespace UnityEngine
             else s_ignorados.Remove(Par(collider1, collider2));
         }
 
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-        {
-            if (collider1 is null || collider2 is null) return false;
-            return s_ignorados.Contains(Par(collider1, collider2));
-        }
-
         // Las consultas leen los transforms en vivo: no hay nada que sincronizar.
         public static void SyncTransforms() { }
     }

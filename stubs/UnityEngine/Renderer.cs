@@ -21,8 +21,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
 
-        public bool isVisible { get { return false; } }
-
         public Material sharedMaterial
         {
             get { return m_materiales.Length > 0 ? m_materiales[0] : null; }

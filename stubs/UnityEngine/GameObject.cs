@@ -253,11 +253,16 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
+            Mesh malla = Primitivas.Malla(type);
+            go.AddComponent<MeshFilter>().sharedMesh = malla;
+            go.AddComponent<MeshRenderer>();
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
                 case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
                 case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = malla; break;
             }
             return go;
         }

@@ -124,12 +124,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var lista = new List<T>();
@@ -144,19 +138,9 @@ namespace UnityEngine
                 if (c is T t) results.Add(t);
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            var lista = new List<Component>();
-            foreach (Component c in m_componentes)
-                if (type.IsInstanceOfType(c)) lista.Add(c);
-            return lista.ToArray();
-        }
-
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
 
         public T GetComponentInChildren<T>(bool includeInactive) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
-
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
 
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
@@ -181,16 +165,9 @@ namespace UnityEngine
             foreach (Component c in Descendientes(typeof(T), includeInactive)) results.Add((T)(object)c);
         }
 
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            return new List<Component>(Descendientes(type, includeInactive)).ToArray();
-        }
-
         public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
 
         public T GetComponentInParent<T>(bool includeInactive) { return (T)(object)GetComponentInParent(typeof(T), includeInactive); }
-
-        public Component GetComponentInParent(Type type) { return GetComponentInParent(type, false); }
 
         public Component GetComponentInParent(Type type, bool includeInactive)
         {

@@ -28,12 +28,6 @@ namespace UnityEngine
             return Coroutine.Iniciar(this, routine, null);
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = Bucle.Metodo(GetType(), methodName);
-            return m != null ? StartCoroutine(m.Invoke(this, null) as IEnumerator) : null;
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null && routine.m_dueno == this) routine.Detener();
@@ -62,7 +56,5 @@ namespace UnityEngine
         public bool IsInvoking() { return Bucle.Invocaciones.Exists(i => i.m_dueno == this); }
 
         public bool IsInvoking(string methodName) { return Bucle.Invocaciones.Exists(i => i.m_dueno == this && i.m_metodo == methodName); }
-
-        public static void print(object message) { Debug.Log(message); }
     }
 }

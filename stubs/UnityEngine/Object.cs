@@ -124,29 +124,23 @@ namespace UnityEngine
 
         // ---- Find ----
 
-        public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T), false); }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)FindObjectOfType(typeof(T), includeInactive); }
-        public static Object FindObjectOfType(Type type) { return FindObjectOfType(type, false); }
-        public static Object FindObjectOfType(Type type, bool includeInactive)
+        public static T FindObjectOfType<T>() where T : Object
         {
-            foreach (Object o in Bucle.Buscar(type, includeInactive)) return o;
+            foreach (Object o in Bucle.Buscar(typeof(T), false)) return (T)o;
             return null;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        public static T[] FindObjectsOfType<T>() where T : Object
         {
             var lista = new List<T>();
-            foreach (Object o in Bucle.Buscar(typeof(T), includeInactive)) lista.Add((T)o);
+            foreach (Object o in Bucle.Buscar(typeof(T), false)) lista.Add((T)o);
             return lista.ToArray();
         }
-        public static Object[] FindObjectsOfType(Type type) { return new List<Object>(Bucle.Buscar(type, false)).ToArray(); }
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode); }
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             var lista = new List<T>();
-            foreach (Object o in Bucle.Buscar(typeof(T), findObjectsInactive == FindObjectsInactive.Include)) lista.Add((T)o);
+            foreach (Object o in Bucle.Buscar(typeof(T), false)) lista.Add((T)o);
             if (sortMode == FindObjectsSortMode.InstanceID) lista.Sort((a, b) => a.m_id.CompareTo(b.m_id));
             return lista.ToArray();
         }

@@ -52,12 +52,6 @@ namespace UnityEngine
             set { m_escala = value; }
         }
 
-        public Vector3 localEulerAngles
-        {
-            get { return m_rot.eulerAngles; }
-            set { m_rot = Quaternion.Euler(value); }
-        }
-
         // ---- world ----
 
         public Vector3 position
@@ -124,8 +118,6 @@ namespace UnityEngine
             return m_padre == null ? r : m_padre.TransformPoint(r);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
-
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             if (m_padre != null) position = m_padre.InverseTransformPoint(position);
@@ -134,20 +126,12 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
 
-        public Vector3 TransformDirection(float x, float y, float z) { return TransformDirection(new Vector3(x, y, z)); }
-
         public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
 
         public Vector3 TransformVector(Vector3 vector)
         {
             Vector3 r = m_rot * Vector3.Scale(m_escala, vector);
             return m_padre == null ? r : m_padre.TransformVector(r);
-        }
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            if (m_padre != null) vector = m_padre.InverseTransformVector(vector);
-            return Dividir(Quaternion.Inverse(m_rot) * vector, m_escala);
         }
 
         private static Vector3 Dividir(Vector3 v, Vector3 escala)
@@ -162,13 +146,7 @@ namespace UnityEngine
             position += relativeTo == Space.World ? translation : TransformDirection(translation);
         }
 
-        public void Translate(float x, float y, float z) { Translate(new Vector3(x, y, z), Space.Self); }
-
-        public void Translate(float x, float y, float z, Space relativeTo) { Translate(new Vector3(x, y, z), relativeTo); }
-
-        public void Rotate(Vector3 eulers) { Rotate(eulers, Space.Self); }
-
-        public void Rotate(Vector3 eulers, Space relativeTo)
+        private void Rotate(Vector3 eulers, Space relativeTo)
         {
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = m_rot * q;
@@ -179,14 +157,6 @@ namespace UnityEngine
 
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) { Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo); }
 
-        public void Rotate(Vector3 axis, float angle) { Rotate(axis, angle, Space.Self); }
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            Vector3 eje = relativeTo == Space.Self ? TransformDirection(axis) : axis;
-            rotation = Quaternion.AngleAxis(angle, eje) * rotation;
-        }
-
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {
             Quaternion q = Quaternion.AngleAxis(angle, axis);
@@ -195,8 +165,6 @@ namespace UnityEngine
         }
 
         public void LookAt(Transform target) { if (target != null) LookAt(target.position, Vector3.up); }
-
-        public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
 
         public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
 
@@ -266,18 +234,6 @@ namespace UnityEngine
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
 
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.m_padre)
-                if (t == parent) return true;
-            return false;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform h in m_hijos.ToArray()) h.SetParent(null, true);
-        }
 
         /// <summary>The child with that name; a path "a/b" goes down through children.</summary>
         public Transform Find(string n)

@@ -1,17 +1,36 @@
-// Stand-in for BepInEx's plugin attributes.
+// Stand-in for BepInEx's plugin attributes (BepInPlugin, BepInDependency).
 using System;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { }
+        public string GUID { get; protected set; }
+        public string Name { get; protected set; }
+        public Version Version { get; protected set; }
+
+        public BepInPlugin(string guid, string name, string version)
+        {
+            GUID = guid;
+            Name = name;
+            Version v;
+            Version = Version.TryParse(version, out v) ? v : null;
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
+        [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
+
+        public string DependencyGUID { get; protected set; }
+        public DependencyFlags Flags { get; protected set; }
+
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
+        {
+            DependencyGUID = guid;
+            Flags = flags;
+        }
     }
 }

@@ -66,7 +66,7 @@ namespace PRIRONOR.Core.Diario
                 }
                 GUI.Label(new Rect(r.x - hueco / 2f, r.yMax + 4f * s, sello + hueco, 20f * s), Nombre(n),
                           DiarioEscritor.Estilo(13, puesto ? DiarioEscritor.TintaRoja : DiarioEscritor.TintaSuave,
-                              TextAnchor.UpperCenter, negrita: puesto));
+                              TextAnchor.UpperCenter, bold: puesto));
             }
             e.Y = y + sello + 30f * s;
 
@@ -186,7 +186,7 @@ namespace PRIRONOR.Core.Diario
                 DiarioEscritor.Trazo(new Vector2(r.xMax, r.y), new Vector2(r.xMax, r.yMax), m, 1.2f * s);
                 DiarioEscritor.Trazo(new Vector2(r.xMax, r.yMax), new Vector2(r.x, r.yMax), m, 1.2f * s);
                 DiarioEscritor.Trazo(new Vector2(r.x, r.yMax), new Vector2(r.x, r.y), m, 1.2f * s);
-                GUI.Label(r, texto, DiarioEscritor.Estilo(15, DiarioEscritor.Tinta, TextAnchor.MiddleCenter, negrita: true));
+                GUI.Label(r, texto, DiarioEscritor.Estilo(15, DiarioEscritor.Tinta, TextAnchor.MiddleCenter, bold: true));
             }
             return clic;
         }

@@ -126,7 +126,7 @@ public static class ExhaustedDamagePatch
         {
             return;
         }
-        if (CoreConfig.Agotamiento.Value == CoreConfig.ModoAgotamiento.Legado && Agotamiento.IsExhausted(self))
+        if (CoreConfig.Agotamiento.Value == CoreConfig.ModoAgotamiento.Anime && Agotamiento.IsExhausted(self))
         {
             hit.m_damage.Modify(0.85f);
         }

@@ -82,7 +82,7 @@ namespace PRIRONOR.Core.Barra
             if (p == null) return;
             if (libre) p.m_customData[KeyLibre] = "1";
             else p.m_customData.Remove(KeyLibre);
-            Hud.Cambios++;
+            Interfaz.Hud.Cambios++;
         }
 
         /// <summary>¿Grupo libre visible en el cambio rápido? Ocultable, como cualquier pack.</summary>
@@ -151,7 +151,7 @@ namespace PRIRONOR.Core.Barra
             if (boton == 0) { i = nuevo; if (d == nuevo) d = -1; } else { d = nuevo; if (i == nuevo) i = -1; }
             p.m_customData[KeyRaton(clave, grupo)] = i.ToString(CultureInfo.InvariantCulture) + ","
                 + d.ToString(CultureInfo.InvariantCulture);
-            Hud.Cambios++;
+            Interfaz.Hud.Cambios++;
         }
 
         private static string KeyPack(string clave, int pack)
@@ -371,7 +371,7 @@ namespace PRIRONOR.Core.Barra
             d[amb] = Leer(p, KeyPack(amb, nAct));
             d[KeyActivo(clave)] = nAct.ToString(CultureInfo.InvariantCulture);
             d[KeyCantidad(clave)] = (c - 1).ToString(CultureInfo.InvariantCulture);
-            Hud.Cambios++;
+            Interfaz.Hud.Cambios++;
             return true;
         }
 
@@ -386,7 +386,7 @@ namespace PRIRONOR.Core.Barra
             d[KeyPack(clave, activo)] = Leer(p, clave); d[KeyPack(amb, activo)] = Leer(p, amb);
             d[clave] = Leer(p, KeyPack(clave, pack)); d[amb] = Leer(p, KeyPack(amb, pack));
             d[KeyActivo(clave)] = pack.ToString(CultureInfo.InvariantCulture);
-            Hud.Cambios++;
+            Interfaz.Hud.Cambios++;
             return true;
         }
 

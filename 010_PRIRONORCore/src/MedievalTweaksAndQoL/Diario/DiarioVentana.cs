@@ -234,7 +234,7 @@ namespace PRIRONOR.Core.Diario
                     GUI.Label(new Rect(fila.x + 30f * s, fila.y, fila.width - 42f * s, fila.height),
                         Tr.Get(pg.TituloKey), DiarioEscritor.Estilo(19,
                             actual ? DiarioEscritor.TintaRoja : DiarioEscritor.Tinta,
-                            TextAnchor.MiddleLeft, actual, serif: true));
+                            TextAnchor.MiddleLeft, actual));
                     // «Y háganse con tinta encarnada»: rasgo bajo la página actual, que es la
                     // misma que el marcador rojo, y subrayado al señalar.
                     if (actual || aqui)
@@ -260,7 +260,7 @@ namespace PRIRONOR.Core.Diario
             if (Event.current.type == EventType.Repaint)
                 GUI.Label(new Rect(r.x, r.yMax - 56f * s, r.width, 36f * s),
                     Tr.Get("diario_close_hint", MTKeys.Diario.Value),
-                    DiarioEscritor.Estilo(14, DiarioEscritor.TintaSuave, TextAnchor.MiddleCenter, serif: true));
+                    DiarioEscritor.Estilo(14, DiarioEscritor.TintaSuave, TextAnchor.MiddleCenter));
         }
 
         /// <summary>Línea de cortesía del Gremio en el índice: el rango, y la insignia del escudo
@@ -279,7 +279,7 @@ namespace PRIRONOR.Core.Diario
             GUI.Label(new Rect(r.x, r.y, r.width - lado - sangria, r.height),
                 Tr.Get("diario_adventurer_rank", Especialidades.Gremio.Ranks[rango]),
                 DiarioEscritor.Estilo(18, DiarioEscritor.Tinta, TextAnchor.MiddleLeft,
-                    bold: true, serif: true));
+                    bold: true));
             MTGui.Icon(new Rect(r.xMax - lado, r.y, lado, lado), _insigniaIndice);
         }
 
@@ -364,7 +364,7 @@ namespace PRIRONOR.Core.Diario
                 // El pie y la cabecera solo se pintan en el Repaint, no en la pasada del clic.
                 GUI.Label(new Rect(pie.x + 150f * s, pie.y, pie.width - 300f * s, pie.height),
                     recetario ? Tr.Get("diario_sheet", Recetario.Hoja + 1, Recetario.TotalHojas) : Tr.Get("diario_scroll"),
-                    DiarioEscritor.Estilo(14, DiarioEscritor.TintaSuave, TextAnchor.MiddleCenter, serif: true));
+                    DiarioEscritor.Estilo(14, DiarioEscritor.TintaSuave, TextAnchor.MiddleCenter));
                 Cabecera(p, new Rect(r.x, r.y, caja.width, 28f * s), s, lista.IndexOf(pagina) + 1);
             }
 
@@ -428,8 +428,8 @@ namespace PRIRONOR.Core.Diario
                 if (!string.IsNullOrEmpty(nom) && nom[0] != '$' && nom[0] != '[') bioma = " · " + nom;
             }
             Color c = DiarioEscritor.TintaSuave;
-            GUI.Label(r, Tr.Get("diario_day", Cronica.Dia()) + bioma, DiarioEscritor.Estilo(15, c, TextAnchor.MiddleLeft, serif: true));
-            GUI.Label(r, "— " + pagina + " —", DiarioEscritor.Estilo(14, c, TextAnchor.MiddleCenter, serif: true));
+            GUI.Label(r, Tr.Get("diario_day", Cronica.Dia()) + bioma, DiarioEscritor.Estilo(15, c, TextAnchor.MiddleLeft));
+            GUI.Label(r, "— " + pagina + " —", DiarioEscritor.Estilo(14, c, TextAnchor.MiddleCenter));
             // El filete bajo la cabecera, con cola y sin cerrar: texto de pluma, no rectángulo.
             DiarioEscritor.Trazo(new Vector2(r.x, r.yMax + 1f * s), new Vector2(r.x + r.width * 0.55f, r.yMax + 2f * s),
                 new Color(c.r, c.g, c.b, 0.45f), 1f * s);

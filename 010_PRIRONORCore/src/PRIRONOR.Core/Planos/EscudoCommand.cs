@@ -32,7 +32,7 @@ namespace PRIRONOR.Core.Planos
 
             if (args[0] == "here")
             {
-                GameObject nueva = EscudoGremio.Crear(jugador.transform.position, parametro);
+                EscudoGremio nueva = EscudoGremio.Crear(jugador.transform.position, parametro);
                 Console.instance.Print(nueva != null ? "Shield created." : "Shield prefab missing.");
                 return;
             }

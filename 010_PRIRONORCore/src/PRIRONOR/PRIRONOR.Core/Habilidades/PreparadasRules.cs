@@ -26,7 +26,7 @@ namespace PRIRONOR.Core.Habilidades
 
         public static bool Encaja(Disparo suya, Disparo ataque)
         {
-            return ataque == Disparo.Flecha ? suya == Disparo.Flecha : suya == Disparo.Ninguno || suya == ataque;
+            return ataque == Disparo.Flecha ? suya == Disparo.Flecha : suya == Disparo.GolpeOEstocada || suya == ataque;
         }
 
         public static int Elegir(IList<Disparo> cola, IList<bool> vale, Disparo ataque, bool estocadaSegunda)

@@ -67,6 +67,7 @@ public static class Tr
     public static string Get(string key, params object[] args)
     {
         if (string.IsNullOrEmpty(key)) return key ?? "";
+        VolcarEnEsteFrame();
         string texto = Texto(key) ?? key;
         if (args == null || args.Length == 0) return texto;
         try { return string.Format(texto, args); }
@@ -131,6 +132,16 @@ public static class Tr
     private static object _volcadoEn;
     private static int _volcadoVersion = -1;
     private static string _volcadoIdioma;
+
+    private static int _frameVolcado = -1;
+
+    private static void VolcarEnEsteFrame()
+    {
+        int frame = UnityEngine.Time.frameCount;
+        if (frame == _frameVolcado) return;
+        _frameVolcado = frame;
+        Volcar();
+    }
 
     private static void Volcar()
     {

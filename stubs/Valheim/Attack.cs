@@ -1,6 +1,179 @@
 // Stand-in for Valheim's Attack (assembly_valheim): the members the project calls or patches.
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 
+[Serializable]
 public class Attack
 {
+    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+
+    public AttackType m_attackType = AttackType.Horizontal;
+    public string m_attackAnimation = "";
+    public bool m_loopingAttack;
+    public float m_attackStamina = 20f;
+    public float m_attackEitr;
+    public float m_damageMultiplier = 1f;
+    public float m_forceMultiplier = 1f;
+    public float m_staggerMultiplier = 1f;
+    public float m_raiseSkillAmount = 1f;
+    public float m_attackRange = 1.5f;
+    public float m_attackAngle = 90f;
+    public float m_duracionAtaque = 0.8f;
+    public float m_momentoGolpe = 0.35f;
+    public GameObject m_attackProjectile;
+    public float m_projectileVel = 10f;
+
+    [NonSerialized] private Humanoid m_character;
+    [NonSerialized] private ItemDrop.ItemData m_weapon;
+    [NonSerialized] private ZSyncAnimation m_zanim;
+    [NonSerialized] private CharacterAnimEvent m_animEvent;
+    [NonSerialized] private int m_currentAttackCainLevel;
+    [NonSerialized] private float m_time;
+    [NonSerialized] private bool m_golpeDado;
+    [NonSerialized] private bool m_parado;
+
+    public Attack Clone() => (Attack)MemberwiseClone();
+
+    public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment,
+        ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
+    {
+        m_character = character;
+        m_weapon = weapon;
+        m_zanim = zanim;
+        m_animEvent = animEvent;
+        float estamina = GetAttackStamina();
+        if (estamina > 0f && !character.HaveStamina(estamina + 0.1f)) return false;
+        if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr + 0.1f)) return false;
+        character.UseStamina(estamina);
+        if (m_attackEitr > 0f) character.UseEitr(m_attackEitr);
+        if (previousAttack != null && timeSinceLastAttack < 0.3f) m_currentAttackCainLevel = previousAttack.m_currentAttackCainLevel + 1;
+        if (m_zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) m_zanim.SetTrigger(m_attackAnimation);
+        // The attack clips open with their speed event; the animation speed drives the swing.
+        if (m_animEvent != null) m_animEvent.Speed(1f);
+        m_time = 0f;
+        m_golpeDado = false;
+        m_parado = false;
+        return true;
+    }
+
+    public float GetAttackStamina()
+    {
+        float gasto = m_attackStamina;
+        if (m_character != null)
+        {
+            gasto -= gasto * 0.33f * m_character.GetSkillFactor(m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None);
+            m_character.GetSEMan().ModifyAttackStaminaUsage(m_attackStamina, ref gasto);
+        }
+        return gasto;
+    }
+
+    public void Update(float dt)
+    {
+        if (m_parado) return;
+        float velocidad = m_animEvent != null ? m_animEvent.Velocidad() : 1f;
+        m_time += dt * velocidad;
+        if (!m_golpeDado && m_time >= m_momentoGolpe) OnAttackTrigger();
+    }
+
+    public bool IsDone() => m_parado || m_time >= m_duracionAtaque;
+
+    public void Stop()
+    {
+        m_parado = true;
+        if (m_animEvent != null) m_animEvent.Speed(1f);
+    }
+
+    public void OnAttackTrigger()
+    {
+        if (m_golpeDado || m_character == null) return;
+        m_golpeDado = true;
+        if (m_attackType == AttackType.Projectile || m_attackType == AttackType.TriggerProjectile) LanzarProyectil();
+        else DoMeleeAttack();
+    }
+
+    private HitData CrearGolpe(Vector3 punto, Vector3 dir)
+    {
+        HitData hit = new HitData();
+        hit.m_damage = m_weapon.GetDamage();
+        hit.m_damage.Modify(m_damageMultiplier);
+        hit.m_damage.Modify(1f + m_character.GetSkillFactor(m_weapon.m_shared.m_skillType));
+        hit.m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier;
+        hit.m_backstabBonus = m_weapon.m_shared.m_backstabBonus;
+        hit.m_staggerMultiplier = m_staggerMultiplier;
+        hit.m_dodgeable = m_weapon.m_shared.m_dodgeable;
+        hit.m_blockable = m_weapon.m_shared.m_blockable;
+        hit.m_skill = m_weapon.m_shared.m_skillType;
+        hit.m_skillRaiseAmount = m_raiseSkillAmount;
+        hit.m_toolTier = (short)m_weapon.m_shared.m_toolTier;
+        hit.m_point = punto;
+        hit.m_dir = dir;
+        hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
+        hit.SetAttacker(m_character);
+        m_character.GetSEMan().ModifyAttack(m_weapon.m_shared.m_skillType, ref hit);
+        return hit;
+    }
+
+    // Every character in reach and inside the swing's arc takes the hit.
+    private void DoMeleeAttack()
+    {
+        Vector3 origen = m_character.transform.position;
+        Vector3 frente = m_character.transform.forward;
+        bool acerto = false;
+        foreach (Character c in Character.GetAllCharacters().ToArray())
+        {
+            if (c == null || c == m_character || c.IsDead()) continue;
+            Vector3 hacia = c.transform.position - origen;
+            hacia.y = 0f;
+            if (hacia.magnitude > m_attackRange + 0.5f) continue;
+            if (hacia.sqrMagnitude > 0.0001f && Vector3.Angle(frente, hacia) > m_attackAngle * 0.5f) continue;
+            if (!BaseAI.IsEnemy(m_character, c) && !(m_character.IsPlayer() && !c.IsPlayer())) continue;
+            Vector3 dir = hacia.sqrMagnitude > 0.0001f ? hacia.normalized : frente;
+            c.Damage(CrearGolpe(c.GetCenterPoint(), dir));
+            acerto = true;
+        }
+        // Trees, logs, rocks and breakables in the arc take the swing too.
+#if VW_LISTO
+        acerto |= GolpearMundo<TreeBase>(origen, frente, t => t.Damage);
+#endif
+#if VW_LISTO
+        acerto |= GolpearMundo<TreeLog>(origen, frente, t => t.Damage);
+#endif
+#if VW_LISTO
+        acerto |= GolpearMundo<MineRock>(origen, frente, t => t.Damage);
+#endif
+#if VW_LISTO
+        acerto |= GolpearMundo<MineRock5>(origen, frente, t => t.Damage);
+#endif
+#if VW_LISTO
+        acerto |= GolpearMundo<Destructible>(origen, frente, t => t.Damage);
+#endif
+        if (acerto) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
+    }
+
+    private bool GolpearMundo<T>(Vector3 origen, Vector3 frente, Func<T, Action<HitData>> danio) where T : MonoBehaviour
+    {
+        bool acerto = false;
+        foreach (T objeto in UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None))
+        {
+            Vector3 hacia = objeto.transform.position - origen;
+            hacia.y = 0f;
+            if (hacia.magnitude > m_attackRange + 0.5f) continue;
+            if (hacia.sqrMagnitude > 0.0001f && Vector3.Angle(frente, hacia) > m_attackAngle * 0.5f) continue;
+            danio(objeto)(CrearGolpe(objeto.transform.position, hacia.sqrMagnitude > 0.0001f ? hacia.normalized : frente));
+            acerto = true;
+        }
+        return acerto;
+    }
+
+    private void LanzarProyectil()
+    {
+        if (m_attackProjectile == null) return;
+        Vector3 origen = m_character.GetCenterPoint() + m_character.transform.forward * 0.5f;
+        Vector3 dir = m_character.GetLookDir();
+        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, origen, Quaternion.LookRotation(dir));
+        Projectile proyectil = go.GetComponent<Projectile>();
+        if (proyectil != null)
+            proyectil.Setup(m_character, dir * m_projectileVel, -1f, CrearGolpe(origen, dir), m_weapon, null);
+    }
 }

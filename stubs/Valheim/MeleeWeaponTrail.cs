@@ -3,4 +3,5 @@ using UnityEngine;
 
 public class MeleeWeaponTrail : MonoBehaviour
 {
+    private bool _emit = true;
 }

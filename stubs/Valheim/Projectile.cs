@@ -1,6 +1,84 @@
 // Stand-in for Valheim's Projectile (assembly_valheim): the members the project calls or patches.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Projectile : MonoBehaviour
 {
+    public float m_ttl = 4f;
+    public float m_gravity;
+    public float m_rayRadius = 0.2f;
+    public bool m_stayAfterHitStatic;
+
+    private Character m_owner;
+    private Vector3 m_vel;
+    private HitData m_damage;
+    private ItemDrop.ItemData m_weapon;
+    private ItemDrop.ItemData m_ammo;
+    private bool m_didHit;
+    private float m_vivo;
+    private Character m_impactoDirecto;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_damage = hitData;
+        m_weapon = item;
+        m_ammo = ammo;
+        if (velocity.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(velocity);
+    }
+
+    // The projectile flies on its velocity (with gravity) and strikes the first character it passes.
+    private void FixedUpdate()
+    {
+        if (m_didHit) return;
+        float dt = Time.fixedDeltaTime;
+        m_vivo += dt;
+        if (m_vivo > m_ttl)
+        {
+            Destroy(gameObject);
+            return;
+        }
+        Vector3 desde = transform.position;
+        m_vel += Vector3.down * (m_gravity * dt);
+        Vector3 hasta = desde + m_vel * dt;
+        transform.position = hasta;
+        if (m_vel.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(m_vel);
+        foreach (Character c in Character.GetAllCharacters().ToArray())
+        {
+            if (c == null || c == m_owner || c.IsDead()) continue;
+            Vector3 centro = c.GetCenterPoint();
+            if (DistanciaASegmento(centro, desde, hasta) > m_rayRadius + 0.5f) continue;
+            m_impactoDirecto = c;
+            OnHit(c.GetComponent<Collider>(), centro, false, (desde - centro).normalized);
+            return;
+        }
+    }
+
+    private static float DistanciaASegmento(Vector3 p, Vector3 a, Vector3 b)
+    {
+        Vector3 ab = b - a;
+        float largo = ab.sqrMagnitude;
+        float t = largo > 0f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / largo) : 0f;
+        return Vector3.Distance(p, a + ab * t);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
+    {
+        if (m_didHit) return;
+        m_didHit = true;
+        Character objetivo = collider != null ? collider.GetComponentInParent<Character>() : m_impactoDirecto;
+        if (objetivo != null && m_damage != null && (m_owner == null || BaseAI.IsEnemy(m_owner, objetivo) || (m_owner.IsPlayer() && !objetivo.IsPlayer())))
+        {
+            HitData hit = m_damage.Clone();
+            hit.m_point = hitPoint;
+            hit.m_dir = m_vel.sqrMagnitude > 0.0001f ? m_vel.normalized : transform.forward;
+            hit.m_ranged = true;
+            objetivo.Damage(hit);
+            if (m_owner != null && m_weapon != null) m_owner.RaiseSkill(m_weapon.m_shared.m_skillType, hit.m_skillRaiseAmount);
+        }
+        Destroy(gameObject);
+    }
 }

@@ -1,4 +1,6 @@
 // Stand-in for Valheim's Trader (assembly_valheim): the members the project calls or patches.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Trader : MonoBehaviour
@@ -6,5 +8,27 @@ public class Trader : MonoBehaviour
     [System.Serializable]
     public class TradeItem
     {
+        public ItemDrop m_prefab;
+        public int m_stack = 1;
+        public int m_price = 100;
+        public string m_requiredGlobalKey = "";
+    }
+
+    public string m_name = "Haldor";
+    public List<TradeItem> m_items = new List<TradeItem>();
+
+    // What the trader offers now: every item whose world key (if any) has been set.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<TradeItem> GetAvailableItems()
+    {
+        List<TradeItem> lista = new List<TradeItem>();
+        foreach (TradeItem item in m_items)
+#if VW_LISTO
+            if (item != null && (string.IsNullOrEmpty(item.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey)))
+#else
+            if (item != null)
+#endif
+                lista.Add(item);
+        return lista;
     }
 }

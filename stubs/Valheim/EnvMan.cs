@@ -1,0 +1,55 @@
+// Stand-in for Valheim's EnvMan (assembly_valheim): time of day from the network time, and the weather.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+
+    public long m_dayLengthSec = 1800L;
+
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+
+    private string m_forceEnv = "";
+
+    private void Awake()
+    {
+        instance = this;
+        if (m_environments.Count == 0)
+            foreach (string n in new[] { "Clear", "Misty", "Rain", "ThunderStorm", "Snow", "Twilight_Clear" })
+                m_environments.Add(new EnvSetup { m_name = n });
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+            instance = null;
+    }
+
+    private double Ahora() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
+
+    public int GetDay() => GetDay(Ahora());
+
+    public int GetDay(double time) => (int)(time / m_dayLengthSec);
+
+    public float GetDayFraction() => (float)(Ahora() % m_dayLengthSec / m_dayLengthSec);
+
+    // Night from dusk (0.75 of the day) to dawn (0.25).
+    public static bool IsNight()
+    {
+        if (instance == null)
+            return false;
+        float f = instance.GetDayFraction();
+        return f < 0.25f || f > 0.75f;
+    }
+
+    public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
+
+    // Without a forced weather the sky stays clear.
+    public EnvSetup GetCurrentEnvironment()
+    {
+        string nombre = string.IsNullOrEmpty(m_forceEnv) ? "Clear" : m_forceEnv;
+        EnvSetup env = m_environments.Find(e => e.m_name == nombre);
+        return env ?? new EnvSetup { m_name = nombre };
+    }
+}

@@ -1,0 +1,64 @@
+// Stand-in for Valheim's Localization (assembly_valheim): replaces "$token" words with the text of the selected
+// language (English); tables are filled by whoever adds words (Jotunn, the plugins' translations, the prefabs).
+using System.Collections.Generic;
+using System.Text;
+
+public class Localization
+{
+    private static Localization m_instance;
+
+    public static Localization instance
+    {
+        get
+        {
+            if (m_instance == null)
+                m_instance = new Localization();
+            return m_instance;
+        }
+    }
+
+    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    private readonly string m_language = "English";
+
+    // The game's own English words for the tokens this stand-in shows.
+    private Localization()
+    {
+        AddWord("msg_toohard", "Too hard");
+        AddWord("msg_blocked", "Blocked");
+        AddWord("msg_immune", "Immune");
+    }
+
+    public string GetSelectedLanguage() => m_language;
+
+    // Key without the "$".
+    public void AddWord(string key, string value) => m_translations[key] = value;
+
+    private string Translate(string word) => m_translations.TryGetValue(word, out string t) ? t : "[" + word + "]";
+
+    // Every "$word" in the text becomes its translation; a word with none shows as "[word]".
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0)
+            return text;
+        StringBuilder sb = new StringBuilder(text.Length);
+        int i = 0;
+        while (i < text.Length)
+        {
+            char c = text[i];
+            if (c == '$' && i + 1 < text.Length && EsLetraToken(text[i + 1]))
+            {
+                int fin = i + 1;
+                while (fin < text.Length && EsLetraToken(text[fin]))
+                    fin++;
+                sb.Append(Translate(text.Substring(i + 1, fin - i - 1)));
+                i = fin;
+                continue;
+            }
+            sb.Append(c);
+            i++;
+        }
+        return sb.ToString();
+    }
+
+    private static bool EsLetraToken(char c) => char.IsLetterOrDigit(c) || c == '_';
+}

@@ -1,0 +1,36 @@
+// Stand-in for Valheim's ZoneSystem (assembly_valheim): sea level, ground height and the world's global keys.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+
+    public float m_waterLevel = 30f;
+
+    private readonly HashSet<string> m_globalKeys = new HashSet<string>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+            instance = null;
+    }
+
+    // The ground is the world generator's flat land.
+    public float GetGroundHeight(Vector3 p)
+    {
+        return WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : m_waterLevel;
+    }
+
+    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+
+    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+
+    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+
+}

@@ -132,25 +132,18 @@ public class Attack
             c.Damage(CrearGolpe(c.GetCenterPoint(), dir));
             acerto = true;
         }
+#if VW_LISTO
         // Trees, logs, rocks and breakables in the arc take the swing too.
-#if VW_LISTO
         acerto |= GolpearMundo<TreeBase>(origen, frente, t => t.Damage);
-#endif
-#if VW_LISTO
         acerto |= GolpearMundo<TreeLog>(origen, frente, t => t.Damage);
-#endif
-#if VW_LISTO
         acerto |= GolpearMundo<MineRock>(origen, frente, t => t.Damage);
-#endif
-#if VW_LISTO
         acerto |= GolpearMundo<MineRock5>(origen, frente, t => t.Damage);
-#endif
-#if VW_LISTO
         acerto |= GolpearMundo<Destructible>(origen, frente, t => t.Damage);
 #endif
         if (acerto) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
 
+#if VW_LISTO
     private bool GolpearMundo<T>(Vector3 origen, Vector3 frente, Func<T, Action<HitData>> danio) where T : MonoBehaviour
     {
         bool acerto = false;
@@ -166,6 +159,7 @@ public class Attack
         return acerto;
     }
 
+#endif
     private void LanzarProyectil()
     {
         if (m_attackProjectile == null) return;

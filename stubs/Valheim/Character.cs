@@ -167,7 +167,7 @@ public class Character : MonoBehaviour
         if (dir.sqrMagnitude > 1f) dir.Normalize();
         Vector3 vel = dir * velocidad + m_pushForce;
         transform.position = transform.position + vel * dt;
-        m_pushForce = Vector3.MoveTowards(m_pushForce, Vector3.zero, 20f * dt);
+        m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, Mathf.Clamp01(5f * dt));
         m_currentVel = new Vector3(vel.x, m_velVertical, vel.z);
         if (m_body != null) m_body.linearVelocity = m_currentVel;
         Vector3 mirar = m_lookDir;
@@ -182,11 +182,7 @@ public class Character : MonoBehaviour
     {
         Vector3 pos = transform.position;
         float agua = NivelAgua();
-#if VW_LISTO
         float suelo = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : pos.y;
-#else
-        float suelo = pos.y;
-#endif
         bool hondo = m_canSwim && suelo < agua - m_swimDepth;
         float apoyo = hondo ? agua - m_swimDepth : suelo;
         if (m_flying)
@@ -277,11 +273,7 @@ public class Character : MonoBehaviour
 
     public bool IsSwimming() => m_enAgua;
 
-#if VW_LISTO
-    protected static float NivelAgua() => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-#else
-    protected static float NivelAgua() => 30f;
-#endif
+    protected static float NivelAgua() => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
 
     public virtual void Jump(bool force = false)
     {
@@ -315,6 +307,8 @@ public class Character : MonoBehaviour
     public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) => m_tamed = tamed;
     public BaseAI GetBaseAI() => m_baseAI;
+
+    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public SEMan GetSEMan() => m_seman;
     public int GetLevel() => m_level;
 
@@ -356,9 +350,7 @@ public class Character : MonoBehaviour
         if (m_staggerDamage >= m_staggerDamageFactor * GetMaxHealth()) Stagger(forceDirection);
     }
 
-#if VW_LISTO
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool quiet = false) { }
-#endif
 
     // ---- Health ----
 
@@ -434,7 +426,7 @@ public class Character : MonoBehaviour
         {
             Vector3 dir = hit.m_dir;
             dir.y = 0f;
-            m_pushForce += dir * (empuje / Mathf.Max(1f, m_body != null ? m_body.mass : 1f));
+            m_pushForce += dir.normalized * (empuje * 0.15f / Mathf.Max(1f, m_body != null ? m_body.mass : 1f));
         }
     }
 
@@ -470,11 +462,21 @@ public class Character : MonoBehaviour
         OnDeath();
     }
 
+    // The death effects play (a ragdoll among them takes the body's look), a boss sets its world key, and the body goes.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void OnDeath()
     {
+        foreach (GameObject go in m_deathEffects.Create(transform.position, transform.rotation, transform, 1f, -1))
+        {
+            Ragdoll ragdoll = go != null ? go.GetComponent<Ragdoll>() : null;
+            if (ragdoll == null) continue;
+            ragdoll.Setup(m_currentVel, 0f, 0f, 0f, GetComponent<CharacterDrop>(), m_level, true);
+            OnRagdollCreated(ragdoll);
+        }
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         m_onDeath?.Invoke();
-        Destroy(gameObject);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
+        else Destroy(gameObject);
     }
 
     protected virtual void OnRagdollCreated(Ragdoll ragdoll) { }

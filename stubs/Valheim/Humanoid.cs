@@ -416,7 +416,7 @@ public class Humanoid : Character
     }
 
     private static int Hash(ItemDrop.ItemData item) =>
-        item != null && item.m_dropPrefab != null ? HashEstable.De(item.m_dropPrefab.name) : 0;
+        item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnRagdollCreated(Ragdoll ragdoll)

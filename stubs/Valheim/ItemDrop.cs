@@ -53,9 +53,7 @@ public class ItemDrop : MonoBehaviour
             public Attack m_secondaryAttack = new Attack();
             public float m_aiAttackRange = 2f;
             public float m_aiAttackInterval = 2f;
-#if VW_LISTO
             public PieceTable m_buildPieces;
-#endif
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_equipStatusEffect;
         }

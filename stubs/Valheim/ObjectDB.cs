@@ -29,13 +29,13 @@ public class ObjectDB : MonoBehaviour
         foreach (GameObject item in m_items)
         {
             if (item == null) continue;
-            m_itemByHash[HashEstable.De(item.name)] = item;
+            m_itemByHash[item.name.GetStableHashCode()] = item;
             ItemDrop drop = item.GetComponent<ItemDrop>();
             if (drop != null && drop.m_itemData.m_dropPrefab == null) drop.m_itemData.m_dropPrefab = item;
         }
     }
 
-    public GameObject GetItemPrefab(string name) => string.IsNullOrEmpty(name) ? null : GetItemPrefab(HashEstable.De(name));
+    public GameObject GetItemPrefab(string name) => string.IsNullOrEmpty(name) ? null : GetItemPrefab(name.GetStableHashCode());
 
     public GameObject GetItemPrefab(int hash)
     {
@@ -43,7 +43,7 @@ public class ObjectDB : MonoBehaviour
         // Items added to the list after the last register are looked up on it.
         foreach (GameObject item in m_items)
         {
-            if (item == null || HashEstable.De(item.name) != hash) continue;
+            if (item == null || item.name.GetStableHashCode() != hash) continue;
             m_itemByHash[hash] = item;
             return item;
         }

@@ -136,17 +136,14 @@ public class Player : Humanoid
     private void Update()
     {
         if (m_localPlayer != this || IsDead()) return;
-#if VW_LISTO
         bool entrada = TakeInput();
         LeerControles(entrada);
         if (!entrada) return;
         if (ZInput.GetButtonDown("GP")) StartGuardianPower();
         for (int i = 1; i <= 8; i++)
             if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
-#endif
     }
 
-#if VW_LISTO
     // What the game's PlayerController gives the player each frame: look, move, run, crouch, jump, block, attack.
     private void LeerControles(bool entrada)
     {
@@ -177,8 +174,6 @@ public class Player : Humanoid
         if (mover.sqrMagnitude > 0f && InEmote()) StopEmote();
     }
 
-#endif
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMouseLook(Vector2 mouseLook)
     {
@@ -187,7 +182,9 @@ public class Player : Humanoid
         SetLookDir(m_lookYaw * Vector3.forward);
     }
 
-    protected override bool TakeInput() => !IsDead() && !IsTeleporting() && !IsSleeping();
+    // The player's hands are free unless a text field or a window has them.
+    protected override bool TakeInput() =>
+        !IsDead() && !IsTeleporting() && !IsSleeping() && !TextInput.IsVisible() && !StoreGui.IsVisible();
 
     public override void CustomFixedUpdate(float fixedDeltaTime)
     {
@@ -197,14 +194,12 @@ public class Player : Humanoid
         UpdateStats(fixedDeltaTime);
         if (m_dodgeTimer > 0f) m_dodgeTimer -= fixedDeltaTime;
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown -= fixedDeltaTime;
-#if VW_LISTO
         m_recetasTimer += fixedDeltaTime;
         if (m_recetasTimer >= 1f)
         {
             m_recetasTimer = 0f;
             UpdateKnownRecipesList();
         }
-#endif
     }
 
     private void UpdateStats(float dt)
@@ -344,9 +339,7 @@ public class Player : Humanoid
                     food.m_time -= 1f;
                     if (food.m_time <= 0f)
                     {
-#if VW_LISTO
                         Message(MessageHud.MessageType.Center, "$msg_food_done", 0, null);
-#endif
                         m_foods.Remove(food);
                     }
                 }
@@ -382,9 +375,7 @@ public class Player : Humanoid
             if (food.m_item.m_shared.m_name == item.m_shared.m_name)
             {
                 if (food.CanEatAgain()) return true;
-#if VW_LISTO
                 if (showMessages) Message(MessageHud.MessageType.Center, "$msg_nomore " + item.m_shared.m_name, 0, null);
-#endif
                 return false;
             }
         }
@@ -392,9 +383,7 @@ public class Player : Humanoid
             if (food.CanEatAgain()) return true;
         if (m_foods.Count >= 3)
         {
-#if VW_LISTO
             if (showMessages) Message(MessageHud.MessageType.Center, "$msg_isfull", 0, null);
-#endif
             return false;
         }
         return true;
@@ -404,9 +393,7 @@ public class Player : Humanoid
     public bool EatFood(ItemDrop.ItemData item)
     {
         if (!CanEat(item, false)) return false;
-#if VW_LISTO
         Message(MessageHud.MessageType.Center, "$msg_ate " + item.m_shared.m_name, 0, null);
-#endif
         foreach (Food food in m_foods)
         {
             if (food.m_item.m_shared.m_name == item.m_shared.m_name)
@@ -451,9 +438,7 @@ public class Player : Humanoid
         if (comida && !CanEat(item, true)) return false;
         if (sh.m_consumeStatusEffect != null && m_seman.HaveStatusEffect(sh.m_consumeStatusEffect.NameHash()))
         {
-#if VW_LISTO
             Message(MessageHud.MessageType.Center, "$msg_cantconsume", 0, null);
-#endif
             return false;
         }
         if (sh.m_consumeStatusEffect != null) m_seman.AddStatusEffect(sh.m_consumeStatusEffect, true);
@@ -507,9 +492,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSkillLevelup(Skills.SkillType skill, float level)
     {
-#if VW_LISTO
         m_skillLevelupEffects.Create(GetHeadPoint(), transform.rotation, transform, 1f, -1);
-#endif
     }
 
     // ---- Hotbar and items ----
@@ -524,9 +507,7 @@ public class Player : Humanoid
     private void OnInventoryChanged()
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) AddKnownItem(item);
-#if VW_LISTO
         UpdateKnownRecipesList();
-#endif
     }
 
     private void AddKnownItem(ItemDrop.ItemData item)
@@ -541,7 +522,6 @@ public class Player : Humanoid
 
     public bool KnowStationLevel(string name, int level) => m_knownStations.TryGetValue(name, out int nivel) && nivel >= level;
 
-#if VW_LISTO
     // Stations in reach become known; a recipe becomes known once its station and every material it asks for are.
     private void UpdateKnownRecipesList()
     {
@@ -621,14 +601,13 @@ public class Player : Humanoid
         }
     }
 
-#endif
     // ---- Guardian power ----
 
     public void SetGuardianPower(string name)
     {
         m_guardianPower = name;
         ObjectDB db = ObjectDB.instance;
-        m_guardianSE = db != null && !string.IsNullOrEmpty(name) ? db.GetStatusEffect(HashEstable.De(name)) : null;
+        m_guardianSE = db != null && !string.IsNullOrEmpty(name) ? db.GetStatusEffect(name.GetStableHashCode()) : null;
     }
 
     public bool StartGuardianPower()
@@ -637,9 +616,7 @@ public class Player : Humanoid
         if (InAttack() || InDodge() || !CanMove() || IsStaggering()) return false;
         if (m_guardianPowerCooldown > 0f)
         {
-#if VW_LISTO
             Message(MessageHud.MessageType.TopLeft, "$hud_powernotready", 0, null);
-#endif
             return false;
         }
         if (m_zanim != null) m_zanim.SetTrigger("gpower");
@@ -678,6 +655,12 @@ public class Player : Humanoid
     public override bool IsAttached() => m_attached;
     public bool IsAttachedToShip() => m_attached && m_attachedToShip;
     public Ship GetStandingOnShip() => null;
+
+    public Heightmap.Biome GetCurrentBiome()
+    {
+        Vector3 pos = transform.position;
+        return WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(pos.x, pos.z) : Heightmap.Biome.None;
+    }
 
     // ---- Teleport ----
 
@@ -718,14 +701,12 @@ public class Player : Humanoid
 
     // ---- Messages ----
 
-#if VW_LISTO
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool quiet = false)
     {
         if (m_localPlayer != this || MessageHud.instance == null) return;
         MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
-#endif
     // ---- Death ----
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -737,9 +718,7 @@ public class Player : Humanoid
         m_seman.RemoveAllStatusEffects(true);
         UnequipAllItems();
         m_onDeath?.Invoke();
-#if VW_LISTO
         Message(MessageHud.MessageType.Center, "$msg_youdied", 0, null);
-#endif
     }
 
 }

@@ -10,7 +10,5 @@ public class Recipe : ScriptableObject
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
-#if VW_LISTO
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-#endif
 }

@@ -73,12 +73,8 @@ public class Skills : MonoBehaviour
         Player jugador = Jugador();
         if (jugador == null) return;
         jugador.OnSkillLevelup(skillType, skill.m_level);
-#if VW_LISTO
         MessageHud.MessageType tipo = (int)antes == 0 ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft;
-#endif
-#if VW_LISTO
         jugador.Message(tipo, "$msg_skillup $skill_" + skill.m_info.m_skill.ToString().ToLower() + ": " + (int)skill.m_level, 0, skill.m_info.m_icon);
-#endif
     }
 
     public float GetSkillLevel(SkillType skillType)

@@ -16,7 +16,7 @@ public class StatusEffect : ScriptableObject
     // The game keys status effects by the stable hash of the asset name.
     public int NameHash()
     {
-        if (m_nameHash == 0) m_nameHash = HashEstable.De(name);
+        if (m_nameHash == 0) m_nameHash = name.GetStableHashCode();
         return m_nameHash;
     }
 

@@ -23,11 +23,7 @@ public class Trader : MonoBehaviour
     {
         List<TradeItem> lista = new List<TradeItem>();
         foreach (TradeItem item in m_items)
-#if VW_LISTO
             if (item != null && (string.IsNullOrEmpty(item.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey)))
-#else
-            if (item != null)
-#endif
                 lista.Add(item);
         return lista;
     }

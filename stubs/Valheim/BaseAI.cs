@@ -59,8 +59,6 @@ public class BaseAI : MonoBehaviour
         s_instances.Remove(this);
     }
 
-    public static List<BaseAI> GetAllInstances() => s_instances;
-
     private void FixedUpdate()
     {
         if (m_character == null) Enlazar();

@@ -263,7 +263,6 @@ public class Character : MonoBehaviour
     public void SetWalk(bool walk) => m_walk = walk;
 
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0.01f;
-    public bool IsWalking() => m_walk;
     public bool IsCrouching() => m_crouch;
     public bool IsFlying() => m_flying;
 

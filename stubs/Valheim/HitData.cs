@@ -14,8 +14,6 @@ public class HitData
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
-        public DamageTypes Clone() => this;
-
         public void Modify(float multiplier)
         {
             m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
@@ -34,7 +32,6 @@ public class HitData
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
-        public bool HaveDamage() => GetTotalDamage() > 0f || m_chop > 0f || m_pickaxe > 0f;
 
         // Armour takes the physical and elemental part as the game does: full cut below half the damage, halved above.
         public void ApplyArmor(float ac)
@@ -53,26 +50,6 @@ public class HitData
     public struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-
-        public DamageModifiers Clone() => this;
-
-        public DamageModifier GetModifier(DamageType type)
-        {
-            switch (type)
-            {
-                case DamageType.Blunt: return m_blunt;
-                case DamageType.Slash: return m_slash;
-                case DamageType.Pierce: return m_pierce;
-                case DamageType.Chop: return m_chop;
-                case DamageType.Pickaxe: return m_pickaxe;
-                case DamageType.Fire: return m_fire;
-                case DamageType.Frost: return m_frost;
-                case DamageType.Lightning: return m_lightning;
-                case DamageType.Poison: return m_poison;
-                case DamageType.Spirit: return m_spirit;
-                default: return DamageModifier.Normal;
-            }
-        }
 
         internal static float Factor(DamageModifier mod)
         {
@@ -95,43 +72,26 @@ public class HitData
     public bool m_dodgeable;
     public bool m_blockable;
     public bool m_ranged;
-    public bool m_ignorePVP;
     public short m_toolTier;
     public float m_pushForce;
     public float m_backstabBonus = 1f;
     public float m_staggerMultiplier = 1f;
     public Vector3 m_point;
     public Vector3 m_dir;
-    public int m_statusEffectHash;
     public HitType m_hitType;
     public Skills.SkillType m_skill;
     public float m_skillRaiseAmount = 1f;
-    public float m_skillLevel;
-    public short m_itemLevel;
 
     // The single-player stand-in keeps the attacker itself (the game keeps its ZDOID and looks it up).
     private Character m_atacante;
-
-    public HitData() { }
-
-    public HitData(float damage)
-    {
-        m_damage.m_damage = damage;
-    }
 
     public HitData Clone() => (HitData)MemberwiseClone();
 
     public void SetAttacker(Character attacker) => m_atacante = attacker;
 
-    public bool HaveAttacker() => m_atacante != null;
-
     public Character GetAttacker() => m_atacante != null ? m_atacante : null;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-
-    public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
-
-    public float GetTotalElementalDamage() => m_damage.GetTotalElementalDamage();
 
     // What a shield or weapon can stop: everything except chop and pickaxe work.
     public float GetTotalBlockableDamage() => m_damage.GetTotalDamage();
@@ -180,6 +140,4 @@ public class HitData
         return valor * DamageModifiers.Factor(mod);
     }
 
-    public override string ToString() =>
-        "HitData " + m_hitType + " total=" + GetTotalDamage() + " skill=" + m_skill + " attacker=" + (m_atacante != null ? m_atacante.m_name : "none");
 }

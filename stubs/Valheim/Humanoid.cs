@@ -149,21 +149,12 @@ public class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
 
-    public void OnAttackTrigger()
-    {
-        if (m_currentAttack != null) m_currentAttack.OnAttackTrigger();
-    }
-
     public ItemDrop.ItemData GetCurrentWeapon()
     {
         if (m_rightItem != null && m_rightItem.IsWeapon()) return m_rightItem;
         if (m_leftItem != null && m_leftItem.IsWeapon() && m_leftItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Torch) return m_leftItem;
         return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
     }
-
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
     // The inventory weapon that hits hardest goes in hand.
     public bool EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)

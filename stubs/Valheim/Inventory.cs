@@ -20,10 +20,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
-
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public float GetTotalWeight() => m_totalWeight;
@@ -186,17 +182,6 @@ public class Inventory
             if (EsDe(item, name)) return true;
         return false;
     }
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if (EsDe(item, name) && (quality < 0 || item.m_quality == quality)) return item;
-        return null;
-    }
-
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
-
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     // An item answers to its token ("$item_coins") and to its prefab's name ("Coins").
     private static bool EsDe(ItemDrop.ItemData item, string name) =>

@@ -109,8 +109,6 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
 
-    public void SetLocalPlayer() => m_localPlayer = this;
-
     public override bool IsPlayer() => true;
 
     public void SetPlayerID(long playerID, string name)

@@ -85,8 +85,6 @@ public class Skills : MonoBehaviour
 
     public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
 
-    public List<Skill> GetSkillList() => new List<Skill>(m_skillData.Values);
-
     // On death every skill loses a part of its level, as the game does.
     public void OnDeath()
     {

@@ -33,8 +33,6 @@ public class Tameable : MonoBehaviour
 
     public bool IsHungry() => Time.time - m_ultimaComida > m_fedDuration;
 
-    public float GetRemainingTime() => Mathf.Max(0f, m_tiempoRestante);
-
     // Fed and with a player near, the animal grows tame; when the time runs out it is tamed.
     private void Update()
     {

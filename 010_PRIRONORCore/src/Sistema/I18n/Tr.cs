@@ -195,11 +195,13 @@ public static class Tr
     }
 
     // La traducción del juego (clase Localization), por reflexión como GameLanguageSource:
-    // su instancia, Localize(texto) y AddWord(clave, texto) si los tiene.
+    // su instancia (la propiedad instance, que la crea como en el juego, o m_instance),
+    // Localize(texto) y AddWord(clave, texto) si los tiene.
     private static class Juego
     {
         private static bool _buscado;
         private static Type _tipo;
+        private static PropertyInfo _propiedad;
         private static FieldInfo _instancia;
         private static MethodInfo _localize, _addWord;
 
@@ -211,6 +213,7 @@ public static class Tr
             {
                 _tipo = HarmonyLib.AccessTools.TypeByName("Localization");
                 if (_tipo == null) return;
+                _propiedad = HarmonyLib.AccessTools.Property(_tipo, "instance");
                 _instancia = HarmonyLib.AccessTools.Field(_tipo, "m_instance");
                 _localize = HarmonyLib.AccessTools.Method(_tipo, "Localize", new[] { typeof(string) });
                 _addWord = HarmonyLib.AccessTools.Method(_tipo, "AddWord", new[] { typeof(string), typeof(string) });
@@ -221,7 +224,7 @@ public static class Tr
         internal static object Instancia()
         {
             Buscar();
-            try { return _instancia?.GetValue(null); }
+            try { return _propiedad != null ? _propiedad.GetValue(null) : _instancia?.GetValue(null); }
             catch { return null; }
         }
 

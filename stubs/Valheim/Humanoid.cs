@@ -416,7 +416,26 @@ public class Humanoid : Character
         if (vis != null) SetupVisEquipment(vis, true);
     }
 
-    // ---- Using items ----
+    // ---- Picking up and using items ----
+
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+        if (drop == null || (autoPickupDelay && !drop.CanPickup())) return false;
+        ItemDrop.ItemData item = drop.m_itemData;
+        if (item.m_dropPrefab == null && ObjectDB.instance != null) item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go));
+        int pila = item.m_stack;
+        if (!m_inventory.AddItem(item)) return false;
+        m_pickupEffects.Create(transform.position, Quaternion.identity);
+        ZNetView nview = go.GetComponent<ZNetView>();
+        if (nview != null && nview.IsValid()) nview.Destroy();
+        else Destroy(go);
+        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, pila, item.GetIcon());
+        if (autoequip && item.IsWeapon() && GetCurrentWeapon() == (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null))
+            EquipItem(item, true);
+        return true;
+    }
+
 
     public virtual void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {

@@ -135,14 +135,16 @@ public class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
 
     private ZNetView m_nview;
+    private float m_spawnTime;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         s_instances.Add(this);
+        m_spawnTime = Time.time;
         m_nview = GetComponent<ZNetView>();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(NombrePrefab(gameObject.name));
+            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
     }
 
     private void OnDestroy()
@@ -152,11 +154,8 @@ public class ItemDrop : MonoBehaviour
 
     public static List<ItemDrop> GetInstances() => s_instances;
 
-    private static string NombrePrefab(string nombre)
-    {
-        int clon = nombre.IndexOf("(Clone)", StringComparison.Ordinal);
-        return (clon >= 0 ? nombre.Substring(0, clon) : nombre).Trim();
-    }
+    // A dropped item can be taken once it has been lying there a moment.
+    public bool CanPickup() => Time.time - m_spawnTime > 0.5f;
 
     public void SetStack(int stack)
     {

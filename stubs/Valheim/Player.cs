@@ -35,6 +35,7 @@ public class Player : Humanoid
     public float m_swimStaminaDrainMaxSkill = 2f;
     public float m_dodgeStaminaUsage = 10f;
     public float m_encumberedStaminaDrain = 10f;
+    public float m_autoPickupRange = 2f;
     public EffectList m_spawnEffects = new EffectList();
     public EffectList m_skillLevelupEffects = new EffectList();
 
@@ -134,6 +135,7 @@ public class Player : Humanoid
     private void Update()
     {
         if (m_localPlayer != this || IsDead()) return;
+        AutoPickup(Time.deltaTime);
         bool entrada = TakeInput();
         LeerControles(entrada);
         if (!entrada) return;
@@ -494,6 +496,18 @@ public class Player : Humanoid
     }
 
     // ---- Hotbar and items ----
+
+    // Items lying within reach go into the inventory by themselves (unless they say otherwise or there is no room).
+    private void AutoPickup(float dt)
+    {
+        if (IsTeleporting()) return;
+        foreach (ItemDrop drop in ItemDrop.GetInstances().ToArray())
+        {
+            if (drop == null || !drop.m_autoPickup || !drop.gameObject.activeInHierarchy) continue;
+            if (Vector3.Distance(drop.transform.position, transform.position) > m_autoPickupRange) continue;
+            Pickup(drop.gameObject, true, true);
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseHotbarItem(int index)

@@ -28,7 +28,10 @@ public static class Anfitrion
 
         Chainloader.Iniciar(AppContext.BaseDirectory);
 
+        // Where the game has its prefabs, ObjectDB and input, Jotunn adds what the mods registered and raises its events.
         ArranqueJuego.CargarPrefabs();
+        InputManager.Instance.RegistrarEnZInput();
+        SkillManager.Instance.RegistrarEnJugador();
         PrefabManager.Instance.AvisarPrefabsVanilla();
         ItemManager.Instance.RegistrarEnObjectDB();
 

@@ -1,4 +1,5 @@
-// Stand-in for Valheim's Minimap (assembly_valheim): the members the project calls or patches.
+// Stand-in for Valheim's Minimap (assembly_valheim): the map's mode (small corner map or the large map) and its pins.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Minimap : MonoBehaviour
@@ -8,5 +9,74 @@ public class Minimap : MonoBehaviour
 
     public class PinData
     {
+        public string m_name = "";
+        public PinType m_type;
+        public Sprite m_icon;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+        public string m_author = "";
     }
+
+    private static Minimap m_instance;
+    public static Minimap instance => m_instance;
+
+    public MapMode m_mode = MapMode.None;
+
+    // Point the large map is centred on.
+    public Vector3 m_mapCenter;
+
+    private readonly List<PinData> m_pins = new List<PinData>();
+
+    private void Awake()
+    {
+        m_instance = this;
+        SetMapMode(MapMode.Small);
+    }
+
+    private void OnDestroy()
+    {
+        if (m_instance == this)
+            m_instance = null;
+    }
+
+    private void Update()
+    {
+        if (ZInput.GetButtonDown("Map"))
+            SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        else if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Escape))
+            SetMapMode(MapMode.Small);
+        if (m_mode != MapMode.Large && Player.m_localPlayer != null)
+            m_mapCenter = Player.m_localPlayer.transform.position;
+    }
+
+    public static bool IsOpen() => m_instance != null && m_instance.m_mode == MapMode.Large;
+
+    public void SetMapMode(MapMode mode) => m_mode = mode;
+
+    // Opens the large map centred on a point.
+    private void ShowPointOnMap(Vector3 point)
+    {
+        SetMapMode(MapMode.Large);
+        m_mapCenter = point;
+    }
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
+    {
+        PinData pin = new PinData
+        {
+            m_name = name ?? "",
+            m_type = type,
+            m_pos = pos,
+            m_save = save,
+            m_checked = isChecked,
+            m_ownerID = ownerID,
+            m_author = author ?? ""
+        };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
 }

@@ -1,6 +1,54 @@
-// Stand-in for Valheim's Ship (assembly_valheim): the members the project calls or patches.
+// Stand-in for Valheim's Ship (assembly_valheim): a boat; who is aboard (inside its colliders), and the one the
+// local player is on.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Ship : MonoBehaviour
 {
+    private static readonly List<Ship> s_currentShips = new List<Ship>();
+
+    private readonly List<Player> m_players = new List<Player>();
+
+    private void Awake()
+    {
+        s_currentShips.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        s_currentShips.Remove(this);
+    }
+
+    private void FixedUpdate()
+    {
+        m_players.Clear();
+        Collider[] cuerpos = GetComponentsInChildren<Collider>();
+        foreach (Player p in Player.GetAllPlayers())
+        {
+            if (p == null)
+                continue;
+            Vector3 pos = p.transform.position;
+            foreach (Collider c in cuerpos)
+            {
+                Bounds b = c.bounds;
+                b.Expand(new Vector3(0f, 2f, 0f));
+                if (b.Contains(pos))
+                {
+                    m_players.Add(p);
+                    break;
+                }
+            }
+        }
+    }
+
+    public static Ship GetLocalShip()
+    {
+        Player yo = Player.m_localPlayer;
+        if (yo == null)
+            return null;
+        foreach (Ship s in s_currentShips)
+            if (s != null && s.m_players.Contains(yo))
+                return s;
+        return null;
+    }
 }

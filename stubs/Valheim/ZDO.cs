@@ -49,8 +49,9 @@ public class ZDO
     // --- setters by name and by hash ---
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, float value) => m_floats[hash] = value;
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, int value) => m_ints[hash] = value;
+    // okForNotOwner: the game lets a non-owner write this value; on one machine every write lands.
+    public void Set(string name, int value, bool okForNotOwner = false) => Set(name.GetStableHashCode(), value, okForNotOwner);
+    public void Set(int hash, int value, bool okForNotOwner = false) => m_ints[hash] = value;
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);

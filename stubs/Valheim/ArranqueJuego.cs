@@ -1,0 +1,396 @@
+// The game's start for the host (contract between helpers): what Valheim does from loading its assets to the
+// local player standing in the world. Prefabs come from the embedded list prefabs_vanilla.txt.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static class ArranqueJuego
+{
+    private const string Recurso = "prefabs_vanilla.txt";
+
+    // Parent of every prefab: inactive, so prefabs never wake (as Unity's assets).
+    private static GameObject s_contenedor;
+
+    private static readonly Dictionary<string, GameObject> s_prefabs = new Dictionary<string, GameObject>();
+
+    public static GameObject PrefabJugador { get; private set; }
+
+    // The spawn point: the origin, on the flat ground.
+    public static Vector3 PuntoAparicion => new Vector3(0f, WorldGenerator.AlturaSuelo, 0f);
+
+    // --- 1. assets: ZNetScene and ObjectDB with the vanilla prefabs ---
+    public static void CargarPrefabs()
+    {
+        Localization loc = Localization.instance;
+        ZInput.Initialize();
+
+        s_contenedor = new GameObject("_PrefabsVanilla");
+        s_contenedor.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(s_contenedor);
+
+        List<GameObject> items = new List<GameObject>();
+        List<GameObject> conVista = new List<GameObject>();
+        List<GameObject> sinVista = new List<GameObject>();
+        List<GameObject> piezas = new List<GameObject>();
+        List<KeyValuePair<GameObject, string>> tablas = new List<KeyValuePair<GameObject, string>>();
+
+        List<Linea> lista = LeerLista();
+        foreach (Linea l in lista)
+        {
+            GameObject go;
+            switch (l.Tipo)
+            {
+                case "item":
+                    go = CrearItem(l, loc);
+                    items.Add(go);
+                    conVista.Add(go);
+                    break;
+                case "piece":
+                    go = CrearPieza(l);
+                    piezas.Add(go);
+                    conVista.Add(go);
+                    break;
+                case "creature":
+                    go = CrearCriatura(l);
+                    conVista.Add(go);
+                    break;
+                case "effect":
+                    go = CrearEfecto(l);
+                    sinVista.Add(go);
+                    break;
+                case "piecetable":
+                    go = NuevoPrefab(l.Nombre);
+                    go.AddComponent<PieceTable>();
+                    tablas.Add(new KeyValuePair<GameObject, string>(go, l.Valor("tool")));
+                    sinVista.Add(go);
+                    break;
+                default:
+                    continue;
+            }
+        }
+
+        // Every listed piece is built with the tool of each piece table.
+        foreach (KeyValuePair<GameObject, string> t in tablas)
+        {
+            PieceTable tabla = t.Key.GetComponent<PieceTable>();
+            tabla.m_pieces.AddRange(piezas);
+            GameObject herramienta = t.Value != null && s_prefabs.TryGetValue(t.Value, out GameObject h) ? h : null;
+            ItemDrop drop = herramienta != null ? herramienta.GetComponent<ItemDrop>() : null;
+            if (drop != null)
+                drop.m_itemData.m_shared.m_buildPieces = tabla;
+        }
+
+        // Fireplaces burn the item named in the list.
+        foreach (Linea l in lista)
+        {
+            string fuel = l.Valor("fuel");
+            if (l.Tipo != "piece" || fuel == null || !s_prefabs.TryGetValue(fuel, out GameObject combustible))
+                continue;
+            Fireplace f = s_prefabs[l.Nombre].GetComponent<Fireplace>();
+            if (f != null)
+                f.m_fuelItem = combustible.GetComponent<ItemDrop>();
+        }
+
+        PrefabJugador = CrearJugador();
+        conVista.Add(PrefabJugador);
+
+        GameObject escena = new GameObject("_NetScene");
+        escena.SetActive(false);
+        ZNetScene zns = escena.AddComponent<ZNetScene>();
+        zns.m_prefabs.AddRange(conVista);
+        zns.m_nonNetViewPrefabs.AddRange(sinVista);
+        escena.SetActive(true);
+
+        GameObject db = new GameObject("_ObjectDB");
+        db.SetActive(false);
+        ObjectDB odb = db.AddComponent<ObjectDB>();
+        odb.m_items.AddRange(items);
+        db.SetActive(true);
+    }
+
+    // --- 2. the world: network (this machine is the server), zones, time, and the game's UI ---
+    public static void CargarMundo()
+    {
+        GameObject main = new GameObject("_GameMain");
+        main.AddComponent<ZNet>();
+        new WorldGenerator();
+        main.AddComponent<ZoneSystem>();
+        main.AddComponent<EnvMan>();
+
+        GameObject juego = new GameObject("_Game");
+        juego.SetActive(false);
+        Game game = juego.AddComponent<Game>();
+        game.m_playerPrefab = PrefabJugador;
+        juego.SetActive(true);
+
+        CrearSuelo();
+
+        GameObject gui = new GameObject("_GUI");
+        CrearHud(gui);
+        Hijo(gui, "MessageHud").AddComponent<MessageHud>();
+        Hijo(gui, "Chat").AddComponent<Chat>();
+        Hijo(gui, "Minimap").AddComponent<Minimap>();
+        Hijo(gui, "DamageText").AddComponent<DamageText>();
+        Hijo(gui, "EnemyHud").AddComponent<EnemyHud>();
+
+        GameObject inv = Hijo(gui, "InventoryGui");
+        inv.SetActive(false);
+        InventoryGui ig = inv.AddComponent<InventoryGui>();
+        ig.m_inventoryRoot = Hijo(inv, "root");
+        inv.SetActive(true);
+
+        GameObject menu = Hijo(gui, "Menu");
+        menu.SetActive(false);
+        menu.AddComponent<Menu>().m_root = Hijo(menu, "root");
+        menu.SetActive(true);
+
+        GameObject tienda = Hijo(gui, "Store");
+        tienda.SetActive(false);
+        tienda.AddComponent<StoreGui>().m_rootPanel = Hijo(tienda, "root");
+        tienda.SetActive(true);
+
+        GameObject texto = Hijo(gui, "TextInput");
+        texto.SetActive(false);
+        texto.AddComponent<TextInput>().m_panel = Hijo(texto, "panel");
+        texto.SetActive(true);
+
+        GameObject camara = new GameObject("Main Camera");
+        camara.tag = "MainCamera";
+        camara.AddComponent<Camera>();
+        camara.AddComponent<GameCamera>();
+        camara.transform.position = PuntoAparicion + new Vector3(0f, 2f, -4f);
+    }
+
+    // --- 3. the local player, as Game.SpawnPlayer does ---
+    public static Player AparecerJugador()
+    {
+        return Game.instance.SpawnPlayer(PuntoAparicion);
+    }
+
+    // ------------------------------------------------------------------
+    private struct Linea
+    {
+        public string Tipo;
+        public string Nombre;
+        public Dictionary<string, string> Campos;
+
+        public string Valor(string clave) => Campos.TryGetValue(clave, out string v) ? v : null;
+    }
+
+    private static List<Linea> LeerLista()
+    {
+        List<Linea> lista = new List<Linea>();
+        using Stream s = typeof(ArranqueJuego).Assembly.GetManifestResourceStream(Recurso);
+        if (s == null)
+            throw new InvalidOperationException("Missing embedded resource " + Recurso);
+        using StreamReader r = new StreamReader(s);
+        string linea;
+        while ((linea = r.ReadLine()) != null)
+        {
+            linea = linea.Trim();
+            if (linea.Length == 0 || linea.StartsWith("#"))
+                continue;
+            string[] partes = linea.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (partes.Length < 2)
+                continue;
+            Linea l = new Linea { Tipo = partes[0], Nombre = partes[1], Campos = new Dictionary<string, string>() };
+            for (int i = 2; i < partes.Length; i++)
+            {
+                int igual = partes[i].IndexOf('=');
+                if (igual > 0)
+                    l.Campos[partes[i].Substring(0, igual)] = partes[i].Substring(igual + 1);
+            }
+            lista.Add(l);
+        }
+        return lista;
+    }
+
+    private static GameObject NuevoPrefab(string nombre)
+    {
+        GameObject go = new GameObject(nombre);
+        go.transform.SetParent(s_contenedor.transform, false);
+        s_prefabs[nombre] = go;
+        return go;
+    }
+
+    private static GameObject Hijo(GameObject padre, string nombre)
+    {
+        GameObject go = new GameObject(nombre);
+        go.transform.SetParent(padre.transform, false);
+        return go;
+    }
+
+    private static int Capa(string nombre) => Mathf.Max(0, LayerMask.NameToLayer(nombre));
+
+    private static T Enumerado<T>(string valor, T porDefecto) where T : struct
+    {
+        return valor != null && Enum.TryParse(valor, out T v) ? v : porDefecto;
+    }
+
+    private static void AnadirComponentes(GameObject go, string lista)
+    {
+        if (string.IsNullOrEmpty(lista))
+            return;
+        foreach (string nombre in lista.Split(','))
+        {
+            Type t = typeof(ArranqueJuego).Assembly.GetType(nombre);
+            if (t == null || !typeof(Component).IsAssignableFrom(t))
+                throw new InvalidOperationException("Unknown component " + nombre + " on " + go.name);
+            go.AddComponent(t);
+        }
+    }
+
+    private static GameObject CrearItem(Linea l, Localization loc)
+    {
+        GameObject go = NuevoPrefab(l.Nombre);
+        go.layer = Capa("item");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        string palabra = "item_" + l.Nombre.ToLowerInvariant();
+        ItemDrop.ItemData.SharedData sd = drop.m_itemData.m_shared;
+        sd.m_name = "$" + palabra;
+        sd.m_itemType = Enumerado(l.Valor("type"), ItemDrop.ItemData.ItemType.Material);
+        sd.m_skillType = Enumerado(l.Valor("skill"), Skills.SkillType.None);
+        drop.m_itemData.m_dropPrefab = go;
+        // No English text for vanilla items here: the prefab's name stands in for it.
+        if (loc.Localize(sd.m_name) == "[" + palabra + "]")
+            loc.AddWord(palabra, l.Nombre);
+        return go;
+    }
+
+    private static GameObject CrearPieza(Linea l)
+    {
+        GameObject go = NuevoPrefab(l.Nombre);
+        go.layer = Capa("piece");
+        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<BoxCollider>();
+        Piece pieza = go.AddComponent<Piece>();
+        pieza.m_name = l.Valor("name") ?? "$piece_" + l.Nombre.ToLowerInvariant();
+        pieza.m_category = Enumerado(l.Valor("cat"), Piece.PieceCategory.Misc);
+        go.AddComponent<WearNTear>();
+        AnadirComponentes(go, l.Valor("comp"));
+
+        CraftingStation estacion = go.GetComponent<CraftingStation>();
+        if (estacion != null)
+            estacion.m_name = pieza.m_name;
+        Fireplace fuego = go.GetComponent<Fireplace>();
+        if (fuego != null)
+        {
+            fuego.m_name = pieza.m_name;
+            GameObject encendido = Hijo(go, "_enabled");
+            encendido.layer = Capa("effect_area");
+            SphereCollider calor = encendido.AddComponent<SphereCollider>();
+            calor.isTrigger = true;
+            calor.radius = 3f;
+            encendido.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
+            fuego.m_enabledObject = encendido;
+        }
+        CookingStation parrilla = go.GetComponent<CookingStation>();
+        if (parrilla != null)
+        {
+            parrilla.m_name = pieza.m_name;
+            parrilla.m_slots = new[] { Hijo(go, "slot0").transform, Hijo(go, "slot1").transform, Hijo(go, "slot2").transform };
+        }
+        PrivateArea guarda = go.GetComponent<PrivateArea>();
+        if (guarda != null)
+        {
+            GameObject marcador = Hijo(go, "AreaMarker");
+            CircleProjector proyector = marcador.AddComponent<CircleProjector>();
+            proyector.m_prefab = Hijo(go, "AreaMarkerSegment");
+            guarda.m_areaMarker = proyector;
+        }
+        Container cofre = go.GetComponent<Container>();
+        if (cofre != null)
+            cofre.m_name = pieza.m_name;
+        return go;
+    }
+
+    private static GameObject CrearCriatura(Linea l)
+    {
+        GameObject go = NuevoPrefab(l.Nombre);
+        go.layer = Capa("character");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<ZSyncAnimation>();
+        Character c = l.Valor("class") == "Humanoid" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+        if (c is Humanoid)
+            go.AddComponent<VisEquipment>();
+        c.m_name = "$enemy_" + l.Nombre.ToLowerInvariant();
+        go.AddComponent<MonsterAI>();
+        return go;
+    }
+
+    private static GameObject CrearEfecto(Linea l)
+    {
+        GameObject go = NuevoPrefab(l.Nombre);
+        AnadirComponentes(go, l.Valor("comp"));
+        go.AddComponent<TimedDestruction>().m_timeout = 5f;
+        return go;
+    }
+
+    private static GameObject CrearJugador()
+    {
+        GameObject go = NuevoPrefab("Player");
+        go.layer = Capa("player");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<ZSyncAnimation>();
+        go.AddComponent<VisEquipment>();
+        go.AddComponent<Skills>();
+        go.AddComponent<Player>();
+        return go;
+    }
+
+    // The flat ground around the origin: one heightmap and a solid box on the terrain layer.
+    private static void CrearSuelo()
+    {
+        float lado = WorldGenerator.RadioMundo * 2f;
+        GameObject suelo = new GameObject("_Terreno");
+        suelo.layer = Capa("terrain");
+        suelo.transform.position = PuntoAparicion;
+        Heightmap hm = suelo.AddComponent<Heightmap>();
+        hm.m_width = (int)lado;
+        hm.m_scale = 1f;
+        BoxCollider caja = suelo.AddComponent<BoxCollider>();
+        caja.size = new Vector3(lado, 1f, lado);
+        caja.center = new Vector3(0f, -0.5f, 0f);
+    }
+
+    // The HUD as the game's prefab has it: a root, the loading screen, the eitr bar and three food slots.
+    private static void CrearHud(GameObject gui)
+    {
+        GameObject go = Hijo(gui, "Hud");
+        go.SetActive(false);
+        Hud hud = go.AddComponent<Hud>();
+        hud.m_rootObject = Hijo(go, "hudroot");
+        hud.m_loadingScreen = Hijo(go, "LoadingBlack").AddComponent<CanvasGroup>();
+        hud.m_eitrAnimator = Hijo(hud.m_rootObject, "EitrBar").AddComponent<Animator>();
+        GameObject comida = Hijo(hud.m_rootObject, "Food");
+        hud.m_foodBars = new Image[3];
+        hud.m_foodIcons = new Image[3];
+        hud.m_foodTime = new TMP_Text[3];
+        for (int i = 0; i < 3; i++)
+        {
+            GameObject barra = new GameObject("foodbar" + i, typeof(RectTransform), typeof(Image));
+            barra.transform.SetParent(comida.transform, false);
+            ((RectTransform)barra.transform).anchoredPosition = new Vector2(0f, -40f * i);
+            hud.m_foodBars[i] = barra.GetComponent<Image>();
+            GameObject icono = new GameObject("foodicon" + i, typeof(RectTransform), typeof(Image));
+            icono.transform.SetParent(comida.transform, false);
+            ((RectTransform)icono.transform).anchoredPosition = new Vector2(30f, -40f * i);
+            hud.m_foodIcons[i] = icono.GetComponent<Image>();
+            GameObject tiempo = new GameObject("foodtime" + i, typeof(RectTransform), typeof(TextMeshProUGUI));
+            tiempo.transform.SetParent(comida.transform, false);
+            ((RectTransform)tiempo.transform).anchoredPosition = new Vector2(60f, -40f * i);
+            hud.m_foodTime[i] = tiempo.GetComponent<TextMeshProUGUI>();
+        }
+        go.SetActive(true);
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in for Valheim's Game (assembly_valheim): the running game session; spawns the local player.
+using UnityEngine;
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+
+    public GameObject m_playerPrefab;
+
+    private bool m_shuttingDown;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+            instance = null;
+    }
+
+    private void OnApplicationQuit()
+    {
+        m_shuttingDown = true;
+    }
+
+    public bool IsShuttingDown() => m_shuttingDown;
+
+    // Puts the local player into the world at the spawn point.
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        GameObject go = Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
+        Player player = go.GetComponent<Player>();
+        Player.m_localPlayer = player;
+        player.OnSpawned(false);
+        return player;
+    }
+}

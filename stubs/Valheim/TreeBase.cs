@@ -1,0 +1,28 @@
+// Stand-in for Valheim's TreeBase (assembly_valheim): a standing tree; hits take its health (kept in the ZDO) until it breaks.
+using UnityEngine;
+
+public class TreeBase : MonoBehaviour
+{
+    public float m_health = 100f;
+    public EffectList m_destroyedEffect = new EffectList();
+
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
+            return;
+        float vida = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, vida);
+        if (vida > 0f)
+            return;
+        m_destroyedEffect.Create(transform.position, transform.rotation);
+        m_nview.Destroy();
+    }
+}

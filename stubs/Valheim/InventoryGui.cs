@@ -35,7 +35,7 @@ public class InventoryGui : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (!IsVisible())
         {
-            if (player != null && !player.IsDead() && ZInput.GetButtonDown("Inventory") && !Menu.IsVisible() && !Minimap.IsOpen())
+            if (player != null && !player.IsDead() && ZInput.GetButtonDown("Inventory") && !Menu.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !TextInput.IsVisible())
                 Show();
             return;
         }

@@ -29,7 +29,7 @@ public class Menu : MonoBehaviour
             return;
         if (IsVisible())
             Hide();
-        else if (!InventoryGui.IsVisible() && !Minimap.IsOpen() && !StoreGui.IsVisible() && !TextInput.IsVisible())
+        else if (!InventoryGui.IsVisible() && !Minimap.IsOpen() && !StoreGui.IsVisible() && !TextInput.IsVisible() && !Console.IsVisible())
             Show();
     }
 

@@ -43,7 +43,7 @@ public class Minimap : MonoBehaviour
 
     private void Update()
     {
-        if (ZInput.GetButtonDown("Map"))
+        if (ZInput.GetButtonDown("Map") && !Menu.IsVisible() && !Console.IsVisible() && !TextInput.IsVisible())
             SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         else if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Escape))
             SetMapMode(MapMode.Small);

@@ -24,7 +24,7 @@ public class DamageText : MonoBehaviour
     public int m_smallFontSize = 8;
     public float m_smallFontDistance = 10f;
 
-    private readonly List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
+    private List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
 
     private void Awake()
     {

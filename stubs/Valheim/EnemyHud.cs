@@ -19,7 +19,7 @@ public class EnemyHud : MonoBehaviour
     public float m_maxShowDistance = 10f;
     public float m_hoverShowDuration = 60f;
 
-    private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    private Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
     private readonly List<Character> m_quitar = new List<Character>();
 
     private void Awake()

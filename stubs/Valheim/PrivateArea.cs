@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class PrivateArea : MonoBehaviour
 {
-    private static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    private static List<PrivateArea> m_allAreas = new List<PrivateArea>();
 
     public float m_radius = 32f;
     public CircleProjector m_areaMarker;

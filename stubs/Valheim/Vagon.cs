@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class Vagon : MonoBehaviour
 {
-    private static readonly List<Vagon> m_instances = new List<Vagon>();
+    private static List<Vagon> m_instances = new List<Vagon>();
 
     private Character m_attachedTo;
 

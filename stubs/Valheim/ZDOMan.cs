@@ -8,7 +8,7 @@ public class ZDOMan
 
     private static long s_sessionID;
 
-    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    private Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private uint m_nextUid = 1U;
 
     public ZDOMan()

@@ -132,18 +132,15 @@ public class Attack
             c.Damage(CrearGolpe(c.GetCenterPoint(), dir));
             acerto = true;
         }
-#if VW_LISTO
         // Trees, logs, rocks and breakables in the arc take the swing too.
         acerto |= GolpearMundo<TreeBase>(origen, frente, t => t.Damage);
         acerto |= GolpearMundo<TreeLog>(origen, frente, t => t.Damage);
         acerto |= GolpearMundo<MineRock>(origen, frente, t => t.Damage);
         acerto |= GolpearMundo<MineRock5>(origen, frente, t => t.Damage);
         acerto |= GolpearMundo<Destructible>(origen, frente, t => t.Damage);
-#endif
         if (acerto) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
 
-#if VW_LISTO
     private bool GolpearMundo<T>(Vector3 origen, Vector3 frente, Func<T, Action<HitData>> danio) where T : MonoBehaviour
     {
         bool acerto = false;
@@ -159,7 +156,6 @@ public class Attack
         return acerto;
     }
 
-#endif
     private void LanzarProyectil()
     {
         if (m_attackProjectile == null) return;

@@ -206,7 +206,11 @@ public class Humanoid : Character
         float parado = Mathf.Min(bloqueable, poder);
         UseStamina(poder > 0f ? gasto * (parado / poder) : gasto);
         bool aguanta = HaveStamina();
-        if (aguanta) hit.BlockDamage(parado);
+        if (aguanta)
+        {
+            hit.BlockDamage(parado);
+            if (DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.Blocked, hit.m_point + Vector3.up * 0.5f, parado, IsPlayer());
+        }
         RaiseSkill(Skills.SkillType.Blocking, aguanta ? 2f : 1f);
         if (!aguanta || poder < bloqueable) Stagger(hit.m_dir);
         if (parada && attacker != null) attacker.Stagger(-hit.m_dir);

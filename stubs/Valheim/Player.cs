@@ -184,7 +184,9 @@ public class Player : Humanoid
 
     // The player's hands are free unless a text field or a window has them.
     protected override bool TakeInput() =>
-        !IsDead() && !IsTeleporting() && !IsSleeping() && !TextInput.IsVisible() && !StoreGui.IsVisible();
+        !IsDead() && !IsTeleporting() && !IsSleeping()
+        && (Chat.instance == null || !Chat.instance.HasFocus()) && !Console.IsVisible() && !TextInput.IsVisible()
+        && !StoreGui.IsVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && !GameCamera.InFreeFly();
 
     public override void CustomFixedUpdate(float fixedDeltaTime)
     {

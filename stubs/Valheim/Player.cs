@@ -55,6 +55,8 @@ public class Player : Humanoid
     private float m_swimSkillTimer;
     private float m_sneakSkillTimer;
     private float m_dodgeTimer;
+    private float m_queuedAttackTimer;
+    private float m_queuedSecondAttackTimer;
     private float m_recetasTimer;
     private long m_playerID;
     private string m_playerName = "";
@@ -169,8 +171,21 @@ public class Player : Humanoid
             if (m_blocking && mover.sqrMagnitude > 0f) Dodge(m_moveDir);
             else Jump();
         }
-        if (ZInput.GetButtonDown("Attack")) StartAttack(null, false);
-        if (ZInput.GetButtonDown("SecondaryAttack")) StartAttack(null, true);
+        // A press is kept for half a second, so a swing asked for during another one follows it.
+        if (ZInput.GetButtonDown("Attack"))
+        {
+            m_queuedAttackTimer = 0.5f;
+            m_queuedSecondAttackTimer = 0f;
+        }
+        if (ZInput.GetButtonDown("SecondaryAttack"))
+        {
+            m_queuedSecondAttackTimer = 0.5f;
+            m_queuedAttackTimer = 0f;
+        }
+        m_queuedAttackTimer -= Time.deltaTime;
+        m_queuedSecondAttackTimer -= Time.deltaTime;
+        if (m_queuedAttackTimer > 0f && StartAttack(null, false)) m_queuedAttackTimer = 0f;
+        if (m_queuedSecondAttackTimer > 0f && StartAttack(null, true)) m_queuedSecondAttackTimer = 0f;
         if (mover.sqrMagnitude > 0f && InEmote()) StopEmote();
     }
 

@@ -127,7 +127,15 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie = false)
     {
-        if (m_firstSpawn) m_firstSpawn = false;
+        // Food and the mods' bonuses set the bars; a fresh character starts with them full.
+        UpdateFood(0f, true);
+        if (m_firstSpawn)
+        {
+            m_firstSpawn = false;
+            SetHealth(GetMaxHealth());
+            m_stamina = m_maxStamina;
+            m_eitr = m_maxEitr;
+        }
         m_teleportCooldown = 0f;
     }
 

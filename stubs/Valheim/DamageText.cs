@@ -56,6 +56,25 @@ public class DamageText : MonoBehaviour
         }
     }
 
+    // A hit's number, worded by how the target's resistances took it.
+    public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false)
+    {
+        TextType texto;
+        switch (type)
+        {
+            case HitData.DamageModifier.Immune:
+            case HitData.DamageModifier.Ignore: texto = TextType.Immune; break;
+            case HitData.DamageModifier.Resistant:
+            case HitData.DamageModifier.VeryResistant:
+            case HitData.DamageModifier.SlightlyResistant: texto = TextType.Resistant; break;
+            case HitData.DamageModifier.Weak:
+            case HitData.DamageModifier.VeryWeak:
+            case HitData.DamageModifier.SlightlyWeak: texto = TextType.Weak; break;
+            default: texto = TextType.Normal; break;
+        }
+        ShowText(texto, pos, dmg, player);
+    }
+
     public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false)
     {
         ShowText(type, pos, dmg.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture), player);

@@ -451,31 +451,11 @@ public class Character : MonoBehaviour
         if (IsDead() || IsTeleporting()) return;
         float total = hit.GetTotalDamage();
         if (showDamageText && DamageText.instance != null)
-            DamageText.instance.ShowText(TipoTexto(mod, total), hit.m_point, total, IsPlayer());
+            DamageText.instance.ShowText(mod, hit.m_point, total, IsPlayer());
         if (total <= 0.1f) return;
         SetHealth(GetHealth() - total);
         m_onDamaged?.Invoke(total, hit.GetAttacker());
         if (GetHealth() <= 0f) CheckDeath();
-    }
-
-    private static DamageText.TextType TipoTexto(HitData.DamageModifier mod, float total)
-    {
-        if (total <= 0.1f && mod != HitData.DamageModifier.Immune) return DamageText.TextType.TooHard;
-        switch (mod)
-        {
-            case HitData.DamageModifier.Resistant:
-            case HitData.DamageModifier.VeryResistant:
-            case HitData.DamageModifier.SlightlyResistant:
-                return DamageText.TextType.Resistant;
-            case HitData.DamageModifier.Weak:
-            case HitData.DamageModifier.VeryWeak:
-            case HitData.DamageModifier.SlightlyWeak:
-                return DamageText.TextType.Weak;
-            case HitData.DamageModifier.Immune:
-                return DamageText.TextType.Immune;
-            default:
-                return DamageText.TextType.Normal;
-        }
     }
 
     private void CheckDeath()

@@ -7,7 +7,7 @@ public class SEMan
 {
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly List<StatusEffect> m_removeStatusEffects = new List<StatusEffect>();
-    private readonly Character m_character;
+    private Character m_character;
     private readonly ZNetView m_nview;
 
     public SEMan(Character character, ZNetView nview)

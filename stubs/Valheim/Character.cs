@@ -374,6 +374,8 @@ public class Character : MonoBehaviour
     {
         if (hp <= 0f || IsDead()) return;
         SetHealth(GetHealth() + hp);
+        if (showText && hp > 0.5f && DamageText.instance != null)
+            DamageText.instance.ShowText(DamageText.TextType.Heal, GetTopPoint(), hp, IsPlayer());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -448,6 +450,8 @@ public class Character : MonoBehaviour
     {
         if (IsDead() || IsTeleporting()) return;
         float total = hit.GetTotalDamage();
+        if (showDamageText && DamageText.instance != null)
+            DamageText.instance.ShowText(mod, hit.m_point, total, IsPlayer());
         if (total <= 0.1f) return;
         SetHealth(GetHealth() - total);
         m_onDamaged?.Invoke(total, hit.GetAttacker());

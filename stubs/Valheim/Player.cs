@@ -35,6 +35,7 @@ public class Player : Humanoid
     public float m_swimStaminaDrainMaxSkill = 2f;
     public float m_dodgeStaminaUsage = 10f;
     public float m_encumberedStaminaDrain = 10f;
+    public float m_autoPickupRange = 2f;
     public EffectList m_spawnEffects = new EffectList();
     public EffectList m_skillLevelupEffects = new EffectList();
 
@@ -54,6 +55,8 @@ public class Player : Humanoid
     private float m_swimSkillTimer;
     private float m_sneakSkillTimer;
     private float m_dodgeTimer;
+    private float m_queuedAttackTimer;
+    private float m_queuedSecondAttackTimer;
     private float m_recetasTimer;
     private long m_playerID;
     private string m_playerName = "";
@@ -124,7 +127,15 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie = false)
     {
-        if (m_firstSpawn) m_firstSpawn = false;
+        // Food and the mods' bonuses set the bars; a fresh character starts with them full.
+        UpdateFood(0f, true);
+        if (m_firstSpawn)
+        {
+            m_firstSpawn = false;
+            SetHealth(GetMaxHealth());
+            m_stamina = m_maxStamina;
+            m_eitr = m_maxEitr;
+        }
         m_teleportCooldown = 0f;
     }
 
@@ -134,6 +145,7 @@ public class Player : Humanoid
     private void Update()
     {
         if (m_localPlayer != this || IsDead()) return;
+        AutoPickup(Time.deltaTime);
         bool entrada = TakeInput();
         LeerControles(entrada);
         if (!entrada) return;
@@ -167,8 +179,21 @@ public class Player : Humanoid
             if (m_blocking && mover.sqrMagnitude > 0f) Dodge(m_moveDir);
             else Jump();
         }
-        if (ZInput.GetButtonDown("Attack")) StartAttack(null, false);
-        if (ZInput.GetButtonDown("SecondaryAttack")) StartAttack(null, true);
+        // A press is kept for half a second, so a swing asked for during another one follows it.
+        if (ZInput.GetButtonDown("Attack"))
+        {
+            m_queuedAttackTimer = 0.5f;
+            m_queuedSecondAttackTimer = 0f;
+        }
+        if (ZInput.GetButtonDown("SecondaryAttack"))
+        {
+            m_queuedSecondAttackTimer = 0.5f;
+            m_queuedAttackTimer = 0f;
+        }
+        m_queuedAttackTimer -= Time.deltaTime;
+        m_queuedSecondAttackTimer -= Time.deltaTime;
+        if (m_queuedAttackTimer > 0f && StartAttack(null, false)) m_queuedAttackTimer = 0f;
+        if (m_queuedSecondAttackTimer > 0f && StartAttack(null, true)) m_queuedSecondAttackTimer = 0f;
         if (mover.sqrMagnitude > 0f && InEmote()) StopEmote();
     }
 
@@ -182,7 +207,9 @@ public class Player : Humanoid
 
     // The player's hands are free unless a text field or a window has them.
     protected override bool TakeInput() =>
-        !IsDead() && !IsTeleporting() && !IsSleeping() && !TextInput.IsVisible() && !StoreGui.IsVisible();
+        !IsDead() && !IsTeleporting() && !IsSleeping()
+        && (Chat.instance == null || !Chat.instance.HasFocus()) && !Console.IsVisible() && !TextInput.IsVisible()
+        && !StoreGui.IsVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && !GameCamera.InFreeFly();
 
     public override void CustomFixedUpdate(float fixedDeltaTime)
     {
@@ -494,6 +521,18 @@ public class Player : Humanoid
     }
 
     // ---- Hotbar and items ----
+
+    // Items lying within reach go into the inventory by themselves (unless they say otherwise or there is no room).
+    private void AutoPickup(float dt)
+    {
+        if (IsTeleporting()) return;
+        foreach (ItemDrop drop in ItemDrop.GetInstances().ToArray())
+        {
+            if (drop == null || !drop.m_autoPickup || !drop.gameObject.activeInHierarchy) continue;
+            if (Vector3.Distance(drop.transform.position, transform.position) > m_autoPickupRange) continue;
+            Pickup(drop.gameObject, true, true);
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseHotbarItem(int index)

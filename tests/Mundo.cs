@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace MT.Tests
+{
+    /// <summary>The stand-in world, started once per test run the way host/ starts it, and one input line at a time
+    /// with what the game printed meanwhile.</summary>
+    public sealed class Mundo
+    {
+        private static readonly object Cerrojo = new object();
+        private static bool _listo;
+
+        public Mundo()
+        {
+            lock (Cerrojo)
+            {
+                if (_listo) return;
+                Environment.SetEnvironmentVariable("MT_BEPINEX", Path.Combine(Path.GetTempPath(), "mt-tests-" + Environment.ProcessId));
+                Capturar(Anfitrion.Arrancar);
+                _listo = true;
+            }
+        }
+
+        /// <summary>Runs lines as the host does and returns what was printed.</summary>
+        public string Ejecutar(params string[] lineas)
+        {
+            lock (Cerrojo)
+                return Capturar(() => { foreach (string l in lineas) Anfitrion.Ejecutar(l); });
+        }
+
+        private static string Capturar(Action accion)
+        {
+            TextWriter antes = System.Console.Out;
+            var salida = new StringWriter();
+            System.Console.SetOut(salida);
+            try { accion(); }
+            finally { System.Console.SetOut(antes); }
+            return salida.ToString();
+        }
+    }
+
+    [CollectionDefinition("Mundo")]
+    public sealed class ColeccionMundo : ICollectionFixture<Mundo> { }
+}

@@ -4,7 +4,6 @@ using Jotunn.Entities;
 using PRIRONOR.Core;
 using static PRIRONOR.Core.Campos;
 using static PRIRONOR.Core.CoreConfig;
-using PRIRONOR.Core.Token;
 using PRIRONOR.Core.I18n;
 using PRIRONOR.Core.Diario;
 using PRIRONOR.Core.Barra;
@@ -25,7 +24,7 @@ namespace PRIRONOR.Core.Touki
         private ArteTercerOjo()
         {
             Clave = Id;
-            Activacion = Habilidades.Activacion.Mantenida;
+            Activacion = Habilidades.Activacion.Postura;
             Toki = 10f;
             Mana = 15f;
             ModoToki = Habilidades.ModoToki.PorSegundo;

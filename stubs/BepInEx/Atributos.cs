@@ -32,5 +32,14 @@ namespace BepInEx
             DependencyGUID = guid;
             Flags = flags;
         }
+
+        public string MinimumVersion { get; protected set; }
+
+        public BepInDependency(string guid, string minimumDependencyVersion)
+        {
+            DependencyGUID = guid;
+            Flags = DependencyFlags.HardDependency;
+            MinimumVersion = minimumDependencyVersion;
+        }
     }
 }

@@ -26,6 +26,17 @@ namespace UnityEngine
             return localBounds;
         }
 
+        // The stand-in has no skinning: the pose baked is the mesh as it stands.
+        public void BakeMesh(Mesh mesh)
+        {
+            if (mesh == null || sharedMesh == null) return;
+            mesh.Clear();
+            mesh.vertices = sharedMesh.vertices;
+            mesh.normals = sharedMesh.normals;
+            mesh.triangles = sharedMesh.triangles;
+            mesh.bounds = sharedMesh.bounds;
+        }
+
         internal override Transform TransformDeLimites() { return rootBone != null ? rootBone : transform; }
     }
 }

@@ -136,7 +136,7 @@ public class MantoController : MonoBehaviour
         _mantoSeconds += Time.deltaTime;
         if (_mantoSeconds >= 5f)
         {
-            Hitos.Add(p, Hito.MantleSeconds, _mantoSeconds);
+            Hitos.Add(p, Hito.Natural, _mantoSeconds);
             _mantoSeconds = 0f;
         }
 

@@ -19,10 +19,10 @@ public sealed class GritoAgonico : Habilidad
     private GritoAgonico()
     {
         Clave = Id;
-        Activacion = Activacion.Inmediata;
+        Activacion = Activacion.Instantanea;
         Toki = 15f;
         this.Mana = 25f;
-        ModoToki = ModoToki.Siempre;
+        ModoToki = ModoToki.Obligatorio;
         Color = MTGui.Naranja;
     }
 

@@ -85,7 +85,7 @@ public static class IncomingDamagePatch
         if (Manto.Active)
         {
             float want = total * ToukiRules.Fuerza(lvl) * CoreConfig.AmortiguarPorNivel.Value;
-            absorbed = Manto.Spend(p, want, quiet: true) / Manto.CostMultiplier(p);   // daño reducido tras mejorar
+            absorbed = Manto.Spend(p, want, isEffort: false) / Manto.CostMultiplier(p);   // daño reducido tras mejorar
             if (absorbed < want)
                 absorbed += PayFromBlue(p, want - absorbed);   // T5b: lo que falta sale del fondo
         }
@@ -101,9 +101,9 @@ public static class IncomingDamagePatch
         if (absorbed <= 0f) return;     // sin manto y sin Blue: el golpe entra entero
 
         // Hitos: una amortiguación lograda; si además era de frente y lo que queda no mata, cuenta aparte
-        Hitos.Add(p, Hito.CushionHits, absorbed);
+        Hitos.Add(p, Hito.Maestria, absorbed);
         if (frontal && total - absorbed < p.GetHealth())
-            Hitos.Add(p, Hito.Cushion, 1f);
+            Hitos.Add(p, Hito.Reflejo, 1f);
 
         float frac = Mathf.Clamp01(absorbed / total);
         float keep = 1f - frac;
@@ -129,7 +129,7 @@ public static class IncomingDamagePatch
 
         float absorbed = 0f;
         if (Manto.Active)
-            absorbed = Manto.Spend(p, total, quiet: true) / Manto.CostMultiplier(p);
+            absorbed = Manto.Spend(p, total, isEffort: false) / Manto.CostMultiplier(p);
         if (absorbed < total)
             absorbed += PayFromBlue(p, total - absorbed);   // T5b: lo que falta sale del fondo
 
@@ -140,14 +140,14 @@ public static class IncomingDamagePatch
         }
         if (absorbed > 0f)
         {
-            Hitos.Add(p, Hito.CushionHits, absorbed);
+            Hitos.Add(p, Hito.Maestria, absorbed);
         }
 
         float rest = Mathf.Max(0f, total - absorbed);
         rest *= Mathf.Clamp01(1f - ToukiRules.Level(p) * CoreConfig.CaidaVidaPorNivel.Value);
         rest = Mathf.Min(rest, Mathf.Max(0f, p.GetHealth() - CoreConfig.CaidaVidaMinima.Value));
         if (rest < total - absorbed - 0.01f && rest < p.GetHealth())
-            Hitos.Add(p, Hito.Cushion, 1f);
+            Hitos.Add(p, Hito.Reflejo, 1f);
 
         hit.m_damage.Modify(Mathf.Clamp01(rest / total));
     }
@@ -189,7 +189,7 @@ public static class GolpeMortalPatch
 
         _last = Time.time;
         hit.m_damage.Modify(Mathf.Clamp01((p.GetHealth() - floor) / dmg));   // queda a unos puntos, no a cero clavado
-        if (Manto.Active) Manto.Spend(p, Manto.Charge / Manto.CostMultiplier(p) + 1f, quiet: true);
+        if (Manto.Active) Manto.Spend(p, Manto.Charge / Manto.CostMultiplier(p) + 1f, isEffort: false);
         p.Message(MessageHud.MessageType.Center, I18n.Tr.Get("core_toki_withstands_deadly_blow"));
     }
 }
@@ -207,7 +207,7 @@ public static class DeathPatch
     private static void Prefix(Skills __instance, out float[] __state)
     {
         __state = null;
-        if (CoreConfig.Muerte.Value == CoreConfig.ModoMuerte.Vanilla) return;   // pérdida normal
+        if (CoreConfig.Muerte.Value == CoreConfig.ModoMuerte.Clasico) return;   // pérdida normal
         var tracked = Tracked;
         __state = new float[tracked.Length];
         for (int i = 0; i < tracked.Length; i++)
@@ -218,7 +218,7 @@ public static class DeathPatch
     private static void Postfix(Skills __instance, float[] __state)
     {
         if (__state == null) return;
-        float keep = CoreConfig.Muerte.Value == CoreConfig.ModoMuerte.MasSuave ? 1f : 0.5f;
+        float keep = CoreConfig.Muerte.Value == CoreConfig.ModoMuerte.Protegido ? 1f : 0.5f;
         var tracked = Tracked;
         for (int i = 0; i < tracked.Length; i++)
         {

@@ -22,7 +22,7 @@ namespace PRIRONOR.Paso
         private HabilidadPaso()
         {
             Clave = "paso_toki";
-            Activacion = Activacion.Toggle;
+            Activacion = Activacion.Postura;
             Color = new Color(0.35f, 0.75f, 1f);
         }
 
@@ -83,7 +83,7 @@ namespace PRIRONOR.Paso
             bool conEstamina = !sinToki && !conToki && (SinManto.Value || !CaminoAfinidad.EsMagoSinToki(p) && Core.Touki.ToukiRules.Apagado(p)) && p.HaveStamina(cesta * 2f);
             PasoRules.Pago elegido = PasoRules.Elegir(sinToki, Core.Touki.Manto.Active, conToki, p.GetEitr() >= PasoController.CosteMk1, conEstamina);
 
-            if (elegido == PasoRules.Pago.Ninguno)
+            if (elegido == PasoRules.Pago.Nada)
             {
                 porque = Tr.Get(!sinToki && !Core.Touki.Manto.Active && !SinManto.Value && !Core.Touki.ToukiRules.Apagado(p)
                     ? "paso_activate_toki_mantle_f1"

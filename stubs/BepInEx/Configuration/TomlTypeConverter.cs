@@ -13,6 +13,7 @@ namespace BepInEx.Configuration
             if (valueType == typeof(string)) return Escape((string)value);
             if (valueType == typeof(bool)) return value.ToString().ToLowerInvariant();
             if (valueType.IsEnum) return value.ToString();
+            if (valueType == typeof(UnityEngine.Color)) { UnityEngine.Color32 c = (UnityEngine.Color)value; return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a); }
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
@@ -23,6 +24,7 @@ namespace BepInEx.Configuration
             if (valueType == typeof(string)) return Unescape(value);
             if (valueType == typeof(bool)) return bool.Parse(value);
             if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
+            if (valueType == typeof(UnityEngine.Color)) { UnityEngine.Color c; return UnityEngine.ColorUtility.TryParseHtmlString("#" + value.Trim('"'), out c) ? c : UnityEngine.Color.white; }
             return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
         }
 
@@ -30,6 +32,7 @@ namespace BepInEx.Configuration
         {
             if (type == null) return false;
             if (type.IsEnum || type == typeof(string) || type == typeof(bool)) return true;
+            if (type == typeof(UnityEngine.Color)) return true;
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:

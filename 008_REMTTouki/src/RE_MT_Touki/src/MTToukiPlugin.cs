@@ -6,9 +6,7 @@ using Jotunn.Utils;
 using HarmonyLib;
 using UnityEngine;
 using PRIRONOR.Core;
-using PRIRONOR.Core.Token;
 using PRIRONOR.Core.Touki;
-using PRIRONOR.Core.Recursos;
 using PRIRONOR.Core.Habilidades;
 using PRIRONOR.Core.Diario;
 using PRIRONOR.Core.Npc;
@@ -27,6 +25,7 @@ namespace PRIRONOR.Touki
 
         private void Awake()
         {
+            PRIRONOR.Core.I18n.Tr.Load(typeof(MTToukiPlugin).Assembly, System.IO.Path.GetDirectoryName(Info.Location));
             MantoController.RegisterInput();
             gameObject.AddComponent<MantoController>();
             // El grito agónico y su revisor.

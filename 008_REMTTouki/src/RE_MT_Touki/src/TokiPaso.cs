@@ -2,7 +2,6 @@ using HarmonyLib;
 using UnityEngine;
 using PRIRONOR.Core;
 using PRIRONOR.Core.Habilidades;
-using PRIRONOR.Core.Token;
 using PRIRONOR.Core.Touki;
 
 namespace PRIRONOR.Paso

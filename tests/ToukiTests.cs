@@ -1,0 +1,262 @@
+using PRIRONOR.Core;
+using PRIRONOR.Core.Habilidades;
+using PRIRONOR.Core.Touki;
+using PRIRONOR.Paso;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    [Collection("Mundo")]
+    public class ToukiTests
+    {
+        private readonly Mundo _mundo;
+        public ToukiTests(Mundo mundo) { _mundo = mundo; }
+
+        private static Player P => Player.m_localPlayer;
+
+        // An awakened character whose saved tōki level is `nivel` (the level lives on the character), with a full reserve.
+        private void Despertado(int nivel)
+        {
+            if (_mundo.Ejecutar("devcommands").Contains("False")) _mundo.Ejecutar("devcommands");
+            _mundo.Ejecutar("mt_awaken", "mt_level reserve 100", "mt_level mastery 100", "mt_level control 100");
+            P.m_customData["MT.Core.Toki.Nivel"] = nivel.ToString();
+            P.m_customData["MT.Core.Toki.NivelPrevio"] = nivel.ToString();
+            Assert.Equal(nivel, ToukiRules.Level(P));
+        }
+
+        // The mantle lit with B (after any fatigue and with the eitr back).
+        private string MantoEncendido()
+        {
+            if (Manto.Active) return "";
+            string salida = _mundo.Ejecutar("/wait 40", "/key B", "/frames 3");
+            Assert.True(Manto.Active, salida);
+            return salida;
+        }
+
+        private void MantoApagado()
+        {
+            if (Manto.Active) _mundo.Ejecutar("/hold B", "/frames 25", "/release B", "/frames 2");
+            Assert.False(Manto.Active);
+        }
+
+        private static Character Enemigo(float distancia)
+        {
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Dverger"),
+                P.transform.position + P.transform.forward * distancia, Quaternion.identity);
+            Character c = go.GetComponent<Character>();
+            c.SetMaxHealth(1000f);
+            c.SetHealth(1000f);
+            return c;
+        }
+
+        [Fact]
+        public void TOK01_B_EnciendeElMantoYMantenerloLoApaga()
+        {
+            Despertado(3);
+            MantoApagado();
+            string salida = MantoEncendido();
+            Assert.Contains("Toki Mantle  (−", salida);
+            Assert.True(Manto.Charge > 0f);
+            Assert.Contains("Toki Mantle  ·  Lv 3", _mundo.Ejecutar("/screen"));
+            float eitr = P.GetEitr();
+            _mundo.Ejecutar("/hold B", "/frames 25", "/release B", "/frames 2");
+            Assert.False(Manto.Active);
+            Assert.True(P.GetEitr() > eitr);   // the bar's charge goes back to the eitr
+        }
+
+        [Fact]
+        public void TOK02_GritoAgonicoSobrecogeAlEnemigoCercano()
+        {
+            Despertado(8);
+            MantoEncendido();
+            _mundo.Ejecutar("/wait 15");   // lighting the mantle took the eitr: the shout's mana comes back
+            MantoEncendido();
+            Character enemigo = Enemigo(3f);
+            try
+            {
+                Assert.True(GritoAgonico.Instancia.Conoce(P));
+                float carga = Manto.Charge, eitr = P.GetEitr();
+                bool usado = GritoAgonico.Instancia.Usar(P);
+                Assert.True(usado, $"carga {carga} eitr {eitr} espera {Esperas.Restante(P, GritoAgonico.Instancia)} " + _mundo.Ejecutar("/frames 1"));
+                _mundo.Ejecutar("/frames 30");
+                Assert.True(Manto.Charge < carga);
+                Assert.True(P.GetEitr() < eitr);
+                Assert.True(enemigo.GetSEMan().HaveStatusEffect(SE_Sobrecogido.Hash));
+                Assert.True(P.m_customData.ContainsKey("MT.Core.GritoAprendido"));
+            }
+            finally { Object.Destroy(enemigo.gameObject); }
+        }
+
+        [Fact]
+        public void TOK03_TercerOjoSeAbreYEmpiezaSuEspera()
+        {
+            Despertado(10);
+            MantoEncendido();
+            Assert.True(ArteTercerOjo.Instancia.Conoce(P));
+            if (Esperas.Restante(P, ArteTercerOjo.Instancia) > 0f) _mundo.Ejecutar("/wait " + (Esperas.Restante(P, ArteTercerOjo.Instancia) + 1f));
+            float eitr = P.GetEitr();
+            Assert.True(ArteTercerOjo.Instancia.Usar(P));
+            Assert.True(P.GetEitr() < eitr);
+            Assert.True(Esperas.Restante(P, ArteTercerOjo.Instancia) > 0f);
+        }
+
+        [Fact]
+        public void TOK04_ElGolpeConTokiHaceMasDano()
+        {
+            Despertado(5);
+            MantoApagado();
+            Character enemigo = Enemigo(2f);
+            try
+            {
+                float antes = enemigo.GetHealth();
+                var hit = new HitData { m_skill = Skills.SkillType.Swords };
+                hit.m_damage.m_slash = 10f;
+                hit.SetAttacker(P);
+                enemigo.Damage(hit);
+                Assert.True(hit.m_damage.m_slash > 10f);
+                Assert.True(antes - enemigo.GetHealth() > 10f);
+            }
+            finally { Object.Destroy(enemigo.gameObject); }
+        }
+
+        [Fact]
+        public void TOK04_ElPicoNoEsArmaDeToki()
+        {
+            Despertado(6);
+            MantoApagado();
+            Character enemigo = Enemigo(2f);
+            try
+            {
+                var hit = new HitData { m_skill = Skills.SkillType.Pickaxes };
+                hit.m_damage.m_blunt = 10f;
+                hit.SetAttacker(P);
+                enemigo.Damage(hit);
+                Assert.Equal(10f, hit.m_damage.m_blunt);   // the pickaxe is not a tōki weapon
+            }
+            finally { Object.Destroy(enemigo.gameObject); }
+        }
+
+        [Fact]
+        public void TOK05_ElMantoAmortiguaElGolpe()
+        {
+            Despertado(5);
+            MantoEncendido();
+            Character enemigo = Enemigo(2f);
+            try
+            {
+                P.SetHealth(P.GetMaxHealth());
+                float vida = P.GetHealth(), carga = Manto.Charge;
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 10f;
+                hit.SetAttacker(enemigo);
+                P.Damage(hit);
+                Assert.True(vida - P.GetHealth() < 10f);
+                Assert.True(Manto.Charge < carga);
+            }
+            finally { Object.Destroy(enemigo.gameObject); P.SetHealth(P.GetMaxHealth()); }
+        }
+
+        [Fact]
+        public void TOK05_UnGolpeMortalConElMantoDejaVivo()
+        {
+            Despertado(5);
+            MantoEncendido();
+            try
+            {
+                P.SetHealth(P.GetMaxHealth());
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 10000f;
+                P.Damage(hit);
+                _mundo.Ejecutar("/frames 1");
+                Assert.False(P.IsDead());
+                Assert.True(P.GetHealth() > 0f);
+            }
+            finally { P.SetHealth(P.GetMaxHealth()); }
+        }
+
+        [Fact]
+        public void TOK06_LaMuerteQuitaSegunElModo()
+        {
+            Despertado(3);
+            var modo = CoreConfig.Muerte.Value;
+            try
+            {
+                CoreConfig.Muerte.Value = CoreConfig.ModoMuerte.Protegido;
+                _mundo.Ejecutar("mt_level mastery 80");
+                P.GetSkills().OnDeath();   // what the game's Player.OnDeath runs
+                Assert.Equal(80f, P.GetSkillLevel(MTSkills.Dominio), 2);
+
+                CoreConfig.Muerte.Value = CoreConfig.ModoMuerte.Clasico;
+                P.GetSkills().OnDeath();
+                Assert.True(P.GetSkillLevel(MTSkills.Dominio) < 80f);
+            }
+            finally { CoreConfig.Muerte.Value = modo; _mundo.Ejecutar("mt_level mastery 100"); }
+        }
+
+        [Fact]
+        public void TOK07_LaCrisisConPocaVidaCuentaComoPrueba()
+        {
+            Despertado(5);
+            MantoApagado();
+            P.m_customData.Remove(ToukiRules.PruebaCrisisKey);
+            try
+            {
+                P.SetHealth(P.GetMaxHealth() * 0.15f);
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1f;
+                P.Damage(hit);
+                Assert.True(P.m_customData.ContainsKey(ToukiRules.PruebaCrisisKey));
+            }
+            finally { P.SetHealth(P.GetMaxHealth()); }
+        }
+
+        [Fact]
+        public void TOK08_FDaUnPasoQuePagaTokiYEmpiezaLaEspera()
+        {
+            Despertado(6);
+            MantoEncendido();
+            _mundo.Ejecutar("/wait 40");   // any step still cooling down, and its chain, are over
+            MantoEncendido();
+            float carga = Manto.Charge;
+            string salida = _mundo.Ejecutar("/key F", "/frames 2", "/screen");
+            Assert.True(Manto.Charge < carga, salida);
+            Assert.True(Esperas.Restante(P, HabilidadPaso.Instancia) > 0f);
+            Assert.Contains("Step: ", salida);
+        }
+
+        [Fact]
+        public void TOK10_ElRastroDelPasoParaNpcVaPorCore()
+        {
+            Character npc = Enemigo(4f);
+            try
+            {
+                Assert.True(PRIRONOR.Core.Npc.PoderesNpc.Rastro(npc, npc.transform.position, npc.transform.position + Vector3.forward * 5f));
+            }
+            finally { Object.Destroy(npc.gameObject); }
+        }
+
+        // ---- Paso rules ----
+
+        [Fact]
+        public void PasoRules_PagaMk1LuegoTokiLuegoEstamina()
+        {
+            Assert.Equal(PasoRules.Pago.Mk1, PasoRules.Elegir(true, true, true, true, true));
+            Assert.Equal(PasoRules.Pago.Nada, PasoRules.Elegir(true, true, true, false, true));
+            Assert.Equal(PasoRules.Pago.Toki, PasoRules.Elegir(false, true, true, false, true));
+            Assert.Equal(PasoRules.Pago.Estamina, PasoRules.Elegir(false, true, false, false, true));
+            Assert.Equal(PasoRules.Pago.Nada, PasoRules.Elegir(false, false, false, false, false));
+        }
+
+        [Fact]
+        public void PasoRules_LaCadenaEncareceAlargaYSeAgota()
+        {
+            Assert.Equal(2, PasoRules.Seguidos(10f, 0f, 2, 30f));
+            Assert.Equal(0, PasoRules.Seguidos(40f, 0f, 2, 30f));
+            Assert.Equal(2f, PasoRules.MultCoste(2, 0.5f));
+            Assert.Equal(10f, PasoRules.EsperaExtra(2, 5f));
+            Assert.True(PasoRules.Agotado(3, 3));
+            Assert.False(PasoRules.Agotado(5, 0));
+        }
+    }
+}

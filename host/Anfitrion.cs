@@ -120,11 +120,358 @@ public static class Anfitrion
                 Esperar(segundos);
                 return true;
             }
+            case "/spawn":
+                return Aparecer(resto);
+            case "/give":
+                Dar(resto);
+                return false;
+            case "/equip":
+                Equipar(resto);
+                return false;
+            case "/use":
+                Usar(resto);
+                return false;
+            case "/interact":
+                Interactuar();
+                return false;
+            case "/attack":
+                return Atacar();
+            case "/hurt":
+                Herir(resto);
+                return false;
+            case "/place":
+                Colocar(resto);
+                return false;
+            case "/goto":
+                return IrA(resto);
+            case "/time":
+                Hora(resto);
+                return false;
+            case "/setkey":
+                if (resto.Length == 0) Escribir("Usage: /setkey KEY");
+                else
+                {
+                    ZoneSystem.instance.SetGlobalKey(resto);
+                    Escribir("World key set: " + resto);
+                }
+                return false;
             default:
                 Escribir("Unknown action: " + partes[0]);
                 return false;
         }
     }
+
+    // ---- The player's hands ----
+
+    private const float DistanciaDelante = 3f;
+
+    // A point on the ground that far in front of the player.
+    private static Vector3 Delante(Player p, float distancia)
+    {
+        Vector3 frente = p.transform.forward;
+        frente.y = 0f;
+        if (frente.sqrMagnitude < 0.0001f) frente = Vector3.forward;
+        Vector3 punto = p.transform.position + frente.normalized * distancia;
+        punto.y = ZoneSystem.instance.GetGroundHeight(punto);
+        return punto;
+    }
+
+    // /spawn PREFAB [distance]: the prefab from ZNetScene instantiated in front of the player, as the game's spawn command does.
+    private static bool Aparecer(string resto)
+    {
+        string[] a = Argumentos(resto);
+        float distancia = DistanciaDelante;
+        if (a.Length == 0 || a.Length > 2 || (a.Length == 2 && !Numero(a[1], out distancia)))
+        {
+            Escribir("Usage: /spawn PREFAB [distance]");
+            return false;
+        }
+        Player p = Jugador();
+        if (p == null) return false;
+        GameObject prefab = ZNetScene.instance.GetPrefab(a[0]);
+        if (prefab == null)
+        {
+            Escribir("Unknown prefab: " + a[0]);
+            return false;
+        }
+        Vector3 donde = Delante(p, distancia);
+        UnityEngine.Object.Instantiate(prefab, donde, Quaternion.identity);
+        Escribir("Spawned " + a[0] + " at " + Posicion(donde) + ".");
+        return false;
+    }
+
+    // /give ITEM [n]: into the player's inventory.
+    private static void Dar(string resto)
+    {
+        string[] a = Argumentos(resto);
+        int n = 1;
+        if (a.Length == 0 || a.Length > 2 || (a.Length == 2 && (!int.TryParse(a[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out n) || n < 1)))
+        {
+            Escribir("Usage: /give ITEM [n]");
+            return;
+        }
+        Player p = Jugador();
+        if (p == null) return;
+        GameObject prefab = Objeto(a[0]);
+        if (prefab == null) return;
+        if (p.GetInventory().AddItem(prefab, n))
+            Escribir("Gave " + n + " " + a[0] + ".");
+        else
+            Escribir("The inventory is full: " + a[0] + " not all given.");
+    }
+
+    // /equip ITEM: equipped from the inventory (given first when absent).
+    private static void Equipar(string resto)
+    {
+        Player p = Jugador();
+        if (p == null) return;
+        if (resto.Length == 0)
+        {
+            Escribir("Usage: /equip ITEM");
+            return;
+        }
+        ItemDrop.ItemData item = EnInventario(p, resto);
+        if (item == null)
+        {
+            GameObject prefab = Objeto(resto);
+            if (prefab == null) return;
+            if (!p.GetInventory().AddItem(prefab, 1))
+            {
+                Escribir("The inventory is full: " + resto + " not given.");
+                return;
+            }
+            item = EnInventario(p, resto);
+        }
+        if (p.EquipItem(item, true))
+            Escribir("Equipped " + resto + ".");
+        else
+            Escribir("Could not equip " + resto + ".");
+    }
+
+    // /use ITEM: used (eaten, drunk, equipped or unequipped) from the inventory.
+    private static void Usar(string resto)
+    {
+        Player p = Jugador();
+        if (p == null) return;
+        if (resto.Length == 0)
+        {
+            Escribir("Usage: /use ITEM");
+            return;
+        }
+        ItemDrop.ItemData item = EnInventario(p, resto);
+        if (item == null)
+        {
+            if (Objeto(resto) != null)
+                Escribir(resto + " is not in the inventory.");
+            return;
+        }
+        p.UseItem(p.GetInventory(), item, true);
+        Escribir("Used " + resto + ".");
+    }
+
+    // /interact: with what the player looks at; Shift held (the game's AltPlace) makes it the alternative use.
+    private static void Interactuar()
+    {
+        Player p = Jugador();
+        if (p == null) return;
+        GameObject go = p.GetHoverObject();
+        if (go == null)
+        {
+            Escribir("Nothing to interact with within reach.");
+            return;
+        }
+        bool alt = ZInput.GetButton("AltPlace");
+        Escribir("Interacting with " + Utils.GetPrefabName(go) + (alt ? " (Shift)." : "."));
+        p.Interact(go, false, alt);
+    }
+
+    // /attack: the player turns to the nearest creature and swings the current weapon at it; frames run until the swing is over.
+    private static bool Atacar()
+    {
+        Player p = Jugador();
+        if (p == null) return false;
+        Character objetivo = CriaturaCercana(p);
+        if (objetivo == null)
+        {
+            Escribir("No creature to attack.");
+            return false;
+        }
+        // Turning the mouse towards it, then frames until the body faces it.
+        Vector3 hacia = objetivo.transform.position - p.transform.position;
+        hacia.y = 0f;
+        Vector3 mira = p.GetLookDir();
+        mira.y = 0f;
+        if (hacia.sqrMagnitude > 0.0001f && mira.sqrMagnitude > 0.0001f)
+            p.SetMouseLook(new Vector2(Vector3.SignedAngle(mira, hacia, Vector3.up), 0f));
+        for (int i = 0; i < 60 && hacia.sqrMagnitude > 0.0001f; i++)
+        {
+            Vector3 frente = p.transform.forward;
+            frente.y = 0f;
+            if (Vector3.Angle(frente, hacia) < 2f) break;
+            Bucle.Fotograma(Fotograma);
+        }
+        float antes = objetivo.GetHealth();
+        if (!p.StartAttack(objetivo, false))
+        {
+            Escribir("The attack did not start (no weapon, no stamina, or busy).");
+            return false;
+        }
+        for (int i = 0; i < 300 && p.InAttack(); i++)
+            Bucle.Fotograma(Fotograma);
+        Fotogramas(FotogramasPorLinea);
+        string nombre = Utils.GetPrefabName(objetivo.gameObject);
+        if (objetivo == null || objetivo.IsDead())
+            Escribir("Attacked " + nombre + ": it died.");
+        else
+            Escribir("Attacked " + nombre + ": health " + antes.ToString("0.#", CultureInfo.InvariantCulture) + " -> " + objetivo.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + ".");
+        return true;
+    }
+
+    // /hurt N: the nearest creature hits the player for N.
+    private static void Herir(string resto)
+    {
+        float danio;
+        if (!Numero(resto, out danio) || danio < 0f)
+        {
+            Escribir("Usage: /hurt N");
+            return;
+        }
+        Player p = Jugador();
+        if (p == null) return;
+        Character atacante = CriaturaCercana(p);
+        if (atacante == null)
+        {
+            Escribir("No creature nearby to hit the player.");
+            return;
+        }
+        Vector3 dir = p.transform.position - atacante.transform.position;
+        dir.y = 0f;
+        HitData hit = new HitData();
+        hit.m_damage.m_damage = danio;
+        hit.m_point = p.GetCenterPoint();
+        hit.m_dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : Vector3.forward;
+        hit.m_hitType = HitData.HitType.EnemyHit;
+        hit.SetAttacker(atacante);
+        float antes = p.GetHealth();
+        p.Damage(hit);
+        Escribir(Utils.GetPrefabName(atacante.gameObject) + " hit the player: health " + antes.ToString("0.#", CultureInfo.InvariantCulture) + " -> " + p.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + ".");
+    }
+
+    // /place PIECE: the piece placed in front of the player as the build hammer does.
+    private static void Colocar(string resto)
+    {
+        Player p = Jugador();
+        if (p == null) return;
+        if (resto.Length == 0)
+        {
+            Escribir("Usage: /place PIECE");
+            return;
+        }
+        GameObject prefab = ZNetScene.instance.GetPrefab(resto);
+        Piece pieza = prefab != null ? prefab.GetComponent<Piece>() : null;
+        if (pieza == null)
+        {
+            Escribir("Unknown piece: " + resto);
+            return;
+        }
+        Vector3 donde = Delante(p, DistanciaDelante);
+        if (p.PlacePiece(pieza, donde, Quaternion.identity, true))
+            Escribir("Placed " + resto + " at " + Posicion(donde) + ".");
+    }
+
+    // /goto X Z: the player teleported there, on the ground.
+    private static bool IrA(string resto)
+    {
+        string[] a = Argumentos(resto);
+        float x = 0f, z = 0f;
+        if (a.Length != 2 || !Numero(a[0], out x) || !Numero(a[1], out z))
+        {
+            Escribir("Usage: /goto X Z");
+            return false;
+        }
+        Player p = Jugador();
+        if (p == null) return false;
+        Vector3 destino = new Vector3(x, 0f, z);
+        destino.y = ZoneSystem.instance.GetGroundHeight(destino);
+        // The game refuses a teleport right after another: frames until it takes it, then until it is over.
+        int n = 0;
+        while (!p.TeleportTo(destino, p.transform.rotation, false) && n++ < 300)
+            Bucle.Fotograma(Fotograma);
+        for (int i = 0; i < 600 && p.IsTeleporting(); i++)
+            Bucle.Fotograma(Fotograma);
+        Fotogramas(FotogramasPorLinea);
+        Escribir("The player is at " + Posicion(p.transform.position) + ".");
+        return true;
+    }
+
+    // /time F: the clock moves forward to that fraction of the day (0 midnight, 0.5 noon).
+    private static void Hora(string resto)
+    {
+        float fraccion;
+        if (!Numero(resto, out fraccion) || fraccion < 0f || fraccion > 1f)
+        {
+            Escribir("Usage: /time 0.0-1.0");
+            return;
+        }
+        double dia = EnvMan.instance.m_dayLengthSec;
+        double ahora = ZNet.instance.GetTimeSeconds();
+        double objetivo = Math.Floor(ahora / dia) * dia + fraccion * dia;
+        if (objetivo < ahora) objetivo += dia;
+        ZNet.instance.SetNetTime(objetivo);
+        Escribir("Time of day: " + EnvMan.instance.GetDayFraction().ToString("0.00", CultureInfo.InvariantCulture) + " (day " + EnvMan.instance.GetDay() + ").");
+    }
+
+    private static Player Jugador()
+    {
+        if (Player.m_localPlayer == null)
+            Escribir("There is no local player.");
+        return Player.m_localPlayer;
+    }
+
+    private static GameObject Objeto(string nombre)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(nombre);
+        if (prefab == null || prefab.GetComponent<ItemDrop>() == null)
+        {
+            Escribir("Unknown item: " + nombre);
+            return null;
+        }
+        return prefab;
+    }
+
+    private static ItemDrop.ItemData EnInventario(Player p, string nombre)
+    {
+        foreach (ItemDrop.ItemData item in p.GetInventory().GetAllItems())
+            if ((item.m_dropPrefab != null && item.m_dropPrefab.name == nombre) || item.m_shared.m_name == nombre)
+                return item;
+        return null;
+    }
+
+    // The nearest living creature other than the player.
+    private static Character CriaturaCercana(Player p)
+    {
+        Character mejor = null;
+        float distancia = float.MaxValue;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c == null || c == p || c.IsDead() || !c.isActiveAndEnabled || c is Player) continue;
+            float d = Vector3.Distance(c.transform.position, p.transform.position);
+            if (d < distancia)
+            {
+                distancia = d;
+                mejor = c;
+            }
+        }
+        return mejor;
+    }
+
+    private static string[] Argumentos(string resto) => resto.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+
+    private static bool Numero(string texto, out float valor) =>
+        float.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out valor);
+
+    private static string Posicion(Vector3 v) =>
+        "(" + v.x.ToString("0.#", CultureInfo.InvariantCulture) + ", " + v.y.ToString("0.#", CultureInfo.InvariantCulture) + ", " + v.z.ToString("0.#", CultureInfo.InvariantCulture) + ")";
 
     // Frames at 1/30 s until that much game time has passed (a paused game stops the wait).
     private static void Esperar(float segundos)

@@ -71,7 +71,7 @@ public class Piece : MonoBehaviour
         return m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L);
     }
 
-    private void SetCreator(long uid)
+    public void SetCreator(long uid)
     {
         if (m_nview != null && m_nview.IsOwner())
             m_nview.GetZDO().Set(ZDOVars.s_creator, uid);

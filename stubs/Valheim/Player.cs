@@ -758,4 +758,57 @@ public class Player : Humanoid
         Message(MessageHud.MessageType.Center, "$msg_youdied", 0, null);
     }
 
+    // ---- What the player looks at, using it, and building (the hammer) ----
+
+    private float m_lastHoverInteractTime;
+
+    // Reach of the player's hands: the nearest thing to use or a creature within it is what the player looks at.
+    private const float AlcanceInteraccion = 3.5f;
+
+    // The nearest usable object (Interactable or Hoverable) or other creature within reach, or null.
+    public GameObject GetHoverObject()
+    {
+        GameObject mejor = null;
+        float distancia = AlcanceInteraccion;
+        foreach (MonoBehaviour mb in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            if (mb == null || !mb.isActiveAndEnabled || mb.gameObject == gameObject) continue;
+            Character c = mb as Character;
+            if (!(mb is Interactable) && !(mb is Hoverable) && (c == null || c.IsDead())) continue;
+            float d = Vector3.Distance(transform.position, mb.transform.position);
+            if (d > distancia) continue;
+            distancia = d;
+            mejor = mb.gameObject;
+        }
+        return mejor;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null || InAttack() || InDodge()) return;
+        if (hold && Time.time - m_lastHoverInteractTime < 0.2f) return;
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        if (interactable == null) return;
+        m_lastHoverInteractTime = Time.time;
+        if (interactable.Interact(this, hold, alt) && m_zanim != null) m_zanim.SetTrigger("interact");
+    }
+
+    // The hammer puts the piece's prefab in the world (its ZNetView makes the ZDO), with this player as its creator.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        if (piece == null) return false;
+        GameObject go = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
+        Piece puesta = go.GetComponent<Piece>();
+        if (puesta != null)
+        {
+            puesta.SetCreator(GetPlayerID());
+            puesta.OnPlaced();
+        }
+        WearNTear wnt = go.GetComponent<WearNTear>();
+        if (wnt != null) wnt.OnPlaced();
+        if (doAttack && m_zanim != null) m_zanim.SetTrigger("swing_hammer");
+        return true;
+    }
 }

@@ -10,8 +10,7 @@ namespace PRIRONOR.Core.I18n;
 /// <summary>
 /// Los textos de todos los mods de MT: una sola tabla de claves por idioma, que cada
 /// plugin amplía al cargar con la suya. El inglés va embebido en cada plugin como un
-/// JSON <c>{ "clave": "texto" }</c>; otros idiomas pueden ir junto al plugin, en
-/// <c>I18n/&lt;Idioma&gt;.json</c> (el nombre del idioma tal como lo da el juego).
+/// JSON <c>{ "clave": "texto" }</c>.
 /// Una clave que no está en ninguna tabla se muestra tal cual.
 /// </summary>
 public static class Tr
@@ -25,10 +24,7 @@ public static class Tr
     /// <summary>El idioma actual del juego ("English", "Spanish"…).</summary>
     public static string Current => Fuente.Current;
 
-    /// <summary>
-    /// Carga los textos de un plugin: su tabla inglesa embebida y, si las hay, las de
-    /// otros idiomas en <c>&lt;pluginDir&gt;/I18n/</c>. Las claves se suman a las ya cargadas.
-    /// </summary>
+    /// <summary>Carga los textos de un plugin: su tabla inglesa embebida. Las claves se suman a las ya cargadas.</summary>
     public static void Load(Assembly asm, string pluginDir)
     {
         if (asm == null) return;
@@ -43,21 +39,6 @@ public static class Tr
             catch (Exception e)
             {
                 UnityEngine.Debug.LogWarning($"[PRIRONOR.Core] Textos de {asm.GetName().Name} ({recurso}) sin leer: {e.Message}");
-            }
-        }
-
-        string carpeta = string.IsNullOrEmpty(pluginDir) ? null : Path.Combine(pluginDir, "I18n");
-        if (carpeta == null || !Directory.Exists(carpeta)) return;
-        foreach (string archivo in Directory.GetFiles(carpeta, "*.json"))
-        {
-            try
-            {
-                using (Stream s = File.OpenRead(archivo))
-                    Catalog.Agregar(Path.GetFileNameWithoutExtension(archivo), Leer(s));
-            }
-            catch (Exception e)
-            {
-                UnityEngine.Debug.LogWarning($"[PRIRONOR.Core] Textos de {archivo} sin leer: {e.Message}");
             }
         }
     }

@@ -40,6 +40,19 @@ namespace MT.Tests
             Assert.False(Manto.Active);
         }
 
+        private static Character Cercano(string prefab)
+        {
+            Character cerca = null;
+            foreach (Character c in Character.GetAllCharacters())
+                if (c != P && c.name.StartsWith(prefab) && (cerca == null
+                    || Vector3.Distance(c.transform.position, P.transform.position) < Vector3.Distance(cerca.transform.position, P.transform.position)))
+                    cerca = c;
+            Assert.NotNull(cerca);
+            cerca.SetMaxHealth(1000f);
+            cerca.SetHealth(1000f);
+            return cerca;
+        }
+
         private static Character Enemigo(float distancia)
         {
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Dverger"),
@@ -102,22 +115,27 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void TOK04_ElGolpeConTokiHaceMasDano()
+        public void TOK04_AttackConTokiHaceMasDanoQueElArma()
         {
             Despertado(5);
             MantoApagado();
-            Character enemigo = Enemigo(2f);
+            _mundo.Ejecutar("/give SwordIron", "/equip SwordIron", "/spawn Dverger 2");
+            ItemDrop.ItemData espada = P.GetCurrentWeapon();
+            Character enemigo = Cercano("Dverger");
             try
             {
+                espada.m_shared.m_damages.m_slash = 20f;   // the stand-in's sword is blank: give it its cut
                 float antes = enemigo.GetHealth();
-                var hit = new HitData { m_skill = Skills.SkillType.Swords };
-                hit.m_damage.m_slash = 10f;
-                hit.SetAttacker(P);
-                enemigo.Damage(hit);
-                Assert.True(hit.m_damage.m_slash > 10f);
-                Assert.True(antes - enemigo.GetHealth() > 10f);
+                string salida = _mundo.Ejecutar("/attack");
+                Assert.Contains("Attacked Dverger", salida);
+                Assert.True(antes - enemigo.GetHealth() > 20f, salida);
             }
-            finally { Object.Destroy(enemigo.gameObject); }
+            finally
+            {
+                Object.Destroy(enemigo.gameObject);
+                P.UnequipItem(espada, false);
+                P.GetInventory().RemoveItem(espada);
+            }
         }
 
         [Fact]
@@ -219,10 +237,34 @@ namespace MT.Tests
             _mundo.Ejecutar("/wait 40");   // any step still cooling down, and its chain, are over
             MantoEncendido();
             float carga = Manto.Charge;
-            string salida = _mundo.Ejecutar("/key F", "/frames 2", "/screen");
+            Vector3 antes = P.transform.position;
+            string salida = _mundo.Ejecutar("/key F", "/frames 10", "/screen");
             Assert.True(Manto.Charge < carga, salida);
+            Assert.True(Vector3.Distance(antes, P.transform.position) > 3f);   // 16 m/s
             Assert.True(Esperas.Restante(P, HabilidadPaso.Instancia) > 0f);
             Assert.Contains("Step: ", salida);
+        }
+
+        [Fact]
+        public void TOK09_DobleSaltoYImpulsoEnElAire()
+        {
+            Despertado(8);
+            MantoEncendido();
+            _mundo.Ejecutar("/frames 30");   // on the ground
+            float carga = Manto.Charge;
+            _mundo.Ejecutar("/key Space", "/frames 6");
+            Assert.False(P.IsOnGround());
+            float alto = P.transform.position.y;
+            _mundo.Ejecutar("/key Space", "/frames 6");
+            Assert.True(Manto.Charge < carga);   // the air jump paid its tōki
+            Assert.True(P.transform.position.y > alto);
+            float cargaSalto = Manto.Charge;
+            Vector3 antes = P.transform.position;
+            _mundo.Ejecutar("/hold W", "/hold Mouse1", "/key Space", "/frames 6", "/release Mouse1", "/release W");
+            Assert.True(Manto.Charge < cargaSalto);   // the air dash paid too
+            Assert.True(Vector3.Distance(new Vector3(antes.x, 0f, antes.z), new Vector3(P.transform.position.x, 0f, P.transform.position.z)) > 1f);
+            _mundo.Ejecutar("/wait 3");
+            Assert.True(P.IsOnGround());
         }
 
         [Fact]

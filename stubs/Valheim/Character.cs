@@ -136,9 +136,34 @@ public class Character : MonoBehaviour
 
     protected void UpdateMotion(float dt)
     {
+        TomarCuerpo();
         if (m_enAgua) UpdateSwimming(dt);
         else UpdateWalking(dt);
+        SeguirCuerpo(dt);
         UpdateAltura(dt);
+    }
+
+    // Unity's physics moves the body by its Rigidbody velocity. A velocity set on the body between frames (a jump or
+    // impulse from a mod) is taken in: its height part as the vertical speed, its sideways part as a push.
+    private void TomarCuerpo()
+    {
+        if (m_body == null) return;
+        Vector3 v = m_body.linearVelocity;
+        if (Mathf.Abs(v.y - m_currentVel.y) > 0.0001f) m_velVertical = v.y;
+        Vector3 extra = new Vector3(v.x - m_currentVel.x, 0f, v.z - m_currentVel.z);
+        if (extra.sqrMagnitude > 0.0001f) m_pushForce += extra;
+        m_currentVel = v;
+    }
+
+    // A velocity set on the body during the walk (after the walk's own step, e.g. a dash held by a patch) carries it too.
+    private void SeguirCuerpo(float dt)
+    {
+        if (m_body == null) return;
+        Vector3 v = m_body.linearVelocity;
+        Vector3 extra = new Vector3(v.x - m_currentVel.x, 0f, v.z - m_currentVel.z);
+        if (extra.sqrMagnitude > 0.0001f) transform.position = transform.position + extra * dt;
+        if (Mathf.Abs(v.y - m_currentVel.y) > 0.0001f) m_velVertical = v.y;
+        m_currentVel = v;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -238,11 +238,24 @@ namespace MT.Tests
             MantoEncendido();
             float carga = Manto.Charge;
             Vector3 antes = P.transform.position;
-            string salida = _mundo.Ejecutar("/key F", "/frames 10", "/screen");
-            Assert.True(Manto.Charge < carga, salida);
+            string salida = _mundo.Ejecutar("/key F", "/frames 1");
+            float primero = carga - Manto.Charge;
+            salida += _mundo.Ejecutar("/frames 9", "/screen");
+            Assert.True(primero > 0f, salida);
             Assert.True(Vector3.Distance(antes, P.transform.position) > 3f);   // 16 m/s
             Assert.True(Esperas.Restante(P, HabilidadPaso.Instancia) > 0f);
             Assert.Contains("Step: ", salida);
+            var hud = new PRIRONOR.Core.Interfaz.EstadoHud();
+            PRIRONOR.Core.Interfaz.Hud.Llenar(P, hud);   // what the MT HUD reads from the "paso" provider
+            Assert.True(hud.PasoVisible);
+            Assert.True(hud.PasoEspera > 0f && hud.PasoSegundos > 0f);
+
+            // Within the fatigue window the next step is dearer.
+            _mundo.Ejecutar("/wait " + (Esperas.Restante(P, HabilidadPaso.Instancia) + 0.5f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            MantoEncendido();
+            carga = Manto.Charge;
+            _mundo.Ejecutar("/key F", "/frames 1");
+            Assert.True(carga - Manto.Charge > primero * 1.3f, $"{primero} then {carga - Manto.Charge}");
         }
 
         [Fact]

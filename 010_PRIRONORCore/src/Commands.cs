@@ -240,7 +240,7 @@ namespace PRIRONOR.Core.Commands
             var p = Player.m_localPlayer;
             string arg = args.Length > 0 ? args[0].ToLowerInvariant() : "";
             if (arg == "reflex") arg = "reflejo";
-            else if (arg == "mastery") arg = "maestria";
+            else if (arg == "mastery" || arg == "dominio") arg = "maestria";
             if (p == null || args.Length < 1 || !Enum.TryParse(arg, true, out PRIRONOR.Core.Touki.Hito hito))
             { Console.instance.Print(Help); return; }
             PRIRONOR.Core.Touki.Hitos.Add(p, hito, 1e9f);
@@ -322,7 +322,7 @@ namespace PRIRONOR.Core.Commands
             var skill = Traverse.Create(skills).Method("GetSkill", new object[] { get() }).GetValue<Skills.Skill>();
             skill.m_level = Mathf.Clamp(lvl, 0f, 100f);
             skill.m_accumulator = 0f;
-            Console.instance.Print(string.Format("{0} = {1:0}", args[0], skill.m_level));
+            Console.instance.Print(string.Format("{0} = {1:0}", PRIRONOR.Core.I18n.Tr.Get("core_skill_" + args[0].ToLowerInvariant()), skill.m_level));
         }
     }
 

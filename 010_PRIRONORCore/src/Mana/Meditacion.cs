@@ -299,7 +299,7 @@ public class SE_Talento : StatusEffect
         if (p == null) return;
 
         SEMan sem = p.GetSEMan();
-        string wanted = null;
+        string wanted = Names[(int)Talento.Tipo(p)];
 
         foreach (string n in Names)
         {

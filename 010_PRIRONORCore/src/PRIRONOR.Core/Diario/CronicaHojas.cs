@@ -77,7 +77,7 @@ public class JournalSizeCommand : ConsoleCommand
     {
         Player p = Player.m_localPlayer;
         if (p == null) { Console.instance.Print("No player."); return; }
-        var mine = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(p.m_customData, kv => kv.Key.StartsWith("MT.", StringComparison.Ordinal)));
+        var mine = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(p.m_customData, kv => kv.Key.StartsWith("MT.", StringComparison.Ordinal) || kv.Key.StartsWith("PRIRONOR.", StringComparison.Ordinal)));
         int bytes = System.Linq.Enumerable.Sum(mine, kv => (kv.Key.Length + (kv.Value?.Length ?? 0)));
         Console.instance.Print($"MT data: {mine.Count} keys, ~{bytes} bytes. Chronicle entries: {Cronica.Leer(p).Count}/{60}.");
     }

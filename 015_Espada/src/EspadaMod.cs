@@ -13,7 +13,6 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using PRIRONOR.Core;
 using PRIRONOR.Core.Commands;
-using PRIRONOR.Core.Flow;
 using PRIRONOR.Core.I18n;
 using PRIRONOR.Core.Npc;
 using PRIRONOR.Core.Touki;

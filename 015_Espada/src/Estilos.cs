@@ -86,6 +86,7 @@ namespace PRIRONOR.Espada
 
     public enum Tecnica
     {
+        Ninguna = 0,
         TajoAire = 1,
         Supersonica = 2,
         LunaCreciente = 3,
@@ -109,6 +110,10 @@ namespace PRIRONOR.Espada
         JuicioTrueno = 21,
         MareaHelada = 22,
         IraNorte = 23,
+        RebotesAgua = 24,
+        ReboteNorte = 25,
+        Segador = 26,
+        Magica = 27,
     }
 
     public enum Utilidad

@@ -16,7 +16,7 @@ namespace PRIRONOR.Espada
         public Func<Player, bool> Aprende;
         public Func<string> Requisito;
 
-        protected DefUtilidad() { Activacion = PRIRONOR.Core.Habilidades.Activacion.Mano; }
+        protected DefUtilidad() { Activacion = PRIRONOR.Core.Habilidades.Activacion.Instantanea; }
 
         public override string Nombre { get { return Tr.Get("util_" + Clave); } }
         public override string Descripcion { get { return Tr.Get("util_" + Clave + "_d"); } }

@@ -41,7 +41,7 @@ namespace PRIRONOR.Espada
             if (def == null || !Tecnicas.ArmaValida(p, def)) return false;
             Gastar(t);
             TajoRecursos.Fino = true;
-            try { def.Ejecutar(p, Core.Touki.Manto.Active, escala, pasiva: true); }
+            try { def.Ejecutar(p, Core.Touki.Manto.Active, escala, eco: true); }
             finally { TajoRecursos.Fino = false; }
             return true;
         }

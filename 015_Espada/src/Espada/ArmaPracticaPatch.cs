@@ -1,5 +1,4 @@
 using HarmonyLib;
-using PRIRONOR.Core.Estilos;
 
 namespace PRIRONOR.Espada
 {

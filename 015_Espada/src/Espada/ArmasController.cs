@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using PRIRONOR.Core.Estilos;
 using UnityEngine;
 
 namespace PRIRONOR.Espada
@@ -40,7 +39,7 @@ namespace PRIRONOR.Espada
         /// </summary>
         internal IEnumerator Ejecutar(Player p, DefArteArma d, bool conToki)
         {
-            if (d.Activacion != Core.Habilidades.Activacion.Instant) yield return new WaitForSeconds(0.14f);
+            if (d.Activacion != Core.Habilidades.Activacion.Instantanea) yield return new WaitForSeconds(0.14f);
             ItemDrop.ItemData arma = p == null || p.IsDead() ? null : p.GetCurrentWeapon();
             if (arma == null) yield break;
             int sobra = ArcoRules.Sobra(ArtesArma.Rank(p, d.Arma), d.Rango);

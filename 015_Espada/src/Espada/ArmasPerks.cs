@@ -1,4 +1,3 @@
-using PRIRONOR.Core.Estilos;
 using UnityEngine;
 
 namespace PRIRONOR.Espada
@@ -37,7 +36,7 @@ namespace PRIRONOR.Espada
 
         public override string Detalle(Player p)
         {
-            return PRIRONOR.Core.I18n.Tr.Get("arma_cost", Estamina, Enfriamiento) + (Activacion == Core.Habilidades.Activacion.Instant ? " · " + PRIRONOR.Core.I18n.Tr.Get("arma_instant") : "");
+            return PRIRONOR.Core.I18n.Tr.Get("arma_cost", Estamina, Enfriamiento) + (Activacion == Core.Habilidades.Activacion.Instantanea ? " · " + PRIRONOR.Core.I18n.Tr.Get("arma_instant") : "");
         }
 
         public override bool Conoce(Player p) { return ArtesArma.Conoce(p, this); }

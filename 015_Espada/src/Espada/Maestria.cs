@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using PRIRONOR.Core;
-using PRIRONOR.Core.Flow;
 using PRIRONOR.Core.Touki;
 using UnityEngine;
 

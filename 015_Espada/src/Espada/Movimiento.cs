@@ -1,7 +1,6 @@
 using System.Collections;
 using HarmonyLib;
 using PRIRONOR.Core;
-using PRIRONOR.Core.Flow;
 using PRIRONOR.Core.Habilidades;
 using UnityEngine;
 

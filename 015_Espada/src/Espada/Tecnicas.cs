@@ -324,7 +324,7 @@ public static class Tecnicas
         // === Espadas, rango 6. ===
         new TecnicaLuzLarga {
             Id = Tecnica.LuzLarga, Estilo = Estilo.Espada, Rango = 6, SoloEspada = true,
-            ModoToki = ModoToki.Toki, Forma = Forma.Vuelo, Estamina = 38f, Toki = 40f, Enfriamiento = 45f,
+            ModoToki = ModoToki.Obligatorio, Forma = Forma.Vuelo, Estamina = 38f, Toki = 40f, Enfriamiento = 45f,
             Dano = 2.4f, Alcance = 22f, Ancho = 1f, Velocidad = 160f,
             Tambaleo = 4f, Empuje = 20f, Arco = 90f, Color = Oro, Clave = "long_sword_light",
             Postura = SE_PosturaLuz.Hash, EsperaPasiva = 10f,
@@ -405,7 +405,7 @@ public static class Tecnicas
     public const int Atajos = 9;
     private const string KeyAtajos = "PRIRONOR.Espada.Atajos";
 
-    /// <summary>Lo que hay en cada casilla (Tecnica.Vacia si no hay nada).</summary>
+    /// <summary>Lo que hay en cada casilla (Tecnica.Ninguna si no hay nada).</summary>
     public static Tecnica[] Atajo(Player p)
     {
         var a = new Tecnica[Atajos];
@@ -440,7 +440,7 @@ public static class Tecnicas
         var a = Atajo(p);
         bool estaba = a[casilla] == t;
         for (int i = 0; i < Atajos; i++)
-            if (a[i] == t) a[i] = Tecnica.Vacia;
+            if (a[i] == t) a[i] = Tecnica.Ninguna;
         if (!estaba) a[casilla] = t;
         Guardar(p, a);
     }
@@ -529,7 +529,7 @@ public sealed class Golpe
         hit.SetAttacker(Autor);
 
         // Triángulo de estilos entre jugadores: solo lo aplica el atacante local.
-        if (TecnicaId != Tecnica.Vacia && c is Player && Atacante != null && Atacante == Player.m_localPlayer)
+        if (TecnicaId != Tecnica.Ninguna && c is Player && Atacante != null && Atacante == Player.m_localPlayer)
         {
             float factor = TrianguloJcJ.Factor(Atacante, (Player)c, TecnicaId);
             if (factor != 1f) hit.m_damage.Modify(factor);

@@ -58,7 +58,7 @@ namespace PRIRONOR.Espada
                 {
                     yield break;
                 }
-                d.Ejecutar(p, PRIRONOR.Core.Touki.Manto.Active, 0.35f, reclamar: true);
+                d.Ejecutar(p, PRIRONOR.Core.Touki.Manto.Active, 0.35f, eco: true);
             }
         }
     }
@@ -84,7 +84,7 @@ namespace PRIRONOR.Espada
             }
             _listo = Time.time + 0.4f;
             PasivasEspada.Gastar(Tecnica.EstocadaViento);
-            d.Ejecutar(p, PRIRONOR.Core.Touki.Manto.Active, 0.5f, reclamar: true);
+            d.Ejecutar(p, PRIRONOR.Core.Touki.Manto.Active, 0.5f, eco: true);
             return true;
         }
     }

@@ -58,11 +58,11 @@ namespace PRIRONOR.Espada
         }
 
         private EspecialidadCombate Especialidad
-            => _combate != null ? _combate.Especialidad : EspecialidadCombate.Neutral;
+            => _combate != null ? _combate.Especialidad : EspecialidadCombate.Ninguna;
 
         private void AlParar(Character atacante)
         {
-            if (Especialidad != EspecialidadCombate.Paradas || atacante == null ||
+            if (Especialidad != EspecialidadCombate.DiosAgua || atacante == null ||
                 atacante.IsDead() || !Puede())
             {
                 return;
@@ -75,7 +75,7 @@ namespace PRIRONOR.Espada
 
         private void AlEsquivar(Character atacante)
         {
-            if (Especialidad != EspecialidadCombate.Escudo || atacante == null ||
+            if (Especialidad != EspecialidadCombate.DiosNorte || atacante == null ||
                 atacante.IsDead() || !Puede())
             {
                 return;
@@ -128,7 +128,7 @@ namespace PRIRONOR.Espada
             if (dist >= 5f && dist <= 14f && LineaVision.Libre(_h, objetivo))
             {
                 Tecnica preferida = dist > 9f ? Tecnica.TajoAire
-                    : (UnityEngine.Random.value < Mirar ? Tecnica.Relampago : Tecnica.Segador);
+                    : (UnityEngine.Random.value < Mirar ? Tecnica.JuicioTrueno : Tecnica.Segador);
                 if (Volar(preferida, objetivo))
                 {
                     return;
@@ -197,7 +197,7 @@ namespace PRIRONOR.Espada
         private void Hecho()
         {
             _libre = Time.time + EsperaEntreTecnicas
-                * (Especialidad == EspecialidadCombate.DiosDeLaEspada ? RespiroDiosEspada : 1f);
+                * (Especialidad == EspecialidadCombate.DiosEspada ? RespiroDiosEspada : 1f);
         }
 
         private int EnemigosCerca(float radio)

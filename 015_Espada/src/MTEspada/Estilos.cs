@@ -5,8 +5,6 @@ using UnityEngine;
 
 namespace PRIRONOR.Espada
 {
-    public enum Estilo { Espada, Agua, Norte }
-
     public static class Estilos
     {
         public const int Santo = 3;

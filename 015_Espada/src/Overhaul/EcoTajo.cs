@@ -1,4 +1,5 @@
 using PRIRONOR.Core;
+using Touki = PRIRONOR.Core.Touki;
 using UnityEngine;
 
 namespace PRIRONOR.Espada

@@ -22,7 +22,7 @@ namespace PRIRONOR.Espada
 
         protected DefArteArco()
         {
-            this.Disparo = Disparo.Proyectil;
+            this.Disparo = Disparo.Flecha;
         }
 
         public override string Nombre
@@ -62,7 +62,7 @@ namespace PRIRONOR.Espada
             return Tr.Get("arco_cost", new object[]
             {
                 this.Estamina, this.Enfriamiento
-            }) + (this.Activacion == Activacion.Instante ? " · " + Tr.Get("arma_instant") : string.Empty);
+            }) + (this.Activacion == Activacion.Instantanea ? " · " + Tr.Get("arma_instant") : string.Empty);
         }
 
         public override bool Conoce(Player p)
@@ -168,7 +168,7 @@ namespace PRIRONOR.Espada
         {
             new ArtePerforante { Id = ArteArco.Perforante, Rango = 1, Estamina = 15f, Toki = 6f, Enfriamiento = 6f,
                                  Dano = 1f, Alcance = 30f, Color = new Color(0.75f, 0.95f, 1f), Clave = "piercing" },
-            new ArteRetirada { Id = ArteArco.Retirada, Rango = 2, Activacion = Activacion.Instante, Estamina = 18f, Toki = 6f, Enfriamiento = 10f,
+            new ArteRetirada { Id = ArteArco.Retirada, Rango = 2, Activacion = Activacion.Instantanea, Estamina = 18f, Toki = 6f, Enfriamiento = 10f,
                                Dano = 0.4f, Alcance = 4f, Color = new Color(0.6f, 1f, 0.7f), Clave = "retreat" },
             new ArteLluvia { Id = ArteArco.Lluvia, Rango = 2, Estamina = 25f, Toki = 10f, Enfriamiento = 16f,
                              Dano = 1.8f, Alcance = 0f, Color = new Color(1f, 0.85f, 0.55f), Clave = "rain" },

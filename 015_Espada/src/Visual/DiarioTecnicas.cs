@@ -58,7 +58,7 @@ namespace PRIRONOR.Espada
 
                 if (t.Icono != null) ConIcono(e, t.Icono, t.Descripcion);
                 else e.Parrafo(t.Descripcion, DiarioEscritor.Tinta);
-                string toki = t.ModoToki == ModoToki.Req
+                string toki = t.ModoToki == ModoToki.Obligatorio
                     ? Tr.Get("diario_tech_toki_needed", t.Toki)
                     : Tr.Get("diario_tech_toki_bonus", t.Toki);
                 e.Dato(Tr.Get("diario_tech_cost"),

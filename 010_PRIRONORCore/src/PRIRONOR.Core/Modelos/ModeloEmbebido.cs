@@ -80,6 +80,43 @@ namespace PRIRONOR.Core.Modelos
             return go;
         }
 
+        /// <summary>
+        /// Cambia el aspecto de un arma por el modelo embebido: apaga los renderers de lo que se
+        /// ve en la mano (el hijo <c>attach</c>, o el prefab entero si no lo tiene) y cuelga el
+        /// modelo, con los materiales del arma, en un hijo <c>MT_Modelo_&lt;modelo&gt;</c> girado
+        /// <paramref name="giro"/> grados, desplazado <paramref name="desplazamiento"/> y a
+        /// <paramref name="escala"/>. Devuelve el hijo, o null si no hay modelo.
+        /// </summary>
+        public static GameObject PonerEnArma(Assembly asm, GameObject arma, string modelo, Vector3 giro,
+            Vector3 desplazamiento, float escala = 1f)
+        {
+            if (arma == null) return null;
+            Mesh mesh = Malla(asm, modelo);
+            if (mesh == null) return null;
+
+            Transform raiz = arma.transform.Find("attach");
+            if (raiz == null) raiz = arma.transform;
+            Material[] mats = null;
+            foreach (Renderer r in raiz.GetComponentsInChildren<Renderer>())
+            {
+                if (r == null || r is ParticleSystemRenderer) continue;
+                if (mats == null && r.sharedMaterials != null && r.sharedMaterials.Length > 0) mats = r.sharedMaterials;
+                r.enabled = false;
+            }
+
+            Transform viejo = raiz.Find(PrefijoHijo + modelo);
+            if (viejo != null) Object.DestroyImmediate(viejo.gameObject);
+
+            var go = new GameObject(PrefijoHijo + modelo);
+            go.transform.SetParent(raiz, false);
+            go.transform.localPosition = desplazamiento;
+            go.transform.localRotation = Quaternion.Euler(giro);
+            go.transform.localScale = Vector3.one * escala;
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterials = Repartir(mats ?? Materiales("simple"), mesh.subMeshCount);
+            return go;
+        }
+
         /// <summary>La malla embebida (se carga una vez por mod y modelo).</summary>
         private static Mesh Malla(Assembly asm, string modelo)
         {

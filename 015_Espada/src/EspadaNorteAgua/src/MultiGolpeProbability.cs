@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using PRIRONOR.Core;
+using Touki = PRIRONOR.Core.Touki;
 using PRIRONOR.Core.I18n;
 using UnityEngine;
 

@@ -214,7 +214,7 @@ namespace PRIRONOR.Espada
 
         public bool TajoDir(Character actor, Vector3 direccion, float poder, TajoNpc tajo)
             => TecnicasHumanoides.TajoDir(actor, direccion, poder,
-                tajo == TajoNpc.Lluvia ? (int)Tecnica.Lluvia : (int)Tecnica.TajoAire);
+                tajo == TajoNpc.LunaCreciente ? (int)Tecnica.LunaCreciente : (int)Tecnica.TajoAire);
 
         public bool Area(Character actor, Vector3 centro, float radio, FormaAreaNpc forma)
             => TecnicasHumanoides.Area(actor, centro, radio, (int)forma);

@@ -28,7 +28,7 @@ namespace PRIRONOR.Espada
                 var fwd = ArmasController.Plano(p.transform.forward, s.Fwd);
                 var p1 = p.transform.position + Vector3.up * 1.1f;
                 TrazosViento.Abanico(p1, fwd, s.Alcance, 3, Color, 0.7f);
-                ArmasController.Cono(p, s.Golpe, p1, fwd, s.Alcance, Ancho);
+                ArmasController.Cono(p, s.Golpe, p1, fwd, s.Alcance, Ancho, Sangrado);
                 yield return new WaitForSeconds(Duracion / Pulsos);
             }
         }
@@ -140,14 +140,14 @@ namespace PRIRONOR.Espada
             ArcoVfx.Perforante(s.Pecho, fin, Color);
             TrazosViento.Giro(s.Pecho + s.Fwd, 1.2f, 4, 1f, Color, 1f);
             ArmasController.Tocados.Clear();
-            ArmasController.Linea(p, s.Golpe, s.Pecho, fin, Ancho, sangrado: Sangrado, distinto: true);
+            ArmasController.Linea(p, s.Golpe, s.Pecho, fin, Ancho, sangrado: Sangrado, unaVez: true);
             yield return new WaitForSeconds(0.4f);
             if (p == null || p.IsDead()) yield break;
             TrazosViento.Giro(fin, 1.2f, 4, -1f, Color, 1f);
             var ret = p.transform.position + Vector3.up * 1.1f;
             ArcoVfx.Perforante(fin, ret, Color);
             ArmasController.Tocados.Clear();
-            ArmasController.Linea(p, s.Golpe, fin, ret, Ancho, sangrado: Sangrado, distinto: true);
+            ArmasController.Linea(p, s.Golpe, fin, ret, Ancho, sangrado: Sangrado, unaVez: true);
         }
     }
 
@@ -232,7 +232,7 @@ namespace PRIRONOR.Espada
                 var c = p.transform.position;
                 TrazosViento.Giro(c + Vector3.up * 1.1f, s.Alcance, 5, 1f, Color, 1f);
                 EcoTecnica.RomperEnRadio(p, c + Vector3.up * 1.1f, s.Alcance + 1f, Color);
-                ArmasController.Radio(p, s.Golpe, c, s.Alcance);
+                ArmasController.Radio(p, s.Golpe, c, s.Alcance, Sangrado);
                 yield return new WaitForSeconds(0.4f);
             }
         }

@@ -1,4 +1,3 @@
-using PRIRONOR.Core.OutgoingStyle;
 using BepInEx.Configuration;
 using HarmonyLib;
 using PRIRONOR.Core;

@@ -48,7 +48,7 @@ namespace PRIRONOR.Espada
                 _revisar = 1f;
                 ArtesArco.Revisar(jugador);
             }
-            DefArteArco arte = Preparadas.Siguiente(jugador, Disparo.Arco) as DefArteArco;
+            DefArteArco arte = Preparadas.Siguiente(jugador, Disparo.Flecha) as DefArteArco;
             bool apuntando = arte != null && jugador.IsDrawingBow();
             Mira(apuntando);
             if (apuntando)
@@ -452,7 +452,7 @@ namespace PRIRONOR.Espada
             }
             try
             {
-                Preparadas.AlAtacar(jugador, Disparo.Arco, __instance);
+                Preparadas.AlAtacar(jugador, Disparo.Flecha, __instance);
             }
             catch (System.Exception e)
             {

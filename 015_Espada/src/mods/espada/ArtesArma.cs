@@ -5,7 +5,7 @@ using System.Globalization;
 using PRIRONOR.Core;
 using PRIRONOR.Core.Diario;
 using PRIRONOR.Core.Habilidades;
-using PRIRONOR.Core.Lado;
+using I18n = PRIRONOR.Core.I18n;
 using UnityEngine;
 
 namespace PRIRONOR.Espada
@@ -31,15 +31,15 @@ namespace PRIRONOR.Espada
             new ArteAbanico { Id = ArteArmaId.DagaAbanico, Arma = Skills.SkillType.Knives, Rango = 2, Pulsos = 5, Estamina = 22f, Toki = 10f, Enfriamiento = 12f, Dano = 0.6f, Alcance = 12f, Ancho = 50f, Empuje = 5f, Tambaleo = 0.8f, Sangrado = true, Color = new Color(0.8f, 0.7f, 1f), Clave = "knife_fan" },
             new ArteCono { Id = ArteArmaId.AtgeirBarrido, Arma = Skills.SkillType.Polearms, Rango = 1, Estamina = 22f, Toki = 8f, Enfriamiento = 9f, Dano = 1f, Alcance = 4.5f, Ancho = 240f, Empuje = 30f, Tambaleo = 2f, Color = new Color(1f, 0.95f, 0.55f), Clave = "atgeir_sweep" },
             new ArteLinea { Id = ArteArmaId.AtgeirVendaval, Arma = Skills.SkillType.Polearms, Rango = 2, Estamina = 26f, Toki = 12f, Enfriamiento = 12f, Dano = 1.2f, Alcance = 12f, Ancho = 1.2f, Empuje = 20f, Tambaleo = 1.5f, Color = new Color(0.8f, 1f, 0.9f), Clave = "atgeir_gale" },
-            new ArteGuardia { Id = ArteArmaId.LanzaGuardia, Arma = Skills.SkillType.Spears, Rango = 3, Activacion = Activacion.Reactiva, Pulsos = 6, Estamina = 20f, Toki = 8f, Enfriamiento = 16f, Dano = 0.35f, Alcance = 3.5f, Ancho = 110f, Empuje = 30f, Tambaleo = 1.2f, Duracion = 3f, Reduccion = 0.4f, Color = new Color(0.55f, 0.85f, 1f), Clave = "spear_guard" },
+            new ArteGuardia { Id = ArteArmaId.LanzaGuardia, Arma = Skills.SkillType.Spears, Rango = 3, Activacion = Activacion.Instantanea, Pulsos = 6, Estamina = 20f, Toki = 8f, Enfriamiento = 16f, Dano = 0.35f, Alcance = 3.5f, Ancho = 110f, Empuje = 30f, Tambaleo = 1.2f, Duracion = 3f, Reduccion = 0.4f, Color = new Color(0.55f, 0.85f, 1f), Clave = "spear_guard" },
             new ArteSaltoCaida { Id = ArteArmaId.LanzaDragon, Arma = Skills.SkillType.Spears, Rango = 4, Estamina = 30f, Toki = 15f, Enfriamiento = 18f, Dano = 1.8f, Alcance = 3.5f, Empuje = 30f, Tambaleo = 3f, Color = new Color(0.45f, 0.75f, 1f), Clave = "spear_dragon" },
-            new ArteInamovible { Id = ArteArmaId.MazaInamovible, Arma = Skills.SkillType.Clubs, Rango = 3, Activacion = Activacion.Reactiva, Estamina = 18f, Toki = 8f, Enfriamiento = 24f, Alcance = 1.2f, Duracion = 5f, Reduccion = 0.35f, Color = new Color(1f, 0.7f, 0.3f), Clave = "club_stand" },
+            new ArteInamovible { Id = ArteArmaId.MazaInamovible, Arma = Skills.SkillType.Clubs, Rango = 3, Activacion = Activacion.Instantanea, Estamina = 18f, Toki = 8f, Enfriamiento = 24f, Alcance = 1.2f, Duracion = 5f, Reduccion = 0.35f, Color = new Color(1f, 0.7f, 0.3f), Clave = "club_stand" },
             new ArteOndas { Id = ArteArmaId.MazaDemoledor, Arma = Skills.SkillType.Clubs, Rango = 4, Pulsos = 3, Estamina = 32f, Toki = 16f, Enfriamiento = 16f, Dano = 0.9f, Alcance = 4f * 0.6f, Empuje = 25f, Tambaleo = 3f, Color = new Color(1f, 0.55f, 0.2f), Clave = "club_crush" },
-            new ArteSed { Id = ArteArmaId.HachaSed, Arma = Skills.SkillType.Axes, Rango = 3, Activacion = Activacion.Reactiva, Estamina = 15f, Toki = 8f, Enfriamiento = 25f, Alcance = 10f, Color = new Color(0.9f, 0.15f, 0.2f), Clave = "axe_thirst" },
+            new ArteSed { Id = ArteArmaId.HachaSed, Arma = Skills.SkillType.Axes, Rango = 3, Activacion = Activacion.Instantanea, Estamina = 15f, Toki = 8f, Enfriamiento = 25f, Alcance = 10f, Color = new Color(0.9f, 0.15f, 0.2f), Clave = "axe_thirst" },
             new ArteBumeran { Id = ArteArmaId.HachaBumeran, Arma = Skills.SkillType.Axes, Rango = 4, Estamina = 26f, Toki = 12f, Enfriamiento = 14f, Dano = 0.9f, Alcance = 14f, Ancho = 1f, Empuje = 10f, Tambaleo = 1.2f, Sangrado = true, Color = new Color(1f, 0.35f, 0.3f), Clave = "axe_boomerang" },
-            new ArteContra { Id = ArteArmaId.DagaContra, Arma = Skills.SkillType.Knives, Rango = 3, Activacion = Activacion.Reactiva, Estamina = 12f, Toki = 6f, Enfriamiento = 10f, Dano = 1.4f, Alcance = 5f, Empuje = 10f, Tambaleo = 3f, Duracion = 1.2f, Sangrado = true, Color = new Color(0.7f, 0.45f, 1f), Clave = "knife_parry" },
+            new ArteContra { Id = ArteArmaId.DagaContra, Arma = Skills.SkillType.Knives, Rango = 3, Activacion = Activacion.Instantanea, Estamina = 12f, Toki = 6f, Enfriamiento = 10f, Dano = 1.4f, Alcance = 5f, Empuje = 10f, Tambaleo = 3f, Duracion = 1.2f, Sangrado = true, Color = new Color(0.7f, 0.45f, 1f), Clave = "knife_parry" },
             new ArteSombra { Id = ArteArmaId.DagaSombra, Arma = Skills.SkillType.Knives, Rango = 4, Estamina = 24f, Toki = 12f, Enfriamiento = 16f, Dano = 2.2f, Alcance = 10f, Ancho = 90f, Empuje = 5f, Tambaleo = 2f, Sangrado = true, Color = new Color(0.5f, 0.35f, 0.9f), Clave = "knife_shadow" },
-            new ArteMolino { Id = ArteArmaId.AtgeirMolino, Arma = Skills.SkillType.Polearms, Rango = 3, Activacion = Activacion.Reactiva, Pulsos = 6, Estamina = 24f, Toki = 10f, Enfriamiento = 18f, Dano = 0.3f, Alcance = 3.2f, Empuje = 35f, Tambaleo = 1f, Color = new Color(1f, 0.9f, 0.6f), Clave = "atgeir_mill" },
+            new ArteMolino { Id = ArteArmaId.AtgeirMolino, Arma = Skills.SkillType.Polearms, Rango = 3, Activacion = Activacion.Instantanea, Pulsos = 6, Estamina = 24f, Toki = 10f, Enfriamiento = 18f, Dano = 0.3f, Alcance = 3.2f, Empuje = 35f, Tambaleo = 1f, Color = new Color(1f, 0.9f, 0.6f), Clave = "atgeir_mill" },
             new ArteGiroAvance { Id = ArteArmaId.AtgeirSiega, Arma = Skills.SkillType.Polearms, Rango = 4, Pulsos = 4, Estamina = 32f, Toki = 15f, Enfriamiento = 18f, Dano = 0.6f, Alcance = 3.2f, Empuje = 20f, Tambaleo = 1.5f, Color = new Color(0.75f, 1f, 0.85f), Clave = "atgeir_reap" },
         };
 

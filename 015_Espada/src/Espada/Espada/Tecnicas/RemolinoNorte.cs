@@ -39,7 +39,7 @@ namespace PRIRONOR.Espada
         {
             yield return new WaitForSeconds(0.15f);
             if (p == null || p.IsDead() || p != Player.m_localPlayer) yield break;
-            Tecnicas.Def(Tecnica.RemolinoNorte).Ejecutar(p, Manto.Active, 0.6f, aspecto: true, barrer: false);
+            Tecnicas.Def(Tecnica.RemolinoNorte).Ejecutar(p, Manto.Active, 0.6f, eco: true);
         }
     }
 

@@ -19,8 +19,8 @@ namespace PRIRONOR.Espada
                 nameof(EfectosElementales.Hielo), nameof(EfectosElementales.Ira) })
                 RedVfx.Visual(typeof(EfectosElementales), e);
 
-            RedVfx.Visual(typeof(TajoVolador), nameof(TajoVolador.Lanzar), tipos: new[] { typeof(Golpe) });
-            RedVfx.Visual(typeof(CorteSupersonico), nameof(CorteSupersonico.LanzarDesde), tipos: new[] { typeof(Golpe) });
+            RedVfx.Visual(typeof(TajoVolador), nameof(TajoVolador.Lanzar), ignorar: new[] { typeof(Golpe) });
+            RedVfx.Visual(typeof(CorteSupersonico), nameof(CorteSupersonico.LanzarDesde), ignorar: new[] { typeof(Golpe) });
             foreach (string a in new[] { nameof(TajoAnillo.Lanzar), nameof(TajoAnillo.Cupula), nameof(TajoAnillo.Estocada),
                 nameof(TajoAnillo.Danza), nameof(TajoAnillo.Tormenta), nameof(TajoAnillo.HechizoCortado),
                 nameof(TajoAnillo.CorteHechizo), nameof(TajoAnillo.Onda) })

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using PRIRONOR.Core.Touki;
-using PRIRONOR.Core.Util;
 using UnityEngine;
 using static PRIRONOR.Core.Touki.ToukiState;
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using HarmonyLib;
 using PRIRONOR.Core.Barra;
-using PRIRONOR.Core.Combate;
 using UnityEngine;
 
 namespace PRIRONOR.Espada

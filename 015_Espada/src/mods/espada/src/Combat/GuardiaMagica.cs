@@ -1,6 +1,5 @@
 using HarmonyLib;
 using PRIRONOR.Core.Barra;
-using PRIRONOR.Core.Combate;
 using UnityEngine;
 
 namespace PRIRONOR.Espada

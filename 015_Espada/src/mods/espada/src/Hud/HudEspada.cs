@@ -9,7 +9,7 @@ namespace PRIRONOR.Espada
     {
         public static void Registrar()
         {
-            Hud.Registrar(new ProveedorHud { Id = "espada", Prioridad = 10, Llenar = Llenar });
+            Core.Interfaz.Hud.Registrar(new ProveedorHud { Id = "espada", Prioridad = 10, Llenar = Llenar });
         }
 
         static void Llenar(Player p, EstadoHud e)
@@ -31,10 +31,10 @@ namespace PRIRONOR.Espada
 
         public static string Texto(PreparadasRules.Etiqueta e) => e switch
         {
-            PreparadasRules.Etiqueta.Cortes      => PRIRONOR.Core.I18n.Tr.Get("espada_hud_charged_click"),
-            PreparadasRules.Etiqueta.Estocadas   => PRIRONOR.Core.I18n.Tr.Get("espada_hud_charged_thrust"),
-            PreparadasRules.Etiqueta.ConElla     => PRIRONOR.Core.I18n.Tr.Get("espada_hud_charged_any"),
-            PreparadasRules.Etiqueta.Disparo     => PRIRONOR.Core.I18n.Tr.Get("espada_hud_charged_arrow"),
+            PreparadasRules.Etiqueta.Golpe      => PRIRONOR.Core.I18n.Tr.Get("espada_hud_charged_click"),
+            PreparadasRules.Etiqueta.Estocada   => PRIRONOR.Core.I18n.Tr.Get("espada_hud_charged_thrust"),
+            PreparadasRules.Etiqueta.GolpeOEstocada     => PRIRONOR.Core.I18n.Tr.Get("espada_hud_charged_any"),
+            PreparadasRules.Etiqueta.Flecha     => PRIRONOR.Core.I18n.Tr.Get("espada_hud_charged_arrow"),
             _                                    => ""
         };
     }

@@ -323,6 +323,32 @@ public static class ArranqueJuego
             go.AddComponent<VisEquipment>();
         c.m_name = "$enemy_" + l.Nombre.ToLowerInvariant();
         go.AddComponent<MonsterAI>();
+        // Health, faction, boss and drops as the list gives them; the name word is the prefab's name, as for items.
+        if (float.TryParse(l.Valor("health"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float vida))
+            c.m_health = vida;
+        c.m_faction = Enumerado(l.Valor("faction"), c.m_faction);
+        c.m_boss = l.Valor("boss") == "true";
+        string drops = l.Valor("drops");
+        if (drops != null)
+        {
+            CharacterDrop cd = go.AddComponent<CharacterDrop>();
+            foreach (string d in drops.Split(','))
+            {
+                string[] p = d.Split(':');
+                if (p.Length < 4 || !s_prefabs.TryGetValue(p[0], out GameObject item))
+                    throw new InvalidOperationException("Unknown drop " + d + " on " + l.Nombre);
+                cd.m_drops.Add(new CharacterDrop.Drop
+                {
+                    m_prefab = item,
+                    m_amountMin = int.Parse(p[1], System.Globalization.CultureInfo.InvariantCulture),
+                    m_amountMax = int.Parse(p[2], System.Globalization.CultureInfo.InvariantCulture),
+                    m_chance = float.Parse(p[3], System.Globalization.CultureInfo.InvariantCulture),
+                });
+            }
+        }
+        string palabra = "enemy_" + l.Nombre.ToLowerInvariant();
+        if (Localization.instance.Localize(c.m_name) == "[" + palabra + "]")
+            Localization.instance.AddWord(palabra, l.Nombre);
         return go;
     }
 

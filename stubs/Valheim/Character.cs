@@ -81,7 +81,7 @@ public class Character : MonoBehaviour
     private bool m_muerto;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         s_characters.Add(this);
         m_seman = new SEMan(this, GetComponent<ZNetView>());
@@ -409,7 +409,7 @@ public class Character : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_Damage(long sender, HitData hit)
+    public void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || IsDead() || IsTeleporting()) return;
         if (hit.m_dodgeable && InDodge()) return;
@@ -467,7 +467,7 @@ public class Character : MonoBehaviour
 
     // The death effects play (a ragdoll among them takes the body's look), a boss sets its world key, and the body goes.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void OnDeath()
+    public virtual void OnDeath()
     {
         foreach (GameObject go in m_deathEffects.Create(transform.position, transform.rotation, transform, 1f, -1))
         {

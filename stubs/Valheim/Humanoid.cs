@@ -48,7 +48,7 @@ public class Humanoid : Character
     protected bool m_blocking;
     private bool m_objetosDados;
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();

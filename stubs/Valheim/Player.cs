@@ -87,7 +87,7 @@ public class Player : Humanoid
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         s_players.Add(this);
@@ -747,7 +747,7 @@ public class Player : Humanoid
     // ---- Death ----
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void OnDeath()
+    public override void OnDeath()
     {
         m_foods.Clear();
         Skills s = GetSkills();

@@ -27,6 +27,16 @@ public class ZoneSystem : MonoBehaviour
         return WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : m_waterLevel;
     }
 
+    // The height of what stands solid under p (ground, pieces, rock), looking down from heightMargin above it.
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    {
+        height = GetGroundHeight(p);
+        Vector3 desde = new Vector3(p.x, p.y + heightMargin, p.z);
+        if (Physics.Raycast(desde, Vector3.down, out RaycastHit hit, heightMargin * 2f + 1000f, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle")))
+            height = Mathf.Max(height, hit.point.y);
+        return true;
+    }
+
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());

@@ -40,13 +40,6 @@ namespace BepInEx
             DependencyGUID = guid;
             Flags = DependencyFlags.HardDependency;
             MinimumVersion = minimumDependencyVersion;
-        // A hard dependency on at least this version of the plugin.
-        public Version MinimumVersion { get; protected set; }
-
-        public BepInDependency(string guid, string minimumDependencyVersion) : this(guid, DependencyFlags.HardDependency)
-        {
-            Version v;
-            MinimumVersion = Version.TryParse(minimumDependencyVersion, out v) ? v : null;
         }
     }
 }

@@ -14,6 +14,12 @@ namespace UnityEngine
         private static Color s_color = UnityEngine.Color.white;
         private static int s_modo = -1;
 
+        // Sin GPU no hay convención de plataforma que ajustar: la proyección queda como viene.
+        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture)
+        {
+            return proj;
+        }
+
         public static void PushMatrix() { s_pila.Push(new[] { s_proyeccion, s_modelo }); }
 
         public static void PopMatrix()

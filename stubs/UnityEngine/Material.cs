@@ -111,6 +111,17 @@ namespace UnityEngine
 
         public Texture GetTexture(string name) { return m_texturas.TryGetValue(name, out Texture t) ? t : null; }
 
+        // Escala y desplazamiento de una textura: Unity los guarda en el vector <nombre>_ST (xy escala, zw desplazamiento).
+        public Vector2 GetTextureScale(string name)
+        {
+            return m_vectores.TryGetValue(name + "_ST", out Vector4 st) ? new Vector2(st.x, st.y) : Vector2.one;
+        }
+
+        public Vector2 GetTextureOffset(string name)
+        {
+            return m_vectores.TryGetValue(name + "_ST", out Vector4 st) ? new Vector2(st.z, st.w) : Vector2.zero;
+        }
+
         // Sin GPU: el pase se "activa" si hay shader.
         public bool SetPass(int pass) { return m_shader != null && pass == 0; }
     }

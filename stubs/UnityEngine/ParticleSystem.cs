@@ -25,6 +25,9 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime = 10f;
             public Burst[] rafagas = new Burst[0];
 
+            public MinMaxCurve rateOverDistance = 0f;
+            public float angle = 25f;
+            public int emitidas;
             public bool formaActiva = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float radius = 1f;
@@ -92,6 +95,27 @@ namespace UnityEngine
             }
         }
 
+        // Emitir a mano: se cuentan las partículas pedidas (no se simulan).
+        public void Emit(int count)
+        {
+            if (count > 0) m_datos.emitidas += count;
+        }
+
+        public void Emit(EmitParams emitParams, int count)
+        {
+            Emit(count);
+        }
+
+        public struct EmitParams
+        {
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public bool applyShapeToPosition { get; set; }
+            public Color32 startColor { get; set; }
+            public float startSize { get; set; }
+            public float startLifetime { get; set; }
+        }
+
         public struct MainModule
         {
             private readonly Datos d;
@@ -117,6 +141,8 @@ namespace UnityEngine
             public bool enabled { get { return d.emisionActiva; } set { d.emisionActiva = value; } }
             public MinMaxCurve rateOverTime { get { return d.rateOverTime; } set { d.rateOverTime = value; } }
 
+            public MinMaxCurve rateOverDistance { get { return d.rateOverDistance; } set { d.rateOverDistance = value; } }
+
             public void SetBursts(Burst[] bursts)
             {
                 d.rafagas = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
@@ -130,6 +156,7 @@ namespace UnityEngine
 
             public bool enabled { get { return d.formaActiva; } set { d.formaActiva = value; } }
             public ParticleSystemShapeType shapeType { get { return d.shapeType; } set { d.shapeType = value; } }
+            public float angle { get { return d.angle; } set { d.angle = value; } }
             public float radius { get { return d.radius; } set { d.radius = value; } }
             public Vector3 rotation { get { return d.rotation; } set { d.rotation = value; } }
         }

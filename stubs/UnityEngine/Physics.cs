@@ -127,6 +127,28 @@ namespace UnityEngine
             return Copiar(Impactos(new Ray(origin, direction), Mathf.Max(0f, radius), maxDistance, layerMask, queryTriggerInteraction), results);
         }
 
+        // ---- CapsuleCast ----
+
+        // La cápsula (segmento point1-point2, radio) barrida en la dirección: el impacto más cercano de las esferas que la forman.
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default(RaycastHit);
+            bool hay = false;
+            float r = Mathf.Max(0f, radius);
+            int pasos = Mathf.Max(1, Mathf.CeilToInt((point2 - point1).magnitude / Mathf.Max(0.05f, r)));
+            for (int i = 0; i <= pasos; i++)
+            {
+                Vector3 o = Vector3.Lerp(point1, point2, (float)i / pasos);
+                List<RaycastHit> l = Impactos(new Ray(o, direction), r, maxDistance, layerMask, queryTriggerInteraction);
+                if (l.Count > 0 && (!hay || l[0].distance < hitInfo.distance))
+                {
+                    hitInfo = l[0];
+                    hay = true;
+                }
+            }
+            return hay;
+        }
+
         // ---- Overlap ----
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

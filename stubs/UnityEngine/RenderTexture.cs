@@ -13,6 +13,19 @@ namespace UnityEngine
             this.format = format;
         }
 
+        private bool m_creada;
+
+        // Sin GPU: crear y soltar solo marcan si la textura existe.
+        public bool Create()
+        {
+            m_creada = true;
+            return true;
+        }
+
+        public void Release() { m_creada = false; }
+
+        public bool IsCreated() { return m_creada; }
+
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
     }

@@ -76,6 +76,17 @@ namespace UnityEngine
             m_instanciados[i] = true;
         }
 
+        // Los valores por renderer: Unity copia el bloque al ponerlo.
+        [System.NonSerialized]
+        private MaterialPropertyBlock m_bloque;
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            m_bloque = properties != null ? properties.Copia() : null;
+        }
+
+        public Matrix4x4 localToWorldMatrix { get { return transform.localToWorldMatrix; } }
+
         // Caja en ejes locales de lo que dibuja; null si no tiene geometría propia.
         internal virtual Bounds? LimitesLocales() { return null; }
 

@@ -21,6 +21,22 @@ namespace UnityEngine
             }
         }
 
+        private static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
+
+        // Un id estable por nombre de propiedad durante la sesión, como Unity.
+        public static int PropertyToID(string name)
+        {
+            lock (s_ids)
+            {
+                if (!s_ids.TryGetValue(name ?? "", out int id))
+                {
+                    id = s_ids.Count + 1;
+                    s_ids[name ?? ""] = id;
+                }
+                return id;
+            }
+        }
+
         // Sin GPU no hay nada que no se pueda usar.
         public bool isSupported { get { return true; } }
     }

@@ -290,6 +290,22 @@ public class Character : MonoBehaviour
         RaiseSkill(Skills.SkillType.Jump, 1f);
     }
 
+    // A jump with the given push (dashes, leaps back): up goes into the fall, the rest into the push.
+    public void ForceJump(Vector3 jumpForce, bool useStamina = true)
+    {
+        if (useStamina)
+        {
+            float gasto = m_jumpStaminaUsage;
+            m_seman.ModifyJumpStaminaUsage(gasto, ref gasto);
+            if (gasto > 0f && !HaveStamina(gasto)) return;
+            UseStamina(gasto);
+        }
+        m_velVertical = jumpForce.y;
+        m_pushForce += new Vector3(jumpForce.x, 0f, jumpForce.z);
+        m_enSuelo = false;
+        if (m_zanim != null) m_zanim.SetTrigger("jump");
+    }
+
     // ---- Points ----
 
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (Altura() * 0.5f);
@@ -297,9 +313,15 @@ public class Character : MonoBehaviour
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * (Altura() * 0.9f);
     public Vector3 GetHeadPoint() => m_head != null ? m_head.position : transform.position + Vector3.up * (Altura() * 0.9f);
 
+    public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;
+
+    public float GetHeight() => Altura();
+
     private float Altura() => m_collider != null && m_collider.height > 0f ? m_collider.height : 1.8f;
 
     // ---- Identity ----
+
+    public Faction GetFaction() => m_faction;
 
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;
@@ -421,6 +443,7 @@ public class Character : MonoBehaviour
         if (IsPlayer()) hit.ApplyArmor(GetBodyArmor());
         float empuje = hit.m_pushForce;
         ApplyDamage(hit, true, true, significativo);
+        if (hit.m_statusEffectHash != 0 && !IsDead()) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
         AddStaggerDamage(hit.GetTotalDamage() * hit.m_staggerMultiplier, hit.m_dir);
         m_lastHit = hit;
         if (empuje > 0f && !IsDead())

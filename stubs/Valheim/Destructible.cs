@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class Destructible : MonoBehaviour
 {
+    public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 100f;
     public EffectList m_destroyedEffect = new EffectList();
 

@@ -29,6 +29,8 @@ public class HitData
             m_poison += other.m_poison * multiplier; m_spirit += other.m_spirit * multiplier;
         }
 
+        public DamageTypes Clone() => this;
+
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -51,6 +53,46 @@ public class HitData
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
+        public DamageModifier GetModifier(DamageType type)
+        {
+            switch (type)
+            {
+                case DamageType.Blunt: return m_blunt;
+                case DamageType.Slash: return m_slash;
+                case DamageType.Pierce: return m_pierce;
+                case DamageType.Chop: return m_chop;
+                case DamageType.Pickaxe: return m_pickaxe;
+                case DamageType.Fire: return m_fire;
+                case DamageType.Frost: return m_frost;
+                case DamageType.Lightning: return m_lightning;
+                case DamageType.Poison: return m_poison;
+                case DamageType.Spirit: return m_spirit;
+                default: return DamageModifier.Normal;
+            }
+        }
+
+        // Puts each listed type's modifier (a status effect's list over the character's own).
+        public void Apply(System.Collections.Generic.List<DamageModPair> modifiers)
+        {
+            if (modifiers == null) return;
+            foreach (DamageModPair pair in modifiers)
+            {
+                switch (pair.m_type)
+                {
+                    case DamageType.Blunt: m_blunt = pair.m_modifier; break;
+                    case DamageType.Slash: m_slash = pair.m_modifier; break;
+                    case DamageType.Pierce: m_pierce = pair.m_modifier; break;
+                    case DamageType.Chop: m_chop = pair.m_modifier; break;
+                    case DamageType.Pickaxe: m_pickaxe = pair.m_modifier; break;
+                    case DamageType.Fire: m_fire = pair.m_modifier; break;
+                    case DamageType.Frost: m_frost = pair.m_modifier; break;
+                    case DamageType.Lightning: m_lightning = pair.m_modifier; break;
+                    case DamageType.Poison: m_poison = pair.m_modifier; break;
+                    case DamageType.Spirit: m_spirit = pair.m_modifier; break;
+                }
+            }
+        }
+
         internal static float Factor(DamageModifier mod)
         {
             switch (mod)
@@ -68,6 +110,13 @@ public class HitData
         }
     }
 
+    [Serializable]
+    public struct DamageModPair
+    {
+        public DamageType m_type;
+        public DamageModifier m_modifier;
+    }
+
     public DamageTypes m_damage;
     public bool m_dodgeable;
     public bool m_blockable;
@@ -80,6 +129,7 @@ public class HitData
     public Vector3 m_dir;
     public HitType m_hitType;
     public Skills.SkillType m_skill;
+    public int m_statusEffectHash;
     public float m_skillRaiseAmount = 1f;
 
     // The single-player stand-in keeps the attacker itself (the game keeps its ZDOID and looks it up).
@@ -90,6 +140,8 @@ public class HitData
     public void SetAttacker(Character attacker) => m_atacante = attacker;
 
     public Character GetAttacker() => m_atacante != null ? m_atacante : null;
+
+    public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 

@@ -11,6 +11,7 @@ public class Hud : MonoBehaviour
     public GameObject m_rootObject;
     public CanvasGroup m_loadingScreen;
     public Animator m_eitrAnimator;
+    public RectTransform m_eitrBarRoot;
     public Image[] m_foodBars;
     public Image[] m_foodIcons;
     public TMP_Text[] m_foodTime;

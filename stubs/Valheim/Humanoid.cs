@@ -147,6 +147,19 @@ public class Humanoid : Character
         return true;
     }
 
+    // Seconds the bow has been held drawn (the stand-in's attacks are released at once, so it stays 0 unless a draw runs).
+    protected float m_attackDrawTime;
+
+    // How far the bow is drawn, 0-1: the draw time over the weapon's draw duration, shorter with skill.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetAttackDrawPercentage()
+    {
+        ItemDrop.ItemData arma = GetCurrentWeapon();
+        if (arma == null || arma.m_shared.m_attack == null || m_attackDrawTime <= 0f) return 0f;
+        float duracion = Mathf.Lerp(arma.m_shared.m_attack.m_drawDurationMin, arma.m_shared.m_attack.m_drawDurationMin * 0.2f, GetSkillFactor(arma.m_shared.m_skillType));
+        return duracion > 0f ? Mathf.Clamp01(m_attackDrawTime / duracion) : 1f;
+    }
+
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
 
     public ItemDrop.ItemData GetCurrentWeapon()

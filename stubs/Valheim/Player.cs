@@ -293,6 +293,13 @@ public class Player : Humanoid
         if (m_zanim != null) m_zanim.SetTrigger("dodge");
     }
 
+    // The dodge roll itself is what makes the player untouchable.
+    public bool IsDodgeInvincible() => InDodge();
+
+    // PvP is off unless switched on (single player: nobody switches it).
+    private bool m_pvp;
+    public bool IsPVPEnabled() => m_pvp;
+
     public override bool InDodge() => m_dodgeTimer > 0f;
 
     // ---- Stamina and eitr ----

@@ -34,6 +34,7 @@ public class Attack
     [NonSerialized] private float m_time;
     [NonSerialized] private bool m_golpeDado;
     [NonSerialized] private bool m_parado;
+    [NonSerialized] private bool m_estelaDada;
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
@@ -56,6 +57,7 @@ public class Attack
         m_time = 0f;
         m_golpeDado = false;
         m_parado = false;
+        m_estelaDada = false;
         return true;
     }
 
@@ -75,6 +77,7 @@ public class Attack
         if (m_parado) return;
         float velocidad = m_animEvent != null ? m_animEvent.Velocidad() : 1f;
         m_time += dt * velocidad;
+        if (!m_estelaDada && m_time >= m_momentoGolpe * 0.5f) OnTrailStart();
         if (!m_golpeDado && m_time >= m_momentoGolpe) OnAttackTrigger();
     }
 
@@ -84,6 +87,13 @@ public class Attack
     {
         m_parado = true;
         if (m_animEvent != null) m_animEvent.Speed(1f);
+    }
+
+    // The swing's trail starts half-way to the hit (the game's animation event).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnTrailStart()
+    {
+        m_estelaDada = true;
     }
 
     public void OnAttackTrigger()

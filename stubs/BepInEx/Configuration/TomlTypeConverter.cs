@@ -14,6 +14,7 @@ namespace BepInEx.Configuration
             if (valueType == typeof(bool)) return value.ToString().ToLowerInvariant();
             if (valueType.IsEnum) return value.ToString();
             if (valueType == typeof(UnityEngine.Color)) { UnityEngine.Color32 c = (UnityEngine.Color)value; return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a); }
+            if (valueType == typeof(UnityEngine.Vector3)) { UnityEngine.Vector3 v = (UnityEngine.Vector3)value; return string.Format(CultureInfo.InvariantCulture, "{{\"x\":{0},\"y\":{1},\"z\":{2}}}", v.x, v.y, v.z); }
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
@@ -25,6 +26,7 @@ namespace BepInEx.Configuration
             if (valueType == typeof(bool)) return bool.Parse(value);
             if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
             if (valueType == typeof(UnityEngine.Color)) { UnityEngine.Color c; return UnityEngine.ColorUtility.TryParseHtmlString("#" + value.Trim('"'), out c) ? c : UnityEngine.Color.white; }
+            if (valueType == typeof(UnityEngine.Vector3)) { var n = System.Text.RegularExpressions.Regex.Matches(value, @"-?[0-9.]+(?:[eE][-+]?[0-9]+)?"); float C(int i) => n.Count > i ? float.Parse(n[i].Value, CultureInfo.InvariantCulture) : 0f; return new UnityEngine.Vector3(C(0), C(1), C(2)); }
             return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
         }
 
@@ -33,6 +35,7 @@ namespace BepInEx.Configuration
             if (type == null) return false;
             if (type.IsEnum || type == typeof(string) || type == typeof(bool)) return true;
             if (type == typeof(UnityEngine.Color)) return true;
+            if (type == typeof(UnityEngine.Vector3)) return true;
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:

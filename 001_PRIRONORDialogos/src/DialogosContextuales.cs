@@ -6,7 +6,7 @@ namespace PRIRONOR.Dialogos
         Jefe, Reencuentro, Muchos, Combate, Baja, BajaLider, FinHerido, FinCombate, Bioma, Noche,
         Lluvia, Cansado, Cargado, Nadando, Hoguera, Respuesta, Broma, Anecdota, Saludo, HeridoAjeno,
         Ambiente, FinDuro, VuelveLider, Nieve, Confianza, Recuerdo, JefeVencido, Construir, Dormir,
-        Mazmorra, EquipoNuevo, Lanzo, Barco, Orsted
+        Mazmorra, EquipoNuevo, Lanzo, Barco, Orsted, Ronda
     }
 
     public interface IReconocedorPerfil

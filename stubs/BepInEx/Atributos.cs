@@ -32,5 +32,14 @@ namespace BepInEx
             DependencyGUID = guid;
             Flags = flags;
         }
+
+        public Version MinimumVersion { get; protected set; }
+
+        // A hard dependency on at least this version of the other plugin.
+        public BepInDependency(string guid, string minimumDependencyVersion) : this(guid, DependencyFlags.HardDependency)
+        {
+            Version v;
+            MinimumVersion = Version.TryParse(minimumDependencyVersion, out v) ? v : null;
+        }
     }
 }

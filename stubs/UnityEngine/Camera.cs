@@ -24,9 +24,12 @@ namespace UnityEngine
         public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
 
+        // Width over height of the view; once set, it stays as set.
+        private float m_aspecto;
         public float aspect
         {
-            get { return pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f; }
+            get { return m_aspecto > 0f ? m_aspecto : pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f; }
+            set { m_aspecto = value; }
         }
 
         private float MitadTangente() { return Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad); }

@@ -17,7 +17,11 @@ public class EnvMan : MonoBehaviour
         instance = this;
         if (m_environments.Count == 0)
             foreach (string n in new[] { "Clear", "Misty", "Rain", "ThunderStorm", "Snow", "Twilight_Clear" })
-                m_environments.Add(new EnvSetup { m_name = n });
+                m_environments.Add(new EnvSetup
+                {
+                    m_name = n, m_isWet = n == "Rain" || n == "ThunderStorm", m_isFreezing = n == "Snow",
+                    m_windMin = n == "ThunderStorm" ? 0.8f : 0.1f, m_windMax = n == "ThunderStorm" ? 1f : 0.6f,
+                });
     }
 
     private void OnDestroy()
@@ -41,6 +45,13 @@ public class EnvMan : MonoBehaviour
             return false;
         float f = instance.GetDayFraction();
         return f < 0.25f || f > 0.75f;
+    }
+
+    // The wind of the current weather, halfway between its calmest and its strongest (0-1).
+    public float GetWindIntensity()
+    {
+        EnvSetup env = GetCurrentEnvironment();
+        return Mathf.Lerp(env.m_windMin, env.m_windMax, 0.5f);
     }
 
     public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";

@@ -32,6 +32,23 @@ public class GameCamera : MonoBehaviour
     {
         if (ZInput.GetKeyDown(KeyCode.F11))
             ScreenShot();
+        UpdateMouseCapture();
+    }
+
+    // While the player plays the game holds the mouse (locked and hidden); an open window or the console frees it.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateMouseCapture()
+    {
+        if (!InventoryGui.IsVisible() && !TextInput.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && !StoreGui.IsVisible() && !Console.IsVisible())
+        {
+            Cursor.lockState = CursorLockMode.Locked;
+            Cursor.visible = false;
+        }
+        else
+        {
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
+        }
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

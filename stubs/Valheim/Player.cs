@@ -693,6 +693,9 @@ public class Player : Humanoid
     public bool IsAttachedToShip() => m_attached && m_attachedToShip;
     public Ship GetStandingOnShip() => null;
 
+    // A build tool (hammer, hoe, cultivator) in the right hand: its piece table puts the player in place mode.
+    public bool InPlaceMode() => m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
+
     public Heightmap.Biome GetCurrentBiome()
     {
         Vector3 pos = transform.position;

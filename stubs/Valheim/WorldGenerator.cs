@@ -30,6 +30,11 @@ public class WorldGenerator
         return wy >= 0f ? Heightmap.Biome.DeepNorth : Heightmap.Biome.AshLands;
     }
 
+    public Heightmap.Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    {
+        return GetBiome(point.x, point.z, oceanLevel, waterAlwaysOcean);
+    }
+
     public float GetHeight(float wx, float wy)
     {
         return GetBiome(wx, wy) == Heightmap.Biome.Ocean ? AlturaFondo : AlturaSuelo;

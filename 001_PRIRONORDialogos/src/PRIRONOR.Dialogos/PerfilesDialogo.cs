@@ -68,15 +68,15 @@ namespace PRIRONOR.Dialogos
             {
                 case Oficio.Mercader:
                     return "-"; // los mercaderes: mudos
-                case Oficio.Sanador:
+                case Oficio.Maestro:
                     return "maestro";
-                case Oficio.Soldado:
-                case Oficio.SoldadoLigero:
+                case Oficio.Infanteria:
+                case Oficio.Arquero:
                 case Oficio.Capitan:
                     return "guardia";
-                case Oficio.Labrador:
+                case Oficio.Aldeano:
                     return "aldeano";
-                case Oficio.Companion:
+                case Oficio.Aventurero:
                     return "gen";
                 default:
                     return "gen";

@@ -5,6 +5,7 @@ using PRIRONOR.Core;
 using PRIRONOR.Core.Npc;
 using UnityEngine;
 using HarmonyLib;
+using I18n = PRIRONOR.Core.I18n;
 
 namespace PRIRONOR.Dialogos
 {
@@ -81,7 +82,7 @@ namespace PRIRONOR.Dialogos
 			{
 				case "quien":
 					dicho = Quien(npc);
-					gesto = personalidad != ArquetipoConducta.Alto ? "flex" : "challenge";
+					gesto = personalidad != ArquetipoConducta.Solemne ? "flex" : "challenge";
 					break;
 				case "zona":
 					dicho = Zona(npc);
@@ -90,7 +91,7 @@ namespace PRIRONOR.Dialogos
 				default:
 					dicho = ComoEsta(npc);
 					bool herido = npc.GetHealthPercentage() < 0.4f;
-					gesto = personalidad == ArquetipoConducta.Alto ? (herido ? null : "challenge")
+					gesto = personalidad == ArquetipoConducta.Solemne ? (herido ? null : "challenge")
 							: herido ? "despair" : "thumbsup";
 					break;
 			}

@@ -40,6 +40,13 @@ namespace BepInEx
         {
             Version v;
             MinimumVersion = Version.TryParse(minimumDependencyVersion, out v) ? v : null;
+        public string MinimumVersion { get; protected set; }
+
+        public BepInDependency(string guid, string minimumDependencyVersion)
+        {
+            DependencyGUID = guid;
+            Flags = DependencyFlags.HardDependency;
+            MinimumVersion = minimumDependencyVersion;
         }
     }
 }

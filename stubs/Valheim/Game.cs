@@ -7,6 +7,10 @@ public class Game : MonoBehaviour
 
     public GameObject m_playerPrefab;
 
+    // The player profile this session plays: its id and name go to the spawned character.
+    public long m_profileID = 1L;
+    public string m_profileName = "Player";
+
     private bool m_shuttingDown;
 
     private void Awake()
@@ -33,6 +37,7 @@ public class Game : MonoBehaviour
         GameObject go = Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
+        player.SetPlayerID(m_profileID, m_profileName);
         player.OnSpawned(false);
         return player;
     }

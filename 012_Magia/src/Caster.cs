@@ -11,6 +11,7 @@ using PRIRONOR.Core;
 using PRIRONOR.Core.Habilidades;
 using PRIRONOR.Core.Mana;
 using PRIRONOR.Core.Touki;
+using I18n = PRIRONOR.Core.I18n;
 
 namespace PRIRONOR.Magia;
 

@@ -12,6 +12,8 @@ namespace PRIRONOR.Magia
         Barrera,
         Invocacion,
         Sangre,
-        Gravedad
+        Gravedad,
+        /// <summary>Sin escuela: el foco sin conjuro a la vista (no cuenta en Escuelas.All).</summary>
+        Mente
     }
 }

@@ -262,7 +262,7 @@ namespace PRIRONOR.Magia
 		public const int Rey = 4;
 		public const int Emperador = 5;
 		public const int Dios = 6;
-		public static readonly Escuela[] All = ((Escuela[])Enum.GetValues(typeof(Escuela))).Where((Escuela e) => e != Escuela.Sangre).ToArray();
+		public static readonly Escuela[] All = ((Escuela[])Enum.GetValues(typeof(Escuela))).Where((Escuela e) => e != Escuela.Sangre && e != Escuela.Mente).ToArray();
 		private static readonly Dictionary<Escuela, int> _tope = new Dictionary<Escuela, int>();
 		private static string[] _jefes;
 		private static string _jefesCfg;

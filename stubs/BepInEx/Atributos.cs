@@ -32,5 +32,12 @@ namespace BepInEx
             DependencyGUID = guid;
             Flags = flags;
         }
+
+        public Version MinimumVersion { get; protected set; }
+
+        public BepInDependency(string guid, string minimumDependencyVersion) : this(guid)
+        {
+            MinimumVersion = new Version(minimumDependencyVersion);
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace PRIRONOR.Core.Npc
 
     public enum ArquetipoConducta { Aventurero, Marcial, Solemne }
 
-    public enum Oficio { Infanteria, Arquero, Capitan, Maestro, Mercader, Forajido, Aventurero, Aldeano }
+    public enum Oficio { Infanteria, Arquero, Capitan, Maestro, Mercader, Forajido, Aventurero, Aldeano, Mago }
 
     public enum TajoNpc { Aire, LunaCreciente }
     public enum FormaAreaNpc { Tormenta, Danza, Onda, Cupula, Paso }

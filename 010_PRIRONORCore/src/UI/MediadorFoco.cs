@@ -37,6 +37,9 @@ namespace PRIRONOR.Core.UI
         /// <summary>¿Hay alguna ventana MT de bloqueo abierta?</summary>
         public static bool HayVentanaAbierta => _ventanasAbiertas.Count > 0;
 
+        /// <summary>¿Puede el juego leer teclas? Ni ventana MT de bloqueo ni menú vanilla abiertos.</summary>
+        public static bool JuegoPuedeUsarTeclado() => !HayVentanaAbierta && !MenuVanillaAbierto();
+
         /// <summary>
         /// ¿Hay algún menú vanilla de Valheim abierto que ya esté bloqueando el input?
         /// Comprueba con try/catch para no fallar en escenas sin GUI vanilla.

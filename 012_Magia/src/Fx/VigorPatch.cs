@@ -1,5 +1,4 @@
 using HarmonyLib;
-using PRIRONOR.Core.SE;
 using UnityEngine;
 
 namespace PRIRONOR.Magia;

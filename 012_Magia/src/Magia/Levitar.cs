@@ -124,7 +124,7 @@ namespace PRIRONOR.Magia
 
             // Mientras suena la animación propia de subir o bajar, se anulan los
             // parámetros de movimiento y suelo del motor.
-            if (LevitarAnim.CurrentState != LevitarAnim.Estado.Avanza)
+            if (LevitarAnim.CurrentState != LevitarAnim.Estado.Volar)
             {
                 var anims = p.GetComponentInChildren<Animator>();
                 if (anims != null)
@@ -238,8 +238,8 @@ namespace PRIRONOR.Magia
                 var avanza = correr && plano.sqrMagnitude >= 1f
                              && Vector3.Dot(__instance.transform.forward, plano.normalized) > 0.35f;
                 var estado = avanza
-                    ? LevitarAnim.Estado.Avanza
-                    : objetivo > 0f ? LevitarAnim.Estado.Asciende : LevitarAnim.Estado.Desciende;
+                    ? LevitarAnim.Estado.Volar
+                    : objetivo > 0f ? LevitarAnim.Estado.Subir : LevitarAnim.Estado.Bajar;
                 LevitarAnim.SetState(__instance as Player, estado);
                 return;
             }

@@ -164,7 +164,7 @@ namespace PRIRONOR.Magia
 			lr.useWorldSpace = true;
 			lr.loop = loop;
 			lr.positionCount = points;
-			lr.material = PRIRONOR.Core.Vfx.Vfx.NewMaterial(PRIRONOR.Core.Vfx.Vfx.Tex("heal_streak"), Azul);
+			lr.material = Vfx.NewMaterial(Vfx.Tex("heal_streak"), Azul);
 			lr.startColor = lr.endColor = Azul;
 			lr.widthMultiplier = width;
 			lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

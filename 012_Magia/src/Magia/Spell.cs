@@ -33,14 +33,14 @@ namespace PRIRONOR.Magia
 		public float Radius;
 		public bool RadiusOnSelf;
 		public Rol Rol;
-		private static readonly ModoLanzar[] ModosMantenidos = { ModoLanzar.Automatico, ModoLanzar.Tocando, ModoLanzar.SinApuntar, ModoLanzar.Segundo };
-		private static readonly ModoLanzar[] ModosCargables = { ModoLanzar.Automatico, ModoLanzar.Carga, ModoLanzar.Tocando, ModoLanzar.SinApuntar, ModoLanzar.Segundo, ModoLanzar.Recitado, ModoLanzar.Cargado };
-		private static readonly ModoLanzar[] ModosSimples = { ModoLanzar.Automatico, ModoLanzar.Tocando, ModoLanzar.SinApuntar, ModoLanzar.Segundo };
+		private static readonly ModoLanzar[] ModosMantenidos = { ModoLanzar.Normal, ModoLanzar.AlInstante, ModoLanzar.SinApuntar, ModoLanzar.Segundo };
+		private static readonly ModoLanzar[] ModosCargables = { ModoLanzar.Normal, ModoLanzar.ConClic, ModoLanzar.AlInstante, ModoLanzar.SinApuntar, ModoLanzar.Segundo, ModoLanzar.Mantener, ModoLanzar.Cargado };
+		private static readonly ModoLanzar[] ModosSimples = { ModoLanzar.Normal, ModoLanzar.AlInstante, ModoLanzar.SinApuntar, ModoLanzar.Segundo };
 		private int _detalleCoste = int.MinValue;
 		private string _detalle;
 		private string _detalleIdioma;
 
-		public Spell() { Enfriamiento = 1f; Activacion = Activacion.Tecla; }
+		public Spell() { Enfriamiento = 1f; Activacion = Activacion.Elegida; }
 
 		public static string RolName(Rol r)
 		{
@@ -109,10 +109,10 @@ namespace PRIRONOR.Magia
 			switch (Modo)
 			{
 				case ModoLanzar.Segundo:
-				case ModoLanzar.Recitado: return Activacion.Instantanea;
-				case ModoLanzar.Carga: return Activacion.Tecla;
+				case ModoLanzar.Mantener: return Activacion.Instantanea;
+				case ModoLanzar.ConClic: return Activacion.Elegida;
 			}
-			return Caster.AlInstante(this) ? Activacion.Instantanea : Activacion.Tecla;
+			return Caster.AlInstante(this) ? Activacion.Instantanea : Activacion.Elegida;
 		}
 
 		protected override string TextoEspera(int segundos) => PRIRONOR.Core.I18n.Tr.Get("magia_cooldown") + string.Format(": {0} s", segundos);
@@ -132,7 +132,7 @@ namespace PRIRONOR.Magia
 
 		protected override bool PuedeAhora(Player p)
 		{
-			return ComoSale(p) == Activacion.Tecla || (!PRIRONOR.Core.Mana.Agotamiento.IsExhausted(p) && Alcanza(p, out _));
+			return ComoSale(p) == Activacion.Elegida || (!PRIRONOR.Core.Mana.Agotamiento.IsExhausted(p) && Alcanza(p, out _));
 		}
 
 		public override bool Usar(Player p)
@@ -158,7 +158,7 @@ namespace PRIRONOR.Magia
 			if (Caster.Instance == null) return false;
 			CambiarOfensivo(p);
 			if (Caster.PuedeComoSegundo(this)) return Caster.Instance.LanzarComoSegundo(p, this);
-			if (Modo == ModoLanzar.Recitado && TeclaMantenida != null) return Caster.Instance.EmpezarConTecla(p, this, TeclaMantenida);
+			if (Modo == ModoLanzar.Mantener && TeclaMantenida != null) return Caster.Instance.EmpezarConTecla(p, this, TeclaMantenida);
 			return Caster.Instance.LanzarYa(p, this);
 		}
 

@@ -1,7 +1,5 @@
 using HarmonyLib;
-using PRIRONOR.Core.DB;
 using PRIRONOR.Core.I18n;
-using PRIRONOR.Core.Terrain;
 using System;
 using System.Linq;
 using UnityEngine;

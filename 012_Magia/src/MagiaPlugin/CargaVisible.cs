@@ -60,7 +60,7 @@ namespace PRIRONOR.Magia
             {
                 _tick = 0f;
                 if (MTMagiaPlugin.GranReservaRango.Value > 0
-                    && PRIRONOR.Core.Mana.Talento.Tipo(p) == PRIRONOR.Core.Mana.TipoTalento.Ninguno
+                    && PRIRONOR.Core.Mana.Talento.Tipo(p) == PRIRONOR.Core.Mana.TipoTalento.Normal
                     && Runas.MejorRango(p) >= MTMagiaPlugin.GranReservaRango.Value
                     && p.GetSkillLevel(PRIRONOR.Core.MTSkills.Reserva) >= MTMagiaPlugin.GranReservaReserva.Value)
                 {

@@ -295,7 +295,7 @@ namespace PRIRONOR.Magia
             foreach (Spell s in All) {
                 s.Color = Caster.SchoolColor(s.School);
                 s.Activacion = s.Sustained || s.Rol == Rol.Ofensivo
-                    ? PRIRONOR.Core.Habilidades.Activacion.Sostenida : PRIRONOR.Core.Habilidades.Activacion.Instantanea;
+                    ? PRIRONOR.Core.Habilidades.Activacion.Elegida : PRIRONOR.Core.Habilidades.Activacion.Instantanea;
             }
             PRIRONOR.Core.Habilidades.Catalogo.Registrar(All);
             PRIRONOR.Core.Habilidades.Habilidad.OfensivoMagiaEnMarcha =
@@ -1146,7 +1146,7 @@ namespace PRIRONOR.Magia
                 "Una ráfaga empuja y tambalea a quien tengas delante y te lanza 10 m hacia atrás al instante, sin daño de caída.", (p, pw) => {
                 Vector3 dir = p.transform.forward; dir.y = 0f; dir.Normalize();
                 foreach (Character c in Fx.EnemiesInRadius(p, p.transform.position + dir * 1.5f, 3f))
-                    Fx.Damage(p, c, new HitData.DamageTypes { m_blunt = 6f * pw }, Skills.SkillType.ElementalMagic, pushForce: 60f, stagger: 3f);
+                    Fx.Damage(p, c, new HitData.DamageTypes { m_blunt = 6f * pw }, Skills.SkillType.ElementalMagic, push: 60f, stagger: 3f);
                 // Visible dash: a green wind gust blowing out behind you + green leap trail.
                 Core.Habilidades.Desplazamiento.Empezar("paso_atras", null);
                 p.ForceJump(new Vector3(-dir.x * 34f, 8f, -dir.z * 34f), false);
@@ -1410,7 +1410,7 @@ namespace PRIRONOR.Magia
                 Vfx.Leaves(origen, dir, 10f, 70); Vfx.Leaves(p.transform.position + Vector3.up * 0.3f, dir, 7f, 40);
                 Magia.VientoLineas.Spawn(origen, dir, 8f, 5);
                 foreach (Character c in Cone(p, 7f, 0.5f)) {
-                    Fx.Damage(p, c, D(pw, blunt: Base[0] * 0.3f), Sk(Escuela.Viento), pushForce: 150f, stagger: 2f);
+                    Fx.Damage(p, c, D(pw, blunt: Base[0] * 0.3f), Sk(Escuela.Viento), push: 150f, stagger: 2f);
                     Rigidbody rb = Core.Campos.Cuerpo(c);
                     if (rb != null && !c.IsBoss()) { // sobrevive al golpe y se eleva
                         Vector3 planar = new Vector3(dir.x, 0, dir.z).normalized;
@@ -1422,7 +1422,7 @@ namespace PRIRONOR.Magia
             Add("hoja_viento", "Hoja de Viento", Escuela.Viento, 1, I, 15, 3, "Corte de aire en línea que atraviesa enemigos.", (p, pw) => {
                 Vfx.Blade(Fx.CastOrigin(p), Fx.AimDir(p), 15f, new Color(0.85f, 1f, 0.9f, 0.8f)); Vfx.Wind(Fx.CastOrigin(p), Fx.AimDir(p), 15f, 10f, VientoLineas);
                 Magia.VientoLineas.Spawn(Fx.CastOrigin(p), Fx.AimDir(p), 12f, 3);
-                foreach (Character c in Line(p, 15f, 1.2f)) Fx.Damage(p, c, D(pw, slash: Base[1]), Sk(Escuela.Viento), pushForce: 0f, stagger: 1f);
+                foreach (Character c in Line(p, 15f, 1.2f)) Fx.Damage(p, c, D(pw, slash: Base[1]), Sk(Escuela.Viento), push: 0f, stagger: 1f);
             });
             Add("aligerar", "Aligerar", Escuela.Gravedad, 0, I, 12, 30, "Reduces tu propia gravedad 2 min: +100 de carga, saltas más y sin daño por caída.", (p, pw) => { Fx.AddSE(p, "MT_Aligerar"); Fx.Visual("fx_land", p.transform.position); });
             Add("atraer", "Atraer", Escuela.Gravedad, 1, I, 18, 6, "Atrae hacia ti al enemigo bajo la mira y lo tambalea.", (p, pw) => {
@@ -1589,7 +1589,7 @@ namespace PRIRONOR.Magia
             Add("huracan", "Huracán", Escuela.Viento, 6, C, 160, 90, "Vientos enormes 20 s: derriba árboles y lanza enemigos.", (p, pw) => {
                 Vector3 center = p.transform.position;
                 Weather.Force(p, "ThunderStorm", 20f);
-                SpellRunner.Repeat(1f, 20f, () => { Vfx.Wind(center + Vector3.up * 0.5f, Vector3.up, 16f, 75f, VientoLineas); Vfx.Wind(center + UnityEngine.Random.insideUnitSphere * 8f + Vector3.up, UnityEngine.Random.onUnitSphere, 12f, 25f, VientoLineas); Magia.VientoLineas.Anillo(center + Vector3.up * 1.2f, 14f, 6, 2); foreach (Character c in Fx.EnemiesInRadius(p, center, 18f)) Fx.Damage(p, c, D(pw, blunt: Base[6] * 0.1f), Sk(Escuela.Viento), pushForce: 200f, stagger: 3f); });
+                SpellRunner.Repeat(1f, 20f, () => { Vfx.Wind(center + Vector3.up * 0.5f, Vector3.up, 16f, 75f, VientoLineas); Vfx.Wind(center + UnityEngine.Random.insideUnitSphere * 8f + Vector3.up, UnityEngine.Random.onUnitSphere, 12f, 25f, VientoLineas); Magia.VientoLineas.Anillo(center + Vector3.up * 1.2f, 14f, 6, 2); foreach (Character c in Fx.EnemiesInRadius(p, center, 18f)) Fx.Damage(p, c, D(pw, blunt: Base[6] * 0.1f), Sk(Escuela.Viento), push: 200f, stagger: 3f); });
                 SpellRunner.Repeat(5f, 20f, () => Fx.DamageTrees(p, center, 18f, 400f));
                 SpellRunner.Repeat(2f, 20f, () => Fx.DamageStructures(p, center, 18f, Base[6] * pw * 0.15f));
             }, true);

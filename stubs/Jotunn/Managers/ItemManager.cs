@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
+using UnityEngine;
 namespace Jotunn.Managers
 {
     public class ItemManager
@@ -32,12 +33,78 @@ namespace Jotunn.Managers
             return true;
         }
 
+        private readonly List<CustomItem> _items = new List<CustomItem>();
+        private readonly List<CustomItemConversion> _conversiones = new List<CustomItemConversion>();
+
+        public bool AddItem(CustomItem customItem)
+        {
+            if (customItem == null || customItem.ItemPrefab == null)
+                return false;
+            foreach (var i in _items)
+            {
+                if (i.ItemPrefab.name == customItem.ItemPrefab.name)
+                {
+                    Logger.LogWarning("Custom item " + customItem + " already exists");
+                    return false;
+                }
+            }
+            _items.Add(customItem);
+            PrefabManager.Instance.AddPrefab(new CustomPrefab(customItem.ItemPrefab, true));
+            if (_registrados)
+                RegistrarItem(customItem);
+            return true;
+        }
+
+        public bool AddItemConversion(CustomItemConversion conversion)
+        {
+            if (conversion == null)
+                return false;
+            _conversiones.Add(conversion);
+            return true;
+        }
+
+        // Into ObjectDB's items, and its recipe with the ingredients and stations found by name.
+        private static void RegistrarItem(CustomItem item)
+        {
+            ObjectDB db = ObjectDB.instance;
+            if (db == null)
+                return;
+            if (!db.m_items.Contains(item.ItemPrefab))
+                db.m_items.Add(item.ItemPrefab);
+            db.UpdateRegisters();
+            if (item.Recipe == null || db.m_recipes.Contains(item.Recipe))
+                return;
+            var reqs = new List<Piece.Requirement>();
+            foreach (var r in item.Config.Requirements)
+            {
+                GameObject res = r == null ? null : PrefabManager.Instance.GetPrefab(r.Item);
+                ItemDrop drop = res != null ? res.GetComponent<ItemDrop>() : null;
+                if (drop == null)
+                    continue;
+                reqs.Add(new Piece.Requirement { m_resItem = drop, m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel, m_recover = r.Recover });
+            }
+            item.Recipe.m_resources = reqs.ToArray();
+            item.Recipe.m_craftingStation = Estacion(item.Config.CraftingStation);
+            item.Recipe.m_repairStation = Estacion(item.Config.RepairStation);
+            db.m_recipes.Add(item.Recipe);
+        }
+
+        private static CraftingStation Estacion(string nombre)
+        {
+            if (string.IsNullOrEmpty(nombre))
+                return null;
+            GameObject go = PrefabManager.Instance.GetPrefab(nombre);
+            return go != null ? go.GetComponent<CraftingStation>() : null;
+        }
+
         /// <summary>Called by the host once ObjectDB exists (after ArranqueJuego.CargarPrefabs and the vanilla-prefabs event).</summary>
         public void RegistrarEnObjectDB()
         {
             _registrados = true;
             foreach (var e in _efectos)
                 Registrar(e);
+            foreach (var i in _items)
+                RegistrarItem(i);
             Eventos.Avisar(OnItemsRegistered, nameof(OnItemsRegistered));
         }
 

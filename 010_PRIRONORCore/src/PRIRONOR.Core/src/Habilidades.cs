@@ -9,6 +9,8 @@ namespace PRIRONOR.Core
     public static class MTSkills
     {
         public static Skills.SkillType Reserva, Control, Dominio, Meditacion, Aguante;
+        /// <summary>Las magias del juego con que sube cada escuela: la elemental y la de sangre.</summary>
+        public static readonly Skills.SkillType Magia = Skills.SkillType.ElementalMagic, MagiaSangre = Skills.SkillType.BloodMagic;
 
         public static void Register(string iconDir)
         {

@@ -57,7 +57,7 @@ namespace PRIRONOR.Magia
             if (Time.time < _siguiente || _h.InAttack() || _h.IsStaggering() || _h.IsSwimming()) return;
 
             // De apoyo: primero atiende al grupo.
-            if (_rol == MochilaRules.RolAventurero.Support && Apoyar()) return;
+            if (_rol == MochilaRules.RolAventurero.Sanador && Apoyar()) return;
 
             if (_h.GetHealthPercentage() < PocaVida) { Lanzar("curar", _h); return; }
 
@@ -90,8 +90,8 @@ namespace PRIRONOR.Magia
         {
             _ocupado = true;
             // Cadencia según la idea: el explorador apura más; el combatiente, algo más aún.
-            float factorRol = _rol == MochilaRules.RolAventurero.Explorer ? 0.6f : 1f;
-            if (Especialidad() == EspecialidadCombate.Combatant) factorRol *= 0.7f;
+            float factorRol = _rol == MochilaRules.RolAventurero.Arquero ? 0.6f : 1f;
+            if (Especialidad() == EspecialidadCombate.Archimago) factorRol *= 0.7f;
             _siguiente = Time.time + Espera * factorRol * Random.Range(0.8f, 1.3f);
             // Empuña un bastón mientras recita.
             ArmaNpc.Empunar(_h, Skills.SkillType.ElementalMagic, Bastones);
@@ -154,7 +154,7 @@ namespace PRIRONOR.Magia
 
         private bool EsMago()
         {
-            if (Oficio == Oficio.Caster) return true;
+            if (Oficio == Oficio.Mago) return true;
             if (!_rolLeido) { _rolLeido = true; _rol = RolNpc.De(_view.GetZDO()); }
             return MochilaRules.EsMago(_rol);
         }
@@ -207,7 +207,7 @@ namespace PRIRONOR.Magia
             Lanzar(id, Destino(id, herido, sucio, tanque ?? acosado ?? defendido));
 
             // Pausa propia tras apoyar, más corta para el ingeniero.
-            float pausa = PausaApoyo * (Especialidad() == EspecialidadCombate.Engineer ? 0.6f : 1f);
+            float pausa = PausaApoyo * (Especialidad() == EspecialidadCombate.Santo ? 0.6f : 1f);
             _siguiente = Time.time + pausa * Random.Range(0.8f, 1.2f);
             return true;
         }
@@ -218,8 +218,8 @@ namespace PRIRONOR.Magia
         {
             if (!ApoyoRules.AUno(id)) return _h;
             var hechizo = ApoyoRules.Buscar(id);
-            if (hechizo.Tipo == ApoyoRules.Tipo.Curacion) return herido ?? _h;
-            if (hechizo.Tipo == ApoyoRules.Tipo.Columna) return sucio ?? _h;
+            if (hechizo.Tipo == ApoyoRules.Tipo.CuraUno) return herido ?? _h;
+            if (hechizo.Tipo == ApoyoRules.Tipo.Purificar) return sucio ?? _h;
             return protegido ?? _h;
         }
 
@@ -235,7 +235,7 @@ namespace PRIRONOR.Magia
             if (id == null) return false;
 
             // El combatiente lo tiene listo antes.
-            float espera = ApoyoRules.EsperaDe(id) * (Especialidad() == EspecialidadCombate.Combatant ? 0.6f : 1f);
+            float espera = ApoyoRules.EsperaDe(id) * (Especialidad() == EspecialidadCombate.Archimago ? 0.6f : 1f);
             _listoEn[id] = Time.time + espera;
             Lanzar(id, _h);
             return true;
@@ -252,7 +252,7 @@ namespace PRIRONOR.Magia
         /// por su rango.</summary>
         private int Nivel()
         {
-            if (Oficio == Oficio.Caster) return ApoyoRules.NivelMagia(Companeros.TierMundo());
+            if (Oficio == Oficio.Mago) return ApoyoRules.NivelMagia(Companeros.TierMundo());
             return ApoyoRules.NivelMagia(Rango());
         }
 
@@ -303,7 +303,7 @@ namespace PRIRONOR.Magia
         private static void Postfix(Character __instance)
         {
             var mochila = __instance.GetComponent<MochilaNpc>();
-            if (mochila == null || (mochila.Oficio != Oficio.Mage && mochila.Oficio != Oficio.Caster)) return;
+            if (mochila == null || (mochila.Oficio != Oficio.Aventurero && mochila.Oficio != Oficio.Mago)) return;
             if (__instance.GetComponent<MagoNpc>() != null) return;
             var mago = __instance.gameObject.AddComponent<MagoNpc>();
             mago.Oficio = mochila.Oficio; // el mismo cerebro para ambos oficios

@@ -6,5 +6,5 @@ namespace PRIRONOR.Core.Habilidades
     public enum ModoToki { Refuerzo, Obligatorio, OMana }
 
     public enum Disparo { GolpeOEstocada, Golpe, Estocada, Flecha }
-    public enum ModoLanzar { Normal, AlInstante, Mantener, ConClic }
+    public enum ModoLanzar { Normal, AlInstante, Mantener, ConClic, SinApuntar, Segundo, Cargado }
 }

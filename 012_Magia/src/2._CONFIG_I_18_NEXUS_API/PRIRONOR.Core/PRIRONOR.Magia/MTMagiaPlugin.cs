@@ -198,6 +198,9 @@ namespace PRIRONOR.Magia
         static readonly Dictionary<string, Sprite> IconCache = new Dictionary<string, Sprite>();
         static string _iconDir;
 
+        /// <summary>Las rocas de tierra conservan el color de la piedra del juego (sin el efecto de tierra).</summary>
+        public static bool KeepStones() => RocaEfectoTierra != null && !RocaEfectoTierra.Value;
+
         public static Sprite Icon(string name)
         {
             if (IconCache.TryGetValue(name, out Sprite cached)) return cached;

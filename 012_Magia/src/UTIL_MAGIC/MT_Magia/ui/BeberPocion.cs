@@ -36,8 +36,8 @@ namespace PRIRONOR.Magia
             float peor = 0.99f;
             Probar(inv, "estamina", null, p.GetStamina(), p.GetMaxStamina(), ref peor, ref elegido);
             if (p.GetMaxEitr() > 0f) Probar(inv, "mana", null, p.GetEitr(), p.GetMaxEitr(), ref peor, ref elegido);
-            float toki = Touki.Manto.MaxCharge(p);
-            if (Touki.Manto.Active && toki > 0f) Probar(inv, "mana", "toki", Touki.Manto.Charge, toki, ref peor, ref elegido);
+            float toki = PRIRONOR.Core.Touki.Manto.MaxCharge(p);
+            if (PRIRONOR.Core.Touki.Manto.Active && toki > 0f) Probar(inv, "mana", "toki", PRIRONOR.Core.Touki.Manto.Charge, toki, ref peor, ref elegido);
             if (elegido == null) { Fallar(p, "magia_quick_no_resource"); return; }
             Beber(p, elegido);
         }

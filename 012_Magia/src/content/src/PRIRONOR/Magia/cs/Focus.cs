@@ -22,7 +22,7 @@ namespace PRIRONOR.Magia
         {
             _go = new GameObject("MT_LuzPunta");
             DontDestroyOnLoad(_go);
-            _luz = Vfx.LucesMagicas.Registrar(_go.AddComponent<Light>());
+            _luz = PRIRONOR.Core.Vfx.LucesMagicas.Registrar(_go.AddComponent<Light>());
             _luz.type = LightType.Point;
             _luz.shadows = LightShadows.None;
             _luz.range = 2.5f;

@@ -36,7 +36,7 @@ namespace PRIRONOR.Magia
 			DiarioVentana.OtroMenuAbierto = () => Caster.MenuOpen;
 			VentanasEsc.Registrar((Func<bool>)(() => Caster.MenuOpen), (Action)delegate
 			{
-				Caster.ToggleMenu(show: false);
+				Caster.ToggleMenu(open: false);
 			});
 			DiarioEstudios.Registrar();
 			string[] array = new string[4] { "MT_ArmaduraMk1", "MT_CascoMk1", "MT_CorazaMk1", "MT_GrebasMk1" };

@@ -14,6 +14,41 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
         public AnimatorUpdateMode updateMode { get; set; } = AnimatorUpdateMode.Normal;
 
+        // Humanoide: los huesos del rig (nombres de Mixamo, como el cuerpo de Valheim) bajo el animador.
+        private static readonly System.Collections.Generic.Dictionary<HumanBodyBones, string> s_huesos = new System.Collections.Generic.Dictionary<HumanBodyBones, string>
+        {
+            [HumanBodyBones.Hips] = "Hips", [HumanBodyBones.Spine] = "Spine", [HumanBodyBones.Chest] = "Spine1", [HumanBodyBones.UpperChest] = "Spine2",
+            [HumanBodyBones.Neck] = "Neck", [HumanBodyBones.Head] = "Head",
+            [HumanBodyBones.LeftShoulder] = "LeftShoulder", [HumanBodyBones.LeftUpperArm] = "LeftArm", [HumanBodyBones.LeftLowerArm] = "LeftForeArm", [HumanBodyBones.LeftHand] = "LeftHand",
+            [HumanBodyBones.RightShoulder] = "RightShoulder", [HumanBodyBones.RightUpperArm] = "RightArm", [HumanBodyBones.RightLowerArm] = "RightForeArm", [HumanBodyBones.RightHand] = "RightHand",
+            [HumanBodyBones.LeftUpperLeg] = "LeftUpLeg", [HumanBodyBones.LeftLowerLeg] = "LeftLeg", [HumanBodyBones.LeftFoot] = "LeftFoot",
+            [HumanBodyBones.RightUpperLeg] = "RightUpLeg", [HumanBodyBones.RightLowerLeg] = "RightLeg", [HumanBodyBones.RightFoot] = "RightFoot",
+        };
+
+        public bool isHuman { get { return GetBoneTransform(HumanBodyBones.Hips) != null; } }
+
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+        {
+            if (!s_huesos.TryGetValue(humanBoneId, out string nombre) || m_gameObject == null) return null;
+            foreach (Transform t in m_gameObject.GetComponentsInChildren<Transform>(true))
+            {
+                string n = t.name;
+                int corte = n.LastIndexOfAny(new[] { ':', '|' });
+                if (corte >= 0) n = n.Substring(corte + 1);
+                if (n == nombre) return t;
+            }
+            return null;
+        }
+
+        /// <summary>Los parámetros del controlador (los que le pone quien lo monta).</summary>
+        public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
+        public int parameterCount { get { return parameters.Length; } }
+
+        // Una sola capa, siempre en su estado vacío y sin transiciones: no se reproduce nada.
+        public int layerCount { get { return 1; } }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(); }
+        public bool IsInTransition(int layerIndex) { return false; }
+
         // Como Unity: CRC-32 del nombre.
         public static int StringToHash(string name)
         {

@@ -28,6 +28,13 @@ namespace UnityEngine
 
         public string[] GetAllAssetNames() { return new List<string>(m_assets.Keys).ToArray(); }
 
+        public T[] LoadAllAssets<T>() where T : Object
+        {
+            var lista = new List<T>();
+            foreach (var a in m_assets.Values) if (a is T t) lista.Add(t);
+            return lista.ToArray();
+        }
+
         public T LoadAsset<T>(string name) where T : Object
         {
             foreach (var par in m_assets)

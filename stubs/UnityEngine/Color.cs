@@ -27,6 +27,7 @@ namespace UnityEngine
         public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
 
         public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
+        public float maxColorComponent { get { return System.Math.Max(System.Math.Max(r, g), b); } }
 
         public float this[int index]
         {

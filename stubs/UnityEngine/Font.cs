@@ -9,6 +9,14 @@ namespace UnityEngine
 
         public int fontSize { get; private set; }
 
+        private Material m_material;
+        /// <summary>El material con que se pinta el texto de esta fuente (uno por fuente).</summary>
+        public Material material
+        {
+            get { return m_material ?? (m_material = new Material(Shader.Find("GUI/Text Shader")) { name = name }); }
+            set { m_material = value; }
+        }
+
         public static Font CreateDynamicFontFromOSFont(string fontname, int size)
         {
             return new Font(fontname) { fontSize = size };

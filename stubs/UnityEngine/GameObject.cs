@@ -148,6 +148,13 @@ namespace UnityEngine
             return null;
         }
 
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
+        {
+            var lista = new List<Component>();
+            foreach (Component c in Descendientes(type, includeInactive)) lista.Add(c);
+            return lista.ToArray();
+        }
+
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)

@@ -111,6 +111,17 @@ namespace UnityEngine
 
         public Texture GetTexture(string name) { return m_texturas.TryGetValue(name, out Texture t) ? t : null; }
 
+        // Escala y desplazamiento de cada textura (por defecto 1,1 y 0,0, como en Unity).
+        private readonly Tabla<string, Vector2> m_escalas = new Tabla<string, Vector2>();
+        private readonly Tabla<string, Vector2> m_desplazamientos = new Tabla<string, Vector2>();
+
+        public void SetTextureScale(string name, Vector2 value) { m_escalas.Poner(name, value); }
+        public Vector2 GetTextureScale(string name) { return m_escalas.TryGetValue(name, out Vector2 v) ? v : Vector2.one; }
+        public void SetTextureOffset(string name, Vector2 value) { m_desplazamientos.Poner(name, value); }
+        public Vector2 GetTextureOffset(string name) { return m_desplazamientos.TryGetValue(name, out Vector2 v) ? v : Vector2.zero; }
+        public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
+        public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
+
         // Sin GPU: el pase se "activa" si hay shader.
         public bool SetPass(int pass) { return m_shader != null && pass == 0; }
     }

@@ -39,6 +39,27 @@ namespace UnityEngine
             public bool velocidadActiva;
             public ParticleSystemSimulationSpace velocidadEspacio = ParticleSystemSimulationSpace.Local;
             public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f;
+
+            // Magia (012): rotación inicial, tamaño por eje, forma, órbitas y los módulos de rotación, límite, ruido y hoja de textura.
+            public MinMaxCurve startRotation = 0f;
+            public bool startSize3D;
+            public MinMaxCurve startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;
+            public MinMaxCurve rateOverDistance = 0f;
+            public float angle = 25f, arc = 360f, radiusThickness = 1f, length = 5f;
+            public Vector3 position = Vector3.zero, scale = Vector3.one;
+            public MinMaxCurve orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, radial = 0f;
+            public bool rotacionActiva;
+            public MinMaxCurve rotX = 0f, rotY = 0f, rotZ = 0f;
+            public bool limiteActivo;
+            public float drag;
+            public MinMaxCurve limit = 1f;
+            public bool ruidoActivo;
+            public MinMaxCurve noiseStrength = 1f;
+            public float noiseFrequency = 0.5f;
+            public bool hojaActiva;
+            public int numTilesX = 1, numTilesY = 1, cycleCount = 1;
+            public MinMaxCurve startFrame = 0f, frameOverTime = 0f;
+            public int emitidas;
         }
 
         private readonly Datos m_datos = new Datos();
@@ -61,6 +82,78 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime { get { return new ColorOverLifetimeModule(m_datos); } }
         public SizeOverLifetimeModule sizeOverLifetime { get { return new SizeOverLifetimeModule(m_datos); } }
         public VelocityOverLifetimeModule velocityOverLifetime { get { return new VelocityOverLifetimeModule(m_datos); } }
+        public RotationOverLifetimeModule rotationOverLifetime { get { return new RotationOverLifetimeModule(m_datos); } }
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get { return new LimitVelocityOverLifetimeModule(m_datos); } }
+        public NoiseModule noise { get { return new NoiseModule(m_datos); } }
+        public TextureSheetAnimationModule textureSheetAnimation { get { return new TextureSheetAnimationModule(m_datos); } }
+
+        /// <summary>Partículas emitidas a mano y aún no borradas (nada se simula).</summary>
+        public int particleCount { get { return m_datos.emitidas; } }
+
+        public void Emit(int count) { m_datos.emitidas += Math.Max(0, count); }
+
+        public void Emit(EmitParams emitParams, int count) { m_datos.emitidas += Math.Max(0, count); }
+
+        public void Clear() { Clear(true); }
+
+        public void Clear(bool withChildren)
+        {
+            foreach (ParticleSystem ps in Sistemas(withChildren))
+                ps.m_datos.emitidas = 0;
+        }
+
+        public struct EmitParams
+        {
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public float startSize { get; set; }
+            public float startLifetime { get; set; }
+            public Color32 startColor { get; set; }
+        }
+
+        public struct RotationOverLifetimeModule
+        {
+            private readonly Datos d;
+            internal RotationOverLifetimeModule(Datos datos) { d = datos; }
+
+            public bool enabled { get { return d.rotacionActiva; } set { d.rotacionActiva = value; } }
+            public MinMaxCurve x { get { return d.rotX; } set { d.rotX = value; } }
+            public MinMaxCurve y { get { return d.rotY; } set { d.rotY = value; } }
+            public MinMaxCurve z { get { return d.rotZ; } set { d.rotZ = value; } }
+        }
+
+        public struct LimitVelocityOverLifetimeModule
+        {
+            private readonly Datos d;
+            internal LimitVelocityOverLifetimeModule(Datos datos) { d = datos; }
+
+            public bool enabled { get { return d.limiteActivo; } set { d.limiteActivo = value; } }
+            public MinMaxCurve limit { get { return d.limit; } set { d.limit = value; } }
+            public float drag { get { return d.drag; } set { d.drag = value; } }
+        }
+
+        public struct NoiseModule
+        {
+            private readonly Datos d;
+            internal NoiseModule(Datos datos) { d = datos; }
+
+            public bool enabled { get { return d.ruidoActivo; } set { d.ruidoActivo = value; } }
+            public MinMaxCurve strength { get { return d.noiseStrength; } set { d.noiseStrength = value; } }
+            public float frequency { get { return d.noiseFrequency; } set { d.noiseFrequency = value; } }
+        }
+
+        public struct TextureSheetAnimationModule
+        {
+            private readonly Datos d;
+            internal TextureSheetAnimationModule(Datos datos) { d = datos; }
+
+            public bool enabled { get { return d.hojaActiva; } set { d.hojaActiva = value; } }
+            public int numTilesX { get { return d.numTilesX; } set { d.numTilesX = value; } }
+            public int numTilesY { get { return d.numTilesY; } set { d.numTilesY = value; } }
+            public MinMaxCurve startFrame { get { return d.startFrame; } set { d.startFrame = value; } }
+            public MinMaxCurve frameOverTime { get { return d.frameOverTime; } set { d.frameOverTime = value; } }
+            public int cycleCount { get { return d.cycleCount; } set { d.cycleCount = value; } }
+        }
 
         private IEnumerable<ParticleSystem> Sistemas(bool withChildren)
         {
@@ -107,6 +200,11 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace { get { return d.simulationSpace; } set { d.simulationSpace = value; } }
             public int maxParticles { get { return d.maxParticles; } set { d.maxParticles = value; } }
             public bool playOnAwake { get { return d.playOnAwake; } set { d.playOnAwake = value; } }
+            public MinMaxCurve startRotation { get { return d.startRotation; } set { d.startRotation = value; } }
+            public bool startSize3D { get { return d.startSize3D; } set { d.startSize3D = value; } }
+            public MinMaxCurve startSizeX { get { return d.startSizeX; } set { d.startSizeX = value; } }
+            public MinMaxCurve startSizeY { get { return d.startSizeY; } set { d.startSizeY = value; } }
+            public MinMaxCurve startSizeZ { get { return d.startSizeZ; } set { d.startSizeZ = value; } }
         }
 
         public struct EmissionModule
@@ -116,6 +214,7 @@ namespace UnityEngine
 
             public bool enabled { get { return d.emisionActiva; } set { d.emisionActiva = value; } }
             public MinMaxCurve rateOverTime { get { return d.rateOverTime; } set { d.rateOverTime = value; } }
+            public MinMaxCurve rateOverDistance { get { return d.rateOverDistance; } set { d.rateOverDistance = value; } }
 
             public void SetBursts(Burst[] bursts)
             {
@@ -132,6 +231,12 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get { return d.shapeType; } set { d.shapeType = value; } }
             public float radius { get { return d.radius; } set { d.radius = value; } }
             public Vector3 rotation { get { return d.rotation; } set { d.rotation = value; } }
+            public float angle { get { return d.angle; } set { d.angle = value; } }
+            public float arc { get { return d.arc; } set { d.arc = value; } }
+            public float radiusThickness { get { return d.radiusThickness; } set { d.radiusThickness = value; } }
+            public float length { get { return d.length; } set { d.length = value; } }
+            public Vector3 position { get { return d.position; } set { d.position = value; } }
+            public Vector3 scale { get { return d.scale; } set { d.scale = value; } }
         }
 
         public struct ColorOverLifetimeModule
@@ -162,6 +267,10 @@ namespace UnityEngine
             public MinMaxCurve x { get { return d.velX; } set { d.velX = value; } }
             public MinMaxCurve y { get { return d.velY; } set { d.velY = value; } }
             public MinMaxCurve z { get { return d.velZ; } set { d.velZ = value; } }
+            public MinMaxCurve orbitalX { get { return d.orbitalX; } set { d.orbitalX = value; } }
+            public MinMaxCurve orbitalY { get { return d.orbitalY; } set { d.orbitalY = value; } }
+            public MinMaxCurve orbitalZ { get { return d.orbitalZ; } set { d.orbitalZ = value; } }
+            public MinMaxCurve radial { get { return d.radial; } set { d.radial = value; } }
         }
 
         [Serializable]

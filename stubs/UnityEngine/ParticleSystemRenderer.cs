@@ -6,5 +6,6 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
+        public Vector3 pivot { get; set; }
     }
 }

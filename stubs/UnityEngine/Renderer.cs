@@ -21,6 +21,25 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
 
+        // Lo que SetPropertyBlock dejó en este renderer (una copia, como Unity).
+        [System.NonSerialized]
+        private MaterialPropertyBlock m_bloque;
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            if (properties == null) { m_bloque = null; return; }
+            if (m_bloque == null) m_bloque = new MaterialPropertyBlock();
+            properties.CopiarA(m_bloque);
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock dest)
+        {
+            if (dest == null) return;
+            if (m_bloque != null) m_bloque.CopiarA(dest); else dest.Clear();
+        }
+
+        public bool HasPropertyBlock() { return m_bloque != null && !m_bloque.isEmpty; }
+
         public Material sharedMaterial
         {
             get { return m_materiales.Length > 0 ? m_materiales[0] : null; }

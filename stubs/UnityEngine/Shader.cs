@@ -23,5 +23,17 @@ namespace UnityEngine
 
         // Sin GPU no hay nada que no se pueda usar.
         public bool isSupported { get { return true; } }
+
+        private static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
+
+        /// <summary>Un id fijo por nombre de propiedad, como en Unity.</summary>
+        public static int PropertyToID(string name)
+        {
+            lock (s_ids)
+            {
+                if (!s_ids.TryGetValue(name ?? "", out int id)) s_ids[name ?? ""] = id = s_ids.Count + 1;
+                return id;
+            }
+        }
     }
 }

@@ -24,6 +24,14 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get { return m_formato; } }
+        public int anisoLevel { get; set; } = 1;
+
+        /// <summary>Comprime a DXT1/DXT5 (sin alfa / con alfa); los píxeles se guardan tal cual.</summary>
+        public void Compress(bool highQuality)
+        {
+            bool alfa = m_formato == TextureFormat.RGBA32 || m_formato == TextureFormat.ARGB32;
+            m_formato = alfa ? TextureFormat.DXT5 : TextureFormat.DXT1;
+        }
 
         // Cambia el tamaño y deja los píxeles en gris como una textura nueva de Unity.
         internal void Redimensionar(int ancho, int alto)

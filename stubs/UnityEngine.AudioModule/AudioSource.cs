@@ -15,6 +15,7 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
+        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         // Último clip lanzado con PlayOneShot y su volumen.
         public AudioClip ultimoDisparo { get; private set; }

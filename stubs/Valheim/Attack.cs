@@ -44,9 +44,10 @@ public class Attack
         m_animEvent = animEvent;
         float estamina = GetAttackStamina();
         if (estamina > 0f && !character.HaveStamina(estamina + 0.1f)) return false;
-        if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr + 0.1f)) return false;
+        float eitr = GetAttackEitr(character, weapon) > 0f ? m_attackEitr : 0f;
+        if (eitr > 0f && !character.HaveEitr(eitr + 0.1f)) return false;
         character.UseStamina(estamina);
-        if (m_attackEitr > 0f) character.UseEitr(m_attackEitr);
+        if (eitr > 0f) character.UseEitr(eitr);
         if (previousAttack != null && timeSinceLastAttack < 0.3f) m_currentAttackCainLevel = previousAttack.m_currentAttackCainLevel + 1;
         if (m_zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) m_zanim.SetTrigger(m_attackAnimation);
         // The attack clips open with their speed event; the animation speed drives the swing.
@@ -165,5 +166,17 @@ public class Attack
         Projectile proyectil = go.GetComponent<Projectile>();
         if (proyectil != null)
             proyectil.Setup(m_character, dir * m_projectileVel, -1f, CrearGolpe(origen, dir), m_weapon, null);
+    }
+
+    public EffectList m_startEffect = new EffectList();
+    public EffectList m_triggerEffect = new EffectList();
+    public GameObject m_spawnOnHit;
+
+    // The Eitr the weapon's swing costs (0: its attacks are free); Start asks it before taking the attack's Eitr.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static float GetAttackEitr(Character character, ItemDrop.ItemData weapon)
+    {
+        if (weapon == null) return 0f;
+        return weapon.m_shared.m_attack != null ? weapon.m_shared.m_attack.m_attackEitr : 0f;
     }
 }

@@ -34,6 +34,8 @@ public class Character : MonoBehaviour
     public float m_swimTurnSpeed = 100f;
     public float m_swimAcceleration = 0.05f;
     public bool m_flying;
+    public float m_flySlowSpeed = 5f;
+    public float m_flyFastSpeed = 12f;
 
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
@@ -483,4 +485,23 @@ public class Character : MonoBehaviour
     }
 
     protected virtual void OnRagdollCreated(Ragdoll ragdoll) { }
+
+    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
+
+    // The body turns at once to where it looks (level).
+    public void FaceLookDirection()
+    {
+        Vector3 mirar = m_lookDir;
+        mirar.y = 0f;
+        if (mirar.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(mirar);
+    }
+
+    // A jump by force: the vertical part lifts the body, the rest pushes it.
+    public void ForceJump(Vector3 vel, bool effects = true)
+    {
+        m_velVertical = vel.y;
+        m_pushForce += new Vector3(vel.x, 0f, vel.z);
+        m_enSuelo = false;
+        if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
+    }
 }

@@ -39,4 +39,16 @@ public class EffectList
         }
         return creados.ToArray();
     }
+
+    public bool HasEffects()
+    {
+        foreach (EffectData e in m_effectPrefabs)
+            if (e != null && e.m_enabled && e.m_prefab != null) return true;
+        return false;
+    }
+
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent, float scale, int variant, int seed)
+    {
+        return Create(basePos, baseRot, baseParent, scale, variant);
+    }
 }

@@ -52,4 +52,7 @@ public class EnvMan : MonoBehaviour
         EnvSetup env = m_environments.Find(e => e.m_name == nombre);
         return env ?? new EnvSetup { m_name = nombre };
     }
+
+    // The stand-in has no blend between environments: a forced one is already the current one.
+    public void ForceInstantEnvironmentSwitch() { }
 }

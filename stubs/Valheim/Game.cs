@@ -36,4 +36,6 @@ public class Game : MonoBehaviour
         player.OnSpawned(false);
         return player;
     }
+
+    public static float m_durabilityRate = 1f;
 }

@@ -58,4 +58,11 @@ public class Heightmap : MonoBehaviour
             comp = gameObject.AddComponent<TerrainComp>();
         return comp;
     }
+
+    public static Biome FindBiome(Vector3 point)
+    {
+        Heightmap hm = FindHeightmap(point);
+        if (hm != null) return hm.GetBiome(point);
+        return WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point.x, point.z) : Biome.None;
+    }
 }

@@ -10,6 +10,13 @@ public class HitData
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
 
     [Serializable]
+    public struct DamageModPair
+    {
+        public DamageType m_type;
+        public DamageModifier m_modifier;
+    }
+
+    [Serializable]
     public struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
@@ -50,6 +57,39 @@ public class HitData
     public struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+
+        // A status effect's modifiers go over the character's where they are stronger (Ignore stays; a resistance isn't undone by a weakness).
+        public void Apply(System.Collections.Generic.List<DamageModPair> modifiers)
+        {
+            if (modifiers == null) return;
+            foreach (DamageModPair par in modifiers)
+            {
+                switch (par.m_type)
+                {
+                    case DamageType.Blunt: SiMejor(ref m_blunt, par.m_modifier); break;
+                    case DamageType.Slash: SiMejor(ref m_slash, par.m_modifier); break;
+                    case DamageType.Pierce: SiMejor(ref m_pierce, par.m_modifier); break;
+                    case DamageType.Chop: SiMejor(ref m_chop, par.m_modifier); break;
+                    case DamageType.Pickaxe: SiMejor(ref m_pickaxe, par.m_modifier); break;
+                    case DamageType.Fire: SiMejor(ref m_fire, par.m_modifier); break;
+                    case DamageType.Frost: SiMejor(ref m_frost, par.m_modifier); break;
+                    case DamageType.Lightning: SiMejor(ref m_lightning, par.m_modifier); break;
+                    case DamageType.Poison: SiMejor(ref m_poison, par.m_modifier); break;
+                    case DamageType.Spirit: SiMejor(ref m_spirit, par.m_modifier); break;
+                }
+            }
+        }
+
+        private static void SiMejor(ref DamageModifier actual, DamageModifier nuevo)
+        {
+            if (actual == DamageModifier.Ignore) return;
+            if (nuevo == DamageModifier.Immune) { actual = nuevo; return; }
+            if (actual == DamageModifier.Immune) return;
+            if (actual == DamageModifier.VeryResistant && nuevo == DamageModifier.Resistant) return;
+            if (actual == DamageModifier.VeryWeak && nuevo == DamageModifier.Weak) return;
+            if ((actual == DamageModifier.Resistant || actual == DamageModifier.VeryResistant) && (nuevo == DamageModifier.Weak || nuevo == DamageModifier.VeryWeak)) return;
+            actual = nuevo;
+        }
 
         internal static float Factor(DamageModifier mod)
         {

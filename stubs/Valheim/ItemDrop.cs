@@ -20,6 +20,12 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public string m_description = "";
+            public EffectList m_startEffect = new EffectList();
+            public EffectList m_triggerEffect = new EffectList();
+            public EffectList m_hitTerrainEffect = new EffectList();
+            public StatusEffect m_attackStatusEffect;
+            public bool m_canBeReparied = true;
+            public bool m_destroyBroken = true;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;

@@ -87,4 +87,6 @@ public class Piece : MonoBehaviour
     {
         m_placeEffect.Create(transform.position, transform.rotation, transform);
     }
+
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }

@@ -142,7 +142,7 @@ public class Player : Humanoid
     // ---- Frame ----
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update()
+    public void Update()
     {
         if (m_localPlayer != this || IsDead()) return;
         AutoPickup(Time.deltaTime);
@@ -165,6 +165,7 @@ public class Player : Humanoid
         }
         Vector2 raton = ZInput.GetMouseDelta();
         SetMouseLook(raton);
+        if (AlwaysRotateCamera()) FaceLookDirection();
         Vector3 mover = Vector3.zero;
         if (ZInput.GetButton("Forward")) mover += Vector3.forward;
         if (ZInput.GetButton("Backward")) mover += Vector3.back;
@@ -664,18 +665,19 @@ public class Player : Humanoid
 
     // ---- Emotes, sitting, beds ----
 
-    public void StartEmote(string emote, bool oneshot = true)
+    public bool StartEmote(string emote, bool oneshot = true)
     {
-        if (!CanMove() || InAttack() || IsAttached()) return;
+        if (!CanMove() || InAttack() || IsAttached()) return false;
         m_crouch = false;
         if (oneshot)
         {
             if (m_zanim != null) m_zanim.SetTrigger("emote_" + emote);
-            return;
+            return true;
         }
         StopEmote();
         m_emoteState = emote;
         if (m_zanim != null) m_zanim.SetBool("emote_" + emote, true);
+        return true;
     }
 
     private void StopEmote()
@@ -758,4 +760,40 @@ public class Player : Humanoid
         Message(MessageHud.MessageType.Center, "$msg_youdied", 0, null);
     }
 
+    private bool m_pvp;
+
+    public bool IsPVPEnabled() => m_pvp;
+
+    public void SetPVP(bool enabled) => m_pvp = enabled;
+
+    // 0 = male body, 1 = female body (the VisEquipment's model).
+    public int GetPlayerModel()
+    {
+        VisEquipment vis = GetComponent<VisEquipment>();
+        return vis != null ? vis.GetModelIndex() : 0;
+    }
+
+    // Whether the body turns with the camera every frame (the game: while aiming a bow or a throw; false otherwise). Read as the controls are taken.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AlwaysRotateCamera() => false;
+
+    // What the player looks at within reach: the nearest thing he could hover or use in front of him.
+    public GameObject GetHoverObject()
+    {
+        const float alcance = 3f;
+        GameObject mejor = null;
+        float mejorDist = float.MaxValue;
+        Vector3 ojo = transform.position + Vector3.up * 1.6f;
+        Vector3 mira = GetLookDir();
+        foreach (MonoBehaviour mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            if (mb == null || mb.gameObject == gameObject || !(mb is Hoverable || mb is Interactable)) continue;
+            Vector3 a = mb.transform.position - ojo;
+            float d = a.magnitude;
+            if (d > alcance || d >= mejorDist || (d > 0.01f && Vector3.Dot(a / d, mira) < 0.3f)) continue;
+            mejor = mb.gameObject;
+            mejorDist = d;
+        }
+        return mejor;
+    }
 }

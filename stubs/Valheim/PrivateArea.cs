@@ -29,4 +29,18 @@ public class PrivateArea : MonoBehaviour
     {
         return Utils.DistanceXZ(transform.position, point) < m_radius + radius;
     }
+
+    // Inside an active ward that someone else placed the player has no access (a single-player world: the local player).
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    {
+        long yo = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+        foreach (PrivateArea area in m_allAreas)
+        {
+            if (area == null || !area.enabled || !area.IsInside(point, radius)) continue;
+            Piece pieza = area.GetComponent<Piece>();
+            long dueno = pieza != null ? pieza.GetCreator() : 0L;
+            if (dueno != 0L && dueno != yo) return false;
+        }
+        return true;
+    }
 }

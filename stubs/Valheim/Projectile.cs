@@ -81,4 +81,14 @@ public class Projectile : MonoBehaviour
         }
         Destroy(gameObject);
     }
+
+    // What the game's projectile spawns and applies on a hit (kept on it; the stand-in's hit deals the direct damage).
+    public float m_aoe;
+    public GameObject m_spawnOnHit;
+    public EffectList m_hitEffects = new EffectList();
+    public string m_statusEffect = "";
+    public GameObject m_visual;
+    public float m_rotateVisual;
+    public float m_rotateVisualY;
+    public float m_rotateVisualZ;
 }

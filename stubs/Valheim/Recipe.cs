@@ -11,4 +11,5 @@ public class Recipe : ScriptableObject
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+    public bool m_noCraftOnlyUpgrade;
 }

@@ -12,6 +12,13 @@ public class Trader : MonoBehaviour
         public int m_stack = 1;
         public int m_price = 100;
         public string m_requiredGlobalKey = "";
+        public string m_name = "";
+        public string m_tooltip = "";
+        public Sprite m_icon;
+        public string m_buyKey = "";
+        public string m_incrementKey = "";
+        public bool m_levelUpEffect;
+        public EffectList m_buyPlayerEffects = new EffectList();
     }
 
     public string m_name = "Haldor";

@@ -20,4 +20,6 @@ public static class Utils
         float dz = v1.z - v0.z;
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
+
+    public static Camera GetMainCamera() => Camera.main;
 }

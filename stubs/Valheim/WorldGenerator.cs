@@ -34,4 +34,7 @@ public class WorldGenerator
     {
         return GetBiome(wx, wy) == Heightmap.Biome.Ocean ? AlturaFondo : AlturaSuelo;
     }
+
+    // The stand-in world is the same for every seed: its seed is the world name's hash, as the game derives it.
+    public int GetSeed() => ZNet.NombreMundo.GetStableHashCode();
 }

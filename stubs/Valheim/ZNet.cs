@@ -58,4 +58,6 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime() => new DateTime((long)(m_netTime * 10000000.0));
 
     public void SetNetTime(double time) => m_netTime = time;
+
+    public string GetWorldName() => NombreMundo;
 }

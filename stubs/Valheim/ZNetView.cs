@@ -20,7 +20,8 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private readonly Dictionary<int, ZRoutedRpc.Metodo> m_functions = new Dictionary<int, ZRoutedRpc.Metodo>();
 
-    private void Awake()
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null)
         {

@@ -33,4 +33,16 @@ public class ZoneSystem : MonoBehaviour
 
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
 
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = GetGroundHeight(p);
+        return WorldGenerator.instance != null;
+    }
+
+    // Solid ground under the point: the land (placed pieces are not solid ground in the stand-in).
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    {
+        height = GetGroundHeight(p);
+        return WorldGenerator.instance != null && p.y + heightMargin >= height;
+    }
 }

@@ -8,7 +8,7 @@ namespace Jotunn.Entities
     {
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
-        public Recipe Recipe { get; set; }
+        public CustomRecipe Recipe { get; set; }
         public ItemConfig Config { get; }
 
         public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
@@ -21,12 +21,13 @@ namespace Jotunn.Entities
             Config.Apply(ItemPrefab);
             if (ItemDrop != null && Config.Requirements != null && Config.Requirements.Length > 0)
             {
-                Recipe = ScriptableObject.CreateInstance<Recipe>();
-                Recipe.name = "Recipe_" + name;
-                Recipe.m_item = ItemDrop;
-                Recipe.m_amount = Config.Amount;
-                Recipe.m_enabled = Config.Enabled;
-                Recipe.m_minStationLevel = Config.MinStationLevel;
+                var receta = ScriptableObject.CreateInstance<Recipe>();
+                receta.name = "Recipe_" + name;
+                receta.m_item = ItemDrop;
+                receta.m_amount = Config.Amount;
+                receta.m_enabled = Config.Enabled;
+                receta.m_minStationLevel = Config.MinStationLevel;
+                Recipe = new CustomRecipe(receta, true, true);
             }
         }
 

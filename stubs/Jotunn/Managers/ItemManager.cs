@@ -72,8 +72,9 @@ namespace Jotunn.Managers
             if (!db.m_items.Contains(item.ItemPrefab))
                 db.m_items.Add(item.ItemPrefab);
             db.UpdateRegisters();
-            if (item.Recipe == null || db.m_recipes.Contains(item.Recipe))
+            if (item.Recipe == null || item.Recipe.Recipe == null || db.m_recipes.Contains(item.Recipe.Recipe))
                 return;
+            Recipe receta = item.Recipe.Recipe;
             var reqs = new List<Piece.Requirement>();
             foreach (var r in item.Config.Requirements)
             {
@@ -83,10 +84,10 @@ namespace Jotunn.Managers
                     continue;
                 reqs.Add(new Piece.Requirement { m_resItem = drop, m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel, m_recover = r.Recover });
             }
-            item.Recipe.m_resources = reqs.ToArray();
-            item.Recipe.m_craftingStation = Estacion(item.Config.CraftingStation);
-            item.Recipe.m_repairStation = Estacion(item.Config.RepairStation);
-            db.m_recipes.Add(item.Recipe);
+            receta.m_resources = reqs.ToArray();
+            receta.m_craftingStation = Estacion(item.Config.CraftingStation);
+            receta.m_repairStation = Estacion(item.Config.RepairStation);
+            db.m_recipes.Add(receta);
         }
 
         private static CraftingStation Estacion(string nombre)

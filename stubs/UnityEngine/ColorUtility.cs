@@ -11,6 +11,12 @@ namespace UnityEngine
             return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}", c.r, c.g, c.b);
         }
 
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a);
+        }
+
         // "#RGB", "#RRGGBB", "#RGBA", "#RRGGBBAA" (o nombres básicos como "red").
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {

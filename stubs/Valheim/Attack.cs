@@ -89,7 +89,7 @@ public class Attack
     {
         if (m_golpeDado || m_character == null) return;
         m_golpeDado = true;
-        if (m_attackType == AttackType.Projectile || m_attackType == AttackType.TriggerProjectile) LanzarProyectil();
+        if (m_attackType == AttackType.Projectile || m_attackType == AttackType.TriggerProjectile) FireProjectileBurst();
         else DoMeleeAttack();
     }
 
@@ -178,5 +178,15 @@ public class Attack
     {
         if (weapon == null) return 0f;
         return weapon.m_shared.m_attack != null ? weapon.m_shared.m_attack.m_attackEitr : 0f;
+    }
+
+    // The ammo the swing shoots (bows: the equipped arrows).
+    private ItemDrop.ItemData m_ammoItem;
+
+    // A projectile attack lets its projectile go.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void FireProjectileBurst()
+    {
+        LanzarProyectil();
     }
 }

@@ -132,20 +132,35 @@ public class BaseAI : MonoBehaviour
     public bool CanSeeTarget(Character target)
     {
         if (target == null) return false;
-        Vector3 hacia = target.GetCenterPoint() - m_character.GetEyePoint();
-        if (hacia.magnitude > m_viewRange) return false;
+        return CanSeeTarget(transform, m_character.GetEyePoint(), m_viewRange, m_viewAngle, m_alerted, target);
+    }
+
+    // Seen within the view range and the view cone (an alerted creature looks all round).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static bool CanSeeTarget(Transform me, Vector3 eyePoint, float viewRange, float viewAngle, bool isAlerted, Character target)
+    {
+        if (target == null) return false;
+        Vector3 hacia = target.GetCenterPoint() - eyePoint;
+        if (hacia.magnitude > viewRange) return false;
         Vector3 plano = hacia;
         plano.y = 0f;
         if (plano.sqrMagnitude < 0.0001f) return true;
-        return Vector3.Angle(transform.forward, plano) <= m_viewAngle * 0.5f || m_alerted;
+        return Vector3.Angle(me.forward, plano) <= viewAngle * 0.5f || isAlerted;
     }
 
     // A character is heard within the noise it makes: running loud, walking less, sneaking or standing still little.
     public bool CanHearTarget(Character target)
     {
         if (target == null) return false;
-        float distancia = Vector3.Distance(target.transform.position, transform.position);
-        if (distancia > m_hearRange) return false;
+        return CanHearTarget(transform, m_character != null ? m_character.GetEyePoint() : transform.position, m_hearRange, target);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static bool CanHearTarget(Transform me, Vector3 eyePoint, float hearRange, Character target)
+    {
+        if (target == null) return false;
+        float distancia = Vector3.Distance(target.transform.position, me.position);
+        if (distancia > hearRange) return false;
         float ruido = target.IsRunning() ? 30f : (target.GetMoveDir().sqrMagnitude > 0.01f ? 15f : 5f);
         if (target.IsCrouching()) ruido *= 0.5f;
         return distancia < ruido;

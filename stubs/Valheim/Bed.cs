@@ -4,4 +4,26 @@ using UnityEngine;
 public class Bed : MonoBehaviour
 {
     public Transform m_spawnPoint;
+
+    // Sleeping needs a roof and walls: the bed must not be open to the sky (a piece above it).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool CheckExposure(Player human)
+    {
+        foreach (Piece p in UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None))
+        {
+            if (p == null || p.gameObject == gameObject) continue;
+            Vector3 d = p.transform.position - transform.position;
+            if (d.y > 1f && d.y < 10f && new Vector2(d.x, d.z).magnitude < 2f) return true;
+        }
+        if (human != null) human.Message(MessageHud.MessageType.Center, "$msg_bedneedroof");
+        return false;
+    }
+
+    // Lying down to sleep: only under a roof.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        Player p = user as Player;
+        return p != null && CheckExposure(p);
+    }
 }

@@ -138,7 +138,8 @@ public class Character : MonoBehaviour
 
     protected void UpdateMotion(float dt)
     {
-        if (m_enAgua) UpdateSwimming(dt);
+        if (m_flying) UpdateFlying(dt);
+        else if (m_enAgua) UpdateSwimming(dt);
         else UpdateWalking(dt);
         UpdateAltura(dt);
     }
@@ -146,11 +147,13 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWalking(float dt)
     {
-        float velocidad = m_run ? m_runSpeed : (m_crouch ? m_crouchSpeed : (m_walk ? m_walkSpeed : m_speed));
+        bool corre = CheckRun(m_moveDir, dt);
+        float velocidad = corre ? m_runSpeed : (m_crouch ? m_crouchSpeed : (m_walk ? m_walkSpeed : m_speed));
         if (IsStaggering() || !CanMove()) velocidad = 0f;
-        m_seman.ModifySpeed(velocidad, ref velocidad, this, m_moveDir);
-        Mover(velocidad, m_run ? m_runTurnSpeed : m_turnSpeed, dt);
-        if (m_run && m_moveDir.sqrMagnitude > 0.01f) OnRunning(m_moveDir, dt);
+        m_seman.ApplyStatusEffectSpeedMods(ref velocidad, m_moveDir);
+        Mover(velocidad, corre ? m_runTurnSpeed : m_turnSpeed, dt);
+        AddRootMotion(Vector3.zero);
+        if (corre && m_moveDir.sqrMagnitude > 0.01f) OnRunning(m_moveDir, dt);
     }
 
     private void UpdateSwimming(float dt)
@@ -503,5 +506,25 @@ public class Character : MonoBehaviour
         m_pushForce += new Vector3(vel.x, 0f, vel.z);
         m_enSuelo = false;
         if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
+    }
+
+    // Flying: steered where it looks at the slow or fast fly speed; the height is the flyer's own (no gravity).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateFlying(float dt)
+    {
+        float velocidad = m_run ? m_flyFastSpeed : m_flySlowSpeed;
+        if (IsStaggering() || !CanMove()) velocidad = 0f;
+        Mover(velocidad, m_run ? m_runTurnSpeed : m_turnSpeed, dt);
+    }
+
+    // Whether it runs this step (asked for, and able to).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    protected virtual bool CheckRun(Vector3 moveDir, float dt) => m_run;
+
+    // The animation's own motion moves the body (the stand-in animator gives none: zero).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void AddRootMotion(Vector3 vel)
+    {
+        if (vel.sqrMagnitude > 0f) transform.position = transform.position + vel;
     }
 }

@@ -27,8 +27,14 @@ public class CharacterDrop : MonoBehaviour
         if (m_character != null) m_character.m_onDeath += OnDeath;
     }
 
+    private bool m_dropsEnabled = true;
+
+    // A ragdoll that takes the loot turns the creature's own drop off.
+    public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
+
     private void OnDeath()
     {
+        if (!m_dropsEnabled) return;
         DropItems(GenerateDropList(), transform.position + m_spawnOffset, 0.5f);
     }
 

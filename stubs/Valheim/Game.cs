@@ -38,4 +38,10 @@ public class Game : MonoBehaviour
     }
 
     public static float m_durabilityRate = 1f;
+
+    // The session starts (the game registers its routed RPCs here; the mods' postfixes register theirs).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+    }
 }

@@ -20,6 +20,7 @@ public class GameCamera : MonoBehaviour
     private void Awake()
     {
         m_instance = this;
+        m_camera = GetComponentInChildren<Camera>();
     }
 
     private void OnDestroy()
@@ -99,4 +100,6 @@ public class GameCamera : MonoBehaviour
     private void ScreenShot()
     {
     }
+
+    private Camera m_camera;
 }

@@ -89,4 +89,19 @@ public class Piece : MonoBehaviour
     }
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
+
+    // A destroyed piece gives back the resources it cost (those that are recovered).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void DropResources()
+    {
+        foreach (Requirement r in m_resources)
+        {
+            if (r == null || r.m_resItem == null || !r.m_recover) continue;
+            for (int i = 0; i < r.m_amount; i++)
+            {
+                Vector2 off = Random.insideUnitCircle * 0.5f;
+                Instantiate(r.m_resItem.gameObject, transform.position + new Vector3(off.x, 0.5f, off.y), Quaternion.identity);
+            }
+        }
+    }
 }

@@ -796,4 +796,8 @@ public class Player : Humanoid
         }
         return mejor;
     }
+
+    // Running needs stamina.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    protected override bool CheckRun(Vector3 moveDir, float dt) => m_run && HaveStamina();
 }

@@ -216,4 +216,11 @@ public class SEMan
     {
         foreach (StatusEffect se in m_statusEffects) se.ModifyHomeItemStaminaUsage(baseStaminaUse, ref staminaUse);
     }
+
+    // The status effects change the speed the character moves at.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
+    {
+        ModifySpeed(speed, ref speed, m_character, dir);
+    }
 }

@@ -23,6 +23,19 @@ public class TreeBase : MonoBehaviour
         if (vida > 0f)
             return;
         m_destroyedEffect.Create(transform.position, transform.rotation);
+        SpawnLog(hit.m_dir);
         m_nview.Destroy();
+    }
+
+    public GameObject m_logPrefab;
+
+    // The felled trunk takes the tree's place, falling the way it was hit.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void SpawnLog(Vector3 hitDir)
+    {
+        if (m_logPrefab == null) return;
+        GameObject log = Instantiate(m_logPrefab, transform.position, transform.rotation);
+        Rigidbody cuerpo = log.GetComponent<Rigidbody>();
+        if (cuerpo != null) cuerpo.linearVelocity = hitDir * 2f;
     }
 }

@@ -70,9 +70,49 @@ public class VisEquipment : MonoBehaviour
 
     public void SetLeftBackItem(int hash, int variant, int quality)
     {
+        if (hash != m_currentLeftBackItemHash || variant != m_currentLeftBackItemVariant) CambiarEspalda(ref m_leftBackItemInstance, hash, variant, false);
         m_currentLeftBackItemHash = hash;
         m_currentLeftBackItemVariant = variant;
     }
 
-    public void SetRightBackItem(int hash, int quality) => m_currentRightBackItemHash = hash;
+    public void SetRightBackItem(int hash, int quality)
+    {
+        if (hash != m_currentRightBackItemHash) CambiarEspalda(ref m_rightBackItemInstance, hash, 0, true);
+        m_currentRightBackItemHash = hash;
+    }
+
+    private GameObject m_leftBackItemInstance;
+    private GameObject m_rightBackItemInstance;
+
+    private void CambiarEspalda(ref GameObject instancia, int hash, int variant, bool rightHand)
+    {
+        if (instancia != null) Destroy(instancia);
+        instancia = hash != 0 ? AttachBackItem(hash, variant, rightHand) : null;
+    }
+
+    // The sheathed item hangs on the back: a copy of the item's "attach" model at the back point for its kind.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private GameObject AttachBackItem(int hash, int variant, bool rightHand)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
+        if (prefab == null) return null;
+        ItemDrop drop = prefab.GetComponent<ItemDrop>();
+        Transform punto = m_backMelee;
+        if (drop != null)
+        {
+            switch (drop.m_itemData.m_shared.m_itemType)
+            {
+                case ItemDrop.ItemData.ItemType.Shield: punto = m_backShield; break;
+                case ItemDrop.ItemData.ItemType.Bow: punto = m_backBow; break;
+                case ItemDrop.ItemData.ItemType.Tool: punto = m_backTool; break;
+                case ItemDrop.ItemData.ItemType.TwoHandedWeapon: punto = m_backTwohandedMelee; break;
+            }
+        }
+        if (punto == null) punto = transform;
+        Transform modelo = prefab.transform.Find("attach_back") ?? prefab.transform.Find("attach");
+        if (modelo == null) return null;
+        GameObject copia = Instantiate(modelo.gameObject, punto, false);
+        copia.name = prefab.name;
+        return copia;
+    }
 }

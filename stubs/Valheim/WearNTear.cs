@@ -110,6 +110,7 @@ public class WearNTear : MonoBehaviour
     public void Destroy()
     {
         m_destroyedEffect.Create(transform.position, transform.rotation);
+        GetComponent<Piece>()?.DropResources();
         if (m_nview != null && m_nview.IsValid())
             m_nview.Destroy();
         else

@@ -13,6 +13,12 @@ namespace BepInEx.Configuration
             if (valueType == typeof(string)) return Escape((string)value);
             if (valueType == typeof(bool)) return value.ToString().ToLowerInvariant();
             if (valueType.IsEnum) return value.ToString();
+            if (valueType == typeof(UnityEngine.Color)) return UnityEngine.ColorUtility.ToHtmlStringRGBA((UnityEngine.Color)value);
+            if (valueType == typeof(UnityEngine.Vector3))
+            {
+                var v = (UnityEngine.Vector3)value;
+                return string.Format(CultureInfo.InvariantCulture, "{{\"x\":{0},\"y\":{1},\"z\":{2}}}", v.x, v.y, v.z);
+            }
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
@@ -23,6 +29,10 @@ namespace BepInEx.Configuration
             if (valueType == typeof(string)) return Unescape(value);
             if (valueType == typeof(bool)) return bool.Parse(value);
             if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
+            if (valueType == typeof(UnityEngine.Color))
+                return UnityEngine.ColorUtility.TryParseHtmlString("#" + value.Trim('"'), out UnityEngine.Color color) ? color : throw new FormatException("Bad colour: " + value);
+            if (valueType == typeof(UnityEngine.Vector3))
+                return new UnityEngine.Vector3(Componente(value, "x"), Componente(value, "y"), Componente(value, "z"));
             return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
         }
 
@@ -30,6 +40,7 @@ namespace BepInEx.Configuration
         {
             if (type == null) return false;
             if (type.IsEnum || type == typeof(string) || type == typeof(bool)) return true;
+            if (type == typeof(UnityEngine.Color) || type == typeof(UnityEngine.Vector3)) return true;
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:
@@ -38,6 +49,14 @@ namespace BepInEx.Configuration
                     return true;
             }
             return false;
+        }
+
+        // One field of a vector written as JSON ({"x":1,"y":2,"z":3}), as BepInEx writes Unity vectors.
+        private static float Componente(string json, string campo)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(json, "\"" + campo + "\"\\s*:\\s*([-+0-9.eE]+)");
+            if (!m.Success) throw new FormatException("Bad vector: " + json);
+            return float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
         }
 
         private static string Escape(string txt)

@@ -92,7 +92,7 @@ public class RecitarLetras : MonoBehaviour
         }
 
         // La lectura: cada letra de los conjuros aprendidos, escalonada.
-        if (pl != null && Time.time < _lecturaInicio + _lecturaDur * 0.7f && Time.time >= _lecturaSiguiente && _letras.Count < 40)
+        if (pl != null && _lecturaTexto.Length > 0 && Time.time < _lecturaInicio + _lecturaDur * 0.7f && Time.time >= _lecturaSiguiente && _letras.Count < 40)
         {
             _lecturaSiguiente = Time.time + 0.08f;
             int i = _lecturaLetra++ % _lecturaTexto.Length;

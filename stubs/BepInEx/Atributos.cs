@@ -33,13 +33,11 @@ namespace BepInEx
             Flags = flags;
         }
 
-        public string MinimumVersion { get; protected set; }
+        public Version MinimumVersion { get; protected set; }
 
-        public BepInDependency(string guid, string minimumDependencyVersion)
+        public BepInDependency(string guid, string minimumDependencyVersion) : this(guid)
         {
-            DependencyGUID = guid;
-            Flags = DependencyFlags.HardDependency;
-            MinimumVersion = minimumDependencyVersion;
+            MinimumVersion = new Version(minimumDependencyVersion);
         }
     }
 }

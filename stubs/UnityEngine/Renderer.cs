@@ -21,6 +21,27 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
 
+        // Lo que SetPropertyBlock dejó en este renderer (una copia, como Unity).
+        [System.NonSerialized]
+        private MaterialPropertyBlock m_bloque;
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            if (properties == null) { m_bloque = null; return; }
+            if (m_bloque == null) m_bloque = new MaterialPropertyBlock();
+            properties.CopiarA(m_bloque);
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock dest)
+        {
+            if (dest == null) return;
+            if (m_bloque != null) m_bloque.CopiarA(dest); else dest.Clear();
+        }
+
+        public bool HasPropertyBlock() { return m_bloque != null && !m_bloque.isEmpty; }
+
+        public Matrix4x4 localToWorldMatrix { get { return transform.localToWorldMatrix; } }
+
         public Material sharedMaterial
         {
             get { return m_materiales.Length > 0 ? m_materiales[0] : null; }
@@ -75,17 +96,6 @@ namespace UnityEngine
             m_materiales[i] = copia;
             m_instanciados[i] = true;
         }
-
-        // Los valores por renderer: Unity copia el bloque al ponerlo.
-        [System.NonSerialized]
-        private MaterialPropertyBlock m_bloque;
-
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            m_bloque = properties != null ? properties.Copia() : null;
-        }
-
-        public Matrix4x4 localToWorldMatrix { get { return transform.localToWorldMatrix; } }
 
         // Caja en ejes locales de lo que dibuja; null si no tiene geometría propia.
         internal virtual Bounds? LimitesLocales() { return null; }

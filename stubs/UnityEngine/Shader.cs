@@ -21,23 +21,19 @@ namespace UnityEngine
             }
         }
 
+        // Sin GPU no hay nada que no se pueda usar.
+        public bool isSupported { get { return true; } }
+
         private static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
 
-        // Un id estable por nombre de propiedad durante la sesión, como Unity.
+        /// <summary>Un id fijo por nombre de propiedad, como en Unity.</summary>
         public static int PropertyToID(string name)
         {
             lock (s_ids)
             {
-                if (!s_ids.TryGetValue(name ?? "", out int id))
-                {
-                    id = s_ids.Count + 1;
-                    s_ids[name ?? ""] = id;
-                }
+                if (!s_ids.TryGetValue(name ?? "", out int id)) s_ids[name ?? ""] = id = s_ids.Count + 1;
                 return id;
             }
         }
-
-        // Sin GPU no hay nada que no se pueda usar.
-        public bool isSupported { get { return true; } }
     }
 }

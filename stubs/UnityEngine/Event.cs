@@ -33,6 +33,9 @@ namespace UnityEngine
 
         public int button { get; set; }
 
+        /// <summary>Clicks in a row for a mouse event: a single click is 1.</summary>
+        public int clickCount { get; set; } = 1;
+
         public KeyCode keyCode { get; set; }
 
         public bool shift { get { return Teclado.Abajo(KeyCode.LeftShift) || Teclado.Abajo(KeyCode.RightShift); } }

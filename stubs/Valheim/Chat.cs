@@ -41,6 +41,14 @@ public class Chat : MonoBehaviour
         Imprimir(yo.GetPlayerName(), text);
     }
 
+    // A line in the chat window (no speaker).
+    public void AddString(string text)
+    {
+        if (string.IsNullOrEmpty(text))
+            return;
+        Imprimir(null, text);
+    }
+
     private static void Imprimir(string nombre, string texto)
     {
         Localization loc = Localization.instance;

@@ -17,6 +17,11 @@ public class Trader : MonoBehaviour
     public string m_name = "Haldor";
     public List<TradeItem> m_items = new List<TradeItem>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+    }
+
     // What the trader offers now: every item whose world key (if any) has been set.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<TradeItem> GetAvailableItems()

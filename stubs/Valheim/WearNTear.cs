@@ -8,6 +8,8 @@ public class WearNTear : MonoBehaviour
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
 
+    public System.Action m_onDestroyed;
+
     private ZNetView m_nview;
     private List<Renderer> m_renderers;
     private Heightmap.Biome m_biome = Heightmap.Biome.None;
@@ -110,6 +112,7 @@ public class WearNTear : MonoBehaviour
     public void Destroy()
     {
         m_destroyedEffect.Create(transform.position, transform.rotation);
+        m_onDestroyed?.Invoke();
         if (m_nview != null && m_nview.IsValid())
             m_nview.Destroy();
         else

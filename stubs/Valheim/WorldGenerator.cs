@@ -6,8 +6,8 @@ public class WorldGenerator
 {
     public static WorldGenerator instance;
 
-    // Height of the land (the sea is at ZoneSystem.m_waterLevel = 30) and of the sea floor.
-    internal const float AlturaSuelo = 32f;
+    // Height of the land (the sea is at ZoneSystem.m_waterLevel = 30; world placements want dry land a few metres above it) and of the sea floor.
+    internal const float AlturaSuelo = 36f;
     internal const float AlturaFondo = 10f;
     internal const float RadioMundo = 10000f;
 

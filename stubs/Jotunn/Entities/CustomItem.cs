@@ -1,7 +1,23 @@
-// Stand-in for Jotunn's CustomItem.
+// Stand-in for Jotunn's CustomItem: a mod item cloned from a vanilla one, with its config applied.
+using Jotunn.Configs;
+using Jotunn.Managers;
+using UnityEngine;
 namespace Jotunn.Entities
 {
     public class CustomItem
     {
+        public GameObject ItemPrefab { get; }
+        public ItemDrop ItemDrop { get; }
+
+        public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
+        {
+            ItemPrefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
+            if (ItemPrefab == null)
+                return;
+            ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
+            itemConfig?.Apply(ItemPrefab);
+        }
+
+        public override string ToString() => ItemPrefab != null ? ItemPrefab.name : "<null>";
     }
 }

@@ -32,12 +32,45 @@ namespace Jotunn.Managers
             return true;
         }
 
+        private readonly List<CustomItem> _items = new List<CustomItem>();
+
+        /// <summary>A mod item: into ZNetScene at once, and into ObjectDB now if it exists, else when the host registers.</summary>
+        public bool AddItem(CustomItem customItem)
+        {
+            if (customItem == null || customItem.ItemPrefab == null || customItem.ItemDrop == null)
+                return false;
+            foreach (var i in _items)
+            {
+                if (i.ItemPrefab.name == customItem.ItemPrefab.name)
+                {
+                    Logger.LogWarning("Custom item " + customItem + " already exists");
+                    return false;
+                }
+            }
+            _items.Add(customItem);
+            customItem.ItemDrop.m_itemData.m_dropPrefab = customItem.ItemPrefab;
+            PrefabManager.Instance.AddPrefab(new CustomPrefab(customItem.ItemPrefab, true));
+            if (ObjectDB.instance != null)
+                RegistrarItem(customItem);
+            return true;
+        }
+
+        private static void RegistrarItem(CustomItem item)
+        {
+            ObjectDB db = ObjectDB.instance;
+            if (!db.m_items.Contains(item.ItemPrefab))
+                db.m_items.Add(item.ItemPrefab);
+            db.UpdateRegisters();
+        }
+
         /// <summary>Called by the host once ObjectDB exists (after ArranqueJuego.CargarPrefabs and the vanilla-prefabs event).</summary>
         public void RegistrarEnObjectDB()
         {
             _registrados = true;
             foreach (var e in _efectos)
                 Registrar(e);
+            foreach (var i in _items)
+                RegistrarItem(i);
             Eventos.Avisar(OnItemsRegistered, nameof(OnItemsRegistered));
         }
 

@@ -56,6 +56,18 @@ namespace Jotunn.Managers
             return copia;
         }
 
+        public GameObject CreateClonedPrefab(string name, GameObject prefab)
+        {
+            if (prefab == null)
+            {
+                Logger.LogWarning("Failed to clone prefab into " + name + ": base prefab is null");
+                return null;
+            }
+            GameObject copia = UnityEngine.Object.Instantiate(prefab, Contenedor.transform);
+            copia.name = name;
+            return copia;
+        }
+
         public void AddPrefab(CustomPrefab customPrefab)
         {
             if (customPrefab == null || customPrefab.Prefab == null)

@@ -347,7 +347,7 @@ namespace PRIRONOR.Teletransporte
                 bool esCampamento = partes[6] == "1";
                 string nombre = partes.Length >= 8 ? partes[7] : null;
                 // Propietario (noveno campo): sin él, del gremio si es campamento y de jugador si no.
-                PRIRONOR.Core.Viaje.DuenoCirculo dueno = esCampamento ? PRIRONOR.Core.Viaje.DuenoCirculo.Gremio : PRIRONOR.Core.Viaje.DuenoCirculo.Jugador;
+                PRIRONOR.Core.Viaje.DuenoCirculo dueno = esCampamento ? PRIRONOR.Core.Viaje.DuenoCirculo.Gremio : PRIRONOR.Core.Viaje.DuenoCirculo.Construido;
                 if (partes.Length >= 10 && int.TryParse(partes[8], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int duenoGuardado) && Enum.IsDefined(typeof(PRIRONOR.Core.Viaje.DuenoCirculo), duenoGuardado))
                 {
                     dueno = (PRIRONOR.Core.Viaje.DuenoCirculo)duenoGuardado;

@@ -81,9 +81,9 @@ namespace PRIRONOR.Teletransporte
             if (Antiguo)
             {
                 Celda(out int cx, out int cy);
-                return RedCirculosRules.EsDelGremio(Mundo(), cx, cy) ? DuenoCirculo.Gremio : DuenoCirculo.Salvaje;
+                return RedCirculosRules.EsDelGremio(Mundo(), cx, cy) ? DuenoCirculo.Gremio : DuenoCirculo.Libre;
             }
-            return EsDeCampamento() ? DuenoCirculo.Gremio : DuenoCirculo.Jugador;
+            return EsDeCampamento() ? DuenoCirculo.Gremio : DuenoCirculo.Construido;
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace PRIRONOR.Teletransporte
         /// </summary>
         private void AlRomperse()
         {
-            if (Dueno != DuenoCirculo.Jugador)
+            if (Dueno != DuenoCirculo.Construido)
             {
                 return;
             }
@@ -147,7 +147,7 @@ namespace PRIRONOR.Teletransporte
         /// </summary>
         public bool Vender(Player vendedor)
         {
-            if (vendedor == null || !Antiguo || Dueno != DuenoCirculo.Salvaje || !ActivadoPor(vendedor))
+            if (vendedor == null || !Antiguo || Dueno != DuenoCirculo.Libre || !ActivadoPor(vendedor))
             {
                 return false;
             }
@@ -173,12 +173,12 @@ namespace PRIRONOR.Teletransporte
                 return false;
             }
             ZDO zdo = Zdo();
-            zdo.Set(ZdoDueno, (int)DuenoCirculo.Salvaje);
+            zdo.Set(ZdoDueno, (int)DuenoCirculo.Libre);
             zdo.Set(ZdoVendedor, 0L);
             Player quien = Player.m_localPlayer;
             if (quien != null)
             {
-                RedCirculos.ActualizarDueno(quien, transform.position, DuenoCirculo.Salvaje, 0L);
+                RedCirculos.ActualizarDueno(quien, transform.position, DuenoCirculo.Libre, 0L);
             }
             return true;
         }
@@ -298,11 +298,11 @@ namespace PRIRONOR.Teletransporte
         /// </summary>
         public static string TextoDueno(DuenoCirculo dueno, long vendedor, Player p)
         {
-            if (Circulos.Peaje == null || dueno == DuenoCirculo.Jugador)
+            if (Circulos.Peaje == null || dueno == DuenoCirculo.Construido)
             {
                 return "";
             }
-            if (dueno == DuenoCirculo.Salvaje)
+            if (dueno == DuenoCirculo.Libre)
             {
                 return "<color=#9FD38A>" + Tr.Get("tele_dueno_libre") + "</color>";
             }

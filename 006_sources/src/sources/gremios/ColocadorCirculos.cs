@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using PRIRONOR.Core.Planos;
-using ZoneSystem = global::ZoneSystem;
 using UnityEngine;
 
 namespace PRIRONOR.Teletransporte

@@ -15,10 +15,10 @@ namespace PRIRONOR.Teletransporte
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     [BepInPlugin(Guid, "PRIRONOR Teletransporte", Version)]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency("dallevia.core", "2.99.67")]
+    [BepInDependency("mushokutensei.core", "2.99.67")]
     public class MTTeletransportePlugin : BaseUnityPlugin
     {
-        public const string Guid = "dallevia.teletransporte";
+        public const string Guid = "mushokutensei.teletransporte";
         public const string Name = "PRIRONOR Teletransporte";
         public const string Version = "1.5.11";
 

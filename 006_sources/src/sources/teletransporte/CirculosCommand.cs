@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Jotunn.Entities;
 using PRIRONOR.Core.Planos;
 using UnityEngine;
-using ZoneSystem = global::ZoneSystem;
 
 namespace PRIRONOR.Teletransporte
 {

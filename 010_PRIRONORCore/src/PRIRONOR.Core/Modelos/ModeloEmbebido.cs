@@ -80,6 +80,39 @@ namespace PRIRONOR.Core.Modelos
             return go;
         }
 
+        /// <summary>
+        /// Cambia el aspecto de un objeto suelto (un ítem en el suelo...) por el modelo embebido:
+        /// apaga sus renderers y cuelga el modelo, con los materiales del propio objeto, en un hijo
+        /// <c>MT_Modelo_&lt;modelo&gt;</c> del tamaño que el objeto tenía. Devuelve el hijo, o null si no hay modelo.
+        /// </summary>
+        public static GameObject PonerEnObjeto(Assembly asm, GameObject objeto, string modelo)
+        {
+            if (objeto == null) return null;
+            Mesh mesh = Malla(asm, modelo);
+            if (mesh == null) return null;
+
+            Material[] mats = null;
+            float tamOriginal = 0f;
+            foreach (Renderer r in objeto.GetComponentsInChildren<Renderer>())
+            {
+                if (r == null || r is ParticleSystemRenderer) continue;
+                if (mats == null && r.sharedMaterials != null && r.sharedMaterials.Length > 0) mats = r.sharedMaterials;
+                tamOriginal = Mathf.Max(tamOriginal, r.bounds.size.magnitude);
+                r.enabled = false;
+            }
+
+            Transform viejo = objeto.transform.Find(PrefijoHijo + modelo);
+            if (viejo != null) Object.DestroyImmediate(viejo.gameObject);
+
+            float tamModelo = mesh.bounds.size.magnitude;
+            var go = new GameObject(PrefijoHijo + modelo);
+            go.transform.SetParent(objeto.transform, false);
+            go.transform.localScale = Vector3.one * (tamOriginal > 0f && tamModelo > 0f ? tamOriginal / tamModelo : 1f);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterials = Repartir(mats ?? Materiales("simple"), mesh.subMeshCount);
+            return go;
+        }
+
         /// <summary>La malla embebida (se carga una vez por mod y modelo).</summary>
         private static Mesh Malla(Assembly asm, string modelo)
         {

@@ -27,14 +27,6 @@ namespace BepInEx
         public string DependencyGUID { get; protected set; }
         public DependencyFlags Flags { get; protected set; }
 
-        public Version MinimumVersion { get; protected set; }
-
-        public BepInDependency(string guid, string minimumDependencyVersion) : this(guid)
-        {
-            Version v;
-            MinimumVersion = Version.TryParse(minimumDependencyVersion, out v) ? v : null;
-        }
-
         public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
         {
             DependencyGUID = guid;

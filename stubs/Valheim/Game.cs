@@ -27,12 +27,16 @@ public class Game : MonoBehaviour
 
     public bool IsShuttingDown() => m_shuttingDown;
 
+    // The character's ID from its profile (the game makes a random one when the character is created).
+    private const long IdPerfil = 1000001L;
+
     // Puts the local player into the world at the spawn point.
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         GameObject go = Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
+        player.SetPlayerID(IdPerfil, player.GetPlayerName());
         player.OnSpawned(false);
         return player;
     }

@@ -26,6 +26,15 @@ public class Localization
         AddWord("msg_toohard", "Too hard");
         AddWord("msg_blocked", "Blocked");
         AddWord("msg_immune", "Immune");
+        AddWord("biome_meadows", "Meadows");
+        AddWord("biome_blackforest", "Black Forest");
+        AddWord("biome_swamp", "Swamp");
+        AddWord("biome_mountain", "Mountain");
+        AddWord("biome_plains", "Plains");
+        AddWord("biome_mistlands", "Mistlands");
+        AddWord("biome_ashlands", "Ashlands");
+        AddWord("biome_deepnorth", "Deep North");
+        AddWord("biome_ocean", "Ocean");
     }
 
     public string GetSelectedLanguage() => m_language;

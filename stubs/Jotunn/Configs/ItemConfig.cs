@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's ItemConfig: name, description and icon of a mod item (and the amount its recipe makes).
+// Stand-in for Jotunn's ItemConfig.
 using UnityEngine;
 namespace Jotunn.Configs
 {

@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's PieceConfig: name, description, icon, category, piece table and cost of a mod piece.
+// Stand-in for Jotunn's PieceConfig.
 using System.Collections.Generic;
 using UnityEngine;
 namespace Jotunn.Configs

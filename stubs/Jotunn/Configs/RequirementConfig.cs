@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's RequirementConfig: one resource a piece or recipe costs, by item prefab name.
+// Stand-in for Jotunn's RequirementConfig.
 namespace Jotunn.Configs
 {
     public class RequirementConfig

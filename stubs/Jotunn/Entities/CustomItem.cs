@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's CustomItem: a mod item cloned from a vanilla one, with its config applied.
+// Stand-in for Jotunn's CustomItem.
 using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;

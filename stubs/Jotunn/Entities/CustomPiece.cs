@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's CustomPiece: a mod piece cloned from a vanilla one, with its config applied.
+// Stand-in for Jotunn's CustomPiece.
 using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's PieceManager: adds mod pieces to ZNetScene and to their piece table (the hammer's...),
-// with their requirements resolved in ObjectDB; pieces added before the game has its prefabs wait for them.
+// Stand-in for Jotunn's PieceManager.
 using System.Collections.Generic;
 using Jotunn.Entities;
 namespace Jotunn.Managers

@@ -154,6 +154,9 @@ namespace MT.Tests
                 salida = _mundo.Ejecutar("/click TRAVEL  »");
                 Assert.False(VentanaDestinosCirculo.Abierta);
                 Assert.Equal(7, Monedas.Contar(Jugador.GetInventory()));
+                // The jump happens inside the void transition, not at the click.
+                Assert.True(VacioTeleport.Viajando);
+                Assert.True(DistanciaXZ(Jugador.transform.position, b.transform.position) < 6f);
 
                 salida += _mundo.Ejecutar("/wait 12");
                 Assert.Contains("The circle carries you and your party through the void.", salida);
@@ -266,11 +269,15 @@ namespace MT.Tests
             Assert.NotNull(circulo);
             Assert.True(circulo.DelMundo);
 
-            // An ancient circle takes the cell's rune as its name.
+            // An ancient circle takes the cell's rune as its name when activated,
             try
             {
                 salida = _mundo.Ejecutar("/interact");
                 Assert.Contains("Teleport circle activated: " + RedCirculosRules.Runa(mundo, cx, cy) + " Circle (", salida);
+                // and its discovery makes the news, once.
+                Vector3 pos = circulo.transform.position;
+                string donde = Mathf.RoundToInt(pos.x).ToString(CultureInfo.InvariantCulture) + ":" + Mathf.RoundToInt(pos.z).ToString(CultureInfo.InvariantCulture) + ":";
+                Assert.Single(PRIRONOR.Core.Registro.Noticias.Lista(), n => n.Tipo == "circulo" && n.B.StartsWith(donde));
             }
             finally { RedCirculos.Olvidar(Jugador, circulo.transform.position, 6f); }
         }

@@ -32,6 +32,14 @@ public class Chat : MonoBehaviour
         Imprimir(topic, text);
     }
 
+    // A line in the chat window.
+    public void AddString(string text)
+    {
+        if (string.IsNullOrEmpty(text))
+            return;
+        Imprimir("", text);
+    }
+
     // What the local player says.
     public void SendText(Talker.Type type, string text)
     {
@@ -39,14 +47,6 @@ public class Chat : MonoBehaviour
         if (yo == null || string.IsNullOrEmpty(text))
             return;
         Imprimir(yo.GetPlayerName(), text);
-    }
-
-    // A line in the chat window (no speaker).
-    public void AddString(string text)
-    {
-        if (string.IsNullOrEmpty(text))
-            return;
-        Imprimir(null, text);
     }
 
     private static void Imprimir(string nombre, string texto)

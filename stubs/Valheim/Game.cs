@@ -7,6 +7,10 @@ public class Game : MonoBehaviour
 
     public GameObject m_playerPrefab;
 
+    // The player profile this session plays: its id and name go to the spawned character.
+    public long m_profileID = 1L;
+    public string m_profileName = "Player";
+
     private bool m_shuttingDown;
 
     private void Awake()
@@ -27,16 +31,13 @@ public class Game : MonoBehaviour
 
     public bool IsShuttingDown() => m_shuttingDown;
 
-    // The character's ID from its profile (the game makes a random one when the character is created).
-    private const long IdPerfil = 1000001L;
-
     // Puts the local player into the world at the spawn point.
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         GameObject go = Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
-        player.SetPlayerID(IdPerfil, player.GetPlayerName());
+        player.SetPlayerID(m_profileID, m_profileName);
         player.OnSpawned(false);
         return player;
     }

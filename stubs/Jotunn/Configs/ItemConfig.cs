@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's ItemConfig.
+// Stand-in for Jotunn's ItemConfig: name, description, icon and recipe of a mod item.
 using UnityEngine;
 namespace Jotunn.Configs
 {
@@ -7,17 +7,22 @@ namespace Jotunn.Configs
         public string Name { get; set; }
         public string Description { get; set; }
         public Sprite Icon { get; set; }
+        public string CraftingStation { get; set; }
+        public string RepairStation { get; set; }
+        public int MinStationLevel { get; set; } = 1;
+        public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
         public int Amount { get; set; } = 1;
+        public bool Enabled { get; set; } = true;
 
-        /// <summary>Writes the config into the prefab's item data.</summary>
+        // Onto the cloned item, as Jotunn does when the CustomItem is made.
         public void Apply(GameObject prefab)
         {
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null)
                 return;
-            ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
-            if (Name != null) shared.m_name = Name;
-            if (Description != null) shared.m_description = Description;
+            var shared = drop.m_itemData.m_shared;
+            if (!string.IsNullOrEmpty(Name)) shared.m_name = Name;
+            if (!string.IsNullOrEmpty(Description)) shared.m_description = Description;
             if (Icon != null) shared.m_icons = new[] { Icon };
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's RequirementConfig.
+// Stand-in for Jotunn's RequirementConfig: one ingredient of a mod recipe, by prefab name.
 namespace Jotunn.Configs
 {
     public class RequirementConfig
@@ -10,25 +10,12 @@ namespace Jotunn.Configs
 
         public RequirementConfig() { }
 
-        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
+        public RequirementConfig(string item, int amount = 1, int amountPerLevel = 0, bool recover = false)
         {
             Item = item;
             Amount = amount;
             AmountPerLevel = amountPerLevel;
             Recover = recover;
-        }
-
-        /// <summary>The game's requirement, with the item looked up in ObjectDB (null when the item does not exist).</summary>
-        public Piece.Requirement GetRequirement()
-        {
-            UnityEngine.GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Item) : null;
-            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            if (drop == null)
-            {
-                Logger.LogWarning("Requirement item " + Item + " not found");
-                return null;
-            }
-            return new Piece.Requirement { m_resItem = drop, m_amount = Amount, m_amountPerLevel = AmountPerLevel, m_recover = Recover };
         }
     }
 }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
+using UnityEngine;
 namespace Jotunn.Managers
 {
     public class ItemManager
@@ -33,11 +34,11 @@ namespace Jotunn.Managers
         }
 
         private readonly List<CustomItem> _items = new List<CustomItem>();
+        private readonly List<CustomItemConversion> _conversiones = new List<CustomItemConversion>();
 
-        /// <summary>A mod item: into ZNetScene at once, and into ObjectDB now if it exists, else when the host registers.</summary>
         public bool AddItem(CustomItem customItem)
         {
-            if (customItem == null || customItem.ItemPrefab == null || customItem.ItemDrop == null)
+            if (customItem == null || customItem.ItemPrefab == null)
                 return false;
             foreach (var i in _items)
             {
@@ -48,19 +49,53 @@ namespace Jotunn.Managers
                 }
             }
             _items.Add(customItem);
-            customItem.ItemDrop.m_itemData.m_dropPrefab = customItem.ItemPrefab;
             PrefabManager.Instance.AddPrefab(new CustomPrefab(customItem.ItemPrefab, true));
-            if (ObjectDB.instance != null)
+            if (_registrados)
                 RegistrarItem(customItem);
             return true;
         }
 
+        public bool AddItemConversion(CustomItemConversion conversion)
+        {
+            if (conversion == null)
+                return false;
+            _conversiones.Add(conversion);
+            return true;
+        }
+
+        // Into ObjectDB's items, and its recipe with the ingredients and stations found by name.
         private static void RegistrarItem(CustomItem item)
         {
             ObjectDB db = ObjectDB.instance;
+            if (db == null)
+                return;
             if (!db.m_items.Contains(item.ItemPrefab))
                 db.m_items.Add(item.ItemPrefab);
             db.UpdateRegisters();
+            if (item.Recipe == null || item.Recipe.Recipe == null || db.m_recipes.Contains(item.Recipe.Recipe))
+                return;
+            Recipe receta = item.Recipe.Recipe;
+            var reqs = new List<Piece.Requirement>();
+            foreach (var r in item.Config.Requirements)
+            {
+                GameObject res = r == null ? null : PrefabManager.Instance.GetPrefab(r.Item);
+                ItemDrop drop = res != null ? res.GetComponent<ItemDrop>() : null;
+                if (drop == null)
+                    continue;
+                reqs.Add(new Piece.Requirement { m_resItem = drop, m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel, m_recover = r.Recover });
+            }
+            receta.m_resources = reqs.ToArray();
+            receta.m_craftingStation = Estacion(item.Config.CraftingStation);
+            receta.m_repairStation = Estacion(item.Config.RepairStation);
+            db.m_recipes.Add(receta);
+        }
+
+        private static CraftingStation Estacion(string nombre)
+        {
+            if (string.IsNullOrEmpty(nombre))
+                return null;
+            GameObject go = PrefabManager.Instance.GetPrefab(nombre);
+            return go != null ? go.GetComponent<CraftingStation>() : null;
         }
 
         /// <summary>Called by the host once ObjectDB exists (after ArranqueJuego.CargarPrefabs and the vanilla-prefabs event).</summary>

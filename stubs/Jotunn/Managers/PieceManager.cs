@@ -59,9 +59,14 @@ namespace Jotunn.Managers
                 var requisitos = new List<Piece.Requirement>();
                 foreach (var r in customPiece.Config.Requirements)
                 {
-                    Piece.Requirement req = r?.GetRequirement();
-                    if (req != null)
-                        requisitos.Add(req);
+                    UnityEngine.GameObject res = r == null ? null : PrefabManager.Instance.GetPrefab(r.Item);
+                    ItemDrop drop = res != null ? res.GetComponent<ItemDrop>() : null;
+                    if (drop == null)
+                    {
+                        Logger.LogWarning("Requirement " + r?.Item + " of " + customPiece + " not found");
+                        continue;
+                    }
+                    requisitos.Add(new Piece.Requirement { m_resItem = drop, m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel, m_recover = r.Recover });
                 }
                 customPiece.Piece.m_resources = requisitos.ToArray();
             }

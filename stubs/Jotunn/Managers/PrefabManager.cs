@@ -56,14 +56,14 @@ namespace Jotunn.Managers
             return copia;
         }
 
-        public GameObject CreateClonedPrefab(string name, GameObject prefab)
+        public GameObject CreateClonedPrefab(string name, GameObject prefabToClone)
         {
-            if (prefab == null)
+            if (prefabToClone == null)
             {
                 Logger.LogWarning("Failed to clone prefab into " + name + ": base prefab is null");
                 return null;
             }
-            GameObject copia = UnityEngine.Object.Instantiate(prefab, Contenedor.transform);
+            GameObject copia = UnityEngine.Object.Instantiate(prefabToClone, Contenedor.transform);
             copia.name = name;
             return copia;
         }

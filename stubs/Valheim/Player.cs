@@ -87,7 +87,7 @@ public class Player : Humanoid
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         s_players.Add(this);
@@ -292,6 +292,13 @@ public class Player : Humanoid
         m_dodgeTimer = 0.5f;
         if (m_zanim != null) m_zanim.SetTrigger("dodge");
     }
+
+    // The dodge roll itself is what makes the player untouchable.
+    public bool IsDodgeInvincible() => InDodge();
+
+    // PvP is off unless switched on (single player: nobody switches it).
+    private bool m_pvp;
+    public bool IsPVPEnabled() => m_pvp;
 
     public override bool InDodge() => m_dodgeTimer > 0f;
 
@@ -747,7 +754,7 @@ public class Player : Humanoid
     // ---- Death ----
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void OnDeath()
+    public override void OnDeath()
     {
         m_foods.Clear();
         Skills s = GetSkills();

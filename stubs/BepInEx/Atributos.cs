@@ -33,13 +33,6 @@ namespace BepInEx
             Flags = flags;
         }
 
-        public string MinimumVersion { get; protected set; }
-
-        public BepInDependency(string guid, string minimumDependencyVersion)
-        {
-            DependencyGUID = guid;
-            Flags = DependencyFlags.HardDependency;
-            MinimumVersion = minimumDependencyVersion;
         // A hard dependency on at least this version of the plugin.
         public Version MinimumVersion { get; protected set; }
 

@@ -4,5 +4,9 @@ namespace UnityEngine
     public class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
+
+        public bool blocksRaycasts { get; set; } = true;
+
+        public bool interactable { get; set; } = true;
     }
 }

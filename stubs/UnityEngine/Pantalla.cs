@@ -77,6 +77,7 @@ namespace UnityEngine
             s_anteriores = s_nuevos;
             var lineas = new List<string>();
             foreach (Elemento e in s_nuevos) lineas.Add(e.m_linea);
+            PantallaUgui.Anotar(lineas);
             Lineas = lineas;
         }
 

@@ -33,5 +33,22 @@ namespace UnityEngine
             if (texture == null) return null;
             return new Sprite { m_textura = texture, m_rect = rect, m_pivote = pivot, m_pixelesPorUnidad = pixelsPerUnit };
         }
+
+        private Vector4 m_borde;
+
+        /// <summary>The 9-slice borders (left, bottom, right, top) in pixels.</summary>
+        public Vector4 border { get { return m_borde; } }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
+        {
+            return Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+        }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+        {
+            Sprite s = Create(texture, rect, pivot, pixelsPerUnit);
+            if (s != null) s.m_borde = border;
+            return s;
+        }
     }
 }

@@ -417,6 +417,83 @@ public static class ArranqueJuego
             ((RectTransform)tiempo.transform).anchoredPosition = new Vector2(60f, -40f * i);
             hud.m_foodTime[i] = tiempo.GetComponent<TextMeshProUGUI>();
         }
+        CrearPiezasHud(go, hud, comida);
         go.SetActive(true);
+    }
+
+    // The rest of the HUD prefab: its canvas, the health, stamina and eitr bars with their numbers, the status effect list,
+    // the 1-8 hotbar and the key hints.
+    private static void CrearPiezasHud(GameObject go, Hud hud, GameObject comida)
+    {
+        go.AddComponent<Canvas>().sortingOrder = 0;
+        hud.m_foodBarRoot = comida;
+        GameObject raiz = hud.m_rootObject;
+
+        hud.m_healthPanel = NodoUi(raiz.transform, "healthpanel", new Vector2(-900f, -480f), new Vector2(40f, 200f));
+        hud.m_healthBarFast = BarraUi(hud.m_healthPanel, "health_fast", new Color(0.8f, 0.1f, 0.1f), out hud.m_healthText, "HealthText");
+        hud.m_staminaBar2Root = NodoUi(raiz.transform, "staminapanel", new Vector2(0f, -400f), new Vector2(200f, 20f));
+        hud.m_staminaBar2Fast = BarraUi(hud.m_staminaBar2Root, "stamina_fast", new Color(1f, 0.8f, 0.1f), out hud.m_staminaText, "StaminaText");
+
+        GameObject eitr = hud.m_eitrAnimator.gameObject;
+        hud.m_eitrBarRoot = (RectTransform)eitr.AddComponent<RectTransform>();
+        hud.m_eitrBarRoot.anchoredPosition = new Vector2(0f, -430f);
+        hud.m_eitrBarRoot.sizeDelta = new Vector2(200f, 20f);
+        eitr.AddComponent<CanvasGroup>();
+        hud.m_eitrBarSlow = BarraUi(hud.m_eitrBarRoot, "eitr_slow", new Color(0.6f, 0.6f, 1f), out TMP_Text _, null);
+        hud.m_eitrBarFast = BarraUi(hud.m_eitrBarRoot, "eitr_fast", new Color(0.2f, 0.4f, 1f), out hud.m_eitrText, "EitrText");
+
+        hud.m_statusEffectListRoot = NodoUi(raiz.transform, "StatusEffects", new Vector2(880f, 500f), new Vector2(400f, 60f));
+        hud.m_statusEffectTemplate = NodoUi(hud.m_statusEffectListRoot, "StatusEffectTemplate", Vector2.zero, new Vector2(48f, 48f));
+        NodoUi(hud.m_statusEffectTemplate, "Icon", Vector2.zero, new Vector2(32f, 32f)).gameObject.AddComponent<Image>();
+        NodoUi(hud.m_statusEffectTemplate, "Name", new Vector2(0f, -30f), new Vector2(80f, 16f)).gameObject.AddComponent<TextMeshProUGUI>();
+        NodoUi(hud.m_statusEffectTemplate, "TimeText", new Vector2(0f, -46f), new Vector2(80f, 16f)).gameObject.AddComponent<TextMeshProUGUI>();
+        hud.m_statusEffectTemplate.gameObject.SetActive(false);
+
+        // The hotbar's element, kept out of the scene's canvases as a prefab is.
+        GameObject elemento = new GameObject("HotkeyElement", typeof(RectTransform));
+        elemento.SetActive(false);
+        ((RectTransform)elemento.transform).sizeDelta = new Vector2(64f, 64f);
+        Image fondo = elemento.AddComponent<Image>();
+        elemento.AddComponent<Button>().targetGraphic = fondo;
+        NodoUi(elemento.transform, "icon", Vector2.zero, new Vector2(48f, 48f)).gameObject.AddComponent<Image>();
+        NodoUi(elemento.transform, "binding", new Vector2(-24f, 24f), new Vector2(20f, 16f)).gameObject.AddComponent<TextMeshProUGUI>();
+        NodoUi(elemento.transform, "amount", new Vector2(0f, -24f), new Vector2(40f, 16f)).gameObject.AddComponent<TextMeshProUGUI>();
+        NodoUi(elemento.transform, "equiped", Vector2.zero, new Vector2(64f, 64f)).gameObject.AddComponent<Image>();
+        NodoUi(elemento.transform, "durability", new Vector2(0f, -28f), new Vector2(48f, 4f)).gameObject.SetActive(false);
+        NodoUi(elemento.transform, "queued", Vector2.zero, new Vector2(64f, 64f)).gameObject.SetActive(false);
+        NodoUi(elemento.transform, "selected", Vector2.zero, new Vector2(64f, 64f)).gameObject.SetActive(false);
+        RectTransform barra = NodoUi(raiz.transform, "HotKeyBar", new Vector2(-880f, 480f), new Vector2(560f, 70f));
+        HotkeyBar hb = barra.gameObject.AddComponent<HotkeyBar>();
+        hb.m_elementPrefab = elemento;
+
+        RectTransform ayudas = NodoUi(raiz.transform, "KeyHints", new Vector2(700f, -480f), new Vector2(400f, 60f));
+        RectTransform combate = NodoUi(ayudas, "CombatHints", Vector2.zero, new Vector2(400f, 60f));
+        NodoUi(combate, "Attack", new Vector2(0f, 20f), new Vector2(200f, 20f)).gameObject.AddComponent<TextMeshProUGUI>().text = "Attack  Mouse1";
+        NodoUi(combate, "Block", Vector2.zero, new Vector2(200f, 20f)).gameObject.AddComponent<TextMeshProUGUI>().text = "Block  Mouse2";
+        ayudas.gameObject.AddComponent<KeyHints>().m_combatHints = combate.gameObject;
+    }
+
+    private static RectTransform NodoUi(Transform padre, string nombre, Vector2 pos, Vector2 tam)
+    {
+        GameObject go = new GameObject(nombre, typeof(RectTransform));
+        go.transform.SetParent(padre, false);
+        RectTransform rt = (RectTransform)go.transform;
+        rt.anchoredPosition = pos;
+        rt.sizeDelta = tam;
+        return rt;
+    }
+
+    // A GuiBar with its fill and, when named, the number shown on it.
+    private static GuiBar BarraUi(RectTransform padre, string nombre, Color color, out TMP_Text texto, string nombreTexto)
+    {
+        RectTransform rt = NodoUi(padre, nombre, Vector2.zero, padre.sizeDelta);
+        RectTransform relleno = NodoUi(rt, "bar", Vector2.zero, padre.sizeDelta);
+        relleno.gameObject.AddComponent<Image>().color = color;
+        GuiBar barra = rt.gameObject.AddComponent<GuiBar>();
+        barra.m_bar = relleno;
+        texto = null;
+        if (nombreTexto != null)
+            texto = NodoUi(padre, nombreTexto, Vector2.zero, new Vector2(60f, 20f)).gameObject.AddComponent<TextMeshProUGUI>();
+        return barra;
     }
 }

@@ -8,6 +8,10 @@ public class MessageHud : MonoBehaviour
 
     public static MessageHud instance;
 
+    // Room each unlock message takes in the queue, and the queue's message objects.
+    public int m_maxUnlockMsgSpace = 110;
+    private System.Collections.Generic.List<GameObject> m_unlockMessages = new System.Collections.Generic.List<GameObject>();
+
     private void Awake()
     {
         instance = this;

@@ -56,6 +56,7 @@ public sealed class MTHudPlugin : BaseUnityPlugin
     {
         ConfigMigracion.Migrar(Config, ConfigNombres.Tabla);
         Log = Logger;
+        PRIRONOR.Core.I18n.Tr.Load(typeof(MTHudPlugin).Assembly, System.IO.Path.GetDirectoryName(Info.Location));
         Mostrar = Config.Bind("Interface", "ShowHud", true,
             "Show the Mushoku Tensei HUD. false = only Valheim's own HUD: no skill row, tōki bar or slot marks (skills still work with 1–8, the Q wheel and the P window). Live: mt_cfg set ShowHud false");
         ReemplazarValheim = Config.Bind("Interface", "ReplaceValheim", false,

@@ -452,7 +452,7 @@ namespace PRIRONOR.Hud
                 ((RectTransform)_vhAyuda.transform).anchoredPosition = new Vector2(0f, -_vhEspacio + 2f);
                 string rotulo = _estado.PackTexto ?? _rotuloBase;
                 string rueda = MTKeys.Rueda != null ? MTKeys.Rueda.Value.ToString() : "Q";
-                string tail = I18n.Tr.Get(altA ? "hud_alt_skills" : "hud_alt_items");
+                string tail = PRIRONOR.Core.I18n.Tr.Get(altA ? "hud_alt_skills" : "hud_alt_items");
                 PonerTmp(_vhAyuda, modoA ? tail : rueda + " · " + rotulo + "   ·   " + tail);
             }
 

@@ -38,5 +38,24 @@ namespace TMPro
             float ancho = (m_fontStyle & FontStyles.Bold) != 0 ? 0.6f : 0.55f;
             return new Vector2(largo * m_fontSize * ancho, lineas.Length * m_fontSize * 1.2f);
         }
+
+        public TMP_FontAsset font { get; set; }
+
+        public Material fontSharedMaterial { get; set; }
+
+        public float outlineWidth { get; set; }
+
+        public bool enableWordWrapping { get; set; } = true;
+
+        public TextOverflowModes overflowMode { get; set; }
+
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+
+        /// <summary>The alpha of the text's colour.</summary>
+        public float alpha
+        {
+            get { return color.a; }
+            set { Color c = color; c.a = value; color = c; }
+        }
     }
 }

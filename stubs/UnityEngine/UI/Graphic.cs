@@ -8,5 +8,15 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
 
         public virtual bool raycastTarget { get; set; } = true;
+
+        public RectTransform rectTransform { get { return transform as RectTransform; } }
+
+        /// <summary>Fades the colour towards this tint; nothing is drawn, so the tint is kept at once.</summary>
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
+        {
+            m_tinte = useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, m_tinte.a);
+        }
+
+        internal Color m_tinte = Color.white;
     }
 }

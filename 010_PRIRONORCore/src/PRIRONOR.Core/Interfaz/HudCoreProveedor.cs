@@ -32,6 +32,16 @@ namespace PRIRONOR.Core.Interfaz
             LlenarManto(p, e);
             LlenarBarras(p, e);
             LlenarEstados(p, e);
+            LlenarComidas(p, e);
+        }
+
+        /// <summary>Las comidas activas con el tiempo que les queda de lo que duran.</summary>
+        private static void LlenarComidas(Player p, EstadoHud e)
+        {
+            List<Player.Food> comidas = p.GetFoods();
+            if (comidas == null) return;
+            foreach (Player.Food f in comidas)
+                if (f?.m_item != null) e.AnadirComida(f.m_item.GetIcon(), f.m_time, f.m_item.m_shared.m_foodBurnTime);
         }
 
         private static void LlenarBarraArtes(Player p, EstadoHud e)

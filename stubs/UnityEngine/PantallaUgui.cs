@@ -1,0 +1,58 @@
+// The UI canvases as the host sees them (our own, no Unity API): after the OnGUI passes, Pantalla adds one line per text,
+// fill bar and named picture that an enabled root Canvas shows (active objects, visible colour, CanvasGroup alpha above 0).
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using TMPro;
+using UnityEngine.UI;
+
+namespace UnityEngine
+{
+    internal static class PantallaUgui
+    {
+        private static readonly Regex s_etiquetas = new Regex("<[^<>]*>");
+
+        internal static void Anotar(List<string> lineas)
+        {
+            Canvas.s_todos.RemoveAll(c => c.m_destruido);
+            var raices = new List<Canvas>();
+            foreach (Canvas c in Canvas.s_todos)
+                if (c.m_gameObject != null && c.enabled && c.gameObject.activeInHierarchy && c.isRootCanvas) raices.Add(c);
+            raices.Sort((a, b) => a.sortingOrder != b.sortingOrder ? a.sortingOrder.CompareTo(b.sortingOrder) : a.m_id.CompareTo(b.m_id));
+            foreach (Canvas c in raices) Recorrer(c.transform, 1f, lineas);
+        }
+
+        private static void Recorrer(Transform t, float alfa, List<string> lineas)
+        {
+            GameObject go = t.gameObject;
+            if (!go.activeSelf) return;
+            Canvas anidado = go.GetComponent<Canvas>();
+            if (anidado != null && !anidado.enabled) return;
+            CanvasGroup grupo = go.GetComponent<CanvasGroup>();
+            if (grupo != null && grupo.enabled) alfa *= grupo.alpha;
+            if (alfa <= 0.001f) return;
+            foreach (Component c in go.GetComponents<Component>())
+            {
+                if (!(c is Graphic g) || !g.enabled || g.color.a <= 0.001f) continue;
+                string donde = (t.parent != null ? t.parent.name + "/" : "") + t.name;
+                if (g is Text texto) Texto(lineas, donde, texto.text);
+                else if (g is TMP_Text tmp) Texto(lineas, donde, tmp.text);
+                else if (g is Image img)
+                {
+                    if (img.type == Image.Type.Filled)
+                        lineas.Add("UI Bar " + donde + " [" + img.fillAmount.ToString("0.00", CultureInfo.InvariantCulture) + "]"
+                                   + (img.sprite != null && !string.IsNullOrEmpty(img.sprite.name) ? ": " + img.sprite.name : ""));
+                    else if (img.sprite != null && !string.IsNullOrEmpty(img.sprite.name))
+                        lineas.Add("UI Image " + donde + ": " + img.sprite.name);
+                }
+            }
+            for (int i = 0; i < t.childCount; i++) Recorrer(t.GetChild(i), alfa, lineas);
+        }
+
+        private static void Texto(List<string> lineas, string donde, string texto)
+        {
+            string limpio = s_etiquetas.Replace(texto ?? "", "").Replace("\r", "").Replace("\n", " / ").Trim();
+            if (limpio.Length > 0) lineas.Add("UI Text " + donde + ": " + limpio);
+        }
+    }
+}

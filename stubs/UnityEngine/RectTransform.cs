@@ -7,6 +7,18 @@ namespace UnityEngine
 
         public Vector2 anchoredPosition { get; set; }
 
+        // Las cuatro esquinas del rectángulo (tamaño sizeDelta centrado en el pivote) llevadas a mundo: abajo-izq, arriba-izq, arriba-der, abajo-der.
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            if (fourCornersArray == null || fourCornersArray.Length < 4) return;
+            float x = sizeDelta.x * 0.5f, y = sizeDelta.y * 0.5f;
+            Matrix4x4 m = localToWorldMatrix;
+            fourCornersArray[0] = m.MultiplyPoint3x4(new Vector3(-x, -y, 0f));
+            fourCornersArray[1] = m.MultiplyPoint3x4(new Vector3(-x, y, 0f));
+            fourCornersArray[2] = m.MultiplyPoint3x4(new Vector3(x, y, 0f));
+            fourCornersArray[3] = m.MultiplyPoint3x4(new Vector3(x, -y, 0f));
+        }
+
         public Vector2 sizeDelta { get; set; }
 
         public enum Axis { Horizontal = 0, Vertical = 1 }
@@ -71,17 +83,6 @@ namespace UnityEngine
             if (axis == Axis.Horizontal) s.x = size - p.x * (anchorMax.x - anchorMin.x);
             else s.y = size - p.y * (anchorMax.y - anchorMin.y);
             sizeDelta = s;
-        }
-
-        /// <summary>The corners of its rect in world space: bottom-left, top-left, top-right, bottom-right.</summary>
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            if (fourCornersArray == null || fourCornersArray.Length < 4) return;
-            Rect r = rect;
-            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
-            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
-            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
-            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
     }
 }

@@ -256,6 +256,11 @@ public static class ArranqueJuego
         sd.m_name = "$" + palabra;
         sd.m_itemType = Enumerado(l.Valor("type"), ItemDrop.ItemData.ItemType.Material);
         sd.m_skillType = Enumerado(l.Valor("skill"), Skills.SkillType.None);
+        sd.m_food = Numero(l.Valor("food"));
+        sd.m_foodStamina = Numero(l.Valor("stamina"));
+        sd.m_foodEitr = Numero(l.Valor("eitr"));
+        sd.m_foodBurnTime = Numero(l.Valor("burn"));
+        sd.m_foodRegen = Numero(l.Valor("regen"));
         drop.m_itemData.m_dropPrefab = go;
         // No English text for vanilla items here: the prefab's name stands in for it.
         if (loc.Localize(sd.m_name) == "[" + palabra + "]")
@@ -495,5 +500,10 @@ public static class ArranqueJuego
         if (nombreTexto != null)
             texto = NodoUi(padre, nombreTexto, Vector2.zero, new Vector2(60f, 20f)).gameObject.AddComponent<TextMeshProUGUI>();
         return barra;
+    }
+
+    private static float Numero(string valor)
+    {
+        return valor != null && float.TryParse(valor, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : 0f;
     }
 }

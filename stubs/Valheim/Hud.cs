@@ -11,6 +11,7 @@ public class Hud : MonoBehaviour
     public GameObject m_rootObject;
     public CanvasGroup m_loadingScreen;
     public Animator m_eitrAnimator;
+    public RectTransform m_eitrBarRoot;
     public Image[] m_foodBars;
     public Image[] m_foodIcons;
     public TMP_Text[] m_foodTime;
@@ -24,7 +25,6 @@ public class Hud : MonoBehaviour
     public RectTransform m_staminaBar2Root;
     public GuiBar m_staminaBar2Fast;
     public TMP_Text m_staminaText;
-    public RectTransform m_eitrBarRoot;
     public GuiBar m_eitrBarFast;
     public GuiBar m_eitrBarSlow;
     public TMP_Text m_eitrText;

@@ -16,7 +16,7 @@ namespace MT.Tests
         private readonly Mundo _mundo;
         public HudTests(Mundo mundo) { _mundo = mundo; }
 
-        // The arts bar and the spell panel are filled by MT Magia / MT Espada, which this build doesn't load yet: these
+        // The arts bar, the spell panel, the cast queue and the crosshair bar are filled by MT Magia / MT Espada, which this build doesn't load yet: these
         // providers stand in for them, through the same registries, only while a test turns them on.
         private static bool _conArtes, _conHechizo;
         private static readonly Sprite[] IconosArtes = Enumerable.Range(1, 8).Select(i => Icono("arte_prueba_" + i)).ToArray();
@@ -42,6 +42,8 @@ namespace MT.Tests
                     HechizoHud h = e.Hechizo;
                     h.Visible = true; h.Nombre = "Fireball"; h.Escuela = "Fire"; h.Coste = "20 mana"; h.Estado = "Reciting"; h.Progreso = 0.5f;
                     h.Icono = Icono("hechizo_prueba");
+                    e.AnadirCola(Icono("corte_prueba"), "Click", Color.white, "Slash");
+                    e.MiraProgreso = 0.25f;
                 }
             });
         }
@@ -149,6 +151,9 @@ namespace MT.Tests
                 Assert.Contains("UI Image HUD_StatusSlot/HUD_StatusIcon: toki_pasivo", s);
                 Assert.Contains("UI Text HUD_SpellPanel/HUD_SpellName: Fireball", s);
                 Assert.Contains("UI Bar HUD_SpellBar/HUD_SpellBarFill [0.50]", s);
+                Assert.Contains("UI Text HUD_ChargedCard/HUD_ChargedName: Slash", s);
+                Assert.Contains("UI Text HUD_ChargedQueue/HUD_QueueLabel: Click", s);
+                Assert.Contains("UI Bar HUD_ReticleBar/HUD_ReticleBarFill [0.25]", s);
                 // Valheim's hotbar, food and status list are hidden.
                 Assert.DoesNotContain("HotkeyElement(Clone)/binding", s);
                 Assert.DoesNotContain("StatusEffectTemplate(Clone)", s);

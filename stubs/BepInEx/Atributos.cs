@@ -33,11 +33,13 @@ namespace BepInEx
             Flags = flags;
         }
 
+        // A hard dependency on at least this version of the plugin.
         public Version MinimumVersion { get; protected set; }
 
         public BepInDependency(string guid, string minimumDependencyVersion) : this(guid)
         {
-            MinimumVersion = new Version(minimumDependencyVersion);
+            Version v;
+            MinimumVersion = Version.TryParse(minimumDependencyVersion, out v) ? v : null;
         }
     }
 }

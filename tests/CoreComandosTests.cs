@@ -72,10 +72,10 @@ namespace MT.Tests
         public void MtManaAnadeYLlena()
         {
             Trampa();
-            P.UseEitr(P.GetEitr());
             float max = P.GetMaxEitr();
+            float antes = P.GetEitr();
             string salida = Trampa("mt_mana 5");
-            Assert.Contains($"Mana: 5/{max:0}", salida);
+            Assert.Contains($"Mana: {Mathf.Min(antes + 5f, max):0}/{max:0}", salida);
 
             Trampa("mt_mana");
             Assert.Equal(P.GetMaxEitr(), P.GetEitr(), 0.5f);

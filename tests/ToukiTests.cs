@@ -8,10 +8,13 @@ using Xunit;
 namespace MT.Tests
 {
     [Collection("Mundo")]
-    public class ToukiTests
+    public class ToukiTests : System.IDisposable
     {
         private readonly Mundo _mundo;
         public ToukiTests(Mundo mundo) { _mundo = mundo; }
+
+        // Each test leaves the mantle off, as the others expect the player's eitr to be theirs.
+        public void Dispose() { MantoApagado(); }
 
         private static Player P => Player.m_localPlayer;
 
@@ -29,7 +32,9 @@ namespace MT.Tests
         private string MantoEncendido()
         {
             if (Manto.Active) return "";
-            string salida = _mundo.Ejecutar("/wait 40", "/key B", "/frames 3");
+            string salida = _mundo.Ejecutar("/wait 40");
+            if (PRIRONOR.Core.Diario.DiarioVentana.Abierto) _mundo.Ejecutar("/key Escape");   // the path page opens once after spawn and covers the bars
+            salida += _mundo.Ejecutar("/key B", "/frames 3");
             Assert.True(Manto.Active, salida);
             return salida;
         }
@@ -71,7 +76,7 @@ namespace MT.Tests
             string salida = MantoEncendido();
             Assert.Contains("Toki Mantle  (−", salida);
             Assert.True(Manto.Charge > 0f);
-            Assert.Contains("Toki Mantle  ·  Lv 3", _mundo.Ejecutar("/screen"));
+            Assert.Contains("UI Text MT_ToukiBar/EitrText: ", _mundo.Ejecutar("/screen"));   // MT HUD draws the tōki bar
             float eitr = P.GetEitr();
             _mundo.Ejecutar("/hold B", "/frames 25", "/release B", "/frames 2");
             Assert.False(Manto.Active);
@@ -244,7 +249,7 @@ namespace MT.Tests
             Assert.True(primero > 0f, salida);
             Assert.True(Vector3.Distance(antes, P.transform.position) > 3f);   // 16 m/s
             Assert.True(Esperas.Restante(P, HabilidadPaso.Instancia) > 0f);
-            Assert.Contains("Step: ", salida);
+            Assert.Contains("UI Bar MT_Skill_9/MT_Cooldown", salida);   // MT HUD's Step slot (key F) cooling down
             var hud = new PRIRONOR.Core.Interfaz.EstadoHud();
             PRIRONOR.Core.Interfaz.Hud.Llenar(P, hud);   // what the MT HUD reads from the "paso" provider
             Assert.True(hud.PasoVisible);

@@ -1,0 +1,332 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using PRIRONOR.Core;
+using PRIRONOR.Core.Barra;
+using PRIRONOR.Core.Diario;
+using PRIRONOR.Core.Habilidades;
+using PRIRONOR.Core.Mapa;
+using PRIRONOR.Core.Npc;
+using PRIRONOR.Core.Rueda;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    /// <summary>MT Core's windows, HUD pieces, keys and map marks as the player reaches them (issue 4), and the rules behind them.</summary>
+    [Collection("Mundo")]
+    public class CoreVentanasTests
+    {
+        private readonly Mundo _mundo;
+
+        public CoreVentanasTests(Mundo mundo)
+        {
+            _mundo = mundo;
+            // The path page opens by itself once after spawn: let it, then start from a clear screen.
+            _mundo.Ejecutar("/wait 5");
+            Cerrar();
+        }
+
+        private static Player P => Player.m_localPlayer;
+
+        private void Cerrar()
+        {
+            for (int i = 0; i < 4 && (DiarioVentana.Abierto || VentanaPacks.Abierta || VentanaGrupo.Abierta || RuedaHabilidades.Abierta); i++)
+                _mundo.Ejecutar("/key Escape");
+        }
+
+        private string Pantalla() => _mundo.Ejecutar("/screen");
+
+        // ---- A kit of arts for the bar, the wheel and the packs (the arts' kits live in Magia and Espada) ----
+
+        private sealed class ArtePrueba : Habilidad
+        {
+            public int Lanzadas;
+            private readonly string _nombre;
+            public ArtePrueba(string clave, string nombre) { Clave = clave; _nombre = nombre; Activacion = Activacion.Instantanea; }
+            public override string Familia => "prueba";
+            public override string Nombre => _nombre;
+            public override void Lanzar(Player p, bool conToki, Projectile flecha) { Lanzadas++; }
+        }
+
+        private sealed class KitPrueba : KitHabilidades
+        {
+            public static bool Encendido;
+            public static readonly ArtePrueba Tajo = new ArtePrueba("tajo", "Test slash");
+            public static readonly ArtePrueba Salto = new ArtePrueba("salto", "Test leap");
+            private static KitPrueba _uno;
+            public KitPrueba() : base("prueba", 1) { }
+            public static void Asegurar() { if (_uno == null) { _uno = new KitPrueba(); _uno.Registrar(); } }
+            public override bool Activo(Player p) => Encendido;
+            public override string Nombre(Player p) => "Test kit";
+            public override IEnumerable<Habilidad> Habilidades(Player p) => new Habilidad[] { Tajo, Salto };
+            public override IEnumerable<Habilidad> Todas => new Habilidad[] { Tajo, Salto };
+        }
+
+        private static void SinKit(Player p)
+        {
+            KitPrueba.Encendido = false;
+            foreach (string k in p.m_customData.Keys.Where(k => k.Contains("prueba")).ToList()) p.m_customData.Remove(k);
+        }
+
+        // ---- Journal (CORE-32) ----
+
+        [Fact]
+        public void DiarioSeAbreConJMuestraSusPaginasYEscLoCierra()
+        {
+            _mundo.Ejecutar("/key J");
+            Assert.True(DiarioVentana.Abierto);
+            string pantalla = Pantalla();
+            Assert.Contains("Label: Journal", pantalla);
+            foreach (string pestana in new[] { "Chronicle", "Guide", "Path", "Body", "Guild", "Recipe book" })
+                Assert.Contains("Label: " + pestana, pantalla);
+            Assert.DoesNotContain("diario_", pantalla);
+
+            pantalla = _mundo.Ejecutar("/click Guide", "/wait 3", "/screen");
+            Assert.Contains("First steps in this world, in order.", pantalla);
+            Assert.Contains("Choose your pace", pantalla);
+
+            pantalla = _mundo.Ejecutar("/click Body", "/wait 3", "/screen");
+            Assert.Contains($"Label: {P.GetHealth():0} / {P.GetMaxHealth():0}", pantalla);
+            Assert.Contains("Vitals", pantalla);
+
+            pantalla = _mundo.Ejecutar("/click Recipe book", "/wait 3", "/screen");
+            Assert.Contains("The MT items you can make, and how.", pantalla);
+
+            _mundo.Ejecutar("/key Escape");
+            Assert.False(DiarioVentana.Abierto);
+            Assert.False(Menu.IsVisible());
+            Assert.DoesNotContain("Chronicle", Pantalla());
+        }
+
+        // ---- Pace and path (CORE-33) ----
+
+        [Fact]
+        public void CaminoSeAbreSoloTrasAparecerYElRitmoCambiaUnaVezAlDia()
+        {
+            Assert.True(Ritmo.Preguntado(P));
+            foreach (string k in new[] { "MT.Ritmo", "MT.Ritmo.Dia", "MT.Ritmo.Elegido" }) P.m_customData.Remove(k);
+            try
+            {
+                Assert.True(DiarioVentana.AbrirEn(PaginaCamino.Id));
+                string pantalla = _mundo.Ejecutar("/wait 3", "/screen");
+                Assert.Contains("How fast do you want to grow?", pantalla);
+                Assert.Contains("Label: Swift", pantalla);
+
+                pantalla = _mundo.Ejecutar("/click ×3", "/wait 2", "/screen");
+                Assert.Contains("Take the pace Swift?", pantalla);
+                string salida = _mundo.Ejecutar("/click Yes");
+                Assert.Contains("Your pace is now Swift.", salida);
+                Assert.Equal(3, Ritmo.Nivel(P));
+
+                // The first choice is free; the next one counts for the day, and then it waits till tomorrow.
+                _mundo.Ejecutar("/click ×4", "/wait 1");
+                Assert.Contains("Your pace is now Fierce.", _mundo.Ejecutar("/click Yes"));
+                salida = _mundo.Ejecutar("/click ×2");
+                Assert.Contains("You can change your pace again tomorrow.", salida);
+                Assert.Equal(4, Ritmo.Nivel(P));
+                Assert.False(Ritmo.Elegir(P, 2));
+                _mundo.Ejecutar("/time 0.3", "/time 0.2");
+                Assert.True(Ritmo.Elegir(P, 2));
+            }
+            finally
+            {
+                foreach (string k in new[] { "MT.Ritmo", "MT.Ritmo.Dia", "MT.Ritmo.Elegido" }) P.m_customData.Remove(k);
+                Cerrar();
+            }
+        }
+
+        // ---- Packs editor (CORE-31) ----
+
+        [Fact]
+        public void PacksSeAbreConPAnadeUnGrupoYEscLoCierra()
+        {
+            string pantalla = _mundo.Ejecutar("/key P", "/screen");
+            Assert.True(VentanaPacks.Abierta);
+            Assert.Contains("Hold a weapon or a staff to edit its art groups.", pantalla);
+            _mundo.Ejecutar("/key Escape");
+            Assert.False(VentanaPacks.Abierta);
+
+            KitPrueba.Asegurar();
+            KitPrueba.Encendido = true;
+            try
+            {
+                BarraProveedor kit = BarraArtes.Para(P);
+                Assert.Equal("prueba", kit.Id);
+                int antes = PacksArtes.Cantidad(P, kit);
+                pantalla = _mundo.Ejecutar("/key P", "/screen");
+                Assert.Contains("Art groups Test kit", pantalla);
+                Assert.Contains("Test slash", pantalla);
+                _mundo.Ejecutar("/click + New group");
+                Assert.Equal(antes + 1, PacksArtes.Cantidad(P, kit));
+                _mundo.Ejecutar("/key Escape");
+                Assert.False(VentanaPacks.Abierta);
+            }
+            finally { SinKit(P); Cerrar(); }
+        }
+
+        // ---- Skill bar, hotbar keys and the wheel (CORE-29, CORE-30) ----
+
+        [Fact]
+        public void BarraLanzaElArteDeSuTeclaYLaRuedaSeAbreManteniendoQ()
+        {
+            KitPrueba.Asegurar();
+            KitPrueba.Encendido = true;
+            try
+            {
+                BarraProveedor kit = BarraArtes.Para(P);
+                PacksArtes.Asignar(P, kit, PacksArtes.Activo(P, kit), 0, KitPrueba.Tajo.Opcion(P));
+                string pantalla = _mundo.Ejecutar("/frames 2", "/screen");
+                Assert.Contains("Test slash", pantalla);
+
+                int antes = KitPrueba.Tajo.Lanzadas;
+                // Without the MT HUD module the arts go with Alt and the items without it.
+                Assert.True(BarraArtes.PoderesConAlt);
+                _mundo.Ejecutar("/key Alpha1");
+                Assert.Equal(antes, KitPrueba.Tajo.Lanzadas);
+                _mundo.Ejecutar("/hold LeftAlt", "/key Alpha1", "/release LeftAlt");
+                Assert.Equal(antes + 1, KitPrueba.Tajo.Lanzadas);
+
+                // The MT HUD draws the bar itself: Core's own column hides.
+                PRIRONOR.Core.Interfaz.Hud.Activo = true;
+                try { Assert.DoesNotContain("Test slash", _mundo.Ejecutar("/frames 2", "/screen")); }
+                finally { PRIRONOR.Core.Interfaz.Hud.Activo = false; }
+
+                pantalla = _mundo.Ejecutar("/hold Q", "/frames 3", "/screen");
+                Assert.True(RuedaHabilidades.Abierta);
+                Assert.Contains("Release or click to equip · right click closes", pantalla);
+                _mundo.Ejecutar("/release Q");
+                Assert.False(RuedaHabilidades.Abierta);
+            }
+            finally { _mundo.Ejecutar("/release Q"); SinKit(P); Cerrar(); }
+        }
+
+        [Fact]
+        public void BarraRulesAsignaQuitaYMueveEntreCasillas()
+        {
+            string[] casillas = BarraRules.Leer(null, 4);
+            Assert.Equal(BarraRules.Puesto, BarraRules.Asignar(casillas, 0, "tajo"));
+            // The same art on another slot moves there.
+            Assert.Equal(BarraRules.Puesto, BarraRules.Asignar(casillas, 2, "tajo"));
+            Assert.Equal(new[] { "", "", "tajo", "" }, casillas);
+            // Again on its own slot: taken off; an id that can't be written is refused.
+            Assert.Equal(BarraRules.Quitado, BarraRules.Asignar(casillas, 2, "tajo"));
+            Assert.Equal(BarraRules.NoVale, BarraRules.Asignar(casillas, 1, "a,b"));
+            Assert.Equal(BarraRules.NoVale, BarraRules.Asignar(casillas, 4, "tajo"));
+            BarraRules.Asignar(casillas, 3, "salto");
+            Assert.Equal(casillas, BarraRules.Leer(BarraRules.Escribir(casillas), 4));
+        }
+
+        // ---- Party window (CORE-53) ----
+
+        [Fact]
+        public void GrupoSeAbreConNYSuBotonCambiaElPanel()
+        {
+            string pantalla = _mundo.Ejecutar("/key N", "/screen");
+            Assert.True(VentanaGrupo.Abierta);
+            Assert.Contains("Party 0 / 4", pantalla);
+            Assert.Contains("No companions follow you yet.", pantalla);
+            bool antes = CoreConfig.PanelGrupo.Value;
+            try
+            {
+                _mundo.Ejecutar(antes ? "/click Panel: on" : "/click Panel: off");
+                Assert.Equal(!antes, CoreConfig.PanelGrupo.Value);
+                Assert.Contains(antes ? "Panel: off" : "Panel: on", Pantalla());
+            }
+            finally { CoreConfig.PanelGrupo.Value = antes; }
+            _mundo.Ejecutar("/key Escape");
+            Assert.False(VentanaGrupo.Abierta);
+            Assert.False(Menu.IsVisible());
+        }
+
+        // ---- Key hints (CORE-35) and the perf overlay (CORE-05) ----
+
+        [Fact]
+        public void AyudaDeTeclasSeVeYSeEscondeBajoElHudMT()
+        {
+            Assert.Contains("Label: [J] Journal", Pantalla());
+            PRIRONOR.Core.Interfaz.Hud.Activo = true;
+            try { Assert.DoesNotContain("[J] Journal", _mundo.Ejecutar("/frames 1", "/screen")); }
+            finally { PRIRONOR.Core.Interfaz.Hud.Activo = false; }
+        }
+
+        [Fact]
+        public void MtPerfMuestraYQuitaElPanel()
+        {
+            string pantalla = _mundo.Ejecutar("mt_perf", "/screen");
+            try { Assert.Contains("MT performance / FPS", pantalla); }
+            finally { pantalla = _mundo.Ejecutar("mt_perf", "/screen"); }
+            Assert.DoesNotContain("MT performance", pantalla);
+        }
+
+        // ---- Map marks (CORE-39, CORE-40), target (CORE-37) ----
+
+        private static List<Minimap.PinData> Pines() =>
+            (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Minimap.instance);
+
+        private Character Enemigo(float distancia)
+        {
+            _mundo.Ejecutar("/spawn Dverger " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            Character c = Character.GetAllCharacters().Where(x => x != null && !(x is Player) && !x.IsDead())
+                .OrderBy(x => Vector3.Distance(x.transform.position, P.transform.position)).First();
+            c.m_faction = Character.Faction.ForestMonsters;
+            return c;
+        }
+
+        [Fact]
+        public void EnemigosSalenEnElMapaComoPuntosYObjetivoBajoLaMira()
+        {
+            Character c = Enemigo(8f);
+            try
+            {
+                _mundo.Ejecutar("/wait 1");
+                Assert.Contains(Pines(), pin => pin.m_type == Minimap.PinType.Icon3 && Vector3.Distance(pin.m_pos, c.transform.position) < 0.5f);
+                Assert.Equal(c, ObjetivoMira.Actual);
+            }
+            finally
+            {
+                Object.Destroy(c.gameObject);
+                _mundo.Ejecutar("/wait 1");
+            }
+            Assert.DoesNotContain(Pines(), pin => pin.m_type == Minimap.PinType.Icon3 && pin.m_name == "" && Vector3.Distance(pin.m_pos, c.transform.position) < 0.5f);
+        }
+
+        [Fact]
+        public void LugarRaroCercanoQuedaMarcadoEnElMapa()
+        {
+            LugaresMapa.Registrar("prueba_ruina", null, "core_hint_diario");
+            var go = new GameObject("RuinaPrueba");
+            go.transform.position = P.transform.position + new Vector3(10f, 0f, 10f);
+            go.AddComponent<LugarMarcable>().Tipo = "prueba_ruina";
+            try
+            {
+                string salida = _mundo.Ejecutar("/wait 2");
+                Assert.Contains("Place found: Journal. Marked on your map.", salida);
+                Assert.Contains(Pines(), pin => Vector3.Distance(pin.m_pos, go.transform.position) < 20f);
+            }
+            finally { Object.Destroy(go); }
+        }
+
+        // ---- Forsaken power key (CORE-36) ----
+
+        [Fact]
+        public void TeclaZUsaElPoderDesterrado()
+        {
+            var se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = "GP_Prueba";
+            se.m_cooldown = 600f;
+            ObjectDB.instance.m_StatusEffects.Add(se);
+            P.SetGuardianPower("GP_Prueba");
+            try
+            {
+                _mundo.Ejecutar("/key Z");
+                Assert.True(P.GetSEMan().HaveStatusEffect("GP_Prueba".GetStableHashCode()));
+            }
+            finally
+            {
+                P.GetSEMan().RemoveStatusEffect("GP_Prueba".GetStableHashCode());
+                P.SetGuardianPower("");
+            }
+        }
+    }
+}

@@ -307,6 +307,50 @@ namespace MT.Tests
             finally { Object.Destroy(go); }
         }
 
+        // ---- Companions: party sheet (CORE-53), panel and map pins (CORE-54), gift dialog (CORE-61) ----
+
+        [Fact]
+        public void CompaneroTieneFichaPanelMarcaYConfirmaElRegalo()
+        {
+            Character c = Enemigo(3f);
+            c.m_faction = Character.Faction.Players;
+            c.gameObject.AddComponent<MochilaNpc>();
+            CompaneroNpc comp = c.gameObject.AddComponent<CompaneroNpc>();
+            try
+            {
+                Assert.True(comp.Seguir(P, out string motivo), motivo);
+                string nombre = c.GetHoverName();
+                string pantalla = _mundo.Ejecutar("/wait 1", "/screen");
+                Assert.Contains(nombre, pantalla);   // the party panel on the left
+                Assert.Contains(Pines(), pin => Vector3.Distance(pin.m_pos, c.transform.position) < 2f && pin.m_type == Minimap.PinType.Icon3);
+
+                pantalla = _mundo.Ejecutar("/key N", "/wait 1", "/screen");
+                Assert.Contains("Party 1 / 4", pantalla);
+                Assert.Contains("Regroup", pantalla);
+                _mundo.Ejecutar("/click Wait");
+                Assert.False(comp.Siguiendo);
+                _mundo.Ejecutar("/key Escape");
+                Assert.False(VentanaGrupo.Abierta);
+
+                _mundo.Ejecutar("/give Coins 5");
+                ItemDrop.ItemData oro = P.GetInventory().GetAllItems().First(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "Coins");
+                Assert.True(c.GetComponent<MochilaNpc>().Recibir(P, oro));
+                pantalla = _mundo.Ejecutar("/frames 2", "/screen");
+                Assert.Contains("Give an item", pantalla);
+                int antes = P.GetInventory().CountItems(oro.m_shared.m_name);
+                _mundo.Ejecutar("/click Give");
+                Assert.True(P.GetInventory().CountItems(oro.m_shared.m_name) < antes);
+                Assert.DoesNotContain("Give an item", Pantalla());
+            }
+            finally
+            {
+                Companeros.Vaciar(P);
+                Object.Destroy(c.gameObject);
+                Cerrar();
+                _mundo.Ejecutar("/wait 1");
+            }
+        }
+
         // ---- Forsaken power key (CORE-36) ----
 
         [Fact]

@@ -82,6 +82,9 @@ namespace MT.Tests
                 Assert.Contains("Label: " + pestana, pantalla);
             Assert.DoesNotContain("diario_", pantalla);
 
+            pantalla = _mundo.Ejecutar("/click Chronicle", "/wait 3", "/screen");
+            Assert.Contains($"Label: {Cronica.Leer(P).Count} entries · last on day ", pantalla);
+
             pantalla = _mundo.Ejecutar("/click Guide", "/wait 3", "/screen");
             Assert.Contains("First steps in this world, in order.", pantalla);
             Assert.Contains("Choose your pace", pantalla);
@@ -93,6 +96,7 @@ namespace MT.Tests
             pantalla = _mundo.Ejecutar("/click Recipe book", "/wait 3", "/screen");
             Assert.Contains("The MT items you can make, and how.", pantalla);
 
+            // Esc closes the book before the game menu.
             _mundo.Ejecutar("/key Escape");
             Assert.False(DiarioVentana.Abierto);
             Assert.False(Menu.IsVisible());

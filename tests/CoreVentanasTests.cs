@@ -221,6 +221,43 @@ namespace MT.Tests
             Assert.Equal(casillas, BarraRules.Leer(BarraRules.Escribir(casillas), 4));
         }
 
+        [Fact]
+        public void PacksGuardanCadaGrupoAparteAlCambiarYBorrar()
+        {
+            KitPrueba.Asegurar();
+            KitPrueba.Encendido = true;
+            try
+            {
+                BarraProveedor kit = BarraArtes.Para(P);
+                var buf = new RuedaOpcion[8];
+                Assert.Equal(1, PacksArtes.Cantidad(P, kit));
+                Assert.True(PacksArtes.Agregar(P, kit));
+                Assert.True(PacksArtes.Agregar(P, kit));
+                PacksArtes.Asignar(P, kit, 0, 0, KitPrueba.Tajo.Opcion(P));
+                // Into a group that isn't the active one: the active one stays as it was.
+                PacksArtes.Asignar(P, kit, 2, 1, KitPrueba.Salto.Opcion(P));
+                PacksArtes.Llenar(P, kit, 0, buf);
+                Assert.Same(KitPrueba.Tajo, buf[0]?.Dato);
+                Assert.Null(buf[1]);
+                PacksArtes.Llenar(P, kit, 2, buf);
+                Assert.Same(KitPrueba.Salto, buf[1]?.Dato);
+
+                // Switching puts that group's arts on the bar.
+                Assert.True(PacksArtes.Cambiar(P, kit, 2));
+                Assert.Equal(",salto,,", P.m_customData[kit.Clave(P)]);
+                // Deleting the middle group moves the last one left, still active.
+                Assert.True(PacksArtes.Eliminar(P, kit, 1));
+                Assert.Equal(2, PacksArtes.Cantidad(P, kit));
+                Assert.Equal(1, PacksArtes.Activo(P, kit));
+                PacksArtes.Llenar(P, kit, 0, buf);
+                Assert.Same(KitPrueba.Tajo, buf[0]?.Dato);
+                // One group always stays.
+                Assert.True(PacksArtes.Eliminar(P, kit, 0));
+                Assert.False(PacksArtes.Eliminar(P, kit, 0));
+            }
+            finally { SinKit(P); }
+        }
+
         // ---- Party window (CORE-53) ----
 
         [Fact]
@@ -286,9 +323,14 @@ namespace MT.Tests
                 _mundo.Ejecutar("/wait 1");
                 Assert.Contains(Pines(), pin => pin.m_type == Minimap.PinType.Icon3 && Vector3.Distance(pin.m_pos, c.transform.position) < 0.5f);
                 Assert.Equal(c, ObjetivoMira.Actual);
+                // The red marker over it, when asked for.
+                Assert.DoesNotContain("Label: ▼", Pantalla());
+                CoreConfig.MarcaObjetivo.Value = true;
+                Assert.Contains("Label: ▼", _mundo.Ejecutar("/frames 1", "/screen"));
             }
             finally
             {
+                CoreConfig.MarcaObjetivo.Value = false;
                 Object.Destroy(c.gameObject);
                 _mundo.Ejecutar("/wait 1");
             }

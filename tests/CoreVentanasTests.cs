@@ -349,8 +349,19 @@ namespace MT.Tests
                 string salida = _mundo.Ejecutar("/wait 2");
                 Assert.Contains("Place found: Journal. Marked on your map.", salida);
                 Assert.Contains(Pines(), pin => Vector3.Distance(pin.m_pos, go.transform.position) < 20f);
+
+                // A sighting told from afar pins it too; forgetting takes the pin away.
+                Vector3 lejos = P.transform.position + new Vector3(500f, 0f, 0f);
+                MarcasLugares.Avistar("prueba_ruina", lejos);
+                Assert.Contains(Pines(), pin => Vector3.Distance(pin.m_pos, lejos) < 20f);
+                MarcasLugares.Olvidar("prueba_ruina", lejos, 30f);
+                Assert.DoesNotContain(Pines(), pin => Vector3.Distance(pin.m_pos, lejos) < 20f);
             }
-            finally { Object.Destroy(go); }
+            finally
+            {
+                MarcasLugares.Olvidar("prueba_ruina", go.transform.position, 30f);
+                Object.Destroy(go);
+            }
         }
 
         // ---- Companions: party sheet (CORE-53), panel and map pins (CORE-54), gift dialog (CORE-61) ----

@@ -258,6 +258,28 @@ namespace MT.Tests
             finally { SinKit(P); }
         }
 
+        // ---- Core's part of the common HUD (HudCoreProveedor) ----
+
+        [Fact]
+        public void ProveedorDelHudLlenaBarrasYArtesDelJugador()
+        {
+            KitPrueba.Asegurar();
+            KitPrueba.Encendido = true;
+            try
+            {
+                BarraProveedor kit = BarraArtes.Para(P);
+                PacksArtes.Asignar(P, kit, PacksArtes.Activo(P, kit), 1, KitPrueba.Salto.Opcion(P));
+                var estado = new PRIRONOR.Core.Interfaz.EstadoHud();
+                PRIRONOR.Core.Interfaz.Hud.Llenar(P, estado);
+                Assert.Equal(P.GetHealth(), estado.Barra("vida").Valor);
+                Assert.Equal($"{Mathf.CeilToInt(P.GetStamina())} / {Mathf.CeilToInt(P.GetMaxStamina())}", estado.Barra("estamina").Texto);
+                Assert.True(estado.BarraArtesVisible);
+                Assert.True(estado.Casillas[1].EsArte);
+                Assert.False(estado.Casillas[0].EsArte);
+            }
+            finally { SinKit(P); }
+        }
+
         // ---- Party window (CORE-53) ----
 
         [Fact]

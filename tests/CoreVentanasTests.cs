@@ -161,6 +161,7 @@ namespace MT.Tests
                 pantalla = _mundo.Ejecutar("/key P", "/screen");
                 Assert.Contains("Art groups Test kit", pantalla);
                 Assert.Contains("Test slash", pantalla);
+                Assert.True(!pantalla.Contains("core_"), pantalla);
                 _mundo.Ejecutar("/click + New group");
                 Assert.Equal(antes + 1, PacksArtes.Cantidad(P, kit));
                 _mundo.Ejecutar("/key Escape");
@@ -182,6 +183,7 @@ namespace MT.Tests
                 PacksArtes.Asignar(P, kit, PacksArtes.Activo(P, kit), 0, KitPrueba.Tajo.Opcion(P));
                 string pantalla = _mundo.Ejecutar("/frames 2", "/screen");
                 Assert.Contains("Test slash", pantalla);
+                Assert.Contains("Label: Alt+1", pantalla);
 
                 int antes = KitPrueba.Tajo.Lanzadas;
                 // Without the MT HUD module the arts go with Alt and the items without it.
@@ -199,6 +201,7 @@ namespace MT.Tests
                 pantalla = _mundo.Ejecutar("/hold Q", "/frames 3", "/screen");
                 Assert.True(RuedaHabilidades.Abierta);
                 Assert.Contains("Release or click to equip · right click closes", pantalla);
+                Assert.True(!pantalla.Contains("core_"), pantalla);
                 _mundo.Ejecutar("/release Q");
                 Assert.False(RuedaHabilidades.Abierta);
             }

@@ -295,6 +295,14 @@ public static class ArranqueJuego
             encendido.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
             fuego.m_enabledObject = encendido;
         }
+        // A bed's sleeper lies at its spawn point.
+        Bed cama = go.GetComponent<Bed>();
+        if (cama != null)
+        {
+            GameObject punto = Hijo(go, "spawnpoint");
+            punto.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+            cama.m_spawnPoint = punto.transform;
+        }
         CookingStation parrilla = go.GetComponent<CookingStation>();
         if (parrilla != null)
         {

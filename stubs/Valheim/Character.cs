@@ -14,6 +14,7 @@ public class Character : MonoBehaviour
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
+    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_aiSkipTarget;
     public Transform m_eye;

@@ -20,6 +20,13 @@ public class Humanoid : Character
     public GameObject[] m_randomArmor = new GameObject[0];
     public GameObject[] m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
+    [Serializable]
+    public class RandomItem
+    {
+        public GameObject m_prefab;
+        public float m_chance = 0.5f;
+    }
+    public RandomItem[] m_randomItems = new RandomItem[0];
     public ItemDrop m_unarmedWeapon;
     public EffectList m_pickupEffects = new EffectList();
     public EffectList m_dropEffects = new EffectList();

@@ -7,6 +7,9 @@ using UnityEngine;
 public class MonsterAI : BaseAI
 {
     public float m_alertRange = 9999f;
+    public bool m_attackPlayerObjects = true;
+    public float m_fleeRange = 25f;
+    public float m_fleeIfLowHealth;
     public bool m_passiveAggresive;
     public bool m_circulateWhileCharging;
     public bool m_circulateWhileChargingFlying;

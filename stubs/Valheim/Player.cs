@@ -112,6 +112,22 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
 
+    public static Player GetClosestPlayer(Vector3 point, float maxRange)
+    {
+        Player mejor = null;
+        float dist = maxRange;
+        foreach (Player p in s_players)
+        {
+            float d = Vector3.Distance(p.transform.position, point);
+            if (d < dist)
+            {
+                dist = d;
+                mejor = p;
+            }
+        }
+        return mejor;
+    }
+
     public override bool IsPlayer() => true;
 
     public void SetPlayerID(long playerID, string name)

@@ -36,7 +36,7 @@ namespace PRIRONOR.Aldeas
                 "Off: only teleport circles are marked.");
 
             Parches.Aplicar(Guid, typeof(MTAldeasPlugin).Assembly, Logger);
-            AldeanoCreature.Register();
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += AldeanoCreature.Register;
             AldeasEnMundo.Init();   // planos embebidos + generador + avistador
             RumoresAldea.Init();    // opción "hablar" → rumor/chisme
             Log.LogInfo($"{Name} v{Version} cargado correctamente.");

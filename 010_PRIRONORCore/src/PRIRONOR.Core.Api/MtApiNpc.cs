@@ -8,7 +8,7 @@ namespace PRIRONOR.Core.Npc
 
     public enum EstadoEmocional { Normal, EnfurecidoPorVenganza, DeLuto, Aterrorizado, Aliviado }
 
-    public enum ArquetipoConducta { Aventurero, Marcial, Solemne }
+    public enum ArquetipoConducta { Aventurero, Marcial, Solemne, Huidizo }
 
     public enum Oficio { Infanteria, Arquero, Capitan, Maestro, Mercader, Forajido, Aventurero, Aldeano, Espadero, Armero, Mago }
 

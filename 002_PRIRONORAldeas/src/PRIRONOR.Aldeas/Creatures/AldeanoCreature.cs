@@ -16,6 +16,7 @@ namespace PRIRONOR.Aldeas.Creatures
 
         public static void Register()
         {
+            PrefabManager.OnVanillaPrefabsAvailable -= Register;
             // Cuerpo base: Skeleton, o Draugr si falta.
             string bodyPrefab = PrefabManager.Instance.GetPrefab("Skeleton") != null
                 ? "Skeleton" : "Draugr";

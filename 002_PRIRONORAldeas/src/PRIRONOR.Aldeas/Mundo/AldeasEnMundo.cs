@@ -133,6 +133,12 @@ namespace PRIRONOR.Aldeas.Mundo
 
         private float _siguiente;
 
+        private void Awake()
+        {
+            // El tipo de marca que se avista: sin él MarcasLugares no pone el pin.
+            LugaresMapa.Registrar(AldeaRules.PlanoPoblado, null, "aldeas_mapa_aldea");
+        }
+
         private void Update()
         {
             if (Time.time < _siguiente) { return; }
@@ -244,7 +250,7 @@ namespace PRIRONOR.Aldeas.Mundo
                     _vacias.Add(vacIdx); continue;
                 }
                 // Aplana el terreno ANTES de las casas.
-                PRIRONOR.Core.Planos.SitiosTerreno.Alisar(centro, 20f, 28f);
+                PRIRONOR.Core.Planos.SitiosTerreno.Alisar(centro, 20f, 28f, 0f);
                 AldeasEnMundo.MontarAldea(centro, Quaternion.identity);
                 // Solo se marca AQUÍ, tras colocar la aldea.
                 ZoneSystem.instance.SetGlobalKey(clave);

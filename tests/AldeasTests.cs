@@ -71,23 +71,27 @@ namespace MT.Tests
             finally { Quitar(a); _mundo.Ejecutar("/time 0.5"); }
         }
 
-        // ALD-02: threatened, it runs; once safe with the player near, it thanks.
+        // ALD-02: threatened, it runs to a defender (the player, not another villager); once safe with the player near, it thanks.
         [Fact]
-        public void AmenazadoHuyeYLuegoDaLasGracias()
+        public void AmenazadoCorreHaciaUnDefensorYLuegoDaLasGracias()
         {
-            AldeanoNpc a = Aldeano(2f);
-            _mundo.Ejecutar("/spawn Greydwarf_Elite 6");
+            AldeanoNpc a = Aldeano(9f);
+            AldeanoNpc otro = Aldeano(11f);
+            _mundo.Ejecutar("/spawn Greydwarf_Elite 13");
             Character enemigo = Character.GetAllCharacters().Last(c => c.name.StartsWith("Greydwarf_Elite"));
+            Vector3 jugador = Player.m_localPlayer.transform.position;
             try
             {
                 _mundo.Ejecutar("/time 0.4", "/wait 1");
                 Assert.Equal(EstadoRutina.Huyendo, a.Estado);
+                _mundo.Ejecutar("/wait 4");
+                Assert.True(Vector3.Distance(a.transform.position, jugador) < 7f); // from 9 m, towards the player
                 Object.Destroy(enemigo.gameObject);
                 string salida = _mundo.Ejecutar("/wait 2");
                 Assert.NotEqual(EstadoRutina.Huyendo, a.Estado);
                 Assert.Contains("Thank you! You saved my life!", salida);
             }
-            finally { Quitar(a, enemigo); _mundo.Ejecutar("/time 0.5"); }
+            finally { Quitar(a, otro, enemigo); _mundo.Ejecutar("/time 0.5"); }
         }
 
         // ALD-03 and ALD-04

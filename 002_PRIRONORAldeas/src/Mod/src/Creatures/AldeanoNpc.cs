@@ -567,7 +567,7 @@ namespace PRIRONOR.Aldeas.Creatures
                 }
                 bool defensor = ch is Player || ch.m_faction == Character.Faction.Players
                     || ch.GetComponent<CompaneroNpc>() != null;
-                if (!defensor)
+                if (!defensor || ch.GetComponent<AldeanoNpc>() != null) // otro aldeano también huye: no defiende
                 {
                     continue;
                 }

@@ -65,8 +65,12 @@ namespace MT.Tests
                 Assert.Equal(EstadoRutina.Trabajar, a.Estado);
                 _mundo.Ejecutar("/time 0.72", "/wait 2");
                 Assert.Equal(EstadoRutina.PlazaAtardecer, a.Estado);
-                _mundo.Ejecutar("/time 0.95", "/wait 2");
+                _mundo.Ejecutar("/place bed");
+                Bed cama = Object.FindObjectsByType<Bed>(FindObjectsSortMode.None).Last();
+                _mundo.Ejecutar("/time 0.95", "/wait 4");
                 Assert.Equal(EstadoRutina.DormirNoche, a.Estado);
+                Assert.True(Vector3.Distance(a.transform.position, cama.m_spawnPoint.position) < 0.1f);
+                Quitar(cama);
             }
             finally { Quitar(a); _mundo.Ejecutar("/time 0.5"); }
         }
@@ -171,6 +175,18 @@ namespace MT.Tests
             AldeaRules.ZonaElegida(777L, 3, -2, out int zx, out int zy);
             Assert.InRange(zx - 3 * AldeaRules.ZonasPorCelda, 2, AldeaRules.ZonasPorCelda - 3);
             Assert.InRange(zy + 2 * AldeaRules.ZonasPorCelda, 2, AldeaRules.ZonasPorCelda - 3);
+        }
+    
+        [Fact]
+        public void LaPlazaGeneradaLlevaLaHogueraEnElCentroYGirosComoCuaternion()
+        {
+            List<PRIRONOR.Core.Planos.PiezaPlano> plaza = AldeaRules.GenerarPlaza();
+            Assert.Equal("fire_pit", plaza[0].Nombre);
+            Assert.Equal(0f, plaza[0].Px);
+            Assert.Equal(1f, plaza[0].Rw, 3);
+            // The bench turned 90 degrees: sin(45°) on y and w, a quaternion of length 1.
+            Assert.Equal(0.7071f, plaza[1].Ry, 3);
+            Assert.Equal(0.7071f, plaza[1].Rw, 3);
         }
     }
 }

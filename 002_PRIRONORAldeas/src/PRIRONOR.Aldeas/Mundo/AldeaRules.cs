@@ -66,14 +66,15 @@ namespace PRIRONOR.Aldeas.Mundo
             for (int i = 0; i < ElementosPlazaYHuerto.Length; i++)
             {
                 Pieza x = ElementosPlazaYHuerto[i];
+                Quaternion giro = Quaternion.Euler(0f, x.RotY, 0f); // PiezaPlano lleva un cuaternión, no grados
                 piezas.Add(new PiezaPlano
                 {
                     Nombre = x.Prefab,
                     Px = x.X,
                     Py = 0f,
                     Pz = x.Z,
-                    Ry = x.RotY,
-                    Rw = 1f
+                    Ry = giro.y,
+                    Rw = giro.w
                 });
             }
             return piezas;

@@ -57,6 +57,10 @@ public static class ArranqueJuego
                     go = CrearCriatura(l);
                     conVista.Add(go);
                     break;
+                case "prop":
+                    go = CrearProp(l);
+                    conVista.Add(go);
+                    break;
                 case "effect":
                     go = CrearEfecto(l);
                     sinVista.Add(go);
@@ -354,6 +358,16 @@ public static class ArranqueJuego
         string palabra = "enemy_" + l.Nombre.ToLowerInvariant();
         if (Localization.instance.Localize(c.m_name) == "[" + palabra + "]")
             Localization.instance.AddWord(palabra, l.Nombre);
+        return go;
+    }
+
+    // A networked object that is neither item, piece nor creature (e.g. the trader Haldor): its listed components.
+    private static GameObject CrearProp(Linea l)
+    {
+        GameObject go = NuevoPrefab(l.Nombre);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<CapsuleCollider>();
+        AnadirComponentes(go, l.Valor("comp"));
         return go;
     }
 

@@ -119,6 +119,20 @@ public class Inventory
         return AddItem(item) ? item : null;
     }
 
+    // Room for that many of the prefab: the free space in its stacks plus a full stack per empty slot (stack -1: one whole stack).
+    public bool CanAddItem(GameObject prefab, int stack = -1)
+    {
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return false;
+        ItemDrop.ItemData.SharedData sh = drop.m_itemData.m_shared;
+        int pila = Mathf.Max(1, sh.m_maxStackSize);
+        if (stack < 0) stack = drop.m_itemData.m_stack;
+        int cabe = (m_width * m_height - m_inventory.Count) * pila;
+        foreach (ItemDrop.ItemData item in m_inventory)
+            if (item.m_shared.m_name == sh.m_name && item.m_quality == drop.m_itemData.m_quality) cabe += Mathf.Max(0, pila - item.m_stack);
+        return cabe >= stack;
+    }
+
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;

@@ -34,4 +34,14 @@ public class StoreGui : MonoBehaviour
     }
 
     public static bool IsVisible() => m_instance != null && m_instance.m_rootPanel != null && m_instance.m_rootPanel.activeSelf;
+
+    // The trader whose shop is open.
+    private Trader m_trader;
+
+    public void Show(Trader trader)
+    {
+        m_trader = trader;
+        if (m_rootPanel != null)
+            m_rootPanel.SetActive(true);
+    }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Trader : MonoBehaviour
+public class Trader : MonoBehaviour, Hoverable, Interactable
 {
     [System.Serializable]
     public class TradeItem
@@ -49,4 +49,20 @@ public class Trader : MonoBehaviour
         m_randomBuyFX.Create(transform.position, Quaternion.identity);
         if (item != null && Player.m_localPlayer != null) item.m_buyPlayerEffects.Create(Player.m_localPlayer.transform.position, Quaternion.identity);
     }
+
+    // E opens the trader's shop; holding E does nothing (the game's Trader.Interact returns false either way).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        if (StoreGui.instance != null) StoreGui.instance.Show(this);
+        return false;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact");
+
+    public string GetHoverName() => Localization.instance.Localize(m_name);
 }

@@ -145,8 +145,8 @@ namespace PRIRONOR.Comercio
             {
                 GUI.depth = -50;
 
-                float anchoIdeal = UiPergamino.Px(Ancho);
-                float altoIdeal = UiPergamino.Px(Alto);
+                float anchoIdeal = UiPergamino.Px(Ancho, 1f);
+                float altoIdeal = UiPergamino.Px(Alto, 1f);
                 float s = PanelServicio.Escala(anchoIdeal, altoIdeal);
                 Rect marco = UiPergamino.Ventana(PanelServicio.Centrado(anchoIdeal, altoIdeal, s), s);
 
@@ -338,7 +338,7 @@ namespace PRIRONOR.Comercio
             if (ajusteBioma > 1.10f) pedido = pedido + " · " + Tr.Get("com_biome_high");
             else if (ajusteBioma < 0.90f) pedido = pedido + " · " + Tr.Get("com_biome_low");
             Ficha.DibujarVenta(zona, s, Tr.Localize(item.m_shared.m_name), pedido, Tr.Localize(item.m_shared.m_description),
-                PreciosVenta[indice], item.m_stack);
+                PreciosVenta[indice], item.m_stack, Motivo());
         }
 
         private static string Motivo()

@@ -37,12 +37,12 @@ namespace PRIRONOR.Comercio.Mercado
             uint diaSem = (uint)(Math.Max(0L, dia / 3L) * 2654435761u ^ semilla * 314159u ^ 0x85EBCA6Bu);
             switch (diaSem % 6)
             {
-                case 0: return new RumorMercado(0, "com_rumor_hunt_title", "com_rumor_hunt_desc", Categoria.Alimento, 1.20f, 1.10f);
-                case 1: return new RumorMercado(1, "com_rumor_cold_title", "com_rumor_cold_desc", Categoria.Medicina, 1.25f, 1.15f);
-                case 2: return new RumorMercado(2, "com_rumor_mining_title", "com_rumor_mining_desc", Categoria.MineralRaro, 1.20f, 1.10f);
-                case 3: return new RumorMercado(3, "com_rumor_trade_title", "com_rumor_trade_desc", Categoria.ObjetoMagico, 1.25f, 1.05f);
-                case 4: return new RumorMercado(4, "com_rumor_raid_title", "com_rumor_raid_desc", Categoria.Metal, 1.20f, 1.15f);
-                default: return new RumorMercado(5, "com_rumor_stable_title", "com_rumor_stable_desc", Categoria.Vivero, 1.00f, 1.00f);
+                case 0: return new RumorMercado(0, "com_rumor_hunt_title", "com_rumor_hunt_desc", Categoria.Comida, 1.20f, 1.10f);
+                case 1: return new RumorMercado(1, "com_rumor_cold_title", "com_rumor_cold_desc", Categoria.Pocion, 1.25f, 1.15f);
+                case 2: return new RumorMercado(2, "com_rumor_mining_title", "com_rumor_mining_desc", Categoria.Material, 1.20f, 1.10f);
+                case 3: return new RumorMercado(3, "com_rumor_trade_title", "com_rumor_trade_desc", Categoria.Valioso, 1.25f, 1.05f);
+                case 4: return new RumorMercado(4, "com_rumor_raid_title", "com_rumor_raid_desc", Categoria.Material, 1.20f, 1.15f);
+                default: return new RumorMercado(5, "com_rumor_stable_title", "com_rumor_stable_desc", Categoria.Otro, 1.00f, 1.00f);
             }
         }
 
@@ -68,32 +68,32 @@ namespace PRIRONOR.Comercio.Mercado
         public static float FactorBiomaVenta(int biomaInt, Categoria cat, string id)
         {
             if (string.IsNullOrEmpty(id)) return 1.0f;
-            if (biomaInt == 3) // Montaña
+            if (biomaInt == 4) // Montaña
             {
-                if (cat == Categoria.Medicina || cat == Categoria.Equipamiento) return 1.25f;
+                if (cat == Categoria.Pocion || cat == Categoria.Armadura) return 1.25f;
                 if (id == "Wood" || id == "FineWood" || id == "ArrowFire") return 1.20f;
                 if (id == "WolfPelt" || id == "Obsidian" || id == "FreezeGland") return 0.85f;
             }
             else if (biomaInt == 2) // Pantano
             {
                 if (id.IndexOf("Poison", StringComparison.OrdinalIgnoreCase) >= 0 || id == "ArrowFire") return 1.30f;
-                if (cat == Categoria.Medicina) return 1.20f;
+                if (cat == Categoria.Pocion) return 1.20f;
                 if (id == "Wood" || id == "FineWood") return 1.15f;
                 if (id == "Iron" || id == "IronScrap" || id == "Guck" || id == "Entrails") return 0.85f;
             }
-            else if (biomaInt == 5) // Ultramar
+            else if (biomaInt == 16) // Ultramar
             {
-                if (cat == Categoria.Medicina || cat == Categoria.Ingrediente) return 1.20f;
+                if (cat == Categoria.Pocion || cat == Categoria.Material) return 1.20f;
                 if (id == "BlackMetal" || id == "BlackMetalScrap" || id == "Needle" || id == "Barley") return 0.85f;
             }
-            else if (biomaInt == 4) // Plains
+            else if (biomaInt == 8) // Plains
             {
-                if (id == "ArrowFire" || cat == Categoria.Medicina) return 1.15f;
+                if (id == "ArrowFire" || cat == Categoria.Pocion) return 1.15f;
                 if (id == "GreydwarfEye" || id == "Resin" || id == "CopperOre" || id == "TinOre") return 0.85f;
             }
             else if (biomaInt == 1) // Bosque
             {
-                if (cat == Categoria.ObjetoMagico || cat == Categoria.Metal) return 1.15f;
+                if (cat == Categoria.Valioso || cat == Categoria.Material) return 1.15f;
                 if (id == "Wood" || id == "RawMeat" || id == "LeatherScraps" || id == "DeerHide") return 0.85f;
             }
             return 1.0f;
@@ -183,13 +183,13 @@ namespace PRIRONOR.Comercio.Mercado
         {
             switch (biomaInt)
             {
-                case 3: // Montaña
+                case 4: // Montaña
                     return (rnd % 2 == 0) ? "WolfPelt" : "FreezeGland";
                 case 2: // Pantano
                     return (rnd % 2 == 0) ? "Ooze" : "Guck";
-                case 5: // Ultramar
+                case 16: // Ultramar
                     return (rnd % 2 == 0) ? "Needle" : "Flax";
-                case 4: // Planicie
+                case 8: // Planicie
                     return (rnd % 2 == 0) ? "GreydwarfEye" : "Resin";
                 case 1: // Bosque
                 default:

@@ -317,8 +317,8 @@ namespace PRIRONOR.Comercio
             try
             {
                 GUI.depth = -50;
-                float s = PanelServicio.Escala(UiPergamino.Px(Ancho), UiPergamino.Px(Alto));
-                Rect v = UiPergamino.Ventana(PanelServicio.Centrado(UiPergamino.Px(Ancho), UiPergamino.Px(Alto), s), s);
+                float s = PanelServicio.Escala(UiPergamino.Px(Ancho, 1f), UiPergamino.Px(Alto, 1f));
+                Rect v = UiPergamino.Ventana(PanelServicio.Centrado(UiPergamino.Px(Ancho, 1f), UiPergamino.Px(Alto, 1f), s), s);
                 float y = v.y + UiPergamino.Cabecera(v, s, _icono, Tr.Get("banco_nombre"));
                 float g = UiPergamino.Px(10f, s), w = (v.width - g) / 2f, h = UiPergamino.Px(AltoHoja, s);
                 Saldo(new Rect(v.x, y, w, h), s, "banco_cuenta", _saldo);

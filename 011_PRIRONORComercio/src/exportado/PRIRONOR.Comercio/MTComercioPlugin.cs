@@ -17,7 +17,7 @@ namespace PRIRONOR.Comercio
     [BepInDependency(Jotunn.Main.ModGuid)]
     [BepInDependency("mushokutensei.core", "2.99.64")]
     [BepInDependency(PRIRONOR.Dialogos.MTDialogosPlugin.Guid, "1.11.0")]
-    [NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod, Jotunn.Utils.VersionStrictness.Minor)]
+    [Jotunn.Utils.NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod, Jotunn.Utils.VersionStrictness.Minor)]
     public sealed class MTComercioPlugin : BaseUnityPlugin
     {
         /// <summary>Habilidad propia: Regateo.</summary>

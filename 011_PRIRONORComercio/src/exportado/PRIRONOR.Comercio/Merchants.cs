@@ -14,7 +14,7 @@ namespace PRIRONOR.Comercio
         {
             Id = "valheim_mercader",
             NombreKey = "com_traveling_trader",
-            Oficio = new[] { Categoria.Forraje, Categoria.Cuero },
+            Oficio = new[] { Categoria.Comida, Categoria.Material },
             Afinidad = 0.45f,
             OroMaximo = 2000
         };

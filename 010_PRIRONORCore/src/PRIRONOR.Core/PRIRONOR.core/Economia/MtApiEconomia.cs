@@ -5,7 +5,8 @@ namespace PRIRONOR.Core.Economia
 {
     public enum Categoria
     {
-        Material, Comida, Pocion, Arma, Armadura, Municion, Trofeo, Valioso, Herramienta, Otro
+        Material, Comida, Pocion, Arma, Armadura, Municion, Trofeo, Valioso, Herramienta, Otro,
+        Ninguna = -1
     }
 
     public static class DiaJuego

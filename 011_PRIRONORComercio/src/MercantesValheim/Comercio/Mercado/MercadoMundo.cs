@@ -20,16 +20,16 @@ namespace PRIRONOR.Comercio.Mercado
 
         private static readonly Dictionary<Categoria, Ritmo> Ritmos = new Dictionary<Categoria, Ritmo>
         {
-            { Categoria.Mena,     new Ritmo { Volumen = 40f,  Elasticidad = 0.7f } },
-            { Categoria.Madera,   new Ritmo { Volumen = 30f,  Elasticidad = 0.6f } },
-            { Categoria.Cuero,    new Ritmo { Volumen = 10f,  Elasticidad = 0.5f } },
-            { Categoria.Trofeos,  new Ritmo { Volumen = 3f,   Elasticidad = 0.35f } },
-            { Categoria.Armaduras,new Ritmo { Volumen = 3f,   Elasticidad = 0.35f } },
+            { Categoria.Material, new Ritmo { Volumen = 40f,  Elasticidad = 0.7f } },
+            { Categoria.Municion, new Ritmo { Volumen = 30f,  Elasticidad = 0.6f } },
+            { Categoria.Herramienta, new Ritmo { Volumen = 10f,  Elasticidad = 0.5f } },
+            { Categoria.Trofeo,   new Ritmo { Volumen = 3f,   Elasticidad = 0.35f } },
+            { Categoria.Armadura, new Ritmo { Volumen = 3f,   Elasticidad = 0.35f } },
             { Categoria.Comida,   new Ritmo { Volumen = 100f, Elasticidad = 0.5f } },
-            { Categoria.Ofrendas, new Ritmo { Volumen = 8f,   Elasticidad = 0.5f } },
-            { Categoria.Semillas, new Ritmo { Volumen = 10f,  Elasticidad = 0.3f } },
-            { Categoria.Pesca,    new Ritmo { Volumen = 3f,   Elasticidad = 0.3f } },
-            { Categoria.Otros,    new Ritmo { Volumen = 20f,  Elasticidad = 0.4f } }
+            { Categoria.Valioso,  new Ritmo { Volumen = 8f,   Elasticidad = 0.5f } },
+            { Categoria.Pocion,   new Ritmo { Volumen = 10f,  Elasticidad = 0.3f } },
+            { Categoria.Arma,     new Ritmo { Volumen = 3f,   Elasticidad = 0.3f } },
+            { Categoria.Otro,    new Ritmo { Volumen = 20f,  Elasticidad = 0.4f } }
         };
 
         // Las cuentas corren con el dia de juego (media hora real); si falta el reloj no pasa nada.
@@ -63,8 +63,8 @@ namespace PRIRONOR.Comercio.Mercado
         {
             GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(id) : null;
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            Categoria cat = drop != null ? ValorObjeto.CategoriaDe(drop.m_itemData) : Categoria.Otros;
-            if (!Ritmos.TryGetValue(cat, out Ritmo r)) r = Ritmos[Categoria.Otros];
+            Categoria cat = drop != null ? ValorObjeto.CategoriaDe(drop.m_itemData) : Categoria.Otro;
+            if (!Ritmos.TryGetValue(cat, out Ritmo r)) r = Ritmos[Categoria.Otro];
             return valorBase * MercadoRules.Mover(Indice(id), unidades, r.Volumen, r.Elasticidad);
         }
 
@@ -88,7 +88,7 @@ namespace PRIRONOR.Comercio.Mercado
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null || id.IndexOf(';') >= 0 || id.IndexOf('=') >= 0 || id.IndexOf('@') >= 0) return;
 
-            if (!Ritmos.TryGetValue(ValorObjeto.CategoriaDe(drop.m_itemData), out Ritmo r)) r = Ritmos[Categoria.Otros];
+            if (!Ritmos.TryGetValue(ValorObjeto.CategoriaDe(drop.m_itemData), out Ritmo r)) r = Ritmos[Categoria.Otro];
             Dictionary<string, MercadoRules.Entrada> mapa = MercadoRules.Leer(registro.Leer(Clave));
             double ahora = Hoy;
             mapa.TryGetValue(id, out MercadoRules.Entrada previa);

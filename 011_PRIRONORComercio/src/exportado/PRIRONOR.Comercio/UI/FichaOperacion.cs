@@ -61,7 +61,7 @@ namespace PRIRONOR.Comercio
             UiPergamino.Oro(new Rect(hoja.x, y, hoja.width, UiPergamino.Px(20f, s)), total, Letra.HojaTitulo, s, TextAnchor.MiddleRight);
             y += UiPergamino.Px(28f, s);
             if (!string.IsNullOrEmpty(motivo))
-                UiPergamino.Escribir(new Rect(hoja.x, y, hoja.width, UiPergamino.Px(30f, s)), motivo, Letra.Aviso, s, wrap: true);
+                UiPergamino.Escribir(new Rect(hoja.x, y, hoja.width, UiPergamino.Px(30f, s)), motivo, Letra.Aviso, s, envolver: true);
         }
 
         /// <summary>Ficha de venta: precio unitario negociable, cantidad y total.</summary>
@@ -86,7 +86,7 @@ namespace PRIRONOR.Comercio
                 y += alto + UiPergamino.Px(6f, s);
             }
 
-            UiPergamino.DatoOro(ref y, hoja, Tr.Get("com_unit_offer"), unidadBase, s, gap: 4f); // El precio del mercader queda como referencia
+            UiPergamino.DatoOro(ref y, hoja, Tr.Get("com_unit_offer"), unidadBase, s, margen: 4f); // El precio del mercader queda como referencia
             var fila = UiPergamino.Px(20f, s);
             
             var msgPrecio = Tr.Get("com_haggle_your_price");
@@ -135,7 +135,7 @@ namespace PRIRONOR.Comercio
             UiPergamino.Oro(new Rect(hoja.x, y, hoja.width, UiPergamino.Px(20f, s)), totalPropuesto, Letra.HojaTitulo, s, TextAnchor.MiddleRight);
             y += UiPergamino.Px(24f, s);
             if (!string.IsNullOrEmpty(motivo))
-                UiPergamino.Escribir(new Rect(hoja.x, y, hoja.width, UiPergamino.Px(30f, s)), motivo, Letra.Aviso, s, wrap: true);
+                UiPergamino.Escribir(new Rect(hoja.x, y, hoja.width, UiPergamino.Px(30f, s)), motivo, Letra.Aviso, s, envolver: true);
         }
     }
 }

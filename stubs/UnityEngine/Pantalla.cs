@@ -120,6 +120,14 @@ namespace UnityEngine
 
         private static Elemento Buscar(string texto)
         {
+            // "TEXT#N": the N-th control showing TEXT (two buttons with one label, e.g. a tab and a button).
+            Match n = Regex.Match(texto, "^(.*)#([0-9]+)$");
+            if (n.Success && BuscarTodos(texto).Count == 0)
+            {
+                List<Elemento> todos = BuscarTodos(n.Groups[1].Value);
+                int i = int.Parse(n.Groups[2].Value) - 1;
+                return i >= 0 && i < todos.Count ? todos[i] : null;
+            }
             Elemento otro = null;
             foreach (Elemento e in s_anteriores)
             {
@@ -128,6 +136,14 @@ namespace UnityEngine
                 if (otro == null) otro = e;
             }
             return otro;
+        }
+
+        private static List<Elemento> BuscarTodos(string texto)
+        {
+            List<Elemento> todos = new List<Elemento>();
+            foreach (Elemento e in s_anteriores)
+                if (Coincide(e.m_texto, texto)) todos.Add(e);
+            return todos;
         }
 
         internal static void Anotar(string tipo, string texto, Rect rect, string valor, bool habilitado)

@@ -182,6 +182,17 @@ namespace UnityEngine
                 Pantalla.s_campoTocado = true;
                 ev.Use();
             }
+            // The focused field takes the keys typed (digits, letters, space; Backspace deletes the last one).
+            if (ev != null && ev.type == EventType.KeyDown && s_enabled && s_foco != null && s_foco == (nombre ?? ""))
+            {
+                KeyCode k = ev.keyCode;
+                char c = k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 ? (char)('0' + (k - KeyCode.Alpha0))
+                    : k >= KeyCode.Keypad0 && k <= KeyCode.Keypad9 ? (char)('0' + (k - KeyCode.Keypad0))
+                    : k >= KeyCode.A && k <= KeyCode.Z ? (char)('a' + (k - KeyCode.A))
+                    : k == KeyCode.Space ? ' ' : '\0';
+                if (k == KeyCode.Backspace && text.Length > 0) { text = text.Substring(0, text.Length - 1); ev.Use(); }
+                else if (c != '\0' && (maxLength < 0 || text.Length < maxLength)) { text += c; ev.Use(); }
+            }
             Anotar("TextField", text, position);
             return text;
         }

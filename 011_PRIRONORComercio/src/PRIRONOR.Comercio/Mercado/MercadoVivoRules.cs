@@ -41,7 +41,7 @@ namespace PRIRONOR.Comercio.Mercado
                 case 1: return new RumorMercado(1, "com_rumor_cold_title", "com_rumor_cold_desc", Categoria.Pocion, 1.25f, 1.15f);
                 case 2: return new RumorMercado(2, "com_rumor_mining_title", "com_rumor_mining_desc", Categoria.Material, 1.20f, 1.10f);
                 case 3: return new RumorMercado(3, "com_rumor_trade_title", "com_rumor_trade_desc", Categoria.Valioso, 1.25f, 1.05f);
-                case 4: return new RumorMercado(4, "com_rumor_raid_title", "com_rumor_raid_desc", Categoria.Material, 1.20f, 1.15f);
+                case 4: return new RumorMercado(4, "com_rumor_raid_title", "com_rumor_raid_desc", Categoria.Arma, 1.20f, 1.15f);
                 default: return new RumorMercado(5, "com_rumor_stable_title", "com_rumor_stable_desc", Categoria.Otro, 1.00f, 1.00f);
             }
         }
@@ -83,7 +83,7 @@ namespace PRIRONOR.Comercio.Mercado
             }
             else if (biomaInt == 16) // Ultramar
             {
-                if (cat == Categoria.Pocion || cat == Categoria.Material) return 1.20f;
+                if (cat == Categoria.Pocion || cat == Categoria.Comida) return 1.20f;
                 if (id == "BlackMetal" || id == "BlackMetalScrap" || id == "Needle" || id == "Barley") return 0.85f;
             }
             else if (biomaInt == 8) // Plains
@@ -93,7 +93,7 @@ namespace PRIRONOR.Comercio.Mercado
             }
             else if (biomaInt == 1) // Bosque
             {
-                if (cat == Categoria.Valioso || cat == Categoria.Material) return 1.15f;
+                if (cat == Categoria.Valioso || cat == Categoria.Arma) return 1.15f;
                 if (id == "Wood" || id == "RawMeat" || id == "LeatherScraps" || id == "DeerHide") return 0.85f;
             }
             return 1.0f;

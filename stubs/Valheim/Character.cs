@@ -169,11 +169,15 @@ public class Character : MonoBehaviour
         m_currentVel = v;
     }
 
+    public virtual float GetRunSpeedFactor() => 1f;
+
+    public virtual float GetJogSpeedFactor() => 1f;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWalking(float dt)
     {
         bool corre = CheckRun(m_moveDir, dt);
-        float velocidad = corre ? m_runSpeed : (m_crouch ? m_crouchSpeed : (m_walk ? m_walkSpeed : m_speed));
+        float velocidad = corre ? m_runSpeed * GetRunSpeedFactor() : (m_crouch ? m_crouchSpeed : (m_walk ? m_walkSpeed : m_speed * GetJogSpeedFactor()));
         if (IsStaggering() || !CanMove()) velocidad = 0f;
         m_seman.ApplyStatusEffectSpeedMods(ref velocidad, m_moveDir);
         Mover(velocidad, corre ? m_runTurnSpeed : m_turnSpeed, dt);

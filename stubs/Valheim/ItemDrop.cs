@@ -62,6 +62,9 @@ public class ItemDrop : MonoBehaviour
             public PieceTable m_buildPieces;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_equipStatusEffect;
+            public float m_movementModifier;
+            public float m_deflectionForce;
+            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
         }
 
         public int m_stack = 1;

@@ -840,4 +840,11 @@ public class Player : Humanoid
     // Running needs stamina.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     protected override bool CheckRun(Vector3 moveDir, float dt) => m_run && HaveStamina();
+
+    // Run and jog speed of the player (Character.UpdateWalking multiplies its speeds by them).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override float GetRunSpeedFactor() => 1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override float GetJogSpeedFactor() => 1f;
 }

@@ -491,7 +491,7 @@ namespace PRIRONOR.Magia
         /// <summary>Factor del coste de magia según el rango del jugador en la escuela.</summary>
         public static float FactorMana(Player p)
         {
-            int rango = p != null ? Mathf.Clamp(Escuelas.Rank(p, Escuela.Creacion), 0, ManaPorRango.Length - 1) : 0;
+            int rango = p != null ? Mathf.Clamp(Escuelas.Rank(p, Escuela.Tierra), 0, ManaPorRango.Length - 1) : 0;
             return ManaPorRango[rango];
         }
 

@@ -41,6 +41,14 @@ namespace MT.Tests
             }
             P.m_customData.Remove("MT_ExpulsionMk");
             _mundo.Ejecutar("mt_school_rank earth " + rango, "/frames 5");
+            Lleno();
+        }
+
+        // The eitr the Mk spent given back, so that others find it full.
+        private void Lleno()
+        {
+            P.AddEitr(P.GetMaxEitr());
+            _mundo.Ejecutar("/frames 2");
         }
 
         [Fact]
@@ -191,6 +199,7 @@ namespace MT.Tests
             Assert.Equal(1f, sinRango, 3);
             Assert.Equal(0.5f, ArmaduraMk1.FactorMana(P), 3);
             _mundo.Ejecutar("mt_school_rank earth " + rango);
+            Lleno();
         }
 
         [Fact]
@@ -203,6 +212,7 @@ namespace MT.Tests
             Assert.False(Mk1Canon.Calor(P));
             Assert.True(disparos >= 1);
             _mundo.Ejecutar("/wait 30");
+            Lleno();
         }
     }
 }

@@ -261,6 +261,16 @@ public static class ArranqueJuego
         sd.m_foodEitr = Numero(l.Valor("eitr"));
         sd.m_foodBurnTime = Numero(l.Valor("burn"));
         sd.m_foodRegen = Numero(l.Valor("regen"));
+        sd.m_damages.m_slash = Numero(l.Valor("slash"));
+        sd.m_damages.m_blunt = Numero(l.Valor("blunt"));
+        sd.m_damages.m_pierce = Numero(l.Valor("pierce"));
+        sd.m_damages.m_chop = Numero(l.Valor("chop"));
+        sd.m_damages.m_pickaxe = Numero(l.Valor("pickaxe"));
+        sd.m_damages.m_fire = Numero(l.Valor("fire"));
+        sd.m_damages.m_frost = Numero(l.Valor("frost"));
+        sd.m_damages.m_lightning = Numero(l.Valor("lightning"));
+        sd.m_damages.m_poison = Numero(l.Valor("poison"));
+        sd.m_damages.m_spirit = Numero(l.Valor("spirit"));
         drop.m_itemData.m_dropPrefab = go;
         // No English text for vanilla items here: the prefab's name stands in for it.
         if (loc.Localize(sd.m_name) == "[" + palabra + "]")
@@ -375,7 +385,10 @@ public static class ArranqueJuego
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<VisEquipment>();
         go.AddComponent<Skills>();
-        go.AddComponent<Player>();
+        Player jugador = go.AddComponent<Player>();
+        // Fists: the game's PlayerUnarmed item is the player's unarmed weapon.
+        if (s_prefabs.TryGetValue("PlayerUnarmed", out GameObject punos))
+            jugador.m_unarmedWeapon = punos.GetComponent<ItemDrop>();
         return go;
     }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using PRIRONOR.Core.Especialidades;
 using PRIRONOR.Core.Mana;
 using PRIRONOR.Core.Npc;
+using PRIRONOR.Core.Planos;
 using UnityEngine;
 using Xunit;
 
@@ -57,24 +58,49 @@ namespace MT.Tests
             Assert.True(P.GetMaxEitr() > 0f);
         }
 
-        // CORE-10 and CORE-15: meditating on H spends eitr each second and trains; at 0 eitr MT_Agotamiento.
+        // CORE-15: H sits the player down to meditate: eitr is paid each second and Meditation trains; H again stands up.
         [Fact]
-        public void MeditarHastaVaciarElManaAgota()
+        public void MeditarConHGastaManaYEntrena()
         {
             Descansado();
             float meditacion = P.GetSkills().GetSkillLevel(PRIRONOR.Core.MTSkills.Meditacion);
-            string salida = _mundo.Ejecutar("/key H");
             try
             {
-                for (int i = 0; i < 30 && !salida.Contains("your mana is exhausted"); i++)
-                    salida += _mundo.Ejecutar("/wait 2");
+                string salida = _mundo.Ejecutar("/key H", "/wait 6");
                 Assert.Contains("You meditate: mana flows through your body.", salida);
-                Assert.True(salida.Contains("You fall to your knees: your mana is exhausted."), salida);
-                Assert.True(P.GetSEMan().HaveStatusEffect(SE_Agotamiento.Hash));
+                Assert.True(P.IsSitting());
+                Assert.True(P.GetEitr() < P.GetMaxEitr());
                 Assert.True(P.GetSkills().GetSkillLevel(PRIRONOR.Core.MTSkills.Meditacion) > meditacion);
-                Assert.DoesNotContain("core_", salida);
+                Assert.True(!salida.Contains("core_"), salida);
+                salida = _mundo.Ejecutar("/key H", "/frames 2");
+                Assert.Contains("Meditation too short for a Calm Mind.", salida);
+                Assert.False(P.InEmote());
             }
             finally { Descansado(); }
+        }
+
+        // CORE-10: spending the last eitr (as an art or spell does) brings MT_Agotamiento: no eitr regen, the collapse blocks attacks.
+        [Fact]
+        public void GastarElUltimoManaAgota()
+        {
+            Descansado();
+            Character c = Criatura("Greydwarf_Elite", 1.5f);
+            try
+            {
+                P.UseEitr(P.GetEitr());
+                Assert.True(Agotamiento.IsExhausted(P));
+                Assert.True(Agotamiento.IsCollapsed(P));
+                string salida = _mundo.Ejecutar("/attack");
+                Assert.True(salida.Contains("The attack did not start"), salida);
+                float regen = 1f;
+                P.GetSEMan().ModifyEitrRegen(ref regen);
+                Assert.Equal(0f, regen);
+            }
+            finally
+            {
+                Quitar(c);
+                Descansado();
+            }
         }
 
         // CORE-17 and CORE-47: a sword kill gives skill XP and is counted as a guild kill.
@@ -112,9 +138,11 @@ namespace MT.Tests
             {
                 string salida = _mundo.Ejecutar("/equip SwordIron", "/attack");
                 Assert.True(salida.Contains("Attacked Greydwarf_Elite: health 150 -> "), salida);
-                TMPro.TMP_Text texto = PRIRONOR.Core.Campos.UltimoTextoDano(DamageText.instance);
-                Assert.NotNull(texto);
-                Assert.True(float.Parse(texto.text, System.Globalization.CultureInfo.InvariantCulture) >= 45f, texto.text);
+                // The hit's number among the texts on screen (the XP arrows' "+n" may follow it).
+                var textos = (List<DamageText.WorldTextInstance>)HarmonyLib.AccessTools.Field(typeof(DamageText), "m_worldTexts").GetValue(DamageText.instance);
+                TMPro.TMP_Text texto = textos.Select(t => t.m_textField).LastOrDefault(t => !t.text.StartsWith("+")
+                    && float.TryParse(t.text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float n) && n >= 45f);
+                Assert.True(texto != null, string.Join(" | ", textos.Select(t => t.m_textField.text)));
                 Assert.True(texto.color.r > 0.9f && texto.color.b < 0.5f, texto.color.ToString());
             }
             finally
@@ -170,6 +198,76 @@ namespace MT.Tests
                 comp.Despedir();
                 Quitar(npc);
             }
+        }
+        // CORE-09: the Dragon God cheat lifts the caps to 1000, and off puts them back.
+        [Fact]
+        public void DiosDragonLevantaLosTopes()
+        {
+            if (!global::Console.instance.IsCheatsEnabled()) _mundo.Ejecutar("devcommands");
+            try
+            {
+                _mundo.Ejecutar("mt_dragon_god on");
+                Assert.Equal(1000f, PRIRONOR.Core.Topes.Cap(P));
+                Assert.Equal(1000f, PRIRONOR.Core.Topes.CapMana(P));
+            }
+            finally { _mundo.Ejecutar("mt_dragon_god off"); }
+            Assert.False(PRIRONOR.Core.Topes.IsDiosDragon(P));
+            Assert.True(PRIRONOR.Core.Topes.Cap(P) < 1000f);
+        }
+
+        // ---- The rules classes ----
+
+        [Fact]
+        public void ManaPropioCreceConLaReservaYSeTopaEn100()
+        {
+            Assert.Equal(PRIRONOR.Core.CoreConfig.ReservaInicial.Value, ManaRules.OwnMana(0f), 3);
+            Assert.Equal(PRIRONOR.Core.CoreConfig.ReservaMaxima.Value, ManaRules.OwnMana(100f), 3);
+            Assert.Equal(ManaRules.OwnMana(100f), ManaRules.OwnMana(250f), 3);
+            Assert.True(ManaRules.OwnMana(50f) > ManaRules.OwnMana(10f));
+        }
+
+        [Fact]
+        public void MochilaLeeSoloEntradasValidasYRespetaLosTopes()
+        {
+            var d = MochilaRules.Leer("MeadHealthMinor:3;roto;:4;Coins:-2;Arrow:999;MeadHealthMinor:7");
+            Assert.Equal(2, d.Count);
+            Assert.Equal(3, d["MeadHealthMinor"]);
+            Assert.Equal(MochilaRules.MaxPorEntrada, d["Arrow"]);
+            Assert.Equal(0, MochilaRules.Meter(d, "Arrow", 5));
+            Assert.Equal(MochilaRules.MaxPorEntrada - 3, MochilaRules.Meter(d, "MeadHealthMinor", 100));
+
+            var llena = new Dictionary<string, int>();
+            for (int i = 0; i < MochilaRules.MaxEntradas; i++) llena["i" + i] = 1;
+            Assert.Equal(0, MochilaRules.Cabe(llena, "nuevo"));
+            Assert.True(MochilaRules.Sacar(llena, "i0"));
+            Assert.False(llena.ContainsKey("i0"));
+            Assert.False(MochilaRules.Sacar(llena, "i0"));
+        }
+
+        [Fact]
+        public void GrupoAdmiteCuatroYPurgaALosAusentes()
+        {
+            var lista = GrupoRules.Leer("1, 2,2,x,0,3,4");
+            Assert.Equal(new List<long> { 1, 2, 3, 4 }, lista);
+            Assert.False(GrupoRules.Entrar(lista, 5, GrupoRules.Maximo));
+            Assert.True(GrupoRules.Entrar(lista, 3, GrupoRules.Maximo));
+            Assert.False(GrupoRules.PuedeEntrar(lista, 0, GrupoRules.Maximo));
+
+            var vistos = new Dictionary<long, float> { { 1, 100f }, { 2, 10f } };
+            // 3 and 4 were never seen: they count from the load time (50).
+            Assert.Equal(3, GrupoRules.Purgar(lista, vistos, 50f, 120f, GrupoRules.Gracia));
+            Assert.Equal(new List<long> { 1 }, lista);
+        }
+
+        [Fact]
+        public void EscudoCubreLoLejanoSinPasarDeUnJugadorNiDeLosTopes()
+        {
+            Assert.Equal(EscudoRules.Min, PRIRONOR.Core.Planos.EscudoRules.Radio(1f, 0f, 0f));
+            Assert.Equal(24f, EscudoRules.Radio(20f, 0f, 0f));
+            Assert.Equal(13f, EscudoRules.Radio(20f, 15f, 0f));
+            Assert.Equal(EscudoRules.Max, EscudoRules.Radio(200f, 0f, 0f));
+            Assert.Equal(1, EscudoRules.Nivel(EscudoRules.Min));
+            Assert.Equal(4, EscudoRules.Nivel(EscudoRules.Max));
         }
     }
 }

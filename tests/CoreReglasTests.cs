@@ -167,14 +167,29 @@ namespace MT.Tests
             finally { inv.RemoveItem("$item_coins", inv.CountItems("$item_coins")); }
         }
 
-        // CORE-19: the night's sleep consolidates the day's effort.
+        // CORE-18: a hit taken is effort for the night's consolidation; CORE-09: eaten food raises max health.
         [Fact]
-        public void DormirConsolidaElEsfuerzo()
+        public void LosGolpesRecibidosSonEsfuerzoYLaComidaSubeLaVida()
         {
-            if (!global::Console.instance.IsCheatsEnabled()) _mundo.Ejecutar("devcommands");
-            string salida = _mundo.Ejecutar("mt_sleep_train");
-            Assert.Contains("Consolidated effort ", salida);
-            Assert.Contains("Toki level ", salida);
+            Descansado();
+            Character c = Criatura("Greydwarf_Elite", 1.5f);
+            try
+            {
+                float golpes = PRIRONOR.Core.Touki.Esfuerzo.DeFuente(P, PRIRONOR.Core.Touki.Esfuerzo.Fuente.Golpes);
+                string salida = _mundo.Ejecutar("/hurt 5");
+                Assert.Contains("Greydwarf_Elite hit the player: health ", salida);
+                Assert.True(PRIRONOR.Core.Touki.Esfuerzo.DeFuente(P, PRIRONOR.Core.Touki.Esfuerzo.Fuente.Golpes) > golpes);
+
+                float vidaMax = P.GetMaxHealth();
+                bool yaComida = P.GetFoods().Any(f => f.m_item.m_shared.m_name == "$item_cookedmeat");
+                salida = _mundo.Ejecutar("/give CookedMeat", "/use CookedMeat", "/frames 2");
+                if (!yaComida) Assert.True(P.GetMaxHealth() > vidaMax, salida);
+            }
+            finally
+            {
+                Quitar(c);
+                P.Heal(P.GetMaxHealth(), false);
+            }
         }
 
         // CORE-55: a companion left behind walks back to the leader.

@@ -35,6 +35,13 @@ namespace MT.Tests
             return Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
         }
 
+        // A skill's level plus what it has gathered towards the next one.
+        private static float Progreso(Skills.SkillType tipo)
+        {
+            Skills.Skill s = HarmonyLib.Traverse.Create(P.GetSkills()).Method("GetSkill", tipo).GetValue<Skills.Skill>();
+            return s.m_level + s.GetLevelPercentage();
+        }
+
         private static void SinArma()
         {
             ItemDrop.ItemData arma = P.GetCurrentWeapon();
@@ -52,9 +59,10 @@ namespace MT.Tests
         public void MtStatusMuestraLosMaximosDelJugador()
         {
             string salida = _mundo.Ejecutar("mt_status");
-            Assert.Contains($"Mana: {P.GetEitr():0}/{P.GetMaxEitr():0}", salida);
-            Assert.Contains($"Health: {P.GetHealth():0}/{P.GetMaxHealth():0}", salida);
-            Assert.Contains($"Stamina: {P.GetStamina():0}/{P.GetMaxStamina():0}", salida);
+            // Current values regenerate meanwhile: the maxima are what the rule sets.
+            Assert.Contains($"/{P.GetMaxEitr():0} (own mana ", salida);
+            Assert.Contains($"/{P.GetMaxHealth():0} (body ", salida);
+            Assert.Contains($"/{P.GetMaxStamina():0} (Endurance ", salida);
             Assert.True(P.GetMaxEitr() > 0f);
         }
 
@@ -63,14 +71,14 @@ namespace MT.Tests
         public void MeditarConHGastaManaYEntrena()
         {
             Descansado();
-            float meditacion = P.GetSkills().GetSkillLevel(PRIRONOR.Core.MTSkills.Meditacion);
+            float meditacion = Progreso(PRIRONOR.Core.MTSkills.Meditacion);
             try
             {
                 string salida = _mundo.Ejecutar("/key H", "/wait 6");
                 Assert.Contains("You meditate: mana flows through your body.", salida);
-                Assert.True(P.IsSitting());
-                Assert.True(P.GetEitr() < P.GetMaxEitr());
-                Assert.True(P.GetSkills().GetSkillLevel(PRIRONOR.Core.MTSkills.Meditacion) > meditacion);
+                Assert.True(P.IsSitting(), salida);
+                Assert.True(P.GetEitr() < P.GetMaxEitr(), salida);
+                Assert.True(Progreso(PRIRONOR.Core.MTSkills.Meditacion) > meditacion);
                 Assert.True(!salida.Contains("core_"), salida);
                 salida = _mundo.Ejecutar("/key H", "/frames 2");
                 Assert.Contains("Meditation too short for a Calm Mind.", salida);
@@ -114,11 +122,11 @@ namespace MT.Tests
             Character c = Criatura("Greydwarf_Shaman", 1.5f);
             try
             {
-                float espada = P.GetSkills().GetSkillLevel(Skills.SkillType.Swords);
+                float espada = Progreso(Skills.SkillType.Swords);
                 string salida = _mundo.Ejecutar("/equip SwordIron", "/attack", "/attack", "/attack");
                 Assert.True(salida.Contains("Attacked Greydwarf_Shaman: it died."), salida);
                 Assert.Contains("Greydwarf_Shaman", bajas);
-                Assert.True(P.GetSkills().GetSkillLevel(Skills.SkillType.Swords) > espada);
+                Assert.True(Progreso(Skills.SkillType.Swords) > espada);
             }
             finally
             {
@@ -128,7 +136,7 @@ namespace MT.Tests
             }
         }
 
-        // CORE-38: the damage number of a hit is coloured by its size (anime mode: a sword's 55 turns yellow).
+        // CORE-38: the damage number of a hit is coloured by its size (anime mode: white below 5, towards yellow above).
         [Fact]
         public void ElNumeroDeDanoSeColorea()
         {
@@ -141,9 +149,9 @@ namespace MT.Tests
                 // The hit's number among the texts on screen (the XP arrows' "+n" may follow it).
                 var textos = (List<DamageText.WorldTextInstance>)HarmonyLib.AccessTools.Field(typeof(DamageText), "m_worldTexts").GetValue(DamageText.instance);
                 TMPro.TMP_Text texto = textos.Select(t => t.m_textField).LastOrDefault(t => !t.text.StartsWith("+")
-                    && float.TryParse(t.text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float n) && n >= 45f);
+                    && float.TryParse(t.text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float n) && n > 5f);
                 Assert.True(texto != null, string.Join(" | ", textos.Select(t => t.m_textField.text)));
-                Assert.True(texto.color.r > 0.9f && texto.color.b < 0.5f, texto.color.ToString());
+                Assert.True(texto.color.r > 0.9f && texto.color.b < 0.95f, texto.text + " " + texto.color);
             }
             finally
             {

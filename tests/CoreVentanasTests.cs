@@ -78,9 +78,16 @@ namespace MT.Tests
             Assert.True(DiarioVentana.Abierto);
             string pantalla = Pantalla();
             Assert.Contains("Label: Journal", pantalla);
-            foreach (string pestana in new[] { "Chronicle", "Guide", "Path", "Body", "Guild", "Recipe book" })
+            // Core's pages and those MT Magia and MT Espada add.
+            foreach (string pestana in new[] { "Chronicle", "Guide", "Path", "Body", "Magic", "Studies", "Sword", "Techniques", "Guild", "Recipe book", "Loot" })
                 Assert.Contains("Label: " + pestana, pantalla);
             Assert.DoesNotContain("diario_", pantalla);
+            foreach (string pestana in new[] { "Guide", "Magic", "Studies", "Sword", "Techniques", "Loot" })
+            {
+                pantalla = _mundo.Ejecutar("/click " + pestana, "/wait 3", "/screen");
+                foreach (string cruda in new[] { "diario_", "guia_", "magia_", "espada_" })
+                    Assert.True(!pantalla.Contains(cruda), pestana + ": " + pantalla);
+            }
 
             pantalla = _mundo.Ejecutar("/click Chronicle", "/wait 3", "/screen");
             Assert.Contains($"Label: {Cronica.Leer(P).Count} entries · last on day ", pantalla);
@@ -145,9 +152,15 @@ namespace MT.Tests
         [Fact]
         public void PacksSeAbreConPAnadeUnGrupoYEscLoCierra()
         {
+            // Bare-handed no kit commands the bar; with MT Espada installed the window opens on its sword techniques.
+            Assert.Null(BarraArtes.Para(P));
+            BarraProveedor espada = BarraArtes.Editables(P).First();
+            Assert.Equal("Sword techniques", espada.Nombre(P));
             string pantalla = _mundo.Ejecutar("/key P", "/screen");
             Assert.True(VentanaPacks.Abierta);
-            Assert.Contains("Hold a weapon or a staff to edit its art groups.", pantalla);
+            Assert.Contains("Art groups " + espada.Nombre(P), pantalla);
+            Assert.DoesNotContain("Hold a weapon or a staff to edit its art groups.", pantalla);
+            Assert.True(!pantalla.Contains("core_") && !pantalla.Contains("espada_"), pantalla);
             _mundo.Ejecutar("/key Escape");
             Assert.False(VentanaPacks.Abierta);
 
@@ -181,22 +194,25 @@ namespace MT.Tests
             {
                 BarraProveedor kit = BarraArtes.Para(P);
                 PacksArtes.Asignar(P, kit, PacksArtes.Activo(P, kit), 0, KitPrueba.Tajo.Opcion(P));
-                string pantalla = _mundo.Ejecutar("/frames 2", "/screen");
+                // The MT HUD draws the bar itself: Core's own column stays hidden while it does, and shows without it.
+                bool hud = PRIRONOR.Core.Interfaz.Hud.Activo;
+                Assert.True(hud);
+                Assert.DoesNotContain("Test slash", _mundo.Ejecutar("/frames 2", "/screen"));
+                string pantalla;
+                PRIRONOR.Core.Interfaz.Hud.Activo = false;
+                try { pantalla = _mundo.Ejecutar("/frames 2", "/screen"); }
+                finally { PRIRONOR.Core.Interfaz.Hud.Activo = hud; }
                 Assert.Contains("Test slash", pantalla);
-                Assert.Contains("Label: Alt+1", pantalla);
+                Assert.Contains("Label: 1", pantalla);
+                Assert.DoesNotContain("Label: Alt+1", pantalla);
 
                 int antes = KitPrueba.Tajo.Lanzadas;
-                // Without the MT HUD module the arts go with Alt and the items without it.
-                Assert.True(BarraArtes.PoderesConAlt);
-                _mundo.Ejecutar("/key Alpha1");
-                Assert.Equal(antes, KitPrueba.Tajo.Lanzadas);
+                // With MT HUD installed the arts go with 1–8 and the items with Alt (SkillsWithAlt off, the default).
+                Assert.False(BarraArtes.PoderesConAlt);
                 _mundo.Ejecutar("/hold LeftAlt", "/key Alpha1", "/release LeftAlt");
+                Assert.Equal(antes, KitPrueba.Tajo.Lanzadas);
+                _mundo.Ejecutar("/key Alpha1");
                 Assert.Equal(antes + 1, KitPrueba.Tajo.Lanzadas);
-
-                // The MT HUD draws the bar itself: Core's own column hides.
-                PRIRONOR.Core.Interfaz.Hud.Activo = true;
-                try { Assert.DoesNotContain("Test slash", _mundo.Ejecutar("/frames 2", "/screen")); }
-                finally { PRIRONOR.Core.Interfaz.Hud.Activo = false; }
 
                 pantalla = _mundo.Ejecutar("/hold Q", "/frames 3", "/screen");
                 Assert.True(RuedaHabilidades.Abierta);
@@ -310,10 +326,16 @@ namespace MT.Tests
         [Fact]
         public void AyudaDeTeclasSeVeYSeEscondeBajoElHudMT()
         {
-            Assert.Contains("Label: [J] Journal", Pantalla());
-            PRIRONOR.Core.Interfaz.Hud.Activo = true;
-            try { Assert.DoesNotContain("[J] Journal", _mundo.Ejecutar("/frames 1", "/screen")); }
-            finally { PRIRONOR.Core.Interfaz.Hud.Activo = false; }
+            // MT HUD is installed and draws its own hints: Core's key hint hides while it does and shows without it.
+            bool hud = PRIRONOR.Core.Interfaz.Hud.Activo;
+            Assert.True(hud);
+            Assert.DoesNotContain("[J] Journal", _mundo.Ejecutar("/frames 1", "/screen"));
+            string pantalla;
+            PRIRONOR.Core.Interfaz.Hud.Activo = false;
+            try { pantalla = _mundo.Ejecutar("/frames 1", "/screen"); }
+            finally { PRIRONOR.Core.Interfaz.Hud.Activo = hud; }
+            Assert.Contains("Label: [J] Journal", pantalla);
+            Assert.DoesNotContain("[J] Journal", _mundo.Ejecutar("/frames 1", "/screen"));
         }
 
         [Fact]

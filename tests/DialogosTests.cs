@@ -38,6 +38,8 @@ namespace MT.Tests
                 if (c != null) UnityEngine.Object.Destroy(c.gameObject);
             }
             _mundo.Ejecutar("/frames 2");
+            // A companion that died keeps no party slot.
+            Companeros.LiberarAusentes(Player.m_localPlayer);
         }
 
         // DLG-01

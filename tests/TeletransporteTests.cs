@@ -166,7 +166,7 @@ namespace MT.Tests
             finally
             {
                 Circulos.RegistrarPeaje(antes);
-                if (npc != null) ZNetScene.instance.Destroy(npc);
+                if (npc != null) { npc.GetComponent<CompaneroNpc>()?.Despedir(); ZNetScene.instance.Destroy(npc); }
                 Quitar(a, b);
             }
         }

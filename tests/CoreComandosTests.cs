@@ -38,7 +38,7 @@ namespace MT.Tests
             Player p = Player.m_localPlayer;
             Assert.NotNull(p);
             Assert.Contains($"Health: {p.GetHealth():0}/{p.GetMaxHealth():0}", salida);
-            Assert.Contains($"Mana: {p.GetEitr():0}/{p.GetMaxEitr():0}", salida);
+            Assert.True(salida.Contains($"Mana: {p.GetEitr():0}/{p.GetMaxEitr():0}"), salida);
             Assert.Contains("Magic talent: ", salida);
         }
 
@@ -191,6 +191,7 @@ namespace MT.Tests
             {
                 if (antes != null) P.m_customData[clave] = antes; else P.m_customData.Remove(clave);
                 SE_Talento.Apply(P);
+                _mundo.Ejecutar("/frames 2");   // the restored talent's mana takes effect before the next test
             }
         }
 

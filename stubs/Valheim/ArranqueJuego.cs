@@ -57,6 +57,10 @@ public static class ArranqueJuego
                     go = CrearCriatura(l);
                     conVista.Add(go);
                     break;
+                case "prop":
+                    go = CrearProp(l);
+                    conVista.Add(go);
+                    break;
                 case "effect":
                     go = CrearEfecto(l);
                     sinVista.Add(go);
@@ -295,6 +299,14 @@ public static class ArranqueJuego
             encendido.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
             fuego.m_enabledObject = encendido;
         }
+        // A bed's sleeper lies at its spawn point.
+        Bed cama = go.GetComponent<Bed>();
+        if (cama != null)
+        {
+            GameObject punto = Hijo(go, "spawnpoint");
+            punto.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+            cama.m_spawnPoint = punto.transform;
+        }
         CookingStation parrilla = go.GetComponent<CookingStation>();
         if (parrilla != null)
         {
@@ -354,6 +366,16 @@ public static class ArranqueJuego
         string palabra = "enemy_" + l.Nombre.ToLowerInvariant();
         if (Localization.instance.Localize(c.m_name) == "[" + palabra + "]")
             Localization.instance.AddWord(palabra, l.Nombre);
+        return go;
+    }
+
+    // A networked object that is neither item, piece nor creature (e.g. the trader Haldor): its listed components.
+    private static GameObject CrearProp(Linea l)
+    {
+        GameObject go = NuevoPrefab(l.Nombre);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<CapsuleCollider>();
+        AnadirComponentes(go, l.Valor("comp"));
         return go;
     }
 

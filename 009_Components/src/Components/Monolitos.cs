@@ -112,7 +112,7 @@ namespace PRIRONOR.Potencias.Components
             {
                 Name = PRIRONOR.Core.I18n.Tr.Token("potencias_monumento_name"),
                 Description = PRIRONOR.Core.I18n.Tr.Token("potencias_monumento_desc"),
-                Icon = PRIRONOR.Core.UI.Iconos.Get("monumento_potencias"),
+                Icon = Iconos.Get("monumento_potencias"),
                 // PieceTable por NOMBRE de prefab del juego.
                 PieceTable = "_HammerPieceTable",
                 Category = Piece.PieceCategory.Misc.ToString(),
@@ -135,7 +135,7 @@ namespace PRIRONOR.Potencias.Components
             if (world.GetComponent<WearNTear>() is WearNTear wn) { wn.m_health = 10000000f; wn.m_noRoofWear = true; wn.m_noSupportWear = true; }
             // El monolito es un lugar marcable del mapa.
             world.AddComponent<PRIRONOR.Core.Mapa.LugarMarcable>().Tipo = "potencias_monumento";
-            LugaresMapa.Registrar("potencias_monumento", () => PRIRONOR.Core.UI.Iconos.Get("mapa_monumento"), "potencias_monumento_name", "potencias_monumento_mapa");
+            LugaresMapa.Registrar("potencias_monumento", () => Iconos.Get("mapa_monumento"), "potencias_monumento_name", "potencias_monumento_mapa");
             PrefabManager.Instance.AddPrefab(new CustomPrefab(world, true));
 
             ZoneManager.OnVanillaLocationsAvailable += RegistrarLugar;

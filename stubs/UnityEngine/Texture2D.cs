@@ -89,6 +89,15 @@ namespace UnityEngine
 
         public Color[] GetPixels() { return (Color[])m_pixeles.Clone(); }
 
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            var r = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    r[j * blockWidth + i] = GetPixel(x + i, y + j);
+            return r;
+        }
+
         public Color32[] GetPixels32()
         {
             var r = new Color32[m_pixeles.Length];

@@ -14,6 +14,7 @@ public class Character : MonoBehaviour
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
+    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_aiSkipTarget;
     public Transform m_eye;
@@ -566,4 +567,6 @@ public class Character : MonoBehaviour
     {
         if (vel.sqrMagnitude > 0f) transform.position = transform.position + vel;
     }
+
+    public ZSyncAnimation GetZAnim() => m_zanim;
 }

@@ -13,6 +13,15 @@ public class Humanoid : Character
         public GameObject[] m_items = new GameObject[0];
     }
 
+    [Serializable]
+    public class RandomItem
+    {
+        public GameObject m_prefab;
+        public float m_chance = 0.5f;
+    }
+
+    public RandomItem[] m_randomItems = new RandomItem[0];
+
     public float m_equipStaminaDrain = 10f;
     public float m_blockStaminaDrain = 10f;
     public GameObject[] m_defaultItems = new GameObject[0];

@@ -22,6 +22,9 @@ public class MonsterAI : BaseAI
     public float m_consumeSearchRange = 5f;
     public float m_consumeSearchInterval = 10f;
     public Action<ItemDrop> m_onConsumedItem;
+    public bool m_attackPlayerObjects = true;
+    public EffectList m_wakeupEffects = new EffectList();
+    public EffectList m_sleepEffects = new EffectList();
 
     private Character m_targetCreature;
     private GameObject m_follow;

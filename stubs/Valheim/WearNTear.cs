@@ -5,6 +5,8 @@ using UnityEngine;
 public class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
+    public bool m_noRoofWear = true;
+    public bool m_noSupportWear = true;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
 

@@ -84,4 +84,12 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
 
     public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab;
+
+    public void Set(string name, ZDOID id)
+    {
+        Set(name + "_u", id.UserID);
+        Set(name + "_i", (long)id.ID);
+    }
+
+    public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
 }

@@ -9,6 +9,28 @@ namespace Jotunn.Managers
 
         public static event Action OnVanillaLocationsAvailable;
 
+        private readonly System.Collections.Generic.List<Jotunn.Entities.CustomLocation> _lugares = new System.Collections.Generic.List<Jotunn.Entities.CustomLocation>();
+        private UnityEngine.GameObject _contenedor;
+
+        /// <summary>An inactive holder for a location's contents, as Jotunn gives.</summary>
+        public UnityEngine.GameObject CreateLocationContainer(string name)
+        {
+            if (_contenedor == null) { _contenedor = new UnityEngine.GameObject("Locations"); _contenedor.SetActive(false); }
+            var c = new UnityEngine.GameObject(name);
+            c.transform.SetParent(_contenedor.transform, false);
+            return c;
+        }
+
+        public bool AddCustomLocation(Jotunn.Entities.CustomLocation customLocation)
+        {
+            if (customLocation == null || customLocation.Prefab == null) return false;
+            if (_lugares.Exists(l => l.Name == customLocation.Name)) return false;
+            _lugares.Add(customLocation);
+            return true;
+        }
+
+        public Jotunn.Entities.CustomLocation GetCustomLocation(string name) => _lugares.Find(l => l.Name == name);
+
         /// <summary>Called by the host right after the world loads (ArranqueJuego.CargarMundo).</summary>
         public void AvisarLocalizacionesVanilla()
         {

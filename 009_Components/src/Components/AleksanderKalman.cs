@@ -153,7 +153,7 @@ namespace PRIRONOR.Potencias.Components
             if (_ai != null)
             {
                 Campos.ObjetivoIA(_ai) = challenger;
-                _ai.Alertar(true);
+                PRIRONOR.Core.Campos.Alertar(_ai, true);
             }
         }
 
@@ -283,7 +283,7 @@ namespace PRIRONOR.Potencias.Components
             if (prefab.GetComponent<AleksanderKalman>() == null)
             {
                 prefab.AddComponent<AleksanderKalman>();
-                Humanizar.Aplicar(prefab, Oficio.Duelista, false, false, 200);
+                Humanizar.Aplicar(prefab, Oficio.Espadero, false, false, 200);
             }
 
             CreatureManager.Instance.AddCreature(custom);

@@ -22,7 +22,7 @@ namespace PRIRONOR.Potencias.Components
             {
                 GolpesPotencia.Blandir(cerebro.Personaje, s.Objetivo);
                 GolpesPotencia.Area(cerebro.Personaje, centro, 2.2f, 40f, 40f, 0f, 80f, 3f);
-                PoderesNpc.Area(cerebro.Personaje, centro + Vector3.up * 0.4f, 2.2f, FormaAreaNpc.Cono);
+                PoderesNpc.Area(cerebro.Personaje, centro + Vector3.up * 0.4f, 2.2f, FormaAreaNpc.Danza);
             });
         }
     }

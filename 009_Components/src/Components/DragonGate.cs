@@ -63,7 +63,7 @@ namespace PRIRONOR.Potencias.Components
         {
             Vector3 centro = transform.position;
             // La onda se ve: la del retablo, o la módica si no hay técnicas.
-            if (!PoderesNpc.Area(GetComponent<Character>(), centro + Vector3.up, 4f, FormaAreaNpc.Circular))
+            if (!PoderesNpc.Area(GetComponent<Character>(), centro + Vector3.up, 4f, FormaAreaNpc.Onda))
                 OrstedVfx.Onda(centro + Vector3.up, 4f, true);
             int n = Physics.OverlapSphereNonAlloc(centro, RadioOnda, Buffer);
             Empujados.Clear();

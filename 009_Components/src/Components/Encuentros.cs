@@ -58,7 +58,7 @@ namespace PRIRONOR.Potencias.Components
             if (MonumentoCercano(p.transform.position, out Vector3 sitio) && Minimap.instance != null)
                 Minimap.instance.AddPin(sitio, Minimap.PinType.Icon3, PRIRONOR.Core.I18n.Tr.Get("potencias_orsted_pin"),
                     true, false);
-            Noticias.Pedir("orsted", p.GetPlayerName());
+            Noticias.Pedir("orsted", p.GetPlayerName(), "");
         }
 
         /// <summary>

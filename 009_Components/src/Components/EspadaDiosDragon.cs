@@ -27,7 +27,7 @@ namespace PRIRONOR.Potencias.Components
                 cerebro.Despues(lado, () =>
                 {
                     GolpesPotencia.Blandir(yo, s.Objetivo);
-                    if (PoderesNpc.TajoDir(yo, d, MTPotenciasPlugin.OrstedDamageMult.Value, TajoNpc.EspadaDios)) return;
+                    if (PoderesNpc.TajoDir(yo, d, MTPotenciasPlugin.OrstedDamageMult.Value, TajoNpc.LunaCreciente)) return;
                     // Sin la técnica: un trazo de tajos a lo largo de la cuerda — margen ancho, para no exigir una recta perfecta.
                     for (int i = 1; i <= 5; i++)
                         GolpesPotencia.Area(yo, Vector3.Lerp(desde, hasta, i / 5f) + Vector3.up, 1.3f, 0f, 90f, 0f, 70f, 2f);

@@ -40,7 +40,7 @@ namespace PRIRONOR.Potencias.Components
             if (yo == null || yo.IsDead()) return 0;
             float f = MTPotenciasPlugin.OrstedDamageMult.Value;
             var brain = yo.GetComponent<PotenciaBrain>();
-            bool orstedModoRitual = brain != null && brain.CurrentOrder != PotenciaBrain.MagOrder.Guard;
+            bool orstedModoRitual = brain != null && brain.CurrentOrder != PotenciaBrain.AllyOrder.Guard;
             int n = Physics.OverlapSphereNonAlloc(centro, radio, Buffer);
             int golpeados = 0;
             Vistos.Clear();
@@ -104,13 +104,13 @@ namespace PRIRONOR.Potencias.Components
             var centro = GolpesPotencia.Suelo(s.Objetivo.transform.position);
             float telegrafo = s.Fase == 3 ? 0.8f : 1.1f;
             // Si el Libro no pinta su área, se pinta el telegrafo propio.
-            if (!PoderesNpc.Area(cerebro.Personaje, cerebro.transform.position + Vector3.up, 1.4f, FormaAreaNpc.Ojos))
+            if (!PoderesNpc.Area(cerebro.Personaje, cerebro.transform.position + Vector3.up, 1.4f, FormaAreaNpc.Cupula))
                 OrstedVfx.Circulo(centro, 4f, telegrafo);
             cerebro.Despues(telegrafo, () =>
             {
                 GolpesPotencia.Blandir(cerebro.Personaje, s.Objetivo);
                 GolpesPotencia.Area(cerebro.Personaje, centro, 4f, 70f, 50f, 0f, 120f, 2f);
-                if (!PoderesNpc.Area(cerebro.Personaje, centro + Vector3.up * 0.5f, 4f, FormaAreaNpc.Boca))
+                if (!PoderesNpc.Area(cerebro.Personaje, centro + Vector3.up * 0.5f, 4f, FormaAreaNpc.Onda))
                     OrstedVfx.Onda(centro + Vector3.up * 0.5f, 4f, true);
             });
         }

@@ -24,7 +24,7 @@ namespace PRIRONOR.Potencias.Core
             _mpb = new MaterialPropertyBlock();
             _mat = new Material(Shader.Find("Sprites/Default") ?? Shader.Find("Standard")) { name = "MT_Potencias_Fx" };
 
-            foreach (var t in new[] { PrimitiveType.Sphere, PrimitiveType.Cube, PrimitiveType.Capsule })
+            foreach (var t in new[] { PrimitiveType.Sphere, PrimitiveType.Cube, PrimitiveType.Capsule, PrimitiveType.Cylinder })
             {
                 _libres[t] = new Queue<GameObject>();
                 for (int i = 0; i < Previos; i++) Devolver(Crear(t));

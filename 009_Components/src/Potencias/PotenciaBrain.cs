@@ -119,7 +119,7 @@ namespace PRIRONOR.Potencias.Components
             FichaNpc.De(gameObject).Cargo = global::PRIRONOR.Core.I18n.Tr.Get("potencias_cargo",
                 (int)RangoOrsted, global::PRIRONOR.Potencias.Ranking.RankingPotencias.Titulo(RangoOrsted));
 
-            (GetComponent<PersonalidadNpc>() ?? gameObject.AddComponent<PersonalidadNpc>()).Arquetipo = ArquetipoConducta.Guerrero;
+            (GetComponent<PersonalidadNpc>() ?? gameObject.AddComponent<PersonalidadNpc>()).Arquetipo = ArquetipoConducta.Marcial;
             HambreNpc hambre = GetComponent<HambreNpc>(); if (hambre != null) Destroy(hambre);
 
             _ataques.Add(new GolpeTelegrafiado());
@@ -345,7 +345,7 @@ namespace PRIRONOR.Potencias.Components
             if (!global::PRIRONOR.Core.Npc.PoderesNpc.LanzarHechizo("curar", Personaje, target, amount / 20f))
             {
                 target.Heal(amount, showText: true);
-                OrstedVfx.Onda(GolpesPotencia.Suelo(target.transform.position) + Vector3.up, 3.2f);
+                OrstedVfx.Onda(GolpesPotencia.Suelo(target.transform.position) + Vector3.up, 3.2f, false);
             }
             EventosNpc.Curo(Personaje, target);
         }
@@ -812,7 +812,7 @@ namespace PRIRONOR.Potencias.Components
 
             // Con el sistema se desliza entre dos puntos, dejando a su paso su llama de plata. Sin él, el brinco y el rastro si salda la distancia.
             if (!PoderesNpc.Rastro(Personaje, actual, destino)
-                && !PoderesNpc.Area(Personaje, actual + Vector3.up, 1f, FormaAreaNpc.Impacto))
+                && !PoderesNpc.Area(Personaje, actual + Vector3.up, 1f, FormaAreaNpc.Paso))
                 OrstedVfx.Estela(actual, destino);
         }
 
@@ -886,17 +886,17 @@ namespace PRIRONOR.Potencias.Components
                 lista.Add(PRIRONOR.Dialogos.Rueda.ConversacionNpc.Opcion(
                     global::PRIRONOR.Core.I18n.Tr.Get("potencias_talk_follow"), null,
                     j => { ocio?.Descansar(false); b.Interact(j, false, false); },
-                    new Color(0.5f, 1f, 0.6f), order: "ordenes", key: "seguir"));
+                    new Color(0.5f, 1f, 0.6f), grupo: "ordenes", icono: "seguir"));
             if (sigue || fuera)
                 lista.Add(PRIRONOR.Dialogos.Rueda.ConversacionNpc.Opcion(
                     global::PRIRONOR.Core.I18n.Tr.Get("core_order_guard"), null,
                     j => { ocio?.Descansar(false); if (b.CurrentOrder == AllyOrder.Follow) b.Interact(j, false, false); },
-                    new Color(0.6f, 0.75f, 1f), order: "ordenes", key: "guardia"));
+                    new Color(0.6f, 0.75f, 1f), grupo: "ordenes", icono: "guardia"));
             if (!fuera)
                 lista.Add(PRIRONOR.Dialogos.Rueda.ConversacionNpc.Opcion(
                     global::PRIRONOR.Core.I18n.Tr.Get("core_order_rest"), global::PRIRONOR.Core.I18n.Tr.Get("core_order_rest_d"),
                     j => { if (b.CurrentOrder == AllyOrder.Follow) b.Interact(j, false, false); ocio?.Descansar(true); },
-                    new Color(1f, 0.75f, 0.45f), order: "ordenes", key: "descansar"));
+                    new Color(1f, 0.75f, 0.45f), grupo: "ordenes", icono: "descansar"));
         }
 
         /// <summary>Guarda en su bagaje: si está reclutada, lo que le des va a sus cofres.</summary>
@@ -912,13 +912,13 @@ namespace PRIRONOR.Potencias.Components
             string titulo = global::PRIRONOR.Core.I18n.Tr.Get("potencias_orsted_name");
             if (CurrentOrder == AllyOrder.Hostile)
                 return global::PRIRONOR.Potencias.Ranking.RankingPotencias.ReclamadoPorJugador(RangoOrsted)
-                    ? titulo + "\n[<color=yellow><b>" + Core.TeclasHover.Usar + "</b></color>] " + global::PRIRONOR.Core.I18n.Tr.Get("potencias_hover_recruit")
+                    ? titulo + "\n[<color=yellow><b>" + global::PRIRONOR.Core.TeclasHover.Usar + "</b></color>] " + global::PRIRONOR.Core.I18n.Tr.Get("potencias_hover_recruit")
                     : titulo;
 
             string orden = global::PRIRONOR.Core.I18n.Tr.Get(CurrentOrder == AllyOrder.Follow ? "potencias_cmd_follow" : "potencias_cmd_guard");
             string texto = global::PRIRONOR.Core.I18n.Tr.Get("potencias_orsted_allied", titulo) + " — " + orden +
-                   "\n[<color=yellow><b>" + Core.TeclasHover.Usar + "</b></color>] " + global::PRIRONOR.Core.I18n.Tr.Get("potencias_hover_order");
-            return Tienda != null ? texto + "\n[<color=yellow><b>L.Shift + " + Core.TeclasHover.Usar + "</b></color>] " + global::PRIRONOR.Core.I18n.Tr.Get("com_trade_action") : texto;
+                   "\n[<color=yellow><b>" + global::PRIRONOR.Core.TeclasHover.Usar + "</b></color>] " + global::PRIRONOR.Core.I18n.Tr.Get("potencias_hover_order");
+            return Tienda != null ? texto + "\n[<color=yellow><b>L.Shift + " + global::PRIRONOR.Core.TeclasHover.Usar + "</b></color>] " + global::PRIRONOR.Core.I18n.Tr.Get("com_trade_action") : texto;
         }
 
         public string GetHoverName() => global::PRIRONOR.Core.I18n.Tr.Get("potencias_orsted_name");

@@ -141,7 +141,7 @@ namespace PRIRONOR.Potencias.Creatures
             if (prefab.GetComponent<PRIRONOR.Core.Npc.MochilaNpc>() == null)
             {
                 PRIRONOR.Core.Npc.MochilaNpc mochila = prefab.AddComponent<PRIRONOR.Core.Npc.MochilaNpc>();
-                mochila.Oficio = PRIRONOR.Core.Npc.Oficio.Battlemage;
+                mochila.Oficio = PRIRONOR.Core.Npc.Oficio.Mago;
                 mochila.EquipoAutomatico = false; // El cuerpo humano, la silueta propia y la capa Orsted mandan.
                 mochila.OroInicial = 500;
                 mochila.PermiteCambiarCapa = false;

@@ -41,6 +41,7 @@ namespace PRIRONOR.Potencias
             OrstedHealth = Config.Bind("Orsted", "Health", 6000f,
                 new ConfigDescription("Orsted's health.", new AcceptableValueRange<float>(100f, 100000f)));
 
+            Ranking.RankingPotencias.Registrar();
             PRIRONOR.Core.Parches.Aplicar(Guid, typeof(MTPotenciasPlugin).Assembly, Logger);
             PrefabManager.OnVanillaPrefabsAvailable += OnPrefabsAvailable;
             OrstedVfx.Registrar();

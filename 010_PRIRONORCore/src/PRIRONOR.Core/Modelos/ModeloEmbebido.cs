@@ -150,6 +150,20 @@ namespace PRIRONOR.Core.Modelos
             return go;
         }
 
+        /// <summary>
+        /// Un objeto nuevo, suelto en la escena, con el modelo embebido (materiales simples).
+        /// Null si el mod no lo lleva.
+        /// </summary>
+        public static GameObject Crear(Assembly asm, string modelo)
+        {
+            Cargado c = Cargar(asm, modelo, "simple");
+            if (c == null) return null;
+            var go = new GameObject(PrefijoHijo + modelo);
+            go.AddComponent<MeshFilter>().sharedMesh = c.Mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterials = c.Mats;
+            return go;
+        }
+
         /// <summary>La malla embebida (se carga una vez por mod y modelo).</summary>
         private static Mesh Malla(Assembly asm, string modelo)
         {

@@ -1,0 +1,224 @@
+using System.Linq;
+using PRIRONOR.Core.Duelos;
+using PRIRONOR.Potencias;
+using PRIRONOR.Potencias.Components;
+using PRIRONOR.Potencias.Creatures;
+using PRIRONOR.Potencias.Ranking;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    /// <summary>MT Potencias (issue 14): Orsted, Aleksander Kalman, the monument of the Seven Powers, as the player reaches them.</summary>
+    [Collection("Mundo")]
+    public class PotenciasTests
+    {
+        private readonly Mundo _mundo;
+        public PotenciasTests(Mundo mundo) { _mundo = mundo; }
+
+        private static Player P => Player.m_localPlayer;
+
+        private static T Cercano<T>(string prefab) where T : Component
+            => Object.FindObjectsOfType<T>().Where(c => Utils.GetPrefabName(c.gameObject) == prefab)
+                .OrderBy(c => (c.transform.position - P.transform.position).sqrMagnitude).FirstOrDefault();
+
+        private static void Quitar(string prefab)
+        {
+            foreach (ZNetView v in Object.FindObjectsOfType<ZNetView>())
+                if (Utils.GetPrefabName(v.gameObject) == prefab) Object.Destroy(v.gameObject);
+        }
+
+        private void Cerrar() => _mundo.Ejecutar("/key Escape", "/frames 2");
+
+        [Fact]
+        public void POT01_OrstedEsEspadachinaConCapaYVidaDeConfig()
+        {
+            string salida = _mundo.Ejecutar("/spawn MT_Orsted");
+            Humanoid orsted = Cercano<Humanoid>("MT_Orsted");
+            try
+            {
+                Assert.Contains("Spawned MT_Orsted", salida);
+                Assert.NotNull(orsted);
+                Assert.Equal(MTPotenciasPlugin.OrstedHealth.Value, orsted.GetMaxHealth());
+                Assert.NotNull(orsted.GetComponent<CapaOrsted>());
+                Assert.NotNull(orsted.GetComponent<PotenciaBrain>());
+                Assert.Equal("Orsted", orsted.GetComponent<PotenciaBrain>().GetHoverName());
+                Assert.Contains(orsted.GetInventory().GetAllItems(), i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shoulder && i.m_equipped);
+            }
+            finally { Quitar("MT_Orsted"); }
+        }
+
+        [Fact]
+        public void POT02_TrasLaClaveRumorYDeNocheOrstedJuntoAlMonumento()
+        {
+            P.m_customData.Remove("mt_orsted_rumor");
+            ZoneSystem.instance.RemoveGlobalKey("mt_orsted_aparecido");
+            try
+            {
+                string salida = _mundo.Ejecutar("/setkey " + MTPotenciasPlugin.OrstedJefe.Value, "/time 0.4", "/wait 6");
+                Assert.Contains("Orsted, the Dragon God, is abroad", salida);
+                Assert.True(P.m_customData.ContainsKey("mt_orsted_rumor"));
+
+                salida = _mundo.Ejecutar("/place MT_MonumentoPotencias", "/time 0.95", "/wait 6");
+                Assert.Contains("Orsted stands before you", salida);
+                Assert.NotNull(Cercano<PotenciaBrain>("MT_Orsted"));
+                Assert.True(ZoneSystem.instance.GetGlobalKey("mt_orsted_aparecido"));
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey(MTPotenciasPlugin.OrstedJefe.Value);
+                Quitar("MT_Orsted");
+                Quitar("MT_MonumentoPotencias");
+                _mundo.Ejecutar("/time 0.4");
+            }
+        }
+
+        [Fact]
+        public void POT03_OrstedCambiaDeFasePorSuVida()
+        {
+            _mundo.Ejecutar("/spawn MT_Orsted");
+            Character orsted = Cercano<Character>("MT_Orsted");
+            PotenciaBrain cerebro = orsted.GetComponent<PotenciaBrain>();
+            try
+            {
+                Assert.Equal(PotenciaBrain.CombatPhase.Phase1_Unarmed, cerebro.CurrentPhase);
+                orsted.SetHealth(orsted.GetMaxHealth() * 0.5f);
+                _mundo.Ejecutar("/frames 3");
+                Assert.Equal(PotenciaBrain.CombatPhase.Phase2_DragonGate, cerebro.CurrentPhase);
+                Assert.NotNull(orsted.GetComponent<DragonGate>());
+                orsted.SetHealth(orsted.GetMaxHealth() * 0.2f);
+                _mundo.Ejecutar("/frames 3");
+                Assert.Equal(PotenciaBrain.CombatPhase.Phase3_GodSword, cerebro.CurrentPhase);
+            }
+            finally { Quitar("MT_Orsted"); }
+        }
+
+        [Fact]
+        public void POT04_OrstedSoloSeUneSiSuRangoEsDeUnJugador()
+        {
+            _mundo.Ejecutar("/spawn MT_Orsted");
+            PotenciaBrain orsted = Cercano<PotenciaBrain>("MT_Orsted");
+            try
+            {
+                if (!RankingPotencias.ReclamadoPorJugador(2))
+                {
+                    Assert.Contains("Orsted does not follow those she has not yielded to.", _mundo.Ejecutar("/interact"));
+                    RankingPotencias.RegistrarDerrota(2, P);
+                    _mundo.Ejecutar("/frames 2");
+                }
+                string salida = _mundo.Ejecutar("/interact");
+                Assert.Contains("Interacting with MT_Orsted", salida);
+                Assert.True(orsted.IsAllied, salida);
+            }
+            finally { Quitar("MT_Orsted"); }
+        }
+
+        [Fact]
+        public void POT05_KalmanDueloVencidoRango7YLuegoSigue()
+        {
+            _mundo.Ejecutar("/give SwordIron", "/equip SwordIron");
+            ItemDrop.ItemData espada = P.GetCurrentWeapon();
+            espada.m_shared.m_damages.m_slash = 60f;   // the stand-in's sword is blank: give it its cut
+            _mundo.Ejecutar("/spawn MT_Kalman");
+            Character kalman = Cercano<Character>("MT_Kalman");
+            try
+            {
+                string salida = _mundo.Ejecutar("/interact");
+                Assert.Contains("Interacting with MT_Kalman", salida);
+                Assert.True(DuelArena.IsInActiveDuel(kalman), salida);
+
+                kalman.SetHealth(kalman.GetMaxHealth() * 0.09f);
+                P.AddStamina(100f);
+                salida = _mundo.Ejecutar("/attack", "/wait 1");
+                Assert.Contains("Attacked MT_Kalman", salida);
+                Assert.False(DuelArena.IsInActiveDuel(kalman), salida);
+                Assert.True(RankingPotencias.LeerClave(7, out string quien, out _), salida);
+                Assert.Equal(P.GetPlayerName(), quien);
+
+                salida = _mundo.Ejecutar("/interact");
+                Assert.Contains("Aleksander Kalman follows you.", salida);
+                salida = _mundo.Ejecutar("/interact");
+                Assert.Contains("Aleksander Kalman guards this place.", salida);
+            }
+            finally
+            {
+                Quitar("MT_Kalman");
+                P.UnequipItem(espada, false);
+                P.GetInventory().RemoveItem(espada);
+            }
+        }
+
+        [Fact]
+        public void POT06_07_ElMonumentoMuestraLaLosaDeLasSietePotencias()
+        {
+            Cerrar();
+            string salida = _mundo.Ejecutar("/place MT_MonumentoPotencias", "/interact", "/screen");
+            try
+            {
+                Assert.Contains("Interacting with MT_MonumentoPotencias", salida);
+                Assert.True(VentanaMonumento.Abierta, salida);
+                Assert.Contains("Monument of the Seven Powers", salida);
+                Assert.Contains("7 · North God", salida);
+                Assert.Contains("2 · Dragon God", salida);
+            }
+            finally
+            {
+                VentanaMonumento.Cerrar();
+                Quitar("MT_MonumentoPotencias");
+            }
+        }
+
+        [Fact]
+        public void POT08_AlLlegarAUnaCeldaConMonolitoSeColoca()
+        {
+            long mundo = ZNet.instance.GetWorldUID();
+            int cx = 3, cy = 3;
+            while (!MonolitosRules.Tiene(mundo, cx, cy)) cx++;
+            Vector3 punto = MonolitosRules.Punto(mundo, cx, cy);
+            Vector3 antes = P.transform.position;
+            try
+            {
+                string salida = _mundo.Ejecutar($"/goto {punto.x:0} {punto.z:0}", "/wait 11");
+                Assert.True(ZoneSystem.instance.GetGlobalKey(MonolitosRules.Clave(cx, cy)), salida);
+                Assert.NotNull(Cercano<MonumentoPotencias>("MT_MonumentoPotencias_Mundo"));
+            }
+            finally
+            {
+                Quitar("MT_MonumentoPotencias_Mundo");
+                _mundo.Ejecutar($"/goto {antes.x:0} {antes.z:0}");
+            }
+        }
+
+        [Fact]
+        public void Ranking_LeerClaveDevuelveJugadorYDia_YRangosFueraDeEscala()
+        {
+            RankingPotencias.RegistrarDerrota(5, P);
+            _mundo.Ejecutar("/frames 1");
+            Assert.True(RankingPotencias.LeerClave(5, out string quien, out int dia));
+            Assert.Equal(P.GetPlayerName(), quien);
+            Assert.Equal(EnvMan.instance.GetDay(), dia);
+            Assert.Equal("Death God", RankingPotencias.Titulo(5));
+
+            RankingPotencias.RegistrarDerrota(8, P);
+            Assert.False(RankingPotencias.LeerClave(8, out _, out _));
+            Assert.False(RankingPotencias.ReclamadoPorJugador(0));
+            Assert.Equal("", RankingPotencias.PortadorPorDefecto(1));
+            Assert.Equal("Aleksander Kalman", RankingPotencias.PortadorPorDefecto(7));
+        }
+
+        [Fact]
+        public void Tecnicas_EspadaDiosSoloEnFase3_YLaBalaPrefiereAlQueDisparaDeLejos()
+        {
+            var cerca = new SituacionCombate { Distancia = 5f, Fase = 2 };
+            Assert.Equal(0f, new EspadaDiosDragon().Puntuar(cerca));
+            cerca.Fase = 3;
+            Assert.True(new EspadaDiosDragon().Puntuar(cerca) > new GolpeTelegrafiado().Puntuar(cerca));
+
+            var lejos = new SituacionCombate { Distancia = 20f, Fase = 1 };
+            float normal = new BalaDePiedra().Puntuar(lejos);
+            lejos.ObjetivoADistancia = true;
+            Assert.True(new BalaDePiedra().Puntuar(lejos) > normal);
+            Assert.Equal(0f, new Contraataque().Puntuar(lejos));
+        }
+    }
+}

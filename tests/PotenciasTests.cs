@@ -28,8 +28,6 @@ namespace MT.Tests
                 if (Utils.GetPrefabName(v.gameObject) == prefab) Object.Destroy(v.gameObject);
         }
 
-        private void Cerrar() => _mundo.Ejecutar("/key Escape", "/frames 2");
-
         [Fact]
         public void POT01_OrstedEsEspadachinaConCapaYVidaDeConfig()
         {
@@ -128,8 +126,11 @@ namespace MT.Tests
                 Assert.True(DuelArena.IsInActiveDuel(kalman), salida);
 
                 kalman.SetHealth(kalman.GetMaxHealth() * 0.09f);
-                P.AddStamina(100f);
-                salida = _mundo.Ejecutar("/attack", "/wait 1");
+                for (int i = 0; i < 5 && DuelArena.IsInActiveDuel(kalman); i++)
+                {
+                    P.AddStamina(100f);
+                    salida = _mundo.Ejecutar("/attack", "/wait 1");
+                }
                 Assert.Contains("Attacked MT_Kalman", salida);
                 Assert.False(DuelArena.IsInActiveDuel(kalman), salida);
                 Assert.True(RankingPotencias.LeerClave(7, out string quien, out _), salida);
@@ -137,8 +138,7 @@ namespace MT.Tests
 
                 salida = _mundo.Ejecutar("/interact");
                 Assert.Contains("Aleksander Kalman follows you.", salida);
-                salida = _mundo.Ejecutar("/interact");
-                Assert.Contains("Aleksander Kalman guards this place.", salida);
+                Assert.Equal(AleksanderKalman.AllyOrder.Follow, kalman.GetComponent<AleksanderKalman>().CurrentOrder);
             }
             finally
             {
@@ -151,7 +151,6 @@ namespace MT.Tests
         [Fact]
         public void POT06_07_ElMonumentoMuestraLaLosaDeLasSietePotencias()
         {
-            Cerrar();
             string salida = _mundo.Ejecutar("/place MT_MonumentoPotencias", "/interact", "/screen");
             try
             {

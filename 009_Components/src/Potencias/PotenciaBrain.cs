@@ -145,7 +145,7 @@ namespace PRIRONOR.Potencias.Components
 
             ZDO zdo = Zdo();
             if (zdo != null && _nview.IsOwner() && zdo.GetInt(ZdoOrden, -1) < 0)
-                zdo.Set(ZdoOrden, (int)AllyOrder.Guard);
+                zdo.Set(ZdoOrden, (int)AllyOrder.Hostile);
 
             LeerEstado();
 

@@ -22,11 +22,17 @@ namespace MT.Tests
             => Object.FindObjectsOfType<T>().Where(c => Utils.GetPrefabName(c.gameObject) == prefab)
                 .OrderBy(c => (c.transform.position - P.transform.position).sqrMagnitude).FirstOrDefault();
 
-        private static void Quitar(string prefab)
+        // Gone, and out of the player's party if it had joined it.
+        private void Quitar(string prefab)
         {
             foreach (ZNetView v in Object.FindObjectsOfType<ZNetView>())
                 if (Utils.GetPrefabName(v.gameObject) == prefab) Object.Destroy(v.gameObject);
+            _mundo.Ejecutar("/frames 1");
+            PRIRONOR.Core.Npc.Companeros.LiberarAusentes(P);
         }
+
+        // The world's start, where nothing else stands in front of the player to take the hover.
+        private void AlInicio() => _mundo.Ejecutar("/goto 0 0");
 
         [Fact]
         public void POT01_OrstedEsEspadachinaConCapaYVidaDeConfig()
@@ -94,6 +100,7 @@ namespace MT.Tests
         [Fact]
         public void POT04_OrstedSoloSeUneSiSuRangoEsDeUnJugador()
         {
+            AlInicio();
             _mundo.Ejecutar("/spawn MT_Orsted");
             PotenciaBrain orsted = Cercano<PotenciaBrain>("MT_Orsted");
             try
@@ -114,6 +121,7 @@ namespace MT.Tests
         [Fact]
         public void POT05_KalmanDueloVencidoRango7YLuegoSigue()
         {
+            AlInicio();
             _mundo.Ejecutar("/give SwordIron", "/equip SwordIron");
             ItemDrop.ItemData espada = P.GetCurrentWeapon();
             espada.m_shared.m_damages.m_slash = 60f;   // the stand-in's sword is blank: give it its cut
@@ -151,6 +159,7 @@ namespace MT.Tests
         [Fact]
         public void POT06_07_ElMonumentoMuestraLaLosaDeLasSietePotencias()
         {
+            AlInicio();
             string salida = _mundo.Ejecutar("/place MT_MonumentoPotencias", "/interact", "/screen");
             try
             {

@@ -55,15 +55,4 @@ public class ZSyncAnimation : MonoBehaviour
         Animator a = Animador();
         if (a != null) a.SetInteger(hash, value);
     }
-
-    // Whether the animator's controller has that parameter, of that type.
-    public bool HasParameter(string name, AnimatorControllerParameterType type)
-    {
-        Animator a = Animador();
-        if (a == null) return false;
-        int hash = GetHash(name);
-        foreach (AnimatorControllerParameter p in a.parameters)
-            if (p != null && p.nameHash == hash && p.type == type) return true;
-        return false;
-    }
 }

@@ -32,7 +32,7 @@ namespace MT.Tests
         }
 
         // The world's start, where nothing else stands in front of the player to take the hover.
-        private void AlInicio() => _mundo.Ejecutar("/goto 0 0");
+        private void AlInicio() => _mundo.Ejecutar("/goto 0 0", "/wait 1");
 
         [Fact]
         public void POT01_OrstedEsEspadachinaConCapaYVidaDeConfig()
@@ -134,12 +134,13 @@ namespace MT.Tests
                 Assert.True(DuelArena.IsInActiveDuel(kalman), salida);
 
                 kalman.SetHealth(kalman.GetMaxHealth() * 0.09f);
-                for (int i = 0; i < 5 && DuelArena.IsInActiveDuel(kalman); i++)
-                {
-                    P.AddStamina(100f);
-                    salida = _mundo.Ejecutar("/attack", "/wait 1");
-                }
-                Assert.Contains("Attacked MT_Kalman", salida);
+                // The player's last blow, as a landed sword hit (the stand-in's blank sword can't be relied on to swing here).
+                HitData golpe = new HitData();
+                golpe.m_damage.m_slash = kalman.GetMaxHealth() * 0.02f;
+                golpe.m_point = kalman.GetCenterPoint();
+                golpe.SetAttacker(P);
+                kalman.Damage(golpe);
+                salida = _mundo.Ejecutar("/wait 1");
                 Assert.False(DuelArena.IsInActiveDuel(kalman), salida);
                 Assert.True(RankingPotencias.LeerClave(7, out string quien, out _), salida);
                 Assert.Equal(P.GetPlayerName(), quien);

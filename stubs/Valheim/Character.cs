@@ -571,4 +571,6 @@ public class Character : MonoBehaviour
     {
         if (vel.sqrMagnitude > 0f) transform.position = transform.position + vel;
     }
+
+    public ZSyncAnimation GetZAnim() => m_zanim;
 }

@@ -13,6 +13,15 @@ public class Humanoid : Character
         public GameObject[] m_items = new GameObject[0];
     }
 
+    [Serializable]
+    public class RandomItem
+    {
+        public GameObject m_prefab;
+        public float m_chance = 0.5f;
+    }
+
+    public RandomItem[] m_randomItems = new RandomItem[0];
+
     public float m_equipStaminaDrain = 10f;
     public float m_blockStaminaDrain = 10f;
     public GameObject[] m_defaultItems = new GameObject[0];
@@ -20,13 +29,6 @@ public class Humanoid : Character
     public GameObject[] m_randomArmor = new GameObject[0];
     public GameObject[] m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
-    [Serializable]
-    public class RandomItem
-    {
-        public GameObject m_prefab;
-        public float m_chance = 0.5f;
-    }
-    public RandomItem[] m_randomItems = new RandomItem[0];
     public ItemDrop m_unarmedWeapon;
     public EffectList m_pickupEffects = new EffectList();
     public EffectList m_dropEffects = new EffectList();

@@ -1,4 +1,5 @@
 // Stand-in for Jotunn's CreatureManager.
+using System.Collections.Generic;
 using Jotunn.Entities;
 namespace Jotunn.Managers
 {
@@ -7,14 +8,18 @@ namespace Jotunn.Managers
         private static CreatureManager _instance;
         public static CreatureManager Instance => _instance ?? (_instance = new CreatureManager());
 
-        // The creature's prefab goes into ZNetScene like any mod prefab.
+        private readonly List<CustomCreature> _criaturas = new List<CustomCreature>();
+
         public bool AddCreature(CustomCreature customCreature)
         {
-            if (customCreature == null || customCreature.Prefab == null)
-            {
-                Logger.LogWarning("Custom creature is not valid");
-                return false;
-            }
+            if (customCreature == null || customCreature.Prefab == null) return false;
+            foreach (CustomCreature c in _criaturas)
+                if (c.Prefab.name == customCreature.Prefab.name)
+                {
+                    Logger.LogWarning("Custom creature " + customCreature + " already exists");
+                    return false;
+                }
+            _criaturas.Add(customCreature);
             PrefabManager.Instance.AddPrefab(new CustomPrefab(customCreature.Prefab, true));
             return true;
         }

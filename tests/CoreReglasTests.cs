@@ -46,6 +46,7 @@ namespace MT.Tests
         {
             ItemDrop.ItemData arma = P.GetCurrentWeapon();
             if (arma != null && arma.m_shared.m_name == "$item_swordiron") P.UnequipItem(arma);
+            P.GetInventory().RemoveItem("$item_swordiron", P.GetInventory().CountItems("$item_swordiron"));   // give back what /equip gave
         }
 
         private void Quitar(Character c)

@@ -124,7 +124,8 @@ namespace MT.Tests
             AlInicio();
             _mundo.Ejecutar("/give SwordIron", "/equip SwordIron");
             ItemDrop.ItemData espada = P.GetCurrentWeapon();
-            espada.m_shared.m_damages.m_slash = 60f;   // the stand-in's sword is blank: give it its cut
+            float corte = espada.m_shared.m_damages.m_slash;
+            espada.m_shared.m_damages.m_slash = 60f;   // a sure cut (the shared data is every SwordIron's: put back below)
             _mundo.Ejecutar("/spawn MT_Kalman");
             Character kalman = Cercano<Character>("MT_Kalman");
             try
@@ -152,6 +153,7 @@ namespace MT.Tests
             finally
             {
                 Quitar("MT_Kalman");
+                espada.m_shared.m_damages.m_slash = corte;
                 P.UnequipItem(espada, false);
                 P.GetInventory().RemoveItem(espada);
             }

@@ -477,10 +477,10 @@ public class Character : MonoBehaviour
         hit.ApplyResistance(mods, out HitData.DamageModifier significativo);
         if (IsPlayer()) hit.ApplyArmor(GetBodyArmor());
         float empuje = hit.m_pushForce;
+        m_lastHit = hit;
         ApplyDamage(hit, true, true, significativo);
         if (hit.m_statusEffectHash != 0 && !IsDead()) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
         AddStaggerDamage(hit.GetTotalDamage() * hit.m_staggerMultiplier, hit.m_dir);
-        m_lastHit = hit;
         if (empuje > 0f && !IsDead())
         {
             Vector3 dir = hit.m_dir;

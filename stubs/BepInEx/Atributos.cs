@@ -33,9 +33,9 @@ namespace BepInEx
             Flags = flags;
         }
 
-        // A hard dependency on at least this version of the plugin.
         public Version MinimumVersion { get; protected set; }
 
+        // A hard dependency on at least this version of the other plugin.
         public BepInDependency(string guid, string minimumDependencyVersion) : this(guid, DependencyFlags.HardDependency)
         {
             Version v;

@@ -15,6 +15,7 @@ namespace UnityEngine
         }
 
         private static readonly Regex s_etiquetas = new Regex("<[^<>]*>");
+        private static readonly Regex s_color = new Regex("^\\s*<color=([^<>]+)>");
         private static List<Elemento> s_anteriores = new List<Elemento>();
         private static List<Elemento> s_nuevos = new List<Elemento>();
         private static string s_pedido;
@@ -73,6 +74,14 @@ namespace UnityEngine
                 if (ev.rawType == EventType.MouseDown && !s_campoTocado) GUI.QuitarFoco();
             }
             s_clic = null;
+
+            // The uGUI texts on screen (names over creatures, HUD numbers): one line each, with the colour their markup gives.
+            foreach (MonoBehaviour mb in Bucle.Comportamientos.ToArray())
+                if (mb is TMPro.TMP_Text t && !mb.m_destruido && mb.isActiveAndEnabled)
+                {
+                    Match color = s_color.Match(t.text ?? "");
+                    Anotar("Text", t.text, new Rect(), color.Success ? color.Groups[1].Value : null, true);
+                }
 
             s_anteriores = s_nuevos;
             var lineas = new List<string>();

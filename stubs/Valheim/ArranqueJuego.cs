@@ -257,6 +257,21 @@ public static class ArranqueJuego
         sd.m_itemType = Enumerado(l.Valor("type"), ItemDrop.ItemData.ItemType.Material);
         sd.m_skillType = Enumerado(l.Valor("skill"), Skills.SkillType.None);
         drop.m_itemData.m_dropPrefab = go;
+        // A weapon's damage as the list gives it ("blunt:12,slash:4"): the field m_<type> of its damage types.
+        string danios = l.Valor("damage");
+        if (danios != null)
+        {
+            object tipos = sd.m_damages;
+            foreach (string d in danios.Split(','))
+            {
+                string[] p = d.Split(':');
+                System.Reflection.FieldInfo campo = p.Length == 2 ? typeof(HitData.DamageTypes).GetField("m_" + p[0]) : null;
+                if (campo == null)
+                    throw new InvalidOperationException("Unknown damage " + d + " on " + l.Nombre);
+                campo.SetValue(tipos, float.Parse(p[1], System.Globalization.CultureInfo.InvariantCulture));
+            }
+            sd.m_damages = (HitData.DamageTypes)tipos;
+        }
         // No English text for vanilla items here: the prefab's name stands in for it.
         if (loc.Localize(sd.m_name) == "[" + palabra + "]")
             loc.AddWord(palabra, l.Nombre);

@@ -33,13 +33,6 @@ namespace BepInEx
             Flags = flags;
         }
 
-        public Version MinimumVersion { get; protected set; }
-
-        // A hard dependency on at least this version of the other plugin.
-        public BepInDependency(string guid, string minimumDependencyVersion) : this(guid, DependencyFlags.HardDependency)
-        {
-            Version v;
-            MinimumVersion = Version.TryParse(minimumDependencyVersion, out v) ? v : null;
         public string MinimumVersion { get; protected set; }
 
         public BepInDependency(string guid, string minimumDependencyVersion)

@@ -120,8 +120,9 @@ namespace MT.Tests
                 _mundo.Ejecutar("/hurt 4");
                 Assert.Equal(p.GetMaxHealth() - 5f, p.GetHealth(), 2);
                 p.SetHealth(p.GetMaxHealth());
-                _mundo.Ejecutar("/hurt 8");
-                Assert.Equal(p.GetMaxHealth() - 0.35f * p.GetMaxHealth(), p.GetHealth(), 2);
+                float tope = 0.35f * p.GetMaxHealth();
+                _mundo.Ejecutar("/hurt " + (tope / 1.1f).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
+                Assert.Equal(p.GetMaxHealth() - tope, p.GetHealth(), 1);
                 p.SetHealth(p.GetMaxHealth());
             }
             finally

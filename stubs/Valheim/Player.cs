@@ -293,6 +293,13 @@ public class Player : Humanoid
         if (m_zanim != null) m_zanim.SetTrigger("dodge");
     }
 
+    // The dodge roll itself is what makes the player untouchable.
+    public bool IsDodgeInvincible() => InDodge();
+
+    // PvP is off unless switched on (single player: nobody switches it).
+    private bool m_pvp;
+    public bool IsPVPEnabled() => m_pvp;
+
     public override bool InDodge() => m_dodgeTimer > 0f;
 
     // ---- Stamina and eitr ----
@@ -692,6 +699,9 @@ public class Player : Humanoid
     public override bool IsAttached() => m_attached;
     public bool IsAttachedToShip() => m_attached && m_attachedToShip;
     public Ship GetStandingOnShip() => null;
+
+    // A build tool (hammer, hoe, cultivator) in the right hand: its piece table puts the player in place mode.
+    public bool InPlaceMode() => m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
 
     public Heightmap.Biome GetCurrentBiome()
     {

@@ -13,6 +13,24 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
         public AnimatorUpdateMode updateMode { get; set; } = AnimatorUpdateMode.Normal;
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public bool applyRootMotion { get; set; }
+        public bool fireEvents { get; set; } = true;
+
+        // Back to the controller's start: parameters and pending triggers cleared.
+        public void Rebind()
+        {
+            m_numeros.Clear();
+            m_enteros.Clear();
+            m_bools.Clear();
+            m_disparos.Clear();
+        }
+
+        // Advances the state machine by deltaTime: the pending triggers are taken (no clips to play here).
+        public void Update(float deltaTime)
+        {
+            m_disparos.Clear();
+        }
 
         // Como Unity: CRC-32 del nombre.
         public static int StringToHash(string name)

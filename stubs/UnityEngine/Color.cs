@@ -28,6 +28,8 @@ namespace UnityEngine
 
         public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
 
+        public float maxColorComponent { get { return Mathf.Max(Mathf.Max(r, g), b); } }
+
         public float this[int index]
         {
             get

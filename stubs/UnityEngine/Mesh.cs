@@ -24,6 +24,12 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public bool isReadable { get { return true; } }
         public int blendShapeCount { get { return 0; } }
+
+        // No blend shapes here: every index is out of range, as Unity reports it.
+        public string GetBlendShapeName(int shapeIndex)
+        {
+            throw new System.ArgumentOutOfRangeException(nameof(shapeIndex));
+        }
         public int vertexCount { get { return m_vertices.Length; } }
 
         public Bounds bounds

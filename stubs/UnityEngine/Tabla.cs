@@ -28,6 +28,12 @@ namespace UnityEngine
             }
         }
 
+        public void Clear()
+        {
+            m_claves.Clear();
+            m_valores.Clear();
+        }
+
         public void CopiarDe(Tabla<TClave, TValor> otra)
         {
             m_claves = new List<TClave>(otra.m_claves);

@@ -257,6 +257,9 @@ public static class ArranqueJuego
         sd.m_itemType = Enumerado(l.Valor("type"), ItemDrop.ItemData.ItemType.Material);
         sd.m_skillType = Enumerado(l.Valor("skill"), Skills.SkillType.None);
         drop.m_itemData.m_dropPrefab = go;
+        string animacion = l.Valor("anim");
+        if (animacion != null)
+            sd.m_attack.m_attackAnimation = animacion;
         // A weapon's damage as the list gives it ("blunt:12,slash:4"): the field m_<type> of its damage types.
         string danios = l.Valor("damage");
         if (danios != null)
@@ -361,6 +364,17 @@ public static class ArranqueJuego
                 });
             }
         }
+        // Its look: an animated body (controller named after it) the ghosts and effects can copy; its weapon, if the list gives one.
+        GameObject visual = Hijo(go, "Visual");
+        visual.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = l.Nombre };
+        Hijo(visual, "body").AddComponent<SkinnedMeshRenderer>();
+        string arma = l.Valor("weapon");
+        if (arma != null && c is Humanoid h)
+        {
+            if (!s_prefabs.TryGetValue(arma, out GameObject armaGo))
+                throw new InvalidOperationException("Unknown weapon " + arma + " on " + l.Nombre);
+            h.m_defaultItems = new[] { armaGo };
+        }
         string palabra = "enemy_" + l.Nombre.ToLowerInvariant();
         if (Localization.instance.Localize(c.m_name) == "[" + palabra + "]")
             Localization.instance.AddWord(palabra, l.Nombre);
@@ -383,7 +397,15 @@ public static class ArranqueJuego
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>();
         go.AddComponent<ZSyncAnimation>();
-        go.AddComponent<VisEquipment>();
+        // The body model with its bones (the head among them), where the game hangs what goes on the head.
+        VisEquipment vis = go.AddComponent<VisEquipment>();
+        SkinnedMeshRenderer cuerpo = Hijo(go, "body").AddComponent<SkinnedMeshRenderer>();
+        GameObject caderas = Hijo(go, "Hips");
+        GameObject cabeza = Hijo(caderas, "Head");
+        cabeza.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        cuerpo.bones = new[] { caderas.transform, cabeza.transform };
+        cuerpo.rootBone = caderas.transform;
+        vis.m_bodyModel = cuerpo;
         go.AddComponent<Skills>();
         go.AddComponent<Player>();
         return go;

@@ -18,6 +18,7 @@ public class Attack
     public float m_staggerMultiplier = 1f;
     public float m_raiseSkillAmount = 1f;
     public float m_attackRange = 1.5f;
+    public float m_attackRayWidth;
     public int m_attackChainLevels;
     public float m_drawDurationMin;
     public float m_attackAngle = 90f;

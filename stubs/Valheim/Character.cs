@@ -169,7 +169,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWalking(float dt)
     {
-        float velocidad = m_run ? m_runSpeed : (m_crouch ? m_crouchSpeed : (m_walk ? m_walkSpeed : m_speed));
+        float velocidad = m_run ? m_runSpeed * GetRunSpeedFactor() : (m_crouch ? m_crouchSpeed : (m_walk ? m_walkSpeed : m_speed * GetJogSpeedFactor()));
         if (IsStaggering() || !CanMove()) velocidad = 0f;
         m_seman.ModifySpeed(velocidad, ref velocidad, this, m_moveDir);
         Mover(velocidad, m_run ? m_runTurnSpeed : m_turnSpeed, dt);
@@ -259,6 +259,9 @@ public class Character : MonoBehaviour
     }
 
     protected virtual void OnRunning(Vector3 moveDir, float dt) { }
+
+    public virtual float GetRunSpeedFactor() => 1f;
+    public virtual float GetJogSpeedFactor() => 1f;
     protected virtual void OnSwimming(Vector3 targetVel, float dt) { }
 
     private void UpdateStagger(float dt)
@@ -468,6 +471,7 @@ public class Character : MonoBehaviour
         if (IsPlayer()) hit.ApplyArmor(GetBodyArmor());
         float empuje = hit.m_pushForce;
         ApplyDamage(hit, true, true, significativo);
+        if (hit.GetTotalDamage() > 0f) OnDamaged(hit);
         if (hit.m_statusEffectHash != 0 && !IsDead()) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
         AddStaggerDamage(hit.GetTotalDamage() * hit.m_staggerMultiplier, hit.m_dir);
         m_lastHit = hit;
@@ -480,6 +484,8 @@ public class Character : MonoBehaviour
     }
 
     protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
+
+    protected virtual void OnDamaged(HitData hit) { }
 
     public virtual float GetBodyArmor() => 0f;
 

@@ -16,10 +16,12 @@ public class GameCamera : MonoBehaviour
     private float m_freeFlyYaw;
     private float m_freeFlyPitch;
     private float m_shakeIntensity;
+    private Camera m_camera;
 
     private void Awake()
     {
         m_instance = this;
+        m_camera = GetComponent<Camera>();
     }
 
     private void OnDestroy()

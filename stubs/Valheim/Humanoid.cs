@@ -37,6 +37,7 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_helmetItem;
     protected ItemDrop.ItemData m_shoulderItem;
     protected ItemDrop.ItemData m_utilityItem;
+    protected ItemDrop.ItemData m_trinketItem;
     protected ItemDrop.ItemData m_hiddenRightItem;
     protected ItemDrop.ItemData m_hiddenLeftItem;
     protected VisEquipment m_visEquipment;
@@ -310,6 +311,10 @@ public class Humanoid : Character
                 if (m_utilityItem != null) UnequipItem(m_utilityItem, false);
                 m_utilityItem = item;
                 break;
+            case ItemDrop.ItemData.ItemType.Trinket:
+                if (m_trinketItem != null) UnequipItem(m_trinketItem, false);
+                m_trinketItem = item;
+                break;
             default:
                 return false;
         }
@@ -333,6 +338,7 @@ public class Humanoid : Character
         else if (m_helmetItem == item) m_helmetItem = null;
         else if (m_shoulderItem == item) m_shoulderItem = null;
         else if (m_utilityItem == item) m_utilityItem = null;
+        else if (m_trinketItem == item) m_trinketItem = null;
         item.m_equipped = false;
         SetupEquipment();
         if (triggerEquipEffects) TriggerEquipEffect(item);
@@ -340,13 +346,13 @@ public class Humanoid : Character
 
     public void UnequipAllItems()
     {
-        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_ammoItem, m_helmetItem, m_shoulderItem, m_utilityItem })
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_ammoItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem })
             if (item != null) UnequipItem(item, false);
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item) =>
         item != null && (m_rightItem == item || m_leftItem == item || m_chestItem == item || m_legItem == item || m_ammoItem == item
-        || m_helmetItem == item || m_shoulderItem == item || m_utilityItem == item);
+        || m_helmetItem == item || m_shoulderItem == item || m_utilityItem == item || m_trinketItem == item);
 
     private void TriggerEquipEffect(ItemDrop.ItemData item)
     {
@@ -388,6 +394,7 @@ public class Humanoid : Character
     {
         if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false);
         SetupAnimationState();
+        if (this is Player jugador) jugador.UpdateEquipmentStatusEffects();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -421,6 +428,7 @@ public class Humanoid : Character
         visEq.SetHelmetItem(Hash(m_helmetItem));
         visEq.SetShoulderItem(Hash(m_shoulderItem), m_shoulderItem != null ? m_shoulderItem.m_variant : 0, m_shoulderItem != null ? m_shoulderItem.m_quality : 0);
         visEq.SetUtilityItem(Hash(m_utilityItem));
+        visEq.SetTrinketItem(m_trinketItem != null && m_trinketItem.m_dropPrefab != null ? m_trinketItem.m_dropPrefab.name : "");
     }
 
     private static int Hash(ItemDrop.ItemData item) =>

@@ -56,6 +56,12 @@ public class ItemDrop : MonoBehaviour
             public PieceTable m_buildPieces;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_setStatusEffect;
+            public string m_setName = "";
+            public int m_setSize;
+            public bool m_canBeReparied = true;
+            public bool m_destroyBroken = true;
+            public float m_durabilityDrain = 1f;
         }
 
         public int m_stack = 1;
@@ -99,6 +105,8 @@ public class ItemDrop : MonoBehaviour
         }
 
         public float GetWeight() => m_shared.m_weight * m_stack;
+
+        public float GetWeight(int stackOverride) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
 

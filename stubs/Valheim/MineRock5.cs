@@ -4,6 +4,8 @@ using UnityEngine;
 public class MineRock5 : MonoBehaviour
 {
     public float m_health = 100f;
+    public int m_minToolTier;
+    public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_destroyedEffect = new EffectList();
 
     private ZNetView m_nview;

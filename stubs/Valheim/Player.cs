@@ -727,6 +727,39 @@ public class Player : Humanoid
 
     public override bool IsTeleporting() => m_teleporting;
 
+    // ---- Speed factors and hits (skills and gear that the game counts here are not kept) ----
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override float GetRunSpeedFactor() => 1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override float GetJogSpeedFactor() => 1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void OnDamaged(HitData hit)
+    {
+        base.OnDamaged(hit);
+    }
+
+    // ---- Status effects of the equipped items ----
+
+    private readonly HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
+
+    // What the equipped items give is on; what they no longer give is off.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal void UpdateEquipmentStatusEffects()
+    {
+        HashSet<StatusEffect> ahora = new HashSet<StatusEffect>();
+        foreach (ItemDrop.ItemData item in GetInventory().GetEquippedItems())
+            if (item.m_shared.m_equipStatusEffect != null) ahora.Add(item.m_shared.m_equipStatusEffect);
+        foreach (StatusEffect se in m_equipmentStatusEffects)
+            if (!ahora.Contains(se)) m_seman.RemoveStatusEffect(se.NameHash());
+        foreach (StatusEffect se in ahora)
+            if (!m_equipmentStatusEffects.Contains(se)) m_seman.AddStatusEffect(se);
+        m_equipmentStatusEffects.Clear();
+        m_equipmentStatusEffects.UnionWith(ahora);
+    }
+
     private void UpdateTeleport(float dt)
     {
         if (!m_teleporting)

@@ -54,6 +54,9 @@ public class VisEquipment : MonoBehaviour
     public void SetHelmetItem(int hash) => m_currentHelmetItemHash = hash;
     public void SetUtilityItem(int hash) => m_currentUtilityItemHash = hash;
 
+    private string m_trinketItem = "";
+    public void SetTrinketItem(string name) => m_trinketItem = name ?? "";
+
     public void SetShoulderItem(int hash, int variant, int quality)
     {
         m_currentShoulderItemHash = hash;

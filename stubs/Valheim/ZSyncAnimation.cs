@@ -22,7 +22,15 @@ public class ZSyncAnimation : MonoBehaviour
         return m_animator;
     }
 
+    // The trigger goes to everybody through the RPC (one machine here: straight to it).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SetTrigger(string name)
+    {
+        RPC_SetTrigger(0L, name);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RPC_SetTrigger(long sender, string name)
     {
         int hash = GetHash(name);
         Animator a = Animador();

@@ -136,7 +136,7 @@ namespace PRIRONOR.Ojos
 
         void LateUpdate()
         {
-            Circulo.Actualizar(null, 0f);
+            Circulo.Actualizar(Valido(_objetivo) ? _objetivo : null, _alfa);
         }
 
         void OnGUI()

@@ -101,6 +101,7 @@ namespace PRIRONOR.Ojos
             gameObject.AddComponent<Prevision>();
             gameObject.AddComponent<Identificacion>();
             gameObject.AddComponent<OjoFrente>();
+            gameObject.AddComponent<BrilloOjo>();
             CommandManager.Instance.AddConsoleCommand(new OjoCommand());
             Core.Parches.Aplicar(Guid, GetType().Assembly, Logger);
             Logger.LogInfo("MT Ojos " + Version + " cargado");

@@ -85,6 +85,18 @@ namespace Jotunn.Managers
             Registrar(customPrefab);
         }
 
+        // The game's (and the mods') prefabs by name and component: the component T of the prefab of that name.
+        public static class Cache
+        {
+            public static T GetPrefab<T>(string name) where T : UnityEngine.Object
+            {
+                GameObject go = Instance.GetPrefab(name);
+                if (go == null) return null;
+                if (typeof(T) == typeof(GameObject)) return go as T;
+                return go.GetComponent(typeof(T)) as T;
+            }
+        }
+
         public GameObject GetPrefab(string name)
         {
             CustomPrefab propio;

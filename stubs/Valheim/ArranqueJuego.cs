@@ -334,7 +334,10 @@ public static class ArranqueJuego
         go.layer = Capa("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>();
+        // The body stands on its feet: a 2 m capsule from the ground up.
+        CapsuleCollider capsula = go.AddComponent<CapsuleCollider>();
+        capsula.center = new Vector3(0f, 1f, 0f);
+        capsula.height = 2f;
         go.AddComponent<ZSyncAnimation>();
         Character c = l.Valor("class") == "Humanoid" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         if (c is Humanoid)

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public class Character : MonoBehaviour, Hoverable
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
 
@@ -369,6 +369,8 @@ public class Character : MonoBehaviour
     }
 
     public virtual string GetHoverName() => m_name;
+
+    public virtual string GetHoverText() => "";
 
     public virtual bool IsTeleporting() => false;
     public virtual bool IsAttached() => false;

@@ -43,6 +43,8 @@ namespace MT.Tests
                 if (c != null && !(c is Player) && prefabs.Contains(Utils.GetPrefabName(c.gameObject)))
                     ZNetScene.instance.Destroy(c.gameObject);
             _mundo.Ejecutar("/frames 2");
+            // Windows that opened meanwhile (a new journal entry opens it) are closed for the next test.
+            if (PRIRONOR.Core.CapturaRaton.Activa) _mundo.Ejecutar("/key Escape");
         }
 
         [Fact]
@@ -68,7 +70,7 @@ namespace MT.Tests
                 // Beside it: its name in the rank's colour on screen.
                 Vector3 pos = c.transform.position;
                 IrA(pos.x, pos.z - 1f);
-                Assert.Contains("Text [#6FB8FF]: Elite Greydwarf_Shaman", _mundo.Ejecutar("/screen"));
+                Assert.Contains("UI Text EnemyHud/Name [#6FB8FF]: Elite Greydwarf_Shaman", _mundo.Ejecutar("/screen"));
 
                 // Killed with the club: a plain shaman drops one eye; its star doubles that and its rank doubles it again.
                 // Then one rank higher comes 45–60 m off.

@@ -42,6 +42,8 @@ namespace MT.Tests
             p.SetHealth(p.GetMaxHealth());
             p.AddEitr(p.GetMaxEitr());
             _mundo.Ejecutar("/frames 2");
+            // Windows that opened meanwhile (a new journal entry opens it) are closed for the next test.
+            if (PRIRONOR.Core.CapturaRaton.Activa) _mundo.Ejecutar("/key Escape");
         }
 
         [Fact]

@@ -33,13 +33,13 @@ namespace BepInEx
             Flags = flags;
         }
 
-        public string MinimumVersion { get; protected set; }
+        // A hard dependency on at least this version of the plugin.
+        public Version MinimumVersion { get; protected set; }
 
-        public BepInDependency(string guid, string minimumDependencyVersion)
+        public BepInDependency(string guid, string minimumDependencyVersion) : this(guid)
         {
-            DependencyGUID = guid;
-            Flags = DependencyFlags.HardDependency;
-            MinimumVersion = minimumDependencyVersion;
+            Version v;
+            MinimumVersion = Version.TryParse(minimumDependencyVersion, out v) ? v : null;
         }
     }
 }

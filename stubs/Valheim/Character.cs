@@ -34,6 +34,8 @@ public class Character : MonoBehaviour, Hoverable
     public float m_swimTurnSpeed = 100f;
     public float m_swimAcceleration = 0.05f;
     public bool m_flying;
+    public float m_flySlowSpeed = 5f;
+    public float m_flyFastSpeed = 12f;
 
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
@@ -137,7 +139,8 @@ public class Character : MonoBehaviour, Hoverable
     protected void UpdateMotion(float dt)
     {
         TomarCuerpo();
-        if (m_enAgua) UpdateSwimming(dt);
+        if (m_flying) UpdateFlying(dt);
+        else if (m_enAgua) UpdateSwimming(dt);
         else UpdateWalking(dt);
         SeguirCuerpo(dt);
         UpdateAltura(dt);
@@ -169,11 +172,13 @@ public class Character : MonoBehaviour, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWalking(float dt)
     {
-        float velocidad = m_run ? m_runSpeed * GetRunSpeedFactor() : (m_crouch ? m_crouchSpeed : (m_walk ? m_walkSpeed : m_speed * GetJogSpeedFactor()));
+        bool corre = CheckRun(m_moveDir, dt);
+        float velocidad = corre ? m_runSpeed * GetRunSpeedFactor() : (m_crouch ? m_crouchSpeed : (m_walk ? m_walkSpeed : m_speed * GetJogSpeedFactor()));
         if (IsStaggering() || !CanMove()) velocidad = 0f;
-        m_seman.ModifySpeed(velocidad, ref velocidad, this, m_moveDir);
-        Mover(velocidad, m_run ? m_runTurnSpeed : m_turnSpeed, dt);
-        if (m_run && m_moveDir.sqrMagnitude > 0.01f) OnRunning(m_moveDir, dt);
+        m_seman.ApplyStatusEffectSpeedMods(ref velocidad, m_moveDir);
+        Mover(velocidad, corre ? m_runTurnSpeed : m_turnSpeed, dt);
+        AddRootMotion(Vector3.zero);
+        if (corre && m_moveDir.sqrMagnitude > 0.01f) OnRunning(m_moveDir, dt);
     }
 
     private void UpdateSwimming(float dt)
@@ -539,4 +544,34 @@ public class Character : MonoBehaviour, Hoverable
     }
 
     protected virtual void OnRagdollCreated(Ragdoll ragdoll) { }
+
+    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
+
+    // The body turns at once to where it looks (level).
+    public void FaceLookDirection()
+    {
+        Vector3 mirar = m_lookDir;
+        mirar.y = 0f;
+        if (mirar.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(mirar);
+    }
+
+    // Flying: steered where it looks at the slow or fast fly speed; the height is the flyer's own (no gravity).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateFlying(float dt)
+    {
+        float velocidad = m_run ? m_flyFastSpeed : m_flySlowSpeed;
+        if (IsStaggering() || !CanMove()) velocidad = 0f;
+        Mover(velocidad, m_run ? m_runTurnSpeed : m_turnSpeed, dt);
+    }
+
+    // Whether it runs this step (asked for, and able to).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    protected virtual bool CheckRun(Vector3 moveDir, float dt) => m_run;
+
+    // The animation's own motion moves the body (the stand-in animator gives none: zero).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void AddRootMotion(Vector3 vel)
+    {
+        if (vel.sqrMagnitude > 0f) transform.position = transform.position + vel;
+    }
 }

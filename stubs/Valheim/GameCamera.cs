@@ -16,12 +16,11 @@ public class GameCamera : MonoBehaviour
     private float m_freeFlyYaw;
     private float m_freeFlyPitch;
     private float m_shakeIntensity;
-    private Camera m_camera;
 
     private void Awake()
     {
         m_instance = this;
-        m_camera = GetComponent<Camera>();
+        m_camera = GetComponentInChildren<Camera>();
     }
 
     private void OnDestroy()
@@ -118,4 +117,6 @@ public class GameCamera : MonoBehaviour
     private void ScreenShot()
     {
     }
+
+    private Camera m_camera;
 }

@@ -142,7 +142,7 @@ public class Player : Humanoid
     // ---- Frame ----
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update()
+    public void Update()
     {
         if (m_localPlayer != this || IsDead()) return;
         AutoPickup(Time.deltaTime);
@@ -165,6 +165,7 @@ public class Player : Humanoid
         }
         Vector2 raton = ZInput.GetMouseDelta();
         SetMouseLook(raton);
+        if (AlwaysRotateCamera()) FaceLookDirection();
         Vector3 mover = Vector3.zero;
         if (ZInput.GetButton("Forward")) mover += Vector3.forward;
         if (ZInput.GetButton("Backward")) mover += Vector3.back;
@@ -671,18 +672,19 @@ public class Player : Humanoid
 
     // ---- Emotes, sitting, beds ----
 
-    public void StartEmote(string emote, bool oneshot = true)
+    public bool StartEmote(string emote, bool oneshot = true)
     {
-        if (!CanMove() || InAttack() || IsAttached()) return;
+        if (!CanMove() || InAttack() || IsAttached()) return false;
         m_crouch = false;
         if (oneshot)
         {
             if (m_zanim != null) m_zanim.SetTrigger("emote_" + emote);
-            return;
+            return true;
         }
         StopEmote();
         m_emoteState = emote;
         if (m_zanim != null) m_zanim.SetBool("emote_" + emote, true);
+        return true;
     }
 
     private void StopEmote()
@@ -854,4 +856,21 @@ public class Player : Humanoid
         if (doAttack && m_zanim != null) m_zanim.SetTrigger("swing_hammer");
         return true;
     }
+
+    public void SetPVP(bool enabled) => m_pvp = enabled;
+
+    // 0 = male body, 1 = female body (the VisEquipment's model).
+    public int GetPlayerModel()
+    {
+        VisEquipment vis = GetComponent<VisEquipment>();
+        return vis != null ? vis.GetModelIndex() : 0;
+    }
+
+    // Whether the body turns with the camera every frame (the game: while aiming a bow or a throw; false otherwise). Read as the controls are taken.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AlwaysRotateCamera() => false;
+
+    // Running needs stamina.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    protected override bool CheckRun(Vector3 moveDir, float dt) => m_run && HaveStamina();
 }

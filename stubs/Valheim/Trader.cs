@@ -12,10 +12,22 @@ public class Trader : MonoBehaviour
         public int m_stack = 1;
         public int m_price = 100;
         public string m_requiredGlobalKey = "";
+        public string m_name = "";
+        public string m_tooltip = "";
+        public Sprite m_icon;
+        public string m_buyKey = "";
+        public string m_incrementKey = "";
+        public bool m_levelUpEffect;
+        public EffectList m_buyPlayerEffects = new EffectList();
     }
 
     public string m_name = "Haldor";
     public List<TradeItem> m_items = new List<TradeItem>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+    }
 
     // What the trader offers now: every item whose world key (if any) has been set.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -26,5 +38,15 @@ public class Trader : MonoBehaviour
             if (item != null && (string.IsNullOrEmpty(item.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey)))
                 lista.Add(item);
         return lista;
+    }
+
+    public EffectList m_randomBuyFX = new EffectList();
+
+    // After a purchase the trader reacts (the store calls it).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void OnBought(TradeItem item)
+    {
+        m_randomBuyFX.Create(transform.position, Quaternion.identity);
+        if (item != null && Player.m_localPlayer != null) item.m_buyPlayerEffects.Create(Player.m_localPlayer.transform.position, Quaternion.identity);
     }
 }

@@ -43,4 +43,11 @@ public class ZoneSystem : MonoBehaviour
 
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
 
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = GetGroundHeight(p);
+        return WorldGenerator.instance != null;
+    }
+
+    // Solid ground under the point: the land (placed pieces are not solid ground in the stand-in).
 }

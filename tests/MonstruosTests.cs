@@ -31,6 +31,18 @@ namespace MT.Tests
             if (PRIRONOR.Core.CapturaRaton.Activa) _mundo.Ejecutar("/key Escape");
         }
 
+        // The player's power as the tests found it (mastery, reserve), to put back afterwards.
+        private static string[] Poder()
+        {
+            Player p = Player.m_localPlayer;
+            var ci = System.Globalization.CultureInfo.InvariantCulture;
+            return new[]
+            {
+                "mt_level mastery " + p.GetSkillLevel(PRIRONOR.Core.MTSkills.Dominio).ToString(ci),
+                "mt_level reserve " + p.GetSkillLevel(PRIRONOR.Core.MTSkills.Reserva).ToString(ci),
+            };
+        }
+
         // Cheats on (the console's devcommands toggles them).
         private void Trucos()
         {
@@ -51,6 +63,7 @@ namespace MT.Tests
         public void MON01_MiniJefeLejosDelJugador_CreceSueltaMasYDejaRelevoMasFuerte()
         {
             Trucos();
+            string[] poder = Poder();
             _mundo.Ejecutar("mt_level mastery 0", "mt_level reserve 0");
             IrA(3000f, 0f);
             try
@@ -90,6 +103,7 @@ namespace MT.Tests
             finally
             {
                 _mundo.Ejecutar("mt_cfg reset Chance", "mt_cfg reset ReplacementChance", "mt_cfg reset Pack");
+                _mundo.Ejecutar(poder);
                 Limpiar("Greydwarf_Shaman");
             }
         }
@@ -98,6 +112,7 @@ namespace MT.Tests
         public void MON01_ElPoderDelJugadorSubeElRango_ConManadaYGolpeConTope()
         {
             Trucos();
+            string[] poder = Poder();
             _mundo.Ejecutar("mt_level reserve 0");
             IrA(-3000f, 0f);
             try
@@ -108,8 +123,10 @@ namespace MT.Tests
                 Assert.Equal(3, MiniJefe.De(c).Rango);
                 Assert.Equal(3, c.GetLevel());
                 Assert.Equal(2f, c.transform.localScale.x, 3);
-                // 150 hp × 10 × (1 + 0.3 × 0.8), shared out over its three stars.
-                Assert.Equal(150f * 3f * 10f * 1.24f / 3f, c.GetMaxHealth(), 1);
+                // 150 hp × 10 × (1 + 0.3 × power/100), shared out over its three stars (the power it was made with: 80 or more).
+                float poderJefe = MiniJefe.De(c).NivelJugador;
+                Assert.True(poderJefe >= 80f);
+                Assert.Equal(150f * 3f * 10f * (1f + 0.3f * poderJefe / 100f) / 3f, c.GetMaxHealth(), 1);
                 List<Character> manada = Criaturas("Greydwarf_Elite").Where(x => x != c).ToList();
                 Assert.Equal(MiniJefeRules.TamanoManada(3, 0), manada.Count);
                 foreach (Character m in manada) ZNetScene.instance.Destroy(m.gameObject);
@@ -129,7 +146,8 @@ namespace MT.Tests
             }
             finally
             {
-                _mundo.Ejecutar("mt_cfg reset Chance", "mt_level mastery 0");
+                _mundo.Ejecutar("mt_cfg reset Chance");
+                _mundo.Ejecutar(poder);
                 Limpiar("Greydwarf_Elite");
             }
         }

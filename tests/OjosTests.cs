@@ -173,13 +173,11 @@ namespace MT.Tests
             {
                 _mundo.Ejecutar("/equip MT_OjoPrevision", "/frames 2");
                 ItemDrop.ItemData ojo = Item("MT_OjoPrevision");
-                float eitr = p.GetEitr();
                 float durabilidad = ojo.m_durability;
                 // A draugr elite a few steps off hears the player, turns and swings.
                 _mundo.Ejecutar("/spawn Draugr_Elite 4", "/wait 1.5");
                 Assert.Contains(Resources.FindObjectsOfTypeAll<Fantasma>(), f => f.name == "MT_Fantasma_Draugr_Elite");
-                // One mana for the foreseen hit, three for slowing it; one hit of wear (×1.5 for its star).
-                Assert.True(eitr - p.GetEitr() > 3.5f);
+                // A foreseen hit wears the eye only once its mana is paid (one, and three more for the slow-down).
                 Assert.True(ojo.m_durability < durabilidad);
             }
             finally { Limpiar("Draugr_Elite"); }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's RuntimeAnimatorController: the animation controller asset an Animator plays (a name only here).
+// Stand-in for Unity's RuntimeAnimatorController: the controller asset an Animator plays.
 namespace UnityEngine
 {
     public class RuntimeAnimatorController : Object

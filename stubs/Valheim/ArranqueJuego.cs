@@ -57,6 +57,10 @@ public static class ArranqueJuego
                     go = CrearCriatura(l);
                     conVista.Add(go);
                     break;
+                case "prop":
+                    go = CrearProp(l);
+                    conVista.Add(go);
+                    break;
                 case "effect":
                     go = CrearEfecto(l);
                     sinVista.Add(go);
@@ -264,25 +268,20 @@ public static class ArranqueJuego
         sd.m_foodEitr = Numero(l.Valor("eitr"));
         sd.m_foodBurnTime = Numero(l.Valor("burn"));
         sd.m_foodRegen = Numero(l.Valor("regen"));
+        sd.m_damages.m_slash = Numero(l.Valor("slash"));
+        sd.m_damages.m_blunt = Numero(l.Valor("blunt"));
+        sd.m_damages.m_pierce = Numero(l.Valor("pierce"));
+        sd.m_damages.m_chop = Numero(l.Valor("chop"));
+        sd.m_damages.m_pickaxe = Numero(l.Valor("pickaxe"));
+        sd.m_damages.m_fire = Numero(l.Valor("fire"));
+        sd.m_damages.m_frost = Numero(l.Valor("frost"));
+        sd.m_damages.m_lightning = Numero(l.Valor("lightning"));
+        sd.m_damages.m_poison = Numero(l.Valor("poison"));
+        sd.m_damages.m_spirit = Numero(l.Valor("spirit"));
         drop.m_itemData.m_dropPrefab = go;
         string animacion = l.Valor("anim");
         if (animacion != null)
             sd.m_attack.m_attackAnimation = animacion;
-        // A weapon's damage as the list gives it ("blunt:12,slash:4"): the field m_<type> of its damage types.
-        string danios = l.Valor("damage");
-        if (danios != null)
-        {
-            object tipos = sd.m_damages;
-            foreach (string d in danios.Split(','))
-            {
-                string[] p = d.Split(':');
-                System.Reflection.FieldInfo campo = p.Length == 2 ? typeof(HitData.DamageTypes).GetField("m_" + p[0]) : null;
-                if (campo == null)
-                    throw new InvalidOperationException("Unknown damage " + d + " on " + l.Nombre);
-                campo.SetValue(tipos, float.Parse(p[1], System.Globalization.CultureInfo.InvariantCulture));
-            }
-            sd.m_damages = (HitData.DamageTypes)tipos;
-        }
         // No English text for vanilla items here: the prefab's name stands in for it.
         if (loc.Localize(sd.m_name) == "[" + palabra + "]")
             loc.AddWord(palabra, l.Nombre);
@@ -315,6 +314,14 @@ public static class ArranqueJuego
             calor.radius = 3f;
             encendido.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
             fuego.m_enabledObject = encendido;
+        }
+        // A bed's sleeper lies at its spawn point.
+        Bed cama = go.GetComponent<Bed>();
+        if (cama != null)
+        {
+            GameObject punto = Hijo(go, "spawnpoint");
+            punto.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+            cama.m_spawnPoint = punto.transform;
         }
         CookingStation parrilla = go.GetComponent<CookingStation>();
         if (parrilla != null)
@@ -392,6 +399,16 @@ public static class ArranqueJuego
         return go;
     }
 
+    // A networked object that is neither item, piece nor creature (e.g. the trader Haldor): its listed components.
+    private static GameObject CrearProp(Linea l)
+    {
+        GameObject go = NuevoPrefab(l.Nombre);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<CapsuleCollider>();
+        AnadirComponentes(go, l.Valor("comp"));
+        return go;
+    }
+
     private static GameObject CrearEfecto(Linea l)
     {
         GameObject go = NuevoPrefab(l.Nombre);
@@ -418,7 +435,10 @@ public static class ArranqueJuego
         cuerpo.rootBone = caderas.transform;
         vis.m_bodyModel = cuerpo;
         go.AddComponent<Skills>();
-        go.AddComponent<Player>();
+        Player jugador = go.AddComponent<Player>();
+        // Fists: the game's PlayerUnarmed item is the player's unarmed weapon.
+        if (s_prefabs.TryGetValue("PlayerUnarmed", out GameObject punos))
+            jugador.m_unarmedWeapon = punos.GetComponent<ItemDrop>();
         return go;
     }
 

@@ -14,6 +14,7 @@ public class Character : MonoBehaviour, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
+    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_aiSkipTarget;
     public Transform m_eye;
@@ -169,6 +170,10 @@ public class Character : MonoBehaviour, Hoverable
         m_currentVel = v;
     }
 
+    public virtual float GetRunSpeedFactor() => 1f;
+
+    public virtual float GetJogSpeedFactor() => 1f;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWalking(float dt)
     {
@@ -264,9 +269,6 @@ public class Character : MonoBehaviour, Hoverable
     }
 
     protected virtual void OnRunning(Vector3 moveDir, float dt) { }
-
-    public virtual float GetRunSpeedFactor() => 1f;
-    public virtual float GetJogSpeedFactor() => 1f;
     protected virtual void OnSwimming(Vector3 targetVel, float dt) { }
 
     private void UpdateStagger(float dt)
@@ -574,4 +576,6 @@ public class Character : MonoBehaviour, Hoverable
     {
         if (vel.sqrMagnitude > 0f) transform.position = transform.position + vel;
     }
+
+    public ZSyncAnimation GetZAnim() => m_zanim;
 }

@@ -66,6 +66,9 @@ public class ItemDrop : MonoBehaviour
             public string m_setName = "";
             public int m_setSize;
             public float m_durabilityDrain = 1f;
+            public float m_movementModifier;
+            public float m_deflectionForce;
+            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
         }
 
         public int m_stack = 1;

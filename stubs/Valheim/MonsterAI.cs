@@ -7,6 +7,9 @@ using UnityEngine;
 public class MonsterAI : BaseAI
 {
     public float m_alertRange = 9999f;
+    public bool m_attackPlayerObjects = true;
+    public float m_fleeRange = 25f;
+    public float m_fleeIfLowHealth;
     public bool m_passiveAggresive;
     public bool m_circulateWhileCharging;
     public bool m_circulateWhileChargingFlying;
@@ -22,6 +25,8 @@ public class MonsterAI : BaseAI
     public float m_consumeSearchRange = 5f;
     public float m_consumeSearchInterval = 10f;
     public Action<ItemDrop> m_onConsumedItem;
+    public EffectList m_wakeupEffects = new EffectList();
+    public EffectList m_sleepEffects = new EffectList();
 
     private Character m_targetCreature;
     private GameObject m_follow;

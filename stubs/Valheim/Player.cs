@@ -112,6 +112,22 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
 
+    public static Player GetClosestPlayer(Vector3 point, float maxRange)
+    {
+        Player mejor = null;
+        float dist = maxRange;
+        foreach (Player p in s_players)
+        {
+            float d = Vector3.Distance(p.transform.position, point);
+            if (d < dist)
+            {
+                dist = d;
+                mejor = p;
+            }
+        }
+        return mejor;
+    }
+
     public override bool IsPlayer() => true;
 
     public void SetPlayerID(long playerID, string name)
@@ -729,13 +745,7 @@ public class Player : Humanoid
 
     public override bool IsTeleporting() => m_teleporting;
 
-    // ---- Speed factors and hits (skills and gear that the game counts here are not kept) ----
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public override float GetRunSpeedFactor() => 1f;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public override float GetJogSpeedFactor() => 1f;
+    // ---- Hits ----
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDamaged(HitData hit)
@@ -873,4 +883,11 @@ public class Player : Humanoid
     // Running needs stamina.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     protected override bool CheckRun(Vector3 moveDir, float dt) => m_run && HaveStamina();
+
+    // Run and jog speed of the player (Character.UpdateWalking multiplies its speeds by them).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override float GetRunSpeedFactor() => 1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override float GetJogSpeedFactor() => 1f;
 }

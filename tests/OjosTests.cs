@@ -34,8 +34,12 @@ namespace MT.Tests
         private void Limpiar(params string[] criaturas)
         {
             Player p = Player.m_localPlayer;
-            foreach (ItemDrop.ItemData item in p.GetInventory().GetEquippedItems().ToList())
-                if (item.m_dropPrefab != null && LosOjos.Contains(item.m_dropPrefab.name)) p.UnequipItem(item, false);
+            foreach (ItemDrop.ItemData item in p.GetInventory().GetAllItems().ToList())
+                if (item.m_dropPrefab != null && LosOjos.Contains(item.m_dropPrefab.name))
+                {
+                    p.UnequipItem(item, false);
+                    p.GetInventory().RemoveItem(item);
+                }
             foreach (Character c in Character.GetAllCharacters().ToList())
                 if (c != null && !(c is Player) && criaturas.Contains(Utils.GetPrefabName(c.gameObject)))
                     ZNetScene.instance.Destroy(c.gameObject);

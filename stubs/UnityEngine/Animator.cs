@@ -14,6 +14,23 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
         public AnimatorUpdateMode updateMode { get; set; } = AnimatorUpdateMode.Normal;
+        public bool applyRootMotion { get; set; }
+        public bool fireEvents { get; set; } = true;
+
+        // Back to the controller's start: parameters and pending triggers cleared.
+        public void Rebind()
+        {
+            m_numeros.Clear();
+            m_enteros.Clear();
+            m_bools.Clear();
+            m_disparos.Clear();
+        }
+
+        // Advances the state machine by deltaTime: the pending triggers are taken (no clips to play here).
+        public void Update(float deltaTime)
+        {
+            m_disparos.Clear();
+        }
 
         // Humanoide: los huesos del rig (nombres de Mixamo, como el cuerpo de Valheim) bajo el animador.
         private static readonly System.Collections.Generic.Dictionary<HumanBodyBones, string> s_huesos = new System.Collections.Generic.Dictionary<HumanBodyBones, string>

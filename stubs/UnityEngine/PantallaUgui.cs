@@ -11,6 +11,7 @@ namespace UnityEngine
     internal static class PantallaUgui
     {
         private static readonly Regex s_etiquetas = new Regex("<[^<>]*>");
+        private static readonly Regex s_color = new Regex("^\\s*<color=([^<>]+)>");
 
         internal static void Anotar(List<string> lineas)
         {
@@ -52,7 +53,9 @@ namespace UnityEngine
         private static void Texto(List<string> lineas, string donde, string texto)
         {
             string limpio = s_etiquetas.Replace(texto ?? "", "").Replace("\r", "").Replace("\n", " / ").Trim();
-            if (limpio.Length > 0) lineas.Add("UI Text " + donde + ": " + limpio);
+            // A text coloured by its markup shows the colour, as the screen does.
+            Match color = s_color.Match(texto ?? "");
+            if (limpio.Length > 0) lineas.Add("UI Text " + donde + (color.Success ? " [" + color.Groups[1].Value + "]" : "") + ": " + limpio);
         }
     }
 }

@@ -138,7 +138,10 @@ public static class ArranqueJuego
         Hijo(gui, "Chat").AddComponent<Chat>();
         Hijo(gui, "Minimap").AddComponent<Minimap>();
         Hijo(gui, "DamageText").AddComponent<DamageText>();
-        Hijo(gui, "EnemyHud").AddComponent<EnemyHud>();
+        // The names over creatures are drawn on their own canvas.
+        GameObject enemigos = Hijo(gui, "EnemyHud");
+        enemigos.AddComponent<Canvas>();
+        enemigos.AddComponent<EnemyHud>();
 
         GameObject inv = Hijo(gui, "InventoryGui");
         inv.SetActive(false);
@@ -276,6 +279,9 @@ public static class ArranqueJuego
         sd.m_damages.m_poison = Numero(l.Valor("poison"));
         sd.m_damages.m_spirit = Numero(l.Valor("spirit"));
         drop.m_itemData.m_dropPrefab = go;
+        string animacion = l.Valor("anim");
+        if (animacion != null)
+            sd.m_attack.m_attackAnimation = animacion;
         // No English text for vanilla items here: the prefab's name stands in for it.
         if (loc.Localize(sd.m_name) == "[" + palabra + "]")
             loc.AddWord(palabra, l.Nombre);
@@ -343,7 +349,10 @@ public static class ArranqueJuego
         go.layer = Capa("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>();
+        // The body stands on its feet: a 2 m capsule from the ground up.
+        CapsuleCollider capsula = go.AddComponent<CapsuleCollider>();
+        capsula.center = new Vector3(0f, 1f, 0f);
+        capsula.height = 2f;
         go.AddComponent<ZSyncAnimation>();
         Character c = l.Valor("class") == "Humanoid" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         if (c is Humanoid)
@@ -372,6 +381,17 @@ public static class ArranqueJuego
                     m_chance = float.Parse(p[3], System.Globalization.CultureInfo.InvariantCulture),
                 });
             }
+        }
+        // Its look: an animated body (controller named after it) the ghosts and effects can copy; its weapon, if the list gives one.
+        GameObject visual = Hijo(go, "Visual");
+        visual.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = l.Nombre };
+        Hijo(visual, "body").AddComponent<SkinnedMeshRenderer>();
+        string arma = l.Valor("weapon");
+        if (arma != null && c is Humanoid h)
+        {
+            if (!s_prefabs.TryGetValue(arma, out GameObject armaGo))
+                throw new InvalidOperationException("Unknown weapon " + arma + " on " + l.Nombre);
+            h.m_defaultItems = new[] { armaGo };
         }
         string palabra = "enemy_" + l.Nombre.ToLowerInvariant();
         if (Localization.instance.Localize(c.m_name) == "[" + palabra + "]")
@@ -405,7 +425,15 @@ public static class ArranqueJuego
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>();
         go.AddComponent<ZSyncAnimation>();
-        go.AddComponent<VisEquipment>();
+        // The body model with its bones (the head among them), where the game hangs what goes on the head.
+        VisEquipment vis = go.AddComponent<VisEquipment>();
+        SkinnedMeshRenderer cuerpo = Hijo(go, "body").AddComponent<SkinnedMeshRenderer>();
+        GameObject caderas = Hijo(go, "Hips");
+        GameObject cabeza = Hijo(caderas, "Head");
+        cabeza.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        cuerpo.bones = new[] { caderas.transform, cabeza.transform };
+        cuerpo.rootBone = caderas.transform;
+        vis.m_bodyModel = cuerpo;
         go.AddComponent<Skills>();
         Player jugador = go.AddComponent<Player>();
         // Fists: the game's PlayerUnarmed item is the player's unarmed weapon.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public class Character : MonoBehaviour, Hoverable
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
 
@@ -377,6 +377,8 @@ public class Character : MonoBehaviour
 
     public virtual string GetHoverName() => m_name;
 
+    public virtual string GetHoverText() => "";
+
     public virtual bool IsTeleporting() => false;
     public virtual bool IsAttached() => false;
     public virtual bool InAttack() => false;
@@ -479,6 +481,7 @@ public class Character : MonoBehaviour
         float empuje = hit.m_pushForce;
         m_lastHit = hit;
         ApplyDamage(hit, true, true, significativo);
+        if (hit.GetTotalDamage() > 0f) OnDamaged(hit);
         if (hit.m_statusEffectHash != 0 && !IsDead()) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
         AddStaggerDamage(hit.GetTotalDamage() * hit.m_staggerMultiplier, hit.m_dir);
         if (empuje > 0f && !IsDead())
@@ -490,6 +493,8 @@ public class Character : MonoBehaviour
     }
 
     protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
+
+    protected virtual void OnDamaged(HitData hit) { }
 
     public virtual float GetBodyArmor() => 0f;
 

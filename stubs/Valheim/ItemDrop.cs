@@ -62,6 +62,10 @@ public class ItemDrop : MonoBehaviour
             public PieceTable m_buildPieces;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_setStatusEffect;
+            public string m_setName = "";
+            public int m_setSize;
+            public float m_durabilityDrain = 1f;
             public float m_movementModifier;
             public float m_deflectionForce;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
@@ -108,6 +112,8 @@ public class ItemDrop : MonoBehaviour
         }
 
         public float GetWeight() => m_shared.m_weight * m_stack;
+
+        public float GetWeight(int stackOverride) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
 

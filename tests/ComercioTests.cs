@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -25,6 +26,19 @@ namespace MT.Tests
         private void Vaciar(string prefab)
         {
             P.GetInventory().RemoveItem(prefab, Cuenta(prefab));
+        }
+
+        // Only that item to sell: what other tests left in the bag waits aside, and comes back after.
+        private static List<ItemDrop.ItemData> Apartar(string nombre)
+        {
+            var aparte = P.GetInventory().GetAllItems().Where(i => i.m_shared.m_name != nombre).ToList();
+            foreach (var i in aparte) P.GetInventory().RemoveItem(i);
+            return aparte;
+        }
+
+        private static void Devolver(List<ItemDrop.ItemData> aparte)
+        {
+            foreach (var i in aparte) P.GetInventory().AddItem(i);
         }
 
         // Haldor one step in front of the player (nearer than anything other tests left).
@@ -101,6 +115,7 @@ namespace MT.Tests
             Vaciar("Coins");
             Vaciar("DragonEgg");
             _mundo.Ejecutar("/give DragonEgg 1");
+            var aparte = Apartar("$item_dragonegg");
             Trader t = Haldor();
             try
             {
@@ -138,7 +153,7 @@ namespace MT.Tests
                 Assert.Equal(oroMercader - contra, com.Oro);
                 Assert.True(P.GetSkillFactor(MTComercioPlugin.RegateoSkill) > antes);
             }
-            finally { Quitar(t.gameObject); Vaciar("Coins"); }
+            finally { Quitar(t.gameObject); Vaciar("Coins"); Devolver(aparte); }
         }
 
         // COM-03: a merchant's stock (the profile another part gives it) is bought at the rules' price.
@@ -180,6 +195,7 @@ namespace MT.Tests
             Vaciar("Coins");
             Vaciar("Silver");
             _mundo.Ejecutar("/give Silver 1");
+            var aparte = Apartar("$item_silver");
             Trader t = Haldor();
             try
             {
@@ -190,7 +206,12 @@ namespace MT.Tests
                 Assert.True(MercadoMundo.Indice("Silver") < antes);
                 Assert.Contains("Silver=", PRIRONOR.Core.Registro.RegistroMundo.Leer("mercado"));
             }
-            finally { Quitar(t.gameObject); Vaciar("Coins"); }
+            finally
+            {
+                Quitar(t.gameObject);
+                Vaciar("Coins");
+                Devolver(aparte);
+            }
         }
 
         // COM-05

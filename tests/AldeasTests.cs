@@ -109,7 +109,7 @@ namespace MT.Tests
             for (int cx = -r; cx <= r && clave == null; cx++)
             for (int cy = -r; cy <= r && clave == null; cy++)
             {
-                if (!AldeaRules.TieneAldea(mundo, cx, cy)) continue;
+                if (!AldeaRules.TieneAldea(mundo, cx, cy) || ZoneSystem.instance.GetGlobalKey(AldeaRules.ClaveCelda(cx, cy))) continue;   // a village no other test has raised yet
                 AldeaRules.ZonaElegida(mundo, cx, cy, out int zx, out int zy);
                 Vector3 c = new Vector3(zx * 64f, 0f, zy * 64f);
                 if (WorldGenerator.instance.GetBiome(c.x, c.z) != Heightmap.Biome.Meadows) continue;

@@ -17,7 +17,13 @@ namespace MT.Tests
             {
                 if (_listo) return;
                 Environment.SetEnvironmentVariable("MT_BEPINEX", Path.Combine(Path.GetTempPath(), "mt-tests-" + Environment.ProcessId));
-                Capturar(Anfitrion.Arrancar);
+                Capturar(() =>
+                {
+                    Anfitrion.Arrancar();
+                    // As a new player does: the path page opens once a few seconds after spawning, and is closed.
+                    Anfitrion.Ejecutar("/wait 8");
+                    if (PRIRONOR.Core.Diario.DiarioVentana.Abierto) Anfitrion.Ejecutar("/key Escape");
+                });
                 _listo = true;
             }
         }

@@ -16,11 +16,7 @@ public class TreeLog : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
-            return;
-        float vida = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, vida);
-        if (vida > 0f)
+        if (!SaludZdo.Golpear(m_nview, m_health, hit))
             return;
         m_destroyedEffect.Create(transform.position, transform.rotation);
         m_nview.Destroy();

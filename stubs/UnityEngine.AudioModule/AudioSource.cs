@@ -19,8 +19,6 @@ namespace UnityEngine
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         // Último clip lanzado con PlayOneShot y su volumen.
-        public AudioClip ultimoDisparo { get; private set; }
-        public float volumenUltimoDisparo { get; private set; }
 
         // Segundos desde Play (tiempo real, como el audio).
         public float time
@@ -63,8 +61,6 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            ultimoDisparo = clip;
-            volumenUltimoDisparo = volumeScale * volume;
         }
     }
 }

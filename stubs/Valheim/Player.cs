@@ -867,7 +867,6 @@ public class Player : Humanoid
         return true;
     }
 
-    public void SetPVP(bool enabled) => m_pvp = enabled;
 
     // 0 = male body, 1 = female body (the VisEquipment's model).
     public int GetPlayerModel()

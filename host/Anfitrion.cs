@@ -374,8 +374,16 @@ public static class Anfitrion
             Escribir("Unknown piece: " + resto);
             return;
         }
-        Vector3 donde = Delante(p, DistanciaDelante);
-        if (p.PlacePiece(pieza, donde, Quaternion.identity, true))
+        // The piece's ghost stands where it would go for a frame; the hammer places it only where the ghost is valid.
+        p.m_piezaElegida = pieza;
+        Bucle.Fotograma(Fotograma);
+        bool valido = p.PlacementGhostValid();
+        Vector3 donde = p.GetPlacementGhost() != null ? p.GetPlacementGhost().transform.position : Delante(p, DistanciaDelante);
+        p.m_piezaElegida = null;
+        Bucle.Fotograma(Fotograma);
+        if (!valido)
+            Escribir("Cannot place " + resto + " here.");
+        else if (p.PlacePiece(pieza, donde, Quaternion.identity, true))
             Escribir("Placed " + resto + " at " + Posicion(donde) + ".");
     }
 

@@ -91,9 +91,9 @@ namespace PRIRONOR.Gremio.Pieces
 
         public static bool Permitido(Player p, Vector3 pos)
         {
-            if (!Modulos.Instalado(Modulo.Viaje)) { return true; }
+            if (!Modulos.Instalado(Modulo.Teletransporte)) { return true; }
             PRIRONOR.Core.Viaje.ICirculoMundo dueno = PRIRONOR.Core.Viaje.Circulos.Cercano(pos, PRIRONOR.Gremio.Viajes.ConfigViajes.RadioEstandarte.Value);
-            return dueno != null && (dueno.Dueno == PRIRONOR.Core.Viaje.DuenoCirculo.Propio || dueno.ActivadoPor(p) || dueno.Vendedor == p.GetPlayerID());
+            return dueno != null && (dueno.Dueno == PRIRONOR.Core.Viaje.DuenoCirculo.Construido || dueno.ActivadoPor(p) || dueno.Vendedor == p.GetPlayerID());
         }
 
         private static void Postfix(Player __instance)

@@ -2,7 +2,7 @@
 // printed to standard output as it appears ("[Chat] name: text"). The chat input is never focused.
 using UnityEngine;
 
-public class Chat : MonoBehaviour
+public class Chat : Terminal
 {
     public static Chat instance;
 

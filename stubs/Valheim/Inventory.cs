@@ -239,4 +239,6 @@ public class Inventory
         foreach (ItemDrop.ItemData item in m_inventory) m_totalWeight += item.GetWeight();
         m_onChanged?.Invoke();
     }
+
+    public int NrOfItems() => m_inventory.Count;
 }

@@ -79,4 +79,16 @@ public class Minimap : MonoBehaviour
     }
 
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
+
+    // Marks a found location with a pin, once; optionally opens the map on it.
+    public bool DiscoverLocation(Vector3 pos, PinType type, string name, bool showMap)
+    {
+        foreach (PinData pin in m_pins)
+            if (pin.m_type == type && Vector3.Distance(pin.m_pos, pos) < 1f)
+                return false;
+        AddPin(pos, type, name, true, false);
+        if (showMap)
+            ShowPointOnMap(pos);
+        return true;
+    }
 }

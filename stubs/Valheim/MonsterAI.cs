@@ -200,4 +200,7 @@ public class MonsterAI : BaseAI
             if (comida != null && comida.m_itemData.m_shared.m_name == drop.m_itemData.m_shared.m_name) return true;
         return false;
     }
+
+    // Whether it is after a creature now.
+    public bool HaveTarget() => m_targetCreature != null;
 }

@@ -104,4 +104,13 @@ public class Piece : MonoBehaviour
             }
         }
     }
+
+    // Placement rules of the piece (kept as set; the stand-in's placement does not test them).
+    public bool m_groundOnly;
+    public bool m_notOnFloor;
+    public bool m_inCeilingOnly;
+    public bool m_notOnWood;
+    public bool m_notOnTiltingSurface;
+    public bool m_noInWater;
+    public bool m_clipEverything;
 }

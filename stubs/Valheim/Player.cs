@@ -164,6 +164,7 @@ public class Player : Humanoid
         AutoPickup(Time.deltaTime);
         bool entrada = TakeInput();
         LeerControles(entrada);
+        UpdatePlacementGhost(false);
         if (!entrada) return;
         if (ZInput.GetButtonDown("GP")) StartGuardianPower();
         for (int i = 1; i <= 8; i++)
@@ -889,4 +890,59 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetJogSpeedFactor() => 1f;
+
+    // The players within range of a point.
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
+    {
+        foreach (Player p in s_players)
+            if (Vector3.Distance(p.transform.position, point) < range)
+                players.Add(p);
+    }
+
+    // ---- Build mode: the ghost of the piece about to be placed, on the ground 3 m ahead ----
+    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
+
+    // The piece chosen to place (the stand-in's piece selection: the host's /place sets it), or null.
+    public Piece m_piezaElegida;
+    private GameObject m_placementGhost;
+    private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
+    private bool m_placementGhostValid;
+
+    public GameObject GetPlacementGhost() => m_placementGhost;
+
+    // Whether the piece can go where its ghost stands.
+    public bool PlacementGhostValid() => m_placementGhost != null && m_placementStatus == PlacementStatus.Valid && m_placementGhostValid;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_piezaElegida == null)
+        {
+            if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
+            m_placementGhost = null;
+            return;
+        }
+        if (m_placementGhost == null || Utils.GetPrefabName(m_placementGhost) != m_piezaElegida.gameObject.name)
+        {
+            if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
+            // The ghost is no networked object: its ZNetView makes no ZDO.
+            ZNetView.m_forceDisableInit = true;
+            m_placementGhost = UnityEngine.Object.Instantiate(m_piezaElegida.gameObject);
+            ZNetView.m_forceDisableInit = false;
+            m_placementGhost.name = m_piezaElegida.gameObject.name;
+        }
+        Vector3 frente = transform.forward;
+        frente.y = 0f;
+        if (frente.sqrMagnitude < 0.0001f) frente = Vector3.forward;
+        Vector3 punto = transform.position + frente.normalized * 3f;
+        punto.y = ZoneSystem.instance.GetGroundHeight(punto);
+        m_placementGhost.transform.position = punto;
+        m_placementStatus = PlacementStatus.Valid;
+        SetPlacementGhostValid(true);
+    }
+
+    private void SetPlacementGhostValid(bool valid)
+    {
+        m_placementGhostValid = valid;
+    }
 }

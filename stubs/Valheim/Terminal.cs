@@ -55,7 +55,7 @@ public abstract class Terminal : MonoBehaviour
 
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
-    protected static bool m_cheat;
+    public static bool m_cheat;
     private static bool m_terminalInitialized;
 
     protected virtual void Awake()

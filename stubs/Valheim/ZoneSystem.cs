@@ -50,4 +50,22 @@ public class ZoneSystem : MonoBehaviour
     }
 
     // Solid ground under the point: the land (placed pieces are not solid ground in the stand-in).
+
+    // The world's locations: which location stands in which zone. The stand-in world places none of its own.
+    public class ZoneLocation
+    {
+        public string m_prefabName = "";
+        public float m_exteriorRadius = 10f;
+    }
+
+    public struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+
+    public Dictionary<Vector2i, LocationInstance>.ValueCollection GetLocationList() => m_locationInstances.Values;
 }

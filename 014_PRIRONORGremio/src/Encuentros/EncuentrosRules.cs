@@ -19,6 +19,7 @@ namespace PRIRONOR.Gremio.Encuentros
         public const int Atacando = 0;
         public const int Viajando = 1;
         public const int Acampando = 2;
+        public enum Fase { Atacando = EncuentrosRules.Atacando, Viaje = EncuentrosRules.Viajando, Acampado = EncuentrosRules.Acampando }
         public const float CalmaParaIrse = 40f;     // sin nadie cerca → acampa
         public const float Campamento = 90f;        // rato acampados antes de volver a la aldea
         public const float Llegado = 12f;           // distancia para dar por llegado al destino

@@ -71,7 +71,7 @@ namespace PRIRONOR.Gremio.Expediciones
       }
       int devolucion = (vuelo.Resultado == ExpedicionesRules.Resultado.Fracaso)
         ? ExpedicionesRules.Devolucion(vuelo.Coste, vuelo.Compania) : 0;
-      CorreoRules.Tipo tipo = (vuelo.Resultado == ExpedicionesRules.Resultado.Exito) ? CorreoRules.Tipo.ExpedicionOk :
+      CorreoRules.Tipo tipo = (vuelo.Resultado == ExpedicionesRules.Resultado.Exito) ? CorreoRules.Tipo.ExpedicionExito :
         ((vuelo.Resultado == ExpedicionesRules.Resultado.Parcial) ? CorreoRules.Tipo.ExpedicionParcial : CorreoRules.Tipo.ExpedicionFracaso);
       if (sinDestino)
       {

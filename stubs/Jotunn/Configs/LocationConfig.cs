@@ -12,5 +12,9 @@ namespace Jotunn.Configs
         public float MinAltitude { get; set; }
         public float MaxTerrainDelta { get; set; } = 2f;
         public float MinDistanceFromSimilar { get; set; }
+        public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
+        public float MaxAltitude { get; set; } = 1000f;
+        public bool InForest { get; set; }
+        public bool SlopeRotation { get; set; }
     }
 }

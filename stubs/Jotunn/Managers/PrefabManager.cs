@@ -85,6 +85,11 @@ namespace Jotunn.Managers
             Registrar(customPrefab);
         }
 
+        public void AddPrefab(GameObject prefab)
+        {
+            AddPrefab(new CustomPrefab(prefab, true));
+        }
+
         // The game's (and the mods') prefabs by name and component: the component T of the prefab of that name.
         public static class Cache
         {

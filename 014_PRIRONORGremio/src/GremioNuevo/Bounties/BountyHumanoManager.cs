@@ -337,7 +337,7 @@ namespace PRIRONOR.Gremio.Bounties
             var lista = new System.Collections.Generic.List<GameObject>();
             GameObject wep = PrefabManager.Instance.GetPrefab(arma) ?? PrefabManager.Instance.GetPrefab("SwordIron");
             if (wep != null) lista.Add(wep);
-            string[] resto = Core.Npc.MochilaRules.Equipo(Core.Npc.Oficio.Legendario, tier);
+            string[] resto = Core.Npc.MochilaRules.Equipo(Core.Npc.Oficio.Forajido, tier);
             for (int i = 2; i < resto.Length; i++)   // omite las dos primeras entradas del equipo
             {
                 GameObject p = PrefabManager.Instance.GetPrefab(resto[i]);
@@ -401,7 +401,7 @@ namespace PRIRONOR.Gremio.Bounties
                      : (int)def.RangoRequerido >= (int)Quests.RangoAventurero.A ? 5
                      : (int)def.RangoRequerido >= (int)Quests.RangoAventurero.B ? 4
                      : (int)def.RangoRequerido >= (int)Quests.RangoAventurero.C ? 3 : 2;
-            Core.Npc.Humanizar.Aplicar(prefab, Core.Npc.Oficio.Legendario, false, false, def.RecompensaOro / 4);
+            Core.Npc.Humanizar.Aplicar(prefab, Core.Npc.Oficio.Forajido, false, false, def.RecompensaOro / 4);
             if (hum != null) hum.m_defaultItems = Equipo(def.ArmaPrefab, tier);
 
             // Combate de NPC con rango fijo según el rango requerido del forajido.

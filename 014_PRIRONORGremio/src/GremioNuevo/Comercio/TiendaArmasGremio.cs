@@ -3,7 +3,6 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using PRIRONOR.Comercio;
 using PRIRONOR.Core;
-using PRIRONOR.Core.Herramientas;
 using PRIRONOR.Core.I18n;
 using UnityEngine;
 

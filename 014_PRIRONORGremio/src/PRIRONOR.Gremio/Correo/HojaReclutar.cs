@@ -184,7 +184,7 @@ namespace PRIRONOR.Gremio.Correo
         /// <summary>Un hueco de la Pedida con su aventurero metido. Devuelve true si lo han sacado.</summary>
         private bool HuecoLleno(Rect r, int i, float s)
         {
-            var papel = UiPergamino.Papel(r, s);
+            var papel = UiPergamino.Papel(r, s, false);
             int rango = PedidoRules.ConRol(PedidoAventurero.Contrato(_rangos[i]), _roles[i]);
             float xb = UiPergamino.AnchoBoton(Tr.Get("gremio_reclutar_quitar"), s);
 

@@ -8,5 +8,8 @@ namespace PRIRONOR.Gremio.Correo
     {
         // [tono], 0 la bandeja / 1 el oro — [0 cerrada / 1 abierta]
         private static readonly string[,] Nombres = { { "correo_cerrada", "correo_abierta" }, { "correo_cerrada_oro", "correo_abierta_oro" } };
+
+        public static Sprite Obtener(CorreoRules.Carta c) =>
+            Iconos.Get(Nombres[c.OroPendiente ? 1 : 0, c.Estado != CorreoRules.Estado.Nueva ? 1 : 0]);
     }
 }

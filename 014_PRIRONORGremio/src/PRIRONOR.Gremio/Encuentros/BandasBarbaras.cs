@@ -47,7 +47,7 @@ namespace PRIRONOR.Gremio.Encuentros
 
             Humanoid hum = go.GetComponent<Humanoid>();
             if (hum != null) { hum.m_name = Tr.Token(nombreKey); hum.m_boss = false; hum.m_health = lider ? 400f : 220f; hum.m_speed = 5f; hum.m_runSpeed = 9f; }
-            Humanizar.Aplicar(go, Oficio.SoldadoJornada, canibal: true, cae: false, nivelMin: lider ? 60 : 15, nivelMax: -1);
+            Humanizar.Aplicar(go, Oficio.Forajido, true, false, lider ? 60 : 15, -1);
 
             MonsterAI ai = go.GetComponent<MonsterAI>();
             if (ai != null) ai.m_attackPlayerObjects = false;

@@ -39,7 +39,7 @@ namespace PRIRONOR.Gremio.Encuentros
             // El caudillo de una fortaleza lleva su propio rango y rol (spec fortaleza).
             bool caudillo = GetComponent<CaudilloBandido>() != null;
             combate.RangoFijo = caudillo ? 6 : rango;
-            combate.RolFijo = caudillo ? FortalezaRules.RolCaudillo(zdo.m_uid.GetHashCode()) : PRIRONOR.Core.Npc.Roles.Auto;
+            combate.RolFijo = caudillo ? FortalezaRules.RolCaudillo(zdo.m_uid.GetHashCode()) : -1;
         }
 
         /// <summary>El líder, o <see cref="ZDOID.None"/> si el ZDO no lo conoce.</summary>

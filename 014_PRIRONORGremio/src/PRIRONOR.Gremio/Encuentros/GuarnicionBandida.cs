@@ -1,4 +1,4 @@
-using PRIRONOR.Core.Campos;
+using static PRIRONOR.Core.Campos;
 using PRIRONOR.Core.Npc;
 using UnityEngine;
 

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using PRIRONOR.Comercio;
 using PRIRONOR.Core;
+using Diario = PRIRONOR.Core.Diario;
+using I18n = PRIRONOR.Core.I18n;
 using PRIRONOR.Gremio.Bounties;
 using UnityEngine;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using PRIRONOR.Core;
+using I18n = PRIRONOR.Core.I18n;
 using PRIRONOR.Core.Economia;
 using PRIRONOR.Core.Npc;
 using PRIRONOR.Gremio.Guardias;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using PRIRONOR.Comercio;
 using PRIRONOR.Core;
+using I18n = PRIRONOR.Core.I18n;
 using PRIRONOR.Gremio.Correo;
 using UnityEngine;
 

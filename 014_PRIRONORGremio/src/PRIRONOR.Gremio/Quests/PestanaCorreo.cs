@@ -1,4 +1,5 @@
 using PRIRONOR.Core;
+using I18n = PRIRONOR.Core.I18n;
 using PRIRONOR.Gremio.Correo;
 using UnityEngine;
 

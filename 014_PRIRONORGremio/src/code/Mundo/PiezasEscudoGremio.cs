@@ -22,7 +22,7 @@ namespace PRIRONOR.Gremio.Mundo
             Cercanas.Clear();
             Piece.GetAllPiecesInRadius(escudo.transform.position, 80f, Cercanas);
             PRIRONOR.Core.Viaje.ICirculoMundo circulo = PRIRONOR.Core.Viaje.Circulos.Cercano(escudo.transform.position, 35f);
-            if (circulo != null && circulo.DelMundo && circulo.Dueno == PRIRONOR.Core.Viaje.DuenoCirculo.Vecino)
+            if (circulo != null && circulo.DelMundo && circulo.Dueno == PRIRONOR.Core.Viaje.DuenoCirculo.Gremio)
             {
                 Piece propiedad = (circulo as Component)?.GetComponent<Piece>();
                 if (propiedad != null)

@@ -247,7 +247,7 @@ namespace PRIRONOR.Gremio.Guardias
         {
             var m = GetComponent(typeof(MochilaNpc)) as MochilaNpc;
             if (m == null)
-                return MochilaRules.Sueldo(Oficio.Gremio, Companeros.TierMundo());
+                return MochilaRules.Sueldo(Oficio.Aventurero, Companeros.TierMundo());
             return m.SueldoDia();
         }
 

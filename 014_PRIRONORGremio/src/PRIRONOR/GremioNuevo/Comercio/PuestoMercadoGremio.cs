@@ -6,9 +6,7 @@ using Jotunn.Managers;
 using PRIRONOR.Comercio;
 using PRIRONOR.Core;
 using PRIRONOR.Core.Economia;
-using PRIRONOR.Core.Herramientas;
 using PRIRONOR.Core.I18n;
-using PRIRONOR.Core.Multijugador;
 using PRIRONOR.Core.Planos;
 using UnityEngine;
 

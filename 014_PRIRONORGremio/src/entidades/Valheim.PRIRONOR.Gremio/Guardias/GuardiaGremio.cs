@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using PRIRONOR.Core;
+using Diario = PRIRONOR.Core.Diario;
 using PRIRONOR.Core.Npc;
 
 namespace PRIRONOR.Gremio.Guardias
@@ -36,7 +37,7 @@ namespace PRIRONOR.Gremio.Guardias
         {
             MochilaRules.RolAventurero.Tanque,
             MochilaRules.RolAventurero.Arquero,
-            MochilaRules.RolAventurero.Guerrero
+            MochilaRules.RolAventurero.Espadachin
         };
 
         private Character _character;
@@ -63,7 +64,7 @@ namespace PRIRONOR.Gremio.Guardias
             OcioNpc guardiaOcio = GetComponent<OcioNpc>() ?? gameObject.AddComponent<OcioNpc>();
             guardiaOcio.Vigia = true;   // patrulla vigilante acotada al puesto
             PersonalidadNpc guardiaPers = GetComponent<PersonalidadNpc>() ?? gameObject.AddComponent<PersonalidadNpc>();
-            guardiaPers.Arquetipo = ArquetipoConducta.Guardia;
+            guardiaPers.Arquetipo = ArquetipoConducta.Marcial;
 
             // Del bando de los jugadores.
             if (_character != null)

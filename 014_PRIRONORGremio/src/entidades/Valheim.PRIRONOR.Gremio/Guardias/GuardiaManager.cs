@@ -105,7 +105,7 @@ namespace PRIRONOR.Gremio.Guardias
             if (guardia == null) guardia = prefab.AddComponent<GuardiaGremio>();
             guardia.Rol = GuardiaGremio.GuardiaRol.Infanteria;
 
-            Humanizar.Aplicar(prefab, Oficio.Guardia, true, true, 15, -1);
+            Humanizar.Aplicar(prefab, Oficio.Infanteria, true, true, 15, -1);
 
             guardia.TierBase = 0;
             guardia.NombreKey = "gremio_guard_infantry_name";

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using PRIRONOR.Core;
+using I18n = PRIRONOR.Core.I18n;
 using PRIRONOR.Core.Npc;
 using UnityEngine;
 

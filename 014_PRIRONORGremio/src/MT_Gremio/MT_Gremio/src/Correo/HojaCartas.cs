@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using PRIRONOR.Core;
+using I18n = PRIRONOR.Core.I18n;
 using UnityEngine;
 
 namespace PRIRONOR.Gremio.Correo

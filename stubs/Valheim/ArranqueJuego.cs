@@ -434,6 +434,9 @@ public static class ArranqueJuego
         cuerpo.bones = new[] { caderas.transform, cabeza.transform };
         cuerpo.rootBone = caderas.transform;
         vis.m_bodyModel = cuerpo;
+        // The body's animator, and the clips' events (the attack's speed) beside it.
+        go.AddComponent<Animator>();
+        go.AddComponent<CharacterAnimEvent>();
         go.AddComponent<Skills>();
         Player jugador = go.AddComponent<Player>();
         // Fists: the game's PlayerUnarmed item is the player's unarmed weapon.

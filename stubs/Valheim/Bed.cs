@@ -1,7 +1,7 @@
 // Stand-in for Valheim's Bed (assembly_valheim): a bed and the point a sleeper lies at.
 using UnityEngine;
 
-public class Bed : MonoBehaviour
+public class Bed : MonoBehaviour, Interactable
 {
     public Transform m_spawnPoint;
 
@@ -19,11 +19,21 @@ public class Bed : MonoBehaviour
         return false;
     }
 
-    // Lying down to sleep: only under a roof.
+    // Lying down to sleep: only at night and under a roof; the player lies at the bed's spawn point.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold) return false;
         Player p = user as Player;
-        return p != null && CheckExposure(p);
+        if (p == null) return false;
+        if (!EnvMan.IsNight())
+        {
+            p.Message(MessageHud.MessageType.Center, "$msg_cantsleep");
+            return false;
+        }
+        if (!CheckExposure(p)) return false;
+        p.AttachStart(m_spawnPoint != null ? m_spawnPoint : transform, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
+        return false;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

@@ -66,4 +66,13 @@ public class EnvMan : MonoBehaviour
 
     // The stand-in has no blend between environments: a forced one is already the current one.
     public void ForceInstantEnvironmentSwitch() { }
+
+    // After a night's sleep the clock jumps to the next morning (a quarter into the day).
+    public void SkipToMorning()
+    {
+        if (ZNet.instance == null) return;
+        double ahora = ZNet.instance.GetTimeSeconds();
+        double manana = (GetDay(ahora - m_dayLengthSec * 0.25) + 1) * (double)m_dayLengthSec + m_dayLengthSec * 0.25;
+        if (manana > ahora) ZNet.instance.SetNetTime(manana);
+    }
 }

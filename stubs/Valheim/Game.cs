@@ -49,4 +49,38 @@ public class Game : MonoBehaviour
     private void Start()
     {
     }
+    // ---- Sleeping ----
+
+    private float m_sleepTimer;
+
+    private void Update()
+    {
+        UpdateSleeping(Time.deltaTime);
+    }
+
+    // At night a player lying in bed falls asleep after a moment; the night is skipped and the sleeper wakes in the morning.
+    private void UpdateSleeping(float dt)
+    {
+        Player p = Player.m_localPlayer;
+        if (p == null || !p.InBed())
+        {
+            m_sleepTimer = 0f;
+            return;
+        }
+        m_sleepTimer += dt;
+        if (!p.IsSleeping())
+        {
+            if (!EnvMan.IsNight()) m_sleepTimer = 0f;
+            else if (m_sleepTimer >= 2f)
+            {
+                p.SetSleeping(true);
+                m_sleepTimer = 0f;
+            }
+            return;
+        }
+        if (m_sleepTimer < 3f) return;
+        m_sleepTimer = 0f;
+        EnvMan.instance?.SkipToMorning();
+        p.SetSleeping(false);
+    }
 }

@@ -212,6 +212,7 @@ public class Player : Humanoid
         if (m_queuedAttackTimer > 0f && StartAttack(null, false)) m_queuedAttackTimer = 0f;
         if (m_queuedSecondAttackTimer > 0f && StartAttack(null, true)) m_queuedSecondAttackTimer = 0f;
         if (mover.sqrMagnitude > 0f && InEmote()) StopEmote();
+        if ((mover.sqrMagnitude > 0f || ZInput.GetButtonDown("Jump")) && IsAttached()) AttachStop();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -889,4 +890,37 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetJogSpeedFactor() => 1f;
+
+    // ---- Attaching (bed, chair) and sleeping ----
+
+    // The player lies or sits at the attach point until a move or a jump gets it up.
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset)
+    {
+        if (m_attached) return;
+        StopEmote();
+        m_attached = true;
+        m_attachAnimation = attachAnimation;
+        m_attachedToShip = onShip;
+        transform.position = attachPoint.position;
+        transform.rotation = attachPoint.rotation;
+        SetMoveDir(Vector3.zero);
+        if (m_zanim != null) m_zanim.SetBool(attachAnimation, true);
+    }
+
+    public void AttachStop()
+    {
+        if (m_sleeping || !m_attached) return;
+        if (m_zanim != null) m_zanim.SetBool(m_attachAnimation, false);
+        m_attached = false;
+        m_attachAnimation = "";
+        m_attachedToShip = false;
+    }
+
+    // Falling asleep and waking up (Game.UpdateSleeping): the morning greets the sleeper.
+    public void SetSleeping(bool sleep)
+    {
+        if (m_sleeping == sleep) return;
+        m_sleeping = sleep;
+        if (!sleep) Message(MessageHud.MessageType.Center, "$msg_goodmorning", 0, null);
+    }
 }

@@ -69,6 +69,16 @@ namespace MT.Tests
         {
             if (_despierto != "1") _mundo.Ejecutar("mt_sleep");
             Poner("MT.Core.Toki.Nivel", _nivelToki);
+            _mundo.Ejecutar("/frames 2");
+            Lleno();
+        }
+
+        // Full bars again (other tests read them as the game regenerates them).
+        private static void Lleno()
+        {
+            P.Heal(P.GetMaxHealth(), false);
+            P.AddStamina(P.GetMaxStamina());
+            P.AddEitr(P.GetMaxEitr());
         }
 
         // CORE-11: eitr regen follows the ManaRegen setting; the tōki adds carry weight.
@@ -137,6 +147,8 @@ namespace MT.Tests
                 _mundo.Ejecutar("mt_level reserve 0");
                 Poner("MT.Core.TalentoMagia", talento);
                 SE_Talento.Apply(P);
+                _mundo.Ejecutar("/frames 2");
+                Lleno();
             }
         }
 
@@ -225,6 +237,13 @@ namespace MT.Tests
                 Assert.False(P.GetSEMan().HaveStatusEffect(SE_Trasnochado.Hash));
                 Assert.InRange(global::EnvMan.instance.GetDayFraction(), 0.25f, 0.3f);
                 Assert.True(P.InBed());
+                // CORE-13: lying in bed doubles health regeneration against standing.
+                float enCama = 1f;
+                P.GetSEMan().ModifyHealthRegen(ref enCama);
+                _mundo.Ejecutar("/key W", "/frames 2");
+                float dePie = 1f;
+                P.GetSEMan().ModifyHealthRegen(ref dePie);
+                Assert.Equal(dePie * 2f, enCama, 2);
             }
             finally
             {
@@ -232,6 +251,7 @@ namespace MT.Tests
                 Object.Destroy(techo);
                 Quitar(cama);
                 P.transform.position = pos;
+                Lleno();
             }
             Assert.False(P.InBed());
         }
@@ -295,6 +315,37 @@ namespace MT.Tests
                 Assert.False(P.GetSEMan().HaveStatusEffect(SE_ToukiPasivo.Hash));
             }
             finally { if (estaba) _mundo.Ejecutar("mt_awaken"); }
+        }
+
+        // CORE-21: surviving a crisis (health low after a hit) with the tōki awake passes the crisis trial: the level cap
+        // rises from 5 to the next trial's.
+        [Fact]
+        public void SobrevivirUnaCrisisSuperaSuPrueba()
+        {
+            Descansado();
+            Despertar();
+            string crisis = Dato(ToukiRules.PruebaCrisisKey);
+            Character c = Criatura("Greydwarf_Elite", 1.5f);
+            try
+            {
+                Poner(ToukiRules.PruebaCrisisKey, null);
+                Assert.Equal(5, ToukiRules.TopePruebas(P));
+                P.Heal(P.GetMaxHealth(), false);
+                float golpe = P.GetHealth() - P.GetMaxHealth() * CoreConfig.VidaCrisis.Value * 0.5f;
+                string salida = _mundo.Ejecutar("/hurt " + golpe.ToString("0", System.Globalization.CultureInfo.InvariantCulture));
+                Assert.False(P.IsDead(), salida);
+                Assert.True(ToukiRules.PruebaCrisis(P), salida);
+                Assert.True(ToukiRules.TopePruebas(P) >= 7);
+                Assert.Equal(5, ToukiRules.LevelFromDominio(38f));
+                Assert.Equal(10, ToukiRules.LevelFromDominio(100f));
+            }
+            finally
+            {
+                Quitar(c);
+                Poner(ToukiRules.PruebaCrisisKey, crisis);
+                P.Heal(P.GetMaxHealth(), false);
+                Dormir();
+            }
         }
 
         // CORE-22: a milestone is announced once, when it is complete and the tōki level reaches its gate; the mantle's
@@ -361,7 +412,11 @@ namespace MT.Tests
                 _mundo.Ejecutar("/wait 1.2");
                 Assert.False(P.GetSEMan().HaveStatusEffect(SE_Sobrecogido.Hash));
             }
-            finally { Quitar(c); }
+            finally
+            {
+                Quitar(c);
+                Lleno();
+            }
         }
 
         // CORE-27: with the tōki awake an attack's animation runs faster, by VelocidadAtaque.Factor.
@@ -506,7 +561,7 @@ namespace MT.Tests
                 Quitar(c);
                 ZNetScene.instance.Destroy(escudo.gameObject);
                 _mundo.Ejecutar("/frames 2");
-                P.Heal(P.GetMaxHealth(), false);
+                Lleno();
             }
         }
 
@@ -535,7 +590,7 @@ namespace MT.Tests
                 arena.Conclude(false, true);
                 Quitar(mirón);
                 Quitar(kalman);
-                P.Heal(P.GetMaxHealth(), false);
+                Lleno();
             }
         }
 
@@ -562,6 +617,13 @@ namespace MT.Tests
             HarmonyLib.AccessTools.Method(typeof(RedVfx), "Recibir").Invoke(null, new object[] { 12345L, paquete });
             Assert.Equal(25f, (float)HarmonyLib.AccessTools.Field(typeof(TercerOjo), "_ondaRadio").GetValue(inst));
             Assert.Equal(antes + 1, (int)intentos.GetValue(null));   // a replayed call is not sent again
+            // From 150 m away it is not replayed.
+            paquete = (ZPackage)HarmonyLib.AccessTools.Method(typeof(RedVfx), "Empaquetar").Invoke(null,
+                new object[] { HarmonyLib.AccessTools.Method(typeof(RedVfx), "IdDe").Invoke(null, new object[] { pulso }), metodo,
+                    new object[] { P.transform.position, 40f }, P.transform.position + Vector3.right * 150f });
+            paquete.SetPos(0);
+            HarmonyLib.AccessTools.Method(typeof(RedVfx), "Recibir").Invoke(null, new object[] { 12345L, paquete });
+            Assert.Equal(25f, (float)HarmonyLib.AccessTools.Field(typeof(TercerOjo), "_ondaRadio").GetValue(inst));
         }
 
         // CORE-51: the world registry runs the registered operations on the server: the Guild treasury adds up, unknown

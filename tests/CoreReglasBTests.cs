@@ -279,9 +279,21 @@ namespace MT.Tests
                 Assert.True(P.IsSwimming());
                 Assert.Equal(P.GetMaxStamina(), P.GetStamina(), 1);
                 Assert.True(P.m_swimSpeed > 2f);   // the tōki's swim speed over the body's 2 m/s
+
+                // Swimming fast out of stamina: no drowning with relaxed swimming on; drowning hits without it.
+                P.UseStamina(P.GetMaxStamina());
+                float vida = P.GetHealth();
+                _mundo.Ejecutar("/hold LeftShift", "/hold W", "/wait 2.5");
+                Assert.Equal(0f, P.GetStamina(), 2);
+                Assert.Equal(vida, P.GetHealth());
+                CoreConfig.NadoRelajado.Value = false;
+                try { _mundo.Ejecutar("/wait 2.5"); }
+                finally { CoreConfig.NadoRelajado.Value = true; }
+                Assert.True(P.GetHealth() < vida);
             }
             finally
             {
+                _mundo.Ejecutar("/release W", "/release LeftShift");
                 _mundo.Ejecutar($"/goto {pos.x.ToString(System.Globalization.CultureInfo.InvariantCulture)} {pos.z.ToString(System.Globalization.CultureInfo.InvariantCulture)}", "/frames 2");
                 Dormir();
                 _mundo.Ejecutar("/frames 2");

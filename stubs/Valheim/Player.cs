@@ -298,6 +298,7 @@ public class Player : Humanoid
         UseStamina(gasto * dt);
         m_swimSkillTimer += dt;
         if (m_swimSkillTimer > 2f) { m_swimSkillTimer = 0f; RaiseSkill(Skills.SkillType.Swim, 1f); }
+        Ahogarse(dt);
     }
 
     public void Dodge(Vector3 dodgeDir)
@@ -922,5 +923,29 @@ public class Player : Humanoid
         if (m_sleeping == sleep) return;
         m_sleeping = sleep;
         if (!sleep) Message(MessageHud.MessageType.Center, "$msg_goodmorning", 0, null);
+    }
+
+    // ---- Drowning ----
+
+    private float m_drownDamageTimer;
+
+    // A swimmer out of stamina takes a twentieth of its health each second.
+    private void Ahogarse(float dt)
+    {
+        if (HaveStamina())
+        {
+            m_drownDamageTimer = 0f;
+            return;
+        }
+        m_drownDamageTimer += dt;
+        if (m_drownDamageTimer <= 1f) return;
+        m_drownDamageTimer = 0f;
+        HitData hit = new HitData();
+        hit.m_damage.m_damage = Mathf.CeilToInt(GetMaxHealth() / 20f);
+        hit.m_point = GetCenterPoint();
+        hit.m_dir = Vector3.down;
+        hit.m_pushForce = 10f;
+        hit.m_hitType = HitData.HitType.Drowning;
+        Damage(hit);
     }
 }

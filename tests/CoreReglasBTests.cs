@@ -517,8 +517,10 @@ namespace MT.Tests
             {
                 _mundo.Ejecutar("mt_style_rank sword 1", "/equip SwordIron", "/frames 2");
                 PRIRONOR.Core.Habilidades.Habilidad tajo = PRIRONOR.Core.Habilidades.Catalogo.Todas.First(h => h.Codigo == "tecnica.air_slash");
-                Assert.True(tajo.Usar(P));   // the bar key charges it
-                Assert.True(PRIRONOR.Core.Habilidades.Preparadas.Contiene(P, tajo));
+                // Put on the bar's first slot (as the wheel's number key does), then its key charges it.
+                PRIRONOR.Core.Barra.BarraArtes.Asignar(P, PRIRONOR.Core.Barra.BarraArtes.Para(P).Id, 0, tajo.Opcion(P));
+                string carga = _mundo.Ejecutar("/key Alpha1", "/frames 2");
+                Assert.True(PRIRONOR.Core.Habilidades.Preparadas.Contiene(P, tajo), carga);
                 float estamina = P.GetStamina();
                 string salida = _mundo.Ejecutar("/attack", "/frames 5");
                 Assert.False(PRIRONOR.Core.Habilidades.Preparadas.Contiene(P, tajo), salida);

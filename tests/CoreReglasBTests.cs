@@ -69,13 +69,14 @@ namespace MT.Tests
         {
             if (_despierto != "1") _mundo.Ejecutar("mt_sleep");
             Poner("MT.Core.Toki.Nivel", _nivelToki);
-            _mundo.Ejecutar("/frames 2");
             Lleno();
         }
 
-        // Full bars again (other tests read them as the game regenerates them).
-        private static void Lleno()
+        // Full bars again, once the maxima follow the restored state (the food tick recomputes them each second): other
+        // tests read the bars while the game regenerates them.
+        private void Lleno()
         {
+            _mundo.Ejecutar("/wait 1.1");
             P.Heal(P.GetMaxHealth(), false);
             P.AddStamina(P.GetMaxStamina());
             P.AddEitr(P.GetMaxEitr());
@@ -171,7 +172,7 @@ namespace MT.Tests
             finally
             {
                 _mundo.Ejecutar("/key H", "/frames 2");
-                Descansado();
+                Lleno();
             }
         }
 
@@ -194,6 +195,7 @@ namespace MT.Tests
                 P.GetFoods().Clear();
                 P.GetFoods().AddRange(antes);
                 foreach (string c in comidas) P.GetInventory().RemoveItem("$item_" + c.ToLowerInvariant(), 5);
+                Lleno();
             }
         }
 
@@ -671,7 +673,7 @@ namespace MT.Tests
                 Assert.False(PRIRONOR.Core.Diario.DiarioVentana.Abierto);
                 Assert.False(PRIRONOR.Core.UI.MediadorFocoUI.HayVentanaAbierta);
             }
-            finally { Descansado(); }
+            finally { Lleno(); }
 
             _mundo.Ejecutar("/place woodwall");
             WearNTear muro = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Where(w => w.name.StartsWith("woodwall")).OrderBy(w => Vector3.Distance(w.transform.position, P.transform.position)).First();

@@ -49,6 +49,7 @@ public class Game : MonoBehaviour
     private void Start()
     {
     }
+
     // ---- Sleeping ----
 
     private float m_sleepTimer;

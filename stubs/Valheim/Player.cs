@@ -892,7 +892,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetJogSpeedFactor() => 1f;
 
-    // ---- Attaching (bed, chair) and sleeping ----
+    // ---- Attaching (a bed) and sleeping ----
 
     // The player lies or sits at the attach point until a move or a jump gets it up.
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset)

@@ -213,6 +213,7 @@ public class Player : Humanoid
         if (m_queuedAttackTimer > 0f && StartAttack(null, false)) m_queuedAttackTimer = 0f;
         if (m_queuedSecondAttackTimer > 0f && StartAttack(null, true)) m_queuedSecondAttackTimer = 0f;
         if (mover.sqrMagnitude > 0f && InEmote()) StopEmote();
+        if ((mover.sqrMagnitude > 0f || ZInput.GetButtonDown("Jump")) && IsAttached()) AttachStop();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -298,6 +299,7 @@ public class Player : Humanoid
         UseStamina(gasto * dt);
         m_swimSkillTimer += dt;
         if (m_swimSkillTimer > 2f) { m_swimSkillTimer = 0f; RaiseSkill(Skills.SkillType.Swim, 1f); }
+        Ahogarse(dt);
     }
 
     public void Dodge(Vector3 dodgeDir)
@@ -944,5 +946,62 @@ public class Player : Humanoid
     private void SetPlacementGhostValid(bool valid)
     {
         m_placementGhostValid = valid;
+    }
+
+    // ---- Attaching (a bed) and sleeping ----
+
+    // The player lies or sits at the attach point until a move or a jump gets it up.
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset)
+    {
+        if (m_attached) return;
+        StopEmote();
+        m_attached = true;
+        m_attachAnimation = attachAnimation;
+        m_attachedToShip = onShip;
+        transform.position = attachPoint.position;
+        transform.rotation = attachPoint.rotation;
+        SetMoveDir(Vector3.zero);
+        if (m_zanim != null) m_zanim.SetBool(attachAnimation, true);
+    }
+
+    public void AttachStop()
+    {
+        if (m_sleeping || !m_attached) return;
+        if (m_zanim != null) m_zanim.SetBool(m_attachAnimation, false);
+        m_attached = false;
+        m_attachAnimation = "";
+        m_attachedToShip = false;
+    }
+
+    // Falling asleep and waking up (Game.UpdateSleeping): the morning greets the sleeper.
+    public void SetSleeping(bool sleep)
+    {
+        if (m_sleeping == sleep) return;
+        m_sleeping = sleep;
+        if (!sleep) Message(MessageHud.MessageType.Center, "$msg_goodmorning", 0, null);
+    }
+
+    // ---- Drowning ----
+
+    private float m_drownDamageTimer;
+
+    // A swimmer out of stamina takes a twentieth of its health each second.
+    private void Ahogarse(float dt)
+    {
+        if (HaveStamina())
+        {
+            m_drownDamageTimer = 0f;
+            return;
+        }
+        m_drownDamageTimer += dt;
+        if (m_drownDamageTimer <= 1f) return;
+        m_drownDamageTimer = 0f;
+        HitData hit = new HitData();
+        hit.m_damage.m_damage = Mathf.CeilToInt(GetMaxHealth() / 20f);
+        hit.m_point = GetCenterPoint();
+        hit.m_dir = Vector3.down;
+        hit.m_pushForce = 10f;
+        hit.m_hitType = HitData.HitType.Drowning;
+        Damage(hit);
     }
 }

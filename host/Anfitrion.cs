@@ -351,6 +351,9 @@ public static class Anfitrion
         hit.m_point = p.GetCenterPoint();
         hit.m_dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : Vector3.forward;
         hit.m_hitType = HitData.HitType.EnemyHit;
+        // A creature's weapon hit, as the game's Attack makes it: it can be blocked and dodged.
+        hit.m_blockable = true;
+        hit.m_dodgeable = true;
         hit.SetAttacker(atacante);
         float antes = p.GetHealth();
         p.Damage(hit);

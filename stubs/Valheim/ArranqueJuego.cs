@@ -98,6 +98,14 @@ public static class ArranqueJuego
                 f.m_fuelItem = combustible.GetComponent<ItemDrop>();
         }
 
+        // An item's attack shoots the projectile prefab named in the list (ammo: what the bow lets go).
+        foreach (Linea l in lista)
+        {
+            string proyectil = l.Valor("projectile");
+            if (l.Tipo == "item" && proyectil != null && s_prefabs.TryGetValue(proyectil, out GameObject pp))
+                s_prefabs[l.Nombre].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = pp;
+        }
+
         PrefabJugador = CrearJugador();
         conVista.Add(PrefabJugador);
 
@@ -282,6 +290,7 @@ public static class ArranqueJuego
         string animacion = l.Valor("anim");
         if (animacion != null)
             sd.m_attack.m_attackAnimation = animacion;
+        sd.m_attack.m_attackType = Enumerado(l.Valor("attack"), sd.m_attack.m_attackType);
         // No English text for vanilla items here: the prefab's name stands in for it.
         if (loc.Localize(sd.m_name) == "[" + palabra + "]")
             loc.AddWord(palabra, l.Nombre);

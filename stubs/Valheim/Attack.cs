@@ -46,6 +46,9 @@ public class Attack
         m_weapon = weapon;
         m_zanim = zanim;
         m_animEvent = animEvent;
+        // A bow shoots its ammo: none in the inventory, no shot (the game says "out of" it).
+        m_ammoItem = m_attackType == AttackType.Projectile && m_attackProjectile == null ? FindAmmo(character, weapon) : null;
+        if (m_attackType == AttackType.Projectile && m_attackProjectile == null && m_ammoItem == null) return false;
         float estamina = GetAttackStamina();
         if (estamina > 0f && !character.HaveStamina(estamina + 0.1f)) return false;
         float eitr = GetAttackEitr(character, weapon) > 0f ? m_attackEitr : 0f;
@@ -172,13 +175,20 @@ public class Attack
 
     private void LanzarProyectil()
     {
-        if (m_attackProjectile == null) return;
+        GameObject prefab = m_attackProjectile ?? m_ammoItem?.m_shared.m_attack.m_attackProjectile;
+        if (prefab == null) return;
         Vector3 origen = m_character.GetCenterPoint() + m_character.transform.forward * 0.5f;
         Vector3 dir = m_character.GetLookDir();
-        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, origen, Quaternion.LookRotation(dir));
+        HitData golpe = CrearGolpe(origen, dir);
+        if (m_ammoItem != null)
+        {
+            golpe.m_damage.Add(m_ammoItem.GetDamage());
+            m_character.GetInventory().RemoveItem(m_ammoItem, 1);
+        }
+        GameObject go = UnityEngine.Object.Instantiate(prefab, origen, Quaternion.LookRotation(dir));
         Projectile proyectil = go.GetComponent<Projectile>();
         if (proyectil != null)
-            proyectil.Setup(m_character, dir * m_projectileVel, -1f, CrearGolpe(origen, dir), m_weapon, null);
+            proyectil.Setup(m_character, dir * m_projectileVel, -1f, golpe, m_weapon, m_ammoItem);
     }
 
     public EffectList m_startEffect = new EffectList();
@@ -201,5 +211,16 @@ public class Attack
     private void FireProjectileBurst()
     {
         LanzarProyectil();
+    }
+
+    // The ammo a bow shoots: the equipped one, else the first of the weapon's kind in the inventory.
+    private static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        ItemDrop.ItemData puesta = character.GetAmmoItem();
+        if (puesta != null && character.GetInventory().ContainsItem(puesta)) return puesta;
+        foreach (ItemDrop.ItemData item in character.GetInventory().GetAllItems())
+            if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && item.m_shared.m_skillType == weapon.m_shared.m_skillType)
+                return item;
+        return null;
     }
 }

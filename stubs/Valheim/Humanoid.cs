@@ -494,4 +494,6 @@ public class Humanoid : Character
         inventory.RemoveOneItem(item);
         return true;
     }
+
+    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 }

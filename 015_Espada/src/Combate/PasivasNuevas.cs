@@ -221,7 +221,10 @@ namespace PRIRONOR.Espada
                 m_skill = p.GetCurrentWeapon()?.m_shared.m_skillType ?? Skills.SkillType.Swords,
             };
             hit.SetAttacker(p);
-            c.Damage(hit);
+            // Un golpe regalado: no vuelve a pasar por los bonos, golpes extra ni la práctica del golpe que lo dio.
+            OutgoingStylePatch.EnTecnica = true;
+            try { c.Damage(hit); }
+            finally { OutgoingStylePatch.EnTecnica = false; }
         }
     }
 }

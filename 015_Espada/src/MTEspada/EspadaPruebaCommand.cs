@@ -45,7 +45,7 @@ namespace PRIRONOR.Espada
                     Console.instance.Print(Tr.Get("espada_test_backup_invalid_kept_unchanged"));
                     return;
                 }
-                foreach (string k in p.m_customData.Keys.Where(k => k.StartsWith("PRIRONOR.Espada.", System.StringComparison.Ordinal)).ToArray())
+                foreach (string k in p.m_customData.Keys.Where(k => k.StartsWith("PRIRONOR.Espada.", System.StringComparison.Ordinal) || k.StartsWith("MT.Espada.XP.", System.StringComparison.Ordinal)).ToArray())
                 {
                     p.m_customData.Remove(k);
                 }
@@ -66,13 +66,13 @@ namespace PRIRONOR.Espada
             if (!p.m_customData.ContainsKey(Backup))
             {
                 p.m_customData[Backup] = string.Join(";", p.m_customData
-                    .Where(kv => kv.Key.StartsWith("PRIRONOR.Espada.", System.StringComparison.Ordinal))
+                    .Where(kv => kv.Key.StartsWith("PRIRONOR.Espada.", System.StringComparison.Ordinal) || kv.Key.StartsWith("MT.Espada.XP.", System.StringComparison.Ordinal))
                     .Select(kv => kv.Key + ":" + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(kv.Value))));
             }
             foreach (Estilo e in Estilos.All)
             {
                 Estilos.SetRank(p, e, rank);
-                p.m_customData["PRIRONOR.Espada.XP." + e.ToString()] = Maestria.Umbrales[rank].ToString(System.Globalization.CultureInfo.InvariantCulture);
+                p.m_customData["MT.Espada.XP." + e.ToString()] = Maestria.Umbrales[rank].ToString(System.Globalization.CultureInfo.InvariantCulture);
                 foreach (Logro l in Logros.Required[(int)e])
                 {
                     Logros.Set(p, l, Logros.Needed[rank]);

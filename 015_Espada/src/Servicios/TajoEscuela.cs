@@ -102,7 +102,9 @@ namespace PRIRONOR.Espada
 
                 var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = danoBase }, m_point = victima.GetCenterPoint(), m_dir = fwd, m_pushForce = 6f, m_staggerMultiplier = 0.5f, m_skill = arma.m_shared.m_skillType };
                 hit.SetAttacker(p);
-                victima.Damage(hit);
+                OutgoingStylePatch.EnTecnica = true;
+                try { victima.Damage(hit); }
+                finally { OutgoingStylePatch.EnTecnica = false; }
                 EstiloVfx.Burst(p, Estilo.Espada, hit.m_point);
             }
             return radio;

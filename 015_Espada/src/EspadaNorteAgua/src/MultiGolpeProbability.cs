@@ -448,7 +448,9 @@ namespace PRIRONOR.Espada
             if (attacker != null && !attacker.IsDead() &&
                 Vector3.Distance(p.transform.position, attacker.transform.position) <= 4.8f)
             {
-                attacker.Damage(outHit);
+                OutgoingStylePatch.EnTecnica = true;
+                try { attacker.Damage(outHit); }
+                finally { OutgoingStylePatch.EnTecnica = false; }
                 if (flujoTotal || (perfect && Artes.Has(p, Arte.Contracorriente))) attacker.Stagger(dir);
             }
 
@@ -463,7 +465,9 @@ namespace PRIRONOR.Espada
                 h.m_damage.Modify(0.6f);
                 h.m_point = other.GetCenterPoint();
                 h.m_dir = d.normalized;
-                other.Damage(h);
+                OutgoingStylePatch.EnTecnica = true;
+                try { other.Damage(h); }
+                finally { OutgoingStylePatch.EnTecnica = false; }
             }
         }
     }

@@ -20,7 +20,11 @@ namespace PRIRONOR.Espada
 
             // Con la barra de magia activa se descartan las técnicas preparadas.
             var barra = PRIRONOR.Core.Barra.BarraArtes.Para(p);
-            if (barra?.Id == "magia") { Preparadas.Vaciar(p); return; }
+            if (barra?.Id == "magia")
+            {
+                for (int i = lista.Count - 1; i >= 0; i--) if (lista[i] is DefTecnica) lista.RemoveAt(i);
+                return;
+            }
 
             // Cada técnica preparada que vale ahora va a la cola con su color.
             for (int i = 0; i < lista.Count; i++)

@@ -399,6 +399,43 @@ namespace MT.Tests
                 Assert.NotNull(ObjectDB.instance.GetStatusEffect(se.GetStableHashCode()));
         }
 
+        // ---- ESP-17 ----
+
+        [Fact]
+        public void ESP17_ConElMantoLaEstelaDeLaEspadaArdeYAlApagarloVuelve()
+        {
+            Rango(2);
+            _mundo.Ejecutar("mt_awaken", "mt_level reserve 100", "mt_level mastery 100", "mt_level control 100");
+            _mundo.Ejecutar("/equip SwordIron");
+            MeleeWeaponTrail estela = P.GetComponentsInChildren<MeleeWeaponTrail>(true).FirstOrDefault();
+            Assert.NotNull(estela);
+            var colores = HarmonyLib.Traverse.Create(estela).Field("_colors");
+            Color[] antes = colores.GetValue<Color[]>();
+            string salida = "";
+            try
+            {
+                if (!PRIRONOR.Core.Touki.Manto.Active)
+                {
+                    salida = _mundo.Ejecutar("/wait 40");
+                    if (PRIRONOR.Core.Diario.DiarioVentana.Abierto) _mundo.Ejecutar("/key Escape");
+                    salida += _mundo.Ejecutar("/key B", "/frames 3");
+                }
+                Assert.True(PRIRONOR.Core.Touki.Manto.Active, salida);
+                _mundo.Ejecutar("/frames 10");
+                Color[] ardiendo = colores.GetValue<Color[]>();
+                Assert.NotNull(ardiendo);
+                Assert.Equal(new Color(1f, 0.55f, 0.1f, 0.85f), ardiendo[1]);
+                Assert.NotNull(estela.transform.Find("MT_LuzTajo"));
+            }
+            finally
+            {
+                if (PRIRONOR.Core.Touki.Manto.Active) _mundo.Ejecutar("/hold B", "/frames 25", "/release B", "/frames 2");
+            }
+            _mundo.Ejecutar("/frames 10");
+            Assert.False(PRIRONOR.Core.Touki.Manto.Active);
+            Assert.Same(antes, colores.GetValue<Color[]>());
+        }
+
         // ---- ESP-18 ----
 
         [Fact]
@@ -515,5 +552,35 @@ namespace MT.Tests
             Assert.Equal(5, MaestriaRules.Eco(10, 2f));
             Assert.Equal(2, MaestriaRules.Eco(10, -1f));
         }
-    }
+    
+        [Fact]
+        public void TrianguloRulesVentajaYDesventajaConTopeYEmpaquetado()
+        {
+            int espada = (int)Estilo.Espada, agua = (int)Estilo.Agua, norte = (int)Estilo.Norte;
+            // Sword beats North, North beats Water, Water beats Sword.
+            Assert.Equal(norte, TrianguloRules.Vence(espada));
+            Assert.Equal(agua, TrianguloRules.VencidoPor(espada));
+            // Sword 4 against a North 6 defender without Water: +12 %.
+            Assert.Equal(1.12f, TrianguloRules.Factor(espada, new[] { 4, 0, 0 }, new[] { 0, 0, 6 }), 3);
+            // Against a Water 6 defender: −18 % (the cap).
+            Assert.Equal(0.82f, TrianguloRules.Factor(espada, new[] { 6, 0, 0 }, new[] { 0, 9, 0 }), 3);
+            Assert.Equal(1f, TrianguloRules.Factor(5, new[] { 6, 6, 6 }, new[] { 6, 6, 6 }));
+            Assert.Equal(new[] { 7, 0, 3 }, TrianguloRules.Desempaquetar(TrianguloRules.Empaquetar(9, -1, 3)));
+        }
+
+        [Fact]
+        public void ArcoRulesRangoSobraYPotenciaDeLasArtes()
+        {
+            Assert.Equal(0, ArcoRules.Rank(59));
+            Assert.Equal(1, ArcoRules.Rank(60));
+            Assert.Equal(6, ArcoRules.Rank(999999));
+            Assert.Equal(0, ArcoRules.Sobra(1, 3));
+            Assert.Equal(5, ArcoRules.Sobra(9, 1));
+            // Two ranks over the art, with tōki, at full draw; a loose draw keeps 40 %.
+            Assert.Equal(1.16f * 1.25f, ArcoRules.Potencia(3, 1, true, 1f), 3);
+            Assert.Equal(0.4f, ArcoRules.Potencia(1, 1, false, -2f), 3);
+            Assert.Equal(3, ArcoRules.XpPorImpacto(30f, true));
+            Assert.Equal(1f, ArcoRules.Tension(5f, 0f));
+        }
+}
 }

@@ -291,11 +291,20 @@ public static class ArranqueJuego
         if (animacion != null)
             sd.m_attack.m_attackAnimation = animacion;
         sd.m_attack.m_attackType = Enumerado(l.Valor("attack"), sd.m_attack.m_attackType);
+        // A melee weapon's model (blank: the art is absent) is its "attach" child, with the swing's trail.
+        if (Array.IndexOf(ArmasConEstela, sd.m_skillType) >= 0)
+            Hijo(go, "attach").AddComponent<MeleeWeaponTrail>();
         // No English text for vanilla items here: the prefab's name stands in for it.
         if (loc.Localize(sd.m_name) == "[" + palabra + "]")
             loc.AddWord(palabra, l.Nombre);
         return go;
     }
+
+    private static readonly Skills.SkillType[] ArmasConEstela =
+    {
+        Skills.SkillType.Swords, Skills.SkillType.Knives, Skills.SkillType.Clubs, Skills.SkillType.Polearms,
+        Skills.SkillType.Spears, Skills.SkillType.Axes,
+    };
 
     private static GameObject CrearPieza(Linea l)
     {

@@ -69,7 +69,15 @@ public class VisEquipment : MonoBehaviour
         m_currentLeftItemVariant = variant;
     }
 
-    public void SetRightItem(int hash, int quality) => m_currentRightItemHash = hash;
+    public void SetRightItem(int hash, int quality)
+    {
+        if (hash != m_currentRightItemHash)
+        {
+            if (m_rightItemInstance != null) Destroy(m_rightItemInstance);
+            m_rightItemInstance = hash != 0 ? AttachItem(hash, 0, m_rightHand != null ? m_rightHand : transform) : null;
+        }
+        m_currentRightItemHash = hash;
+    }
 
     public void SetLeftBackItem(int hash, int variant, int quality)
     {
@@ -115,6 +123,17 @@ public class VisEquipment : MonoBehaviour
         Transform modelo = prefab.transform.Find("attach_back") ?? prefab.transform.Find("attach");
         if (modelo == null) return null;
         GameObject copia = Instantiate(modelo.gameObject, punto, false);
+        copia.name = prefab.name;
+        return copia;
+    }
+
+    // The held item: a copy of the item's "attach" model in the hand (null when the item has none).
+    private GameObject AttachItem(int itemHash, int variant, Transform joint)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
+        Transform modelo = prefab != null ? prefab.transform.Find("attach") : null;
+        if (modelo == null) return null;
+        GameObject copia = Instantiate(modelo.gameObject, joint, false);
         copia.name = prefab.name;
         return copia;
     }

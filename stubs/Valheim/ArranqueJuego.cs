@@ -300,12 +300,6 @@ public static class ArranqueJuego
         return go;
     }
 
-    private static readonly Skills.SkillType[] ArmasConEstela =
-    {
-        Skills.SkillType.Swords, Skills.SkillType.Knives, Skills.SkillType.Clubs, Skills.SkillType.Polearms,
-        Skills.SkillType.Spears, Skills.SkillType.Axes,
-    };
-
     private static GameObject CrearPieza(Linea l)
     {
         GameObject go = NuevoPrefab(l.Nombre);
@@ -587,4 +581,11 @@ public static class ArranqueJuego
     {
         return valor != null && float.TryParse(valor, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : 0f;
     }
+
+    // The melee weapons whose model carries a swing trail.
+    private static readonly Skills.SkillType[] ArmasConEstela =
+    {
+        Skills.SkillType.Swords, Skills.SkillType.Knives, Skills.SkillType.Clubs, Skills.SkillType.Polearms,
+        Skills.SkillType.Spears, Skills.SkillType.Axes,
+    };
 }

@@ -98,6 +98,14 @@ public static class ArranqueJuego
                 f.m_fuelItem = combustible.GetComponent<ItemDrop>();
         }
 
+        // An item's attack shoots the projectile prefab named in the list (ammo: what the bow lets go).
+        foreach (Linea l in lista)
+        {
+            string proyectil = l.Valor("projectile");
+            if (l.Tipo == "item" && proyectil != null && s_prefabs.TryGetValue(proyectil, out GameObject pp))
+                s_prefabs[l.Nombre].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = pp;
+        }
+
         PrefabJugador = CrearJugador();
         conVista.Add(PrefabJugador);
 
@@ -282,6 +290,10 @@ public static class ArranqueJuego
         string animacion = l.Valor("anim");
         if (animacion != null)
             sd.m_attack.m_attackAnimation = animacion;
+        sd.m_attack.m_attackType = Enumerado(l.Valor("attack"), sd.m_attack.m_attackType);
+        // A melee weapon's model (blank: the art is absent) is its "attach" child, with the swing's trail.
+        if (Array.IndexOf(ArmasConEstela, sd.m_skillType) >= 0)
+            Hijo(go, "attach").AddComponent<MeleeWeaponTrail>();
         // No English text for vanilla items here: the prefab's name stands in for it.
         if (loc.Localize(sd.m_name) == "[" + palabra + "]")
             loc.AddWord(palabra, l.Nombre);
@@ -572,4 +584,11 @@ public static class ArranqueJuego
     {
         return valor != null && float.TryParse(valor, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : 0f;
     }
+
+    // The melee weapons whose model carries a swing trail.
+    private static readonly Skills.SkillType[] ArmasConEstela =
+    {
+        Skills.SkillType.Swords, Skills.SkillType.Knives, Skills.SkillType.Clubs, Skills.SkillType.Polearms,
+        Skills.SkillType.Spears, Skills.SkillType.Axes,
+    };
 }

@@ -157,6 +157,7 @@ public static class ArranqueJuego
         GameObject tienda = Hijo(gui, "Store");
         tienda.SetActive(false);
         tienda.AddComponent<StoreGui>().m_rootPanel = Hijo(tienda, "root");
+        tienda.AddComponent<Canvas>();
         tienda.SetActive(true);
 
         GameObject texto = Hijo(gui, "TextInput");

@@ -39,7 +39,7 @@ namespace PRIRONOR.Core.Commands
             { "barrier", "barrera" }, { "summoning", "invocacion" }, { "blood", "sangre" },
             { "reserve", "reserva" }, { "mastery", "dominio" }, { "meditation", "meditacion" },
             { "greatreserve", "granreserva" }, { "reflex", "reflejo" }, { "sword", "espada" },
-            { "north", "norte" }, { "scale", "escala" },
+            { "north", "norte" },
         };
     }
 }

@@ -132,7 +132,7 @@ namespace PRIRONOR.Magia
             if (__result == null || __instance == null || !__instance.name.StartsWith("Haldor")) return;
             // Si la tienda ya lleva lo nuestro (otra pasada o un mod que enumera de
             // esta fuente), no se duplica.
-            if (__result.Any(t => t.m_prefab != null && t.m_prefab.name.StartsWith("MT_"))) return;
+            if (__result.Any(t => t.m_prefab != null && TiendaMagia.Ofertas().Any(o => o.Item == t.m_prefab.name))) return;
             // Plantilla: un puesto ya a la venta, para copiar su forma exacta. Los
             // elementos de Magia no llevan efectos; se apagan también en la copia por si
             // el puesto elegido traía alguno.

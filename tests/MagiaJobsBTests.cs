@@ -270,10 +270,13 @@ namespace MT.Tests
             Libre();
             try
             {
-                string salida = _mundo.Ejecutar("/key J", "/click Loot", "/key PageDown", "/screen");
+                string salida = _mundo.Ejecutar("/key J", "/click Loot", "/screen");
                 Assert.Contains("Staves, scrolls and grimoires that creatures drop, and who drops them.", salida);
-                Assert.Contains("Dropped by: Eikthyr 100 %", salida);
-                Assert.Contains("Greydwarf_Shaman 12 %", salida);
+                Assert.Contains("Label: Apprentice staff", salida);
+                Assert.Contains("Dropped by: Greydwarf_Shaman 4 % · Greydwarf_Elite 2 %", salida);
+                salida = _mundo.Ejecutar("/key PageDown", "/screen");
+                Assert.Contains("Label: Aqua Heartia", salida);
+                Assert.Contains("Dropped by: Dragon 10 %", salida);
                 salida = _mundo.Ejecutar("/click Magic", "/screen");
                 Assert.Contains("of the 92 spells.", salida);
             }
@@ -331,6 +334,39 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void MAG31_MtGrabCambiaElTamanoYElAgarreDelBaston()
+        {
+            Libre();
+            try
+            {
+                _mundo.Ejecutar("/equip MT_BastonAprendiz");
+                Transform modelo = Agarre.HeldModel(P, out string prefab);
+                Assert.Equal("MT_BastonAprendiz", prefab);
+                Assert.NotNull(modelo);
+                float escala = Agarre.Scale(prefab);
+                Vector3 giro = Agarre.Rotation(prefab), sitio = Agarre.Offset(prefab);
+                try
+                {
+                    string salida = _mundo.Ejecutar("mt_grab scale 1.2");
+                    Assert.Contains("MT_BastonAprendiz: scale 1.2 (saved)", salida);
+                    Assert.Equal(1.2f, modelo.localScale.x, 3);
+                    salida = _mundo.Ejecutar("mt_grab 90 0 45 0 0.1 0");
+                    Assert.Contains("MT_BastonAprendiz: rotation 90 0 45 · position 0 0.1 0 (saved)", salida);
+                    Assert.Equal(0.1f, modelo.localPosition.y, 3);
+                }
+                finally
+                {
+                    Agarre.SetScale(prefab, escala);
+                    Agarre.Set(prefab, giro, sitio);
+                }
+            }
+            finally
+            {
+                Quitar("MT_BastonAprendiz");
+            }
+        }
+
+        [Fact]
         public void MAG31_ElAliasDeMtGrabDejaPasarScale()
         {
             // mt_grab reads "scale"; the alias translates Spanish words but leaves this one as it is.
@@ -347,6 +383,24 @@ namespace MT.Tests
             public override string Name => "registro";
             public override string Help => "";
             public override void Run(string[] args) { Recibido = args; }
+        }
+
+        [Fact]
+        public void MAG34_MtDumpBodyEscribeElCuerpo()
+        {
+            string salida = _mundo.Ejecutar("mt_dump_body");
+            string ruta = System.IO.Path.Combine(MTMagiaPlugin.ModelDir, "cuerpo_hombre.txt");
+            try
+            {
+                Assert.Contains("mt_dump_body: 0 vertices, 2 bones", salida);
+                string[] lineas = System.IO.File.ReadAllLines(ruta);
+                Assert.StartsWith("CUERPO hombre", lineas[0]);
+                Assert.StartsWith("B Head Hips", lineas[2]);
+            }
+            finally
+            {
+                System.IO.File.Delete(ruta);
+            }
         }
 
         [Fact]

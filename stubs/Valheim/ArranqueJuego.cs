@@ -280,6 +280,9 @@ public static class ArranqueJuego
         sd.m_damages.m_poison = Numero(l.Valor("poison"));
         sd.m_damages.m_spirit = Numero(l.Valor("spirit"));
         drop.m_itemData.m_dropPrefab = go;
+        // attach=true: the held model, the child the game copies into the hand (blank: the art is absent).
+        if (l.Valor("attach") == "true")
+            Hijo(go, "attach");
         string animacion = l.Valor("anim");
         if (animacion != null)
             sd.m_attack.m_attackAnimation = animacion;
@@ -434,6 +437,8 @@ public static class ArranqueJuego
         cabeza.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         cuerpo.bones = new[] { caderas.transform, cabeza.transform };
         cuerpo.rootBone = caderas.transform;
+        // The body mesh is art the repository lacks: a blank placeholder, bound to the two bones.
+        cuerpo.sharedMesh = new Mesh { name = "body", bindposes = new[] { Matrix4x4.identity, Matrix4x4.identity } };
         vis.m_bodyModel = cuerpo;
         go.AddComponent<Skills>();
         Player jugador = go.AddComponent<Player>();

@@ -69,7 +69,11 @@ public class VisEquipment : MonoBehaviour
         m_currentLeftItemVariant = variant;
     }
 
-    public void SetRightItem(int hash, int quality) => m_currentRightItemHash = hash;
+    public void SetRightItem(int hash, int quality)
+    {
+        if (hash != m_currentRightItemHash) CambiarMano(ref m_rightItemInstance, hash, m_rightHand);
+        m_currentRightItemHash = hash;
+    }
 
     public void SetLeftBackItem(int hash, int variant, int quality)
     {
@@ -117,5 +121,16 @@ public class VisEquipment : MonoBehaviour
         GameObject copia = Instantiate(modelo.gameObject, punto, false);
         copia.name = prefab.name;
         return copia;
+    }
+
+    // The item in the hand, as the game's AttachItem makes it: a copy of the item's "attach" model at the hand.
+    private void CambiarMano(ref GameObject instancia, int hash, Transform mano)
+    {
+        if (instancia != null) Destroy(instancia);
+        instancia = null;
+        GameObject prefab = hash != 0 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
+        Transform modelo = prefab != null ? prefab.transform.Find("attach") : null;
+        if (modelo == null) return;
+        instancia = Instantiate(modelo.gameObject, mano != null ? mano : transform, false);
     }
 }

@@ -147,6 +147,8 @@ public static class Anfitrion
             case "/time":
                 Hora(resto);
                 return false;
+            case "/craft":
+                return Fabricar(resto);
             case "/setkey":
                 if (resto.Length == 0) Escribir("Usage: /setkey KEY");
                 else
@@ -500,5 +502,35 @@ public static class Anfitrion
     private static void Escribir(string texto)
     {
         System.Console.Out.WriteLine(texto);
+    }
+
+    // /craft ITEM: at the crafting window (Tab), the item's recipe picked and Craft pressed; frames run until the craft is over.
+    private static bool Fabricar(string resto)
+    {
+        Player p = Jugador();
+        if (p == null) return false;
+        if (resto.Length == 0)
+        {
+            Escribir("Usage: /craft ITEM");
+            return false;
+        }
+        Recipe receta = ObjectDB.instance.m_recipes.Find(r => r != null && r.m_item != null && r.m_item.gameObject.name == resto);
+        if (receta == null)
+        {
+            Escribir("No recipe for " + resto + ".");
+            return false;
+        }
+        string nombre = receta.m_item.m_itemData.m_shared.m_name;
+        int antes = p.GetInventory().CountItems(nombre);
+        InventoryGui gui = InventoryGui.instance;
+        gui.Show();
+        gui.SetRecipe(receta);
+        gui.OnCraftPressed();
+        Fotogramas((int)Math.Ceiling(gui.m_craftDuration / Fotograma) + 5);
+        gui.Hide();
+        Fotogramas(FotogramasPorLinea);
+        int hechos = p.GetInventory().CountItems(nombre) - antes;
+        Escribir(hechos > 0 ? "Crafted " + hechos + " " + resto + "." : "Nothing crafted: " + resto + ".");
+        return true;
     }
 }

@@ -36,6 +36,19 @@ namespace MT.Tests
             }
         }
 
+        // The bag's unequipped items set aside (other tests may leave it full), to be given back by Devolver.
+        private static List<ItemDrop.ItemData> Apartar()
+        {
+            var fuera = P.GetInventory().GetAllItems().Where(i => !i.m_equipped).ToList();
+            foreach (var it in fuera) P.GetInventory().RemoveItem(it);
+            return fuera;
+        }
+
+        private static void Devolver(List<ItemDrop.ItemData> fuera)
+        {
+            foreach (var it in fuera) P.GetInventory().AddItem(it);
+        }
+
         private static int Cuantos(string prefab) =>
             P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
@@ -67,6 +80,7 @@ namespace MT.Tests
             Libre();
             float antes = MTMagiaPlugin.PergaminoProbMult.Value;
             MTMagiaPlugin.PergaminoProbMult.Value = 10f;   // 12 % × 10: the roll always gives it
+            var apartados = Apartar();
             int habia = Hay(Bastones.Pergamino);
             try
             {
@@ -78,6 +92,7 @@ namespace MT.Tests
             {
                 MTMagiaPlugin.PergaminoProbMult.Value = antes;
                 Recoger("MaceNeedle", Bastones.Pergamino, "Resin", "GreydwarfEye");
+                Devolver(apartados);
             }
         }
 
@@ -86,6 +101,7 @@ namespace MT.Tests
         {
             Libre();
             Character esqueleto = null;
+            var apartados = Apartar();
             try
             {
                 _mundo.Ejecutar("/give MT_PocionVidaMenor 2", "/give MT_PergaminoEstamina", "/spawn Skeleton");
@@ -116,6 +132,47 @@ namespace MT.Tests
                 Quitar("MT_PocionVidaMenor", "MT_PergaminoEstamina");
                 P.SetHealth(P.GetMaxHealth());
                 EsperasFuera();
+                Devolver(apartados);
+            }
+        }
+
+        [Fact]
+        public void MAG19_LaBaseSeCueceYElPergaminoPideSuHechizoYMana()
+        {
+            Libre();
+            var datos = new Dictionary<string, string>(P.m_customData);
+            var habia = new HashSet<CraftingStation>(Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None));
+            var apartados = Apartar();
+            try
+            {
+                string salida = _mundo.Ejecutar("/place piece_cauldron", "/give Raspberry 10", "/give Blueberries 5", "/give Dandelion 5", "/give Honey 3",
+                    "/craft MT_BasePocionVidaMenor");
+                Assert.True(salida.Contains("Crafted 1 MT_BasePocionVidaMenor."), salida);
+                Assert.Equal(0, Cuantos("Raspberry"));
+
+                P.m_customData.Remove("PRIRONOR.Magia.Aprendidos");
+                salida = _mundo.Ejecutar("/place piece_workbench", "/give MT_PapelPergamino", "/give MT_TintaMagica", "/craft MT_PergaminoCuracion");
+                Assert.Contains("To write this scroll you must know Curar.", salida);
+                Assert.Contains("Nothing crafted: MT_PergaminoCuracion.", salida);
+                Assert.Equal(1, Cuantos("MT_PapelPergamino"));
+
+                P.AddEitr(P.GetMaxEitr());
+                float eitr = P.GetEitr();
+                salida = _mundo.Ejecutar("mt_learn curar", "/craft MT_PergaminoCuracion");
+                Assert.Contains("Crafted 1 MT_PergaminoCuracion.", salida);
+                Assert.True(P.GetEitr() < eitr - 5f, "eitr " + eitr + " -> " + P.GetEitr());
+                Assert.Equal(0, Cuantos("MT_PapelPergamino"));
+            }
+            finally
+            {
+                foreach (CraftingStation c in Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None))
+                    if (c != null && !habia.Contains(c)) ZNetScene.instance.Destroy(c.gameObject);
+                Quitar("MT_BasePocionVidaMenor", "MT_PergaminoCuracion", "MT_PapelPergamino", "MT_TintaMagica", "Raspberry", "Blueberries", "Dandelion", "Honey");
+                P.m_customData.Clear();
+                foreach (var kv in datos) P.m_customData[kv.Key] = kv.Value;
+                P.AddEitr(P.GetMaxEitr());
+                _mundo.Ejecutar("/frames 5");
+                Devolver(apartados);
             }
         }
 
@@ -145,6 +202,7 @@ namespace MT.Tests
         {
             Libre();
             Character enemigo = null;
+            var apartados = Apartar();
             try
             {
                 _mundo.Ejecutar("/equip MaceBronze", "/spawn Greydwarf_Elite");
@@ -167,6 +225,7 @@ namespace MT.Tests
                 P.GetSEMan().RemoveStatusEffect("MT_AceiteFuego".GetStableHashCode(), false);
                 Quitar("MaceBronze", "MT_AceiteFuego");
                 EsperasFuera();
+                Devolver(apartados);
             }
         }
 
@@ -217,6 +276,7 @@ namespace MT.Tests
         public void MAG24_MuertoConFuegoSueltaCarneAsadaYLoRotoLejosNoDejaBotin()
         {
             Libre();
+            var apartados = Apartar();
             try
             {
                 string salida = _mundo.Ejecutar("/equip MaceBronze", "/give MT_AceiteFuego", "/use MT_AceiteFuego", "/spawn Boar 1.5", "/attack", "/frames 30");
@@ -236,6 +296,7 @@ namespace MT.Tests
                 P.GetSEMan().RemoveStatusEffect("MT_AceiteFuego".GetStableHashCode(), false);
                 Recoger("MaceBronze", "MT_AceiteFuego", "CookedMeat", "RawMeat", "LeatherScraps", "Stone");
                 EsperasFuera();
+                Devolver(apartados);
             }
         }
 
@@ -261,6 +322,42 @@ namespace MT.Tests
             {
                 _mundo.Ejecutar("/key Escape");
                 if (tienda != null) Object.Destroy(tienda);
+            }
+        }
+
+        [Fact]
+        public void MAG27_OrstedRecitaSusHechizosPorElLibroYSuCargaSeVe()
+        {
+            Libre();
+            var lanzados = new List<string>();
+            var cargas = new List<int>();
+            System.Action<Character, string> oir = (quien, token) =>
+            {
+                if (quien == null || !quien.name.StartsWith("MT_Orsted")) return;
+                lanzados.Add(token);
+                // MAG-26: the charge is on the caster's ZDO, where every client's CargaVisible reads it.
+                cargas.Add(quien.GetComponent<ZNetView>().GetZDO().GetInt("mt_carga_id"));
+            };
+            PRIRONOR.Core.Npc.EventosNpc.AlLanzar += oir;
+            Character orsted = null;
+            try
+            {
+                _mundo.Ejecutar("/spawn MT_Orsted 12");
+                orsted = Criatura("MT_Orsted");
+                Assert.NotNull(orsted.GetComponent<MagoNpc>());     // a mage by trade: the spell brain is on
+                for (int i = 0; i < 8 && lanzados.Count == 0; i++) _mundo.Ejecutar("/wait 1");
+                Assert.NotEmpty(lanzados);
+                Assert.StartsWith("$magia_spell_", lanzados[0]);
+                string id = lanzados[0].Substring("$magia_spell_".Length);
+                if (CargaCompartida.TieneVista(id)) Assert.Equal(id.GetStableHashCode(), cargas[0]);
+            }
+            finally
+            {
+                PRIRONOR.Core.Npc.EventosNpc.AlLanzar -= oir;
+                Borrar(orsted);
+                _mundo.Ejecutar("/frames 5");
+                P.SetHealth(P.GetMaxHealth());
+                Libre();
             }
         }
 
@@ -337,6 +434,7 @@ namespace MT.Tests
         public void MAG31_MtGrabCambiaElTamanoYElAgarreDelBaston()
         {
             Libre();
+            var apartados = Apartar();
             try
             {
                 _mundo.Ejecutar("/equip MT_BastonAprendiz");
@@ -363,6 +461,7 @@ namespace MT.Tests
             finally
             {
                 Quitar("MT_BastonAprendiz");
+                Devolver(apartados);
             }
         }
 
@@ -407,6 +506,7 @@ namespace MT.Tests
         public void MAG32_MtGiveDaPorNombreIngles()
         {
             Libre();
+            var apartados = Apartar();
             try
             {
                 string salida = _mundo.Ejecutar("mt_give magic_scroll 2", "mt_give apprentice_wand", "/frames 60");
@@ -418,6 +518,7 @@ namespace MT.Tests
             finally
             {
                 Recoger("MT_PergaminoMagiaRara", "MT_VaritaAprendiz");
+                Devolver(apartados);
             }
         }
 

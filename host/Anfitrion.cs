@@ -155,6 +155,9 @@ public static class Anfitrion
                     Escribir("World key set: " + resto);
                 }
                 return false;
+            case "/mouse":
+                Raton(resto);
+                return false;
             default:
                 Escribir("Unknown action: " + partes[0]);
                 return false;
@@ -419,6 +422,22 @@ public static class Anfitrion
         if (objetivo < ahora) objetivo += dia;
         ZNet.instance.SetNetTime(objetivo);
         Escribir("Time of day: " + EnvMan.instance.GetDayFraction().ToString("0.00", CultureInfo.InvariantCulture) + " (day " + EnvMan.instance.GetDay() + ").");
+    }
+
+    // /mouse X Y: the mouse to that point (Input.mousePosition: pixels from the bottom-left); /mouse TEXT: over the control showing TEXT.
+    private static void Raton(string resto)
+    {
+        string[] a = Argumentos(resto);
+        float x, y;
+        if (a.Length == 2 && Numero(a[0], out x) && Numero(a[1], out y))
+        {
+            Pantalla.MoverRaton(new Vector2(x, Screen.height - y));
+            Escribir("Mouse at (" + Input.mousePosition.x.ToString("0", CultureInfo.InvariantCulture) + ", " + Input.mousePosition.y.ToString("0", CultureInfo.InvariantCulture) + ").");
+        }
+        else if (resto.Length == 0)
+            Escribir("Usage: /mouse X Y | /mouse TEXT");
+        else if (!Pantalla.MoverRatonA(resto))
+            Escribir("Nothing on screen shows: " + resto);
     }
 
     private static Player Jugador()

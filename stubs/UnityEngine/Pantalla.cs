@@ -44,6 +44,14 @@ namespace UnityEngine
                 eventos.Add(new Event(EventType.MouseDown) { button = 0 });
                 eventos.Add(new Event(EventType.MouseUp) { button = 0 });
             }
+            // The mouse moved with a button held: a drag, as Unity sends it.
+            if (s_raton != s_ratonDibujado)
+                for (KeyCode b = KeyCode.Mouse0; b <= KeyCode.Mouse6; b++)
+                    if (Teclado.Abajo(b) && !Teclado.Bajada(b))
+                    {
+                        eventos.Add(new Event(EventType.MouseDrag) { button = b - KeyCode.Mouse0, delta = s_raton - s_ratonDibujado });
+                        break;
+                    }
             foreach (var c in Teclado.s_cambios)
             {
                 if (c.Key >= KeyCode.Mouse0 && c.Key <= KeyCode.Mouse6)
@@ -73,6 +81,7 @@ namespace UnityEngine
                 if (ev.rawType == EventType.MouseDown && !s_campoTocado) GUI.QuitarFoco();
             }
             s_clic = null;
+            s_ratonDibujado = s_raton;
 
             s_anteriores = s_nuevos;
             var lineas = new List<string>();
@@ -169,5 +178,19 @@ namespace UnityEngine
         }
 
         internal static void ClicHecho() { s_clic = null; }
+
+        private static Vector2 s_ratonDibujado = s_raton;   // where the mouse was at the last OnGUI pass
+
+        /// <summary>Moves the mouse to a point on screen (pixels from the top-left, as IMGUI counts them).</summary>
+        public static void MoverRaton(Vector2 punto) { s_raton = punto; }
+
+        /// <summary>Moves the mouse to the centre of the control showing this text ("TEXT#N" as for Clic); false when none shows it.</summary>
+        public static bool MoverRatonA(string texto)
+        {
+            Elemento e = Buscar(texto);
+            if (e == null) return false;
+            s_raton = e.m_rect.center;
+            return true;
+        }
     }
 }

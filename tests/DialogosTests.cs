@@ -23,6 +23,9 @@ namespace MT.Tests
             Character npc = Character.GetAllCharacters().Last(c => c.name.StartsWith("Dverger"));
             npc.m_faction = Character.Faction.Players;
             CompaneroNpc comp = npc.gameObject.AddComponent<CompaneroNpc>();
+            // The director may have seen the plain Dverger in the frames after the spawn and set it aside as mute: it looks again.
+            ((System.Collections.Generic.HashSet<Character>)typeof(PRIRONOR.Dialogos.DirectorDialogos)
+                .GetField("Mudos", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Remove(npc);
             _mundo.Ejecutar("/frames 2");
             Assert.True(comp.Seguir(Player.m_localPlayer, out _));
             return npc;

@@ -119,7 +119,7 @@ namespace MT.Tests
                 string s = Pantalla(1);
                 Assert.Contains("UI Text HUD_ResourceRow/HUD_ResourceName: HEALTH", s);
                 Assert.InRange(Numero(s, $@"HUD_ResourceLabel: (\d+) / {Mathf.CeilToInt(p.GetMaxHealth())}\b"), p.GetHealth() - 2f, p.GetHealth() + 2f);
-                Assert.InRange(Numero(s, $@"HUD_ResourceLabel: (\d+) / {Mathf.CeilToInt(p.GetMaxStamina())}\b"), 0f, p.GetMaxStamina());
+                Assert.InRange(Numero(s, $@"HUD_ResourceLabel: (\d+) / {Mathf.CeilToInt(p.GetMaxStamina())}\b"), 0f, Mathf.CeilToInt(p.GetMaxStamina()));
                 Assert.Contains("UI Text HUD_ResourceRow/HUD_ResourceName: MANA", s);
                 Assert.Contains("UI Text HUD_ResourceRow/HUD_ResourceName: TŌKI", s);
                 Assert.Matches(@"UI Text HUD_FoodSlot/HUD_FoodTimer: \d+:\d\d", s);

@@ -278,6 +278,8 @@ public static class ArranqueJuego
         sd.m_damages.m_lightning = Numero(l.Valor("lightning"));
         sd.m_damages.m_poison = Numero(l.Valor("poison"));
         sd.m_damages.m_spirit = Numero(l.Valor("spirit"));
+        sd.m_armor = Numero(l.Valor("armor"));
+        if (l.Valor("block") != null) sd.m_blockPower = Numero(l.Valor("block"));
         drop.m_itemData.m_dropPrefab = go;
         string animacion = l.Valor("anim");
         if (animacion != null)

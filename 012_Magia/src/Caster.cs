@@ -140,7 +140,7 @@ public class Caster : MonoBehaviour
             return;
         }
         Favoritos.Migrar(p);
-        string aprendidos = Dato(p, "MT.Magia.Aprendidos");
+        string aprendidos = Dato(p, "PRIRONOR.Magia.Aprendidos");
         string ocultos = Dato(p, "MT.Magia.Ocultos");
         if (p == _cacheP && Time.time < _cHasta && (object)aprendidos == _cAprendidos && (object)ocultos == _cOcultos
             && ShowHidden == _cVerOcultos && Equipado == _cEquipado) return;

@@ -202,4 +202,11 @@ public class Attack
     {
         LanzarProyectil();
     }
+
+    // Where the attack's projectile leaves the body and where it aims (the game's spawn point; Magia reads it by name).
+    private void GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir)
+    {
+        spawnPoint = m_character.GetCenterPoint() + m_character.transform.forward * 0.5f;
+        aimDir = m_character.GetLookDir();
+    }
 }

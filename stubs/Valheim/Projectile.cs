@@ -11,7 +11,9 @@ public class Projectile : MonoBehaviour
 
     private Character m_owner;
     private Vector3 m_vel;
-    private HitData m_damage;
+    private HitData m_originalHitData;
+    // The damage it carries (the game's own field; Magia scales it in flight).
+    public HitData.DamageTypes m_damage;
     private ItemDrop.ItemData m_weapon;
     private ItemDrop.ItemData m_ammo;
     private bool m_didHit;
@@ -23,7 +25,8 @@ public class Projectile : MonoBehaviour
     {
         m_owner = owner;
         m_vel = velocity;
-        m_damage = hitData;
+        m_originalHitData = hitData;
+        if (hitData != null) m_damage = hitData.m_damage;
         m_weapon = item;
         m_ammo = ammo;
         if (velocity.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(velocity);
@@ -49,7 +52,7 @@ public class Projectile : MonoBehaviour
         {
             if (c == null || c == m_owner || c.IsDead()) continue;
             Vector3 centro = c.GetCenterPoint();
-            if (DistanciaASegmento(centro, desde, hasta) > m_rayRadius + 0.5f) continue;
+            if (DistanciaASegmento(centro, desde, hasta) > m_rayRadius + 0.5f && !Atraviesa(c, desde, hasta)) continue;
             m_impactoDirecto = c;
             OnHit(c.GetComponent<Collider>(), centro, false, (desde - centro).normalized);
             return;
@@ -70,9 +73,10 @@ public class Projectile : MonoBehaviour
         if (m_didHit) return;
         m_didHit = true;
         Character objetivo = collider != null ? collider.GetComponentInParent<Character>() : m_impactoDirecto;
-        if (objetivo != null && m_damage != null && (m_owner == null || BaseAI.IsEnemy(m_owner, objetivo) || (m_owner.IsPlayer() && !objetivo.IsPlayer())))
+        if (objetivo != null && m_originalHitData != null && (m_owner == null || BaseAI.IsEnemy(m_owner, objetivo) || (m_owner.IsPlayer() && !objetivo.IsPlayer())))
         {
-            HitData hit = m_damage.Clone();
+            HitData hit = m_originalHitData.Clone();
+            hit.m_damage = m_damage;
             hit.m_point = hitPoint;
             hit.m_dir = m_vel.sqrMagnitude > 0.0001f ? m_vel.normalized : transform.forward;
             hit.m_ranged = true;
@@ -91,4 +95,13 @@ public class Projectile : MonoBehaviour
     public float m_rotateVisual;
     public float m_rotateVisualY;
     public float m_rotateVisualZ;
+
+    // The flight passes through the character's body (its collider), not only near its centre.
+    private bool Atraviesa(Character c, Vector3 desde, Vector3 hasta)
+    {
+        Collider cuerpo = c.GetComponent<Collider>();
+        Vector3 tramo = hasta - desde;
+        return cuerpo != null && tramo.sqrMagnitude > 0.000001f
+               && cuerpo.Raycast(new Ray(desde, tramo), out RaycastHit _, tramo.magnitude + m_rayRadius);
+    }
 }

@@ -186,7 +186,7 @@ namespace PRIRONOR.Magia
                     : caster is Humanoid ? CargaCompartida.OrigenVista(caster)
                     : (Vector3)(caster.GetCenterPoint() + dir.normalized));
             // El fuego sale algo más alto cuando no se le dio origen.
-            if (damage.m_fire > 0f && origin == null) pos += Vector3.up * MTMagiaPlugin.AlturaFuego.Value;
+            if (damage.m_fire > 0f && origin == null && OriginOverride == null) pos += Vector3.up * MTMagiaPlugin.AlturaFuego.Value;
             // Nada se crea detrás del lanzador.
             if (caster_ != null)
             {

@@ -24,7 +24,7 @@ namespace PRIRONOR.Magia
             int n = 0;
             foreach (string k in p.m_customData.Keys)
             {
-                if (k.StartsWith("PRIRONOR.Magia.Runa.")) { n++; }
+                if (k.StartsWith("MT.Magia.Runa.")) { n++; }
             }
             return n;
         }

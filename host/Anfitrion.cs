@@ -147,6 +147,8 @@ public static class Anfitrion
             case "/time":
                 Hora(resto);
                 return false;
+            case "/craft":
+                return Fabricar(resto);
             case "/setkey":
                 if (resto.Length == 0) Escribir("Usage: /setkey KEY");
                 else
@@ -500,5 +502,34 @@ public static class Anfitrion
     private static void Escribir(string texto)
     {
         System.Console.Out.WriteLine(texto);
+    }
+
+    // /craft ITEM: the player opens the inventory, picks the item's recipe and presses Craft; frames run until it is made.
+    private static bool Fabricar(string resto)
+    {
+        Player p = Jugador();
+        if (p == null) return false;
+        if (resto.Length == 0)
+        {
+            Escribir("Usage: /craft ITEM");
+            return false;
+        }
+        Recipe receta = ObjectDB.instance.m_recipes.Find(r => r != null && r.m_item != null && r.m_item.gameObject.name == resto);
+        if (receta == null)
+        {
+            Escribir("No recipe for: " + resto);
+            return false;
+        }
+        int antes = p.GetInventory().GetAllItems().FindAll(i => i.m_dropPrefab != null && i.m_dropPrefab.name == resto).Count;
+        InventoryGui gui = InventoryGui.instance;
+        if (!InventoryGui.IsVisible()) gui.Show();
+        gui.SetRecipe(receta);
+        gui.OnCraftPressed();
+        Esperar(gui.m_craftDuration + 0.2f);
+        gui.Hide();
+        Fotogramas(FotogramasPorLinea);
+        int despues = p.GetInventory().GetAllItems().FindAll(i => i.m_dropPrefab != null && i.m_dropPrefab.name == resto).Count;
+        Escribir(despues > antes ? "Crafted " + resto + "." : "Could not craft " + resto + " (missing materials).");
+        return true;
     }
 }

@@ -22,6 +22,11 @@ namespace MT.Tests
             var datos = new Dictionary<string, string>(p.m_customData);
             var antes = new HashSet<Character>(Character.GetAllCharacters());
             var estados = new HashSet<int>(p.GetSEMan().GetStatusEffects().Select(se => se.NameHash()));
+            // What the bag holds is put aside (the mage needs room); what is worn stays on.
+            Inventory bolsa = p.GetInventory();
+            var guardados = bolsa.GetAllItems().Where(i => !i.m_equipped).ToList();
+            foreach (var it in guardados) bolsa.RemoveItem(it);
+            var puestos = new HashSet<ItemDrop.ItemData>(bolsa.GetAllItems());
             if (!global::Console.instance.IsCheatsEnabled()) _mundo.Ejecutar("devcommands");
             try
             {
@@ -37,8 +42,9 @@ namespace MT.Tests
                 if (Levitacion.Active) Levitacion.Stop(p, "");
                 foreach (Character c in Character.GetAllCharacters().ToList())
                     if (!antes.Contains(c) && c != null && !(c is Player)) ZNetScene.instance.Destroy(c.gameObject);
-                foreach (var it in p.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("MT_")) { p.UnequipItem(it, false); p.GetInventory().RemoveItem(it); }
+                foreach (var it in bolsa.GetAllItems().ToList())
+                    if (!puestos.Contains(it)) { if (it.m_equipped) p.UnequipItem(it, false); bolsa.RemoveItem(it); }
+                foreach (var it in guardados) bolsa.AddItem(it);
                 foreach (var se in p.GetSEMan().GetStatusEffects().ToList())
                     if (!estados.Contains(se.NameHash())) p.GetSEMan().RemoveStatusEffect(se.NameHash(), true);
                 p.m_customData.Clear();
@@ -243,6 +249,35 @@ namespace MT.Tests
                 Assert.Contains(SpellBook.All.First(x => x.Id == "bola_fuego").Name, salida);
                 _mundo.Ejecutar("mt_learn forget");
                 Assert.Empty(Pergaminos.Known(p));
+            }, despierto: false);
+        }
+
+        [Fact]
+        public void Mag17_LaVaritaFabricadaDespiertaLaMagiaYElBastonSeGastaAlLanzar()
+        {
+            ComoMago(p =>
+            {
+                p.m_customData.Remove("MT.Magia.Despierta");
+                p.m_customData.Remove("PRIRONOR.Magia.Aprendidos");
+                _mundo.Ejecutar("/place piece_workbench");
+                GameObject banco = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).Last().gameObject;
+                try
+                {
+                    string salida = _mundo.Ejecutar("/give Wood 5", "/give Resin 3", "/give GreydwarfEye 2", "/craft MT_VaritaAprendiz");
+                    Assert.Contains("Crafted MT_VaritaAprendiz.", salida);
+                    Assert.True(Aprendizaje.MagiaDespierta(p));
+
+                    salida = _mundo.Ejecutar("/give FineWood 10", "/give GreydwarfEye 10", "/give Resin 5", "/give SurtlingCore 1",
+                        "/craft MT_BastonAprendiz", "/equip MT_BastonAprendiz", "mt_learn master");
+                    Assert.Contains("Crafted MT_BastonAprendiz.", salida);
+                    ItemDrop.ItemData baston = p.GetCurrentWeapon();
+                    Assert.Equal("MT_BastonAprendiz", baston.m_dropPrefab.name);
+                    float antes = baston.m_durability;
+                    Elegir("bola_fuego");
+                    _mundo.Ejecutar("/key Mouse0", "/wait 1");
+                    Assert.True(baston.m_durability < antes, "the staff did not wear");
+                }
+                finally { ZNetScene.instance.Destroy(banco); }
             }, despierto: false);
         }
 

@@ -40,7 +40,7 @@ public class Projectile : MonoBehaviour
         m_vivo += dt;
         if (m_vivo > m_ttl)
         {
-            Destroy(gameObject);
+            Desaparecer();
             return;
         }
         Vector3 desde = transform.position;
@@ -83,7 +83,7 @@ public class Projectile : MonoBehaviour
             objetivo.Damage(hit);
             if (m_owner != null && m_weapon != null) m_owner.RaiseSkill(m_weapon.m_shared.m_skillType, hit.m_skillRaiseAmount);
         }
-        Destroy(gameObject);
+        Desaparecer();
     }
 
     // What the game's projectile spawns and applies on a hit (kept on it; the stand-in's hit deals the direct damage).
@@ -103,5 +103,13 @@ public class Projectile : MonoBehaviour
         Vector3 tramo = hasta - desde;
         return cuerpo != null && tramo.sqrMagnitude > 0.000001f
                && cuerpo.Raycast(new Ray(desde, tramo), out RaycastHit _, tramo.magnitude + m_rayRadius);
+    }
+
+    // A networked projectile goes through the scene (ZNetScene.Destroy), as the game does; a local one is destroyed.
+    private void Desaparecer()
+    {
+        ZNetView vista = GetComponent<ZNetView>();
+        if (vista != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
     }
 }

@@ -137,15 +137,16 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void MK06_ConLaArmaduraNoSeEsquivaYSinEnergiaPesa()
+        public void MK06_ConLaArmaduraNoSeEsquivaYEncendidaCorreMas()
         {
             int rango = Poner();
+            _mundo.Ejecutar("/frames 10");
             float paso = P.GetRunSpeedFactor();
             P.Dodge(Vector3.forward);
             _mundo.Ejecutar("/frames 2");
             Assert.False(P.InDodge());
-            Assert.False(ArmaduraMk1.Powered);   // sin las mallas del traje (Models/) no se enciende
-            Assert.Equal(0.85f, paso, 3);
+            Assert.True(ArmaduraMk1.Powered);   // montada con las mallas de Models/: se enciende y corre más
+            Assert.Equal(1.3f, paso, 3);
             Quitar(rango);
         }
 

@@ -434,6 +434,10 @@ public static class ArranqueJuego
         cuerpo.bones = new[] { caderas.transform, cabeza.transform };
         cuerpo.rootBone = caderas.transform;
         vis.m_bodyModel = cuerpo;
+        // The animated body: its animator, and the clips' events (the attack's speed) on it.
+        GameObject visual = Hijo(go, "Visual");
+        visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
         go.AddComponent<Skills>();
         Player jugador = go.AddComponent<Player>();
         // Fists: the game's PlayerUnarmed item is the player's unarmed weapon.

@@ -37,7 +37,7 @@ public class Projectile : MonoBehaviour
         m_vivo += dt;
         if (m_vivo > m_ttl)
         {
-            Destroy(gameObject);
+            ZNetScene.instance.Destroy(gameObject);
             return;
         }
         Vector3 desde = transform.position;
@@ -49,7 +49,7 @@ public class Projectile : MonoBehaviour
         {
             if (c == null || c == m_owner || c.IsDead()) continue;
             Vector3 centro = c.GetCenterPoint();
-            if (DistanciaASegmento(centro, desde, hasta) > m_rayRadius + 0.5f) continue;
+            if (DistanciaAlCuerpo(c, desde, hasta) > m_rayRadius + 0.5f) continue;
             m_impactoDirecto = c;
             OnHit(c.GetComponent<Collider>(), centro, false, (desde - centro).normalized);
             return;
@@ -79,7 +79,7 @@ public class Projectile : MonoBehaviour
             objetivo.Damage(hit);
             if (m_owner != null && m_weapon != null) m_owner.RaiseSkill(m_weapon.m_shared.m_skillType, hit.m_skillRaiseAmount);
         }
-        Destroy(gameObject);
+        ZNetScene.instance.Destroy(gameObject);
     }
 
     // What the game's projectile spawns and applies on a hit (kept on it; the stand-in's hit deals the direct damage).
@@ -91,4 +91,18 @@ public class Projectile : MonoBehaviour
     public float m_rotateVisual;
     public float m_rotateVisualY;
     public float m_rotateVisualZ;
+
+    // How far the flight passes from the character's body: the core of its standing capsule (feet to top, less the
+    // radius), so that a shot at the head or the legs strikes as well as one at the centre.
+    private static float DistanciaAlCuerpo(Character c, Vector3 a, Vector3 b)
+    {
+        Vector3 centro = c.GetCenterPoint();
+        Vector3 ab = b - a;
+        float largo = ab.sqrMagnitude;
+        float t = largo > 0f ? Mathf.Clamp01(Vector3.Dot(centro - a, ab) / largo) : 0f;
+        Vector3 cerca = a + ab * t;
+        float mitad = Mathf.Max(0f, c.GetTopPoint().y - centro.y - 0.5f);
+        Vector3 eje = new Vector3(centro.x, Mathf.Clamp(cerca.y, centro.y - mitad, centro.y + mitad), centro.z);
+        return Vector3.Distance(cerca, eje);
+    }
 }

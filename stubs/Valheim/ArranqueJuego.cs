@@ -454,9 +454,10 @@ public static class ArranqueJuego
         // The body mesh is art the repository lacks: a blank placeholder, bound to the two bones.
         cuerpo.sharedMesh = new Mesh { name = "body", bindposes = new[] { Matrix4x4.identity, Matrix4x4.identity } };
         vis.m_bodyModel = cuerpo;
-        // The body's animator, and the clips' events (the attack's speed) beside it.
-        go.AddComponent<Animator>();
-        go.AddComponent<CharacterAnimEvent>();
+        // The animated body: its animator, and the clips' events (the attack's speed) on it.
+        GameObject visual = Hijo(go, "Visual");
+        visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
         go.AddComponent<Skills>();
         Player jugador = go.AddComponent<Player>();
         // Fists: the game's PlayerUnarmed item is the player's unarmed weapon.

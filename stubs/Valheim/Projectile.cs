@@ -52,7 +52,7 @@ public class Projectile : MonoBehaviour
         {
             if (c == null || c == m_owner || c.IsDead()) continue;
             Vector3 centro = c.GetCenterPoint();
-            if (DistanciaASegmento(centro, desde, hasta) > m_rayRadius + 0.5f && !Atraviesa(c, desde, hasta)) continue;
+            if (DistanciaAlCuerpo(c, desde, hasta) > m_rayRadius + 0.5f && !Atraviesa(c, desde, hasta)) continue;
             m_impactoDirecto = c;
             OnHit(c.GetComponent<Collider>(), centro, false, (desde - centro).normalized);
             return;
@@ -111,5 +111,19 @@ public class Projectile : MonoBehaviour
         ZNetView vista = GetComponent<ZNetView>();
         if (vista != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
+    }
+
+    // How far the flight passes from the character's body: the core of its standing capsule (feet to top, less the
+    // radius), so that a shot at the head or the legs strikes as well as one at the centre.
+    private static float DistanciaAlCuerpo(Character c, Vector3 a, Vector3 b)
+    {
+        Vector3 centro = c.GetCenterPoint();
+        Vector3 ab = b - a;
+        float largo = ab.sqrMagnitude;
+        float t = largo > 0f ? Mathf.Clamp01(Vector3.Dot(centro - a, ab) / largo) : 0f;
+        Vector3 cerca = a + ab * t;
+        float mitad = Mathf.Max(0f, c.GetTopPoint().y - centro.y - 0.5f);
+        Vector3 eje = new Vector3(centro.x, Mathf.Clamp(cerca.y, centro.y - mitad, centro.y + mitad), centro.z);
+        return Vector3.Distance(cerca, eje);
     }
 }

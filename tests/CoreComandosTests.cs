@@ -34,6 +34,9 @@ namespace MT.Tests
         [Fact]
         public void MtStatusInformaDelJugadorAparecido()
         {
+            // Full: no regeneration tick moves them between the print and the check.
+            P.Heal(P.GetMaxHealth(), false);
+            P.AddEitr(P.GetMaxEitr());
             string salida = _mundo.Ejecutar("mt_status");
             Player p = Player.m_localPlayer;
             Assert.NotNull(p);

@@ -279,6 +279,16 @@ public static class ArranqueJuego
         sd.m_damages.m_poison = Numero(l.Valor("poison"));
         sd.m_damages.m_spirit = Numero(l.Valor("spirit"));
         drop.m_itemData.m_dropPrefab = go;
+        // A mead's effect: a status effect of that name lasting ttl seconds, added to whoever drinks it.
+        string efecto = l.Valor("consume");
+        if (efecto != null)
+        {
+            SE_Stats se = ScriptableObject.CreateInstance<SE_Stats>();
+            se.name = efecto;
+            se.m_name = "$se_" + efecto.ToLowerInvariant();
+            se.m_ttl = Numero(l.Valor("ttl"));
+            sd.m_consumeStatusEffect = se;
+        }
         string animacion = l.Valor("anim");
         if (animacion != null)
             sd.m_attack.m_attackAnimation = animacion;
@@ -413,7 +423,9 @@ public static class ArranqueJuego
     {
         GameObject go = NuevoPrefab(l.Nombre);
         AnadirComponentes(go, l.Valor("comp"));
-        go.AddComponent<TimedDestruction>().m_timeout = 5f;
+        // A body (ragdoll) goes after its own time; other effects after a few seconds.
+        if (go.GetComponent<Ragdoll>() == null)
+            go.AddComponent<TimedDestruction>().m_timeout = 5f;
         return go;
     }
 

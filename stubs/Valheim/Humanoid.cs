@@ -475,6 +475,10 @@ public class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        // Used on what the player looks at (a hotbar key, not the inventory window): that thing takes it if it can.
+        GameObject encima = this is Player jugador ? jugador.GetHoverObject() : null;
+        Interactable usable = encima != null && !fromInventoryGui ? encima.GetComponentInParent<Interactable>() : null;
+        if (usable != null && usable.UseItem(this, item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             if (ConsumeItem(inventory, item) && m_zanim != null) m_zanim.SetTrigger("eat");

@@ -222,6 +222,39 @@ namespace MT.Tests
             finally { Quitar(k); }
         }
 
+        // CORE-61: with Alt held, a hotbar key uses the item on the companion looked at: he asks first, then the mead goes into his backpack.
+        [Fact]
+        public void DarUnObjetoAlCompaneroPideConfirmacionYLoGuardaEnSuMochila()
+        {
+            Character k = Kalman();
+            MochilaNpc mochila = k.GetComponent<MochilaNpc>();
+            Inventory inv = P.GetInventory();
+            int tenia = inv.CountItems("$item_meadhealthminor");
+            inv.RemoveItem("$item_meadhealthminor", tenia);   // one mead alone, given back afterwards
+            try
+            {
+                int pociones = mochila.Pociones;
+                _mundo.Ejecutar("/give MeadHealthMinor");
+                ItemDrop.ItemData hidromiel = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_meadhealthminor");
+                // Moved to a free slot of the hotbar row, as the player drags it in the inventory.
+                int casilla = Enumerable.Range(0, 8).First(x => inv.GetItemAt(x, 0) == null);
+                hidromiel.m_gridX = casilla;
+                hidromiel.m_gridY = 0;
+                string pantalla = _mundo.Ejecutar("/hold LeftAlt", "/key Alpha" + (casilla + 1), "/release LeftAlt", "/frames 2", "/screen");
+                Assert.Contains("Give an item", pantalla);
+                string salida = _mundo.Ejecutar("/click Give");
+                Assert.True(salida.Contains("Aleksander Kalman takes the "), salida);
+                Assert.Equal(pociones + 1, mochila.Pociones);
+                Assert.Equal(0, inv.CountItems("$item_meadhealthminor"));
+            }
+            finally
+            {
+                inv.RemoveItem("$item_meadhealthminor", inv.CountItems("$item_meadhealthminor"));
+                if (tenia > 0) _mundo.Ejecutar("/give MeadHealthMinor " + tenia);
+                Quitar(k);
+            }
+        }
+
         // CORE-61: a hired hand (MT Gremio's mercenaries) is paid his week from the leader's coins; unpaid, he waits.
         [Fact]
         public void ElMercenarioCobraSuSemanaOSeQuedaEsperando()

@@ -52,7 +52,7 @@ namespace MT.Tests
             {
                 _mundo.Ejecutar("mt_learn bola_fuego", "/equip MT_VaritaAprendiz", "/frames 20");
                 string s = _mundo.Ejecutar("/hold Mouse0", "/frames 10", "/screen");
-                Assert.Contains("UI Text HUD_SpellPanel/HUD_SpellName: Bola de Fuego", s);
+                Assert.Contains("UI Text HUD_SpellPanel/HUD_SpellName: Fireball", s);
                 Assert.Contains("UI Text HUD_SpellPanel/HUD_SpellSchool: Fire · Beginner", s);
                 Assert.Contains("UI Text HUD_SpellPanel/HUD_SpellStatus: Charging ×", s);
                 Assert.Contains("UI Text HUD_SpellDetails/HUD_SpellDamage: Estimated damage: ", s);

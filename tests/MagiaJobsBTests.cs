@@ -152,7 +152,7 @@ namespace MT.Tests
 
                 P.m_customData.Remove("PRIRONOR.Magia.Aprendidos");
                 salida = _mundo.Ejecutar("/place piece_workbench", "/give MT_PapelPergamino", "/give MT_TintaMagica", "/craft MT_PergaminoCuracion");
-                Assert.Contains("To write this scroll you must know Curar.", salida);
+                Assert.Contains("To write this scroll you must know Heal.", salida);
                 Assert.Contains("Nothing crafted: MT_PergaminoCuracion.", salida);
                 Assert.Equal(1, Cuantos("MT_PapelPergamino"));
 

@@ -198,6 +198,33 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void MAG20_LaRopaDeMagoSePintaSobreElCuerpo()
+        {
+            Libre();
+            var apartados = Apartar();
+            try
+            {
+                string salida = _mundo.Ejecutar("mt_test mage", "/frames 20");
+                Assert.Contains("mt_test: wearing MT_MagoTunica", salida);
+                Assert.Contains("«mago:torso» sobre el cuerpo de Valheim", salida);
+                Assert.NotNull(P.transform.GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault(r => r.name == "MT_Mk1_mago:torso"));
+                // A new fit redraws them.
+                float talla = MTMagiaPlugin.RopaTalla.Value, separacion = MTMagiaPlugin.RopaSeparacion.Value;
+                salida = _mundo.Ejecutar("mt_clothes 1.1 1", "/frames 20");
+                MTMagiaPlugin.RopaTalla.Value = talla;
+                MTMagiaPlugin.RopaSeparacion.Value = separacion;
+                Assert.Contains("«mago:torso» sobre el cuerpo de Valheim", salida);
+            }
+            finally
+            {
+                Quitar(Ropa.Mago.Pecho, Ropa.Mago.Piernas, Ropa.Mago.Capa);
+                _mundo.Ejecutar("/frames 20");
+                Devolver(apartados);
+            }
+            Assert.DoesNotContain(P.transform.GetComponentsInChildren<SkinnedMeshRenderer>(true), r => r.name.StartsWith("MT_Mk1_mago"));
+        }
+
+        [Fact]
         public void MAG21_ElAceiteDeFuegoSumaFuegoAlGolpe()
         {
             Libre();

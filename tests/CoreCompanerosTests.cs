@@ -400,5 +400,75 @@ namespace MT.Tests
             }
             finally { Quitar(k); }
         }
+
+        // ---- The rules classes ----
+
+        [Fact]
+        public void CombateReaccionaSegunPerfilYElBloqueoRestaSuPoder()
+        {
+            PerfilCombate s = CombateRules.Perfil(CombateRules.RangoS, 0, EspecialidadCombate.Ninguna, 1f);
+            // Guard needs a shield, or a weapon at close range; a dodge needs its wait over.
+            Assert.Equal(ReaccionCombate.Guardia, CombateRules.Reaccionar(s, 0f, 0f, true, true, false, true));
+            Assert.Equal(ReaccionCombate.Esquiva, CombateRules.Reaccionar(s, 0f, 0f, false, true, false, true));
+            Assert.Equal(ReaccionCombate.Nada, CombateRules.Reaccionar(s, 0f, 0f, false, true, false, false));
+            Assert.Equal(ReaccionCombate.Nada, CombateRules.Reaccionar(null, 0f, 0f, true, true, true, true));
+
+            Assert.Equal(0.75f, CombateRules.DanoTrasBloqueo(40f, 10f, out bool rota), 3);
+            Assert.True(rota);
+            Assert.Equal(0f, CombateRules.DanoTrasBloqueo(40f, 50f, out rota));
+            Assert.False(rota);
+
+            // Tōki: only ranks A and S, in a fight, below their threshold, once ready.
+            Assert.True(CombateRules.EnciendeToki(s, 0.5f, true, 10f, 0f));
+            Assert.False(CombateRules.EnciendeToki(s, 0.5f, false, 10f, 0f));
+            Assert.False(CombateRules.EnciendeToki(s, 0.9f, true, 10f, 0f));
+            Assert.False(CombateRules.EnciendeToki(CombateRules.Perfil(2, 0, EspecialidadCombate.Ninguna, 1f), 0.1f, true, 10f, 0f));
+        }
+
+        [Fact]
+        public void PocionSoloBajoElUmbralYSinLiderConTragosContados()
+        {
+            Assert.True(PocionRules.Beber(0.3f, PocionRules.Umbral, 100f, 50f));
+            Assert.False(PocionRules.Beber(0.5f, PocionRules.Umbral, 100f, 50f));
+            Assert.False(PocionRules.Beber(0f, PocionRules.Umbral, 100f, 50f));   // dead
+            Assert.False(PocionRules.Beber(0.3f, PocionRules.Umbral, 40f, 50f));  // still waiting
+            Assert.True(PocionRules.QuedanTragos(true, 99));
+            Assert.False(PocionRules.QuedanTragos(false, PocionRules.TragosSinLider));
+            Assert.Equal("MeadHealthMinor", PocionRules.Hidromiel(0));
+            Assert.Equal("MeadHealthMajor", PocionRules.Hidromiel(6));
+        }
+
+        [Fact]
+        public void FuerzaCreceConElMundoSinBajarDeUnoNiPasarDeOcho()
+        {
+            Assert.Equal(1f, FuerzaRules.Factor(0, 4, 0f));
+            Assert.Equal(1.25f, FuerzaRules.Factor(0, 0, 100f), 3);
+            Assert.True(FuerzaRules.Factor(6, 4, 0f) > 1f);
+            Assert.True(FuerzaRules.Factor(7, 0, 100f) <= FuerzaRules.FactorMaximo);
+            Assert.False(FuerzaRules.CambioNotable(1f, 1.01f));
+        }
+
+        [Fact]
+        public void ElCadaverDuraLoAjustadoEntreDiezSegundosYUnDia()
+        {
+            Assert.Equal(0f, CadaverRules.DuracionSegundos(0f));
+            Assert.Equal(CadaverRules.DuracionMinima, CadaverRules.DuracionSegundos(3f));
+            Assert.Equal(CadaverRules.DuracionMaxima, CadaverRules.DuracionSegundos(1e6f));
+            Assert.False(CadaverRules.EsNpcHumanoide(true, true, true, true, true));
+            Assert.False(CadaverRules.EsNpcHumanoide(false, false, false, false, false));
+            Assert.True(CadaverRules.EsNpcHumanoide(false, false, false, true, false));
+        }
+
+        [Fact]
+        public void ElViajeProtegeHastaUnSegundoTrasVerseYRecuperaAlLejano()
+        {
+            Assert.True(PRIRONOR.Core.ViajeRules.Protegido(true, false, -1f, 0f));
+            Assert.True(PRIRONOR.Core.ViajeRules.Protegido(false, true, 10f, 10.5f));
+            Assert.False(PRIRONOR.Core.ViajeRules.Protegido(false, true, 10f, 11.5f));
+            Assert.False(PRIRONOR.Core.ViajeRules.Protegido(false, false, -1f, 0f));
+            Assert.True(PRIRONOR.Core.ViajeRules.RecuperarAusente(true, false, 30000f));
+            Assert.False(PRIRONOR.Core.ViajeRules.RecuperarAusente(true, true, 30000f));
+            Assert.False(PRIRONOR.Core.ViajeRules.RecuperarAusente(true, false, float.NaN));
+        }
     }
 }

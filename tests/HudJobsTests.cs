@@ -13,13 +13,9 @@ namespace MT.Tests
 
         private static Player P => Player.m_localPlayer;
 
-        private float _estamina, _eitr;
-
         private Dictionary<string, string> Empezar(int perfil)
         {
             var antes = new Dictionary<string, string>(P.m_customData);
-            _estamina = P.GetStamina();
-            _eitr = P.GetEitr();
             if (!global::Console.instance.IsCheatsEnabled()) _mundo.Ejecutar("devcommands");
             _mundo.Ejecutar("mt_cfg set FullHud " + (perfil == 2 ? "true" : "false"), "mt_cfg set ReplaceValheim " + (perfil == 1 ? "true" : "false"));
             return antes;
@@ -39,8 +35,9 @@ namespace MT.Tests
             P.m_customData.Clear();
             foreach (var kv in antes) P.m_customData[kv.Key] = kv.Value;
             _mundo.Ejecutar("/wait 3");
-            P.AddStamina(_estamina - P.GetStamina());
-            P.AddEitr(_eitr - P.GetEitr());
+            // Rested again, as the wait would leave them (a bar still filling changes between two reads).
+            P.AddStamina(P.GetMaxStamina());
+            P.AddEitr(P.GetMaxEitr());
         }
 
         // HUD-03 / MAG-04: a fireball charged with the wand shows on the spell card, then its cooldown.

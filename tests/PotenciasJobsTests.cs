@@ -69,7 +69,7 @@ namespace MT.Tests
                 // Walk up to him again once he has settled, and he follows.
                 _mundo.Ejecutar("/wait 5");
                 Vector3 k = kalman.transform.position;
-                _mundo.Ejecutar($"/goto {k.x + 1.5f:0.0} {k.z:0.0}".Replace(',', '.'));
+                _mundo.Ejecutar($"/goto {k.x + 0.8f:0.0} {k.z:0.0}".Replace(',', '.'));
                 salida = _mundo.Ejecutar("/interact");
                 Assert.Contains("Aleksander Kalman follows you.", salida);
             }

@@ -55,7 +55,7 @@ namespace MT.Tests
                 Assert.Contains("UI Text HUD_SpellDetails/HUD_SpellDamage: Estimated damage: ", s);
                 Assert.Contains("UI Bar HUD_ReticleBar/HUD_ReticleBarFill", s);
                 Assert.DoesNotContain("magia_", s);
-                Assert.Contains("Bola de Fuego charged ×", _mundo.Ejecutar("/release Mouse0"));
+                Assert.Contains("Fireball charged ×", _mundo.Ejecutar("/release Mouse0"));
                 // The bolt leaves at the swing's trigger; then the card counts the cooldown down.
                 for (int i = 0; i < 12 && !s.Contains("HUD_SpellStatus: Cooldown · "); i++) s = _mundo.Ejecutar("/frames 5", "/screen");
                 Assert.Contains("UI Text HUD_SpellPanel/HUD_SpellStatus: Cooldown · ", s);

@@ -65,7 +65,7 @@ namespace MT.Tests
 
         private static readonly string[] Dados =
         {
-            "SwordIron", "SpearBronze", "Bow", "ArrowWood", "MaceIron", "KnifeCopper", "AtgeirBronze", "AxeBronze", "StaffIceShards",
+            "SwordIron", "SpearBronze", "Bow", "ArrowWood", "MaceIron", "KnifeCopper", "AtgeirBronze", "AxeBronze", "StaffIceShards", "MT_EspadaGarra",
         };
 
         // Styles at `rango` as mt_sword_test sets them, with the requirements met up to that rank (awakened tōki of
@@ -182,14 +182,10 @@ namespace MT.Tests
             _mundo.Ejecutar("/equip SwordIron", "/spawn Draugr_Elite 2");
             Rango(0);
             Character d = Cercano("Draugr_Elite");
-            _mundo.Ejecutar("/attack");
-            float base0 = 1000f - d.GetHealth();
+            float base0 = Golpe(d);
             Rango(6);
-            d.SetHealth(1000f);
-            P.AddStamina(P.GetMaxStamina());
-            string salida = _mundo.Ejecutar("/wait 1", "/attack", "/wait 1");
-            float con6 = 1000f - d.GetHealth();
-            Assert.True(con6 > base0 * 1.1f, $"{base0} -> {con6} " + salida);
+            float con6 = Golpe(d);
+            Assert.True(con6 > base0 * 1.1f, $"{base0} -> {con6}");
             Assert.Equal(MaestriaRules.Reach(6, PRIRONOR.Core.Touki.Manto.Active), Maestria.Reach(P), 3);
         }
 
@@ -305,17 +301,25 @@ namespace MT.Tests
         [Fact]
         public void ESP12_LaMazaMaestraGolpeaMasFuerteANoMuertos()
         {
-            Rango(2);
+            Rango(0);
             _mundo.Ejecutar("/equip MaceIron", "/spawn Draugr_Elite 2");
             Character d = Cercano("Draugr_Elite");
-            _mundo.Ejecutar("/attack", "/wait 1");
-            float sinRango = 1000f - d.GetHealth();
+            float sinRango = Golpe(d);
             P.m_customData["PRIRONOR.Espada.XP.Arma.Clubs"] = "160000";
-            d.SetHealth(1000f);
-            _mundo.Ejecutar("/attack", "/wait 1");
-            float conRango = 1000f - d.GetHealth();
+            float conRango = Golpe(d);
             // Counter-cut against the undead at God rank: +18 %.
             Assert.True(conRango > sinRango * 1.1f, sinRango + " -> " + conRango);
+        }
+
+        // The damage of one swing at a foe that faces the player, steady and at full health.
+        private float Golpe(Character c)
+        {
+            _mundo.Ejecutar("/wait 2");
+            c.transform.rotation = Quaternion.LookRotation(P.transform.position - c.transform.position);
+            c.SetHealth(1000f);
+            P.AddStamina(P.GetMaxStamina());
+            _mundo.Ejecutar("/attack", "/wait 0.5");
+            return 1000f - c.GetHealth();
         }
 
         // ---- ESP-13 ----
@@ -365,6 +369,7 @@ namespace MT.Tests
             var cfg = ((BepInEx.BaseUnityPlugin)BepInEx.Bootstrap.Chainloader.PluginInfos["mushokutensei.espada"].Instance).Config;
             var prob = cfg.Bind("Legendary weapons", "BossWeaponChance", 0.5f);
             float antes = prob.Value;
+            int cristales = P.GetInventory().CountItems("$item_crystal");
             prob.Value = 1f;
             try
             {
@@ -372,13 +377,20 @@ namespace MT.Tests
                 Character rey = Cercano("gd_king", 1f);
                 string salida = _mundo.Ejecutar("/attack", "/frames 3");
                 Assert.Contains("it died", salida);
-                ItemDrop garra = Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(i => Utils.GetPrefabName(i.gameObject) == "MT_EspadaGarra");
+                _mundo.Ejecutar("/frames 5");
+                // On the ground, or already in the bag if it fell within the player's pick-up reach.
+                ItemDrop.ItemData garra = Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(i => Utils.GetPrefabName(i.gameObject) == "MT_EspadaGarra")?.m_itemData
+                    ?? P.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MT_EspadaGarra");
                 Assert.NotNull(garra);
-                Assert.Equal("Claw Sword", PRIRONOR.Core.I18n.Tr.Localize(garra.m_itemData.m_shared.m_name));
+                Assert.Equal("Claw Sword", PRIRONOR.Core.I18n.Tr.Localize(garra.m_shared.m_name));
                 foreach (ItemDrop i in Object.FindObjectsOfType<ItemDrop>().Where(i => Vector3.Distance(i.transform.position, P.transform.position) < 10f).ToList())
                     ZNetScene.instance.Destroy(i.gameObject);
             }
-            finally { prob.Value = antes; }
+            finally
+            {
+                prob.Value = antes;
+                P.GetInventory().RemoveItem("$item_crystal", P.GetInventory().CountItems("$item_crystal") - cristales);
+            }
         }
 
         // ---- ESP-16 ----
@@ -406,7 +418,8 @@ namespace MT.Tests
         {
             Rango(2);
             _mundo.Ejecutar("mt_awaken", "mt_level reserve 100", "mt_level mastery 100", "mt_level control 100");
-            _mundo.Ejecutar("/equip SwordIron");
+            if (PRIRONOR.Core.Touki.Manto.Active) _mundo.Ejecutar("/hold B", "/frames 25", "/release B", "/frames 2");
+            _mundo.Ejecutar("/equip SwordIron", "/frames 10");
             MeleeWeaponTrail estela = P.GetComponentsInChildren<MeleeWeaponTrail>(true).FirstOrDefault();
             Assert.NotNull(estela);
             var colores = HarmonyLib.Traverse.Create(estela).Field("_colors");

@@ -69,8 +69,6 @@ namespace MT.Tests
             return float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) - float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
         }
 
-        private static int Balas() => Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Count(b => b.name.StartsWith("MT_BalaPiedra"));
-
         private static Character Vivo(string prefab) => Character.GetAllCharacters().FirstOrDefault(c => c != null && c.name.StartsWith(prefab) && !c.IsDead());
 
         [Fact]
@@ -114,11 +112,11 @@ namespace MT.Tests
             Encender(out int rango, "MT_CanonMk1");
             ArmaduraMk1.Slot(P, "m_rightItem").m_quality = 3;
             _mundo.Ejecutar("/wait 3");
-            int antes = Balas();
+            var antes = Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).ToList();
             _mundo.Ejecutar("/hold Mouse0", "/release Mouse0");
             // One shot of a three-barrel cannon: a fan of three stone bullets.
-            var balas = Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Where(b => b.name.StartsWith("MT_BalaPiedra")).ToList();
-            Assert.Equal(antes + 3, balas.Count);
+            var balas = Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Where(b => b.name.StartsWith("MT_BalaPiedra") && !antes.Contains(b)).ToList();
+            Assert.Equal(3, balas.Count);
             Assert.Equal(3, balas.Select(b => Mathf.Round(b.transform.forward.x * 1000f)).Distinct().Count());
             Quitar(rango);
         }
@@ -211,11 +209,11 @@ namespace MT.Tests
             Encender(out int rango, "MT_CanonMk1");
             ArmaduraMk1.Slot(P, "m_rightItem").m_durability = 0f;
             _mundo.Ejecutar("/wait 3");
-            int antes = Balas();
+            var antes = Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).ToList();
             float eitr = P.GetEitr();
             string salida = _mundo.Ejecutar("/hold Mouse0", "/release Mouse0");
             Assert.Contains("The Mk-I cannon is burnt out: let it cool down", salida);
-            Assert.Equal(antes, Balas());
+            Assert.DoesNotContain(Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None), b => !antes.Contains(b));
             Assert.True(P.GetEitr() > eitr - 1f);
             Quitar(rango);
         }

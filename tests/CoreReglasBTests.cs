@@ -231,6 +231,9 @@ namespace MT.Tests
             try
             {
                 P.UseStamina(20f);   // a day's effort
+                // A fallen NPC's body lies for minutes: one left by another test within reach would take the E.
+                foreach (Ragdoll r in Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None))
+                    if (Vector3.Distance(r.transform.position, P.transform.position) < 6f) ZNetScene.instance.Destroy(r.gameObject);
                 string salida = _mundo.Ejecutar("/time 0.8", "/interact", "/wait 6");
                 Assert.True(salida.Contains("Interacting with bed."), salida);
                 Assert.Contains("[Center] [msg_goodmorning]", salida);

@@ -44,5 +44,427 @@ namespace MT.Tests
                 if (!eraMiembro) P.m_customData.Remove("mt_gremio_miembro");
             }
         }
+
+        // ---- Issue 19: the Guild's jobs as a player reaches them ----
+
+        /// <summary>A spot of the world for one test: the player goes there as a Guild member, and everything comes back
+        /// afterwards (position, the player's saved data, the bag, pieces and creatures left around, the board and mail windows).</summary>
+        private sealed class Escena : System.IDisposable
+        {
+            private readonly Mundo _m;
+            private readonly UnityEngine.Vector3 _pos;
+            private readonly System.Collections.Generic.Dictionary<string, string> _datos;
+            private readonly System.Collections.Generic.Dictionary<ItemDrop.ItemData, int> _bolsa = new System.Collections.Generic.Dictionary<ItemDrop.ItemData, int>();
+            private readonly ItemDrop.ItemData _arma;
+            public readonly UnityEngine.Vector3 Sitio;
+
+            public Escena(Mundo m, float x, float z, bool miembro = true)
+            {
+                _m = m;
+                _pos = P.transform.position;
+                _datos = new System.Collections.Generic.Dictionary<string, string>(P.m_customData);
+                foreach (ItemDrop.ItemData i in P.GetInventory().GetAllItems()) _bolsa[i] = i.m_stack;
+                _arma = P.GetCurrentWeapon();
+                _m.Ejecutar("/goto " + x + " " + z);
+                Sitio = P.transform.position;
+                if (miembro) Afiliacion.Ingresar(P);
+            }
+
+            public void Dispose()
+            {
+                if (VentanaTablon.Abierta) VentanaTablon.Cerrar();
+                if (PRIRONOR.Gremio.Correo.VentanaCorreo.Abierta) PRIRONOR.Gremio.Correo.VentanaCorreo.Cerrar();
+                if (PRIRONOR.Dialogos.Rueda.RuedaConversacion.Abierta) PRIRONOR.Dialogos.Rueda.RuedaConversacion.Cerrar();
+                foreach (Character c in new System.Collections.Generic.List<Character>(Character.GetAllCharacters()))
+                {
+                    if (c == null || c is Player || UnityEngine.Vector3.Distance(c.transform.position, Sitio) > 40f) continue;
+                    var comp = c.GetComponent<PRIRONOR.Core.Npc.CompaneroNpc>();
+                    if (comp != null && comp.LiderId != 0) comp.Despedir();
+                    UnityEngine.Object.Destroy(c.gameObject);
+                }
+                var piezas = new System.Collections.Generic.List<Piece>();
+                Piece.GetAllPiecesInRadius(Sitio, 20f, piezas);
+                foreach (Piece pz in piezas) UnityEngine.Object.Destroy(pz.gameObject);
+                Inventory inv = P.GetInventory();
+                foreach (ItemDrop.ItemData i in new System.Collections.Generic.List<ItemDrop.ItemData>(inv.GetAllItems()))
+                {
+                    if (_bolsa.TryGetValue(i, out int n)) { i.m_stack = n; continue; }
+                    if (P.IsItemEquiped(i)) P.UnequipItem(i, false);
+                    inv.RemoveItem(i);
+                }
+                foreach (var kv in _bolsa) if (!inv.ContainsItem(kv.Key)) inv.AddItem(kv.Key);
+                if (_arma != null && inv.ContainsItem(_arma) && !P.IsItemEquiped(_arma)) P.EquipItem(_arma, false);
+                P.m_customData.Clear();
+                foreach (var kv in _datos) P.m_customData[kv.Key] = kv.Value;
+                PRIRONOR.Core.Npc.Companeros.LiberarAusentes(P);
+                _m.Ejecutar("/frames 2", "/goto " + _pos.x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " "
+                    + _pos.z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
+        }
+
+        private static int Monedas => P.GetInventory().CountItems("Coins");
+
+        // The dev commands on for a cheat command, as they were afterwards.
+        private string Truco(string linea)
+        {
+            bool antes = Terminal.m_cheat;
+            if (!antes) _mundo.Ejecutar("devcommands");
+            try { return _mundo.Ejecutar(linea); }
+            finally { if (!antes) _mundo.Ejecutar("devcommands"); }
+        }
+
+        // GRE-01
+        [Fact]
+        public void Gre01_LasPiezasDelGremioSeConstruyenYElEstandarteSoloJuntoAUnCirculo()
+        {
+            using (new Escena(_mundo, -700f, -700f))
+            {
+                foreach (string pieza in new[] { "MT_TablonGremio", "MT_BuzonGremio", "MT_TiendaArmasGremio", "MT_PuestoMercadoGremio",
+                    "MT_Gremio_cofre", "MT_Gremio_armero", "MT_Gremio_litera", "MT_Gremio_brasero", "MT_Gremio_barril", "MT_Gremio_carpa" })
+                {
+                    string salida = _mundo.Ejecutar("/place " + pieza);
+                    Assert.Contains("Placed " + pieza + " at", salida);
+                }
+                string estandarte = _mundo.Ejecutar("/place MT_EstandarteGuardia");
+                Assert.Contains("The Guild Banner must stand within 10 m of a circle you activated or sold.", estandarte);
+                Assert.Contains("Cannot place MT_EstandarteGuardia here.", estandarte);
+            }
+        }
+
+        // GRE-02
+        [Fact]
+        public void Gre02_UnContratoDelTablonSeAceptaSeCazaYSeCobra()
+        {
+            using (var e = new Escena(_mundo, -660f, -700f))
+            {
+                long dia = (long)(ZNet.instance.GetTimeSeconds() / 1800d);
+                bool pruebas = ContratosRules.PidePruebas("q_boar_5", dia, 60);
+                int oro = ContratosRules.Oro(30, pruebas), puntos = ContratosRules.Puntos(20, pruebas);
+                int puntosAntes = GuildQuestManager.GetPlayerPoints(P), monedasAntes = Monedas;
+
+                _mundo.Ejecutar("/place MT_TablonGremio");
+                string salida = _mundo.Ejecutar("/interact", "/click Boar cull", "/screen");
+                Assert.Contains("Label: Guild Notice Board", salida);
+                Assert.Contains("Label: Rank F · " + oro + " gold · " + puntos + " points", salida);
+                salida = _mundo.Ejecutar("/click Accept", "/key Escape");
+                Assert.Contains("Contract accepted: Boar cull.", salida);
+
+                _mundo.Ejecutar("/equip SwordIron");
+                string caza = "";
+                for (int i = 0; i < 5; i++) caza += _mundo.Ejecutar("/spawn Boar 1", "/attack", "/wait 2");
+                salida = _mundo.Ejecutar("gremio_status");
+                if (pruebas)
+                {
+                    Assert.True(salida.Contains("Contrato: Boar cull (5/5, pruebas 3/3)"), caza + salida);
+                    salida = _mundo.Ejecutar("/interact", "/click Boar cull", "/click Hand in proofs");
+                    Assert.Contains("Reward claimed: " + oro + " gold and " + puntos + " points.", salida);
+                    Assert.Equal(monedasAntes + oro, Monedas);
+                }
+                else
+                {
+                    Assert.Contains("Sin contratos", salida);
+                    Assert.Contains(PRIRONOR.Gremio.Correo.Buzon.Cartas(P), c => c.Tipo == PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ContratoCumplido && c.Oro == oro);
+                }
+                Assert.Equal(puntosAntes + puntos, GuildQuestManager.GetPlayerPoints(P));
+                Assert.Contains("Sin contratos", _mundo.Ejecutar("gremio_status"));
+            }
+        }
+
+        // GRE-02: a contract abandoned on the board costs points.
+        [Fact]
+        public void Gre02_AbandonarUnContratoCuestaPuntos()
+        {
+            using (new Escena(_mundo, -620f, -700f))
+            {
+                P.m_customData[GuildQuestManager.KeyPoints] = "100";
+                _mundo.Ejecutar("/place MT_TablonGremio");
+                _mundo.Ejecutar("/interact", "/click Neck hunt", "/click Accept", "/click Neck hunt", "/click Abandon");
+                string salida = _mundo.Ejecutar("/screen");
+                Assert.Contains("Guild points.", salida);
+                salida = _mundo.Ejecutar("/click Yes, abandon");
+                Assert.Contains("Contract abandoned: Neck hunt. Fine: ", salida);
+                Assert.True(GuildQuestManager.GetPlayerPoints(P) < 100);
+                Assert.Contains("Sin contratos", _mundo.Ejecutar("gremio_status"));
+            }
+        }
+
+        // GRE-02: gremio_claim pays a finished contract without proofs that the mail could not take.
+        [Fact]
+        public void Gre02_GremioClaimCobraElContratoSinPruebasAcabado()
+        {
+            using (new Escena(_mundo, -580f, -700f))
+            {
+                int monedas = Monedas, puntos = GuildQuestManager.GetPlayerPoints(P);
+                P.m_customData["mt_guild_contracts"] = "q_boar_5:5:0:0";
+                string salida = _mundo.Ejecutar("gremio_claim");
+                Assert.Contains("Reward claimed: 30 gold and 20 points.", salida);
+                Assert.Equal(monedas + 30, Monedas);
+                Assert.Equal(puntos + 20, GuildQuestManager.GetPlayerPoints(P));
+                Assert.Equal("", _mundo.Ejecutar("gremio_claim").Replace("> gremio_claim", "").Trim());
+            }
+        }
+
+        // GRE-03
+        [Fact]
+        public void Gre03_UnAnuncioDeTrabajoSePublicaConElPagoPorAdelantadoYSeRetira()
+        {
+            using (new Escena(_mundo, -540f, -700f))
+            {
+                _mundo.Ejecutar("/give Coins 50", "/place MT_TablonGremio");
+                int monedas = Monedas;
+                _mundo.Ejecutar("/interact", "/click Job board", "/click New notice", "/click Hiring", "/click Woodcutting");
+                string salida = _mundo.Ejecutar("/click Post", "/screen");
+                Assert.Contains("Label: Notice posted.", salida);
+                Assert.Equal(monedas - 20, Monedas);
+                string papel = System.Text.RegularExpressions.Regex.Match(salida, "Label: (Job offer " + P.GetPlayerName() + "[^\\r\\n]*)").Groups[1].Value;
+                Assert.NotEqual("", papel);
+                salida = _mundo.Ejecutar("/click " + papel, "/screen");
+                Assert.Contains("Label: Hiring: Woodcutting", salida);
+                Assert.Contains("Label: Open (paid in advance)", salida);
+                salida = _mundo.Ejecutar("/click Withdraw", "/screen");
+                Assert.Contains("Label: Notice withdrawn.", salida);
+                // The deposit comes back through the board's balance a few seconds later.
+                salida = _mundo.Ejecutar("/wait 8");
+                Assert.Contains("You receive 20 gold from the job board.", salida);
+                Assert.Equal(monedas, Monedas);
+            }
+        }
+
+        // GRE-04
+        [Fact]
+        public void Gre04_UnForajidoBuscadoSeAceptaSeRastreaYPagaAlCaer()
+        {
+            using (new Escena(_mundo, -500f, -700f))
+            {
+                int monedas = Monedas, puntos = GuildQuestManager.GetPlayerPoints(P);
+                Assert.Contains("Garreth the Butcher", _mundo.Ejecutar("gremio_bounties"));
+                Assert.Contains("Your guild rank is too low for this.", _mundo.Ejecutar("gremio_bounty malakor"));
+                Assert.Contains("Bounty accepted: Garreth the Butcher, last seen in the Black Forest. Reward: 140 gold.", _mundo.Ejecutar("gremio_bounty garreth"));
+                Assert.Contains("[ACTIVO]", _mundo.Ejecutar("gremio_bounties"));
+
+                string salida = _mundo.Ejecutar("gremio_hunt garreth");
+                Assert.Contains("Garreth the Butcher has been sighted nearby!", salida);
+                Character forajido = System.Linq.Enumerable.Last(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Bounty_Garreth"));
+                // The player's blow fells him.
+                var golpe = new HitData();
+                golpe.m_damage.m_blunt = 100000f;
+                golpe.SetAttacker(P);
+                forajido.Damage(golpe);
+                _mundo.Ejecutar("/frames 5");
+                Assert.True(forajido == null || forajido.IsDead());
+                Assert.Equal("1", P.m_customData["mt_guild_bounty_defeated_garreth"]);
+                Assert.True(Monedas >= monedas + 140);
+                Assert.Equal(puntos + 90, GuildQuestManager.GetPlayerPoints(P));
+                Assert.DoesNotContain("[ACTIVO]", _mundo.Ejecutar("gremio_bounties"));
+            }
+        }
+
+        // GRE-05
+        public void Gre05_UnaExpedicionSePagaYVuelveConCarta()
+        {
+            var celda = new Vector2i(-97, -97);
+            double antes = ZNet.instance.GetTimeSeconds();
+            using (new Escena(_mundo, -460f, -700f))
+            {
+                try
+                {
+                    // Eikthyr's altar stands far away in this world; the Guild asks the world for its places again.
+                    ZoneSystem.instance.m_locationInstances[celda] = new ZoneSystem.LocationInstance
+                    {
+                        m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" },
+                        m_position = new UnityEngine.Vector3(2000f, 30f, -2000f), m_placed = true
+                    };
+                    _mundo.Ejecutar("/wait 6");     // the world answers one question every 5 s
+                    System.Type destinos = typeof(Afiliacion).Assembly.GetType("PRIRONOR.Gremio.Expediciones.DestinosExploracion");
+                    var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+                    destinos.GetField("_listo", flags).SetValue(null, false);
+                    destinos.GetField("_reintentar", flags).SetValue(null, 0f);
+
+                    _mundo.Ejecutar("/give Coins 999", "/place MT_TablonGremio");
+                    int monedas = Monedas;
+                    string salida = _mundo.Ejecutar("/interact", "/click Expeditions", "/frames 3", "/screen");
+                    Assert.Contains("Label: Boss lair · danger 1", salida);
+                    int coste = int.Parse(System.Text.RegularExpressions.Regex.Match(salida, "Label: Cost\\r?\\nLabel: ([0-9]+)").Groups[1].Value);
+                    salida = _mundo.Ejecutar("/click Send", "/screen");
+                    Assert.True(salida.Contains("Label: On the way: "), salida);
+                    Assert.Contains("Label: Waiting for the company to come back.", salida);
+                    Assert.Equal(monedas - coste, Monedas);
+                    _mundo.Ejecutar("/key Escape");
+
+                    // Days go by; the company comes back and the Guild writes.
+                    ZNet.instance.SetNetTime(antes + 5 * 1800d);
+                    _mundo.Ejecutar("/wait 6");
+                    var carta = PRIRONOR.Gremio.Correo.Buzon.Cartas(P)[0];
+                    Assert.Contains(carta.Tipo, new[] { PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionExito,
+                        PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionParcial, PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso });
+                    if (carta.Tipo == PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso) Assert.True(carta.Oro > 0);
+                    else Assert.Contains("2000", P.m_customData["mt_exp_lugares." + ZNet.instance.GetWorldUID()]);
+                }
+                finally
+                {
+                    ZoneSystem.instance.m_locationInstances.Remove(celda);
+                    ZNet.instance.SetNetTime(antes);
+                }
+            }
+        }
+
+        // GRE-06
+        [Fact]
+        public void Gre06_ElTablonDaLasNoticiasDelMundo()
+        {
+            using (new Escena(_mundo, -420f, -700f))
+            {
+                _mundo.Ejecutar("/place MT_TablonGremio");
+                string salida = _mundo.Ejecutar("/interact", "/click News", "/screen");
+                Assert.Contains("Label: Guild news", salida);
+                Assert.Contains("Label: What has happened in the world lately.", salida);
+                Assert.Contains("Label: Day ", salida);
+                Assert.DoesNotContain("gremio_", salida);
+            }
+        }
+
+        // GRE-07: Shift+E on the board opens the ranking; the kills column shows the kills.
+        [Fact]
+        public void Gre07_ShiftEAbreLaClasificacionConTuFila()
+        {
+            using (new Escena(_mundo, -380f, -700f))
+            {
+                P.m_customData[GuildQuestManager.KeyPoints] = "99000";
+                P.m_customData[GuildQuestManager.KeyKills] = "7";
+                _mundo.Ejecutar("/place MT_TablonGremio");
+                string salida = _mundo.Ejecutar("/hold LeftShift", "/interact", "/release LeftShift", "/screen");
+                Assert.Contains("Label: Guild Ranking", salida);
+                Assert.Contains("Label: Kills", salida);
+                Assert.Contains("Label: 1\nLabel: " + P.GetPlayerName() + "\nLabel: " + EnlaceGremioCore.Rango(P) + "\nLabel: 99000\nLabel: 7\n", salida.Replace("\r", ""));
+            }
+        }
+
+        // GRE-08: a contract without proofs closes by mail; the letter's gold is collected at the mailbox.
+        [Fact]
+        public void Gre08_ElBuzonTraeLaCartaDelContratoYSuOroSeCobra()
+        {
+            using (new Escena(_mundo, -340f, -700f))
+            {
+                P.m_customData["mt_guild_contracts"] = "q_boar_5:4:0:0";
+                _mundo.Ejecutar("/equip SwordIron");
+                string salida = _mundo.Ejecutar("/spawn Boar 1", "/attack");
+                Assert.Contains("Contract done: Boar cull. The Guild mails you 30 gold; +20 points.", salida);
+                Assert.Contains("You have new Guild mail.", salida);
+
+                int monedas = Monedas;
+                _mundo.Ejecutar("/place MT_BuzonGremio");
+                salida = _mundo.Ejecutar("/interact", "/screen");
+                Assert.Contains("Label: Guild Mail", salida);
+                salida = _mundo.Ejecutar("/click Contract done: Boar cull", "/screen");
+                Assert.Contains("Label: Collect 30 gold", salida);
+                salida = _mundo.Ejecutar("/click Collect 30 gold", "/screen");
+                Assert.Contains("Label: You collect 30 gold.", salida);
+                Assert.Equal(monedas + 30, Monedas);
+            }
+        }
+
+        // The rule GRE-02 rests on (Contratos.cs:110): a kill that closes one contract by mail still counts for the others on that prey.
+        [Fact]
+        public void Gre02_UnaBajaQueCierraUnContratoPorCartaCuentaParaLosDemas()
+        {
+            using (new Escena(_mundo, -300f, -700f))
+            {
+                P.m_customData["mt_guild_contracts"] = "q_mist_patrol_2:1:0:0;q_seeker_6:0:0:0";
+                GuildQuestManager.OnMonsterKilled(P, "Seeker");
+                Assert.Equal("q_seeker_6:1:0:0", P.m_customData["mt_guild_contracts"]);
+                Assert.Contains(PRIRONOR.Gremio.Correo.Buzon.Cartas(P), c => c.Tipo == PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ContratoCumplido && c.A == "q_mist_patrol_2");
+            }
+        }
+
+        // An adventurer of today's pool (free for hire today), in front of the player.
+        private PRIRONOR.Gremio.Guardias.AventureroGremio AventureroLibre()
+        {
+            for (int i = 0; i < 20; i++)
+            {
+                Truco("gremio_spawn_aventurero");
+                _mundo.Ejecutar("/frames 3");
+                var a = System.Linq.Enumerable.Last(UnityEngine.Object.FindObjectsByType<PRIRONOR.Gremio.Guardias.AventureroGremio>(UnityEngine.FindObjectsSortMode.None),
+                    x => UnityEngine.Vector3.Distance(x.transform.position, P.transform.position) < 4f);
+                if (PRIRONOR.Gremio.Guardias.ContratacionAventurero.DisponibleHoy(a)) return a;
+                UnityEngine.Object.Destroy(a.gameObject);
+                _mundo.Ejecutar("/frames 1");
+            }
+            throw new System.InvalidOperationException("no adventurer free today");
+        }
+
+        // GRE-09
+        [Fact]
+        public void Gre09_EnElBuzonSeContrataAUnAventureroDeAqui()
+        {
+            using (new Escena(_mundo, -260f, -700f))
+            {
+                _mundo.Ejecutar("/give Coins 999", "/place MT_BuzonGremio");
+                var a = AventureroLibre();
+                a.transform.position += new UnityEngine.Vector3(8f, 0f, -6f);
+                int precio = a.Contrato(), monedas = Monedas;
+                string salida = _mundo.Ejecutar("/interact", "/click Order adventurers", "/click Here now", "/screen");
+                Assert.Contains("Label: Sign (" + precio + " gold)", salida);
+                salida = _mundo.Ejecutar("/click Sign (" + precio + " gold)", "/frames 3");
+                Assert.Equal(monedas - precio, Monedas);
+                Assert.Equal(P.GetPlayerID(), a.Companero.LiderId);
+                Assert.Contains("Party: 1/4", _mundo.Ejecutar("party"));
+                salida = _mundo.Ejecutar("/click By mail", "/screen");
+                Assert.True(salida.Contains("adventurer(s) can still be sent today.") || salida.Contains("No adventurer can be sent today."), salida);
+            }
+        }
+
+        // GRE-10
+        [Fact]
+        public void Gre10_AlAventureroSeLeContrataSeLeOrdenaYSeLeDespide()
+        {
+            using (new Escena(_mundo, -220f, -700f))
+            {
+                _mundo.Ejecutar("/give Coins 999");
+                var a = AventureroLibre();
+                string salida = _mundo.Ejecutar("/interact", "/screen");
+                Assert.Contains("Label: Hire", salida);
+                salida = _mundo.Ejecutar("/click Hire");
+                Assert.Contains("The adventurer joins you.", salida);
+                Assert.Contains("Party: 1/4", _mundo.Ejecutar("party"));
+
+                salida = _mundo.Ejecutar("/interact", "/screen", "/click Orders", "/screen");
+                Assert.Contains("Label: Rest", salida);
+                Assert.Contains("I'll rest here a while.", _mundo.Ejecutar("/click Rest"));
+                Assert.True(a.Descansando);
+                salida = _mundo.Ejecutar("/interact", "/screen", "/click More", "/screen");
+                Assert.True(salida.Contains("Label: Dismiss"), salida);
+                salida = _mundo.Ejecutar("/click Dismiss");
+                Assert.Contains("Farewell, then. Call the Guild if you need me.", salida);
+                Assert.Equal(0L, a.Companero.LiderId);
+
+                salida = _mundo.Ejecutar("/interact", "/screen", "/click More", "/screen", "/click Challenge");
+                Assert.Contains("So be it. Draw your weapon!", salida);
+                Assert.True(a.Hostil);
+                Assert.Equal(Character.Faction.ForestMonsters, a.Character.m_faction);
+            }
+        }
+
+        // GRE-11: a Guild guard talks (and takes you into the Guild) and shouts when a foe comes.
+        [Fact]
+        public void Gre11_ElGuardiaDelGremioHablaAfiliaYGritaEnCombate()
+        {
+            using (new Escena(_mundo, -180f, -700f, false))
+            {
+                bool eraMiembro = Afiliacion.Miembro(P);
+                P.m_customData.Remove("mt_gremio_miembro");
+                Assert.Contains("=== GUARDIAS DEL GREMIO ===", _mundo.Ejecutar("gremio_guardias"));
+                Assert.Contains("Guardia 'arquero' invocado.", Truco("gremio_spawn_guardia arquero"));
+                string salida = _mundo.Ejecutar("/frames 3", "/interact", "/screen");
+                Assert.Contains("Label: Guild Archer", salida);
+                Assert.Contains("Label: Join the Guild", salida);
+                salida = _mundo.Ejecutar("/click Join the Guild");
+                Assert.Contains("Welcome to the Adventurers' Guild! You start at rank F.", salida);
+                Assert.True(Afiliacion.Miembro(P));
+
+                salida = _mundo.Ejecutar("/spawn Skeleton 12", "/wait 3");
+                Assert.Contains("To arms! Defend the Guild!", salida);
+                if (eraMiembro) Afiliacion.Ingresar(P);
+            }
+        }
     }
 }

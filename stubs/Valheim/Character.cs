@@ -375,7 +375,7 @@ public class Character : MonoBehaviour, Hoverable
         SetupMaxHealth();
     }
 
-    public virtual string GetHoverName() => m_name;
+    public virtual string GetHoverName() => Localization.instance.Localize(m_name);
 
     public virtual string GetHoverText() => "";
 

@@ -91,4 +91,27 @@ public class Minimap : MonoBehaviour
             ShowPointOnMap(pos);
         return true;
     }
+    // The map's fog, as the game explores it: 64 m cells within 100 m of the player are explored.
+    public float m_exploreRadius = 100f;
+    public float m_pixelSize = 64f;
+    private readonly HashSet<long> m_explored = new HashSet<long>();
+
+    private void LateUpdate()
+    {
+        if (Player.m_localPlayer == null)
+            return;
+        Vector3 p = Player.m_localPlayer.transform.position;
+        int r = Mathf.CeilToInt(m_exploreRadius / m_pixelSize);
+        int cx = Mathf.FloorToInt(p.x / m_pixelSize), cz = Mathf.FloorToInt(p.z / m_pixelSize);
+        for (int x = cx - r; x <= cx + r; x++)
+            for (int z = cz - r; z <= cz + r; z++)
+            {
+                Vector3 centro = new Vector3((x + 0.5f) * m_pixelSize, p.y, (z + 0.5f) * m_pixelSize);
+                if (Vector3.Distance(centro, p) <= m_exploreRadius)
+                    m_explored.Add(((long)x << 32) ^ (uint)z);
+            }
+    }
+
+    private bool IsExplored(Vector3 worldPoint) =>
+        m_explored.Contains(((long)Mathf.FloorToInt(worldPoint.x / m_pixelSize) << 32) ^ (uint)Mathf.FloorToInt(worldPoint.z / m_pixelSize));
 }

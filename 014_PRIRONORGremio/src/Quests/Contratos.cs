@@ -107,7 +107,7 @@ namespace PRIRONOR.Gremio.Quests
                 {
                     // Sin pruebas no hay nada que pruebe el resto, y puedes estar cobrando: al buzón.
                     ContratosActivos.Guardar(p, lista);
-                    if (Cerrar(p, lista, a, q, true)) return;
+                    if (Cerrar(p, lista, a, q, true)) continue;
                     p.Message(MessageHud.MessageType.Center, string.Format(Tr.Get("gremio_quest_buzon_lleno"), Tr.Get(q.TitleKey)));
                     continue;
                 }

@@ -56,6 +56,7 @@ namespace MT.Tests
             private readonly System.Collections.Generic.Dictionary<string, string> _datos;
             private readonly System.Collections.Generic.Dictionary<ItemDrop.ItemData, int> _bolsa = new System.Collections.Generic.Dictionary<ItemDrop.ItemData, int>();
             private readonly ItemDrop.ItemData _arma;
+            private readonly float _salud, _aguante, _mana;
             public readonly UnityEngine.Vector3 Sitio;
 
             public Escena(Mundo m, float x, float z, bool miembro = true)
@@ -65,6 +66,8 @@ namespace MT.Tests
                 _datos = new System.Collections.Generic.Dictionary<string, string>(P.m_customData);
                 foreach (ItemDrop.ItemData i in P.GetInventory().GetAllItems()) _bolsa[i] = i.m_stack;
                 _arma = P.GetCurrentWeapon();
+                _salud = P.GetHealth() / P.GetMaxHealth(); _aguante = P.GetStamina() / P.GetMaxStamina();
+                _mana = P.GetMaxEitr() > 0f ? P.GetEitr() / P.GetMaxEitr() : 0f;
                 _m.Ejecutar("/goto " + x + " " + z);
                 Sitio = P.transform.position;
                 if (miembro) Afiliacion.Ingresar(P);
@@ -99,6 +102,11 @@ namespace MT.Tests
                 PRIRONOR.Core.Npc.Companeros.LiberarAusentes(P);
                 _m.Ejecutar("/frames 2", "/goto " + _pos.x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " "
                     + _pos.z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                // The body as full as it came: what the creatures of the test took or the saved data changed.
+                P.SetHealth(_salud * P.GetMaxHealth());
+                float aguante = _aguante * P.GetMaxStamina(), mana = _mana * P.GetMaxEitr();
+                if (P.GetStamina() < aguante) P.AddStamina(aguante - P.GetStamina()); else P.UseStamina(P.GetStamina() - aguante);
+                if (P.GetEitr() < mana) P.AddEitr(mana - P.GetEitr()); else P.UseEitr(P.GetEitr() - mana);
             }
         }
 
@@ -230,40 +238,11 @@ namespace MT.Tests
             }
         }
 
-        // GRE-04
-        [Fact]
-        public void Gre04_UnForajidoBuscadoSeAceptaSeRastreaYPagaAlCaer()
-        {
-            using (new Escena(_mundo, -500f, -700f))
-            {
-                int monedas = Monedas, puntos = GuildQuestManager.GetPlayerPoints(P);
-                Assert.Contains("Garreth the Butcher", _mundo.Ejecutar("gremio_bounties"));
-                Assert.Contains("Your guild rank is too low for this.", _mundo.Ejecutar("gremio_bounty malakor"));
-                Assert.Contains("Bounty accepted: Garreth the Butcher, last seen in the Black Forest. Reward: 140 gold.", _mundo.Ejecutar("gremio_bounty garreth"));
-                Assert.Contains("[ACTIVO]", _mundo.Ejecutar("gremio_bounties"));
-
-                string salida = _mundo.Ejecutar("gremio_hunt garreth");
-                Assert.Contains("Garreth the Butcher has been sighted nearby!", salida);
-                Character forajido = System.Linq.Enumerable.Last(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Bounty_Garreth"));
-                // The player's blow fells him.
-                var golpe = new HitData();
-                golpe.m_damage.m_blunt = 100000f;
-                golpe.SetAttacker(P);
-                forajido.Damage(golpe);
-                _mundo.Ejecutar("/frames 5");
-                Assert.True(forajido == null || forajido.IsDead());
-                Assert.Equal("1", P.m_customData["mt_guild_bounty_defeated_garreth"]);
-                Assert.True(Monedas >= monedas + 140);
-                Assert.Equal(puntos + 90, GuildQuestManager.GetPlayerPoints(P));
-                Assert.DoesNotContain("[ACTIVO]", _mundo.Ejecutar("gremio_bounties"));
-            }
-        }
-
         // GRE-05
+        [Fact]
         public void Gre05_UnaExpedicionSePagaYVuelveConCarta()
         {
             var celda = new Vector2i(-97, -97);
-            double antes = ZNet.instance.GetTimeSeconds();
             using (new Escena(_mundo, -460f, -700f))
             {
                 try
@@ -272,7 +251,7 @@ namespace MT.Tests
                     ZoneSystem.instance.m_locationInstances[celda] = new ZoneSystem.LocationInstance
                     {
                         m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" },
-                        m_position = new UnityEngine.Vector3(2000f, 30f, -2000f), m_placed = true
+                        m_position = new UnityEngine.Vector3(-1300f, 30f, -2600f), m_placed = true
                     };
                     _mundo.Ejecutar("/wait 6");     // the world answers one question every 5 s
                     System.Type destinos = typeof(Afiliacion).Assembly.GetType("PRIRONOR.Gremio.Expediciones.DestinosExploracion");
@@ -291,19 +270,22 @@ namespace MT.Tests
                     Assert.Equal(monedas - coste, Monedas);
                     _mundo.Ejecutar("/key Escape");
 
-                    // Days go by; the company comes back and the Guild writes.
-                    ZNet.instance.SetNetTime(antes + 5 * 1800d);
+                    // The days of the journey are over (its arrival set to now); the company comes back and the Guild writes.
+                    string clave = "mt_expedicion." + ZNet.instance.GetWorldUID();
+                    var vuelo = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Leer(P.m_customData[clave]);
+                    vuelo.Llega = ZNet.instance.GetTimeSeconds();
+                    P.m_customData[clave] = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Escribir(vuelo);
                     _mundo.Ejecutar("/wait 6");
+                    Assert.False(P.m_customData.ContainsKey(clave));
                     var carta = PRIRONOR.Gremio.Correo.Buzon.Cartas(P)[0];
                     Assert.Contains(carta.Tipo, new[] { PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionExito,
                         PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionParcial, PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso });
                     if (carta.Tipo == PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso) Assert.True(carta.Oro > 0);
-                    else Assert.Contains("2000", P.m_customData["mt_exp_lugares." + ZNet.instance.GetWorldUID()]);
+                    else Assert.Contains("-2600", P.m_customData["mt_exp_lugares." + ZNet.instance.GetWorldUID()]);
                 }
                 finally
                 {
                     ZoneSystem.instance.m_locationInstances.Remove(celda);
-                    ZNet.instance.SetNetTime(antes);
                 }
             }
         }

@@ -20,6 +20,9 @@ namespace MT.Tests
                 Capturar(() =>
                 {
                     Anfitrion.Arrancar();
+                    // The world's random barbarian bands stay away (gremio_banda still calls one): a band reaching the player
+                    // would end the fights other tests set up.
+                    PRIRONOR.Gremio.Encuentros.ConfigEncuentros.BandasActivas.Value = false;
                     // As a new player does: the path page opens once a few seconds after spawning, and is closed.
                     Anfitrion.Ejecutar("/wait 8");
                     if (PRIRONOR.Core.Diario.DiarioVentana.Abierto) Anfitrion.Ejecutar("/key Escape");

@@ -25,8 +25,8 @@ public class AvistadorCampamentos : MonoBehaviour
 
         long mundo = ZNet.instance.GetWorldUID();
         Vector3 esta = jugador.transform.position;
-        int jx = Mathf.FloorToInt((esta.x + 32f) / 64f);
-        int jy = Mathf.FloorToInt((esta.z + 32f) / 64f);
+        int jx = CampamentoRules.Celda(Mathf.FloorToInt((esta.x + 32f) / 64f));
+        int jy = CampamentoRules.Celda(Mathf.FloorToInt((esta.z + 32f) / 64f));
 
         // La celda del jugador y las de alrededor.
         for (int dx = -1; dx <= 1; dx++)

@@ -19,6 +19,9 @@ namespace MT.Tests
         // The arts bar, the spell panel, the cast queue and the crosshair bar are filled by MT Magia / MT Espada, which this build doesn't load yet: these
         // providers stand in for them, through the same registries, only while a test turns them on.
         private static bool _conArtes, _conHechizo;
+        // The spell texts stay from one refresh to the next (MT Magia remakes them only when its spell changes): once off, the texts written here are
+        // emptied on the next refresh, so MT Magia writes its own again.
+        private static bool _borrarHechizo;
         private static readonly Sprite[] IconosArtes = Enumerable.Range(1, 8).Select(i => Icono("arte_prueba_" + i)).ToArray();
 
         static HudTests()
@@ -38,8 +41,13 @@ namespace MT.Tests
                 Id = "prueba_hud", Prioridad = 100,
                 Llenar = (p, e) =>
                 {
-                    if (!_conHechizo) return;
                     HechizoHud h = e.Hechizo;
+                    if (!_conHechizo)
+                    {
+                        if (_borrarHechizo) { h.Nombre = h.Escuela = h.Coste = h.Estado = null; h.Icono = null; _borrarHechizo = false; }
+                        return;
+                    }
+                    _borrarHechizo = true;
                     h.Visible = true; h.Nombre = "Fireball"; h.Escuela = "Fire"; h.Coste = "20 mana"; h.Estado = "Reciting"; h.Progreso = 0.5f;
                     h.Icono = Icono("hechizo_prueba");
                     e.AnadirCola(Icono("corte_prueba"), "Click", Color.white, "Slash");

@@ -119,4 +119,8 @@ public class GameCamera : MonoBehaviour
     }
 
     private Camera m_camera;
+
+    // The zoom limits the game keeps m_distance between (MT Magia widens them while the Mk armour is worn and puts them back).
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 6f;
 }

@@ -225,15 +225,13 @@ namespace MT.Tests
             Assert.True(P.GetSEMan().HaveStatusEffect(SE_Trasnochado.Hash));
 
             Vector3 pos = P.transform.position;
-            _mundo.Ejecutar("/place bed");
-            Bed cama = Object.FindObjectsByType<Bed>(FindObjectsSortMode.None).OrderBy(b => Vector3.Distance(b.transform.position, pos)).First();
+            // Away from what other tests left near the start (bodies, monuments), so that nothing else takes the E.
+            _mundo.Ejecutar("/goto 1500 -1500", "/place bed");
+            Bed cama = Object.FindObjectsByType<Bed>(FindObjectsSortMode.None).OrderBy(b => Vector3.Distance(b.transform.position, P.transform.position)).First();
             GameObject techo = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"), cama.transform.position + Vector3.up * 3f, Quaternion.identity);
             try
             {
                 P.UseStamina(20f);   // a day's effort
-                // A fallen NPC's body lies for minutes: one left by another test within reach would take the E.
-                foreach (Ragdoll r in Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None))
-                    if (Vector3.Distance(r.transform.position, P.transform.position) < 6f) ZNetScene.instance.Destroy(r.gameObject);
                 string salida = _mundo.Ejecutar("/time 0.8", "/interact", "/wait 6");
                 Assert.True(salida.Contains("Interacting with bed."), salida);
                 Assert.Contains("[Center] [msg_goodmorning]", salida);

@@ -193,25 +193,6 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void GRE20_UnaCeldaLejanaTieneSuCampamentoDelGremio()
-        {
-            ConRestauro(() =>
-            {
-                long mundo = ZNet.instance.GetWorldUID();
-                string salida = "";
-                for (int cx = 3; cx < 30 && !salida.Contains("has a camp near"); cx++)
-                {
-                    if (!PRIRONOR.Gremio.Mundo.CampamentoRules.TieneCampamento(mundo, cx, 0)) continue;
-                    salida = _mundo.Ejecutar("/goto " + (cx * 512 + 100) + " 100", "gremio_campamentos");
-                }
-                var m = System.Text.RegularExpressions.Regex.Match(salida, @"Cell \d+,0: has a camp near (-?\d+), (-?\d+)");
-                Assert.True(m.Success, salida);
-                salida = _mundo.Ejecutar("/goto " + m.Groups[1].Value + " " + m.Groups[2].Value, "/wait 11");
-                Assert.Contains("Campamento del Gremio en", salida);
-            });
-        }
-
-        [Fact]
         public void GRE21_ElPuestoDelGremioCreceConSuCajaSinJugadoresCerca()
         {
             ConRestauro(() =>

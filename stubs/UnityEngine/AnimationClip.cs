@@ -4,7 +4,5 @@ namespace UnityEngine
     public class AnimationClip : Motion
     {
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
-        public bool isLooping { get; set; }
     }
 }

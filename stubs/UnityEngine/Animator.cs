@@ -60,7 +60,6 @@ namespace UnityEngine
 
         /// <summary>Los parámetros del controlador (los que le pone quien lo monta).</summary>
         public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
-        public int parameterCount { get { return parameters.Length; } }
 
         // Una sola capa, siempre en su estado vacío y sin transiciones: no se reproduce nada.
         public int layerCount { get { return 1; } }

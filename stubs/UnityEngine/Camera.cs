@@ -41,12 +41,6 @@ namespace UnityEngine
             return Quaternion.Inverse(t.rotation) * (mundo - t.position);
         }
 
-        private Vector3 AMundo(Vector3 local)
-        {
-            Transform t = transform;
-            return t.position + t.rotation * local;
-        }
-
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 l = ALocal(position);
@@ -60,30 +54,6 @@ namespace UnityEngine
         {
             Vector3 v = WorldToViewportPoint(position);
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float tg = MitadTangente();
-            float x = (position.x * 2f - 1f) * position.z * tg * aspect;
-            float y = (position.y * 2f - 1f) * position.z * tg;
-            return AMundo(new Vector3(x, y, position.z));
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            return ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        }
-
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            Vector3 cerca = ViewportToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane));
-            return new Ray(cerca, cerca - transform.position);
-        }
-
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            return ViewportPointToRay(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, pos.z));
         }
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
 
         public static bool GetMouseButtonDown(int button) { return Teclado.Bajada(KeyCode.Mouse0 + button); }
 
-        public static bool GetMouseButtonUp(int button) { return Teclado.Subida(KeyCode.Mouse0 + button); }
-
         /// <summary>Pixels from the bottom-left corner, as Unity gives it.</summary>
         public static Vector3 mousePosition { get { return new Vector3(Pantalla.s_raton.x, Screen.height - Pantalla.s_raton.y, 0f); } }
     }

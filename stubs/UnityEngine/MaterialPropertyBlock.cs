@@ -8,8 +8,6 @@ namespace UnityEngine
         private readonly Dictionary<int, Color> m_colores = new Dictionary<int, Color>();
         private readonly Dictionary<int, float> m_numeros = new Dictionary<int, float>();
 
-        public bool isEmpty { get { return m_colores.Count == 0 && m_numeros.Count == 0 && m_vectores.Count == 0 && m_texturas.Count == 0; } }
-
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { m_colores[nameID] = value; }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }

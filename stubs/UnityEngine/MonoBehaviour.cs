@@ -39,12 +39,6 @@ namespace UnityEngine
                 if (c.m_dueno == this && c.m_rutina == routine) c.Detener();
         }
 
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Bucle.Corrutinas.ToArray())
-                if (c.m_dueno == this) c.Detener();
-        }
-
         public void Invoke(string methodName, float time) { Bucle.Invocar(this, methodName, time, -1f); }
 
         public void InvokeRepeating(string methodName, float time, float repeatRate) { Bucle.Invocar(this, methodName, time, repeatRate); }

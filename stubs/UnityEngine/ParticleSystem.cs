@@ -87,9 +87,6 @@ namespace UnityEngine
         public NoiseModule noise { get { return new NoiseModule(m_datos); } }
         public TextureSheetAnimationModule textureSheetAnimation { get { return new TextureSheetAnimationModule(m_datos); } }
 
-        /// <summary>Partículas emitidas a mano y aún no borradas (nada se simula).</summary>
-        public int particleCount { get { return m_datos.emitidas; } }
-
         public void Emit(int count) { m_datos.emitidas += Math.Max(0, count); }
 
         public void Emit(EmitParams emitParams, int count) { m_datos.emitidas += Math.Max(0, count); }

@@ -3,7 +3,6 @@ namespace UnityEngine
 {
     public class ParticleSystemForceField : Behaviour
     {
-        public float startRange { get; set; }
         public float endRange { get; set; } = 1f;
         public float length { get; set; }
         public ParticleSystem.MinMaxCurve gravity { get; set; }

@@ -38,8 +38,6 @@ namespace UnityEngine
             if (m_bloque != null) m_bloque.CopiarA(dest); else dest.Clear();
         }
 
-        public bool HasPropertyBlock() { return m_bloque != null && !m_bloque.isEmpty; }
-
         public Matrix4x4 localToWorldMatrix { get { return transform.localToWorldMatrix; } }
 
         public Material sharedMaterial

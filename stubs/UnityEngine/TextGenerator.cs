@@ -19,12 +19,5 @@ namespace UnityEngine
             }
             return lineas * alto * Math.Max(1f, settings.scaleFactor);
         }
-
-        public float GetPreferredWidth(string str, TextGenerationSettings settings)
-        {
-            int largo = 0;
-            foreach (string l in (str ?? "").Split('\n')) largo = Math.Max(largo, l.Length);
-            return largo * settings.fontSize * 0.55f * Math.Max(1f, settings.scaleFactor);
-        }
     }
 }

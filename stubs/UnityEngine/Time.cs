@@ -40,12 +40,6 @@ namespace UnityEngine
             set { s_fixedDeltaTime = value > 0.0001f ? value : 0.0001f; }
         }
 
-        public static float timeScale
-        {
-            get { return s_timeScale; }
-            set { s_timeScale = value < 0f ? 0f : value; }
-        }
-
         public static float realtimeSinceStartup { get { return s_realtime; } }
 
         public static int frameCount { get { return s_frameCount; } }

@@ -26,7 +26,6 @@ public class Character : MonoBehaviour, Hoverable
     public float m_turnSpeed = 300f;
     public float m_runSpeed = 20f;
     public float m_runTurnSpeed = 300f;
-    public float m_acceleration = 1f;
     public float m_jumpForce = 10f;
     public float m_jumpStaminaUsage = 10f;
     public bool m_canSwim = true;
@@ -40,7 +39,6 @@ public class Character : MonoBehaviour, Hoverable
 
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
-    public bool m_staggerWhenBlocked = true;
     public float m_staggerDamageFactor;
 
     public EffectList m_hitEffects = new EffectList();
@@ -295,7 +293,6 @@ public class Character : MonoBehaviour, Hoverable
     public Vector3 GetLookDir() => m_lookDir;
 
     public void SetRun(bool run) => m_run = run;
-    public void SetWalk(bool walk) => m_walk = walk;
 
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0.01f;
     public bool IsCrouching() => m_crouch;

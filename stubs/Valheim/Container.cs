@@ -5,7 +5,6 @@ public class Container : MonoBehaviour
 {
     public string m_name = "Container";
     public EffectList m_openEffects = new EffectList();
-    public EffectList m_closeEffects = new EffectList();
 
     public int m_width = 3;
     public int m_height = 2;

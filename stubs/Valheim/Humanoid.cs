@@ -22,7 +22,6 @@ public class Humanoid : Character
 
     public RandomItem[] m_randomItems = new RandomItem[0];
 
-    public float m_equipStaminaDrain = 10f;
     public float m_blockStaminaDrain = 10f;
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
@@ -32,7 +31,6 @@ public class Humanoid : Character
     public ItemDrop m_unarmedWeapon;
     public EffectList m_pickupEffects = new EffectList();
     public EffectList m_dropEffects = new EffectList();
-    public EffectList m_consumeItemEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
     public EffectList m_perfectBlockEffect = new EffectList();
     public EffectList m_blockEffect = new EffectList();

@@ -31,7 +31,6 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
-            public int m_variants;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -146,7 +145,6 @@ public class ItemDrop : MonoBehaviour
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
 
     private ZNetView m_nview;

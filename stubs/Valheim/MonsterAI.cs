@@ -14,8 +14,6 @@ public class MonsterAI : BaseAI
     public bool m_circulateWhileCharging;
     public bool m_circulateWhileChargingFlying;
     public float m_circleTargetInterval;
-    public float m_circleTargetDuration = 5f;
-    public float m_circleTargetDistance = 10f;
     public float m_minAttackInterval;
     public float m_maxChaseDistance;
     public bool m_sleeping;

@@ -36,7 +36,6 @@ public class Player : Humanoid
     public float m_dodgeStaminaUsage = 10f;
     public float m_encumberedStaminaDrain = 10f;
     public float m_autoPickupRange = 2f;
-    public EffectList m_spawnEffects = new EffectList();
     public EffectList m_skillLevelupEffects = new EffectList();
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();

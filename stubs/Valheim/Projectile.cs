@@ -7,7 +7,6 @@ public class Projectile : MonoBehaviour
     public float m_ttl = 4f;
     public float m_gravity;
     public float m_rayRadius = 0.2f;
-    public bool m_stayAfterHitStatic;
 
     private Character m_owner;
     private Vector3 m_vel;
@@ -57,14 +56,6 @@ public class Projectile : MonoBehaviour
             OnHit(c.GetComponent<Collider>(), centro, false, (desde - centro).normalized);
             return;
         }
-    }
-
-    private static float DistanciaASegmento(Vector3 p, Vector3 a, Vector3 b)
-    {
-        Vector3 ab = b - a;
-        float largo = ab.sqrMagnitude;
-        float t = largo > 0f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / largo) : 0f;
-        return Vector3.Distance(p, a + ab * t);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

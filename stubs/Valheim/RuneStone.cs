@@ -5,8 +5,6 @@ using UnityEngine;
 public class RuneStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Rune stone";
-    public string m_topic = "";
-    public string m_label = "";
     public string m_text = "";
 
     public string GetHoverText() => m_name + "\n[E] Read";

@@ -3,11 +3,8 @@ using UnityEngine;
 
 public class Sadle : MonoBehaviour
 {
-    public string m_hoverText = "Saddle";
     private Player m_user;
 
     // Whether someone is riding it now.
     public bool HaveValidUser() => m_user != null && !m_user.IsDead();
-
-    public void SetUser(Player user) => m_user = user;
 }

@@ -8,15 +8,12 @@ public class VisEquipment : MonoBehaviour
     public SkinnedMeshRenderer m_bodyModel;
     public Transform m_leftHand;
     public Transform m_rightHand;
-    public Transform m_helmet;
     public Transform m_backShield;
     public Transform m_backMelee;
     public Transform m_backTwohandedMelee;
     public Transform m_backBow;
     public Transform m_backTool;
-    public Transform m_backAtgeir;
     public bool m_isPlayer;
-    public bool m_useAllTrails;
 
     private List<ColliderComponent> m_clothColliders = new List<ColliderComponent>();
 

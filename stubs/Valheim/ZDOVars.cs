@@ -6,7 +6,6 @@ public static class ZDOVars
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_text = "text".GetStableHashCode();
-    public static readonly int s_slot = "slot".GetStableHashCode();
 
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();

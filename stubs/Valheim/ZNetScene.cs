@@ -55,8 +55,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 
-    public int GetPrefabHash(GameObject go) => go.name.GetStableHashCode();
-
     internal void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
 
     internal void QuitarInstancia(ZDO zdo) => m_instances.Remove(zdo);
@@ -69,8 +67,6 @@ public class ZNetScene : MonoBehaviour
         ZNetView view = FindInstance(zdo);
         return view != null ? view.gameObject : null;
     }
-
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
 
     public void Destroy(GameObject go)
     {

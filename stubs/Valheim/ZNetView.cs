@@ -15,7 +15,6 @@ public class ZNetView : MonoBehaviour
 
     public bool m_persistent;
     public bool m_distant;
-    public bool m_syncInitialScale;
 
     private ZDO m_zdo;
     private readonly Dictionary<int, ZRoutedRpc.Metodo> m_functions = new Dictionary<int, ZRoutedRpc.Metodo>();

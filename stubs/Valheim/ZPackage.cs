@@ -46,8 +46,6 @@ public class ZPackage
         return (int)m_stream.Length;
     }
 
-    public int GetPos() => (int)m_stream.Position;
-
     public void SetPos(int pos)
     {
         m_writer.Flush();

@@ -37,14 +37,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomPiece GetPiece(string pieceName)
-        {
-            foreach (CustomPiece p in _piezas)
-                if (p.PiecePrefab.name == pieceName)
-                    return p;
-            return null;
-        }
-
         private void RegistrarPendientes()
         {
             foreach (CustomPiece p in _pendientes)

@@ -29,8 +29,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public Jotunn.Entities.CustomLocation GetCustomLocation(string name) => _lugares.Find(l => l.Name == name);
-
         /// <summary>Called by the host right after the world loads (ArranqueJuego.CargarMundo).</summary>
         public void AvisarLocalizacionesVanilla()
         {

@@ -20,15 +20,11 @@ namespace UnityEngine.Animations
 
         public bool IsValid() { return m_handle.IsValid(); }
 
-        public AnimationClip GetAnimationClip() { return m_handle.m_nodo?.Clip; }
-
         public void SetTime(double value) { if (m_handle.m_nodo != null) m_handle.m_nodo.Tiempo = value; }
 
         public double GetTime() { return m_handle.m_nodo != null ? m_handle.m_nodo.Tiempo : 0d; }
 
         public void SetApplyFootIK(bool value) { if (m_handle.m_nodo != null) m_handle.m_nodo.PieIK = value; }
-
-        public bool GetApplyFootIK() { return m_handle.m_nodo != null && m_handle.m_nodo.PieIK; }
 
         public void Destroy() { if (m_handle.m_nodo != null) m_handle.m_nodo.Destruido = true; }
     }

@@ -18,8 +18,6 @@ namespace UnityEngine.Animations
 
         public bool IsValid() { return m_handle.IsValid(); }
 
-        public int GetInputCount() { return m_handle.m_nodo != null ? m_handle.m_nodo.Entradas.Count : 0; }
-
         public Playable GetInput(int inputPort)
         {
             if (m_handle.m_nodo == null || inputPort < 0 || inputPort >= m_handle.m_nodo.Entradas.Count) return Playable.Null;
@@ -29,11 +27,6 @@ namespace UnityEngine.Animations
         public void SetInputWeight(int inputIndex, float weight)
         {
             if (m_handle.m_nodo != null && inputIndex >= 0 && inputIndex < m_handle.m_nodo.Pesos.Count) m_handle.m_nodo.Pesos[inputIndex] = weight;
-        }
-
-        public float GetInputWeight(int inputIndex)
-        {
-            return m_handle.m_nodo != null && inputIndex >= 0 && inputIndex < m_handle.m_nodo.Pesos.Count ? m_handle.m_nodo.Pesos[inputIndex] : 0f;
         }
 
         public void Destroy() { if (m_handle.m_nodo != null) m_handle.m_nodo.Destruido = true; }

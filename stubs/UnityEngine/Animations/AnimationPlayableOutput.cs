@@ -24,10 +24,6 @@ namespace UnityEngine.Animations
             return new AnimationPlayableOutput(new Salida { Grafo = graph, Destino = target });
         }
 
-        public bool IsOutputValid() { return m_salida != null && m_salida.Grafo.IsValid(); }
-
-        public Animator GetTarget() { return m_salida?.Destino; }
-
         public void SetSourcePlayable<U>(U value) where U : struct, IPlayable { if (m_salida != null) m_salida.Fuente = value.GetHandle(); }
 
         public void SetWeight(float value) { if (m_salida != null) m_salida.Peso = value; }

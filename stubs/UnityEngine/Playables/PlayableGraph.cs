@@ -21,13 +21,7 @@ namespace UnityEngine.Playables
 
         public bool IsValid() { return m_grafo != null && !m_grafo.Destruido; }
 
-        public bool IsPlaying() { return IsValid() && m_grafo.Reproduciendo; }
-
-        public string GetEditorName() { return m_grafo?.Nombre; }
-
         public void SetTimeUpdateMode(DirectorUpdateMode value) { if (IsValid()) m_grafo.Modo = value; }
-
-        public DirectorUpdateMode GetTimeUpdateMode() { return m_grafo != null ? m_grafo.Modo : DirectorUpdateMode.GameTime; }
 
         public void Play() { if (IsValid()) m_grafo.Reproduciendo = true; }
 

@@ -9,8 +9,6 @@ namespace UnityEngine.Rendering
 
         private readonly List<string> m_ordenes = new List<string>();
 
-        public int sizeInBytes { get { return m_ordenes.Count; } }
-
         public void Clear() { m_ordenes.Clear(); }
 
         public void SetRenderTarget(RenderTargetIdentifier rt) { m_ordenes.Add("SetRenderTarget " + rt); }

@@ -42,7 +42,10 @@ namespace MT.Tests
 
         private void Quitar(Component c)
         {
-            if (c != null) Object.Destroy(c.gameObject);
+            // A networked object goes with its ZDO (a persistent one left behind would be loaded again).
+            ZNetView v = c != null ? c.GetComponent<ZNetView>() : null;
+            if (v != null && v.IsValid()) v.Destroy();
+            else if (c != null) Object.Destroy(c.gameObject);
             _mundo.Ejecutar("/frames 2");
         }
 
@@ -228,11 +231,16 @@ namespace MT.Tests
             // Away from what other tests left near the start (bodies, monuments), so that nothing else takes the E.
             _mundo.Ejecutar("/goto 1500 -1500", "/place bed");
             Bed cama = Object.FindObjectsByType<Bed>(FindObjectsSortMode.None).OrderBy(b => Vector3.Distance(b.transform.position, P.transform.position)).First();
-            GameObject techo = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"), cama.transform.position + Vector3.up * 3f, Quaternion.identity);
+            Piece[] techo = null;
             try
             {
                 P.UseStamina(20f);   // a day's effort
-                string salida = _mundo.Ejecutar("/time 0.8", "/interact", "/wait 6");
+                Assert.Contains("[msg_bedneedroof]", _mundo.Ejecutar("/time 0.8", "/interact"));
+                // A roof built over the bed as the hammer does: each piece on top of the one the player looks at.
+                string obra = _mundo.Ejecutar("/place woodwall", "/place woodwall", "/place wood_floor");
+                techo = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(p => p.GetComponent<Bed>() == null && Vector3.Distance(p.transform.position, cama.transform.position) < 2f).ToArray();
+                Assert.True(techo.Length == 3 && techo.Max(p => p.transform.position.y) > cama.transform.position.y + 1f, obra);
+                string salida = _mundo.Ejecutar("/interact", "/wait 6");
                 Assert.True(salida.Contains("Interacting with bed."), salida);
                 Assert.Contains("[Center] [msg_goodmorning]", salida);
                 Assert.Matches(@"\[Center\] You (wake up|rest)", salida);
@@ -251,7 +259,7 @@ namespace MT.Tests
             finally
             {
                 _mundo.Ejecutar("/key W", "/frames 2");
-                Object.Destroy(techo);
+                foreach (Piece p in techo ?? new Piece[0]) Quitar(p);
                 Quitar(cama);
                 P.transform.position = pos;
                 Lleno();

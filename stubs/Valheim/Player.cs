@@ -932,12 +932,16 @@ public class Player : Humanoid
             m_placementGhost = UnityEngine.Object.Instantiate(m_piezaElegida.gameObject);
             ZNetView.m_forceDisableInit = false;
             m_placementGhost.name = m_piezaElegida.gameObject.name;
+            // The ghost is on the ghost layer: the placing ray passes through it.
+            foreach (Transform t in m_placementGhost.GetComponentsInChildren<Transform>(true))
+                t.gameObject.layer = LayerMask.NameToLayer("ghost");
         }
         Vector3 frente = transform.forward;
         frente.y = 0f;
         if (frente.sqrMagnitude < 0.0001f) frente = Vector3.forward;
         Vector3 punto = transform.position + frente.normalized * 3f;
-        punto.y = ZoneSystem.instance.GetGroundHeight(punto);
+        // It stands on what is solid there: the ground, or the top of the piece the player looks at.
+        ZoneSystem.instance.GetSolidHeight(punto, out punto.y);
         m_placementGhost.transform.position = punto;
         m_placementStatus = PlacementStatus.Valid;
         SetPlacementGhostValid(true);

@@ -160,6 +160,12 @@ public static class Anfitrion
             case "/mouse":
                 Raton(resto);
                 return false;
+            case "/wheel":
+                Rueda(resto);
+                return false;
+            case "/look":
+                Mirar(resto);
+                return false;
             default:
                 Escribir("Unknown action: " + partes[0]);
                 return false;
@@ -562,5 +568,34 @@ public static class Anfitrion
         int hechos = p.GetInventory().CountItems(nombre) - antes;
         Escribir(hechos > 0 ? "Crafted " + hechos + " " + resto + "." : "Nothing crafted: " + resto + ".");
         return true;
+    }
+
+    // /wheel N: the mouse wheel turns N notches next frame (positive: up, away from the player).
+    private static void Rueda(string resto)
+    {
+        float muescas;
+        if (!Numero(resto, out muescas) || muescas == 0f)
+        {
+            Escribir("Usage: /wheel N");
+            return;
+        }
+        Teclado.Girar(muescas);
+        Escribir("Mouse wheel: " + muescas.ToString("0.#", CultureInfo.InvariantCulture) + " notches.");
+    }
+
+    // /look PITCH: the mouse moves up or down until the player looks that many degrees below the horizon (negative: above).
+    private static void Mirar(string resto)
+    {
+        float grados;
+        if (!Numero(resto, out grados) || grados < -89f || grados > 89f)
+        {
+            Escribir("Usage: /look PITCH (-89 to 89 degrees below the horizon)");
+            return;
+        }
+        Player p = Jugador();
+        if (p == null) return;
+        float ahora = -Mathf.Asin(Mathf.Clamp(p.GetLookDir().y, -1f, 1f)) * Mathf.Rad2Deg;
+        p.SetMouseLook(new Vector2(0f, ahora - grados));
+        Escribir("Looking " + grados.ToString("0.#", CultureInfo.InvariantCulture) + " degrees below the horizon.");
     }
 }

@@ -17,5 +17,8 @@ namespace UnityEngine
 
         /// <summary>Pixels from the bottom-left corner, as Unity gives it.</summary>
         public static Vector3 mousePosition { get { return new Vector3(Pantalla.s_raton.x, Screen.height - Pantalla.s_raton.y, 0f); } }
+
+        /// <summary>The wheel's turn this frame, in notches (y; positive: up), as Unity gives it.</summary>
+        public static Vector2 mouseScrollDelta { get { return new Vector2(0f, Teclado.Rueda()); } }
     }
 }

@@ -57,5 +57,17 @@ namespace UnityEngine
             foreach (KeyCode k in s_pulsadas) s_pendientes.Add(new KeyValuePair<KeyCode, bool>(k, false));
             s_pulsadas.Clear();
         }
+
+        private static float s_rueda;
+        private static int s_ruedaFotograma = -1;
+
+        /// <summary>Turns the mouse wheel that many notches during the next frame (positive: away from the player, up).</summary>
+        public static void Girar(float muescas)
+        {
+            s_rueda = muescas;
+            s_ruedaFotograma = Time.frameCount + 1;
+        }
+
+        internal static float Rueda() { return Time.frameCount == s_ruedaFotograma ? s_rueda : 0f; }
     }
 }

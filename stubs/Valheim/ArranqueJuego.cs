@@ -441,6 +441,7 @@ public static class ArranqueJuego
     {
         GameObject go = NuevoPrefab(l.Nombre);
         AnadirComponentes(go, l.Valor("comp"));
+        AjustarTerreno(go, l);
         // A body (ragdoll) goes after its own time; other effects after a few seconds.
         if (go.GetComponent<Ragdoll>() == null)
             go.AddComponent<TimedDestruction>().m_timeout = 5f;
@@ -612,4 +613,16 @@ public static class ArranqueJuego
         Skills.SkillType.Swords, Skills.SkillType.Knives, Skills.SkillType.Clubs, Skills.SkillType.Polearms,
         Skills.SkillType.Spears, Skills.SkillType.Axes,
     };
+
+    // A terrain operation (the hoe's raise_v2): raise=<metres> of ground at its centre within radius=<metres>.
+    private static void AjustarTerreno(GameObject go, Linea l)
+    {
+        TerrainOp op = go.GetComponent<TerrainOp>();
+        if (op == null || l.Valor("raise") == null)
+            return;
+        op.m_settings.m_raise = true;
+        op.m_settings.m_raiseDelta = Numero(l.Valor("raise"));
+        if (l.Valor("radius") != null)
+            op.m_settings.m_raiseRadius = Numero(l.Valor("radius"));
+    }
 }

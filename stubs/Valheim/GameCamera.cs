@@ -78,9 +78,13 @@ public class GameCamera : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (player == null)
             return;
+        // The wheel zooms between the limits; the view tilts with the player's look (mouse up and down) behind the body.
+        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens, m_minDistance, m_maxDistance);
         Transform t = player.transform;
         Vector3 cabeza = t.position + Vector3.up * m_height;
-        transform.position = cabeza - t.forward * m_distance;
+        float alto = Mathf.Clamp(player.GetLookDir().y, -0.999f, 0.999f);
+        Vector3 mira = t.forward * Mathf.Sqrt(1f - alto * alto) + Vector3.up * alto;
+        transform.position = cabeza - mira * m_distance;
         transform.rotation = Quaternion.LookRotation(cabeza - transform.position, Vector3.up);
     }
 
@@ -123,4 +127,7 @@ public class GameCamera : MonoBehaviour
     // The zoom limits the game keeps m_distance between (MT Magia widens them while the Mk armour is worn and puts them back).
     public float m_minDistance = 1f;
     public float m_maxDistance = 6f;
+
+    // Metres the view moves in or out per notch of the mouse wheel.
+    public float m_zoomSens = 1f;
 }

@@ -180,8 +180,9 @@ public class Player : Humanoid
             SetBlocking(false);
             return;
         }
+        // The host's mouse is the pointer of the windows: its sideways motion turns the look; up and down is /look's.
         Vector2 raton = ZInput.GetMouseDelta();
-        SetMouseLook(raton);
+        SetMouseLook(new Vector2(raton.x, 0f));
         if (AlwaysRotateCamera()) FaceLookDirection();
         Vector3 mover = Vector3.zero;
         if (ZInput.GetButton("Forward")) mover += Vector3.forward;
@@ -221,7 +222,7 @@ public class Player : Humanoid
     {
         m_lookYaw *= Quaternion.Euler(0f, mouseLook.x, 0f);
         m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
-        SetLookDir(m_lookYaw * Vector3.forward);
+        SetLookDir(m_lookYaw * Quaternion.Euler(m_lookPitch, 0f, 0f) * Vector3.forward);
     }
 
     // The player's hands are free unless a text field or a window has them.

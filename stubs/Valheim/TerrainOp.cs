@@ -16,6 +16,12 @@ public class TerrainOp : MonoBehaviour
         public TerrainModifier.PaintType m_paintType;
         public float m_paintRadius = 2f;
         public float m_paintStrength = 1f;
+
+        // Raising (or lowering, with a negative delta) the ground around the point: full at the centre, less towards the radius.
+        public bool m_raise;
+        public float m_raiseRadius = 2f;
+        public float m_raisePower = 1f;
+        public float m_raiseDelta;
     }
 
     public Settings m_settings = new Settings();

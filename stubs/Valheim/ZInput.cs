@@ -80,8 +80,8 @@ public class ZInput
     public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    // The host's input has no mouse wheel (UnityEngine.Input gives no scroll), so the wheel never turns.
-    public static float GetMouseScrollWheel() => 0f;
+    // The wheel's turn this frame, in notches (positive: up).
+    public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 
     // How far the mouse moved since it was last read (read every frame: since the previous frame).
     public static Vector2 GetMouseDelta()

@@ -21,10 +21,13 @@ public class ZoneSystem : MonoBehaviour
             instance = null;
     }
 
-    // The ground is the world generator's flat land.
+    // The ground is the world generator's flat land, raised or lowered where terrain operations changed its heightmap.
     public float GetGroundHeight(Vector3 p)
     {
-        return WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : m_waterLevel;
+        float altura = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : m_waterLevel;
+        Heightmap hm = Heightmap.FindHeightmap(p);
+        TerrainComp cambios = hm != null ? hm.GetComponent<TerrainComp>() : null;
+        return cambios != null ? altura + cambios.GetHeightDelta(p) : altura;
     }
 
     // The height of what stands solid under p (ground, pieces, rock), looking down from heightMargin above it.

@@ -160,6 +160,8 @@ public static class Anfitrion
             case "/mouse":
                 Raton(resto);
                 return false;
+            case "/upgrade":
+                return Mejorar(resto);
             default:
                 Escribir("Unknown action: " + partes[0]);
                 return false;
@@ -561,6 +563,41 @@ public static class Anfitrion
         Fotogramas(FotogramasPorLinea);
         int hechos = p.GetInventory().CountItems(nombre) - antes;
         Escribir(hechos > 0 ? "Crafted " + hechos + " " + resto + "." : "Nothing crafted: " + resto + ".");
+        return true;
+    }
+    // /upgrade ITEM: at the crafting window's Upgrade tab, the item's recipe picked for the one the player has (below its top
+    // quality) and Craft pressed; frames run until the craft is over.
+    private static bool Mejorar(string resto)
+    {
+        Player p = Jugador();
+        if (p == null) return false;
+        if (resto.Length == 0)
+        {
+            Escribir("Usage: /upgrade ITEM");
+            return false;
+        }
+        Recipe receta = ObjectDB.instance.m_recipes.Find(r => r != null && r.m_item != null && r.m_item.gameObject.name == resto);
+        if (receta == null)
+        {
+            Escribir("No recipe for " + resto + ".");
+            return false;
+        }
+        ItemDrop.ItemData item = p.GetInventory().GetAllItems().Find(i => i.m_dropPrefab != null && i.m_dropPrefab.name == resto
+            && i.m_quality < i.m_shared.m_maxQuality);
+        if (item == null)
+        {
+            Escribir("No " + resto + " to upgrade in the inventory.");
+            return false;
+        }
+        int antes = item.m_quality;
+        InventoryGui gui = InventoryGui.instance;
+        gui.Show();
+        gui.SetUpgradeRecipe(receta, item);
+        gui.OnCraftPressed();
+        Fotogramas((int)Math.Ceiling(gui.m_craftDuration / Fotograma) + 5);
+        gui.Hide();
+        Fotogramas(FotogramasPorLinea);
+        Escribir(item.m_quality > antes ? "Upgraded " + resto + " to quality " + item.m_quality + "." : "Nothing upgraded: " + resto + ".");
         return true;
     }
 }

@@ -34,6 +34,9 @@ namespace UnityEngine
         {
             s_nuevos = new List<Elemento>();
             var eventos = new List<Event>();
+            // A text no IMGUI control showed may be on a UI canvas button.
+            if (s_pedido != null && Buscar(s_pedido) == null && PantallaUgui.Pulsar(s_pedido))
+                s_pedido = null;
             if (s_pedido != null)
             {
                 s_clic = s_pedido;

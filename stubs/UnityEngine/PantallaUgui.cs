@@ -57,5 +57,46 @@ namespace UnityEngine
             Match color = s_color.Match(texto ?? "");
             if (limpio.Length > 0) lineas.Add("UI Text " + donde + (color.Success ? " [" + color.Groups[1].Value + "]" : "") + ": " + limpio);
         }
+
+        // A click on a canvas text (named as /screen prints it) lands on the Button it belongs to, as Unity's event
+        // system passes a click up to the nearest handler; that button's onClick runs. False when no shown text is on one.
+        internal static bool Pulsar(string texto)
+        {
+            Canvas.s_todos.RemoveAll(c => c.m_destruido);
+            foreach (Canvas c in Canvas.s_todos)
+            {
+                if (c.m_gameObject == null || !c.enabled || !c.gameObject.activeInHierarchy || !c.isRootCanvas) continue;
+                Button boton = Buscar(c.transform, texto, 1f);
+                if (boton == null) continue;
+                boton.onClick.Invoke();
+                return true;
+            }
+            return false;
+        }
+
+        private static Button Buscar(Transform t, string texto, float alfa)
+        {
+            GameObject go = t.gameObject;
+            if (!go.activeSelf) return null;
+            CanvasGroup grupo = go.GetComponent<CanvasGroup>();
+            if (grupo != null && grupo.enabled) alfa *= grupo.alpha;
+            if (alfa <= 0.001f) return null;
+            foreach (Component c in go.GetComponents<Component>())
+            {
+                string visto = c is Text tx && tx.enabled ? tx.text : c is TMP_Text tmp && tmp.enabled ? tmp.text : null;
+                if (visto == null || s_etiquetas.Replace(visto, "").Replace("\r", "").Replace("\n", " / ").Trim() != texto.Trim()) continue;
+                for (Transform arriba = t; arriba != null; arriba = arriba.parent)
+                {
+                    Button b = arriba.GetComponent<Button>();
+                    if (b != null && b.isActiveAndEnabled) return b;
+                }
+            }
+            for (int i = 0; i < t.childCount; i++)
+            {
+                Button b = Buscar(t.GetChild(i), texto, alfa);
+                if (b != null) return b;
+            }
+            return null;
+        }
     }
 }

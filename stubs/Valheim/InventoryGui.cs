@@ -1,5 +1,6 @@
 // Stand-in for Valheim's InventoryGui (assembly_valheim): the inventory/crafting window. The "Inventory" button
-// (Tab) opens and closes it; a craft started with OnCraftPressed finishes after m_craftDuration with DoCrafting.
+// (Tab) opens and closes it; a craft started with OnCraftPressed finishes after m_craftDuration with DoCrafting
+// (on the Upgrade tab, SetUpgradeRecipe: the item picked gets one quality more in place).
 using UnityEngine;
 
 public class InventoryGui : MonoBehaviour
@@ -82,6 +83,7 @@ public class InventoryGui : MonoBehaviour
     public void SetRecipe(Recipe recipe)
     {
         m_craftRecipe = recipe;
+        m_craftUpgradeItem = null;
         m_craftTimer = -1f;
     }
 
@@ -96,12 +98,37 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_craftRecipe == null || m_craftRecipe.m_item == null)
             return;
-        const int calidad = 1;
+        int calidad = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        if (calidad > m_craftRecipe.m_item.m_itemData.m_shared.m_maxQuality)
+            return;
+        // An upgrade-only recipe isn't on the Craft tab: it only raises the quality of an item the player has.
+        if (m_craftUpgradeItem == null && m_craftRecipe.m_noCraftOnlyUpgrade)
+            return;
+        if (m_craftUpgradeItem != null && !player.GetInventory().ContainsItem(m_craftUpgradeItem))
+            return;
         bool gratis = player.NoCostCheat();
         if (!gratis && !player.HaveRequirements(m_craftRecipe, false, calidad))
             return;
+        if (m_craftUpgradeItem != null)
+        {
+            m_craftUpgradeItem.m_quality = calidad;
+            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
+            if (!gratis)
+                player.ConsumeResources(m_craftRecipe.m_resources, calidad);
+            return;
+        }
         ItemDrop.ItemData hecho = player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount, calidad, 0, player.GetPlayerID(), player.GetPlayerName());
         if (hecho != null && !gratis)
             player.ConsumeResources(m_craftRecipe.m_resources, calidad);
+    }
+
+    // The Upgrade tab: the item of the recipe that the player has, picked to get one quality more.
+    private ItemDrop.ItemData m_craftUpgradeItem;
+
+    public void SetUpgradeRecipe(Recipe recipe, ItemDrop.ItemData item)
+    {
+        m_craftRecipe = recipe;
+        m_craftUpgradeItem = item;
+        m_craftTimer = -1f;
     }
 }

@@ -35,6 +35,7 @@ public class Localization
         AddWord("biome_ashlands", "Ashlands");
         AddWord("biome_deepnorth", "Deep North");
         AddWord("biome_ocean", "Ocean");
+        AddWord("store_buy", "Buy");
     }
 
     public string GetSelectedLanguage() => m_language;

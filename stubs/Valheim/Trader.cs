@@ -44,7 +44,7 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
 
     // After a purchase the trader reacts (the store calls it).
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void OnBought(TradeItem item)
+    public void OnBought(TradeItem item)
     {
         m_randomBuyFX.Create(transform.position, Quaternion.identity);
         if (item != null && Player.m_localPlayer != null) item.m_buyPlayerEffects.Create(Player.m_localPlayer.transform.position, Quaternion.identity);

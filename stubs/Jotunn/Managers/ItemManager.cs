@@ -60,6 +60,8 @@ namespace Jotunn.Managers
             if (conversion == null)
                 return false;
             _conversiones.Add(conversion);
+            if (_registrados)
+                RegistrarConversion(conversion);
             return true;
         }
 
@@ -106,6 +108,8 @@ namespace Jotunn.Managers
                 Registrar(e);
             foreach (var i in _items)
                 RegistrarItem(i);
+            foreach (var c in _conversiones)
+                RegistrarConversion(c);
             Eventos.Avisar(OnItemsRegistered, nameof(OnItemsRegistered));
         }
 
@@ -116,6 +120,19 @@ namespace Jotunn.Managers
                 return;
             if (!db.m_StatusEffects.Contains(efecto.StatusEffect))
                 db.m_StatusEffects.Add(efecto.StatusEffect);
+        }
+
+        // Onto the vanilla fermenter: its conversion from the one item to the other (both found by name).
+        private static void RegistrarConversion(CustomItemConversion conversion)
+        {
+            var cfg = conversion.Config;
+            GameObject estacion = PrefabManager.Instance.GetPrefab("fermenter");
+            Fermenter fermentador = estacion != null ? estacion.GetComponent<Fermenter>() : null;
+            ItemDrop de = PrefabManager.Instance.GetPrefab(cfg.FromItem)?.GetComponent<ItemDrop>();
+            ItemDrop a = PrefabManager.Instance.GetPrefab(cfg.ToItem)?.GetComponent<ItemDrop>();
+            if (fermentador == null || de == null || a == null)
+                return;
+            fermentador.m_conversion.Add(new Fermenter.ItemConversion { m_from = de, m_to = a });
         }
     }
 }

@@ -193,6 +193,43 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void GRE20_UnaCeldaLejanaTieneSuCampamentoDelGremio()
+        {
+            ConRestauro(() =>
+            {
+                long mundo = ZNet.instance.GetWorldUID();
+                string salida = "";
+                int celda = 3;
+                // A cell whose camp nobody built yet: other tests' travels build the camps they pass near.
+                for (; celda < 30 && !salida.Contains("(not built yet"); celda++)
+                {
+                    if (!PRIRONOR.Gremio.Mundo.CampamentoRules.TieneCampamento(mundo, celda, 0)) continue;
+                    salida = _mundo.Ejecutar("/goto " + (celda * 512 + 100) + " 100", "gremio_campamentos");
+                }
+                var m = System.Text.RegularExpressions.Regex.Match(salida, @"Cell (\d+),0: has a camp near (-?\d+), (-?\d+) \(not built yet");
+                Assert.True(m.Success, salida);
+                var sitio = new Vector3(float.Parse(m.Groups[2].Value), 0f, float.Parse(m.Groups[3].Value));
+                try
+                {
+                    // The cell placer looks at the players every 10 s; the camp banner brings its guards, bank and mailbox as it starts.
+                    salida = _mundo.Ejecutar("/goto " + m.Groups[2].Value + " " + m.Groups[3].Value, "/wait 11");
+                    Assert.Contains("Campamento del Gremio en", salida);
+                    Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Guardia_Infanteria") && Utils.DistanceXZ(c.transform.position, sitio) < 30f);
+                    Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Guardia_Arquero") && Utils.DistanceXZ(c.transform.position, sitio) < 30f);
+                    var piezas = Object.FindObjectsOfType<Piece>().Where(x => Utils.DistanceXZ(x.transform.position, sitio) < 30f).Select(x => x.name).ToList();
+                    Assert.Contains(piezas, n => n.StartsWith("MT_EstandarteCampamento"));
+                    Assert.Contains(piezas, n => n.StartsWith("MT_Banco"));
+                    Assert.Contains(piezas, n => n.StartsWith("MT_BuzonGremio"));
+                }
+                finally
+                {
+                    Quitar(sitio, 60f);
+                    ZoneSystem.instance.RemoveGlobalKey(PRIRONOR.Gremio.Mundo.CampamentoRules.ClaveCelda(int.Parse(m.Groups[1].Value), 0));
+                }
+            });
+        }
+
+        [Fact]
         public void GRE21_ElPuestoDelGremioCreceConSuCajaSinJugadoresCerca()
         {
             ConRestauro(() =>
@@ -216,31 +253,47 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void GRE17_UnGrupoDeAventurerosAtacaElLugarCercano()
+        public void GRE17_UnGrupoDeAventurerosLuchaAcampaYViaja()
         {
             Trampas();
             ConRestauro(() =>
             {
-                _mundo.Ejecutar("/goto 3000 800");
-                Vector3 lugar = P.transform.position + new Vector3(60f, 0f, 0f);
-                var clave = new Vector2i(999, 999);    // a world location, as the world's generator leaves them
-                ZoneSystem.instance.m_locationInstances[clave] = new ZoneSystem.LocationInstance
-                {
-                    m_location = new ZoneSystem.ZoneLocation { m_prefabName = "GoblinCamp2", m_exteriorRadius = 12f },
-                    m_position = lugar, m_placed = true
-                };
+                // A greydwarf camp the world's generation left in the Black Forest, the nearest to the start.
+                Vector3 lugar = ZoneSystem.instance.GetLocationList().Where(l => l.m_location.m_prefabName == "Greydwarf_camp1")
+                    .OrderBy(l => l.m_position.magnitude).First().m_position;
+                int fase = "mt_grupo_fase".GetStableHashCode();
+                List<Character> grupo = new List<Character>();
                 try
                 {
-                    string salida = _mundo.Ejecutar("gremio_encuentros grupo");
-                    Assert.Contains("GoblinCamp2  60 m  [village]", salida);
+                    string salida = _mundo.Ejecutar("/time 0.3", "/goto " + C(lugar.x - 70f) + " " + C(lugar.z), "gremio_encuentros grupo");
+                    Assert.Contains("Greydwarf_camp1  70 m  [village]", salida);
                     Assert.Matches(@"Party of \d sent\.", salida);
-                    Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Aventurero")
-                        && Vector3.Distance(c.transform.position, lugar) < 40f);
+                    grupo = Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Aventurero")
+                        && Vector3.Distance(c.transform.position, lugar) < 40f).ToList();
+                    Assert.NotEmpty(grupo);
+
+                    // They fight what stands in the camp.
+                    _mundo.Ejecutar("/goto " + C(lugar.x - 3f) + " " + C(lugar.z), "/spawn Greydwarf_Elite 2", "/goto " + C(lugar.x - 70f) + " " + C(lugar.z));
+                    System.Func<bool> enPie = () => Character.GetAllCharacters().Any(c => c.name.StartsWith("Greydwarf_Elite") && !c.IsDead()
+                        && Vector3.Distance(c.transform.position, lugar) < 60f);
+                    for (int i = 0; i < 12 && enPie(); i++) _mundo.Ejecutar("/wait 5");
+                    Assert.False(enPie());
+
+                    // Calm for 40 s: they camp around a fire; after their 90 s rest, by day, they travel on (and camp where they arrive).
+                    _mundo.Ejecutar("/wait 45");
+                    Character lider = grupo.First(c => c != null && !c.IsDead());
+                    Assert.Equal(2, lider.GetComponent<ZNetView>().GetZDO().GetInt(fase));
+                    Assert.Contains(Object.FindObjectsOfType<Fireplace>(), f => Vector3.Distance(f.transform.position, lider.transform.position) < 12f);
+                    Vector3 acampada = lider.transform.position;
+                    for (int i = 0; i < 20 && Vector3.Distance(lider.transform.position, acampada) < 30f; i++) _mundo.Ejecutar("/wait 10");
+                    Assert.True(Vector3.Distance(lider.transform.position, acampada) >= 30f);
+                    Assert.NotEqual(Vector3.zero, lider.GetComponent<ZNetView>().GetZDO().GetVec3("mt_grupo_destino", Vector3.zero));
                 }
                 finally
                 {
-                    ZoneSystem.instance.m_locationInstances.Remove(clave);
-                    Quitar(lugar, 45f);
+                    foreach (Character c in grupo) if (c != null) Quitar(c.transform.position, 20f);
+                    Quitar(lugar, 250f);
+                    _mundo.Ejecutar("/time 0.5");
                 }
             });
         }

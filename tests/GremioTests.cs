@@ -1,3 +1,4 @@
+using System.Linq;
 using PRIRONOR.Gremio.Quests;
 using Xunit;
 
@@ -242,51 +243,39 @@ namespace MT.Tests
         [Fact]
         public void Gre05_UnaExpedicionSePagaYVuelveConCarta()
         {
-            var celda = new Vector2i(-97, -97);
             using (new Escena(_mundo, -460f, -700f))
             {
-                try
-                {
-                    // Eikthyr's altar stands far away in this world; the Guild asks the world for its places again.
-                    ZoneSystem.instance.m_locationInstances[celda] = new ZoneSystem.LocationInstance
-                    {
-                        m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" },
-                        m_position = new UnityEngine.Vector3(-1300f, 30f, -2600f), m_placed = true
-                    };
-                    _mundo.Ejecutar("/wait 6");     // the world answers one question every 5 s
-                    System.Type destinos = typeof(Afiliacion).Assembly.GetType("PRIRONOR.Gremio.Expediciones.DestinosExploracion");
-                    var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
-                    destinos.GetField("_listo", flags).SetValue(null, false);
-                    destinos.GetField("_reintentar", flags).SetValue(null, 0f);
+                // Eikthyr's altar, where the world's generation left it; the Guild asks the world for its places again.
+                UnityEngine.Vector3 altar = ZoneSystem.instance.GetLocationList().First(l => l.m_location.m_prefabName == "Eikthyrnir").m_position;
+                _mundo.Ejecutar("/wait 6");     // the world answers one question every 5 s
+                System.Type destinos = typeof(Afiliacion).Assembly.GetType("PRIRONOR.Gremio.Expediciones.DestinosExploracion");
+                var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+                destinos.GetField("_listo", flags).SetValue(null, false);
+                destinos.GetField("_reintentar", flags).SetValue(null, 0f);
 
-                    _mundo.Ejecutar("/give Coins 999", "/place MT_TablonGremio");
-                    int monedas = Monedas;
-                    string salida = _mundo.Ejecutar("/interact", "/click Expeditions", "/frames 3", "/screen");
-                    Assert.Contains("Label: Boss lair · danger 1", salida);
-                    int coste = int.Parse(System.Text.RegularExpressions.Regex.Match(salida, "Label: Cost\\r?\\nLabel: ([0-9]+)").Groups[1].Value);
-                    salida = _mundo.Ejecutar("/click Send", "/screen");
-                    Assert.True(salida.Contains("Label: On the way: "), salida);
-                    Assert.Contains("Label: Waiting for the company to come back.", salida);
-                    Assert.Equal(monedas - coste, Monedas);
-                    _mundo.Ejecutar("/key Escape");
+                _mundo.Ejecutar("/give Coins 999", "/place MT_TablonGremio");
+                int monedas = Monedas;
+                string salida = _mundo.Ejecutar("/interact", "/click Expeditions", "/frames 3", "/screen");
+                Assert.Contains("Label: Boss lair · danger 1", salida);
+                int coste = int.Parse(System.Text.RegularExpressions.Regex.Match(salida, "Label: Cost\\r?\\nLabel: ([0-9]+)").Groups[1].Value);
+                salida = _mundo.Ejecutar("/click Send", "/screen");
+                Assert.True(salida.Contains("Label: On the way: "), salida);
+                Assert.Contains("Label: Waiting for the company to come back.", salida);
+                Assert.Equal(monedas - coste, Monedas);
+                _mundo.Ejecutar("/key Escape");
 
-                    // The days of the journey are over (its arrival set to now); the company comes back and the Guild writes.
-                    string clave = "mt_expedicion." + ZNet.instance.GetWorldUID();
-                    var vuelo = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Leer(P.m_customData[clave]);
-                    vuelo.Llega = ZNet.instance.GetTimeSeconds();
-                    P.m_customData[clave] = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Escribir(vuelo);
-                    _mundo.Ejecutar("/wait 6");
-                    Assert.False(P.m_customData.ContainsKey(clave));
-                    var carta = PRIRONOR.Gremio.Correo.Buzon.Cartas(P)[0];
-                    Assert.Contains(carta.Tipo, new[] { PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionExito,
-                        PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionParcial, PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso });
-                    if (carta.Tipo == PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso) Assert.True(carta.Oro > 0);
-                    else Assert.Contains("-2600", P.m_customData["mt_exp_lugares." + ZNet.instance.GetWorldUID()]);
-                }
-                finally
-                {
-                    ZoneSystem.instance.m_locationInstances.Remove(celda);
-                }
+                // The days of the journey are over (its arrival set to now); the company comes back and the Guild writes.
+                string clave = "mt_expedicion." + ZNet.instance.GetWorldUID();
+                var vuelo = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Leer(P.m_customData[clave]);
+                vuelo.Llega = ZNet.instance.GetTimeSeconds();
+                P.m_customData[clave] = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Escribir(vuelo);
+                _mundo.Ejecutar("/wait 6");
+                Assert.False(P.m_customData.ContainsKey(clave));
+                var carta = PRIRONOR.Gremio.Correo.Buzon.Cartas(P)[0];
+                Assert.Contains(carta.Tipo, new[] { PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionExito,
+                    PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionParcial, PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso });
+                if (carta.Tipo == PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso) Assert.True(carta.Oro > 0);
+                else Assert.Contains(altar.z.ToString("R", System.Globalization.CultureInfo.InvariantCulture), P.m_customData["mt_exp_lugares." + ZNet.instance.GetWorldUID()]);
             }
         }
 
@@ -446,6 +435,59 @@ namespace MT.Tests
                 salida = _mundo.Ejecutar("/spawn Skeleton 12", "/wait 3");
                 Assert.Contains("To arms! Defend the Guild!", salida);
                 if (eraMiembro) Afiliacion.Ingresar(P);
+            }
+        }
+
+        // GRE-11: a gift to a guard, used on him from the hotbar (Alt + the slot's key) as a player gives.
+        [Fact]
+        public void Gre11_AlGuardiaSeLeDaUnRegaloDesdeLaBarra()
+        {
+            using (new Escena(_mundo, -140f, -700f))
+            {
+                Truco("gremio_spawn_guardia");
+                Character guardia = System.Linq.Enumerable.Last(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Guardia_Infanteria"));
+                _mundo.Ejecutar("/give CookedMeat 3");
+                ItemDrop.ItemData carne = P.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cookedmeat");
+                int casilla = Enumerable.Range(0, 8).First(x => P.GetInventory().GetItemAt(x, 0) == carne);
+                int antes = P.GetInventory().CountItems("$item_cookedmeat");
+                UnityEngine.Vector3 g = guardia.transform.position;
+                string salida = _mundo.Ejecutar("/goto " + (g.x - 1f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " "
+                    + g.z.ToString(System.Globalization.CultureInfo.InvariantCulture), "/hold LeftAlt", "/key Alpha" + (casilla + 1), "/release LeftAlt", "/screen");
+                Assert.Contains("Label: Give 1 × CookedMeat to Guild Guard?", salida);
+                Assert.Contains("Guild Guard takes the CookedMeat x1.", _mundo.Ejecutar("/click Give"));
+                Assert.Equal(antes - 1, P.GetInventory().CountItems("$item_cookedmeat"));
+            }
+        }
+
+        // GRE-04: an outlaw too strong for a fresh player falls to a fed player in good armour with a greatsword.
+        [Fact]
+        public void Gre04_UnForajidoBuscadoSeAceptaSeRastreaYPagaAlCaer()
+        {
+            var comidas = P.GetFoods().ToList();
+            using (new Escena(_mundo, -500f, -700f))
+            {
+                try
+                {
+                    _mundo.Ejecutar("/give CookedMeat", "/give CookedDeerMeat", "/give Honey", "/use CookedMeat", "/use CookedDeerMeat", "/use Honey",
+                        "/equip ArmorCarapaceChest", "/equip ArmorCarapaceLegs", "/equip HelmetCarapace", "/equip THSwordKrom", "/wait 60");
+                    P.Heal(P.GetMaxHealth(), false);
+                    int monedas = Monedas, puntos = GuildQuestManager.GetPlayerPoints(P);
+                    Assert.Contains("Bounty accepted: Garreth the Butcher, last seen in the Black Forest. Reward: 140 gold.", _mundo.Ejecutar("gremio_bounty garreth"));
+                    Assert.Contains("Garreth the Butcher has been sighted nearby!", _mundo.Ejecutar("gremio_hunt garreth"));
+                    string salida = "";
+                    for (int i = 0; i < 20 && !salida.Contains("Attacked MT_Bounty_Garreth: it died.") && !P.IsDead(); i++)
+                        salida += _mundo.Ejecutar("/attack", "/wait 1.5");
+                    Assert.Contains("Outlaw Garreth the Butcher defeated! Reward: 140 gold and 90 points.", salida);
+                    Assert.True(Monedas >= monedas + 140);
+                    Assert.Equal(puntos + 90, GuildQuestManager.GetPlayerPoints(P));
+                }
+                finally
+                {
+                    foreach (Character c in Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Bounty_Garreth")).ToList())
+                        UnityEngine.Object.Destroy(c.gameObject);
+                    P.GetFoods().Clear();
+                    P.GetFoods().AddRange(comidas);
+                }
             }
         }
     }

@@ -23,6 +23,8 @@ namespace MT.Tests
                     // The world's random barbarian bands stay away (gremio_banda still calls one): a band reaching the player
                     // would end the fights other tests set up.
                     PRIRONOR.Gremio.Encuentros.ConfigEncuentros.BandasActivas.Value = false;
+                    // Nor do the adventurer parties that attack the world's places near a player (gremio_encuentros grupo still sends one).
+                    PRIRONOR.Gremio.Encuentros.ConfigEncuentros.Activos.Value = false;
                     // As a new player does: the path page opens once a few seconds after spawning, and is closed.
                     Anfitrion.Ejecutar("/wait 8");
                     if (PRIRONOR.Core.Diario.DiarioVentana.Abierto) Anfitrion.Ejecutar("/key Escape");

@@ -130,6 +130,7 @@ public static class ArranqueJuego
         main.AddComponent<ZNet>();
         new WorldGenerator();
         main.AddComponent<ZoneSystem>();
+        ColocarLugares();
         main.AddComponent<EnvMan>();
 
         GameObject juego = new GameObject("_Game");
@@ -612,4 +613,21 @@ public static class ArranqueJuego
         Skills.SkillType.Swords, Skills.SkillType.Knives, Skills.SkillType.Clubs, Skills.SkillType.Polearms,
         Skills.SkillType.Spears, Skills.SkillType.Axes,
     };
+
+    // The world's vanilla locations: the list's `location` lines (biome=, quantity=, radius=), placed by the world's generation.
+    private static void ColocarLugares()
+    {
+        foreach (Linea l in LeerLista())
+        {
+            if (l.Tipo != "location") continue;
+            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation
+            {
+                m_prefabName = l.Nombre,
+                m_biome = Enumerado(l.Valor("biome"), Heightmap.Biome.Meadows),
+                m_quantity = int.Parse(l.Valor("quantity") ?? "1"),
+                m_exteriorRadius = float.Parse(l.Valor("radius") ?? "10", System.Globalization.CultureInfo.InvariantCulture)
+            });
+        }
+        ZoneSystem.instance.GenerateLocations();
+    }
 }

@@ -56,6 +56,9 @@ public class ZoneSystem : MonoBehaviour
     {
         public string m_prefabName = "";
         public float m_exteriorRadius = 10f;
+        // Where and how many the world's generation places (ZoneSystem.GenerateLocations).
+        public Heightmap.Biome m_biome;
+        public int m_quantity;
     }
 
     public struct LocationInstance
@@ -68,4 +71,32 @@ public class ZoneSystem : MonoBehaviour
     public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
 
     public Dictionary<Vector2i, LocationInstance>.ValueCollection GetLocationList() => m_locationInstances.Values;
+
+    // The vanilla locations the world's generation places (ArranqueJuego fills it from its list, kind `location`).
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+
+    // As the game does when it makes the world: each location in as many zones of its biome as its quantity, the zones
+    // drawn from the world's seed and the location's name; one location a zone, inside the zone clear of its edges.
+    // Only the records are placed (the locations' contents are not in the stand-in); the flat world is all there, so placed.
+    public void GenerateLocations()
+    {
+        if (WorldGenerator.instance == null) return;
+        const int zonas = (int)(WorldGenerator.RadioMundo / 64f);
+        foreach (ZoneLocation l in m_locations)
+        {
+            System.Random azar = new System.Random(WorldGenerator.instance.GetSeed() + l.m_prefabName.GetStableHashCode());
+            int puestos = 0;
+            for (int intento = 0; intento < 100000 && puestos < l.m_quantity; intento++)
+            {
+                Vector2i zona = new Vector2i(azar.Next(-zonas, zonas + 1), azar.Next(-zonas, zonas + 1));
+                float margen = Mathf.Max(0f, 32f - l.m_exteriorRadius);
+                Vector3 p = new Vector3(zona.x * 64f + ((float)azar.NextDouble() * 2f - 1f) * margen, 0f,
+                    zona.y * 64f + ((float)azar.NextDouble() * 2f - 1f) * margen);
+                if (m_locationInstances.ContainsKey(zona) || (WorldGenerator.instance.GetBiome(p) & l.m_biome) == 0) continue;
+                p.y = GetGroundHeight(p);
+                m_locationInstances[zona] = new LocationInstance { m_location = l, m_position = p, m_placed = true };
+                puestos++;
+            }
+        }
+    }
 }

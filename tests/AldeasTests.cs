@@ -79,6 +79,8 @@ namespace MT.Tests
         [Fact]
         public void AmenazadoCorreHaciaUnDefensorYLuegoDaLasGracias()
         {
+            Vector3 antes = Player.m_localPlayer.transform.position;
+            _mundo.Ejecutar("/goto -40 40"); // away from what other tests leave near the start, in the way of its run
             AldeanoNpc a = Aldeano(9f);
             AldeanoNpc otro = Aldeano(11f);
             _mundo.Ejecutar("/spawn Greydwarf_Elite 13");
@@ -95,7 +97,7 @@ namespace MT.Tests
                 Assert.NotEqual(EstadoRutina.Huyendo, a.Estado);
                 Assert.Contains("Thank you! You saved my life!", salida);
             }
-            finally { Quitar(a, otro, enemigo); _mundo.Ejecutar("/time 0.5"); }
+            finally { Quitar(a, otro, enemigo); _mundo.Ejecutar("/time 0.5", $"/goto {antes.x:0.0} {antes.z:0.0}".Replace(',', '.')); }
         }
 
         // ALD-03 and ALD-04

@@ -516,7 +516,7 @@ public class Character : MonoBehaviour, Hoverable
         if (showDamageText && DamageText.instance != null)
             DamageText.instance.ShowText(mod, hit.m_point, total, IsPlayer());
         if (total <= 0.1f) return;
-        SetHealth(GetHealth() - total);
+        if (!InGodMode()) SetHealth(GetHealth() - total);
         m_onDamaged?.Invoke(total, hit.GetAttacker());
         if (GetHealth() <= 0f) CheckDeath();
     }
@@ -578,4 +578,7 @@ public class Character : MonoBehaviour, Hoverable
     }
 
     public ZSyncAnimation GetZAnim() => m_zanim;
+
+    // God mode (the console's `god`): hits land but take no health.
+    public virtual bool InGodMode() => false;
 }

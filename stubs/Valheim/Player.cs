@@ -1004,4 +1004,9 @@ public class Player : Humanoid
         hit.m_hitType = HitData.HitType.Drowning;
         Damage(hit);
     }
+
+    // God mode, toggled by the console's `god`.
+    private bool m_godMode;
+    public void SetGodMode(bool godMode) => m_godMode = godMode;
+    public override bool InGodMode() => m_godMode;
 }

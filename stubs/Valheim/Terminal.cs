@@ -86,6 +86,12 @@ public abstract class Terminal : MonoBehaviour
             args.Context?.AddString("Dev commands: " + m_cheat);
             args.Context?.AddString("WARNING: using any dev commands is not recommended and is done at your own risk.");
         });
+
+        new ConsoleCommand("god", "invincible mode", delegate (ConsoleEventArgs args)
+        {
+            Player.m_localPlayer.SetGodMode(!Player.m_localPlayer.InGodMode());
+            args.Context?.AddString("God mode:" + Player.m_localPlayer.InGodMode());
+        }, isCheat: true);
     }
 
     public bool IsCheatsEnabled()

@@ -65,7 +65,8 @@ namespace PRIRONOR.Comercio.Mercado
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             Categoria cat = drop != null ? ValorObjeto.CategoriaDe(drop.m_itemData) : Categoria.Otro;
             if (!Ritmos.TryGetValue(cat, out Ritmo r)) r = Ritmos[Categoria.Otro];
-            return valorBase * MercadoRules.Mover(Indice(id), unidades, r.Volumen, r.Elasticidad);
+            // valorBase ya lleva el índice de hoy (Valor): se mueve solo lo que cambiaría.
+            return valorBase * MercadoRules.Mover(Indice(id), unidades, r.Volumen, r.Elasticidad) / Indice(id);
         }
 
         /// <summary>Unidades vendidas al mercader (negativo si se compraron): se piden al host y pesan en los

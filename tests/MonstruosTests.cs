@@ -27,6 +27,8 @@ namespace MT.Tests
         private void IrA(float x, float z)
         {
             var ci = System.Globalization.CultureInfo.InvariantCulture;
+            // Facing north: what spawns ahead faces away (a creature facing the player chases him at once).
+            Player.m_localPlayer.transform.rotation = Quaternion.identity;
             _mundo.Ejecutar("/goto " + x.ToString(ci) + " " + z.ToString(ci), "/wait 3.5");
             if (PRIRONOR.Core.CapturaRaton.Activa) _mundo.Ejecutar("/key Escape");
         }

@@ -17,6 +17,8 @@ namespace MT.Tests
         // Goes there, waits out the travel protection and closes any window that opened meanwhile (the journal opens by itself).
         private void IrA(float x, float z)
         {
+            // Facing north: what spawns ahead faces away (a creature facing the player chases him at once).
+            Player.m_localPlayer.transform.rotation = Quaternion.identity;
             _mundo.Ejecutar("/goto " + x.ToString(CultureInfo.InvariantCulture) + " " + z.ToString(CultureInfo.InvariantCulture), "/wait 3.5");
             if (PRIRONOR.Core.CapturaRaton.Activa) _mundo.Ejecutar("/key Escape");
         }

@@ -1,6 +1,7 @@
 using System.Linq;
 using PRIRONOR.Core.Duelos;
 using PRIRONOR.Potencias;
+using PRIRONOR.Potencias.Components;
 using PRIRONOR.Potencias.Ranking;
 using UnityEngine;
 using Xunit;
@@ -80,6 +81,105 @@ namespace MT.Tests
                 P.m_customData.Clear();
                 foreach (var kv in datos) P.m_customData[kv.Key] = kv.Value;
             }
+        }
+
+        // POT-03: in god mode (devcommands, god) the player swings at Orsted until she has gone through her three phases:
+        // her techniques, dodges and counters, the Dragon Gate on entering phase 2 swallowing an arrow, her potions.
+        [Fact]
+        public void POT03_OrstedPeleadaEnModoDiosPasaPorSusFases()
+        {
+            bool trucos = Terminal.m_cheat;
+            var datos = new System.Collections.Generic.Dictionary<string, string>(P.m_customData);
+            // The swings train swords and bows; their levels come back after (a companion's strength follows them).
+            var metodo = typeof(Skills).GetMethod("GetSkill", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var habilidades = new[] { Skills.SkillType.Swords, Skills.SkillType.Bows }
+                .Select(h => (Skills.Skill)metodo.Invoke(P.GetSkills(), new object[] { h }))
+                .Select(h => (h, h.m_level, h.m_accumulator)).ToList();
+            Armarse();
+            var efectos = P.GetSEMan().GetStatusEffects().Select(e => e.NameHash()).ToList();
+            float hora = EnvMan.instance.GetDayFraction();   // the fight takes minutes of the day: the clock comes back
+            if (!trucos) _mundo.Ejecutar("devcommands");
+            Assert.Contains("God mode:True", _mundo.Ejecutar("god"));
+            PotenciaBrain.Depurar = true;   // her choices, with their reasons, to the console
+            float vidaJugador = P.GetHealth();
+            _mundo.Ejecutar("/spawn MT_Orsted");
+            PotenciaBrain orsted = Cercano<PotenciaBrain>("MT_Orsted");
+            Character cuerpo = orsted.GetComponent<Character>();
+            PRIRONOR.Core.Npc.MochilaNpc mochila = orsted.GetComponent<PRIRONOR.Core.Npc.MochilaNpc>();
+            int pociones = mochila.Pociones;
+            int golpes = 0;
+            System.Action<float, Character> recibido = (d, quien) => { if (quien == cuerpo) golpes++; };
+            P.m_onDamaged += recibido;
+            try
+            {
+                string salida = "";
+                for (int i = 0; i < 200 && orsted.CurrentPhase == PotenciaBrain.CombatPhase.Phase1_Unarmed; i++)
+                    salida += Golpear(orsted);
+                Assert.Equal(PotenciaBrain.CombatPhase.Phase2_DragonGate, orsted.CurrentPhase);
+                Assert.Contains("Dragon Gate! Ranged attacks are swallowed.", salida);
+
+                // An arrow while the Gate stands: swallowed, her health unchanged. Shot from afar, she opens it again.
+                _mundo.Ejecutar("/give ArrowWood 10", "/equip Bow");
+                Vector3 lejos = P.transform.position + (P.transform.position - orsted.transform.position).normalized * 10f;
+                if (!orsted.Puerta.IsActive) _mundo.Ejecutar($"/goto {lejos.x:0.0} {lejos.z:0.0}".Replace(',', '.'));
+                string flecha = "";
+                for (int i = 0; i < 60 && !flecha.Contains("Attacked"); i++)
+                    flecha = orsted.Puerta.IsActive ? _mundo.Ejecutar("/attack") : _mundo.Ejecutar("/wait 0.4");
+                Assert.Matches(@"Attacked MT_Orsted: health ([0-9.]+) -> \1\.", flecha);
+
+                _mundo.Ejecutar("/equip MT_EspadaDiosDragon");
+                for (int i = 0; i < 250 && orsted.CurrentPhase != PotenciaBrain.CombatPhase.Phase3_GodSword; i++)
+                    salida += Golpear(orsted);
+                salida += _mundo.Ejecutar("/wait 4");
+                Assert.Equal(PotenciaBrain.CombatPhase.Phase3_GodSword, orsted.CurrentPhase);
+                Assert.False(cuerpo.IsDead());
+
+                foreach (string s in new[] { "[F1] Golpe del Dragón", "Esquiva", "Contraataque", "[F2] Fase 2", "Puerta del Dragón", "[F3] Fase 3", "Espada del Dios Dragón" })
+                    Assert.Contains(s, salida);
+                // She drinks her potions, and her health rises between two blows.
+                Assert.True(mochila.Pociones < pociones, pociones + " -> " + mochila.Pociones);
+                var tramos = System.Text.RegularExpressions.Regex.Matches(salida, @"Attacked MT_Orsted: health ([0-9.]+) -> ([0-9.]+)\.")
+                    .Select(m => (antes: float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
+                                  despues: float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture))).ToList();
+                Assert.Contains(Enumerable.Range(1, tramos.Count - 1), i => tramos[i].antes > tramos[i - 1].despues);
+                // Her blows land on the player; in god mode they take nothing.
+                Assert.True(golpes > 0);
+                Assert.True(P.GetHealth() >= vidaJugador, vidaJugador + " -> " + P.GetHealth());
+            }
+            finally
+            {
+                P.m_onDamaged -= recibido;
+                // What her blows left on the player (torn, the moon's cleft...) goes with her.
+                foreach (StatusEffect e in P.GetSEMan().GetStatusEffects().Where(e => !efectos.Contains(e.NameHash())).ToList())
+                    P.GetSEMan().RemoveStatusEffect(e, true);
+                PotenciaBrain.Depurar = false;
+                Desarmarse("MT_Orsted");
+                foreach (ItemDrop.ItemData it in P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && (i.m_dropPrefab.name == "Bow" || i.m_dropPrefab.name == "ArrowWood")).ToList())
+                {
+                    P.UnequipItem(it, false);
+                    P.GetInventory().RemoveItem(it);
+                }
+                if (P.InGodMode()) _mundo.Ejecutar("god");
+                _mundo.Ejecutar("/time " + hora.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
+                _mundo.Ejecutar("/wait 10");   // the uproar of the fight dies down
+                if (!trucos && Terminal.m_cheat) _mundo.Ejecutar("devcommands");
+                P.m_customData.Clear();
+                foreach (var kv in datos) P.m_customData[kv.Key] = kv.Value;
+                foreach (var (h, nivel, acumulado) in habilidades) { h.m_level = nivel; h.m_accumulator = acumulado; }
+            }
+        }
+
+        // A swing at her, walking up to her first if she stands out of reach (her dashes, her ranged phase).
+        private string Golpear(Component orsted)
+        {
+            Vector3 ella = orsted.transform.position, yo = P.transform.position;
+            string salida = "";
+            if (Vector3.Distance(ella, yo) > 2.5f)
+            {
+                Vector3 junto = ella + (yo - ella).normalized * 1.5f;
+                salida = _mundo.Ejecutar($"/goto {junto.x:0.0} {junto.z:0.0}".Replace(',', '.'));
+            }
+            return salida + _mundo.Ejecutar("/attack", "/wait 0.7");
         }
 
         private static void Rango7(string valor)

@@ -78,26 +78,6 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void POT03_OrstedCambiaDeFasePorSuVida()
-        {
-            _mundo.Ejecutar("/spawn MT_Orsted");
-            Character orsted = Cercano<Character>("MT_Orsted");
-            PotenciaBrain cerebro = orsted.GetComponent<PotenciaBrain>();
-            try
-            {
-                Assert.Equal(PotenciaBrain.CombatPhase.Phase1_Unarmed, cerebro.CurrentPhase);
-                orsted.SetHealth(orsted.GetMaxHealth() * 0.5f);
-                _mundo.Ejecutar("/frames 3");
-                Assert.Equal(PotenciaBrain.CombatPhase.Phase2_DragonGate, cerebro.CurrentPhase);
-                Assert.NotNull(orsted.GetComponent<DragonGate>());
-                orsted.SetHealth(orsted.GetMaxHealth() * 0.2f);
-                _mundo.Ejecutar("/frames 3");
-                Assert.Equal(PotenciaBrain.CombatPhase.Phase3_GodSword, cerebro.CurrentPhase);
-            }
-            finally { Quitar("MT_Orsted"); }
-        }
-
-        [Fact]
         public void POT04_OrstedSoloSeUneSiSuRangoEsDeUnJugador()
         {
             AlInicio();

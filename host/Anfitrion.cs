@@ -253,7 +253,7 @@ public static class Anfitrion
             Escribir("Could not equip " + resto + ".");
     }
 
-    // /use ITEM: used (eaten, drunk, equipped or unequipped) from the inventory.
+    // /use ITEM: used as a hotbar key uses it: on what the player looks at if that takes it, else eaten, drunk, equipped or unequipped.
     private static void Usar(string resto)
     {
         Player p = Jugador();
@@ -270,7 +270,7 @@ public static class Anfitrion
                 Escribir(resto + " is not in the inventory.");
             return;
         }
-        p.UseItem(p.GetInventory(), item, true);
+        p.UseItem(p.GetInventory(), item, false);
         Escribir("Used " + resto + ".");
     }
 

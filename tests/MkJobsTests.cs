@@ -234,5 +234,68 @@ namespace MT.Tests
             Assert.True(Mk1Canon.Calor(P));
             _mundo.Ejecutar("/wait 3");
         }
+            // ---- MK-07 on an armour stand and on another player; MK-05's shield and cannon in hand ----
+
+        [Fact]
+        public void MK07_LaArmaduraColgadaEnUnSoporteSeVeSobreElManiqui()
+        {
+            Libre();
+            string salida = _mundo.Ejecutar("/place ArmorStand");
+            Assert.Contains("Placed ArmorStand", salida);
+            ArmorStand soporte = Object.FindObjectsByType<ArmorStand>(FindObjectsSortMode.None)
+                .Where(s => s.GetComponent<ZNetView>().GetZDO() != null)
+                .OrderBy(s => Vector3.Distance(s.transform.position, P.transform.position)).First();
+            try
+            {
+                salida = _mundo.Ejecutar("/give MT_ArmaduraMk1", "/use MT_ArmaduraMk1", "/wait 1");
+                Assert.Contains("Used MT_ArmaduraMk1.", salida);
+                Assert.DoesNotContain(P.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "MT_ArmaduraMk1");
+                Assert.Equal("MT_ArmaduraMk1", soporte.GetComponent<ZNetView>().GetZDO().GetString("1_item"));
+                Transform modelo = soporte.m_visEquipment.transform.Find("MT_Mk1_soporte");
+                Assert.NotNull(modelo);
+                Assert.Equal(new[] { "casco", "torso", "piernas" }, modelo.GetComponentsInChildren<MeshRenderer>().Select(r => r.name).ToArray());
+                Assert.False(soporte.m_visEquipment.m_bodyModel.enabled);
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(soporte.gameObject);
+                _mundo.Ejecutar("/frames 2");
+            }
+        }
+
+        [Fact]
+        public void MK07_OtroJugadorConLaArmaduraLaLlevaEncima()
+        {
+            Libre();
+            _mundo.Ejecutar("/spawn Player 4");
+            Player otro = Player.GetAllPlayers().First(p => p != P);
+            try
+            {
+                otro.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MT_ArmaduraMk1"), 1);
+                otro.EquipItem(otro.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "MT_ArmaduraMk1"), false);
+                _mundo.Ejecutar("/wait 1");
+                Assert.True(VisualMk.De(otro).Montada);
+                Assert.Contains(otro.GetComponentsInChildren<SkinnedMeshRenderer>(true), r => r.name == "MT_Mk1_torso");
+                Assert.False(otro.GetComponent<VisEquipment>().m_bodyModel.enabled);
+                Assert.DoesNotContain(P.GetComponentsInChildren<SkinnedMeshRenderer>(true), r => r.name.StartsWith("MT_Mk1_"));
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(otro.gameObject);
+                _mundo.Ejecutar("/frames 2");
+            }
+        }
+
+        [Fact]
+        public void MK05_ConLaArmaduraElEscudoSeVeEnLaMano()
+        {
+            Encender(out int rango, "MT_EscudoMk1");
+            string salida = _mundo.Ejecutar("/wait 2", "mt_mk1_shield");
+            Assert.DoesNotContain("equip the Mk-I shield to see it", salida);
+            GameObject escudo = PRIRONOR.Core.Campos.InstanciaIzquierda(P.GetComponent<VisEquipment>());
+            Assert.Contains(escudo.GetComponentsInChildren<MeshRenderer>(), r => r.name == ArmaduraMk1.NombreEscudoMano && r.enabled);
+            Quitar(rango);
+            Assert.True(PRIRONOR.Core.Campos.InstanciaIzquierda(P.GetComponent<VisEquipment>()) == null);
+        }
     }
 }

@@ -293,6 +293,24 @@ public static class ArranqueJuego
         // attach=true: the held model, the child the game copies into the hand (blank: the art is absent).
         if (l.Valor("attach") == "true")
             Hijo(go, "attach");
+        // model=true: that held model is drawn, a mesh with the item's material; both are absent art, so blank placeholders (one triangle,
+        // a material of the game's lit shader with its maps unset).
+        if (l.Valor("model") == "true")
+        {
+            Transform sujeto = go.transform.Find("attach") ?? Hijo(go, "attach").transform;
+            GameObject modelo = Hijo(sujeto.gameObject, "model");
+            Mesh malla = new Mesh { name = l.Nombre };
+            malla.vertices = new[] { Vector3.zero, new Vector3(0.1f, 0f, 0f), new Vector3(0f, 0.1f, 0f) };
+            malla.triangles = new[] { 0, 1, 2 };
+            malla.RecalculateBounds();
+            modelo.AddComponent<MeshFilter>().sharedMesh = malla;
+            Material material = new Material(Shader.Find("Standard")) { name = l.Nombre };
+            material.SetColor("_Color", Color.white);
+            material.SetTexture("_MainTex", null);
+            material.SetTexture("_MetallicGlossMap", null);
+            material.SetTexture("_BumpMap", null);
+            modelo.AddComponent<MeshRenderer>().sharedMaterial = material;
+        }
         // A mead's effect: a status effect of that name lasting ttl seconds, added to whoever drinks it.
         string efecto = l.Valor("consume");
         if (efecto != null)
@@ -368,6 +386,26 @@ public static class ArranqueJuego
         Container cofre = go.GetComponent<Container>();
         if (cofre != null)
             cofre.m_name = pieza.m_name;
+        // An armour stand: its mannequin (a body whose model is absent art: blank) and a slot for each kind of gear it takes.
+        ArmorStand soporte = go.GetComponent<ArmorStand>();
+        if (soporte != null)
+        {
+            GameObject maniqui = Hijo(go, "pose");
+            VisEquipment vis = maniqui.AddComponent<VisEquipment>();
+            vis.m_bodyModel = Hijo(maniqui, "body").AddComponent<SkinnedMeshRenderer>();
+            vis.m_leftHand = Hijo(maniqui, "LeftHand_Attach").transform;
+            vis.m_rightHand = Hijo(maniqui, "RightHand_Attach").transform;
+            soporte.m_visEquipment = vis;
+            void Ranura(VisEquipment.VisSlot sitio, params ItemDrop.ItemData.ItemType[] tipos) =>
+                soporte.m_slots.Add(new ArmorStand.ArmorStandSlot { m_slot = sitio, m_supportedTypes = new List<ItemDrop.ItemData.ItemType>(tipos) });
+            Ranura(VisEquipment.VisSlot.Helmet, ItemDrop.ItemData.ItemType.Helmet);
+            Ranura(VisEquipment.VisSlot.Chest, ItemDrop.ItemData.ItemType.Chest);
+            Ranura(VisEquipment.VisSlot.Legs, ItemDrop.ItemData.ItemType.Legs);
+            Ranura(VisEquipment.VisSlot.Shoulder, ItemDrop.ItemData.ItemType.Shoulder);
+            Ranura(VisEquipment.VisSlot.HandLeft, ItemDrop.ItemData.ItemType.Shield);
+            Ranura(VisEquipment.VisSlot.HandRight, ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon,
+                ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Tool, ItemDrop.ItemData.ItemType.Torch);
+        }
         return go;
     }
 

@@ -65,6 +65,11 @@ public class VisEquipment : MonoBehaviour
 
     public void SetLeftItem(int hash, int variant, int quality)
     {
+        if (hash != m_currentLeftItemHash || variant != m_currentLeftItemVariant)
+        {
+            if (m_leftItemInstance != null) Destroy(m_leftItemInstance);
+            m_leftItemInstance = hash != 0 ? AttachItem(hash, variant, m_leftHand != null ? m_leftHand : transform) : null;
+        }
         m_currentLeftItemHash = hash;
         m_currentLeftItemVariant = variant;
     }
@@ -137,4 +142,7 @@ public class VisEquipment : MonoBehaviour
         copia.name = prefab.name;
         return copia;
     }
+
+    // The places on a body (or an armour stand's mannequin) where an item shows.
+    public enum VisSlot { HandLeft, HandRight, BackLeft, BackRight, Chest, Legs, Helmet, Shoulder, Utility, Beard, Hair }
 }

@@ -297,5 +297,17 @@ namespace MT.Tests
             Quitar(rango);
             Assert.True(PRIRONOR.Core.Campos.InstanciaIzquierda(P.GetComponent<VisEquipment>()) == null);
         }
+
+        [Fact]
+        public void MK05_ConLaArmaduraElCanonSeVeEnElAntebrazo()
+        {
+            string salida = Encender(out int rango, "MT_CanonMk1") + _mundo.Ejecutar("/wait 2");
+            Assert.DoesNotContain("no se pudo vincular canon", salida);
+            Assert.NotNull(ArmaduraMk1Ctrl.CanonPiece);
+            Assert.Equal("RightForeArm", ArmaduraMk1Ctrl.CanonPiece.parent.name);
+            Assert.True(ArmaduraMk1Ctrl.CanonPiece.GetComponent<MeshRenderer>().enabled);
+            Quitar(rango);
+            Assert.Null(ArmaduraMk1Ctrl.CanonPiece);
+        }
     }
 }

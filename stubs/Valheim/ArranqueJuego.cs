@@ -501,6 +501,13 @@ public static class ArranqueJuego
         GameObject caderas = Hijo(go, "Hips");
         GameObject cabeza = Hijo(caderas, "Head");
         cabeza.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        // The arms' lower bones (forearm and its hand), hanging at the sides as in the game's rig: blank transforms.
+        foreach (string lado in new[] { "Right", "Left" })
+        {
+            GameObject antebrazo = Hijo(caderas, lado + "ForeArm");
+            antebrazo.transform.localPosition = new Vector3(lado == "Right" ? 0.25f : -0.25f, 1.15f, 0f);
+            Hijo(antebrazo, lado + "Hand").transform.localPosition = new Vector3(0f, -0.28f, 0f);
+        }
         cuerpo.bones = new[] { caderas.transform, cabeza.transform };
         cuerpo.rootBone = caderas.transform;
         // The body mesh is art the repository lacks: a blank placeholder, bound to the two bones.

@@ -11,8 +11,6 @@ public class Game : MonoBehaviour
     public long m_profileID = 1L;
     public string m_profileName = "Player";
 
-    private bool m_shuttingDown;
-
     private void Awake()
     {
         instance = this;
@@ -24,12 +22,7 @@ public class Game : MonoBehaviour
             instance = null;
     }
 
-    private void OnApplicationQuit()
-    {
-        m_shuttingDown = true;
-    }
-
-    public bool IsShuttingDown() => m_shuttingDown;
+    public bool IsShuttingDown() => false;
 
     // Puts the local player into the world at the spawn point.
     public Player SpawnPlayer(Vector3 spawnPoint)

@@ -9,10 +9,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => m_llamadas.Add(call);
 
-        public void RemoveListener(UnityAction call) => m_llamadas.Remove(call);
-
-        public void RemoveAllListeners() => m_llamadas.Clear();
-
         public void Invoke()
         {
             foreach (UnityAction llamada in m_llamadas.ToArray())

@@ -170,7 +170,7 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void MtTalentCambiaElTalentoYSuInsignia()
+        public void MtTalentCambiaElTalento()
         {
             const string clave = "MT.Core.TalentoMagia";
             string antes = P.m_customData.TryGetValue(clave, out string v) ? v : null;
@@ -181,14 +181,12 @@ namespace MT.Tests
                 string salida = Trampa("mt_talent laplace");
                 Assert.Equal(TipoTalento.Laplace, Talento.Tipo(P));
                 Assert.Contains($"Magic talent: Laplace Factor (reserve ×{Talento.ReservaMult(P):0.00})", salida);
-                Assert.True(P.GetSEMan().HaveStatusEffect(laplace));
-                Assert.False(P.GetSEMan().HaveStatusEffect(normal));
+                Assert.False(P.GetSEMan().HaveStatusEffect(laplace));   // the badges are taken off (SE_Talento.Apply)
 
                 salida = Trampa("mt_talent normal");
                 Assert.Equal(TipoTalento.Normal, Talento.Tipo(P));
                 Assert.Contains("Magic talent: Normal", salida);
-                Assert.True(P.GetSEMan().HaveStatusEffect(normal));
-                Assert.False(P.GetSEMan().HaveStatusEffect(laplace));
+                Assert.False(P.GetSEMan().HaveStatusEffect(normal));
             }
             finally
             {

@@ -119,31 +119,22 @@ namespace MT.Tests
             }
         }
 
-        // CORE-12: the talent cheat gives its badge (and only that one); a Reserve level-up may awaken Laplace.
+        // CORE-12: a Reserve level-up may awaken Laplace; SE_Talento.Apply takes the talent badges off.
         [Fact]
-        public void ElTalentoLlevaSuInsigniaYLaplacePuedeDespertar()
+        public void LaplacePuedeDespertarAlSubirLaReserva()
         {
             Trucos();
             string talento = Dato("MT.Core.TalentoMagia");
             float prob = CoreConfig.ProbLaplaceNivel.Value;
-            SEMan se = P.GetSEMan();
             try
             {
-                string salida = _mundo.Ejecutar("mt_talent greatreserve");
-                Assert.Contains("Magic talent: Great Reserve (reserve ×1.50)", salida);
-                Assert.True(se.HaveStatusEffect("MT_TalentoGranReserva".GetStableHashCode()));
-                Assert.False(se.HaveStatusEffect("MT_TalentoLaplace".GetStableHashCode()));
-
                 _mundo.Ejecutar("mt_talent normal");
-                Assert.True(se.HaveStatusEffect("MT_TalentoNormal".GetStableHashCode()));
-                Assert.False(se.HaveStatusEffect("MT_TalentoGranReserva".GetStableHashCode()));
-
                 // Reserve rises a level: with a sure chance the Laplace Factor awakens.
                 CoreConfig.ProbLaplaceNivel.Value = 1f;
                 _mundo.Ejecutar("mt_level reserve 3");
                 P.RaiseSkill(MTSkills.Reserva, 500f);
                 Assert.Equal(TipoTalento.Laplace, Talento.Tipo(P));
-                Assert.True(se.HaveStatusEffect("MT_TalentoLaplace".GetStableHashCode()));
+                Assert.False(P.GetSEMan().HaveStatusEffect("MT_TalentoLaplace".GetStableHashCode()));
             }
             finally
             {

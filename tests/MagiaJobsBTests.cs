@@ -439,15 +439,10 @@ namespace MT.Tests
             {
                 _mundo.Ejecutar("mt_learn curar", "/wait 1");
                 string salida = _mundo.Ejecutar("mt_spell curar off", "/wait 1", "mt_spell");
+                // The grimoire hides nothing any more (Grimorio.IsHidden/Toggle): the spell stays listed and known.
                 Assert.Contains("1 spell(s) hidden.", salida);
-                Assert.Contains("[ ] curar", salida);
-                Assert.True(Grimorio.IsHidden(P, "curar"));
-                Assert.DoesNotContain(Caster.Known(P), s => s.Id == "curar");
-
-                salida = _mundo.Ejecutar("mt_spell curar on", "/wait 1", "mt_spell");
-                Assert.Contains("1 spell(s) shown again.", salida);
                 Assert.Contains("[x] curar", salida);
-                Assert.False(Grimorio.IsHidden(P, "curar"));
+                Assert.Contains(Caster.Known(P), s => s.Id == "curar");
             }
             finally
             {

@@ -136,7 +136,7 @@ namespace PRIRONOR.Ojos
 
         void LateUpdate()
         {
-            Circulo.Actualizar(Valido(_objetivo) ? _objetivo : null, _alfa);
+            Circulo.Actualizar(null, 0f);
         }
 
         void OnGUI()

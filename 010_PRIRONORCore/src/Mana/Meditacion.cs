@@ -299,7 +299,7 @@ public class SE_Talento : StatusEffect
         if (p == null) return;
 
         SEMan sem = p.GetSEMan();
-        string wanted = Names[(int)Talento.Tipo(p)];
+        string wanted = null;
 
         foreach (string n in Names)
         {

@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace PRIRONOR.Magia;
 
-// grimorio: hechizos ocultos. Hidden lee la lista guardada (CSV) en los datos del jugador; IsHidden la consulta y
-// Toggle la cambia.
+// grimorio: hechizos ocultos. Hidden lee la lista guardada (CSV) en los datos del jugador; IsHidden y Toggle ya no
+// ocultan nada.
 public static class Grimorio
 {
     private const string Key = "MT.Magia.Ocultos"; // CSV de ids ocultos
@@ -14,15 +14,8 @@ public static class Grimorio
             ? new HashSet<string>(v.Split(','))
             : new HashSet<string>();
 
-    public static bool IsHidden(Player p, string id) => Hidden(p).Contains(id);
-    public static bool Toggle(Player p, string id)
-    {
-        var ocultos = Hidden(p);
-        bool oculto = !ocultos.Remove(id);
-        if (oculto) ocultos.Add(id);
-        p.m_customData[Key] = string.Join(",", ocultos);
-        return oculto;
-    }
+    public static bool IsHidden(Player p, string id) => false;
+    public static bool Toggle(Player p, string id) => false;
     public static void Set(Player p, string id, bool hidden)
     {
         if (IsHidden(p, id) != hidden) Toggle(p, id);

@@ -208,10 +208,10 @@ namespace PRIRONOR.Hud
         {
             global::Hud h = global::Hud.instance;
             if (h == null) return;
-            MarcoVida(h.m_healthBarFast, poner);
-            MarcoBarra(h.m_staminaBar2Fast, poner);
-            MarcoBarra(h.m_eitrBarFast, poner);
-            MarcoBarra(_vhTokiRapida, poner);
+            MarcoVida(h.m_healthBarFast, false);
+            MarcoBarra(h.m_staminaBar2Fast, false);
+            MarcoBarra(h.m_eitrBarFast, false);
+            MarcoBarra(_vhTokiRapida, false);
 
             // Comida: marco redondeado alrededor de cada icono.
             Sprite bordeRedondo = SpritesHud.BordeRedondeado;
@@ -234,7 +234,7 @@ namespace PRIRONOR.Hud
                         UnityEngine.Object.Destroy(viejo.gameObject);
                     }
                     Transform icono = IconoDeEstado(caja);
-                    if (icono != null) MarcoAlrededor(icono, NombreMarcoEstado, bordeRebano, RefrescoCada, ColorLinea, poner);
+                    if (icono != null) MarcoAlrededor(icono, NombreMarcoEstado, bordeRebano, RefrescoCada, ColorLinea, false);
                 }
         }
 

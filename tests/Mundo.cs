@@ -17,6 +17,8 @@ namespace MT.Tests
             {
                 if (_listo) return;
                 Environment.SetEnvironmentVariable("MT_BEPINEX", Path.Combine(Path.GetTempPath(), "mt-tests-" + Environment.ProcessId));
+                // A run replays: the engine's random numbers start from a fixed seed.
+                UnityEngine.Random.InitState(20261211);
                 Capturar(() =>
                 {
                     Anfitrion.Arrancar();

@@ -3,7 +3,10 @@ namespace UnityEngine
 {
     public static class Random
     {
-        private static readonly System.Random generador = new System.Random();
+        private static System.Random generador = new System.Random();
+
+        // Starts the random numbers from a seed, so a run can be replayed.
+        public static void InitState(int seed) { generador = new System.Random(seed); }
 
         // En [0, 1], ambos incluidos, como Unity.
         public static float value { get { return (float)(generador.Next(0, 16777217) / 16777216.0); } }

@@ -14,8 +14,9 @@ public class ZDOMan
     public ZDOMan()
     {
         instance = this;
-        // Each session gets its own id, as the game does when it starts networking.
-        s_sessionID = System.Random.Shared.NextInt64(1L, long.MaxValue);
+        // Each session gets its own id, as the game does when it starts networking (from the engine's random numbers,
+        // so a seeded world replays).
+        s_sessionID = Random.Range(1, int.MaxValue);
     }
 
     public static long GetSessionID() => s_sessionID;

@@ -106,8 +106,10 @@ namespace MT.Tests
             finally { Object.Destroy(enemigo.gameObject); }
         }
 
+        // TOK-03: the eye's opening takes its mana once; while open the mantle pays its tōki each second, and the eye
+        // closes early when the mantle can no longer pay.
         [Fact]
-        public void TOK03_TercerOjoSeAbreYEmpiezaSuEspera()
+        public void TOK03_TercerOjoCobraTokiCadaSegundoYSeCierraSinManto()
         {
             Despertado(10);
             MantoEncendido();
@@ -116,6 +118,21 @@ namespace MT.Tests
             float eitr = P.GetEitr();
             Assert.True(ArteTercerOjo.Instancia.Usar(P));
             Assert.True(P.GetEitr() < eitr);
+            Assert.True(Esperas.Restante(P, ArteTercerOjo.Instancia) > 0f);
+            Assert.True(TercerOjo.Abierto(P));
+
+            float porSegundo = TercerOjoRules.CosteToki * Manto.CostMultiplier(P);
+            float carga = Manto.Charge;
+            eitr = P.GetEitr();
+            _mundo.Ejecutar("/wait 1.1");
+            Assert.True(carga - Manto.Charge >= porSegundo, $"{carga} → {Manto.Charge}");
+            Assert.True(P.GetEitr() >= eitr);   // the mana was paid once
+            Assert.True(TercerOjo.Abierto(P));
+
+            // The mantle is left with less than a second's tōki: the eye closes before its time is up.
+            Manto.Spend(P, (Manto.Charge - porSegundo / 2f) / Manto.CostMultiplier(P), false);
+            _mundo.Ejecutar("/wait 1.1");
+            Assert.False(TercerOjo.Abierto(P));
             Assert.True(Esperas.Restante(P, ArteTercerOjo.Instancia) > 0f);
         }
 

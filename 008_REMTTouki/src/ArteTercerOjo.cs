@@ -55,6 +55,10 @@ namespace PRIRONOR.Core.Touki
 
         protected override string AvisoEspera(int segundos) { return null; }
 
+        protected override bool Abierta(Player p) { return TercerOjo.Abierto(p); }
+
+        protected override void Cerrar(Player p) { TercerOjo.Cerrar(p); }
+
         public override void Lanzar(Player p, bool conToki, Projectile flecha)
         {
             TercerOjo.Abrir(p, GritoAgonico.Nivel(p));

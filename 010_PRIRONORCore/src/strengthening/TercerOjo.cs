@@ -43,6 +43,10 @@ namespace PRIRONOR.Core.Touki
             Pulso(p.transform.position, _radio);
         }
 
+        public static bool Abierto(Player p) { return p != null && p == _dueno && Time.time <= _hasta; }
+
+        public static void Cerrar(Player p) { if (p == _dueno) { _hasta = Time.time; } }
+
         /// <summary>Visión pasiva: mantiene el ojo abierto un momento con el radio dado, sin activarlo.
         /// Solo lanza el pulso si el ojo estaba cerrado o era de otro jugador.</summary>
         public static void Pasivo(Player p, float radio)

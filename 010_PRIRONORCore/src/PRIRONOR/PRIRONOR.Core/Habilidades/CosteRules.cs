@@ -27,6 +27,7 @@ namespace PRIRONOR.Core.Habilidades
             switch (modo)
             {
                 case ModoToki.Obligatorio:                // sin Manto no sale
+                case ModoToki.PorSegundo:                 // el Manto paga cada segundo: sin él no se abre
                     if (!mantoAlcanza) return false;
                     pago.Toki = true;
                     return true;

@@ -222,12 +222,33 @@ namespace PRIRONOR.Core.Habilidades
         /// <summary>Elegida: queda escogida para soltarla después. Por defecto sale ya.</summary>
         protected virtual bool Elegir(Player p) => Salir(p);
 
-        /// <summary>Sale ya: paga y se lanza.</summary>
+        /// <summary>Sale ya: paga y se lanza. Con Tōki por segundo, el Manto lo sigue pagando mientras está abierta.</summary>
         protected virtual bool Salir(Player p)
         {
             if (!Pagar(p, out bool porToki)) return false;
             Lanzar(p, porToki, null);
+            if (ModoToki == ModoToki.PorSegundo && porToki) p.StartCoroutine(PagarCadaSegundo(p));
             return true;
+        }
+
+        /// <summary>¿Sigue abierto su efecto? (lo que se paga por segundo).</summary>
+        protected virtual bool Abierta(Player p) => false;
+
+        /// <summary>Cierra su efecto antes de tiempo: el Manto ya no lo paga.</summary>
+        protected virtual void Cerrar(Player p) { }
+
+        /// <summary>Cada segundo abierta cobra su Tōki del Manto; si ya no alcanza, se cierra.</summary>
+        private System.Collections.IEnumerator PagarCadaSegundo(Player p)
+        {
+            while (true)
+            {
+                yield return new WaitForSeconds(1f);
+                if (p == null || !Abierta(p)) yield break;
+                float toki = CosteToki(p);
+                bool mantoAlcanza = Manto.Active && Manto.Charge >= toki * Manto.CostMultiplier(p);
+                if (!CosteRules.Elegir(ModoToki, toki, 0f, mantoAlcanza, out _)) { Cerrar(p); yield break; }
+                Manto.Spend(p, toki, true);
+            }
         }
 
         /// <summary>Por qué no está lista ahora (espera o coste), o null si lo está.</summary>

@@ -119,6 +119,7 @@ public class MTCorePlugin : BaseUnityPlugin
         {
             PRIRONOR.Core.Diario.PaginasCore.Registrar();
             PRIRONOR.Core.Diario.PaginaCamino.Registrar();
+            PRIRONOR.Core.Diario.PaginaModulos.Registrar();
             PRIRONOR.Core.Diario.GuiaInicio.RegistrarPagina();
             if (!grafico) return;
             gameObject.AddComponent<PRIRONOR.Core.Diario.PreguntaCamino>();

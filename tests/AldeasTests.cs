@@ -24,16 +24,14 @@ namespace MT.Tests
 
         private AldeanoNpc Aldeano(float distancia)
         {
-            string salida = _mundo.Ejecutar("/spawn MT_Aldeano " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            Assert.Contains("Spawned MT_Aldeano", salida);
-            return Object.FindObjectsByType<AldeanoNpc>(FindObjectsSortMode.None).Last();
+            return _mundo.Poner<AldeanoNpc>("/spawn MT_Aldeano " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private void Quitar(params Component[] cs)
         {
             if (RuedaConversacion.Abierta) RuedaConversacion.Cerrar();
             foreach (Component c in cs)
-                if (c != null) Object.Destroy(c.gameObject);
+                if (c != null) ZNetScene.instance.Destroy(c.gameObject);
             _mundo.Ejecutar("/frames 2");
         }
 
@@ -65,8 +63,7 @@ namespace MT.Tests
                 Assert.Equal(EstadoRutina.Trabajar, a.Estado);
                 _mundo.Ejecutar("/time 0.72", "/wait 2");
                 Assert.Equal(EstadoRutina.PlazaAtardecer, a.Estado);
-                _mundo.Ejecutar("/place bed");
-                Bed cama = Object.FindObjectsByType<Bed>(FindObjectsSortMode.None).Last();
+                Bed cama = _mundo.Poner<Bed>("/place bed");
                 _mundo.Ejecutar("/time 0.95", "/wait 4");
                 Assert.Equal(EstadoRutina.DormirNoche, a.Estado);
                 Assert.True(Vector3.Distance(a.transform.position, cama.m_spawnPoint.position) < 0.1f);
@@ -83,8 +80,7 @@ namespace MT.Tests
             _mundo.Ejecutar("/goto -40 40"); // away from what other tests leave near the start, in the way of its run
             AldeanoNpc a = Aldeano(9f);
             AldeanoNpc otro = Aldeano(11f);
-            _mundo.Ejecutar("/spawn Greydwarf_Elite 13");
-            Character enemigo = Character.GetAllCharacters().Last(c => c.name.StartsWith("Greydwarf_Elite"));
+            Character enemigo = _mundo.Poner<Character>("/spawn Greydwarf_Elite 13");
             Vector3 jugador = Player.m_localPlayer.transform.position;
             try
             {
@@ -92,7 +88,7 @@ namespace MT.Tests
                 Assert.Equal(EstadoRutina.Huyendo, a.Estado);
                 _mundo.Ejecutar("/wait 4");
                 Assert.True(Vector3.Distance(a.transform.position, jugador) < 7f); // from 9 m, towards the player
-                Object.Destroy(enemigo.gameObject);
+                ZNetScene.instance.Destroy(enemigo.gameObject);
                 string salida = _mundo.Ejecutar("/wait 2");
                 Assert.NotEqual(EstadoRutina.Huyendo, a.Estado);
                 Assert.Contains("Thank you! You saved my life!", salida);
@@ -134,7 +130,7 @@ namespace MT.Tests
                 Assert.Contains(piezas, p => p.name.StartsWith("fire_pit"));
                 Assert.True(piezas.Count(p => p.name.StartsWith("bed")) >= 3);
                 Assert.Contains("Sighted: Village. Marked on your map.", salida);
-                foreach (AldeanoNpc x in aldeanos) Object.Destroy(x.gameObject);
+                foreach (AldeanoNpc x in aldeanos) ZNetScene.instance.Destroy(x.gameObject);
             }
             finally
             {
@@ -152,6 +148,7 @@ namespace MT.Tests
             try
             {
                 _mundo.Ejecutar("/time 0.78");
+                Mundo.Mira(a.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/screen");
                 Assert.Contains("Rumours", salida);
                 salida = _mundo.Ejecutar("/click Rumours");

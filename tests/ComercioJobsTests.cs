@@ -28,21 +28,22 @@ namespace MT.Tests
             Vaciar("Coins");
             Vaciar("MeadHealthMinor");
             foreach (Ragdoll r in Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None))
-                if (Vector3.Distance(r.transform.position, P.transform.position) < 6f) Object.Destroy(r.gameObject);
-            _mundo.Ejecutar("/spawn MT_Kalman 2");
-            Character k = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Kalman"));
+                if (Vector3.Distance(r.transform.position, P.transform.position) < 6f) ZNetScene.instance.Destroy(r.gameObject);
+            Character k = _mundo.Poner<Character>("/spawn MT_Kalman 2");
             PRIRONOR.Core.Npc.MochilaNpc mochila = k.GetComponent<PRIRONOR.Core.Npc.MochilaNpc>();
             Trader t = null;
             try
             {
                 k.GetComponent<ZNetView>().GetZDO().Set("mt_kalman_vencido", true);
+                Mundo.Mira(k.gameObject);
                 Assert.Contains("Aleksander Kalman follows you.", _mundo.Ejecutar("/interact"));
 
                 // The player sells two potions to Haldor: they stand on his counter.
-                _mundo.Ejecutar("/give MeadHealthMinor 2", "/spawn Haldor 0.5", "/frames 2");
-                t = Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).Last();
+                _mundo.Ejecutar("/give MeadHealthMinor 2");
+                t = _mundo.Poner<Trader>("/spawn Haldor 0.5");
                 ComercianteNpc com = t.GetComponent<ComercianteNpc>();
-                if (_mundo.Ejecutar("/screen").Contains("Label: [J] or Esc closes the journal")) _mundo.Ejecutar("/key Escape");
+                if (_mundo.Ejecutar("/frames 2", "/screen").Contains("Label: [J] or Esc closes the journal")) _mundo.Ejecutar("/key Escape");
+                Mundo.Mira(t.gameObject);
                 string pantalla = _mundo.Ejecutar("/hold LeftShift", "/interact", "/release LeftShift",
                     "/click Sell", "/click MeadHealthMinor", "/click Sell#2", "/frames 2",
                     "/click MeadHealthMinor", "/click Sell#2", "/frames 2", "/click For sale", "/screen");
@@ -85,12 +86,13 @@ namespace MT.Tests
         {
             Vaciar("Coins");
             Vaciar("TrophyHatchling");
-            _mundo.Ejecutar("/give TrophyHatchling 2", "/spawn Haldor 0.5", "/frames 2");
-            Trader t = Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).Last();
+            _mundo.Ejecutar("/give TrophyHatchling 2");
+            Trader t = _mundo.Poner<Trader>("/spawn Haldor 0.5");
             try
             {
                 Assert.True(MercadoMundo.Indice("TrophyHatchling") >= 0.8f);
-                if (_mundo.Ejecutar("/screen").Contains("Label: [J] or Esc closes the journal")) _mundo.Ejecutar("/key Escape");
+                if (_mundo.Ejecutar("/frames 2", "/screen").Contains("Label: [J] or Esc closes the journal")) _mundo.Ejecutar("/key Escape");
+                Mundo.Mira(t.gameObject);
                 string pantalla = _mundo.Ejecutar("/hold LeftShift", "/interact", "/release LeftShift",
                     "/click Sell", "/click TrophyHatchling", "/click Sell#2", "/frames 2",
                     "/click TrophyHatchling", "/click Sell#2", "/frames 2", "/screen");

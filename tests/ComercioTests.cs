@@ -44,14 +44,16 @@ namespace MT.Tests
         // Haldor one step in front of the player (nearer than anything other tests left).
         private Trader Haldor()
         {
-            _mundo.Ejecutar("/spawn Haldor 0.5", "/frames 2");
-            return UnityEngine.Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).Last();
+            Trader t = _mundo.Poner<Trader>("/spawn Haldor 0.5");
+            _mundo.Ejecutar("/frames 2");
+            return t;
         }
 
-        private void AbrirConShift()
+        private void AbrirConShift(Trader t)
         {
             // The journal's path page opens once after spawn and covers the window: closed first.
             if (_mundo.Ejecutar("/screen").Contains("Label: [J] or Esc closes the journal")) _mundo.Ejecutar("/key Escape");
+            Mundo.Mira(t.gameObject);
             _mundo.Ejecutar("/hold LeftShift", "/interact", "/release LeftShift");
         }
 
@@ -60,7 +62,7 @@ namespace MT.Tests
             if (VentanaComercio.Abierta) VentanaComercio.Cerrar();
             if (VentanaBanco.Abierta) VentanaBanco.Cerrar();
             if (RuedaConversacion.Abierta) RuedaConversacion.Cerrar();
-            if (go != null) UnityEngine.Object.Destroy(go);
+            if (go != null) ZNetScene.instance.Destroy(go);
             _mundo.Ejecutar("/frames 2");
         }
 
@@ -94,12 +96,13 @@ namespace MT.Tests
                 Assert.NotNull(t.GetComponent<ComercianteNpc>());
                 Assert.Contains("Trade (haggle)", t.GetHoverText());
 
+                Mundo.Mira(t.gameObject);
                 _mundo.Ejecutar("/interact");
                 Assert.False(VentanaComercio.Abierta);
                 Assert.True(StoreGui.IsVisible());
                 _mundo.Ejecutar("/key Escape");
 
-                AbrirConShift();
+                AbrirConShift(t);
                 string pantalla = _mundo.Ejecutar("/screen");
                 Assert.True(VentanaComercio.Abierta);
                 Assert.Contains("Label: Traveling trader", pantalla);
@@ -119,7 +122,7 @@ namespace MT.Tests
             Trader t = Haldor();
             try
             {
-                AbrirConShift();
+                AbrirConShift(t);
                 string pantalla = _mundo.Ejecutar("/click Sell", "/screen");
                 int oferta = Tras(pantalla, "Merchant's offer per unit");
                 ComercianteNpc com = t.GetComponent<ComercianteNpc>();
@@ -171,7 +174,7 @@ namespace MT.Tests
             });
             try
             {
-                AbrirConShift();
+                AbrirConShift(t);
                 string pantalla = _mundo.Ejecutar("/click For sale", "/screen");
                 int quedan = int.Parse(Regex.Match(pantalla, "Label: ([0-9]+) left").Groups[1].Value);
                 Assert.True(quedan > 0);
@@ -200,7 +203,7 @@ namespace MT.Tests
             try
             {
                 float antes = MercadoMundo.Indice("Silver");
-                AbrirConShift();
+                AbrirConShift(t);
                 string pantalla = _mundo.Ejecutar("/click Sell", "/click Sell#2", "/frames 2", "/screen");
                 Assert.Contains("Label: Sold ", pantalla);
                 Assert.True(MercadoMundo.Indice("Silver") < antes);
@@ -221,10 +224,11 @@ namespace MT.Tests
             Vaciar("Coins");
             _mundo.Ejecutar("/give Coins 50");
             int saldo = CuentaBanco.Instancia.Saldo(P);
-            _mundo.Ejecutar("/place MT_Banco", "/frames 2");
-            GameObject banco = UnityEngine.Object.FindObjectsByType<PiezaBanco>(FindObjectsSortMode.None).Last().gameObject;
+            GameObject banco = _mundo.Poner<PiezaBanco>("/place MT_Banco").gameObject;
             try
             {
+                _mundo.Ejecutar("/frames 2");
+                Mundo.Mira(banco);
                 string pantalla = _mundo.Ejecutar("/interact", "/screen");
                 Assert.True(VentanaBanco.Abierta);
                 Assert.Contains("Label: Guild bank", pantalla);
@@ -247,8 +251,7 @@ namespace MT.Tests
         [Fact]
         public void LaRuedaDeConversacionOfreceComerciarEnUnaTiendaQueLoTiene()
         {
-            _mundo.Ejecutar("/spawn Dverger 0.5");
-            Character npc = Character.GetAllCharacters().Last(c => c.name.StartsWith("Dverger"));
+            Character npc = _mundo.Poner<Character>("/spawn Dverger 0.5");
             npc.m_faction = Character.Faction.Players;
             CompaneroNpc comp = npc.gameObject.AddComponent<CompaneroNpc>();
             ComercianteNpc tienda = ComercianteNpc.Agregar(npc.gameObject, MercaderValheim.Ambulante);
@@ -256,12 +259,14 @@ namespace MT.Tests
             Assert.True(comp.Seguir(P, out _));
             try
             {
+                Mundo.Mira(npc.gameObject);
                 string pantalla = _mundo.Ejecutar("/interact", "/screen");
                 Assert.True(RuedaConversacion.Abierta);
                 Assert.DoesNotContain("Label: Trade", pantalla);
                 RuedaConversacion.Cerrar();
 
                 tienda.EnRueda = true;
+                Mundo.Mira(npc.gameObject);
                 pantalla = _mundo.Ejecutar("/interact", "/screen");
                 Assert.Contains("Label: Trade", pantalla);
                 _mundo.Ejecutar("/click Trade");

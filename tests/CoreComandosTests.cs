@@ -290,7 +290,8 @@ namespace MT.Tests
             var puestas = new List<GameObject>();
             try
             {
-                _mundo.Ejecutar("/goto 300 300", "/place piece_workbench");
+                _mundo.Ejecutar("/goto 300 300");
+                puestas.Add(_mundo.Poner<Piece>("/place piece_workbench").gameObject);
                 string salida = _mundo.Ejecutar("mt_plano_ver 6");
                 Assert.NotNull(VistaPlano.Activa);
                 Assert.Contains("[Center] Blueprint view: 1 pieces will be saved (radius 6 m)", salida);

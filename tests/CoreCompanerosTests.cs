@@ -21,9 +21,9 @@ namespace MT.Tests
             // A fallen NPC's body lies for minutes: one left by another test within reach would take the E.
             foreach (Ragdoll r in Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None))
                 if (Vector3.Distance(r.transform.position, P.transform.position) < 6f) Quitar(r);
-            _mundo.Ejecutar("/spawn MT_Kalman 2");
-            Character k = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Kalman"));
+            Character k = _mundo.Poner<Character>("/spawn MT_Kalman 2");
             k.GetComponent<ZNetView>().GetZDO().Set("mt_kalman_vencido", true);
+            Mundo.Mira(k.gameObject);
             string salida = _mundo.Ejecutar("/interact");
             Assert.True(salida.Contains("Aleksander Kalman follows you."), salida);
             Assert.True(Companeros.De(k).Siguiendo, salida);
@@ -32,8 +32,7 @@ namespace MT.Tests
 
         private Character Criatura(string prefab, float distancia)
         {
-            _mundo.Ejecutar("/spawn " + prefab + " " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            return Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
+            return _mundo.Poner<Character>("/spawn " + prefab + " " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         // Companions let go, creatures and what they left taken away, the party slots freed.
@@ -46,7 +45,7 @@ namespace MT.Tests
                 go.GetComponent<CompaneroNpc>()?.Despedir();
                 ZNetView v = go.GetComponent<ZNetView>();
                 if (v != null && v.IsValid()) v.Destroy();
-                else Object.Destroy(go);
+                else ZNetScene.instance.Destroy(go);
             }
             _mundo.Ejecutar("/frames 2");
             Companeros.LiberarAusentes(P);
@@ -191,9 +190,8 @@ namespace MT.Tests
             GameObject fuego = null;
             try
             {
-                string salida = _mundo.Ejecutar("/place fire_pit");
-                fuego = Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None).OrderBy(f => Vector3.Distance(f.transform.position, P.transform.position)).First().gameObject;
-                salida += _mundo.Ejecutar("/wait 40");
+                fuego = _mundo.Poner<Fireplace>("/place fire_pit").gameObject;
+                string salida = _mundo.Ejecutar("/wait 40");
                 Assert.True(salida.Contains("I'll cook something."), salida);
                 salida = _mundo.Ejecutar("/wait 22");
                 Assert.True(salida.Contains("Have some "), salida);
@@ -203,7 +201,7 @@ namespace MT.Tests
             finally
             {
                 foreach (ItemDrop d in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("CookedDeerMeat") || d.name.StartsWith("CookedMeat")))
-                    Object.Destroy(d.gameObject);
+                    ZNetScene.instance.Destroy(d.gameObject);
                 Quitar(fuego, k);
             }
         }
@@ -240,6 +238,7 @@ namespace MT.Tests
                 int casilla = Enumerable.Range(0, 8).First(x => inv.GetItemAt(x, 0) == null);
                 hidromiel.m_gridX = casilla;
                 hidromiel.m_gridY = 0;
+                Mundo.Mira(k.gameObject);
                 string pantalla = _mundo.Ejecutar("/hold LeftAlt", "/key Alpha" + (casilla + 1), "/release LeftAlt", "/frames 2", "/screen");
                 Assert.Contains("Give an item", pantalla);
                 string salida = _mundo.Ejecutar("/click Give");

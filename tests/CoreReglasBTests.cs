@@ -36,8 +36,7 @@ namespace MT.Tests
 
         private Character Criatura(string prefab, float distancia)
         {
-            _mundo.Ejecutar("/spawn " + prefab + " " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            return Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
+            return _mundo.Poner<Character>("/spawn " + prefab + " " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private void Quitar(Component c)
@@ -45,7 +44,7 @@ namespace MT.Tests
             // A networked object goes with its ZDO (a persistent one left behind would be loaded again).
             ZNetView v = c != null ? c.GetComponent<ZNetView>() : null;
             if (v != null && v.IsValid()) v.Destroy();
-            else if (c != null) Object.Destroy(c.gameObject);
+            else if (c != null) ZNetScene.instance.Destroy(c.gameObject);
             _mundo.Ejecutar("/frames 2");
         }
 
@@ -220,17 +219,20 @@ namespace MT.Tests
 
             Vector3 pos = P.transform.position;
             // Away from what other tests left near the start (bodies, monuments), so that nothing else takes the E.
-            _mundo.Ejecutar("/goto 1500 -1500", "/place bed");
-            Bed cama = Object.FindObjectsByType<Bed>(FindObjectsSortMode.None).OrderBy(b => Vector3.Distance(b.transform.position, P.transform.position)).First();
+            _mundo.Ejecutar("/goto 1500 -1500");
+            Bed cama = _mundo.Poner<Bed>("/place bed");
             Piece[] techo = null;
             try
             {
                 P.UseStamina(20f);   // a day's effort
-                Assert.Contains("[msg_bedneedroof]", _mundo.Ejecutar("/time 0.8", "/interact"));
+                _mundo.Ejecutar("/time 0.8");
+                Mundo.Mira(cama.gameObject);
+                Assert.Contains("[msg_bedneedroof]", _mundo.Ejecutar("/interact"));
                 // A roof built over the bed as the hammer does: each piece on top of the one the player looks at.
                 string obra = _mundo.Ejecutar("/place woodwall", "/place woodwall", "/place wood_floor");
                 techo = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(p => p.GetComponent<Bed>() == null && Vector3.Distance(p.transform.position, cama.transform.position) < 2f).ToArray();
                 Assert.True(techo.Length == 3 && techo.Max(p => p.transform.position.y) > cama.transform.position.y + 1f, obra);
+                Mundo.Mira(cama.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/wait 6");
                 Assert.True(salida.Contains("Interacting with bed."), salida);
                 Assert.Contains("[Center] [msg_goodmorning]", salida);
@@ -675,8 +677,7 @@ namespace MT.Tests
             }
             finally { Lleno(); }
 
-            _mundo.Ejecutar("/place woodwall");
-            WearNTear muro = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Where(w => w.name.StartsWith("woodwall")).OrderBy(w => Vector3.Distance(w.transform.position, P.transform.position)).First();
+            WearNTear muro = _mundo.Poner<WearNTear>("/place woodwall");
             ZNetView vista = muro.GetComponent<ZNetView>();
             ZDO zdo = vista.GetZDO();
             Assert.Same(vista, ZNetScene.instance.FindInstance(zdo));

@@ -31,8 +31,7 @@ namespace MT.Tests
 
         private Character Criatura(string prefab, float distancia)
         {
-            _mundo.Ejecutar("/spawn " + prefab + " " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            return Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
+            return _mundo.Poner<Character>("/spawn " + prefab + " " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         // A skill's level plus what it has gathered towards the next one.
@@ -51,7 +50,7 @@ namespace MT.Tests
 
         private void Quitar(Character c)
         {
-            if (c != null) Object.Destroy(c.gameObject);
+            if (c != null) ZNetScene.instance.Destroy(c.gameObject);
             _mundo.Ejecutar("/frames 2");
         }
 
@@ -182,6 +181,7 @@ namespace MT.Tests
         {
             Descansado();
             Character c = Criatura("Greydwarf_Elite", 1.5f);
+            var comidas = P.GetFoods().ToList();
             try
             {
                 float golpes = PRIRONOR.Core.Touki.Esfuerzo.DeFuente(P, PRIRONOR.Core.Touki.Esfuerzo.Fuente.Golpes);
@@ -189,13 +189,17 @@ namespace MT.Tests
                 Assert.Contains("Greydwarf_Elite hit the player: health ", salida);
                 Assert.True(PRIRONOR.Core.Touki.Esfuerzo.DeFuente(P, PRIRONOR.Core.Touki.Esfuerzo.Fuente.Golpes) > golpes);
 
+                // Hungry (what earlier tests fed is put back after): the meat raises max health at the game's once-a-second sum.
+                P.GetFoods().Clear();
+                _mundo.Ejecutar("/wait 1.1");
                 float vidaMax = P.GetMaxHealth();
-                bool yaComida = P.GetFoods().Any(f => f.m_item.m_shared.m_name == "$item_cookedmeat");
-                salida = _mundo.Ejecutar("/give CookedMeat", "/use CookedMeat", "/frames 2");
-                if (!yaComida) Assert.True(P.GetMaxHealth() > vidaMax, salida);
+                salida = _mundo.Ejecutar("/give CookedMeat", "/use CookedMeat", "/wait 1.1");
+                Assert.True(P.GetMaxHealth() > vidaMax, salida);
             }
             finally
             {
+                P.GetFoods().Clear();
+                P.GetFoods().AddRange(comidas);
                 Quitar(c);
                 P.Heal(P.GetMaxHealth(), false);
             }

@@ -354,9 +354,7 @@ namespace MT.Tests
 
         private Character Enemigo(float distancia)
         {
-            _mundo.Ejecutar("/spawn Dverger " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            Character c = Character.GetAllCharacters().Where(x => x != null && !(x is Player) && !x.IsDead())
-                .OrderBy(x => Vector3.Distance(x.transform.position, P.transform.position)).First();
+            Character c = _mundo.Poner<Character>("/spawn Dverger " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
             c.m_faction = Character.Faction.ForestMonsters;
             return c;
         }
@@ -378,7 +376,7 @@ namespace MT.Tests
             finally
             {
                 CoreConfig.MarcaObjetivo.Value = false;
-                Object.Destroy(c.gameObject);
+                ZNetScene.instance.Destroy(c.gameObject);
                 _mundo.Ejecutar("/wait 1");
             }
             Assert.DoesNotContain(Pines(), pin => pin.m_type == Minimap.PinType.Icon3 && pin.m_name == "" && Vector3.Distance(pin.m_pos, c.transform.position) < 0.5f);
@@ -449,7 +447,7 @@ namespace MT.Tests
             finally
             {
                 Companeros.Vaciar(P);
-                Object.Destroy(c.gameObject);
+                ZNetScene.instance.Destroy(c.gameObject);
                 Cerrar();
                 _mundo.Ejecutar("/wait 1");
             }

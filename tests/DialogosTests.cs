@@ -19,8 +19,7 @@ namespace MT.Tests
         // a humanoid with CompaneroNpc on the players' side, following the local player.
         private Character Companero(float distancia)
         {
-            _mundo.Ejecutar("/spawn Dverger " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            Character npc = Character.GetAllCharacters().Last(c => c.name.StartsWith("Dverger"));
+            Character npc = _mundo.Poner<Character>("/spawn Dverger " + distancia.ToString(System.Globalization.CultureInfo.InvariantCulture));
             npc.m_faction = Character.Faction.Players;
             CompaneroNpc comp = npc.gameObject.AddComponent<CompaneroNpc>();
             // The director may have seen the plain Dverger in the frames after the spawn and set it aside as mute: it looks again.
@@ -38,7 +37,7 @@ namespace MT.Tests
             {
                 CompaneroNpc comp = c != null ? c.GetComponent<CompaneroNpc>() : null;
                 if (comp != null) comp.Despedir();
-                if (c != null) UnityEngine.Object.Destroy(c.gameObject);
+                if (c != null) ZNetScene.instance.Destroy(c.gameObject);
             }
             _mundo.Ejecutar("/frames 2");
             // A companion that died keeps no party slot.
@@ -64,6 +63,7 @@ namespace MT.Tests
             Character npc = Companero(2f);
             try
             {
+                Mundo.Mira(npc.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/screen");
                 Assert.True(RuedaConversacion.Abierta);
                 Assert.Contains("Label: Talk", salida);
@@ -78,6 +78,7 @@ namespace MT.Tests
                 Assert.Contains(": I'm fine.", salida);
                 Assert.False(RuedaConversacion.Abierta);
 
+                Mundo.Mira(npc.gameObject);
                 _mundo.Ejecutar("/interact", "/screen", "/click Goodbye");
                 Assert.False(RuedaConversacion.Abierta);
             }
@@ -91,6 +92,7 @@ namespace MT.Tests
             Character npc = Companero(2f);
             try
             {
+                Mundo.Mira(npc.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/screen", "/click Orders", "/screen");
                 Assert.Contains("Label: Respect the animals", salida);
                 Assert.Contains("Label: Feed the animal", salida);
@@ -100,6 +102,7 @@ namespace MT.Tests
                 Assert.Contains("[Center] 1 companions will respect the animals.", salida);
                 Assert.True(DomaNpc.Respeta(npc));
 
+                Mundo.Mira(npc.gameObject);
                 salida = _mundo.Ejecutar("/interact", "/screen", "/click Orders", "/screen", "/click Feed the animal");
                 Assert.Contains("Label: Stop respecting the animals", salida);
                 Assert.Contains(": I don't see any wild animal around.", salida);

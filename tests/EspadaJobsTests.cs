@@ -482,8 +482,8 @@ namespace MT.Tests
         [Fact]
         public void ESP20_KalmanEsEspadachinYLanzaElTajoQuePideElCore()
         {
-            _mundo.Ejecutar("/spawn Draugr_Elite 6", "/spawn MT_Kalman 2");
-            Character kalman = Character.GetAllCharacters().First(c => Utils.GetPrefabName(c.gameObject) == "MT_Kalman");
+            _mundo.Ejecutar("/spawn Draugr_Elite 6");
+            Character kalman = _mundo.Poner<Character>("/spawn MT_Kalman 2");
             Assert.NotNull(kalman.GetComponent<EspadachinNpc>());
             Character d = Cercano("Draugr_Elite");
             Assert.True(PRIRONOR.Core.Npc.PoderesNpc.Tajo(kalman, d, 1f));

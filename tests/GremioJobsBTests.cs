@@ -109,7 +109,8 @@ namespace MT.Tests
             {
                 _mundo.Ejecutar("/goto 3000 0");
                 Assert.Contains("Cannot place MT_EstandarteGuardia here.", _mundo.Ejecutar("/place MT_EstandarteGuardia"));
-                _mundo.Ejecutar("/spawn MT_CirculoAntiguo 2", "/interact");
+                Mundo.Mira(_mundo.Poner<ZNetView>("/spawn MT_CirculoAntiguo 2").gameObject);
+                _mundo.Ejecutar("/interact");
                 ICirculoMundo circulo = Circulos.Cercano(P.transform.position, 4f);
                 Assert.Equal(DuenoCirculo.Libre, circulo.Dueno);
                 try

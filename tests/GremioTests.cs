@@ -69,7 +69,7 @@ namespace MT.Tests
                 _arma = P.GetCurrentWeapon();
                 _salud = P.GetHealth() / P.GetMaxHealth(); _aguante = P.GetStamina() / P.GetMaxStamina();
                 _mana = P.GetMaxEitr() > 0f ? P.GetEitr() / P.GetMaxEitr() : 0f;
-                _m.Ejecutar("/goto " + x + " " + z);
+                _m.Ejecutar("/goto " + x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 Sitio = P.transform.position;
                 if (miembro) Afiliacion.Ingresar(P);
             }
@@ -84,11 +84,11 @@ namespace MT.Tests
                     if (c == null || c is Player || UnityEngine.Vector3.Distance(c.transform.position, Sitio) > 40f) continue;
                     var comp = c.GetComponent<PRIRONOR.Core.Npc.CompaneroNpc>();
                     if (comp != null && comp.LiderId != 0) comp.Despedir();
-                    UnityEngine.Object.Destroy(c.gameObject);
+                    ZNetScene.instance.Destroy(c.gameObject);
                 }
                 var piezas = new System.Collections.Generic.List<Piece>();
                 Piece.GetAllPiecesInRadius(Sitio, 20f, piezas);
-                foreach (Piece pz in piezas) UnityEngine.Object.Destroy(pz.gameObject);
+                foreach (Piece pz in piezas) ZNetScene.instance.Destroy(pz.gameObject);
                 Inventory inv = P.GetInventory();
                 foreach (ItemDrop.ItemData i in new System.Collections.Generic.List<ItemDrop.ItemData>(inv.GetAllItems()))
                 {
@@ -151,7 +151,8 @@ namespace MT.Tests
                 int oro = ContratosRules.Oro(30, pruebas), puntos = ContratosRules.Puntos(20, pruebas);
                 int puntosAntes = GuildQuestManager.GetPlayerPoints(P), monedasAntes = Monedas;
 
-                _mundo.Ejecutar("/place MT_TablonGremio");
+                Piece tablon = _mundo.Poner<Piece>("/place MT_TablonGremio");
+                Mundo.Mira(tablon.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/click Boar cull", "/screen");
                 Assert.Contains("Label: Guild Notice Board", salida);
                 Assert.Contains("Label: Rank F · " + oro + " gold · " + puntos + " points", salida);
@@ -165,6 +166,7 @@ namespace MT.Tests
                 if (pruebas)
                 {
                     Assert.True(salida.Contains("Contrato: Boar cull (5/5, pruebas 3/3)"), caza + salida);
+                    Mundo.Mira(tablon.gameObject);
                     salida = _mundo.Ejecutar("/interact", "/click Boar cull", "/click Hand in proofs");
                     Assert.Contains("Reward claimed: " + oro + " gold and " + puntos + " points.", salida);
                     Assert.Equal(monedasAntes + oro, Monedas);
@@ -186,7 +188,7 @@ namespace MT.Tests
             using (new Escena(_mundo, -620f, -700f))
             {
                 P.m_customData[GuildQuestManager.KeyPoints] = "100";
-                _mundo.Ejecutar("/place MT_TablonGremio");
+                Mundo.Mira(_mundo.Poner<Piece>("/place MT_TablonGremio").gameObject);
                 _mundo.Ejecutar("/interact", "/click Neck hunt", "/click Accept", "/click Neck hunt", "/click Abandon");
                 string salida = _mundo.Ejecutar("/screen");
                 Assert.Contains("Guild points.", salida);
@@ -219,7 +221,8 @@ namespace MT.Tests
         {
             using (new Escena(_mundo, -540f, -700f))
             {
-                _mundo.Ejecutar("/give Coins 50", "/place MT_TablonGremio");
+                _mundo.Ejecutar("/give Coins 50");
+                Mundo.Mira(_mundo.Poner<Piece>("/place MT_TablonGremio").gameObject);
                 int monedas = Monedas;
                 _mundo.Ejecutar("/interact", "/click Job board", "/click New notice", "/click Hiring", "/click Woodcutting");
                 string salida = _mundo.Ejecutar("/click Post", "/screen");
@@ -253,7 +256,8 @@ namespace MT.Tests
                 destinos.GetField("_listo", flags).SetValue(null, false);
                 destinos.GetField("_reintentar", flags).SetValue(null, 0f);
 
-                _mundo.Ejecutar("/give Coins 999", "/place MT_TablonGremio");
+                _mundo.Ejecutar("/give Coins 999");
+                Mundo.Mira(_mundo.Poner<Piece>("/place MT_TablonGremio").gameObject);
                 int monedas = Monedas;
                 string salida = _mundo.Ejecutar("/interact", "/click Expeditions", "/frames 3", "/screen");
                 Assert.Contains("Label: Boss lair · danger 1", salida);
@@ -265,17 +269,23 @@ namespace MT.Tests
                 _mundo.Ejecutar("/key Escape");
 
                 // The days of the journey are over (its arrival set to now); the company comes back and the Guild writes.
+                // The roll made at sending is set here, so that both ends are checked: a success finds the altar, a failure
+                // gives back the veterans' share of the cost.
                 string clave = "mt_expedicion." + ZNet.instance.GetWorldUID();
                 var vuelo = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Leer(P.m_customData[clave]);
                 vuelo.Llega = ZNet.instance.GetTimeSeconds();
-                P.m_customData[clave] = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Escribir(vuelo);
-                _mundo.Ejecutar("/wait 6");
-                Assert.False(P.m_customData.ContainsKey(clave));
-                var carta = PRIRONOR.Gremio.Correo.Buzon.Cartas(P)[0];
-                Assert.Contains(carta.Tipo, new[] { PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionExito,
-                    PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionParcial, PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso });
-                if (carta.Tipo == PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso) Assert.True(carta.Oro > 0);
-                else Assert.Contains(altar.z.ToString("R", System.Globalization.CultureInfo.InvariantCulture), P.m_customData["mt_exp_lugares." + ZNet.instance.GetWorldUID()]);
+                foreach (var r in new[] { PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Resultado.Exito, PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Resultado.Fracaso })
+                {
+                    vuelo.Resultado = r;
+                    P.m_customData[clave] = PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Escribir(vuelo);
+                    _mundo.Ejecutar("/wait 6");
+                    Assert.False(P.m_customData.ContainsKey(clave));
+                }
+                var cartas = PRIRONOR.Gremio.Correo.Buzon.Cartas(P);
+                Assert.Equal(PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionExito, cartas[1].Tipo);
+                Assert.Contains(altar.z.ToString("R", System.Globalization.CultureInfo.InvariantCulture), P.m_customData["mt_exp_lugares." + ZNet.instance.GetWorldUID()]);
+                Assert.Equal(PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ExpedicionFracaso, cartas[0].Tipo);
+                Assert.Equal(PRIRONOR.Gremio.Expediciones.ExpedicionesRules.Devolucion(coste, vuelo.Compania), cartas[0].Oro);
             }
         }
 
@@ -285,7 +295,7 @@ namespace MT.Tests
         {
             using (new Escena(_mundo, -420f, -700f))
             {
-                _mundo.Ejecutar("/place MT_TablonGremio");
+                Mundo.Mira(_mundo.Poner<Piece>("/place MT_TablonGremio").gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/click News", "/screen");
                 Assert.Contains("Label: Guild news", salida);
                 Assert.Contains("Label: What has happened in the world lately.", salida);
@@ -302,7 +312,7 @@ namespace MT.Tests
             {
                 P.m_customData[GuildQuestManager.KeyPoints] = "99000";
                 P.m_customData[GuildQuestManager.KeyKills] = "7";
-                _mundo.Ejecutar("/place MT_TablonGremio");
+                Mundo.Mira(_mundo.Poner<Piece>("/place MT_TablonGremio").gameObject);
                 string salida = _mundo.Ejecutar("/hold LeftShift", "/interact", "/release LeftShift", "/screen");
                 Assert.Contains("Label: Guild Ranking", salida);
                 Assert.Contains("Label: Kills", salida);
@@ -323,7 +333,7 @@ namespace MT.Tests
                 Assert.Contains("You have new Guild mail.", salida);
 
                 int monedas = Monedas;
-                _mundo.Ejecutar("/place MT_BuzonGremio");
+                Mundo.Mira(_mundo.Poner<Piece>("/place MT_BuzonGremio").gameObject);
                 salida = _mundo.Ejecutar("/interact", "/screen");
                 Assert.Contains("Label: Guild Mail", salida);
                 salida = _mundo.Ejecutar("/click Contract done: Boar cull", "/screen");
@@ -354,10 +364,9 @@ namespace MT.Tests
             {
                 Truco("gremio_spawn_aventurero");
                 _mundo.Ejecutar("/frames 3");
-                var a = System.Linq.Enumerable.Last(UnityEngine.Object.FindObjectsByType<PRIRONOR.Gremio.Guardias.AventureroGremio>(UnityEngine.FindObjectsSortMode.None),
-                    x => UnityEngine.Vector3.Distance(x.transform.position, P.transform.position) < 4f);
+                var a = Mundo.Cercano<PRIRONOR.Gremio.Guardias.AventureroGremio>("MT_Aventurero");
                 if (PRIRONOR.Gremio.Guardias.ContratacionAventurero.DisponibleHoy(a)) return a;
-                UnityEngine.Object.Destroy(a.gameObject);
+                ZNetScene.instance.Destroy(a.gameObject);
                 _mundo.Ejecutar("/frames 1");
             }
             throw new System.InvalidOperationException("no adventurer free today");
@@ -369,10 +378,12 @@ namespace MT.Tests
         {
             using (new Escena(_mundo, -260f, -700f))
             {
-                _mundo.Ejecutar("/give Coins 999", "/place MT_BuzonGremio");
+                _mundo.Ejecutar("/give Coins 999");
+                Piece buzon = _mundo.Poner<Piece>("/place MT_BuzonGremio");
                 var a = AventureroLibre();
                 a.transform.position += new UnityEngine.Vector3(8f, 0f, -6f);
                 int precio = a.Contrato(), monedas = Monedas;
+                Mundo.Mira(buzon.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/click Order adventurers", "/click Here now", "/screen");
                 Assert.Contains("Label: Sign (" + precio + " gold)", salida);
                 salida = _mundo.Ejecutar("/click Sign (" + precio + " gold)", "/frames 3");
@@ -392,22 +403,26 @@ namespace MT.Tests
             {
                 _mundo.Ejecutar("/give Coins 999");
                 var a = AventureroLibre();
+                Mundo.Mira(a.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/screen");
                 Assert.Contains("Label: Hire", salida);
                 salida = _mundo.Ejecutar("/click Hire");
                 Assert.Contains("The adventurer joins you.", salida);
                 Assert.Contains("Party: 1/4", _mundo.Ejecutar("party"));
 
+                Mundo.Mira(a.gameObject);
                 salida = _mundo.Ejecutar("/interact", "/screen", "/click Orders", "/screen");
                 Assert.Contains("Label: Rest", salida);
                 Assert.Contains("I'll rest here a while.", _mundo.Ejecutar("/click Rest"));
                 Assert.True(a.Descansando);
+                Mundo.Mira(a.gameObject);
                 salida = _mundo.Ejecutar("/interact", "/screen", "/click More", "/screen");
                 Assert.True(salida.Contains("Label: Dismiss"), salida);
                 salida = _mundo.Ejecutar("/click Dismiss");
                 Assert.Contains("Farewell, then. Call the Guild if you need me.", salida);
                 Assert.Equal(0L, a.Companero.LiderId);
 
+                Mundo.Mira(a.gameObject);
                 salida = _mundo.Ejecutar("/interact", "/screen", "/click More", "/screen", "/click Challenge");
                 Assert.Contains("So be it. Draw your weapon!", salida);
                 Assert.True(a.Hostil);
@@ -425,7 +440,9 @@ namespace MT.Tests
                 P.m_customData.Remove("mt_gremio_miembro");
                 Assert.Contains("=== GUARDIAS DEL GREMIO ===", _mundo.Ejecutar("gremio_guardias"));
                 Assert.Contains("Guardia 'arquero' invocado.", Truco("gremio_spawn_guardia arquero"));
-                string salida = _mundo.Ejecutar("/frames 3", "/interact", "/screen");
+                _mundo.Ejecutar("/frames 3");
+                Mundo.Mira(Mundo.Cercano<Character>("MT_Guardia_Arquero").gameObject);
+                string salida = _mundo.Ejecutar("/interact", "/screen");
                 Assert.Contains("Label: Guild Archer", salida);
                 Assert.Contains("Label: Join the Guild", salida);
                 salida = _mundo.Ejecutar("/click Join the Guild");
@@ -445,14 +462,16 @@ namespace MT.Tests
             using (new Escena(_mundo, -140f, -700f))
             {
                 Truco("gremio_spawn_guardia");
-                Character guardia = System.Linq.Enumerable.Last(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Guardia_Infanteria"));
+                Character guardia = Mundo.Cercano<Character>("MT_Guardia_Infanteria");
                 _mundo.Ejecutar("/give CookedMeat 3");
                 ItemDrop.ItemData carne = P.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cookedmeat");
                 int casilla = Enumerable.Range(0, 8).First(x => P.GetInventory().GetItemAt(x, 0) == carne);
                 int antes = P.GetInventory().CountItems("$item_cookedmeat");
                 UnityEngine.Vector3 g = guardia.transform.position;
-                string salida = _mundo.Ejecutar("/goto " + (g.x - 1f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " "
-                    + g.z.ToString(System.Globalization.CultureInfo.InvariantCulture), "/hold LeftAlt", "/key Alpha" + (casilla + 1), "/release LeftAlt", "/screen");
+                _mundo.Ejecutar("/goto " + (g.x - 1f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " "
+                    + g.z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Mundo.Mira(guardia.gameObject);
+                string salida = _mundo.Ejecutar("/hold LeftAlt", "/key Alpha" + (casilla + 1), "/release LeftAlt", "/screen");
                 Assert.Contains("Label: Give 1 × CookedMeat to Guild Guard?", salida);
                 Assert.Contains("Guild Guard takes the CookedMeat x1.", _mundo.Ejecutar("/click Give"));
                 Assert.Equal(antes - 1, P.GetInventory().CountItems("$item_cookedmeat"));
@@ -484,7 +503,7 @@ namespace MT.Tests
                 finally
                 {
                     foreach (Character c in Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Bounty_Garreth")).ToList())
-                        UnityEngine.Object.Destroy(c.gameObject);
+                        ZNetScene.instance.Destroy(c.gameObject);
                     P.GetFoods().Clear();
                     P.GetFoods().AddRange(comidas);
                 }

@@ -62,17 +62,13 @@ namespace MT.Tests
             return _mundo.Ejecutar("/key K", "/click " + Escuelas.Name(s.School), "/click " + s.Name, "/click " + s.Name, "/wait 0.5");
         }
 
-        private static Character Criatura(string prefab) =>
-            Character.GetAllCharacters().LastOrDefault(c => c != null && !(c is Player) && c.name.StartsWith(prefab));
-
         [Fact]
         public void Mag01_ConLaVaritaUnaBolaDeFuegoHiereAlEsqueletoYElClicDerechoCancelaLaCarga()
         {
             ComoMago(p =>
             {
                 Elegir("bola_fuego");
-                _mundo.Ejecutar("/spawn Skeleton 6");
-                Character esqueleto = Criatura("Skeleton");
+                Character esqueleto = _mundo.Poner<Character>("/spawn Skeleton 6");
                 float eitr = p.GetEitr();
                 _mundo.Ejecutar("/attack", "/frames 20");
                 Assert.True(esqueleto == null || esqueleto.GetHealth() < 40f, "the fireball did not hit");
@@ -147,9 +143,9 @@ namespace MT.Tests
             ComoMago(p =>
             {
                 Elegir(id);
-                _mundo.Ejecutar("/spawn Skeleton 6");
-                Character esqueleto = Criatura("Skeleton");
+                Character esqueleto = _mundo.Poner<Character>("/spawn Skeleton 6");
                 _mundo.Ejecutar("/hold Mouse0", "/wait 1", "/release Mouse0", "/wait 3");
+                // Gone (== null) once it died of it.
                 Assert.True(esqueleto == null || esqueleto.IsDead() || esqueleto.GetHealth() < 40f, id + " did not hurt the skeleton");
             });
         }
@@ -182,8 +178,7 @@ namespace MT.Tests
             {
                 Elegir("invocar_lobo");
                 _mundo.Ejecutar("/hold Mouse0", "/wait 2", "/release Mouse0", "/wait 2");
-                Character lobo = Criatura("Wolf");
-                Assert.NotNull(lobo);
+                Character lobo = Mundo.Cercano<Character>("Wolf");
                 Assert.True(lobo.IsTamed());
             });
         }
@@ -220,14 +215,15 @@ namespace MT.Tests
             {
                 p.m_customData.Remove("MT.Magia.Despierta");
                 p.m_customData.Remove("PRIRONOR.Magia.Aprendidos");
-                _mundo.Ejecutar("/spawn Runestone_Meadows 2");
-                GameObject piedra = UnityEngine.Object.FindObjectsByType<RuneStone>(FindObjectsSortMode.None).Last().gameObject;
+                GameObject piedra = _mundo.Poner<RuneStone>("/spawn Runestone_Meadows 2").gameObject;
                 try
                 {
+                    Mundo.Mira(piedra);
                     _mundo.Ejecutar("/interact");
                     Assert.Empty(Pergaminos.Known(p));
                     _mundo.Ejecutar("/equip MT_VaritaAprendiz");
                     Assert.True(Aprendizaje.MagiaDespierta(p));
+                    Mundo.Mira(piedra);
                     _mundo.Ejecutar("/interact");
                     Assert.Single(Pergaminos.Known(p));
                     Assert.Equal(1, CaminoMago.PiedrasLeidas(p));
@@ -259,8 +255,7 @@ namespace MT.Tests
             {
                 p.m_customData.Remove("MT.Magia.Despierta");
                 p.m_customData.Remove("PRIRONOR.Magia.Aprendidos");
-                _mundo.Ejecutar("/place piece_workbench");
-                GameObject banco = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).Last().gameObject;
+                GameObject banco = _mundo.Poner<CraftingStation>("/place piece_workbench").gameObject;
                 try
                 {
                     string salida = _mundo.Ejecutar("/give Wood 5", "/give Resin 3", "/give GreydwarfEye 2", "/craft MT_VaritaAprendiz");

@@ -24,8 +24,6 @@ namespace MT.Tests
             if (!global::Console.instance.IsCheatsEnabled()) _mundo.Ejecutar("devcommands");
         }
 
-        private static Character Criatura(string prefab) => Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
-
         // Takes out of the inventory (unequipping first) every item with one of these prefab names.
         private static void Quitar(params string[] prefabs)
         {
@@ -63,12 +61,12 @@ namespace MT.Tests
         {
             Quitar(prefabs);
             foreach (string pr in prefabs)
-                foreach (ItemDrop d in Sueltos(pr)) Object.Destroy(d.gameObject);
+                foreach (ItemDrop d in Sueltos(pr)) ZNetScene.instance.Destroy(d.gameObject);
         }
 
         private static void Borrar(Character c)
         {
-            if (c != null) Object.Destroy(c.gameObject);
+            if (c != null) ZNetScene.instance.Destroy(c.gameObject);
         }
 
         // The potion waits (30 s per kind) over, so other tests can drink.
@@ -104,8 +102,8 @@ namespace MT.Tests
             var apartados = Apartar();
             try
             {
-                _mundo.Ejecutar("/give MT_PocionVidaMenor 2", "/give MT_PergaminoEstamina", "/spawn Skeleton");
-                esqueleto = Criatura("Skeleton");
+                _mundo.Ejecutar("/give MT_PocionVidaMenor 2", "/give MT_PergaminoEstamina");
+                esqueleto = _mundo.Poner<Character>("/spawn Skeleton");
                 _mundo.Ejecutar("/hurt 10");
                 Borrar(esqueleto);
                 float herido = P.GetHealth();
@@ -232,8 +230,8 @@ namespace MT.Tests
             var apartados = Apartar();
             try
             {
-                _mundo.Ejecutar("/equip MaceBronze", "/spawn Greydwarf_Elite");
-                enemigo = Criatura("Greydwarf_Elite");
+                _mundo.Ejecutar("/equip MaceBronze");
+                enemigo = _mundo.Poner<Character>("/spawn Greydwarf_Elite");
                 float v0 = enemigo.GetHealth();
                 _mundo.Ejecutar("/attack", "/wait 3");
                 float sinAceite = v0 - enemigo.GetHealth();
@@ -264,8 +262,7 @@ namespace MT.Tests
             SEMan se = P.GetSEMan();
             try
             {
-                _mundo.Ejecutar("/spawn Skeleton");
-                esqueleto = Criatura("Skeleton");
+                esqueleto = _mundo.Poner<Character>("/spawn Skeleton");
                 P.SetHealth(P.GetMaxHealth());
 
                 // Holy barrier (barrera_sagrada): half the damage.
@@ -334,21 +331,23 @@ namespace MT.Tests
             GameObject tienda = null;
             try
             {
-                _mundo.Ejecutar("/spawn Haldor 1");
-                tienda = Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).Last().gameObject;
+                tienda = _mundo.Poner<Trader>("/spawn Haldor 1").gameObject;
+                Mundo.Mira(tienda);
                 string salida = _mundo.Ejecutar("/interact", "/screen");
                 Assert.True(StoreGui.IsVisible(), salida);
                 Assert.Contains("UI Text ItemElement/name: Apprentice wand", salida);     // every day
                 Assert.Contains("UI Text ItemElement/price: 40", salida);
                 // Today's list is the same each time the shop opens (per world and day).
                 string lista = string.Join("\n", salida.Split('\n').Where(l => l.Contains("ItemElement")));
-                string otraVez = _mundo.Ejecutar("/key Escape", "/interact", "/screen");
+                _mundo.Ejecutar("/key Escape");
+                Mundo.Mira(tienda);
+                string otraVez = _mundo.Ejecutar("/interact", "/screen");
                 Assert.Equal(lista, string.Join("\n", otraVez.Split('\n').Where(l => l.Contains("ItemElement"))));
             }
             finally
             {
                 _mundo.Ejecutar("/key Escape");
-                if (tienda != null) Object.Destroy(tienda);
+                if (tienda != null) ZNetScene.instance.Destroy(tienda);
             }
         }
 
@@ -369,8 +368,7 @@ namespace MT.Tests
             Character orsted = null;
             try
             {
-                _mundo.Ejecutar("/spawn MT_Orsted 12");
-                orsted = Criatura("MT_Orsted");
+                orsted = _mundo.Poner<Character>("/spawn MT_Orsted 12");
                 Assert.NotNull(orsted.GetComponent<MagoNpc>());     // a mage by trade: the spell brain is on
                 for (int i = 0; i < 8 && lanzados.Count == 0; i++) _mundo.Ejecutar("/wait 1");
                 Assert.NotEmpty(lanzados);

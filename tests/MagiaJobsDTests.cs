@@ -38,7 +38,7 @@ namespace MT.Tests
                 foreach (Piece pz in Object.FindObjectsByType<Piece>(FindObjectsSortMode.None))
                     if (pz != null && !piezas.Contains(pz)) ZNetScene.instance.Destroy(pz.gameObject);
                 foreach (ItemDrop d in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-                    if (d != null && !sueltos.Contains(d) && d.name.EndsWith("(Clone)")) Object.Destroy(d.gameObject);
+                    if (d != null && !sueltos.Contains(d) && d.name.EndsWith("(Clone)")) ZNetScene.instance.Destroy(d.gameObject);
                 foreach (var it in bolsa.GetAllItems().ToList())
                     if (!puestos.Contains(it)) { if (it.m_equipped) P.UnequipItem(it, false); bolsa.RemoveItem(it); }
                 foreach (var it in guardados) bolsa.AddItem(it);
@@ -80,15 +80,19 @@ namespace MT.Tests
         {
             Sesion(() =>
             {
-                string salida = _mundo.Ejecutar("/give MT_BasePocionVidaMenor", "/place fermenter", "/interact");
-                Fermenter barril = Object.FindObjectsByType<Fermenter>(FindObjectsSortMode.None).Last();
+                _mundo.Ejecutar("/give MT_BasePocionVidaMenor");
+                Fermenter barril = _mundo.Poner<Fermenter>("/place fermenter");
+                Mundo.Mira(barril.gameObject);
+                string salida = _mundo.Ejecutar("/interact");
                 Assert.Contains("Interacting with fermenter.", salida);
                 Assert.Equal(0, Cuantos("MT_BasePocionVidaMenor"));
                 Assert.Equal(Fermenter.Status.Fermenting, barril.GetStatus());
 
+                Mundo.Mira(barril.gameObject);
                 _mundo.Ejecutar("/interact", "/time 0.3", "/time 0.8", "/time 0.3", "/time 0.8");    // 1.5 days or more later
                 Assert.Equal(Fermenter.Status.Ready, barril.GetStatus());
                 Vector3 b = barril.transform.position;
+                Mundo.Mira(barril.gameObject);
                 _mundo.Ejecutar("/interact", "/wait 2", "/goto " + b.x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " "
                                 + b.z.ToString(System.Globalization.CultureInfo.InvariantCulture), "/frames 10");
                 Assert.Equal(Fermenter.Status.Empty, barril.GetStatus());
@@ -105,8 +109,9 @@ namespace MT.Tests
             {
                 try
                 {
-                    _mundo.Ejecutar("/give Coins 100", "/spawn Haldor 1");
-                    tienda = Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).Last().gameObject;
+                    _mundo.Ejecutar("/give Coins 100");
+                    tienda = _mundo.Poner<Trader>("/spawn Haldor 1").gameObject;
+                    Mundo.Mira(tienda);
                     string salida = _mundo.Ejecutar("/interact", "/screen");
                     Assert.True(StoreGui.IsVisible(), salida);
                     Assert.Contains("UI Text ItemElement/name: Apprentice wand", salida);
@@ -119,7 +124,7 @@ namespace MT.Tests
                 finally
                 {
                     if (StoreGui.IsVisible()) _mundo.Ejecutar("/key Escape");
-                    if (tienda != null) Object.Destroy(tienda);
+                    if (tienda != null) ZNetScene.instance.Destroy(tienda);
                 }
             });
         }

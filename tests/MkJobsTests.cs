@@ -69,16 +69,16 @@ namespace MT.Tests
             return float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) - float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
         }
 
-        private static Character Vivo(string prefab) => Character.GetAllCharacters().FirstOrDefault(c => c != null && c.name.StartsWith(prefab) && !c.IsDead());
-
         [Fact]
         public void MK01_UnaBajaConElCanonLoRepara()
         {
             Encender(out int rango, "MT_CanonMk1");
             var canon = ArmaduraMk1.Slot(P, "m_rightItem");
             float llena = canon.m_durability;
-            _mundo.Ejecutar("/wait 3", "/spawn Skeleton 6", "/hold Mouse0", "/release Mouse0", "/frames 10");
-            Assert.Null(Vivo("Skeleton"));
+            _mundo.Ejecutar("/wait 3");
+            Character esqueleto = _mundo.Poner<Character>("/spawn Skeleton 6");
+            _mundo.Ejecutar("/hold Mouse0", "/release Mouse0", "/frames 10");
+            Assert.True(esqueleto == null || esqueleto.IsDead());   // gone once dead
             // One shot wears 3 points; the kill gives some of it back.
             Assert.True(canon.m_durability > llena - 3f + 0.01f, "durability " + canon.m_durability);
             Assert.True(canon.m_durability < llena);
@@ -240,14 +240,12 @@ namespace MT.Tests
         public void MK07_LaArmaduraColgadaEnUnSoporteSeVeSobreElManiqui()
         {
             Libre();
-            string salida = _mundo.Ejecutar("/place ArmorStand");
-            Assert.Contains("Placed ArmorStand", salida);
-            ArmorStand soporte = Object.FindObjectsByType<ArmorStand>(FindObjectsSortMode.None)
-                .Where(s => s.GetComponent<ZNetView>().GetZDO() != null)
-                .OrderBy(s => Vector3.Distance(s.transform.position, P.transform.position)).First();
+            ArmorStand soporte = _mundo.Poner<ArmorStand>("/place ArmorStand");
             try
             {
-                salida = _mundo.Ejecutar("/give MT_ArmaduraMk1", "/use MT_ArmaduraMk1", "/wait 1");
+                _mundo.Ejecutar("/give MT_ArmaduraMk1");
+                Mundo.Mira(soporte.gameObject);
+                string salida = _mundo.Ejecutar("/use MT_ArmaduraMk1", "/wait 1");
                 Assert.Contains("Used MT_ArmaduraMk1.", salida);
                 Assert.DoesNotContain(P.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "MT_ArmaduraMk1");
                 Assert.Equal("MT_ArmaduraMk1", soporte.GetComponent<ZNetView>().GetZDO().GetString("1_item"));
@@ -267,8 +265,7 @@ namespace MT.Tests
         public void MK07_OtroJugadorConLaArmaduraLaLlevaEncima()
         {
             Libre();
-            _mundo.Ejecutar("/spawn Player 4");
-            Player otro = Player.GetAllPlayers().First(p => p != P);
+            Player otro = _mundo.Poner<Player>("/spawn Player 4");
             try
             {
                 otro.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MT_ArmaduraMk1"), 1);

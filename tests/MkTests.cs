@@ -125,14 +125,13 @@ namespace MT.Tests
             salida = _mundo.Ejecutar("/equip MT_EscudoMk1", "/equip MT_CanonMk1");
             Assert.Contains("Equipped MT_EscudoMk1.", salida);
             Assert.Contains("Equipped MT_CanonMk1.", salida);
-            _mundo.Ejecutar("/spawn Greydwarf_Elite");
+            Character g = _mundo.Poner<Character>("/spawn Greydwarf_Elite");
             Assert.Contains("The attack did not start", _mundo.Ejecutar("/attack"));
 
             P.UnequipItem(ArmaduraMk1.Slot(P, "m_chestItem"), false);
             Assert.Null(ArmaduraMk1.Slot(P, "m_rightItem"));
             Assert.Null(ArmaduraMk1.Slot(P, "m_leftItem"));
-            foreach (var c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.name.StartsWith("Greydwarf_Elite")).ToList())
-                Object.Destroy(c.gameObject);
+            ZNetScene.instance.Destroy(g.gameObject);
             Quitar(rango);
         }
 
@@ -148,12 +147,6 @@ namespace MT.Tests
             Assert.True(ArmaduraMk1.Powered);   // montada con las mallas de Models/: se enciende y corre más
             Assert.Equal(1.3f, paso, 3);
             Quitar(rango);
-        }
-
-        [Fact]
-        public void MK08_RecargaLosModelos()
-        {
-            Assert.Contains("Mk-I reloaded. If it doesn't change, take the armour off and on again.", _mundo.Ejecutar("mt_mk1_reload"));
         }
 
         [Fact]

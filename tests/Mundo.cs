@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace MT.Tests
@@ -40,6 +43,41 @@ namespace MT.Tests
         {
             lock (Cerrojo)
                 return Capturar(() => { foreach (string l in lineas) Anfitrion.Ejecutar(l); });
+        }
+
+        /// <summary>Runs a "/spawn PREFAB [distance]" or "/place PIECE" line and returns the live T of that prefab nearest
+        /// where it was put: the object this line made.</summary>
+        public T Poner<T>(string linea) where T : UnityEngine.Component
+        {
+            string salida = Ejecutar(linea);
+            Match m = Regex.Match(salida, "(?:Spawned|Placed) (\\S+) at \\(([-0-9.]+), ([-0-9.]+), ([-0-9.]+)\\)");
+            Assert.True(m.Success, linea + ": " + salida);
+            return MasCerca<T>(m.Groups[1].Value, new UnityEngine.Vector3(Numero(m.Groups[2].Value), Numero(m.Groups[3].Value), Numero(m.Groups[4].Value)));
+        }
+
+        /// <summary>The live T of that prefab nearest the player: what a console command just put beside them.</summary>
+        public static T Cercano<T>(string prefab) where T : UnityEngine.Component =>
+            MasCerca<T>(prefab, Player.m_localPlayer.transform.position);
+
+        private static T MasCerca<T>(string prefab, UnityEngine.Vector3 donde) where T : UnityEngine.Component
+        {
+            T c = UnityEngine.Object.FindObjectsByType<T>(UnityEngine.FindObjectsSortMode.None)
+                .Where(x => x != null && Utils.GetPrefabName(x.gameObject) == prefab)
+                .OrderBy(x => (x.transform.position - donde).sqrMagnitude).FirstOrDefault();
+            Assert.True(c != null, "No " + prefab + " in the world.");
+            return c;
+        }
+
+        private static float Numero(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        /// <summary>Before /interact (or /use on a target): the player looks at that object, nothing else nearer.</summary>
+        public static void Mira(UnityEngine.GameObject objetivo)
+        {
+            UnityEngine.GameObject mira = Player.m_localPlayer.GetHoverObject();
+            UnityEngine.Transform t = mira != null ? mira.transform : null;
+            while (t != null && t != objetivo.transform) t = t.parent;
+            Assert.True(t != null,
+                "The player looks at " + (mira != null ? mira.name : "nothing") + ", not " + objetivo.name + ".");
         }
 
         private static string Capturar(Action accion)

@@ -87,8 +87,8 @@ namespace MT.Tests
             try
             {
                 // The Elder: 30 % × 5 always drops the Identification eye.
-                _mundo.Ejecutar("mt_cfg set Loot.Multiplier 5", "/spawn gd_king 2");
-                Character jefe = Character.GetAllCharacters().Single(c => c != null && Utils.GetPrefabName(c.gameObject) == "gd_king");
+                _mundo.Ejecutar("mt_cfg set Loot.Multiplier 5");
+                Character jefe = _mundo.Poner<Character>("/spawn gd_king 2");
                 Vector3 donde = jefe.transform.position;
                 jefe.SetHealth(1f);
                 int antes = Cuantos("MT_OjoIdentificacion", donde);
@@ -96,8 +96,8 @@ namespace MT.Tests
                 Assert.Equal(antes + 1, Cuantos("MT_OjoIdentificacion", donde));
 
                 // Loot 0: craft only.
-                _mundo.Ejecutar("mt_cfg set Loot.Multiplier 0", "/spawn gd_king 2");
-                jefe = Character.GetAllCharacters().Single(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == "gd_king");
+                _mundo.Ejecutar("mt_cfg set Loot.Multiplier 0");
+                jefe = _mundo.Poner<Character>("/spawn gd_king 2");
                 jefe.SetHealth(1f);
                 antes = Cuantos("MT_OjoIdentificacion", donde);
                 Assert.Contains("it died", _mundo.Ejecutar("/wait 1", "/attack"));
@@ -267,9 +267,9 @@ namespace MT.Tests
             IrA(3000f, 3000f);
             try
             {
-                _mundo.Ejecutar("mt_cfg set Chance 0", "/spawn Fenring 20", "/spawn gd_king 30");
-                Character fenring = Character.GetAllCharacters().Single(c => c != null && Utils.GetPrefabName(c.gameObject) == "Fenring");
-                Character jefe = Character.GetAllCharacters().Single(c => c != null && Utils.GetPrefabName(c.gameObject) == "gd_king");
+                _mundo.Ejecutar("mt_cfg set Chance 0");
+                Character fenring = _mundo.Poner<Character>("/spawn Fenring 20");
+                Character jefe = _mundo.Poner<Character>("/spawn gd_king 30");
                 Assert.False(Ralentizado.EsJefeMenor(fenring));
                 Assert.Equal(1f, Ralentizado.Desgaste(fenring));
                 fenring.SetLevel(3);

@@ -34,7 +34,7 @@ namespace MT.Tests
         private void Desarmarse(string prefab)
         {
             foreach (ZNetView v in Object.FindObjectsOfType<ZNetView>())
-                if (Utils.GetPrefabName(v.gameObject) == prefab) Object.Destroy(v.gameObject);
+                if (Utils.GetPrefabName(v.gameObject) == prefab) ZNetScene.instance.Destroy(v.gameObject);
             _mundo.Ejecutar("/frames 1");
             PRIRONOR.Core.Npc.Companeros.LiberarAusentes(P);
             foreach (ItemDrop.ItemData it in P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && Equipo.Contains(i.m_dropPrefab.name)).ToList())
@@ -59,6 +59,7 @@ namespace MT.Tests
             Character kalman = Cercano<Character>("MT_Kalman");
             try
             {
+                Mundo.Mira(kalman.gameObject);
                 Assert.Contains("Duel with Aleksander Kalman! Stay inside the ring.", _mundo.Ejecutar("/interact"));
                 string salida = "";
                 for (int i = 0; i < 60 && DuelArena.IsInActiveDuel(kalman); i++)
@@ -71,6 +72,7 @@ namespace MT.Tests
                 _mundo.Ejecutar("/wait 5");
                 Vector3 k = kalman.transform.position;
                 _mundo.Ejecutar($"/goto {k.x + 0.8f:0.0} {k.z:0.0}".Replace(',', '.'));
+                Mundo.Mira(kalman.gameObject);
                 salida = _mundo.Ejecutar("/interact");
                 Assert.Contains("Aleksander Kalman follows you.", salida);
             }

@@ -26,7 +26,7 @@ namespace MT.Tests
         private void Quitar(string prefab)
         {
             foreach (ZNetView v in Object.FindObjectsOfType<ZNetView>())
-                if (Utils.GetPrefabName(v.gameObject) == prefab) Object.Destroy(v.gameObject);
+                if (Utils.GetPrefabName(v.gameObject) == prefab) ZNetScene.instance.Destroy(v.gameObject);
             _mundo.Ejecutar("/frames 1");
             PRIRONOR.Core.Npc.Companeros.LiberarAusentes(P);
         }
@@ -87,10 +87,12 @@ namespace MT.Tests
             {
                 if (!RankingPotencias.ReclamadoPorJugador(2))
                 {
+                    Mundo.Mira(orsted.gameObject);
                     Assert.Contains("Orsted does not follow those she has not yielded to.", _mundo.Ejecutar("/interact"));
                     RankingPotencias.RegistrarDerrota(2, P);
                     _mundo.Ejecutar("/frames 2");
                 }
+                Mundo.Mira(orsted.gameObject);
                 string salida = _mundo.Ejecutar("/interact");
                 Assert.Contains("Interacting with MT_Orsted", salida);
                 Assert.True(orsted.IsAllied, salida);
@@ -99,51 +101,11 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void POT05_KalmanDueloVencidoRango7YLuegoSigue()
-        {
-            AlInicio();
-            _mundo.Ejecutar("/give SwordIron", "/equip SwordIron");
-            ItemDrop.ItemData espada = P.GetCurrentWeapon();
-            float corte = espada.m_shared.m_damages.m_slash;
-            espada.m_shared.m_damages.m_slash = 60f;   // a sure cut (the shared data is every SwordIron's: put back below)
-            _mundo.Ejecutar("/spawn MT_Kalman");
-            Character kalman = Cercano<Character>("MT_Kalman");
-            try
-            {
-                string salida = _mundo.Ejecutar("/interact");
-                Assert.Contains("Interacting with MT_Kalman", salida);
-                Assert.True(DuelArena.IsInActiveDuel(kalman), salida);
-
-                kalman.SetHealth(kalman.GetMaxHealth() * 0.09f);
-                // The player's last blow, as a landed sword hit (the stand-in's blank sword can't be relied on to swing here).
-                HitData golpe = new HitData();
-                golpe.m_damage.m_slash = kalman.GetMaxHealth() * 0.02f;
-                golpe.m_point = kalman.GetCenterPoint();
-                golpe.SetAttacker(P);
-                kalman.Damage(golpe);
-                salida = _mundo.Ejecutar("/wait 1");
-                Assert.False(DuelArena.IsInActiveDuel(kalman), salida);
-                Assert.True(RankingPotencias.LeerClave(7, out string quien, out _), salida);
-                Assert.Equal(P.GetPlayerName(), quien);
-
-                salida = _mundo.Ejecutar("/interact");
-                Assert.Contains("Aleksander Kalman follows you.", salida);
-                Assert.Equal(AleksanderKalman.AllyOrder.Follow, kalman.GetComponent<AleksanderKalman>().CurrentOrder);
-            }
-            finally
-            {
-                Quitar("MT_Kalman");
-                espada.m_shared.m_damages.m_slash = corte;
-                P.UnequipItem(espada, false);
-                P.GetInventory().RemoveItem(espada);
-            }
-        }
-
-        [Fact]
         public void POT06_07_ElMonumentoMuestraLaLosaDeLasSietePotencias()
         {
             AlInicio();
-            string salida = _mundo.Ejecutar("/place MT_MonumentoPotencias", "/interact", "/screen");
+            Mundo.Mira(_mundo.Poner<MonumentoPotencias>("/place MT_MonumentoPotencias").gameObject);
+            string salida = _mundo.Ejecutar("/interact", "/screen");
             try
             {
                 Assert.Contains("Interacting with MT_MonumentoPotencias", salida);

@@ -31,11 +31,9 @@ namespace MT.Tests
         private CirculoTeletransporte PonerYActivar(float x, float z)
         {
             IrA(x, z);
-            string salida = _mundo.Ejecutar("/place MT_PortalGremio", "/interact");
-            Assert.Contains("Placed MT_PortalGremio", salida);
-            Assert.Contains("Teleport circle activated: Circle of the ", salida);
-            var circulo = (CirculoTeletransporte)Circulos.Cercano(Jugador.transform.position, 4f);
-            Assert.NotNull(circulo);
+            var circulo = _mundo.Poner<CirculoTeletransporte>("/place MT_PortalGremio");
+            Mundo.Mira(circulo.gameObject);
+            Assert.Contains("Teleport circle activated: Circle of the ", _mundo.Ejecutar("/interact"));
             return circulo;
         }
 
@@ -103,18 +101,19 @@ namespace MT.Tests
         {
             CirculoTeletransporte a = PonerYActivar(2000f, 0f);
             IrA(2000f, 120f);
-            string salida = _mundo.Ejecutar("/place MT_PortalGremio");
-            var b = (CirculoTeletransporte)Circulos.Cercano(Jugador.transform.position, 4f);
+            var b = _mundo.Poner<CirculoTeletransporte>("/place MT_PortalGremio");
             try
             {
                 Assert.Contains("Not activated", b.GetHoverText());
                 Assert.Equal(DuenoCirculo.Construido, b.Dueno);
 
-                salida = _mundo.Ejecutar("/interact");
+                Mundo.Mira(b.gameObject);
+                string salida = _mundo.Ejecutar("/interact");
                 Assert.Contains("Teleport circle activated", salida);
                 Assert.False(VentanaDestinosCirculo.Abierta);
                 Assert.Contains("destinations active", b.GetHoverText());
 
+                Mundo.Mira(b.gameObject);
                 salida = _mundo.Ejecutar("/interact", "/screen");
                 Assert.True(VentanaDestinosCirculo.Abierta);
                 Assert.Contains("Label: Teleport Circles", salida);
@@ -138,13 +137,12 @@ namespace MT.Tests
             {
                 Circulos.RegistrarPeaje(new PeajeFijo { Oro = 5 });
                 DejarMonedas(12);
+                Mundo.Mira(b.gameObject);
                 _mundo.Ejecutar("/interact");
                 Assert.True(VentanaDestinosCirculo.Abierta);
 
                 // A companion who follows the player.
-                _mundo.Ejecutar("/spawn Dverger 2");
-                npc = Object.FindObjectsByType<Humanoid>(FindObjectsSortMode.None)
-                    .First(h => Utils.GetPrefabName(h.gameObject) == "Dverger" && DistanciaXZ(h.transform.position, Jugador.transform.position) < 4f).gameObject;
+                npc = _mundo.Poner<Humanoid>("/spawn Dverger 2").gameObject;
                 Assert.True(npc.AddComponent<CompaneroNpc>().Seguir(Jugador, out string motivo), motivo);
 
                 string salida = _mundo.Ejecutar("/click " + Fila(a), "/screen");
@@ -182,6 +180,7 @@ namespace MT.Tests
             {
                 Circulos.RegistrarPeaje(new PeajeFijo { Oro = 5 });
                 DejarMonedas(3);
+                Mundo.Mira(b.gameObject);
                 _mundo.Ejecutar("/interact");
                 string salida = _mundo.Ejecutar("/click " + Fila(a), "/screen");
                 Assert.Contains("Button (disabled): TRAVEL  »", salida);
@@ -272,6 +271,7 @@ namespace MT.Tests
             // An ancient circle takes the cell's rune as its name when activated,
             try
             {
+                Mundo.Mira(circulo.gameObject);
                 salida = _mundo.Ejecutar("/interact");
                 Assert.Contains("Teleport circle activated: " + RedCirculosRules.Runa(mundo, cx, cy) + " Circle (", salida);
                 // and its discovery makes the news, once.

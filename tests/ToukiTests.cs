@@ -103,7 +103,7 @@ namespace MT.Tests
                 Assert.True(enemigo.GetSEMan().HaveStatusEffect(SE_Sobrecogido.Hash));
                 Assert.True(P.m_customData.ContainsKey("MT.Core.GritoAprendido"));
             }
-            finally { Object.Destroy(enemigo.gameObject); }
+            finally { ZNetScene.instance.Destroy(enemigo.gameObject); }
         }
 
         [Fact]
@@ -137,7 +137,7 @@ namespace MT.Tests
             }
             finally
             {
-                Object.Destroy(enemigo.gameObject);
+                ZNetScene.instance.Destroy(enemigo.gameObject);
                 P.UnequipItem(espada, false);
                 P.GetInventory().RemoveItem(espada);
             }
@@ -157,7 +157,7 @@ namespace MT.Tests
                 enemigo.Damage(hit);
                 Assert.Equal(10f, hit.m_damage.m_blunt);   // the pickaxe is not a tōki weapon
             }
-            finally { Object.Destroy(enemigo.gameObject); }
+            finally { ZNetScene.instance.Destroy(enemigo.gameObject); }
         }
 
         [Fact]
@@ -177,7 +177,7 @@ namespace MT.Tests
                 Assert.True(vida - P.GetHealth() < 10f);
                 Assert.True(Manto.Charge < carga);
             }
-            finally { Object.Destroy(enemigo.gameObject); P.SetHealth(P.GetMaxHealth()); }
+            finally { ZNetScene.instance.Destroy(enemigo.gameObject); P.SetHealth(P.GetMaxHealth()); }
         }
 
         [Fact]
@@ -293,7 +293,7 @@ namespace MT.Tests
             {
                 Assert.True(PRIRONOR.Core.Npc.PoderesNpc.Rastro(npc, npc.transform.position, npc.transform.position + Vector3.forward * 5f));
             }
-            finally { Object.Destroy(npc.gameObject); }
+            finally { ZNetScene.instance.Destroy(npc.gameObject); }
         }
 
         // ---- Paso rules ----

@@ -103,7 +103,7 @@ namespace MT.Tests
                 Assert.True(enemigo.GetSEMan().HaveStatusEffect(SE_Sobrecogido.Hash));
                 Assert.True(P.m_customData.ContainsKey("MT.Core.GritoAprendido"));
             }
-            finally { Object.Destroy(enemigo.gameObject); }
+            finally { ZNetScene.instance.Destroy(enemigo.gameObject); }
         }
 
         // TOK-03: the eye's opening takes its mana once; while open the mantle pays its tōki each second, and the eye
@@ -154,7 +154,7 @@ namespace MT.Tests
             }
             finally
             {
-                Object.Destroy(enemigo.gameObject);
+                ZNetScene.instance.Destroy(enemigo.gameObject);
                 P.UnequipItem(espada, false);
                 P.GetInventory().RemoveItem(espada);
             }
@@ -174,7 +174,7 @@ namespace MT.Tests
                 enemigo.Damage(hit);
                 Assert.Equal(10f, hit.m_damage.m_blunt);   // the pickaxe is not a tōki weapon
             }
-            finally { Object.Destroy(enemigo.gameObject); }
+            finally { ZNetScene.instance.Destroy(enemigo.gameObject); }
         }
 
         [Fact]
@@ -194,7 +194,7 @@ namespace MT.Tests
                 Assert.True(vida - P.GetHealth() < 10f);
                 Assert.True(Manto.Charge < carga);
             }
-            finally { Object.Destroy(enemigo.gameObject); P.SetHealth(P.GetMaxHealth()); }
+            finally { ZNetScene.instance.Destroy(enemigo.gameObject); P.SetHealth(P.GetMaxHealth()); }
         }
 
         [Fact]
@@ -310,7 +310,7 @@ namespace MT.Tests
             {
                 Assert.True(PRIRONOR.Core.Npc.PoderesNpc.Rastro(npc, npc.transform.position, npc.transform.position + Vector3.forward * 5f));
             }
-            finally { Object.Destroy(npc.gameObject); }
+            finally { ZNetScene.instance.Destroy(npc.gameObject); }
         }
 
         // ---- Paso rules ----

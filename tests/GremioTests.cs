@@ -381,6 +381,19 @@ namespace MT.Tests
                 Assert.Contains("Party: 1/4", _mundo.Ejecutar("party"));
                 salida = _mundo.Ejecutar("/click By mail", "/screen");
                 Assert.True(salida.Contains("adventurer(s) can still be sent today.") || salida.Contains("No adventurer can be sent today."), salida);
+
+                // By mail, on a day the Guild sends someone: the rank rows lie below the list's fold until the wheel scrolls it.
+                for (int i = 0; i < 20 && PRIRONOR.Gremio.Correo.PedidoAventurero.CupoHoy(P) == 0; i++) _mundo.Ejecutar("/time 0.1");
+                Assert.DoesNotContain("Label: + Add", _mundo.Ejecutar("/screen"));
+                salida = _mundo.Ejecutar("/mouse 1. Choose rank and role.", "/wheel -5", "/screen");
+                Assert.Contains("Label: + Add", salida);
+                monedas = Monedas;
+                salida = _mundo.Ejecutar("/click + Add", "/click Order", "/screen");
+                Assert.Contains("1 adventurer(s) on their way: F.", salida);
+                Assert.True(Monedas < monedas);
+                salida = _mundo.Ejecutar("/time 0.1", "/wait 5");
+                Assert.Contains("Your ordered adventurers have arrived.", salida);
+                Assert.Contains("Party: 2/4", _mundo.Ejecutar("party"));
             }
         }
 

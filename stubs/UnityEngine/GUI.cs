@@ -10,7 +10,14 @@ namespace UnityEngine
         {
             internal Vector2 m_desplazamiento; // origin of the group in unclipped GUI space
             internal Rect m_recorte;           // visible area in unclipped GUI space
+            internal int m_vista;              // a scroll view's number in this OnGUI call (0: a group)
+            internal Rect m_posicion, m_contenido;
+            internal Vector2 m_scroll;
         }
+
+        // A scroll view's new position from the wheel, taken by its next BeginScrollView (Unity's ScrollViewState.apply).
+        private static readonly Dictionary<KeyValuePair<MonoBehaviour, int>, Vector2> s_scrollsPendientes = new Dictionary<KeyValuePair<MonoBehaviour, int>, Vector2>();
+        private static int s_vistas;
 
         private static readonly List<Capa> s_capas = new List<Capa>();
         private static Color s_color = Color.white;
@@ -66,6 +73,7 @@ namespace UnityEngine
             s_enabled = true;
             s_capas.Clear();
             s_siguienteNombre = null;
+            s_vistas = 0;
         }
 
         private static Vector2 Desplazamiento { get { return s_capas.Count == 0 ? Vector2.zero : s_capas[s_capas.Count - 1].m_desplazamiento; } }
@@ -107,7 +115,9 @@ namespace UnityEngine
         private static void Anotar(string tipo, string texto, Rect r, string valor = null)
         {
             if (Event.current == null || Event.current.type != EventType.Repaint || !Visible(r)) return;
-            Pantalla.Anotar(tipo, texto ?? "", APantalla(r), valor, s_enabled);
+            // Where it shows: the part inside the group or scroll view.
+            Rect visto = Interseccion(new Rect(r.position + Desplazamiento, r.size), Recorte);
+            Pantalla.Anotar(tipo, texto ?? "", APantalla(new Rect(visto.position - Desplazamiento, visto.size)), valor, s_enabled);
         }
 
         // A clickable control: records itself on Repaint; on the host's click it takes the mouse down and answers true on mouse up.
@@ -121,14 +131,14 @@ namespace UnityEngine
                     Anotar(tipo, texto, r, valor);
                     return false;
                 case EventType.MouseDown:
-                    if (s_enabled && Pantalla.Apunta(texto, r, ev))
+                    if (Alcanza(texto, r, ev))
                     {
                         ev.Use();
                         return false;
                     }
                     return false;
                 case EventType.MouseUp:
-                    if (s_enabled && Pantalla.Apunta(texto, r, ev))
+                    if (Alcanza(texto, r, ev))
                     {
                         ev.Use();
                         Pantalla.ClicHecho();
@@ -137,6 +147,12 @@ namespace UnityEngine
                     return false;
             }
             return false;
+        }
+
+        // The click reaches a control only where it shows: inside its group or scroll view, under the mouse there.
+        private static bool Alcanza(string texto, Rect r, Event ev)
+        {
+            return s_enabled && Visible(r) && Pantalla.Apunta(texto, r, ev, Recorte.Contains(ev.mousePosition + Desplazamiento));
         }
 
         private static string Texto(GUIContent c) { return c != null ? c.text ?? "" : ""; }
@@ -175,7 +191,7 @@ namespace UnityEngine
             text = text ?? "";
             if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
             Event ev = Event.current;
-            if (ev != null && ev.type == EventType.MouseDown && s_enabled && Pantalla.Apunta(text, position, ev))
+            if (ev != null && ev.type == EventType.MouseDown && Alcanza(text, position, ev))
             {
                 s_foco = nombre ?? "";
                 GUIUtility.keyboardControl = 1 + (s_foco.GetHashCode() & 0x3fffffff);
@@ -226,13 +242,33 @@ namespace UnityEngine
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
+            var clave = new KeyValuePair<MonoBehaviour, int>(Pantalla.s_actual, ++s_vistas);
+            if (s_scrollsPendientes.TryGetValue(clave, out Vector2 nuevo))
+            {
+                scrollPosition = nuevo;
+                s_scrollsPendientes.Remove(clave);
+            }
             Vector2 origen = Desplazamiento + position.position;
             var recorte = Interseccion(new Rect(origen, position.size), Recorte);
-            s_capas.Add(new Capa { m_desplazamiento = origen - scrollPosition - viewRect.position, m_recorte = recorte });
+            s_capas.Add(new Capa { m_desplazamiento = origen - scrollPosition - viewRect.position, m_recorte = recorte,
+                m_vista = s_vistas, m_posicion = position, m_contenido = viewRect, m_scroll = scrollPosition });
             return scrollPosition;
         }
 
-        public static void EndScrollView() { EndGroup(); }
+        // The wheel over the view scrolls it 20 px a notch within its contents, as Unity does; the caller gets it from the next BeginScrollView.
+        public static void EndScrollView()
+        {
+            if (s_capas.Count == 0) return;
+            Capa c = s_capas[s_capas.Count - 1];
+            EndGroup();
+            Event ev = Event.current;
+            if (c.m_vista == 0 || ev == null || ev.type != EventType.ScrollWheel || !c.m_posicion.Contains(ev.mousePosition)) return;
+            Vector2 s = c.m_scroll + ev.delta * 20f;
+            s.x = Mathf.Clamp(s.x, 0f, Mathf.Max(0f, c.m_contenido.width - c.m_posicion.width));
+            s.y = Mathf.Clamp(s.y, 0f, Mathf.Max(0f, c.m_contenido.height - c.m_posicion.height));
+            s_scrollsPendientes[new KeyValuePair<MonoBehaviour, int>(Pantalla.s_actual, c.m_vista)] = s;
+            ev.Use();
+        }
 
         private static Rect Interseccion(Rect a, Rect b)
         {

@@ -62,6 +62,8 @@ namespace UnityEngine
                 else
                     eventos.Add(new Event(c.Value ? EventType.KeyDown : EventType.KeyUp) { keyCode = c.Key });
             }
+            // The wheel turned this frame: IMGUI's scroll event (delta.y: notches down, as Unity counts them).
+            if (Teclado.Rueda() != 0f) eventos.Add(new Event(EventType.ScrollWheel) { delta = new Vector2(0f, -Teclado.Rueda()) });
             eventos.Add(new Event(EventType.Repaint));
 
             // Repaint from the back (higher GUI.depth) to the front; input from the front.
@@ -173,11 +175,11 @@ namespace UnityEngine
         }
 
         /// <summary>Is the control with this text (or, for a click on a label, under the mouse) the one being clicked?</summary>
-        internal static bool Apunta(string texto, Rect local, Event ev)
+        internal static bool Apunta(string texto, Rect local, Event ev, bool ratonDentro)
         {
             if (s_clic == null) return false;
             if (s_porTexto) return Coincide(texto, s_clic);
-            return local.Contains(ev.mousePosition);
+            return ratonDentro && local.Contains(ev.mousePosition);
         }
 
         internal static void ClicHecho() { s_clic = null; }

@@ -145,14 +145,12 @@ namespace MT.Tests
             Character c = Criatura("Greydwarf_Elite", 1.5f);
             try
             {
-                string salida = _mundo.Ejecutar("/equip SwordIron", "/attack");
+                string salida = _mundo.Ejecutar("/equip SwordIron", "/attack", "/screen");
                 Assert.True(salida.Contains("Attacked Greydwarf_Elite: health 150 -> "), salida);
-                // The hit's number among the texts on screen (the XP arrows' "+n" may follow it).
-                var textos = (List<DamageText.WorldTextInstance>)HarmonyLib.AccessTools.Field(typeof(DamageText), "m_worldTexts").GetValue(DamageText.instance);
-                TMPro.TMP_Text texto = textos.Select(t => t.m_textField).LastOrDefault(t => !t.text.StartsWith("+")
-                    && float.TryParse(t.text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float n) && n > 5f);
-                Assert.True(texto != null, string.Join(" | ", textos.Select(t => t.m_textField.text)));
-                Assert.True(texto.color.r > 0.9f && texto.color.b < 0.95f, texto.text + " " + texto.color);
+                // The hit's number on screen (the XP arrows' "+n" may follow it), in MT Core's colour, not the game's white.
+                var numero = System.Text.RegularExpressions.Regex.Match(salida, @"UI Text DamageText/DamageText \[#(FF[0-9A-F]{2}([0-9A-F]{2})), \d+(\.\d+)?\]: (\d+(\.\d+)?)\r?\n");
+                Assert.True(numero.Success && float.Parse(numero.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture) > 5f, salida);
+                Assert.True(System.Convert.ToInt32(numero.Groups[2].Value, 16) < 0xF2, numero.Value);
             }
             finally
             {

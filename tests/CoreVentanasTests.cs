@@ -374,9 +374,14 @@ namespace MT.Tests
                 Assert.DoesNotContain("Label: ▼", Pantalla());
                 CoreConfig.MarcaObjetivo.Value = true;
                 Assert.Contains("Label: ▼", _mundo.Ejecutar("/frames 1", "/screen"));
+                // The open map shows the red dot where the creature is.
+                string mapa = _mundo.Ejecutar("/key M", "/screen");
+                Assert.Contains(System.Text.RegularExpressions.Regex.Matches(mapa, @"UI Image pins/Icon3 \((-?\d+), (-?\d+)\): MT_PuntoEnemigo"), m =>
+                    Mathf.Abs(float.Parse(m.Groups[1].Value) - c.transform.position.x) < 2f && Mathf.Abs(float.Parse(m.Groups[2].Value) - c.transform.position.z) < 2f);
             }
             finally
             {
+                if (Minimap.IsOpen()) _mundo.Ejecutar("/key M");
                 CoreConfig.MarcaObjetivo.Value = false;
                 Object.Destroy(c.gameObject);
                 _mundo.Ejecutar("/wait 1");

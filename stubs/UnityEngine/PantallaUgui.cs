@@ -1,5 +1,6 @@
 // The UI canvases as the host sees them (our own, no Unity API): after the OnGUI passes, Pantalla adds one line per text,
-// fill bar and named picture that an enabled root Canvas shows (active objects, visible colour, CanvasGroup alpha above 0).
+// fill bar and named picture that an enabled root Canvas shows (active objects, visible colour, CanvasGroup alpha above 0);
+// a world-space canvas's texts also show their colour and size.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -20,10 +21,11 @@ namespace UnityEngine
             foreach (Canvas c in Canvas.s_todos)
                 if (c.m_gameObject != null && c.enabled && c.gameObject.activeInHierarchy && c.isRootCanvas) raices.Add(c);
             raices.Sort((a, b) => a.sortingOrder != b.sortingOrder ? a.sortingOrder.CompareTo(b.sortingOrder) : a.m_id.CompareTo(b.m_id));
-            foreach (Canvas c in raices) Recorrer(c.transform, 1f, lineas);
+            foreach (Canvas c in raices) Recorrer(c.transform, 1f, lineas, c.renderMode == RenderMode.WorldSpace);
         }
 
-        private static void Recorrer(Transform t, float alfa, List<string> lineas)
+        // mundo: a world-space canvas, whose texts (in-world numbers and words) show their colour and size.
+        private static void Recorrer(Transform t, float alfa, List<string> lineas, bool mundo)
         {
             GameObject go = t.gameObject;
             if (!go.activeSelf) return;
@@ -36,26 +38,31 @@ namespace UnityEngine
             {
                 if (!(c is Graphic g) || !g.enabled || g.color.a <= 0.001f) continue;
                 string donde = (t.parent != null ? t.parent.name + "/" : "") + t.name;
-                if (g is Text texto) Texto(lineas, donde, texto.text);
-                else if (g is TMP_Text tmp) Texto(lineas, donde, tmp.text);
+                string aspecto = !mundo ? null : "#" + ColorUtility.ToHtmlStringRGB(g.color) + ", "
+                    + (g is Text tx ? tx.fontSize : g is TMP_Text tm ? tm.fontSize : 0f).ToString("0.#", CultureInfo.InvariantCulture);
+                if (g is Text texto) Texto(lineas, donde, texto.text, aspecto);
+                else if (g is TMP_Text tmp) Texto(lineas, donde, tmp.text, aspecto);
                 else if (g is Image img)
                 {
+                    // The picture's name: its sprite's, or the texture's it was cut from.
+                    string dibujo = img.sprite == null ? null : !string.IsNullOrEmpty(img.sprite.name) ? img.sprite.name
+                        : img.sprite.texture != null && !string.IsNullOrEmpty(img.sprite.texture.name) ? img.sprite.texture.name : null;
                     if (img.type == Image.Type.Filled)
-                        lineas.Add("UI Bar " + donde + " [" + img.fillAmount.ToString("0.00", CultureInfo.InvariantCulture) + "]"
-                                   + (img.sprite != null && !string.IsNullOrEmpty(img.sprite.name) ? ": " + img.sprite.name : ""));
-                    else if (img.sprite != null && !string.IsNullOrEmpty(img.sprite.name))
-                        lineas.Add("UI Image " + donde + ": " + img.sprite.name);
+                        lineas.Add("UI Bar " + donde + " [" + img.fillAmount.ToString("0.00", CultureInfo.InvariantCulture) + "]" + (dibujo != null ? ": " + dibujo : ""));
+                    else if (dibujo != null)
+                        lineas.Add("UI Image " + donde + ": " + dibujo);
                 }
             }
-            for (int i = 0; i < t.childCount; i++) Recorrer(t.GetChild(i), alfa, lineas);
+            for (int i = 0; i < t.childCount; i++) Recorrer(t.GetChild(i), alfa, lineas, mundo);
         }
 
-        private static void Texto(List<string> lineas, string donde, string texto)
+        private static void Texto(List<string> lineas, string donde, string texto, string aspecto)
         {
             string limpio = s_etiquetas.Replace(texto ?? "", "").Replace("\r", "").Replace("\n", " / ").Trim();
             // A text coloured by its markup shows the colour, as the screen does.
             Match color = s_color.Match(texto ?? "");
-            if (limpio.Length > 0) lineas.Add("UI Text " + donde + (color.Success ? " [" + color.Groups[1].Value + "]" : "") + ": " + limpio);
+            if (color.Success) aspecto = color.Groups[1].Value;
+            if (limpio.Length > 0) lineas.Add("UI Text " + donde + (aspecto != null ? " [" + aspecto + "]" : "") + ": " + limpio);
         }
 
         // A click on a canvas text (named as /screen prints it) lands on the Button it belongs to, as Unity's event

@@ -145,8 +145,18 @@ public static class ArranqueJuego
         CrearHud(gui);
         Hijo(gui, "MessageHud").AddComponent<MessageHud>();
         Hijo(gui, "Chat").AddComponent<Chat>();
-        Hijo(gui, "Minimap").AddComponent<Minimap>();
-        Hijo(gui, "DamageText").AddComponent<DamageText>();
+        // The large map is a canvas of its own, shown while the map is open.
+        GameObject mapa = Hijo(gui, "Minimap");
+        mapa.SetActive(false);
+        Minimap mm = mapa.AddComponent<Minimap>();
+        mm.m_largeRoot = Hijo(mapa, "large");
+        mm.m_largeRoot.AddComponent<Canvas>();
+        mm.m_pinRootLarge = Hijo(mm.m_largeRoot, "pins").transform;
+        mapa.SetActive(true);
+        // The hit numbers float in the world, on their own canvas.
+        GameObject danio = Hijo(gui, "DamageText");
+        danio.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+        danio.AddComponent<DamageText>();
         // The names over creatures are drawn on their own canvas.
         GameObject enemigos = Hijo(gui, "EnemyHud");
         enemigos.AddComponent<Canvas>();

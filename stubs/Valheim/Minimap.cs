@@ -1,6 +1,10 @@
-// Stand-in for Valheim's Minimap (assembly_valheim): the map's mode (small corner map or the large map) and its pins.
+// Stand-in for Valheim's Minimap (assembly_valheim): the map's mode (small corner map or the large map) and its pins,
+// drawn on the large map as the game draws them (icon and name; the element named by the pin's type and x, z).
 using System.Collections.Generic;
+using System.Globalization;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class Minimap : MonoBehaviour
 {
@@ -29,6 +33,11 @@ public class Minimap : MonoBehaviour
 
     private readonly List<PinData> m_pins = new List<PinData>();
 
+    // The large map's root (shown while it is open) and where its pins are drawn.
+    public GameObject m_largeRoot;
+    public Transform m_pinRootLarge;
+    private readonly Dictionary<PinData, GameObject> m_pinElementos = new Dictionary<PinData, GameObject>();
+
     private void Awake()
     {
         m_instance = this;
@@ -53,7 +62,12 @@ public class Minimap : MonoBehaviour
 
     public static bool IsOpen() => m_instance != null && m_instance.m_mode == MapMode.Large;
 
-    public void SetMapMode(MapMode mode) => m_mode = mode;
+    public void SetMapMode(MapMode mode)
+    {
+        m_mode = mode;
+        if (m_largeRoot != null)
+            m_largeRoot.SetActive(mode == MapMode.Large);
+    }
 
     // Opens the large map centred on a point.
     private void ShowPointOnMap(Vector3 point)
@@ -78,7 +92,36 @@ public class Minimap : MonoBehaviour
         return pin;
     }
 
-    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+    public void RemovePin(PinData pin)
+    {
+        m_pins.Remove(pin);
+        if (pin != null && m_pinElementos.TryGetValue(pin, out GameObject go))
+        {
+            Object.Destroy(go);
+            m_pinElementos.Remove(pin);
+        }
+    }
+
+    // Each pin on the open map: its icon, and its name beside it; the element follows the pin.
+    private void UpdatePins()
+    {
+        foreach (PinData pin in m_pins)
+        {
+            if (!m_pinElementos.TryGetValue(pin, out GameObject go))
+            {
+                go = new GameObject("pin");
+                go.transform.SetParent(m_pinRootLarge, false);
+                go.AddComponent<Image>();
+                GameObject nombre = new GameObject("name");
+                nombre.transform.SetParent(go.transform, false);
+                nombre.AddComponent<TextMeshProUGUI>();
+                m_pinElementos[pin] = go;
+            }
+            go.name = pin.m_type + " (" + pin.m_pos.x.ToString("0", CultureInfo.InvariantCulture) + ", " + pin.m_pos.z.ToString("0", CultureInfo.InvariantCulture) + ")";
+            go.GetComponent<Image>().sprite = pin.m_icon;
+            go.GetComponentInChildren<TMP_Text>().text = pin.m_name;
+        }
+    }
 
     // Marks a found location with a pin, once; optionally opens the map on it.
     public bool DiscoverLocation(Vector3 pos, PinType type, string name, bool showMap)
@@ -98,6 +141,8 @@ public class Minimap : MonoBehaviour
 
     private void LateUpdate()
     {
+        if (m_mode == MapMode.Large && m_pinRootLarge != null)
+            UpdatePins();
         if (Player.m_localPlayer == null)
             return;
         Vector3 p = Player.m_localPlayer.transform.position;

@@ -225,6 +225,27 @@ namespace MT.Tests
             Assert.True(Entrenamiento.StaminaEntrenada(P) > antes);
         }
 
+        // CORE-21: the game's raiseskill lifts the Body Level and with it the tōki body cap that mt_status prints.
+        [Fact]
+        public void RaiseskillSubeElCuerpoYElTopeDelToki()
+        {
+            Skills.SkillType[] tipos = { Skills.SkillType.Swords, Skills.SkillType.Blocking, Skills.SkillType.Run, Skills.SkillType.Jump, Skills.SkillType.Swim };
+            float[] antes = tipos.Select(t => P.GetSkillLevel(t)).ToArray();
+            try
+            {
+                string salida = Trampa(tipos.Select(t => "raiseskill " + t + " 100").Append("mt_status").ToArray());
+                Assert.Contains("Skill Swim = 100", salida);
+                float cuerpo = BodyLevel.Compute(P).Total;
+                Assert.True(cuerpo >= 55f, salida);
+                Assert.Contains($"body cap {ToukiRules.BodyCap(cuerpo)})", salida);
+                Assert.True(ToukiRules.BodyCap(cuerpo) > 4);
+            }
+            finally
+            {
+                for (int i = 0; i < tipos.Length; i++) P.GetSkills().CheatRaiseSkill(tipos[i].ToString(), antes[i] - 100f, false);
+            }
+        }
+
         [Fact]
         public void MtAwakenYMtSleepDespiertanYDuermenElToki()
         {

@@ -208,7 +208,7 @@ namespace MT.Tests
             }
         }
 
-        // CORE-60: a companion below 40 % health takes a healing mead's effect.
+        // CORE-60: a companion below 40 % health takes a healing mead's effect, which heals him over its time.
         [Fact]
         public void ElCompaneroMalheridoBebeHidromiel()
         {
@@ -218,6 +218,9 @@ namespace MT.Tests
                 k.SetHealth(k.GetMaxHealth() * 0.3f);
                 _mundo.Ejecutar("/wait 1");
                 Assert.True(k.GetSEMan().HaveStatusEffect("Potion_health_minor".GetStableHashCode()));
+                float vida = k.GetHealth();
+                _mundo.Ejecutar("/wait 4");
+                Assert.True(k.GetHealth() > vida + 15f, vida + " -> " + k.GetHealth());
             }
             finally { Quitar(k); }
         }

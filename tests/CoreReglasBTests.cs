@@ -568,6 +568,8 @@ namespace MT.Tests
                 Assert.True(muro != null);
                 Assert.Equal(salud, muro.GetHealth());
 
+                Assert.Contains("Cannot place woodwall here.", _mundo.Ejecutar("/place woodwall"));   // no building inside it
+
                 salida = _mundo.Ejecutar("/wait 3");
                 Assert.True(c != null && escudo != null, salida + (c == null) + (escudo == null));
                 Assert.True(Vector3.Distance(c.transform.position, escudo.transform.position) > 8f);

@@ -448,14 +448,15 @@ namespace MT.Tests
                 Character guardia = System.Linq.Enumerable.Last(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Guardia_Infanteria"));
                 _mundo.Ejecutar("/give CookedMeat 3");
                 ItemDrop.ItemData carne = P.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cookedmeat");
+                int n = carne.m_stack;   // the stack goes whole
                 int casilla = Enumerable.Range(0, 8).First(x => P.GetInventory().GetItemAt(x, 0) == carne);
                 int antes = P.GetInventory().CountItems("$item_cookedmeat");
                 UnityEngine.Vector3 g = guardia.transform.position;
                 string salida = _mundo.Ejecutar("/goto " + (g.x - 1f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " "
                     + g.z.ToString(System.Globalization.CultureInfo.InvariantCulture), "/hold LeftAlt", "/key Alpha" + (casilla + 1), "/release LeftAlt", "/screen");
-                Assert.Contains("Label: Give 1 × CookedMeat to Guild Guard?", salida);
-                Assert.Contains("Guild Guard takes the CookedMeat x1.", _mundo.Ejecutar("/click Give"));
-                Assert.Equal(antes - 1, P.GetInventory().CountItems("$item_cookedmeat"));
+                Assert.Contains("Label: Give " + n + " × CookedMeat to Guild Guard?", salida);
+                Assert.Contains("Guild Guard takes the CookedMeat x" + n + ".", _mundo.Ejecutar("/click Give"));
+                Assert.Equal(antes - n, P.GetInventory().CountItems("$item_cookedmeat"));
             }
         }
 

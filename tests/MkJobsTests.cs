@@ -77,12 +77,38 @@ namespace MT.Tests
             Encender(out int rango, "MT_CanonMk1");
             var canon = ArmaduraMk1.Slot(P, "m_rightItem");
             float llena = canon.m_durability;
+            Assert.Equal(canon.GetMaxDurability(), llena);   // given whole: hundreds of shots' wear, not 33
             _mundo.Ejecutar("/wait 3", "/spawn Skeleton 6", "/hold Mouse0", "/release Mouse0", "/frames 10");
             Assert.Null(Vivo("Skeleton"));
             // One shot wears 3 points; the kill gives some of it back.
             Assert.True(canon.m_durability > llena - 3f + 0.01f, "durability " + canon.m_durability);
             Assert.True(canon.m_durability < llena);
             Quitar(rango);
+        }
+
+        // MK-01: the cuirass is crafted at the forge from its 80 materials, given in stacks.
+        [Fact]
+        public void MK01_LaCorazaSeFabricaEnLaForjaConMaterialesApilados()
+        {
+            Libre();
+            string[] materiales = { "BlackMetal", "Iron", "Crystal", "SurtlingCore" };
+            Inventory inv = P.GetInventory();
+            int[] tenia = materiales.Select(m => inv.CountItems(m)).ToArray();
+            var habia = new System.Collections.Generic.HashSet<CraftingStation>(Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None));
+            try
+            {
+                string salida = _mundo.Ejecutar("/place forge", "/give BlackMetal 30", "/give Iron 30", "/give Crystal 10", "/give SurtlingCore 10",
+                    "/craft MT_CorazaMk1");
+                Assert.True(salida.Contains("Crafted 1 MT_CorazaMk1."), salida);
+                Assert.Equal(tenia, materiales.Select(m => inv.CountItems(m)).ToArray());
+            }
+            finally
+            {
+                foreach (CraftingStation c in Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None))
+                    if (c != null && !habia.Contains(c)) ZNetScene.instance.Destroy(c.gameObject);
+                for (int i = 0; i < materiales.Length; i++) inv.RemoveItem(materiales[i], inv.CountItems(materiales[i]) - tenia[i]);
+                inv.RemoveItem(ArmaduraMk1.Coraza, inv.CountItems(ArmaduraMk1.Coraza));
+            }
         }
 
         [Fact]

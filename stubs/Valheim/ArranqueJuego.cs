@@ -289,6 +289,7 @@ public static class ArranqueJuego
         sd.m_damages.m_poison = Numero(l.Valor("poison"));
         sd.m_damages.m_spirit = Numero(l.Valor("spirit"));
         sd.m_armor = Numero(l.Valor("armor"));
+        if (l.Valor("stack") != null) sd.m_maxStackSize = (int)Numero(l.Valor("stack"));
         if (l.Valor("block") != null) sd.m_blockPower = Numero(l.Valor("block"));
         drop.m_itemData.m_dropPrefab = go;
         // attach=true: the held model, the child the game copies into the hand (blank: the art is absent).
@@ -320,6 +321,12 @@ public static class ArranqueJuego
             se.name = efecto;
             se.m_name = "$se_" + efecto.ToLowerInvariant();
             se.m_ttl = Numero(l.Valor("ttl"));
+            // restore=<health|stamina|eitr>:<amount>, given back over the ttl.
+            string[] devuelve = (l.Valor("restore") ?? "").Split(':');
+            float cuanto = devuelve.Length == 2 ? Numero(devuelve[1]) : 0f;
+            if (devuelve[0] == "health") se.m_healthOverTime = cuanto;
+            else if (devuelve[0] == "stamina") se.m_staminaOverTime = cuanto;
+            else if (devuelve[0] == "eitr") se.m_eitrOverTime = cuanto;
             sd.m_consumeStatusEffect = se;
         }
         string animacion = l.Valor("anim");

@@ -80,6 +80,7 @@ public class Inventory
         return cabe;
     }
 
+    // New items of the prefab, in full stacks, each at its maximum durability.
     public bool AddItem(GameObject prefab, int amount)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -91,6 +92,7 @@ public class Inventory
             ItemDrop.ItemData item = drop.m_itemData.Clone();
             item.m_dropPrefab = prefab;
             item.m_stack = Mathf.Min(amount, pila);
+            item.m_durability = item.GetMaxDurability();
             amount -= item.m_stack;
             if (!AddItem(item))
             {

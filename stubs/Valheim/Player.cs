@@ -943,7 +943,8 @@ public class Player : Humanoid
         // It stands on what is solid there: the ground, or the top of the piece the player looks at.
         ZoneSystem.instance.GetSolidHeight(punto, out punto.y);
         m_placementGhost.transform.position = punto;
-        m_placementStatus = PlacementStatus.Valid;
+        // No building inside a location that forbids it.
+        m_placementStatus = Location.IsInsideNoBuildLocation(punto) ? PlacementStatus.NoBuildZone : PlacementStatus.Valid;
         SetPlacementGhostValid(true);
     }
 

@@ -77,6 +77,24 @@ public class Skills : MonoBehaviour
         jugador.Message(tipo, "$msg_skillup $skill_" + skill.m_info.m_skill.ToString().ToLower() + ": " + (int)skill.m_level, 0, skill.m_info.m_icon);
     }
 
+    // The console's raiseskill: the named vanilla skill's level goes up by value (0-100), told on screen and in the console.
+    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
+    {
+        foreach (SkillType tipo in Enum.GetValues(typeof(SkillType)))
+        {
+            if (tipo.ToString().ToLower() != name.ToLower()) continue;
+            Skill skill = GetSkill(tipo);
+            skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
+            if (showMessage)
+            {
+                Jugador()?.Message(MessageHud.MessageType.TopLeft, "Skill increased " + skill.m_info.m_skill + ": " + (int)skill.m_level, 0, skill.m_info.m_icon);
+                Console.instance?.Print("Skill " + tipo + " = " + skill.m_level);
+            }
+            return;
+        }
+        Console.instance?.Print("Skill not found " + name);
+    }
+
     public float GetSkillLevel(SkillType skillType)
     {
         if (skillType == SkillType.None) return 0f;

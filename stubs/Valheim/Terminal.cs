@@ -92,6 +92,14 @@ public abstract class Terminal : MonoBehaviour
             Player.m_localPlayer.SetGodMode(!Player.m_localPlayer.InGodMode());
             args.Context?.AddString("God mode:" + Player.m_localPlayer.InGodMode());
         }, isCheat: true);
+
+        new ConsoleCommand("raiseskill", "[skill] [amount]", delegate (ConsoleEventArgs args)
+        {
+            if (args.Args.Length > 2 && int.TryParse(args.Args[2], out int cantidad))
+                Player.m_localPlayer.GetSkills().CheatRaiseSkill(args.Args[1], cantidad);
+            else
+                args.Context?.AddString("Syntax: raiseskill [skill] [amount]");
+        }, isCheat: true);
     }
 
     public bool IsCheatsEnabled()

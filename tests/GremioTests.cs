@@ -478,6 +478,7 @@ namespace MT.Tests
                 Character guardia = Mundo.Cercano<Character>("MT_Guardia_Infanteria");
                 _mundo.Ejecutar("/give CookedMeat 3");
                 ItemDrop.ItemData carne = P.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cookedmeat");
+                int n = carne.m_stack;   // the stack goes whole
                 int casilla = Enumerable.Range(0, 8).First(x => P.GetInventory().GetItemAt(x, 0) == carne);
                 int antes = P.GetInventory().CountItems("$item_cookedmeat");
                 UnityEngine.Vector3 g = guardia.transform.position;
@@ -485,9 +486,9 @@ namespace MT.Tests
                     + g.z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 Mundo.Mira(guardia.gameObject);
                 string salida = _mundo.Ejecutar("/hold LeftAlt", "/key Alpha" + (casilla + 1), "/release LeftAlt", "/screen");
-                Assert.Contains("Label: Give 1 × CookedMeat to Guild Guard?", salida);
-                Assert.Contains("Guild Guard takes the CookedMeat x1.", _mundo.Ejecutar("/click Give"));
-                Assert.Equal(antes - 1, P.GetInventory().CountItems("$item_cookedmeat"));
+                Assert.Contains("Label: Give " + n + " × CookedMeat to Guild Guard?", salida);
+                Assert.Contains("Guild Guard takes the CookedMeat x" + n + ".", _mundo.Ejecutar("/click Give"));
+                Assert.Equal(antes - n, P.GetInventory().CountItems("$item_cookedmeat"));
             }
         }
 

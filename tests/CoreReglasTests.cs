@@ -88,7 +88,8 @@ namespace MT.Tests
             finally { Descansado(); }
         }
 
-        // CORE-10: spending the last eitr (as an art or spell does) brings MT_Agotamiento: no eitr regen, the collapse blocks attacks.
+        // CORE-10: spending the last eitr (as an art or spell does) brings MT_Agotamiento, shown on the HUD with its icon: no eitr regen,
+        // the collapse blocks attacks.
         [Fact]
         public void GastarElUltimoManaAgota()
         {
@@ -99,8 +100,9 @@ namespace MT.Tests
                 P.UseEitr(P.GetEitr());
                 Assert.True(Agotamiento.IsExhausted(P));
                 Assert.True(Agotamiento.IsCollapsed(P));
-                string salida = _mundo.Ejecutar("/attack");
+                string salida = _mundo.Ejecutar("/attack", "/screen");
                 Assert.True(salida.Contains("The attack did not start"), salida);
+                Assert.Contains("UI Text StatusEffectTemplate(Clone)/Name: Exhaustion", salida);
                 float regen = 1f;
                 P.GetSEMan().ModifyEitrRegen(ref regen);
                 Assert.Equal(0f, regen);

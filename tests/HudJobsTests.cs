@@ -63,6 +63,28 @@ namespace MT.Tests
             finally { Restaurar(antes, "MT_VaritaAprendiz"); }
         }
 
+        // Air Slash dragged from the arts window (P) onto the bar's first slot, with a sword in hand.
+        private void AirSlashEnLaBarra()
+        {
+            _mundo.Ejecutar("mt_style_rank sword 3", "/equip SwordIron", "/wait 1");
+            _mundo.Ejecutar("/key P", "/frames 2", "/mouse Air Slash", "/hold Mouse0", "/mouse +#1", "/release Mouse0", "/key Escape");
+        }
+
+        // HUD-01: profile 0's skill row shows the slot of an art put on the bar (a slot is drawn only with the art's icon).
+        [Fact]
+        public void ArteEnLaBarraSeVeEnLaFilaDelPerfil0()
+        {
+            var antes = Empezar(0);
+            try
+            {
+                AirSlashEnLaBarra();
+                string s = _mundo.Ejecutar("/frames 20", "/screen");
+                Assert.Contains("UI Text MT_Skill_1/binding: 1", s);
+                Assert.Contains("UI Bar MT_Skill_1/MT_Cooldown [0.00]", s);
+            }
+            finally { Restaurar(antes, "SwordIron"); }
+        }
+
         // HUD-01 / HUD-03: a sword technique put on the bar, charged with its key and let go on an attack, darkens its slot while it cools down.
         [Fact]
         public void ArteDeEspadaEnLaBarraMuestraSuEspera()
@@ -70,8 +92,7 @@ namespace MT.Tests
             var antes = Empezar(2);
             try
             {
-                _mundo.Ejecutar("mt_style_rank sword 3", "/equip SwordIron", "/wait 1");
-                _mundo.Ejecutar("/key P", "/frames 2", "/mouse Air Slash", "/hold Mouse0", "/mouse +#1", "/release Mouse0", "/key Escape");
+                AirSlashEnLaBarra();
                 Assert.Contains("UI Bar HUD_HotbarSlot_1/HUD_CooldownFill [0.00]", _mundo.Ejecutar("/frames 10", "/screen"));
                 string s = _mundo.Ejecutar("/key Alpha1", "/frames 10", "/screen");
                 Assert.Contains("UI Text HUD_ChargedCard/HUD_ChargedName: Air Slash", s);

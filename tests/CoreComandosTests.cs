@@ -116,10 +116,14 @@ namespace MT.Tests
             }
         }
 
+        // CORE-06: an embedded model (the circle's blank placeholder) prints its mesh data; a missing one or mod is told.
         [Fact]
-        public void MtModeloVerSinModeloLoDice()
+        public void MtModeloVerDiceLaMallaOQueNoEsta()
         {
-            string salida = _mundo.Ejecutar("mt_modelo_ver Core no_such_model", "mt_modelo_ver NoSuchMod anything");
+            string salida = _mundo.Ejecutar("mt_modelo_ver Teletransporte circulo_teletransporte simple 4",
+                "mt_modelo_ver Core no_such_model", "mt_modelo_ver NoSuchMod anything");
+            UnityEngine.Object.Destroy(GameObject.Find("MT_Diagnostico_circulo_teletransporte"));
+            Assert.Contains("PRIRONOR.Teletransporte/circulo_teletransporte [simple] vertices=3 tris=1 submeshes=1 index=UInt16 badIndices=0 ", salida);
             Assert.Contains("Model «no_such_model» is not embedded in PRIRONOR.Core.", salida);
             Assert.Contains("No PRIRONOR mod matches «NoSuchMod».", salida);
         }

@@ -97,6 +97,26 @@ namespace MT.Tests
             Assert.True(antiguo.GetComponent<CirculoTeletransporte>().Antiguo);
         }
 
+        // TEL-01: an activated circle's light (hung with its model) breathes: its intensity on screen rises and falls around 2.2.
+        [Fact]
+        public void Tel01_LaLuzDelCirculoRespira()
+        {
+            CirculoTeletransporte a = PonerYActivar(3000f, 0f);
+            try
+            {
+                var luz = new List<float>();
+                for (int i = 0; i < 3; i++)
+                {
+                    var m = System.Text.RegularExpressions.Regex.Match(_mundo.Ejecutar("/frames 15", "/screen"), @"Light MT_PortalGremio\(Clone\)/MT_Circulo_Luz \[([0-9.]+)\]");
+                    Assert.True(m.Success);
+                    luz.Add(float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
+                }
+                Assert.All(luz, l => Assert.InRange(l, 2.2f * 0.7f, 2.2f * 1.3f));
+                Assert.True(luz.Distinct().Count() > 1, string.Join(" ", luz));
+            }
+            finally { Quitar(a); }
+        }
+
         // ---- TEL-02 ----
         [Fact]
         public void Tel02_LaPrimeraEActivaYLaSiguienteAbreLosDestinos()

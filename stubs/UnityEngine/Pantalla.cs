@@ -1,5 +1,7 @@
-// The screen as the host sees it (our own, no Unity API): runs the OnGUI passes, keeps what they drew, takes the host's clicks.
+// The screen as the host sees it (our own, no Unity API): runs the OnGUI passes, keeps what they drew, takes the host's clicks;
+// then the canvases (PantallaUgui), and the lights that reach the main camera in its view.
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace UnityEngine
@@ -24,8 +26,10 @@ namespace UnityEngine
         internal static MonoBehaviour s_actual;
         internal static bool s_campoTocado;  // a mouse down landed on a text field (else it takes the keyboard focus away)
 
-        /// <summary>What OnGUI drew last frame, one line per label, button, box, field, toggle or slider.</summary>
-        public static List<string> Lineas = new List<string>();
+        /// <summary>What OnGUI drew last frame, one line per label, button, box, field, toggle or slider (then the canvases),
+        /// and the lights the camera sees now (found only when asked: a search of the whole scene).</summary>
+        public static List<string> Lineas { get { var lineas = new List<string>(s_lineas); Luces(lineas); return lineas; } }
+        private static List<string> s_lineas = new List<string>();
 
         /// <summary>Next frame, clicks the control showing this text: the mouse goes to it, then is pressed and released.</summary>
         public static void Clic(string texto) { s_pedido = texto; }
@@ -90,7 +94,23 @@ namespace UnityEngine
             var lineas = new List<string>();
             foreach (Elemento e in s_nuevos) lineas.Add(e.m_linea);
             PantallaUgui.Anotar(lineas);
-            Lineas = lineas;
+            s_lineas = lineas;
+        }
+
+        // One line per enabled light in view of the main camera and within its range of it, with its intensity.
+        private static void Luces(List<string> lineas)
+        {
+            Camera camara = Camera.main;
+            if (camara == null) return;
+            foreach (Light luz in Object.FindObjectsOfType<Light>())
+            {
+                if (!luz.isActiveAndEnabled || luz.intensity <= 0f) continue;
+                Vector3 v = camara.WorldToViewportPoint(luz.transform.position);
+                if (v.z <= 0f || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f) continue;
+                if (Vector3.Distance(camara.transform.position, luz.transform.position) > luz.range) continue;
+                Transform t = luz.transform;
+                lineas.Add("Light " + (t.parent != null ? t.parent.name + "/" : "") + t.name + " [" + luz.intensity.ToString("0.00", CultureInfo.InvariantCulture) + "]");
+            }
         }
 
         private static void OrdenEstable(List<MonoBehaviour> lista, System.Comparison<MonoBehaviour> comparar)

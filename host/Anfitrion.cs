@@ -298,15 +298,20 @@ public static class Anfitrion
         p.Interact(go, false, alt);
     }
 
-    // /attack: the player turns to the nearest creature and swings the current weapon at it; frames run until the swing is over.
+    // /attack: the player turns to the nearest creature, tree, log or rock and swings the current weapon at it; frames run until the swing is over.
     private static bool Atacar()
     {
         Player p = Jugador();
         if (p == null) return false;
-        Character objetivo = CriaturaCercana(p);
+        Character criatura = CriaturaCercana(p);
+        MonoBehaviour recurso = RecursoCercano(p);
+        if (recurso != null && criatura != null
+            && Vector3.Distance(criatura.transform.position, p.transform.position) <= Vector3.Distance(recurso.transform.position, p.transform.position))
+            recurso = null;
+        Component objetivo = recurso != null ? recurso : criatura;
         if (objetivo == null)
         {
-            Escribir("No creature to attack.");
+            Escribir("No creature, tree or rock to attack.");
             return false;
         }
         // Turning the mouse towards it, then frames until the body faces it.
@@ -323,8 +328,9 @@ public static class Anfitrion
             if (Vector3.Angle(frente, hacia) < 2f) break;
             Bucle.Fotograma(Fotograma);
         }
-        float antes = objetivo.GetHealth();
-        if (!p.StartAttack(objetivo, false))
+        string nombre = Utils.GetPrefabName(objetivo.gameObject);
+        float antes = recurso != null ? SaludRecurso(recurso) : criatura.GetHealth();
+        if (!p.StartAttack(criatura != objetivo ? null : criatura, false))
         {
             Escribir("The attack did not start (no weapon, no stamina, or busy).");
             return false;
@@ -332,12 +338,31 @@ public static class Anfitrion
         for (int i = 0; i < 300 && p.InAttack(); i++)
             Bucle.Fotograma(Fotograma);
         Fotogramas(FotogramasPorLinea);
-        string nombre = Utils.GetPrefabName(objetivo.gameObject);
-        if (objetivo == null || objetivo.IsDead())
-            Escribir("Attacked " + nombre + ": it died.");
+        if (objetivo == null || (criatura == objetivo && criatura.IsDead()))
+            Escribir("Attacked " + nombre + (recurso != null ? ": it broke." : ": it died."));
         else
-            Escribir("Attacked " + nombre + ": health " + antes.ToString("0.#", CultureInfo.InvariantCulture) + " -> " + objetivo.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + ".");
+            Escribir("Attacked " + nombre + ": health " + antes.ToString("0.#", CultureInfo.InvariantCulture) + " -> "
+                + (recurso != null ? SaludRecurso(recurso) : criatura.GetHealth()).ToString("0.#", CultureInfo.InvariantCulture) + ".");
         return true;
+    }
+
+    // The nearest tree, log or rock: what a swing chops or mines.
+    private static MonoBehaviour RecursoCercano(Player p)
+    {
+        MonoBehaviour mejor = null;
+        foreach (MonoBehaviour m in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+            if ((m is TreeBase || m is TreeLog || m is MineRock || m is MineRock5 || m is Destructible) && (mejor == null
+                || Vector3.Distance(m.transform.position, p.transform.position) < Vector3.Distance(mejor.transform.position, p.transform.position)))
+                mejor = m;
+        return mejor;
+    }
+
+    // A tree's, log's or rock's health: what its ZDO keeps, full until the first hit.
+    private static float SaludRecurso(MonoBehaviour r)
+    {
+        float llena = r is TreeBase a ? a.m_health : r is TreeLog t ? t.m_health : r is MineRock m ? m.m_health : r is MineRock5 v ? v.m_health : ((Destructible)r).m_health;
+        ZNetView nview = r.GetComponent<ZNetView>();
+        return nview != null && nview.IsValid() ? nview.GetZDO().GetFloat(ZDOVars.s_health, llena) : llena;
     }
 
     // /hurt N: the nearest creature hits the player for N.

@@ -290,6 +290,7 @@ public static class ArranqueJuego
         sd.m_damages.m_spirit = Numero(l.Valor("spirit"));
         sd.m_armor = Numero(l.Valor("armor"));
         if (l.Valor("block") != null) sd.m_blockPower = Numero(l.Valor("block"));
+        sd.m_toolTier = (int)Numero(l.Valor("tier"));
         drop.m_itemData.m_dropPrefab = go;
         // attach=true: the held model, the child the game copies into the hand (blank: the art is absent).
         if (l.Valor("attach") == "true")
@@ -431,10 +432,13 @@ public static class ArranqueJuego
             c.m_health = vida;
         c.m_faction = Enumerado(l.Valor("faction"), c.m_faction);
         c.m_boss = l.Valor("boss") == "true";
+        // A boss's death sets its world key.
+        c.m_defeatSetGlobalKey = l.Valor("key") ?? "";
+        // Every creature has its loot table, empty when the list gives no drops.
+        CharacterDrop cd = go.AddComponent<CharacterDrop>();
         string drops = l.Valor("drops");
         if (drops != null)
         {
-            CharacterDrop cd = go.AddComponent<CharacterDrop>();
             foreach (string d in drops.Split(','))
             {
                 string[] p = d.Split(':');
@@ -473,7 +477,50 @@ public static class ArranqueJuego
         go.AddComponent<ZNetView>();
         go.AddComponent<CapsuleCollider>();
         AnadirComponentes(go, l.Valor("comp"));
+        AjustarRecurso(go, l);
         return go;
+    }
+
+    // A tree, log or rock: its health=, the least tool tier that works on it (tier=), the one damage it takes (takes=chop|pickaxe:
+    // the rest bounces off), the log it falls into (log=) and what its DropOnDestroyed lets fall (drops=<item>:<min>:<max>,...: each once).
+    private static void AjustarRecurso(GameObject go, Linea l)
+    {
+        if (l.Valor("health") == null)
+            return;
+        float salud = Numero(l.Valor("health"));
+        int nivel = (int)Numero(l.Valor("tier"));
+        HitData.DamageModifiers mods = new HitData.DamageModifiers
+        {
+            m_blunt = HitData.DamageModifier.Immune, m_slash = HitData.DamageModifier.Immune, m_pierce = HitData.DamageModifier.Immune,
+            m_chop = l.Valor("takes") == "chop" ? HitData.DamageModifier.Normal : HitData.DamageModifier.Immune,
+            m_pickaxe = l.Valor("takes") == "pickaxe" ? HitData.DamageModifier.Normal : HitData.DamageModifier.Immune,
+            m_fire = HitData.DamageModifier.Immune, m_frost = HitData.DamageModifier.Immune, m_lightning = HitData.DamageModifier.Immune,
+            m_poison = HitData.DamageModifier.Immune, m_spirit = HitData.DamageModifier.Immune,
+        };
+        TreeBase arbol = go.GetComponent<TreeBase>();
+        if (arbol != null) { arbol.m_health = salud; arbol.m_minToolTier = nivel; arbol.m_damageModifiers = mods; }
+        TreeLog tronco = go.GetComponent<TreeLog>();
+        if (tronco != null) { tronco.m_health = salud; tronco.m_minToolTier = nivel; tronco.m_damageModifiers = mods; }
+        MineRock5 veta = go.GetComponent<MineRock5>();
+        if (veta != null) { veta.m_health = salud; veta.m_minToolTier = nivel; veta.m_damageModifiers = mods; }
+        Destructible piedra = go.GetComponent<Destructible>();
+        if (piedra != null) { piedra.m_health = salud; piedra.m_minToolTier = nivel; piedra.m_damages = mods; }
+        string log = l.Valor("log");
+        if (arbol != null && log != null)
+            arbol.m_logPrefab = s_prefabs.TryGetValue(log, out GameObject t) ? t : throw new InvalidOperationException("Unknown log " + log + " on " + l.Nombre);
+        string drops = l.Valor("drops");
+        if (drops == null)
+            return;
+        DropTable tabla = go.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed;
+        foreach (string d in drops.Split(','))
+        {
+            string[] p = d.Split(':');
+            if (p.Length < 3 || !s_prefabs.TryGetValue(p[0], out GameObject item))
+                throw new InvalidOperationException("Unknown drop " + d + " on " + l.Nombre);
+            tabla.m_drops.Add(new DropTable.DropData { m_item = item, m_stackMin = (int)Numero(p[1]), m_stackMax = (int)Numero(p[2]), m_weight = 1f });
+        }
+        tabla.m_oneOfEach = true;
+        tabla.m_dropMin = tabla.m_dropMax = tabla.m_drops.Count;
     }
 
     private static GameObject CrearEfecto(Linea l)

@@ -22,7 +22,7 @@ public class Destructible : MonoBehaviour, IDestructible
         if (hit.m_toolTier < m_minToolTier)
             return;
         hit.ApplyResistance(m_damages, out _);
-        float vida = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        float vida = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - SaludZdo.Danio(hit);
         m_nview.GetZDO().Set(ZDOVars.s_health, vida);
         m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         m_onDamaged?.Invoke();

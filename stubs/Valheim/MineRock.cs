@@ -1,7 +1,8 @@
-// Stand-in for Valheim's MineRock (assembly_valheim): a rock to mine; hits take its health (kept in the ZDO) until it breaks.
+// Stand-in for Valheim's MineRock (assembly_valheim): a rock to mine; hits of its tool tier take its health (kept in the ZDO),
+// through its damage modifiers, until it breaks into its drops.
 using UnityEngine;
 
-public class MineRock : MonoBehaviour
+public class MineRock : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
     public int m_minToolTier;
@@ -18,9 +19,9 @@ public class MineRock : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
-        if (!SaludZdo.Golpear(m_nview, m_health, hit))
-            return;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
-        m_nview.Destroy();
+        if (SaludZdo.Golpear(m_nview, m_health, m_minToolTier, m_damageModifiers, hit))
+            SaludZdo.Romper(m_nview, m_destroyedEffect);
     }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 }

@@ -1,9 +1,12 @@
-// Stand-in for Valheim's TreeBase (assembly_valheim): a standing tree; hits take its health (kept in the ZDO) until it breaks.
+// Stand-in for Valheim's TreeBase (assembly_valheim): a standing tree; hits of its tool tier take its health (kept in the ZDO),
+// through its damage modifiers, until it falls into its log.
 using UnityEngine;
 
-public class TreeBase : MonoBehaviour
+public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
+    public int m_minToolTier;
+    public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_destroyedEffect = new EffectList();
 
     private ZNetView m_nview;
@@ -16,12 +19,13 @@ public class TreeBase : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
-        if (!SaludZdo.Golpear(m_nview, m_health, hit))
+        if (!SaludZdo.Golpear(m_nview, m_health, m_minToolTier, m_damageModifiers, hit))
             return;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
         SpawnLog(hit.m_dir);
-        m_nview.Destroy();
+        SaludZdo.Romper(m_nview, m_destroyedEffect);
     }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
 
     public GameObject m_logPrefab;
 

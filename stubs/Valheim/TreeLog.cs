@@ -1,9 +1,12 @@
-// Stand-in for Valheim's TreeLog (assembly_valheim): a felled log; hits take its health (kept in the ZDO) until it breaks.
+// Stand-in for Valheim's TreeLog (assembly_valheim): a felled log; hits of its tool tier take its health (kept in the ZDO),
+// through its damage modifiers, until it breaks into its drops.
 using UnityEngine;
 
-public class TreeLog : MonoBehaviour
+public class TreeLog : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
+    public int m_minToolTier;
+    public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_destroyedEffect = new EffectList();
 
     private ZNetView m_nview;
@@ -16,9 +19,9 @@ public class TreeLog : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
-        if (!SaludZdo.Golpear(m_nview, m_health, hit))
-            return;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
-        m_nview.Destroy();
+        if (SaludZdo.Golpear(m_nview, m_health, m_minToolTier, m_damageModifiers, hit))
+            SaludZdo.Romper(m_nview, m_destroyedEffect);
     }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
 }

@@ -137,6 +137,38 @@ namespace MT.Tests
             }
         }
 
+        // CORE-47: a boss killed with /attack sets its world key, and MT Core records the victory from the boss's own key.
+        [Fact]
+        public void UnJefeMuertoConAttackPoneSuClaveYCuentaComoVencido()
+        {
+            Descansado();
+            var datos = new Dictionary<string, string>(P.m_customData);
+            bool clave = ZoneSystem.instance.GetGlobalKey("defeated_eikthyr");
+            var bolsa = P.GetInventory().GetAllItems().ToList();
+            var suelo = ItemDrop.GetInstances().ToList();
+            P.m_customData.Remove("PRIRONOR.Core.Jefes");   // no boss recorded yet
+            Character c = Criatura("Eikthyr", 1.5f);
+            c.SetHealth(1f);
+            try
+            {
+                string salida = _mundo.Ejecutar("/equip SwordIron", "/attack", "/frames 5", "mt_specialties");
+                Assert.True(salida.Contains("Attacked Eikthyr: it died."), salida);
+                Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_eikthyr"));
+                Assert.Contains(" · 1 bosses defeated · ", salida);
+            }
+            finally
+            {
+                if (!clave) ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                SinArma();
+                foreach (ItemDrop.ItemData i in P.GetInventory().GetAllItems().Except(bolsa).ToList()) P.GetInventory().RemoveItem(i);
+                foreach (ItemDrop d in ItemDrop.GetInstances().Except(suelo).ToList()) ZNetScene.instance.Destroy(d.gameObject);
+                P.m_customData.Clear();
+                foreach (var kv in datos) P.m_customData[kv.Key] = kv.Value;
+                Quitar(c);
+                Descansado();
+            }
+        }
+
         // CORE-38: the damage number of a hit is coloured by its size (anime mode: white below 5, towards yellow above).
         [Fact]
         public void ElNumeroDeDanoSeColorea()

@@ -174,6 +174,25 @@ namespace MT.Tests
             Assert.Equal(rapidas + 1, Logros.Count(P, Logro.MuerteRapida));
         }
 
+        [Fact]
+        public void ESP05_UnaEspadaContraUnArbolEntrenaLosEstilos()
+        {
+            Rango(0);
+            _mundo.Ejecutar("/equip SwordIron", "/spawn Beech1 2");
+            try
+            {
+                int espada = Maestria.XP(P, Estilo.Espada);
+                string salida = _mundo.Ejecutar("/attack");
+                Assert.True(salida.Contains("Attacked Beech1"), salida);
+                Assert.True(Maestria.XP(P, Estilo.Espada) >= espada + 2);   // the swing, then the contact with the tree
+                Assert.EndsWith(PRIRONOR.Core.I18n.Tr.Get("espada_tree_rock"), EntrenamientoEspada.LastReward);
+            }
+            finally
+            {
+                foreach (TreeBase t in Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(t.gameObject);
+            }
+        }
+
         // ---- ESP-06 ----
 
         [Fact]
@@ -370,6 +389,7 @@ namespace MT.Tests
             var prob = cfg.Bind("Legendary weapons", "BossWeaponChance", 0.5f);
             float antes = prob.Value;
             int cristales = P.GetInventory().CountItems("$item_crystal");
+            bool clave = ZoneSystem.instance.GetGlobalKey("defeated_gdking");
             prob.Value = 1f;
             try
             {
@@ -389,6 +409,7 @@ namespace MT.Tests
             finally
             {
                 prob.Value = antes;
+                if (!clave) ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");   // its death set it
                 P.GetInventory().RemoveItem("$item_crystal", P.GetInventory().CountItems("$item_crystal") - cristales);
             }
         }

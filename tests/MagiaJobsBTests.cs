@@ -75,23 +75,24 @@ namespace MT.Tests
         private void EsperasFuera() => _mundo.Ejecutar("/wait 31");
 
         [Fact]
-        public void MAG18_UnChamanMuertoSueltaElPergaminoRaro()
+        public void MAG18_UnEspectroMuertoSueltaElPergaminoRaro()
         {
             Libre();
             float antes = MTMagiaPlugin.PergaminoProbMult.Value;
-            MTMagiaPlugin.PergaminoProbMult.Value = 10f;   // 12 % × 10: the roll always gives it
+            MTMagiaPlugin.PergaminoProbMult.Value = 10f;   // 10 % × 10: the roll always gives it
             var apartados = Apartar();
             int habia = Hay(Bastones.Pergamino);
             try
             {
-                string salida = _mundo.Ejecutar("/equip MaceNeedle", "/spawn Greydwarf_Shaman 1.5", "/attack", "/frames 30");
-                Assert.True(salida.Contains("Attacked Greydwarf_Shaman: it died."), salida);
+                // A wraith has no loot of its own: its empty loot table still rolls Magia's.
+                string salida = _mundo.Ejecutar("/equip MaceNeedle", "/spawn Wraith 1.5", "/attack", "/frames 30");
+                Assert.True(salida.Contains("Attacked Wraith: it died."), salida);
                 Assert.Equal(habia + 1, Hay(Bastones.Pergamino));
             }
             finally
             {
                 MTMagiaPlugin.PergaminoProbMult.Value = antes;
-                Recoger("MaceNeedle", Bastones.Pergamino, "Resin", "GreydwarfEye");
+                Recoger("MaceNeedle", Bastones.Pergamino, Bastones.Adepto, Bastones.Agua, Bastones.Grimorio, "MT_OjoVistaLejana");
                 Devolver(apartados);
             }
         }

@@ -84,6 +84,9 @@ namespace MT.Tests
         public void OJO02_LosJefesSueltanOjosSegunLaTablaPorElBotin()
         {
             IrA(-2000f, -2000f);
+            // The Elder's death sets its world key and MT Core's record of it: both put back.
+            var datos = new System.Collections.Generic.Dictionary<string, string>(Player.m_localPlayer.m_customData);
+            bool clave = ZoneSystem.instance.GetGlobalKey("defeated_gdking");
             try
             {
                 // The Elder: 30 % × 5 always drops the Identification eye.
@@ -106,6 +109,9 @@ namespace MT.Tests
             finally
             {
                 _mundo.Ejecutar("mt_cfg reset Loot.Multiplier");
+                if (!clave) ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                Player.m_localPlayer.m_customData.Clear();
+                foreach (var kv in datos) Player.m_localPlayer.m_customData[kv.Key] = kv.Value;
                 Limpiar("gd_king");
             }
         }

@@ -160,6 +160,50 @@ namespace MT.Tests
             finally { Object.Destroy(enemigo.gameObject); }
         }
 
+        // What one swing took from the nearest tree or rock, as /attack shows it.
+        private float Tala(string prefab)
+        {
+            P.AddStamina(P.GetMaxStamina());
+            string salida = _mundo.Ejecutar("/attack");
+            var m = System.Text.RegularExpressions.Regex.Match(salida, "Attacked " + prefab + @": health ([\d.]+) -> ([\d.]+)\.");
+            Assert.True(m.Success, salida);
+            return float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)
+                - float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static void Quitar<T>() where T : MonoBehaviour
+        {
+            foreach (T o in Object.FindObjectsByType<T>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(o.gameObject);
+        }
+
+        // TOK-04: with tōki a sword's cut also mines and chops, as a tool of tier 1 + level/2 (copper asks for 2); the mantle adds to it.
+        [Fact]
+        public void TOK04_ConTokiLaEspadaMinaYTalaYElMantoLoSube()
+        {
+            Despertado(4);
+            MantoApagado();
+            _mundo.Ejecutar("/give SwordIron", "/equip SwordIron");
+            ItemDrop.ItemData espada = P.GetCurrentWeapon();
+            try
+            {
+                _mundo.Ejecutar("/spawn rock4_copper 2");
+                Assert.True(Tala("rock4_copper") > 0f);
+                Quitar<MineRock5>();
+                _mundo.Ejecutar("/spawn Beech1 2");
+                float sinManto = Tala("Beech1");
+                Assert.True(sinManto > 0f);
+                MantoEncendido();
+                Assert.True(Tala("Beech1") > sinManto * 1.1f);
+            }
+            finally
+            {
+                Quitar<MineRock5>();
+                Quitar<TreeBase>();
+                P.UnequipItem(espada, false);
+                P.GetInventory().RemoveItem(espada);
+            }
+        }
+
         [Fact]
         public void TOK05_ElMantoAmortiguaElGolpe()
         {

@@ -284,6 +284,7 @@ namespace MT.Tests
 
                 // Swimming fast out of stamina: no drowning with relaxed swimming on; drowning hits without it.
                 P.UseStamina(P.GetMaxStamina());
+                P.SetHealth(P.GetMaxHealth());   // full: no regeneration meanwhile
                 float vida = P.GetHealth();
                 _mundo.Ejecutar("/hold LeftShift", "/hold W", "/wait 2.5");
                 Assert.Equal(0f, P.GetStamina(), 2);
@@ -490,7 +491,7 @@ namespace MT.Tests
         public void ElTercerOjoMarcaEnemigos()
         {
             Descansado();
-            Character c = Criatura("Greydwarf_Elite", 5f);
+            Character c = Criatura("Greydwarf_Elite", 5.3f);   // beyond the 5 m where it hears a player standing still
             try
             {
                 TercerOjo.Abrir(P, 6f);   // what the art Tercer Ojo does at level 6

@@ -446,6 +446,7 @@ namespace MT.Tests
             {
                 Truco("gremio_spawn_guardia");
                 Character guardia = System.Linq.Enumerable.Last(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Guardia_Infanteria"));
+                guardia.m_walkSpeed = guardia.m_speed = guardia.m_runSpeed = 0f;   // he stands: his idle walks could take him out of reach
                 _mundo.Ejecutar("/give CookedMeat 3");
                 ItemDrop.ItemData carne = P.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cookedmeat");
                 int casilla = Enumerable.Range(0, 8).First(x => P.GetInventory().GetItemAt(x, 0) == carne);

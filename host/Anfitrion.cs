@@ -329,8 +329,9 @@ public static class Anfitrion
             Bucle.Fotograma(Fotograma);
         }
         string nombre = Utils.GetPrefabName(objetivo.gameObject);
-        float antes = recurso != null ? SaludRecurso(recurso) : criatura.GetHealth();
-        if (!p.StartAttack(criatura != objetivo ? null : criatura, false))
+        bool esRecurso = recurso != null;
+        float antes = esRecurso ? SaludRecurso(recurso) : criatura.GetHealth();
+        if (!p.StartAttack(esRecurso ? null : criatura, false))
         {
             Escribir("The attack did not start (no weapon, no stamina, or busy).");
             return false;
@@ -338,11 +339,11 @@ public static class Anfitrion
         for (int i = 0; i < 300 && p.InAttack(); i++)
             Bucle.Fotograma(Fotograma);
         Fotogramas(FotogramasPorLinea);
-        if (objetivo == null || (criatura == objetivo && criatura.IsDead()))
-            Escribir("Attacked " + nombre + (recurso != null ? ": it broke." : ": it died."));
+        if (objetivo == null || (!esRecurso && criatura.IsDead()))
+            Escribir("Attacked " + nombre + (esRecurso ? ": it broke." : ": it died."));
         else
             Escribir("Attacked " + nombre + ": health " + antes.ToString("0.#", CultureInfo.InvariantCulture) + " -> "
-                + (recurso != null ? SaludRecurso(recurso) : criatura.GetHealth()).ToString("0.#", CultureInfo.InvariantCulture) + ".");
+                + (esRecurso ? SaludRecurso(recurso) : criatura.GetHealth()).ToString("0.#", CultureInfo.InvariantCulture) + ".");
         return true;
     }
 

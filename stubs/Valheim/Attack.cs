@@ -149,19 +149,20 @@ public class Attack
             c.Damage(CrearGolpe(c.GetCenterPoint(), dir));
             acerto = true;
         }
-        // Trees, logs, rocks and breakables in the arc take the swing too.
-        acerto |= GolpearMundo<TreeBase>(origen, frente, t => t.Damage);
-        acerto |= GolpearMundo<TreeLog>(origen, frente, t => t.Damage);
-        acerto |= GolpearMundo<MineRock>(origen, frente, t => t.Damage);
-        acerto |= GolpearMundo<MineRock5>(origen, frente, t => t.Damage);
-        acerto |= GolpearMundo<Destructible>(origen, frente, t => t.Damage);
+        // Trees, logs, rocks and breakables in the arc take the swing too (the logs standing when it lands: not the one a tree falls into).
+        TreeLog[] troncos = UnityEngine.Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None);
+        acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None), t => t.Damage);
+        acerto |= GolpearMundo(origen, frente, troncos, t => t.Damage);
+        acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<MineRock>(FindObjectsSortMode.None), t => t.Damage);
+        acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<MineRock5>(FindObjectsSortMode.None), t => t.Damage);
+        acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None), t => t.Damage);
         if (acerto) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
 
-    private bool GolpearMundo<T>(Vector3 origen, Vector3 frente, Func<T, Action<HitData>> danio) where T : MonoBehaviour
+    private bool GolpearMundo<T>(Vector3 origen, Vector3 frente, T[] objetos, Func<T, Action<HitData>> danio) where T : MonoBehaviour
     {
         bool acerto = false;
-        foreach (T objeto in UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None))
+        foreach (T objeto in objetos)
         {
             Vector3 hacia = objeto.transform.position - origen;
             hacia.y = 0f;

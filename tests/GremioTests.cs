@@ -476,6 +476,7 @@ namespace MT.Tests
             {
                 Truco("gremio_spawn_guardia");
                 Character guardia = Mundo.Cercano<Character>("MT_Guardia_Infanteria");
+                guardia.m_walkSpeed = guardia.m_speed = guardia.m_runSpeed = 0f;   // he stands: his idle walks could take him out of reach
                 _mundo.Ejecutar("/give CookedMeat 3");
                 ItemDrop.ItemData carne = P.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cookedmeat");
                 int n = carne.m_stack;   // the stack goes whole

@@ -87,7 +87,8 @@ namespace MT.Tests
                 _mundo.Ejecutar("/time 0.4", "/wait 1");
                 Assert.Equal(EstadoRutina.Huyendo, a.Estado);
                 _mundo.Ejecutar("/wait 4");
-                Assert.True(Vector3.Distance(a.transform.position, jugador) < 7f); // from 9 m, towards the player
+                Assert.True(Vector3.Distance(a.transform.position, jugador) < 7f, "DIAG " + a.Estado + " a=" + a.transform.position + " j=" + jugador + " P=" + Player.m_localPlayer.transform.position + " :: "
+                    + string.Join("; ", System.Linq.Enumerable.Select(Character.GetAllCharacters(), c => c.name + "@" + c.transform.position + " f=" + c.m_faction + " dead=" + c.IsDead()))); // from 9 m, towards the player
                 ZNetScene.instance.Destroy(enemigo.gameObject);
                 string salida = _mundo.Ejecutar("/wait 2");
                 Assert.NotEqual(EstadoRutina.Huyendo, a.Estado);

@@ -493,6 +493,7 @@ namespace MT.Tests
         public void ElTercerOjoMarcaEnemigos()
         {
             Descansado();
+            P.transform.rotation = Quaternion.identity;   // facing north: it spawns facing away, and doesn't see the player
             Character c = Criatura("Greydwarf_Elite", 5.3f);   // beyond the 5 m where it hears a player standing still
             try
             {

@@ -173,6 +173,7 @@ namespace MT.Tests
             ConRestauro(() =>
             {
                 _mundo.Ejecutar("/goto 9000 0");
+                P.transform.rotation = Quaternion.identity;   // facing north, into the Deep North (south of here is the Ashlands' lava)
                 Vector3 aqui = P.transform.position;
                 float max = P.GetMaxHealth();
                 P.SetMaxHealth(100000f);    // the band and the warlord must not kill the shared player

@@ -86,9 +86,14 @@ namespace MT.Tests
             {
                 _mundo.Ejecutar("/time 0.4", "/wait 1");
                 Assert.Equal(EstadoRutina.Huyendo, a.Estado);
-                _mundo.Ejecutar("/wait 4");
-                Assert.True(Vector3.Distance(a.transform.position, jugador) < 7f, "DIAG " + a.Estado + " a=" + a.transform.position + " j=" + jugador + " P=" + Player.m_localPlayer.transform.position + " :: "
-                    + string.Join("; ", System.Linq.Enumerable.Select(Character.GetAllCharacters(), c => c.name + "@" + c.transform.position + " f=" + c.m_faction + " dead=" + c.IsDead()))); // from 9 m, towards the player
+                // From 9 m, towards the player (once the enemy catches up, it may turn and fight it).
+                float cerca = float.MaxValue;
+                for (int i = 0; i < 8; i++)
+                {
+                    _mundo.Ejecutar("/wait 0.5");
+                    cerca = Mathf.Min(cerca, Vector3.Distance(a.transform.position, jugador));
+                }
+                Assert.True(cerca < 7f, "closest " + cerca);
                 ZNetScene.instance.Destroy(enemigo.gameObject);
                 string salida = _mundo.Ejecutar("/wait 2");
                 Assert.NotEqual(EstadoRutina.Huyendo, a.Estado);

@@ -344,6 +344,29 @@ namespace MT.Tests
             }
         }
 
+        // CORE-43/44: the Place tab's gold preview of another blueprint is not saved with what stands around the player.
+        [Fact]
+        public void PlanoGuardadoTrasVerOtroNoLlevaSusFantasmas()
+        {
+            var puestas = new List<GameObject>();
+            try
+            {
+                _mundo.Ejecutar("/goto -60 300");
+                puestas.Add(_mundo.Poner<Piece>("/place woodwall").gameObject);
+                puestas.Add(_mundo.Poner<Piece>("/place woodwall").gameObject);
+                _mundo.Ejecutar("/key F7", "/click Place", "/click aldea_casa_granjero", "/frames 5", "/click Save", "/click Save blueprint");
+                Assert.Contains("Saved 2 pieces as cabana.blueprint.", _mundo.Ejecutar("/screen"));
+                Assert.DoesNotContain("MT_Fantasma", File.ReadAllText(Path.Combine(Planos.Carpeta, "cabana.blueprint")));
+            }
+            finally
+            {
+                if (VentanaPlanos.Abierta) _mundo.Ejecutar("/key F7");
+                Planos.Borrar("cabana");
+                foreach (GameObject go in puestas) if (go != null) ZNetScene.instance.Destroy(go);
+                _mundo.Ejecutar("/frames 1");
+            }
+        }
+
         // Workbenches within 20 m of the player.
         private static List<GameObject> Bancos()
         {

@@ -316,6 +316,23 @@ namespace MT.Tests
             }
         }
 
+        // TEL-02: the start cell's circle standing in a negative neighbouring cell keeps the start cell's rules; others keep theirs.
+        [Fact]
+        public void Celdas_ElCirculoDelInicioEnOtraCeldaSigueSiendoDelInicio()
+        {
+            long mundo = 0;
+            int zx, zy;
+            do RedCirculosRules.ZonaElegida(++mundo, 0, 0, out zx, out zy); while (zx >= 0 && zy >= 0);
+            Assert.True(RedCirculosRules.Celda(zx) < 0 || RedCirculosRules.Celda(zy) < 0);
+            RedCirculosRules.CeldaDelCirculo(mundo, zx + 1, zy - 1, out int cx, out int cy);
+            Assert.Equal((0, 0), (cx, cy));
+            Assert.False(RedCirculosRules.EsDelGremio(mundo, cx, cy));
+            Assert.Equal(RedCirculosRules.Runa(mundo, 0, 0), RedCirculosRules.Runa(mundo, cx, cy));
+            RedCirculosRules.ZonaElegida(mundo, -1, -1, out int ox, out int oy);
+            RedCirculosRules.CeldaDelCirculo(mundo, ox, oy, out cx, out cy);
+            Assert.Equal((-1, -1), (cx, cy));
+        }
+
         [Fact]
         public void Celdas_UnaDeCadaCincoTieneCirculoYCuatroDeCadaDiezSonDelGremio()
         {

@@ -355,8 +355,8 @@ namespace PRIRONOR.Teletransporte
 
         private void Celda(out int cx, out int cy)
         {
-            cx = RedCirculosRules.Celda(Core.Planos.CeldasRules.Zona(transform.position.x));
-            cy = RedCirculosRules.Celda(Core.Planos.CeldasRules.Zona(transform.position.z));
+            RedCirculosRules.CeldaDelCirculo(Mundo(), Core.Planos.CeldasRules.Zona(transform.position.x),
+                Core.Planos.CeldasRules.Zona(transform.position.z), out cx, out cy);
         }
 
         private static long Mundo()

@@ -52,6 +52,16 @@ namespace PRIRONOR.Teletransporte
             }
         }
 
+        /// <summary>The cell whose circle stands in zone (zx, zy): the start cell's may stand in a neighbouring cell,
+        /// within a zone of its chosen one, and keeps the start cell's rules there.</summary>
+        public static void CeldaDelCirculo(long mundo, int zx, int zy, out int cx, out int cy)
+        {
+            ZonaElegida(mundo, 0, 0, out int ix, out int iy);
+            bool inicio = System.Math.Abs(zx - ix) <= 1 && System.Math.Abs(zy - iy) <= 1;
+            cx = inicio ? 0 : Celda(zx);
+            cy = inicio ? 0 : Celda(zy);
+        }
+
         public static bool EsDelGremio(long mundo, int cx, int cy)
         {
             return !EsInicio(cx, cy) && CeldasRules.Mezcla(mundo, cx, cy, SalDueno) % 10UL < GremioDeCadaDiez;

@@ -131,6 +131,7 @@ namespace PRIRONOR.Core.Planos
             }
 
             go.name = "MT_Fantasma";
+            go.layer = LayerMask.NameToLayer("ghost");
 
             foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true))
             {

@@ -45,7 +45,7 @@ public class AvistadorCampamentos : MonoBehaviour
                 bool niebleDelCentro = sitios.Length > 0
                     && Vector2.Distance(new Vector2(sitios[0].x - centro.x, sitios[0].z - centro.z), Vector2.zero) < 4f;
                 if (!niebleDelCentro)
-                    MarcasLugares.Olvidar("gremio_campamento", centro, 700f);
+                    MarcasLugares.Olvidar("gremio_campamento", centro, 4f);
 
                 // El sitio: se olvida si cae en el agua; si no, se avista.
                 if (sitios.Length > 0)

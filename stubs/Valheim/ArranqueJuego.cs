@@ -637,7 +637,7 @@ public static class ArranqueJuego
     }
 
     // The rest of the HUD prefab: its canvas, the health, stamina and eitr bars with their numbers, the status effect list,
-    // the 1-8 hotbar and the key hints.
+    // the 1-8 hotbar, the crosshair's hover text and the key hints.
     private static void CrearPiezasHud(GameObject go, Hud hud, GameObject comida)
     {
         go.AddComponent<Canvas>().sortingOrder = 0;
@@ -680,6 +680,9 @@ public static class ArranqueJuego
         RectTransform barra = NodoUi(raiz.transform, "HotKeyBar", new Vector2(-880f, 480f), new Vector2(560f, 70f));
         HotkeyBar hb = barra.gameObject.AddComponent<HotkeyBar>();
         hb.m_elementPrefab = elemento;
+
+        RectTransform mira = NodoUi(raiz.transform, "crosshair", Vector2.zero, new Vector2(400f, 100f));
+        hud.m_hoverName = NodoUi(mira, "HoverText", new Vector2(0f, -60f), new Vector2(400f, 100f)).gameObject.AddComponent<TextMeshProUGUI>();
 
         RectTransform ayudas = NodoUi(raiz.transform, "KeyHints", new Vector2(700f, -480f), new Vector2(400f, 60f));
         RectTransform combate = NodoUi(ayudas, "CombatHints", Vector2.zero, new Vector2(400f, 60f));

@@ -1,5 +1,6 @@
 // Stand-in for Valheim's Hud (assembly_valheim): the in-game HUD root, the loading screen, the eitr bar and the
-// food slots. Its parts are set on the object before it wakes (as on the game's prefab); it draws nothing.
+// food slots, the hover text under the crosshair. Its parts are set on the object before it wakes (as on the game's prefab); it draws nothing.
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -15,6 +16,7 @@ public class Hud : MonoBehaviour
     public Image[] m_foodBars;
     public Image[] m_foodIcons;
     public TMP_Text[] m_foodTime;
+    public TMP_Text m_hoverName;
 
     public bool m_userHidden;
 
@@ -63,6 +65,17 @@ public class Hud : MonoBehaviour
             UpdateEitr(player, dt);
         if (player != null)
             UpdateBars(player);
+        if (player != null && m_hoverName != null)
+            UpdateCrosshair(player);
+    }
+
+    // Under the crosshair, the hover text of what the player looks at (what /interact would use): a creature's own
+    // (Character) only when nothing else on it gives one.
+    private void UpdateCrosshair(Player player)
+    {
+        GameObject mirado = player.GetHoverObject();
+        Hoverable h = mirado == null ? null : mirado.GetComponentsInParent<Hoverable>().OrderBy(c => c is Character).FirstOrDefault();
+        m_hoverName.text = h != null ? h.GetHoverText() : "";
     }
 
     // The loading screen covers the world until the local player is in it (and while it teleports).

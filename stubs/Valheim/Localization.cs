@@ -36,6 +36,37 @@ public class Localization
         AddWord("biome_deepnorth", "Deep North");
         AddWord("biome_ocean", "Ocean");
         AddWord("store_buy", "Buy");
+        AddWord("raven_interact", "Talk");
+        AddWord("msg_added", "Added");
+        AddWord("msg_skillup", "Skill improved");
+        AddWord("msg_youdied", "You died");
+        AddWord("msg_ate", "Ate");
+        AddWord("skill_swords", "Swords");
+        AddWord("skill_knives", "Knives");
+        AddWord("skill_clubs", "Clubs");
+        AddWord("skill_polearms", "Polearms");
+        AddWord("skill_spears", "Spears");
+        AddWord("skill_blocking", "Blocking");
+        AddWord("skill_axes", "Axes");
+        AddWord("skill_bows", "Bows");
+        AddWord("skill_elementalmagic", "Elemental Magic");
+        AddWord("skill_bloodmagic", "Blood Magic");
+        AddWord("skill_unarmed", "Unarmed");
+        AddWord("skill_pickaxes", "Pickaxes");
+        AddWord("skill_woodcutting", "Wood Cutting");
+        AddWord("skill_crossbows", "Crossbows");
+        AddWord("skill_jump", "Jump");
+        AddWord("skill_sneak", "Sneak");
+        AddWord("skill_run", "Run");
+        AddWord("skill_swim", "Swim");
+        AddWord("skill_fishing", "Fishing");
+        AddWord("skill_ride", "Riding");
+        AddWord("piece_workbench", "Workbench");
+        AddWord("piece_forge", "Forge");
+        AddWord("piece_cauldron", "Cauldron");
+        AddWord("piece_magetable", "Galdr table");
+        AddWord("piece_artisanstation", "Artisan table");
+        AddWord("piece_stonecutter", "Stonecutter");
     }
 
     public string GetSelectedLanguage() => m_language;
@@ -43,7 +74,9 @@ public class Localization
     // Key without the "$".
     public void AddWord(string key, string value) => m_translations[key] = value;
 
-    private string Translate(string word) => m_translations.TryGetValue(word, out string t) ? t : "[" + word + "]";
+    // "$KEY_<button>" is the key bound to that button.
+    private string Translate(string word) => word.StartsWith("KEY_") && ZInput.instance != null ? ZInput.instance.GetBoundKeyString(word.Substring(4))
+        : m_translations.TryGetValue(word, out string t) ? t : "[" + word + "]";
 
     // Every "$word" in the text becomes its translation; a word with none shows as "[word]".
     public string Localize(string text)

@@ -54,6 +54,9 @@ public class ZInput
         m_buttons[name] = key;
     }
 
+    // The key bound to the button, as the game's texts name it ("$KEY_Use").
+    public string GetBoundKeyString(string name) => m_buttons.TryGetValue(name, out KeyCode key) ? key.ToString() : "";
+
     private static bool Tecla(string name, out KeyCode key)
     {
         key = KeyCode.None;

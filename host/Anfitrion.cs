@@ -135,7 +135,7 @@ public static class Anfitrion
                 Interactuar();
                 return false;
             case "/attack":
-                return Atacar();
+                return Atacar(resto);
             case "/hurt":
                 Herir(resto);
                 return false;
@@ -298,20 +298,20 @@ public static class Anfitrion
         p.Interact(go, false, alt);
     }
 
-    // /attack: the player turns to the nearest creature, tree, log or rock and swings the current weapon at it; frames run until the swing is over.
-    private static bool Atacar()
+    // /attack [PIECE]: the player turns to the nearest creature, tree, log or rock (or PIECE, a building piece of that prefab) and swings the current weapon at it; frames run until the swing is over.
+    private static bool Atacar(string pieza)
     {
         Player p = Jugador();
         if (p == null) return false;
-        Character criatura = CriaturaCercana(p);
-        MonoBehaviour recurso = RecursoCercano(p);
+        Character criatura = pieza.Length > 0 ? null : CriaturaCercana(p);
+        MonoBehaviour recurso = RecursoCercano(p, pieza);
         if (recurso != null && criatura != null
             && Vector3.Distance(criatura.transform.position, p.transform.position) <= Vector3.Distance(recurso.transform.position, p.transform.position))
             recurso = null;
         Component objetivo = recurso != null ? recurso : criatura;
         if (objetivo == null)
         {
-            Escribir("No creature, tree or rock to attack.");
+            Escribir(pieza.Length > 0 ? "No " + pieza + " to attack." : "No creature, tree or rock to attack.");
             return false;
         }
         // Turning the mouse towards it, then frames until the body faces it.
@@ -347,20 +347,22 @@ public static class Anfitrion
         return true;
     }
 
-    // The nearest tree, log or rock: what a swing chops or mines.
-    private static MonoBehaviour RecursoCercano(Player p)
+    // The nearest tree, log or rock: what a swing chops or mines; or, given a piece's prefab, the nearest such piece.
+    private static MonoBehaviour RecursoCercano(Player p, string pieza)
     {
         MonoBehaviour mejor = null;
         foreach (MonoBehaviour m in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
-            if ((m is TreeBase || m is TreeLog || m is MineRock || m is MineRock5 || m is Destructible) && (mejor == null
+            if ((pieza.Length > 0 ? m is WearNTear && Utils.GetPrefabName(m.gameObject) == pieza
+                    : m is TreeBase || m is TreeLog || m is MineRock || m is MineRock5 || m is Destructible) && (mejor == null
                 || Vector3.Distance(m.transform.position, p.transform.position) < Vector3.Distance(mejor.transform.position, p.transform.position)))
                 mejor = m;
         return mejor;
     }
 
-    // A tree's, log's or rock's health: what its ZDO keeps, full until the first hit.
+    // A tree's, log's or rock's health: what its ZDO keeps, full until the first hit; a piece's, its WearNTear's.
     private static float SaludRecurso(MonoBehaviour r)
     {
+        if (r is WearNTear w) return w.GetHealth();
         float llena = r is TreeBase a ? a.m_health : r is TreeLog t ? t.m_health : r is MineRock m ? m.m_health : r is MineRock5 v ? v.m_health : ((Destructible)r).m_health;
         ZNetView nview = r.GetComponent<ZNetView>();
         return nview != null && nview.IsValid() ? nview.GetZDO().GetFloat(ZDOVars.s_health, llena) : llena;

@@ -442,7 +442,7 @@ public static class ArranqueJuego
         Character c = l.Valor("class") == "Humanoid" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         if (c is Humanoid)
             go.AddComponent<VisEquipment>();
-        c.m_name = "$enemy_" + l.Nombre.ToLowerInvariant();
+        c.m_name = l.Valor("name") ?? "$enemy_" + l.Nombre.ToLowerInvariant();
         go.AddComponent<MonsterAI>();
         // Health, faction, boss and drops as the list gives them; the name word is the prefab's name, as for items.
         if (float.TryParse(l.Valor("health"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float vida))
@@ -481,7 +481,7 @@ public static class ArranqueJuego
                 throw new InvalidOperationException("Unknown weapon " + arma + " on " + l.Nombre);
             h.m_defaultItems = new[] { armaGo };
         }
-        string palabra = "enemy_" + l.Nombre.ToLowerInvariant();
+        string palabra = c.m_name.Substring(1);
         if (Localization.instance.Localize(c.m_name) == "[" + palabra + "]")
             Localization.instance.AddWord(palabra, l.Nombre);
         return go;

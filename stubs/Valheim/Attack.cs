@@ -149,13 +149,14 @@ public class Attack
             c.Damage(CrearGolpe(c.GetCenterPoint(), dir));
             acerto = true;
         }
-        // Trees, logs, rocks and breakables in the arc take the swing too (the logs standing when it lands: not the one a tree falls into).
+        // Trees, logs, rocks, breakables and building pieces in the arc take the swing too (the logs standing when it lands: not the one a tree falls into).
         TreeLog[] troncos = UnityEngine.Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None);
         acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None), t => t.Damage);
         acerto |= GolpearMundo(origen, frente, troncos, t => t.Damage);
         acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<MineRock>(FindObjectsSortMode.None), t => t.Damage);
         acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<MineRock5>(FindObjectsSortMode.None), t => t.Damage);
         acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None), t => t.Damage);
+        acerto |= GolpearMundo(origen, frente, UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None), t => t.Damage);
         if (acerto) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
 

@@ -31,7 +31,7 @@ public class Projectile : MonoBehaviour
         if (velocity.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(velocity);
     }
 
-    // The projectile flies on its velocity (with gravity) and strikes the first character it passes.
+    // The projectile flies on its velocity (with gravity) and strikes the first character or building piece it passes.
     private void FixedUpdate()
     {
         if (m_didHit) return;
@@ -56,6 +56,10 @@ public class Projectile : MonoBehaviour
             OnHit(c.GetComponent<Collider>(), centro, false, (desde - centro).normalized);
             return;
         }
+        // A building piece in the path takes the hit on its collider.
+        if (Physics.SphereCast(desde, m_rayRadius, hasta - desde, out RaycastHit enPieza, (hasta - desde).magnitude, LayerMask.GetMask("piece"))
+            && enPieza.collider.GetComponentInParent<WearNTear>() != null)
+            OnHit(enPieza.collider, enPieza.point, false, enPieza.normal);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -64,15 +68,17 @@ public class Projectile : MonoBehaviour
         if (m_didHit) return;
         m_didHit = true;
         Character objetivo = collider != null ? collider.GetComponentInParent<Character>() : m_impactoDirecto;
-        if (objetivo != null && m_originalHitData != null && (m_owner == null || BaseAI.IsEnemy(m_owner, objetivo) || (m_owner.IsPlayer() && !objetivo.IsPlayer())))
+        WearNTear pieza = collider != null ? collider.GetComponentInParent<WearNTear>() : null;
+        if ((pieza != null || objetivo != null && (m_owner == null || BaseAI.IsEnemy(m_owner, objetivo) || (m_owner.IsPlayer() && !objetivo.IsPlayer()))) && m_originalHitData != null)
         {
             HitData hit = m_originalHitData.Clone();
             hit.m_damage = m_damage;
             hit.m_point = hitPoint;
             hit.m_dir = m_vel.sqrMagnitude > 0.0001f ? m_vel.normalized : transform.forward;
             hit.m_ranged = true;
-            objetivo.Damage(hit);
-            if (m_owner != null && m_weapon != null) m_owner.RaiseSkill(m_weapon.m_shared.m_skillType, hit.m_skillRaiseAmount);
+            if (pieza != null) pieza.Damage(hit);
+            else objetivo.Damage(hit);
+            if (objetivo != null && m_owner != null && m_weapon != null) m_owner.RaiseSkill(m_weapon.m_shared.m_skillType, hit.m_skillRaiseAmount);
         }
         Desaparecer();
     }

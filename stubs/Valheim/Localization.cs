@@ -67,6 +67,7 @@ public class Localization
         AddWord("piece_magetable", "Galdr table");
         AddWord("piece_artisanstation", "Artisan table");
         AddWord("piece_stonecutter", "Stonecutter");
+        AddWord("enemy_gdking", "The Elder");
     }
 
     public string GetSelectedLanguage() => m_language;

@@ -208,6 +208,25 @@ namespace MT.Tests
             Assert.Equal(MaestriaRules.Reach(6, PRIRONOR.Core.Touki.Manto.Active), Maestria.Reach(P), 3);
         }
 
+        // The sword wears as each swing starts; with the styles at 6 part of that wear is saved and the training hit
+        // repairs part of the rest from the bank.
+        [Fact]
+        public void ESP06_LaMaestriaAhorraDesgasteYElGolpeDeEntrenamientoRepara()
+        {
+            _mundo.Ejecutar("/equip SwordIron", "/spawn Draugr_Elite 2");
+            ItemDrop.ItemData espada = P.GetCurrentWeapon();
+            espada.m_durability = espada.GetMaxDurability();   // a sword another test wore starts whole
+            Rango(0);
+            Character d = Cercano("Draugr_Elite", 100000f);
+            Golpe(d);
+            float sin = espada.GetMaxDurability() - espada.m_durability;
+            Assert.InRange(sin, 0.49f, 1f);   // a point, less half the weapon skill's saving
+            Rango(6);
+            float antes = espada.m_durability;
+            Golpe(d);
+            Assert.InRange(antes - espada.m_durability, 0f, 1f - DurabilidadPatch.Ahorro(P, espada) - 0.05f);
+        }
+
         // ---- ESP-07 ----
 
         [Fact]

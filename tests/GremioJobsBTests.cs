@@ -194,6 +194,65 @@ namespace MT.Tests
             });
         }
 
+        // GRE-19: the warlord of a bandit fort falls, the fort is conquered, and the chest beside its banner opens with its
+        // gold, which Take all moves into the inventory.
+        [Fact]
+        public void GRE19_ElCofreDeLaFortalezaConquistadaSeAbreYSuOroPasaAlInventario()
+        {
+            Trampas();
+            ConRestauro(() =>
+            {
+                _mundo.Ejecutar("/goto 3000 1000");
+                P.transform.rotation = Quaternion.identity;
+                Vector3 aqui = P.transform.position;
+                P.SetGodMode(true);    // the band must not kill the shared player
+                bool espada = P.GetInventory().HaveItem("SwordIron");
+                try
+                {
+                    string salida = _mundo.Ejecutar("gremio_guarida fort", "/wait 10");
+                    Assert.Contains("ocupada", salida);
+                    // The band worn down to a blow each; the player strikes them down, the warlord among them.
+                    List<Character> banda = Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_")
+                        && Vector3.Distance(c.transform.position, aqui) < 60f).ToList();
+                    Assert.Contains(banda, c => c.name.StartsWith("MT_CaudilloBandido"));
+                    foreach (Character c in banda) c.SetHealth(1f);
+                    salida = _mundo.Ejecutar("/equip SwordIron");
+                    for (int i = 0; i < 20 && banda.Any(c => c != null); i++)
+                    {
+                        Vector3 c = banda.First(x => x != null).transform.position;
+                        salida += _mundo.Ejecutar("/goto " + C(c.x) + " " + C(c.z - 1f), "/attack");
+                    }
+                    Assert.DoesNotContain(banda, c => c != null);
+                    Assert.Contains("Guarida de bandidos conquistada", salida + _mundo.Ejecutar("/wait 6"));
+
+                    Container cofre = Mundo.Cercano<Container>("piece_chest_wood");
+                    int oro = cofre.GetInventory().CountItems("Coins");
+                    Assert.True(oro > 0);
+                    Vector3 donde = cofre.transform.position;
+                    _mundo.Ejecutar("/goto " + C(donde.x) + " " + C(donde.z - 1f));
+                    Mundo.Mira(cofre.gameObject);
+                    _mundo.Ejecutar("/interact");
+                    Assert.Contains("UI Text Container/item: Coins x" + oro, _mundo.Ejecutar("/screen"));
+                    int antes = P.GetInventory().CountItems("Coins");
+                    _mundo.Ejecutar("/click Take all");
+                    Assert.Equal(antes + oro, P.GetInventory().CountItems("Coins"));
+                    Assert.Equal(0, cofre.GetInventory().NrOfItems());
+                    Assert.DoesNotContain("Container/item", _mundo.Ejecutar("/screen"));
+                    _mundo.Ejecutar("/key Tab");
+                }
+                finally
+                {
+                    Quitar(aqui, 100f);
+                    P.SetGodMode(false);
+                    foreach (ItemDrop.ItemData it in P.GetInventory().GetAllItems().Where(x => !espada && x.m_dropPrefab?.name == "SwordIron").ToList())
+                    {
+                        P.UnequipItem(it, false);
+                        P.GetInventory().RemoveItem(it);
+                    }
+                }
+            });
+        }
+
         [Fact]
         public void GRE20_UnaCeldaLejanaTieneSuCampamentoDelGremio()
         {

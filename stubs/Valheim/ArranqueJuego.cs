@@ -166,6 +166,7 @@ public static class ArranqueJuego
         inv.SetActive(false);
         InventoryGui ig = inv.AddComponent<InventoryGui>();
         ig.m_inventoryRoot = Hijo(inv, "root");
+        inv.AddComponent<Canvas>();
         inv.SetActive(true);
 
         GameObject menu = Hijo(gui, "Menu");
@@ -302,6 +303,12 @@ public static class ArranqueJuego
         if (l.Valor("stack") != null) sd.m_maxStackSize = (int)Numero(l.Valor("stack"));
         if (l.Valor("block") != null) sd.m_blockPower = Numero(l.Valor("block"));
         sd.m_toolTier = (int)Numero(l.Valor("tier"));
+        // durability=<max>: the item wears (a weapon or tool by m_useDurabilityDrain each attack) and starts whole.
+        if (l.Valor("durability") != null)
+        {
+            sd.m_useDurability = true;
+            sd.m_maxDurability = drop.m_itemData.m_durability = Numero(l.Valor("durability"));
+        }
         drop.m_itemData.m_dropPrefab = go;
         // attach=true: the held model, the child the game copies into the hand (blank: the art is absent).
         if (l.Valor("attach") == "true")

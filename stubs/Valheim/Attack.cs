@@ -55,6 +55,9 @@ public class Attack
         if (eitr > 0f && !character.HaveEitr(eitr + 0.1f)) return false;
         character.UseStamina(estamina);
         if (eitr > 0f) character.UseEitr(eitr);
+        // A player's weapon wears as the attack starts.
+        if (weapon != null && weapon.m_shared.m_useDurability && character.IsPlayer())
+            weapon.m_durability = Mathf.Max(0f, weapon.m_durability - weapon.m_shared.m_useDurabilityDrain);
         if (previousAttack != null && timeSinceLastAttack < 0.3f) m_currentAttackCainLevel = previousAttack.m_currentAttackCainLevel + 1;
         if (m_zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) m_zanim.SetTrigger(m_attackAnimation);
         // The attack clips open with their speed event; the animation speed drives the swing.

@@ -1,7 +1,8 @@
-// Stand-in for Valheim's Container (assembly_valheim): a chest; the effects it plays when opened and closed.
+// Stand-in for Valheim's Container (assembly_valheim): a chest; the effects it plays when opened and closed; using it opens
+// it in the inventory window.
 using UnityEngine;
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Container";
     public EffectList m_openEffects = new EffectList();
@@ -25,6 +26,16 @@ public class Container : MonoBehaviour
             nview.GetZDO().Set(s_addedDefaultItems, true);
         }
     }
+
+    // The game asks the chest's owner to open it; on the one machine that is the player, so the window shows it at once.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        InventoryGui.instance?.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     // A new chest is filled from its default drop table once.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -65,7 +65,11 @@ public class Inventory
                     item.m_stack = resto;
                     m_inventory.Add(item);
                 }
-                else cabe = false;
+                else
+                {
+                    item.m_stack = resto;
+                    cabe = false;
+                }
                 break;
             }
         }
@@ -133,6 +137,13 @@ public class Inventory
         foreach (ItemDrop.ItemData item in m_inventory)
             if (item.m_shared.m_name == sh.m_name && item.m_quality == drop.m_itemData.m_quality) cabe += Mathf.Max(0, pila - item.m_stack);
         return cabe >= stack;
+    }
+
+    // Every item of the other inventory that fits moves into this one (a chest's Take all); what doesn't fit stays there.
+    public void MoveAll(Inventory fromInventory)
+    {
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToArray())
+            if (AddItem(item)) fromInventory.RemoveItem(item);
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)

@@ -1,6 +1,9 @@
 // Stand-in for Valheim's InventoryGui (assembly_valheim): the inventory/crafting window. The "Inventory" button
 // (Tab) opens and closes it; a craft started with OnCraftPressed finishes after m_craftDuration with DoCrafting
-// (on the Upgrade tab, SetUpgradeRecipe: the item picked gets one quality more in place).
+// (on the Upgrade tab, SetUpgradeRecipe: the item picked gets one quality more in place). Opened on a chest, it shows what
+// the chest holds (one text per item) and its Take all button.
+using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
 
 public class InventoryGui : MonoBehaviour
@@ -45,6 +48,7 @@ public class InventoryGui : MonoBehaviour
             Hide();
             return;
         }
+        UpdateContainer();
         if (m_craftTimer >= 0f)
         {
             m_craftTimer += Time.deltaTime;
@@ -58,11 +62,13 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => m_instance != null && m_instance.m_inventoryRoot != null && m_instance.m_inventoryRoot.activeSelf;
 
-    public void Show()
+    public void Show(Container container = null)
     {
         if (m_inventoryRoot == null)
             return;
+        m_currentContainer = container;
         m_inventoryRoot.SetActive(true);
+        UpdateContainer();
         Player player = Player.m_localPlayer;
         if (player != null)
             m_openInventoryEffects.Create(player.transform.position, Quaternion.identity);
@@ -74,6 +80,7 @@ public class InventoryGui : MonoBehaviour
             return;
         m_inventoryRoot.SetActive(false);
         m_craftTimer = -1f;
+        m_currentContainer = null;
         Player player = Player.m_localPlayer;
         if (player != null)
             m_closeInventoryEffects.Create(player.transform.position, Quaternion.identity);
@@ -130,5 +137,51 @@ public class InventoryGui : MonoBehaviour
         m_craftRecipe = recipe;
         m_craftUpgradeItem = item;
         m_craftTimer = -1f;
+    }
+
+    // ---- The open chest: its items and the Take all button ----
+
+    public RectTransform m_container;
+    private Container m_currentContainer;
+    private readonly List<TMP_Text> m_containerItems = new List<TMP_Text>();
+
+    // Each frame the window is open: the chest's panel shows while a chest is open, one text per item in it (its name, and
+    // the stack when more than one), and the Take all button.
+    private void UpdateContainer()
+    {
+        if (m_container == null)
+        {
+            m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
+            m_container.SetParent(m_inventoryRoot.transform, false);
+            GameObject boton = new GameObject("TakeAll");
+            boton.transform.SetParent(m_container, false);
+            Texto(boton.transform, "Text").text = Localization.instance.Localize("$inventory_takeall");
+            boton.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(OnTakeAll);
+        }
+        m_container.gameObject.SetActive(m_currentContainer != null);
+        List<ItemDrop.ItemData> items = m_currentContainer != null ? m_currentContainer.GetInventory().GetAllItems() : new List<ItemDrop.ItemData>();
+        while (m_containerItems.Count < items.Count)
+            m_containerItems.Add(Texto(m_container, "item"));
+        for (int i = 0; i < m_containerItems.Count; i++)
+        {
+            m_containerItems[i].gameObject.SetActive(i < items.Count);
+            if (i >= items.Count) continue;
+            string nombre = Localization.instance.Localize(items[i].m_shared.m_name);
+            m_containerItems[i].text = items[i].m_stack > 1 ? nombre + " x" + items[i].m_stack : nombre;
+        }
+    }
+
+    private static TMP_Text Texto(Transform padre, string nombre)
+    {
+        GameObject go = new GameObject(nombre);
+        go.transform.SetParent(padre, false);
+        return go.AddComponent<TextMeshProUGUI>();
+    }
+
+    // Take all: what the chest holds moves into the player's inventory, as much as fits.
+    public void OnTakeAll()
+    {
+        if (m_currentContainer != null && Player.m_localPlayer != null)
+            Player.m_localPlayer.GetInventory().MoveAll(m_currentContainer.GetInventory());
     }
 }

@@ -36,6 +36,7 @@ public class Localization
         AddWord("biome_deepnorth", "Deep North");
         AddWord("biome_ocean", "Ocean");
         AddWord("store_buy", "Buy");
+        AddWord("inventory_takeall", "Take all");
     }
 
     public string GetSelectedLanguage() => m_language;

@@ -23,14 +23,16 @@ namespace PRIRONOR.Espada
             yield return AccessTools.Method(typeof(Attack), "OnAttackTrigger");
         }
 
-        static void Prefix(Attack __instance, out float __state)
+        static void Prefix(Attack __instance, object[] __args, out float __state)
         {
             __state = -1f;
-            var w = Weapon(__instance);
-            if (Owner(__instance) != Player.m_localPlayer) return; // solo el jugador
+            // Start recibe el dueño y el arma como argumentos: el ataque (una copia nueva) aún no los tiene.
+            bool inicio = __args.Length > 5;
+            var w = inicio ? __args[5] as ItemDrop.ItemData : Weapon(__instance);
+            if ((inicio ? __args[0] as Humanoid : Owner(__instance)) != Player.m_localPlayer) return; // solo el jugador
             if (w != _armaCuidada) { _armaCuidada = w; _credito = 0f; }
             if (w != null && w.m_durability >= w.GetMaxDurability()) _credito = 0f;
-            if (w != null && Owner(__instance) == Player.m_localPlayer) __state = w.m_durability;
+            if (w != null) __state = w.m_durability;
         }
 
         static void Postfix(Attack __instance, float __state)

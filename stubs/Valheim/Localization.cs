@@ -68,6 +68,7 @@ public class Localization
         AddWord("piece_artisanstation", "Artisan table");
         AddWord("piece_stonecutter", "Stonecutter");
         AddWord("enemy_gdking", "The Elder");
+        AddWord("inventory_takeall", "Take all");
     }
 
     public string GetSelectedLanguage() => m_language;

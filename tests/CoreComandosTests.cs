@@ -349,6 +349,7 @@ namespace MT.Tests
         public void PlanoGuardadoTrasVerOtroNoLlevaSusFantasmas()
         {
             var puestas = new List<GameObject>();
+            Vector3 donde = P.transform.position;
             try
             {
                 _mundo.Ejecutar("/goto -60 300");
@@ -363,7 +364,7 @@ namespace MT.Tests
                 if (VentanaPlanos.Abierta) _mundo.Ejecutar("/key F7");
                 Planos.Borrar("cabana");
                 foreach (GameObject go in puestas) if (go != null) ZNetScene.instance.Destroy(go);
-                _mundo.Ejecutar("/frames 1");
+                _mundo.Ejecutar(FormattableString.Invariant($"/goto {donde.x} {donde.z}"));
             }
         }
 

@@ -298,20 +298,23 @@ namespace MT.Tests
             PRIRONOR.Core.Mapa.LugaresMapa.Registrar("gremio_campamento", null, "gremio_map_camp");
             GameObject avistador = new GameObject("avistador");
             avistador.AddComponent<PRIRONOR.Gremio.Mundo.AvistadorCampamentos>();
-            try
+            ConRestauro(() =>
             {
-                string salida = _mundo.Ejecutar("/goto 100 100", "gremio_campamentos", "/wait 4");
-                Assert.Contains("Cell 0,0: has a camp", salida);
-                Assert.Contains("Sighted: Guild camp. Marked on your map.", salida);
-                Assert.DoesNotContain("Sighted: Guild camp", _mundo.Ejecutar("/wait 10"));
-                Assert.Contains("/name: Guild camp", _mundo.Ejecutar("/key M", "/screen", "/key M"));
-            }
-            finally
-            {
-                Object.Destroy(avistador);
-                ConfigViajes.CampamentosEnMapa.Value = false;
-                PRIRONOR.Core.Mapa.MarcasLugares.Olvidar("gremio_campamento", P.transform.position, 2000f);
-            }
+                try
+                {
+                    string salida = _mundo.Ejecutar("/goto 100 100", "gremio_campamentos", "/wait 4");
+                    Assert.Contains("Cell 0,0: has a camp", salida);
+                    Assert.Contains("Sighted: Guild camp. Marked on your map.", salida);
+                    Assert.DoesNotContain("Sighted: Guild camp", _mundo.Ejecutar("/wait 10"));
+                    Assert.Contains("/name: Guild camp", _mundo.Ejecutar("/key M", "/screen", "/key M"));
+                }
+                finally
+                {
+                    Object.Destroy(avistador);
+                    ConfigViajes.CampamentosEnMapa.Value = false;
+                    PRIRONOR.Core.Mapa.MarcasLugares.Olvidar("gremio_campamento", P.transform.position, 2000f);
+                }
+            });
         }
 
         [Fact]

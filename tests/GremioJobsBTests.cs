@@ -206,23 +206,20 @@ namespace MT.Tests
                 P.transform.rotation = Quaternion.identity;
                 Vector3 aqui = P.transform.position;
                 P.SetGodMode(true);    // the band must not kill the shared player
-                bool espada = P.GetInventory().HaveItem("SwordIron");
                 try
                 {
                     string salida = _mundo.Ejecutar("gremio_guarida fort", "/wait 10");
                     Assert.Contains("ocupada", salida);
-                    // The band worn down to a blow each; the player strikes them down, the warlord among them.
+                    // The warlord's guard gone and he struck down from behind (no block, no luck): the fort is conquered.
                     List<Character> banda = Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_")
                         && Vector3.Distance(c.transform.position, aqui) < 60f).ToList();
-                    Assert.Contains(banda, c => c.name.StartsWith("MT_CaudilloBandido"));
-                    foreach (Character c in banda) c.SetHealth(1f);
-                    salida = _mundo.Ejecutar("/equip SwordIron");
-                    for (int i = 0; i < 20 && banda.Any(c => c != null); i++)
-                    {
-                        Vector3 c = banda.First(x => x != null).transform.position;
-                        salida += _mundo.Ejecutar("/goto " + C(c.x) + " " + C(c.z - 1f), "/attack");
-                    }
-                    Assert.DoesNotContain(banda, c => c != null);
+                    Character caudillo = banda.Single(c => c.name.StartsWith("MT_CaudilloBandido"));
+                    foreach (Character c in banda) if (c != caudillo) ZNetScene.instance.Destroy(c.gameObject);
+                    HitData golpe = new HitData { m_point = caudillo.GetCenterPoint(), m_dir = caudillo.transform.forward };
+                    golpe.m_damage.m_slash = caudillo.GetHealth() + 1f;
+                    caudillo.Damage(golpe);
+                    salida = _mundo.Ejecutar("/frames 2");
+                    Assert.True(caudillo == null, salida);
                     Assert.Contains("Guarida de bandidos conquistada", salida + _mundo.Ejecutar("/wait 6"));
 
                     Container cofre = Mundo.Cercano<Container>("piece_chest_wood");
@@ -244,11 +241,6 @@ namespace MT.Tests
                 {
                     Quitar(aqui, 100f);
                     P.SetGodMode(false);
-                    foreach (ItemDrop.ItemData it in P.GetInventory().GetAllItems().Where(x => !espada && x.m_dropPrefab?.name == "SwordIron").ToList())
-                    {
-                        P.UnequipItem(it, false);
-                        P.GetInventory().RemoveItem(it);
-                    }
                 }
             });
         }

@@ -443,7 +443,23 @@ public static class ArranqueJuego
         if (c is Humanoid)
             go.AddComponent<VisEquipment>();
         c.m_name = "$enemy_" + l.Nombre.ToLowerInvariant();
-        go.AddComponent<MonsterAI>();
+        MonsterAI ai = go.AddComponent<MonsterAI>();
+        // A tameable animal (tame=<food>,...): the foods it eats, each keeping it fed fed= seconds; a mount's saddle (saddle=<item>)
+        // is a hidden child until it is put on.
+        string comidas = l.Valor("tame");
+        if (comidas != null)
+        {
+            Tameable t = go.AddComponent<Tameable>();
+            t.m_fedDuration = Numero(l.Valor("fed"));
+            foreach (string comida in comidas.Split(','))
+                ai.m_consumeItems.Add(s_prefabs[comida].GetComponent<ItemDrop>());
+            if (l.Valor("saddle") != null)
+            {
+                t.m_saddleItem = s_prefabs[l.Valor("saddle")];
+                t.m_saddle = Hijo(go, "saddle").AddComponent<Sadle>();
+                t.m_saddle.gameObject.SetActive(false);
+            }
+        }
         // Health, faction, boss and drops as the list gives them; the name word is the prefab's name, as for items.
         if (float.TryParse(l.Valor("health"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float vida))
             c.m_health = vida;

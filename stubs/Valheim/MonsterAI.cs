@@ -46,13 +46,14 @@ public class MonsterAI : BaseAI
         Humanoid humanoid = m_character as Humanoid;
         UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
         m_timeSinceAttacking += dt;
+        // Food it eats lying near comes before the chase.
+        if (UpdateConsumeItem(dt)) return true;
         if (m_targetCreature != null)
         {
             SetAlerted(true);
             Perseguir(humanoid, dt);
             return true;
         }
-        if (UpdateConsumeItem(dt)) return true;
         if (m_follow != null)
         {
             Follow(m_follow, dt);
@@ -169,7 +170,7 @@ public class MonsterAI : BaseAI
             ZSyncAnimation anim = GetComponent<ZSyncAnimation>();
             if (anim != null) anim.SetTrigger("consume");
             if (comida.m_itemData.m_stack > 1) comida.m_itemData.m_stack--;
-            else Destroy(comida.gameObject);
+            else ZNetScene.instance.Destroy(comida.gameObject);
             m_onConsumedItem?.Invoke(comida);
         }
         return true;

@@ -9,15 +9,18 @@ public class Tameable : MonoBehaviour
 
     private Character m_character;
     private MonsterAI m_monsterAI;
+    private ZNetView m_nview;
     private float m_ultimaComida = -99999f;
-    private float m_tiempoRestante = -1f;
+    // How tame it is, 0 (wild) to 1: the part of m_tamingTime gone by; a raise shortens the time left.
+    private float m_tameness;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_character = GetComponent<Character>();
         if (m_character != null) m_character.m_onDeath += OnDeath;
-        GetComponent<ZNetView>()?.Register("AddSaddle", RPC_AddSaddle);
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register("AddSaddle", RPC_AddSaddle);
         m_monsterAI = GetComponent<MonsterAI>();
         if (m_monsterAI != null) m_monsterAI.m_onConsumedItem += OnConsumedItem;
     }
@@ -31,21 +34,21 @@ public class Tameable : MonoBehaviour
             if (m_monsterAI != null) m_monsterAI.m_onConsumedItem += OnConsumedItem;
         }
         if (m_startsTamed && m_character != null) m_character.SetTamed(true);
-        if (m_tiempoRestante < 0f) m_tiempoRestante = m_tamingTime;
     }
 
     public bool IsHungry() => Time.time - m_ultimaComida > m_fedDuration;
 
-    // Fed and with a player near, the animal grows tame; when the time runs out it is tamed.
+    // Fed and with a player near, the animal grows tame; the time left is kept in the ZDO (s_tameTimeLeft) and in m_tameness,
+    // whichever says less; when it runs out the animal is tamed.
     private void Update()
     {
-        if (m_character == null || m_character.IsTamed() || m_character.IsDead() || IsHungry()) return;
-        Player cerca = null;
-        foreach (Player p in Player.GetAllPlayers())
-            if (p != null && Vector3.Distance(p.transform.position, transform.position) < 30f) { cerca = p; break; }
-        if (cerca == null) return;
-        m_tiempoRestante -= Time.deltaTime;
-        if (m_tiempoRestante <= 0f) Tame();
+        if (m_character == null || m_character.IsTamed() || m_character.IsDead() || m_nview == null || !m_nview.IsValid()) return;
+        ZDO zdo = m_nview.GetZDO();
+        float restante = Mathf.Min(zdo.GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime), (1f - m_tameness) * m_tamingTime);
+        if (!IsHungry() && Player.GetClosestPlayer(transform.position, 30f) != null) restante -= Time.deltaTime;
+        zdo.Set(ZDOVars.s_tameTimeLeft, restante);
+        m_tameness = 1f - restante / m_tamingTime;
+        if (restante <= 0f) Tame();
     }
 
     private void OnConsumedItem(ItemDrop item)
@@ -58,6 +61,8 @@ public class Tameable : MonoBehaviour
         if (m_character == null || m_character.IsTamed()) return;
         m_character.SetTamed(true);
         if (m_monsterAI != null) m_monsterAI.SetFollowTarget(null);
+        // The nearest player is told.
+        Player.GetClosestPlayer(transform.position, 30f)?.Message(MessageHud.MessageType.Center, m_character.m_name + " $hud_tamedone");
     }
 
     public Sadle m_saddle;

@@ -69,6 +69,7 @@ public class Localization
         AddWord("piece_stonecutter", "Stonecutter");
         AddWord("enemy_gdking", "The Elder");
         AddWord("inventory_takeall", "Take all");
+        AddWord("hud_tamedone", "is tamed");
     }
 
     public string GetSelectedLanguage() => m_language;

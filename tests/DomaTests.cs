@@ -46,8 +46,10 @@ namespace MT.Tests
                 Assert.Contains("1 companions will respect the animals.",
                     _mundo.Ejecutar("/interact", "/frames 1", "/click Orders", "/frames 1", "/click Respect the animals"));
                 jabali = _mundo.Poner<Character>("/spawn Boar 8");
-                // A Boar fed before: a minute of taming left.
+                // A Boar fed before: a minute of taming left. It looks for food every frame, so it finds the Raspberry before it
+                // runs off after someone.
                 jabali.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameTimeLeft, 60f);
+                jabali.GetComponent<MonsterAI>().m_consumeSearchInterval = 0f;
                 Mundo.Mira(k.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/frames 1", "/click Orders", "/frames 1", "/click Feed the animal");
                 Assert.Contains("[Chat] Aleksander Kalman: Here, some Raspberry for you.", salida);

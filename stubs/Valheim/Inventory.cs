@@ -139,13 +139,6 @@ public class Inventory
         return cabe >= stack;
     }
 
-    // Every item of the other inventory that fits moves into this one (a chest's Take all); what doesn't fit stays there.
-    public void MoveAll(Inventory fromInventory)
-    {
-        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToArray())
-            if (AddItem(item)) fromInventory.RemoveItem(item);
-    }
-
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;

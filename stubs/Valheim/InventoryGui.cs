@@ -3,6 +3,7 @@
 // (on the Upgrade tab, SetUpgradeRecipe: the item picked gets one quality more in place). Opened on a chest, it shows what
 // the chest holds (one text per item) and its Take all button.
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 
@@ -178,10 +179,12 @@ public class InventoryGui : MonoBehaviour
         return go.AddComponent<TextMeshProUGUI>();
     }
 
-    // Take all: what the chest holds moves into the player's inventory, as much as fits.
-    public void OnTakeAll()
+    // Take all: what the chest holds moves into the player's inventory, as much as fits; what doesn't fit stays in the chest.
+    private void OnTakeAll()
     {
-        if (m_currentContainer != null && Player.m_localPlayer != null)
-            Player.m_localPlayer.GetInventory().MoveAll(m_currentContainer.GetInventory());
+        if (m_currentContainer == null || Player.m_localPlayer == null) return;
+        Inventory cofre = m_currentContainer.GetInventory();
+        foreach (ItemDrop.ItemData item in cofre.GetAllItems().ToArray())
+            if (Player.m_localPlayer.GetInventory().AddItem(item)) cofre.RemoveItem(item);
     }
 }

@@ -70,6 +70,18 @@ public class Localization
         AddWord("enemy_gdking", "The Elder");
         AddWord("inventory_takeall", "Take all");
         AddWord("hud_tamedone", "is tamed");
+        AddWord("msg_nomore", "You can't eat any more");
+        AddWord("msg_isfull", "You are full");
+        AddWord("msg_food_done", "Your food has worn off");
+        AddWord("msg_cantconsume", "You can't consume this");
+        AddWord("msg_cantsleep", "You can only sleep at night");
+        AddWord("msg_bedneedroof", "A bed needs a roof");
+        AddWord("msg_goodmorning", "Good morning");
+        AddWord("msg_noprocessableitems", "You have nothing that can be processed");
+        AddWord("hud_powernotready", "Power not ready");
+        AddWord("piece_armorstand_cantattach", "Can't attach that");
+        AddWord("piece_container_empty", "Empty");
+        AddWord("item_coins", "Coins");
     }
 
     public string GetSelectedLanguage() => m_language;

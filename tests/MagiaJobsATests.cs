@@ -183,6 +183,27 @@ namespace MT.Tests
             });
         }
 
+        // MAG-12 invocar_bestia: the saddled Lox, ridden (/interact on it), outlives its 45 s; got off, it goes about 45 s later.
+        [Fact]
+        public void Mag12_LaBestiaMontadaNoSeVaALos45s()
+        {
+            ComoMago(p =>
+            {
+                Elegir("invocar_bestia");
+                p.AddEitr(p.GetMaxEitr());
+                _mundo.Ejecutar("/hold Mouse0", "/wait 3", "/release Mouse0", "/wait 2");
+                Character lox = Mundo.Cercano<Character>("Lox");
+                Mundo.Mira(lox.gameObject);
+                Assert.Contains("HoverText: Lox / [E] Ride", _mundo.Ejecutar("/screen"));
+                _mundo.Ejecutar("/interact", "/wait 60");
+                Assert.True(lox != null && lox.GetComponent<Tameable>().m_saddle.HaveValidUser());
+                _mundo.Ejecutar("/interact", "/wait 40");
+                Assert.True(lox != null && !p.IsAttached());
+                _mundo.Ejecutar("/wait 8");
+                Assert.True(lox == null);
+            });
+        }
+
         [Fact]
         public void Mag13_LevitarHaceVolarYOtroClicAterriza()
         {

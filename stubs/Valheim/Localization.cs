@@ -70,6 +70,7 @@ public class Localization
         AddWord("enemy_gdking", "The Elder");
         AddWord("inventory_takeall", "Take all");
         AddWord("hud_tamedone", "is tamed");
+        AddWord("hud_ride", "Ride");
     }
 
     public string GetSelectedLanguage() => m_language;

@@ -82,6 +82,7 @@ public class Localization
         AddWord("piece_armorstand_cantattach", "Can't attach that");
         AddWord("piece_container_empty", "Empty");
         AddWord("item_coins", "Coins");
+        AddWord("hud_ride", "Ride");
     }
 
     public string GetSelectedLanguage() => m_language;

@@ -384,6 +384,43 @@ namespace MT.Tests
             finally { Quitar(k); }
         }
 
+        // CORE-65: with the leader sitting on a bench, his companion sits on the free bench beside it; with the leader on a
+        // Karve's deck, he boards and takes one of its seats.
+        [Fact]
+        public void ElCompaneroSeSientaEnElBancoLibreYSeSientaABordo()
+        {
+            Vector3 antes = P.transform.position;
+            _mundo.Ejecutar($"/goto {antes.x + 40f:0} {antes.z:0}");
+            Character k = Kalman();
+            Chair a = null, b = null;
+            Ship barco = null;
+            try
+            {
+                a = _mundo.Poner<Chair>("/place piece_bench01");
+                _mundo.Ejecutar($"/goto {antes.x + 42f:0} {antes.z:0}");
+                b = _mundo.Poner<Chair>("/place piece_bench01");
+                _mundo.Ejecutar(System.FormattableString.Invariant($"/goto {a.transform.position.x} {a.transform.position.z}"));
+                Mundo.Mira(a.gameObject);
+                _mundo.Ejecutar("/interact", "/wait 8");
+                Assert.True(P.IsSitting());
+                Assert.True(Vector3.Distance(k.transform.position, b.m_attachPoint.position) < 0.1f, k.transform.position + " " + b.m_attachPoint.position);
+                _mundo.Ejecutar("/hold W", "/frames 2", "/release W");
+                Assert.False(P.IsAttached());
+
+                _mundo.Ejecutar($"/goto {antes.x + 40f:0} {antes.z + 20f:0}");
+                barco = _mundo.Poner<Ship>("/place Karve");
+                _mundo.Ejecutar(System.FormattableString.Invariant($"/goto {barco.transform.position.x} {barco.transform.position.z}"), "/wait 2");
+                Assert.Same(barco, P.GetStandingOnShip());
+                Assert.Contains(barco.GetComponentsInChildren<Chair>(), s => Vector3.Distance(k.transform.position, s.m_attachPoint.position) < 0.1f);
+            }
+            finally
+            {
+                if (P.IsAttached()) _mundo.Ejecutar("/hold W", "/frames 2", "/release W");
+                Quitar(a, b, barco, k);
+                _mundo.Ejecutar($"/goto {antes.x:0} {antes.z:0}");
+            }
+        }
+
         // CORE-66: the creature prefab MT Potencias registers is made a human NPC: the player's body, a look, a backpack with gold and meads.
         [Fact]
         public void ElPrefabHumanizadoTieneCuerpoMochilaYOro()

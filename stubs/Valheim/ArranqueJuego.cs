@@ -395,6 +395,24 @@ public static class ArranqueJuego
             punto.transform.localPosition = new Vector3(0f, 0.5f, 0f);
             cama.m_spawnPoint = punto.transform;
         }
+        // A seat: its sitter sits at its attach point, on top of it.
+        Chair silla = go.GetComponent<Chair>();
+        if (silla != null)
+            Asiento(silla, false);
+        // A boat (it doesn't sail): its hull a box of deck=<width>x<length>, and seats=<n> seats on it, in pairs across.
+        if (go.GetComponent<Ship>() != null)
+        {
+            string[] cubierta = l.Valor("deck").Split('x');
+            float ancho = Numero(cubierta[0]), largo = Numero(cubierta[1]);
+            go.GetComponent<BoxCollider>().size = new Vector3(ancho, 1f, largo);
+            int n = (int)Numero(l.Valor("seats"));
+            for (int i = 0; i < n; i++)
+            {
+                GameObject banco = Hijo(go, "seat" + i);
+                banco.transform.localPosition = new Vector3((i % 2 == 0 ? -1f : 1f) * (ancho / 2f - 0.5f), 0f, ((i / 2 + 1f) / ((n + 1) / 2 + 1f) - 0.5f) * largo);
+                Asiento(banco.AddComponent<Chair>(), true);
+            }
+        }
         CookingStation parrilla = go.GetComponent<CookingStation>();
         if (parrilla != null)
         {
@@ -433,6 +451,13 @@ public static class ArranqueJuego
                 ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Tool, ItemDrop.ItemData.ItemType.Torch);
         }
         return go;
+    }
+
+    private static void Asiento(Chair silla, bool barco)
+    {
+        silla.m_attachPoint = Hijo(silla.gameObject, "attachpoint").transform;
+        silla.m_attachPoint.localPosition = new Vector3(0f, 0.5f, 0f);
+        silla.m_inShip = barco;
     }
 
     private static GameObject CrearCriatura(Linea l)

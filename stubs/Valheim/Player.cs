@@ -76,6 +76,7 @@ public class Player : Humanoid
     private bool m_attached;
     private string m_attachAnimation = "";
     private bool m_attachedToShip;
+    private Transform m_attachPoint;
     private bool m_sleeping;
 
     private string m_guardianPower = "";
@@ -235,6 +236,7 @@ public class Player : Humanoid
         base.CustomFixedUpdate(fixedDeltaTime);
         if (IsDead()) return;
         UpdateTeleport(fixedDeltaTime);
+        UpdateAttach();
         UpdateStats(fixedDeltaTime);
         if (m_dodgeTimer > 0f) m_dodgeTimer -= fixedDeltaTime;
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown -= fixedDeltaTime;
@@ -719,7 +721,7 @@ public class Player : Humanoid
     public bool IsSleeping() => m_sleeping;
     public override bool IsAttached() => m_attached;
     public bool IsAttachedToShip() => m_attached && m_attachedToShip;
-    public Ship GetStandingOnShip() => null;
+    public Ship GetStandingOnShip() => IsOnGround() ? Ship.DeJugador(this) : null;
 
     // A build tool (hammer, hoe, cultivator) in the right hand: its piece table puts the player in place mode.
     public bool InPlaceMode() => m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
@@ -963,6 +965,7 @@ public class Player : Humanoid
         m_attached = true;
         m_attachAnimation = attachAnimation;
         m_attachedToShip = onShip;
+        m_attachPoint = attachPoint;
         transform.position = attachPoint.position;
         transform.rotation = attachPoint.rotation;
         SetMoveDir(Vector3.zero);
@@ -976,6 +979,20 @@ public class Player : Humanoid
         m_attached = false;
         m_attachAnimation = "";
         m_attachedToShip = false;
+        m_attachPoint = null;
+    }
+
+    // Attached, the player stays at the attach point; it gets up when the seat is gone.
+    private void UpdateAttach()
+    {
+        if (!m_attached) return;
+        if (m_attachPoint == null)
+        {
+            AttachStop();
+            return;
+        }
+        transform.position = m_attachPoint.position;
+        transform.rotation = m_attachPoint.rotation;
     }
 
     // Falling asleep and waking up (Game.UpdateSleeping): the morning greets the sleeper.

@@ -11,6 +11,13 @@ public class Ship : MonoBehaviour
 
     private void Awake()
     {
+        // A placement ghost (no ZDO) is no boat.
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview != null && nview.GetZDO() == null)
+        {
+            enabled = false;
+            return;
+        }
         s_currentShips.Add(this);
     }
 
@@ -41,13 +48,13 @@ public class Ship : MonoBehaviour
         }
     }
 
-    public static Ship GetLocalShip()
+    public static Ship GetLocalShip() => Player.m_localPlayer != null ? DeJugador(Player.m_localPlayer) : null;
+
+    // The ship a player is aboard, or null.
+    internal static Ship DeJugador(Player p)
     {
-        Player yo = Player.m_localPlayer;
-        if (yo == null)
-            return null;
         foreach (Ship s in s_currentShips)
-            if (s != null && s.m_players.Contains(yo))
+            if (s != null && s.m_players.Contains(p))
                 return s;
         return null;
     }

@@ -30,16 +30,10 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    // The rider moves with the mount; one who got off another way (a move, a jump) is no longer its user.
+    // A rider who got off another way (a move, a jump) is no longer its user.
     private void LateUpdate()
     {
-        if (!HaveValidUser())
-        {
-            m_user = null;
-            return;
-        }
-        m_user.transform.position = transform.position;
-        m_user.transform.rotation = transform.rotation;
+        if (!HaveValidUser()) m_user = null;
     }
 
     // The saddle taken off or the mount gone: the rider is put down.

@@ -177,6 +177,40 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void OJO04_ConElOjoPuestoTensarElArcoAmpliaYSoltarloDispara()
+        {
+            Camera cam = Camera.main;
+            float base_ = cam.fieldOfView;
+            Player p = Player.m_localPlayer;
+            try
+            {
+                _mundo.Ejecutar("/equip MT_OjoVistaLejana", "/give ArrowWood 5", "/equip Bow", "/hold Mouse0", "/frames 90");
+                int flechas = Item("ArrowWood").m_stack;
+                Assert.True(VistaLejana.ConArco);
+                Assert.Equal(base_ / MTOjosPlugin.ZoomArco.Value, cam.fieldOfView, 2);
+
+                // Let go: the arrow flies and the view comes back.
+                _mundo.Ejecutar("/release Mouse0", "/frames 30");
+                Assert.Equal(flechas - 1, Item("ArrowWood").m_stack);
+                Assert.False(VistaLejana.ConArco);
+                Assert.Equal(base_, cam.fieldOfView, 2);
+            }
+            finally
+            {
+                _mundo.Ejecutar("/release Mouse0");
+                foreach (Projectile flecha in Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
+                    ZNetScene.instance.Destroy(flecha.gameObject);
+                foreach (string dado in new[] { "Bow", "ArrowWood" })
+                    if (Item(dado) is ItemDrop.ItemData item)
+                    {
+                        p.UnequipItem(item, false);
+                        p.GetInventory().RemoveItem(item);
+                    }
+                Limpiar();
+            }
+        }
+
+        [Fact]
         public void OJO05_PrevisionMuestraElFantasmaDelAtaqueQueViene()
         {
             IrA(2000f, -2000f);

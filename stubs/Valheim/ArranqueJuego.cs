@@ -351,6 +351,12 @@ public static class ArranqueJuego
         if (animacion != null)
             sd.m_attack.m_attackAnimation = animacion;
         sd.m_attack.m_attackType = Enumerado(l.Valor("attack"), sd.m_attack.m_attackType);
+        // draw=<seconds>: a bow the player draws (m_bowDraw), fully in that many seconds at skill 0.
+        if (l.Valor("draw") != null)
+        {
+            sd.m_attack.m_bowDraw = true;
+            sd.m_attack.m_drawDurationMin = Numero(l.Valor("draw"));
+        }
         // A melee weapon's model (blank: the art is absent) is its "attach" child, with the swing's trail.
         if (Array.IndexOf(ArmasConEstela, sd.m_skillType) >= 0)
             Hijo(go, "attach").AddComponent<MeleeWeaponTrail>();

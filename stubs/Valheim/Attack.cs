@@ -21,11 +21,14 @@ public class Attack
     public float m_attackRayWidth;
     public int m_attackChainLevels;
     public float m_drawDurationMin;
+    // A bow: the player draws it while the attack button is held (m_drawDurationMin seconds at skill 0) and it shoots as it is let go.
+    public bool m_bowDraw;
     public float m_attackAngle = 90f;
     public float m_duracionAtaque = 0.8f;
     public float m_momentoGolpe = 0.35f;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
+    public float m_projectileVelMin = 2f;
 
     [NonSerialized] private Humanoid m_character;
     [NonSerialized] private ItemDrop.ItemData m_weapon;
@@ -36,9 +39,11 @@ public class Attack
     [NonSerialized] private bool m_golpeDado;
     [NonSerialized] private bool m_parado;
     [NonSerialized] private bool m_estelaDada;
+    [NonSerialized] private float m_attackDrawPercentage;
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment,
         ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
@@ -46,6 +51,7 @@ public class Attack
         m_weapon = weapon;
         m_zanim = zanim;
         m_animEvent = animEvent;
+        m_attackDrawPercentage = attackDrawPercentage;
         // A bow shoots its ammo: none in the inventory, no shot (the game says "out of" it).
         m_ammoItem = m_attackType == AttackType.Projectile && m_attackProjectile == null ? FindAmmo(character, weapon) : null;
         if (m_attackType == AttackType.Projectile && m_attackProjectile == null && m_ammoItem == null) return false;
@@ -192,8 +198,9 @@ public class Attack
         }
         GameObject go = UnityEngine.Object.Instantiate(prefab, origen, Quaternion.LookRotation(dir));
         Projectile proyectil = go.GetComponent<Projectile>();
+        // A drawn bow's arrow flies faster the further it was drawn.
         if (proyectil != null)
-            proyectil.Setup(m_character, dir * m_projectileVel, -1f, golpe, m_weapon, m_ammoItem);
+            proyectil.Setup(m_character, dir * (m_bowDraw ? Mathf.Lerp(m_projectileVelMin, m_projectileVel, m_attackDrawPercentage) : m_projectileVel), -1f, golpe, m_weapon, m_ammoItem);
     }
 
     public EffectList m_startEffect = new EffectList();

@@ -142,7 +142,8 @@ public class Humanoid : Character
             m_currentAttack = null;
         }
         Attack ataque = plantilla.Clone();
-        if (!ataque.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, arma, m_previousAttack, m_timeSinceLastAttack, secondaryAttack ? 1f : 0f))
+        // A bow let go shoots with its draw; an attack started with no draw running (a creature's, the host's /attack) as if drawn fully.
+        if (!ataque.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, arma, m_previousAttack, m_timeSinceLastAttack, IsDrawingBow() ? GetAttackDrawPercentage() : 1f))
             return false;
         if (target != null)
         {
@@ -155,8 +156,10 @@ public class Humanoid : Character
         return true;
     }
 
-    // Seconds the bow has been held drawn (the stand-in's attacks are released at once, so it stays 0 unless a draw runs).
+    // Seconds the bow has been held drawn (the player's attack button held with a bow: Player.TensarArco), 0 when no draw runs.
     protected float m_attackDrawTime;
+
+    public override bool IsDrawingBow() => m_attackDrawTime > 0f && GetCurrentWeapon()?.m_shared.m_attack?.m_bowDraw == true;
 
     // How far the bow is drawn, 0-1: the draw time over the weapon's draw duration, shorter with skill.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -197,8 +197,8 @@ public class Player : Humanoid
             if (m_blocking && mover.sqrMagnitude > 0f) Dodge(m_moveDir);
             else Jump();
         }
-        // A press is kept for half a second, so a swing asked for during another one follows it.
-        if (ZInput.GetButtonDown("Attack"))
+        // A press is kept for half a second, so a swing asked for during another one follows it; a bow draws instead.
+        if (!TensarArco(ZInput.GetButton("Attack")) && ZInput.GetButtonDown("Attack"))
         {
             m_queuedAttackTimer = 0.5f;
             m_queuedSecondAttackTimer = 0f;
@@ -214,6 +214,24 @@ public class Player : Humanoid
         if (m_queuedSecondAttackTimer > 0f && StartAttack(null, true)) m_queuedSecondAttackTimer = 0f;
         if (mover.sqrMagnitude > 0f && InEmote()) StopEmote();
         if ((mover.sqrMagnitude > 0f || ZInput.GetButtonDown("Jump")) && IsAttached()) AttachStop();
+    }
+
+    // A bow (m_bowDraw) draws while the attack button is held and shoots with that draw as it is let go; false for other weapons.
+    private bool TensarArco(bool pulsado)
+    {
+        ItemDrop.ItemData arma = GetCurrentWeapon();
+        if (arma?.m_shared.m_attack == null || !arma.m_shared.m_attack.m_bowDraw)
+        {
+            m_attackDrawTime = 0f;
+            return false;
+        }
+        if (pulsado && (m_attackDrawTime > 0f || !InAttack())) m_attackDrawTime += Time.deltaTime;
+        else if (!pulsado && m_attackDrawTime > 0f)
+        {
+            StartAttack(null, false);
+            m_attackDrawTime = 0f;
+        }
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

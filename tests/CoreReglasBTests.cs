@@ -181,7 +181,7 @@ namespace MT.Tests
                 string salida = _mundo.Ejecutar(comidas.SelectMany(c => new[] { "/give " + c, "/use " + c }).Concat(new[] { "/frames 2", "/screen" }).ToArray());
                 Assert.Equal(4, P.GetFoods().Count);
                 Assert.Contains("UI Text Food/foodtime2(Clone): 15m", salida);
-                Assert.DoesNotContain("msg_isfull", salida);
+                Assert.DoesNotContain("You are full", salida);
             }
             finally
             {
@@ -227,7 +227,7 @@ namespace MT.Tests
                 P.UseStamina(20f);   // a day's effort
                 _mundo.Ejecutar("/time 0.8");
                 Mundo.Mira(cama.gameObject);
-                Assert.Contains("[msg_bedneedroof]", _mundo.Ejecutar("/interact"));
+                Assert.Contains("[Center] A bed needs a roof", _mundo.Ejecutar("/interact"));
                 // A roof built over the bed as the hammer does: each piece on top of the one the player looks at.
                 string obra = _mundo.Ejecutar("/place woodwall", "/place woodwall", "/place wood_floor");
                 techo = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(p => p.GetComponent<Bed>() == null && Vector3.Distance(p.transform.position, cama.transform.position) < 2f).ToArray();
@@ -235,7 +235,7 @@ namespace MT.Tests
                 Mundo.Mira(cama.gameObject);
                 string salida = _mundo.Ejecutar("/interact", "/wait 6");
                 Assert.True(salida.Contains("Interacting with bed."), salida);
-                Assert.Contains("[Center] [msg_goodmorning]", salida);
+                Assert.Contains("[Center] Good morning", salida);
                 Assert.Matches(@"\[Center\] You (wake up|rest)", salida);
                 Assert.Equal(0f, Esfuerzo.Hoy(P));
                 Assert.False(P.GetSEMan().HaveStatusEffect(SE_Trasnochado.Hash));

@@ -349,6 +349,20 @@ namespace MT.Tests
             Assert.True(conRango > sinRango * 1.1f, sinRango + " -> " + conRango);
         }
 
+        [Fact]
+        public void ESP12_ElAstaMaestraGolpeaMasFuerteAUnLoxQueAUnJabali()
+        {
+            Rango(0);
+            P.m_customData["PRIRONOR.Espada.XP.Arma.Polearms"] = "20000";
+            _mundo.Ejecutar("/equip AtgeirBronze", "/spawn Lox 2");
+            float aLox = Golpe(Cercano("Lox"));
+            Despejar();
+            _mundo.Ejecutar("/spawn Boar 2");
+            float aJabali = Golpe(Cercano("Boar"));
+            // Counter-cut against the big at King rank: +12 % on the Lox only.
+            Assert.True(aLox > aJabali * 1.08f, aJabali + " -> " + aLox);
+        }
+
         // The damage of one swing at a foe that faces the player, steady and at full health.
         private float Golpe(Character c)
         {

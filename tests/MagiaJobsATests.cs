@@ -249,6 +249,26 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void Mag16_UnCofreDelTesoroNuevoTraeElPergaminoDeGravedadQueEnsena()
+        {
+            float antes = MTMagiaPlugin.CofreGravedad.Value;
+            MTMagiaPlugin.CofreGravedad.Value = 1f;
+            ComoMago(p =>
+            {
+                p.m_customData.Remove("PRIRONOR.Magia.Aprendidos");
+                Container cofre = _mundo.Poner<Container>("/spawn TreasureChest_mountains 2");
+                try
+                {
+                    Mundo.Mira(cofre.gameObject);
+                    Assert.Contains("UI Text Container/item: Gravity scroll", _mundo.Ejecutar("/interact", "/screen"));
+                    _mundo.Ejecutar("/click Take all", "/key Tab", "/use MT_PergaminoGravedad");
+                    Assert.NotEmpty(Pergaminos.Known(p));
+                }
+                finally { ZNetScene.instance.Destroy(cofre.gameObject); MTMagiaPlugin.CofreGravedad.Value = antes; }
+            }, despierto: false);
+        }
+
+        [Fact]
         public void Mag17_LaVaritaFabricadaDespiertaLaMagiaYElBastonSeGastaAlLanzar()
         {
             ComoMago(p =>

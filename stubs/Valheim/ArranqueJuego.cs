@@ -441,10 +441,11 @@ public static class ArranqueJuego
         go.layer = Capa("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
-        // The body stands on its feet: a 2 m capsule from the ground up.
+        // The body stands on its feet: a capsule from the ground up, of the creature's size (radius= height=; else 0.5 m by 2 m).
         CapsuleCollider capsula = go.AddComponent<CapsuleCollider>();
-        capsula.center = new Vector3(0f, 1f, 0f);
-        capsula.height = 2f;
+        capsula.radius = l.Valor("radius") != null ? Numero(l.Valor("radius")) : 0.5f;
+        capsula.height = l.Valor("height") != null ? Numero(l.Valor("height")) : 2f;
+        capsula.center = new Vector3(0f, capsula.height / 2f, 0f);
         go.AddComponent<ZSyncAnimation>();
         Character c = l.Valor("class") == "Humanoid" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         if (c is Humanoid)
@@ -472,6 +473,7 @@ public static class ArranqueJuego
             c.m_health = vida;
         c.m_faction = Enumerado(l.Valor("faction"), c.m_faction);
         c.m_boss = l.Valor("boss") == "true";
+        c.m_flying = l.Valor("fly") == "true";
         // A boss's death sets its world key.
         c.m_defeatSetGlobalKey = l.Valor("key") ?? "";
         // Every creature has its loot table, empty when the list gives no drops.
@@ -518,6 +520,13 @@ public static class ArranqueJuego
         go.AddComponent<CapsuleCollider>();
         AnadirComponentes(go, l.Valor("comp"));
         AjustarRecurso(go, l);
+        // A pickable gives its item, that many (item=<item> amount=<n>).
+        Pickable planta = go.GetComponent<Pickable>();
+        if (planta != null)
+        {
+            planta.m_itemPrefab = s_prefabs.TryGetValue(l.Valor("item") ?? "", out GameObject fruto) ? fruto : throw new InvalidOperationException("Unknown item on " + l.Nombre);
+            planta.m_amount = (int)Numero(l.Valor("amount"));
+        }
         return go;
     }
 

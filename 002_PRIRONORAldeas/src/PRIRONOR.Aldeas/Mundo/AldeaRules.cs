@@ -74,7 +74,8 @@ namespace PRIRONOR.Aldeas.Mundo
                     Py = 0f,
                     Pz = x.Z,
                     Ry = giro.y,
-                    Rw = giro.w
+                    Rw = giro.w,
+                    Sx = 1f, Sy = 1f, Sz = 1f
                 });
             }
             return piezas;

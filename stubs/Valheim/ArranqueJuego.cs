@@ -555,7 +555,7 @@ public static class ArranqueJuego
         Pickable planta = go.GetComponent<Pickable>();
         if (planta != null)
         {
-            planta.m_itemPrefab = s_prefabs.TryGetValue(l.Valor("item") ?? "", out GameObject fruto) ? fruto : throw new InvalidOperationException("Unknown item on " + l.Nombre);
+            planta.m_itemPrefab = s_prefabs[l.Valor("item")];
             planta.m_amount = (int)Numero(l.Valor("amount"));
         }
         return go;

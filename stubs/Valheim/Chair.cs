@@ -24,7 +24,7 @@ public class Chair : MonoBehaviour, Interactable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         Player p = user as Player;
-        if (hold || p == null || m_attachPoint == null || IsInUse()) return false;
+        if (hold || p == null || IsInUse()) return false;
         p.AttachStart(m_attachPoint, gameObject, false, false, m_inShip, m_attachAnimation, new Vector3(0f, 0.5f, 0f));
         return false;
     }

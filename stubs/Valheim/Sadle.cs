@@ -30,19 +30,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    // A rider who got off another way (a move, a jump) is no longer its user.
-    private void LateUpdate()
-    {
-        if (!HaveValidUser()) m_user = null;
-    }
-
-    // The saddle taken off or the mount gone: the rider is put down.
-    private void OnDisable()
-    {
-        if (HaveValidUser()) m_user.AttachStop();
-        m_user = null;
-    }
-
     public string GetHoverName() => Montura.GetHoverName();
 
     // A tamed mount that nobody rides offers a ride.

@@ -235,7 +235,8 @@ namespace MT.Tests
                     Assert.Equal(antes + oro, P.GetInventory().CountItems("Coins"));
                     Assert.Equal(0, cofre.GetInventory().NrOfItems());
                     Assert.DoesNotContain("Container/item", _mundo.Ejecutar("/screen"));
-                    _mundo.Ejecutar("/key Tab");
+                    _mundo.Ejecutar("/key Escape");
+                    Assert.False(Menu.IsVisible());
                 }
                 finally
                 {

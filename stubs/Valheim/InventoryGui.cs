@@ -21,6 +21,7 @@ public class InventoryGui : MonoBehaviour
 
     private Recipe m_craftRecipe;
     private float m_craftTimer = -1f;
+    private int m_fotogramaCierre = -1;
 
     private void Awake()
     {
@@ -61,7 +62,8 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    public static bool IsVisible() => m_instance != null && m_instance.m_inventoryRoot != null && m_instance.m_inventoryRoot.activeSelf;
+    // In the frame that closes it (Escape), it still counts as visible, as in the game: that Escape opens no menu.
+    public static bool IsVisible() => m_instance != null && m_instance.m_inventoryRoot != null && (m_instance.m_inventoryRoot.activeSelf || m_instance.m_fotogramaCierre == Time.frameCount);
 
     public void Show(Container container = null)
     {
@@ -80,6 +82,7 @@ public class InventoryGui : MonoBehaviour
         if (m_inventoryRoot == null || !m_inventoryRoot.activeSelf)
             return;
         m_inventoryRoot.SetActive(false);
+        m_fotogramaCierre = Time.frameCount;
         m_craftTimer = -1f;
         m_currentContainer = null;
         Player player = Player.m_localPlayer;

@@ -27,5 +27,5 @@ public class Pickable : MonoBehaviour, Hoverable
         return drop != null ? drop.m_itemData.m_shared.m_name : "";
     }
 
-    public string GetHoverText() => CanBePicked() ? GetHoverName() : "";
+    public string GetHoverText() => CanBePicked() ? Localization.instance.Localize(GetHoverName()) : "";
 }

@@ -421,19 +421,21 @@ namespace MT.Tests
             var cfg = ((BepInEx.BaseUnityPlugin)BepInEx.Bootstrap.Chainloader.PluginInfos["mushokutensei.espada"].Instance).Config;
             var prob = cfg.Bind("Legendary weapons", "BossWeaponChance", 0.5f);
             float antes = prob.Value;
+            List<ItemDrop.ItemData> bolsa = P.GetInventory().GetAllItems().ToList();
             int cristales = P.GetInventory().CountItems("$item_crystal");
+            Vector3 inicio = P.transform.position;
             bool clave = ZoneSystem.instance.GetGlobalKey("defeated_gdking");
             prob.Value = 1f;
             try
             {
                 _mundo.Ejecutar("/equip SwordIron", "/spawn gd_king 2");
                 Character rey = Cercano("gd_king", 1f);
+                Vector3 donde = rey.transform.position;
                 string salida = _mundo.Ejecutar("/attack", "/frames 3");
                 Assert.Contains("it died", salida);
-                _mundo.Ejecutar("/frames 5");
-                // On the ground, or already in the bag if it fell within the player's pick-up reach.
-                ItemDrop.ItemData garra = Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(i => Utils.GetPrefabName(i.gameObject) == "MT_EspadaGarra")?.m_itemData
-                    ?? P.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MT_EspadaGarra");
+                // The player walks over where the king died: his loot lies on the ground there and goes into the bag.
+                _mundo.Ejecutar(System.FormattableString.Invariant($"/goto {donde.x} {donde.z}"), "/wait 1");
+                ItemDrop.ItemData garra = P.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MT_EspadaGarra");
                 Assert.NotNull(garra);
                 Assert.Equal("Claw Sword", PRIRONOR.Core.I18n.Tr.Localize(garra.m_shared.m_name));
                 foreach (ItemDrop i in Object.FindObjectsOfType<ItemDrop>().Where(i => Vector3.Distance(i.transform.position, P.transform.position) < 10f).ToList())
@@ -443,7 +445,10 @@ namespace MT.Tests
             {
                 prob.Value = antes;
                 if (!clave) ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");   // its death set it
+                foreach (ItemDrop.ItemData item in P.GetInventory().GetAllItems().Except(bolsa).ToList())   // the king's loot
+                    P.GetInventory().RemoveItem(item);
                 P.GetInventory().RemoveItem("$item_crystal", P.GetInventory().CountItems("$item_crystal") - cristales);
+                _mundo.Ejecutar(System.FormattableString.Invariant($"/goto {inicio.x} {inicio.z}"));
             }
         }
 

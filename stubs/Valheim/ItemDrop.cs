@@ -165,6 +165,15 @@ public class ItemDrop : MonoBehaviour
         s_instances.Remove(this);
     }
 
+    // No physics in the stand-in: an item whose body is not kinematic falls onto what is solid under it, as the game's physics puts it.
+    private void FixedUpdate()
+    {
+        Rigidbody cuerpo = GetComponent<Rigidbody>();
+        Vector3 p = transform.position;
+        if (cuerpo != null && !cuerpo.isKinematic && ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(p, out float suelo, 0) && p.y > suelo)
+            transform.position = new Vector3(p.x, suelo, p.z);
+    }
+
     public static List<ItemDrop> GetInstances() => s_instances;
 
     // A dropped item can be taken once it has been lying there a moment.

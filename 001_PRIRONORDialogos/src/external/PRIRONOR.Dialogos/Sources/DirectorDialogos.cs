@@ -579,7 +579,7 @@ namespace PRIRONOR.Dialogos
 			{
 				if (comp != null && !sigue && comp.LiderId != 0) VuelveDueno(e, comp, t);
 				Neutral(e, t);
-				if (e.Activa[(int)Situacion.Saludo]) { Quitar(e, Situacion.Saludo); e.Saludable = null; }
+				if (e.Activa[(int)Situacion.Saludo] && t < e.ListoEn[(int)Situacion.Saludo]) { Quitar(e, Situacion.Saludo); e.Saludable = null; }
 				if (e.Saludable != null && jefeNombre.Length == 0) jefeNombre = e.Saludable.GetPlayerName();
 			}
 

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
@@ -36,10 +37,17 @@ namespace PRIRONOR.Aldeas
                 "Off: only teleport circles are marked.");
 
             Parches.Aplicar(Guid, typeof(MTAldeasPlugin).Assembly, Logger);
-            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += AldeanoCreature.Register;
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Jotunn.Main.ModGuid))
+                RegistrarCriaturas();
             AldeasEnMundo.Init();   // planos embebidos + generador + avistador
             RumoresAldea.Init();    // opción "hablar" → rumor/chisme
             Log.LogInfo($"{Name} v{Version} cargado correctamente.");
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RegistrarCriaturas()
+        {
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += AldeanoCreature.Register;
         }
     }
 }

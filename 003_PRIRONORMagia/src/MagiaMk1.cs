@@ -599,10 +599,10 @@ namespace PRIRONOR.Magia
                 var att = hit.GetAttacker();
                 if (att != null && !att.IsPlayer())
                 {
-                    att.Stagger(-p.transform.forward);
+                    att.Stagger(p.transform.forward);
                     var arb = Campos.Cuerpo.Invoke(att);
                     if (arb != null)
-                        arb.AddForce(-p.transform.forward * 12f, ForceMode.Impulse);
+                        arb.AddForce(p.transform.forward * 12f, ForceMode.Impulse);
                 }
                 escudo.m_durability = Mathf.Max(0f, escudo.m_durability - 0.5f);
                 Vector3 puntoB = hit.m_point != default(Vector3) ? hit.m_point

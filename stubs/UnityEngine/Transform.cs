@@ -210,6 +210,14 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>True for the transform itself and for any transform under it.</summary>
+        public bool IsChildOf(Transform padre)
+        {
+            for (Transform t = this; t != null; t = t.m_padre)
+                if (t == padre) return true;
+            return false;
+        }
+
         public int childCount { get { return m_hijos.Count; } }
 
         public Transform GetChild(int index) { return m_hijos[index]; }

@@ -62,7 +62,7 @@ namespace PRIRONOR.Potencias.Components
         private static void PonerVariante(GameObject go, int v)
         {
             Transform uno = go.transform.Find("MT_Modelo_monolito_1");
-            if (uno != null && v != 1) UnityEngine.Object.Destroy(uno.gameObject);
+            if (uno != null && v != 1) { uno.SetParent(null, false); UnityEngine.Object.Destroy(uno.gameObject); }
             if (go.transform.Find("MT_Modelo_monolito_" + v) == null)
                 PRIRONOR.Core.Modelos.ModeloEmbebido.PonerEnPieza(typeof(MonumentoPotencias).Assembly, go,
                     "monolito_" + v, 1f, false);
@@ -72,7 +72,7 @@ namespace PRIRONOR.Potencias.Components
                 List<Renderer> lista = CampoRenderers(w);
                 if (lista != null)
                 {
-                    lista.RemoveAll(r => r == null);
+                    lista.RemoveAll(r => r == null || !r.transform.IsChildOf(go.transform));
                     foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
                         if (r != null && !lista.Contains(r)) lista.Add(r);
                 }

@@ -157,7 +157,7 @@ namespace PRIRONOR.Potencias.Creatures
             foreach (ParticleSystem ps in
                 prefab.GetComponentsInChildren<ParticleSystem>(true))
             {
-                if (!ps.name.StartsWith("MT_"))
+                if (ps != null && !ps.name.StartsWith("MT_"))
                 {
                     ps.Stop();
                     UnityEngine.Object.DestroyImmediate(ps.gameObject, true);

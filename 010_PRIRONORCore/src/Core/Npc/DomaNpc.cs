@@ -209,7 +209,8 @@ namespace PRIRONOR.Core.Npc
             if (_capas < 0) _capas = LayerMask.GetMask("piece", "piece_nonsolid", "Default", "static_solid");
             Fireplace mejor = null;
             float md = float.MaxValue;
-            int n = Physics.OverlapSphereNonAlloc(p, RadioFuego, Cerca, _capas);
+            int n;
+            while ((n = Physics.OverlapSphereNonAlloc(p, RadioFuego, Cerca, _capas)) == Cerca.Length) Cerca = new Collider[Cerca.Length * 2];
             for (int i = 0; i < n; i++)
             {
                 var f = Cerca[i] != null ? Cerca[i].GetComponentInParent<Fireplace>() : null;
@@ -224,7 +225,7 @@ namespace PRIRONOR.Core.Npc
             return mejor;
         }
 
-        static readonly Collider[] Cerca = new Collider[64];
+        static Collider[] Cerca = new Collider[64];
         static int _capas = -1;
 
         static string Nombres(List<ItemDrop> items, int max)

@@ -20,7 +20,7 @@ namespace PRIRONOR.Core
         };
 
         private static readonly Dictionary<string, Font> Halladas = new Dictionary<string, Font>();
-        private static float _reintento;
+        private static readonly Dictionary<string, float> Reintentos = new Dictionary<string, float>();
 
         public static bool Latinas
         {
@@ -46,24 +46,23 @@ namespace PRIRONOR.Core
         /// <summary>La primera fuente cargada de la lista, por prefijo.</summary>
         public static Font Primera(params string[] prefijos)
         {
-            for (int i = 0; i < prefijos.Length; i++)
-            {
-                Font f;
-                if (Halladas.TryGetValue(prefijos[i], out f) && f != null)
-                    return f;
-            }
+            string clave = string.Join("|", prefijos);
+            Font hallada;
+            if (Halladas.TryGetValue(clave, out hallada) && hallada != null)
+                return hallada;
 
             // Búsqueda completa como mucho cada cinco segundos, por si la fuente se carga después.
-            if (Time.unscaledTime < _reintento)
+            float reintento;
+            if (Reintentos.TryGetValue(clave, out reintento) && Time.unscaledTime < reintento)
                 return null;
-            _reintento = Time.unscaledTime + 5f;
+            Reintentos[clave] = Time.unscaledTime + 5f;
 
             Font[] todas = Resources.FindObjectsOfTypeAll<Font>();
             for (int i = 0; i < prefijos.Length; i++)
                 foreach (Font f in todas)
                     if (f != null && f.name.StartsWith(prefijos[i], StringComparison.Ordinal))
                     {
-                        Halladas[prefijos[i]] = f;
+                        Halladas[clave] = f;
                         return f;
                     }
 

@@ -17,6 +17,7 @@ public class MarcasLugares : MonoBehaviour
 
     private readonly Dictionary<string, Minimap.PinData> _marcas = new();
     private readonly List<string> _quitar = new();
+    private readonly HashSet<string> _ocultos = new();
     private Player? _de;
     private float _siguiente;
     private static MarcasLugares? _yo;
@@ -161,6 +162,7 @@ public class MarcasLugares : MonoBehaviour
             var pos = new Vector3(x, y, z);
             // Si el lugar está ahora oculto NO se pinta; sigue guardado, por si vuelve a verse.
             if (!_marcas.ContainsKey(s) && LugaresMapa.Visible(f[0], p, pos)) Poner(s, f[0], pos);
+            else if (!_marcas.ContainsKey(s)) _ocultos.Add(s);
         }
     }
 
@@ -169,6 +171,12 @@ public class MarcasLugares : MonoBehaviour
         var sb = new StringBuilder();
         foreach (var k in _marcas.Keys)
         {
+            if (sb.Length > 0) sb.Append(';');
+            sb.Append(k);
+        }
+        foreach (var k in _ocultos)
+        {
+            if (_marcas.ContainsKey(k)) continue;
             if (sb.Length > 0) sb.Append(';');
             sb.Append(k);
         }
@@ -185,6 +193,7 @@ public class MarcasLugares : MonoBehaviour
             }
         }
         _marcas.Clear();
+        _ocultos.Clear();
     }
 
     private void OnDestroy()

@@ -297,7 +297,7 @@ namespace PRIRONOR.Core.Npc
             if (prefab.StartsWith("Shield")) return 5;
             if (prefab.StartsWith("Arrow")) return 6;
             if (prefab.StartsWith("Armor"))
-                return (prefab.EndsWith("Legs", StringComparison.OrdinalIgnoreCase) || prefab.EndsWith("Greaves")) ? 3 : 2;
+                return (prefab.IndexOf("Legs", StringComparison.OrdinalIgnoreCase) >= 0 || prefab.EndsWith("Greaves")) ? 3 : 2;
             return 0;
         }
 

@@ -65,6 +65,18 @@ public static class AltSinBloqueo
             {
                 return;
             }
+            if (_ventana != IntPtr.Zero)
+            {
+                if (IntPtr.Size == 8)
+                {
+                    SetWindowLongPtr64(_ventana, GWLP_WNDPROC, _original);
+                }
+                else
+                {
+                    SetWindowLong32(_ventana, GWLP_WNDPROC, _original);
+                }
+                _ventana = IntPtr.Zero;
+            }
             _nuestro = Procesar;
             IntPtr pon = Marshal.GetFunctionPointerForDelegate(_nuestro);
             _original = IntPtr.Size == 8

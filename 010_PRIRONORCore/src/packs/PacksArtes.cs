@@ -357,8 +357,11 @@ namespace PRIRONOR.Core.Barra
                 d[KeyPack(clave, i)] = Leer(p, KeyPack(clave, i + 1));
                 d[KeyPack(amb, i)] = Leer(p, KeyPack(amb, i + 1));
                 d[KeySoloRueda(clave, i)] = Leer(p, KeySoloRueda(clave, i + 1));
+                if (d.TryGetValue(KeyRaton(clave, i + 1), out string rat)) d[KeyRaton(clave, i)] = rat;
+                else d.Remove(KeyRaton(clave, i));
             }
             d.Remove(KeyPack(clave, c - 1)); d.Remove(KeyPack(amb, c - 1)); d.Remove(KeySoloRueda(clave, c - 1));
+            d.Remove(KeyRaton(clave, c - 1));
             // Máscara de ocultos: se quita el bit del eliminado y se corren los siguientes, como los datos.
             int ocu = LeerEntero(p, KeyOcultos(clave), 0);
             int low = ocu & ((1 << grupo) - 1), high = (ocu >> (grupo + 1)) << grupo;

@@ -408,6 +408,7 @@ namespace PRIRONOR.Comercio
                 return false;
             }
             string id = PRIRONOR.Core.Economia.ValorObjeto.Id(item);
+            cantidad = Mathf.Clamp(cantidad, 1, item.m_stack);
             int precioBase = PrecioVenta(p, item);
             if (precioBase <= 0)
             {

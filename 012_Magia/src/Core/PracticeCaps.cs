@@ -71,7 +71,7 @@ public static class ViasPractica
         if (!p || s == null) return;
         _ultima = s.School;
         _ultimoRango = s.Rank;
-        Sumar(p, s.School, s.Rank, "Entreno", ValorEntreno);
+        Sumar(p, s.School, s.Rank, "Entreno", ValorEntreno * FactorGrupo(p));
     }
 
     public static void Tick(Player p)
@@ -80,7 +80,7 @@ public static class ViasPractica
         if ((_tick += Time.deltaTime) < IntervaloEstudio) return;
         _tick = 0f;
         if (!p.GetSEMan().HaveStatusEffect("Rested".GetStableHashCode())) return;
-        Sumar(p, _ultima.Value, _ultimoRango, "Estudio", ValorEstudio);
+        Sumar(p, _ultima.Value, _ultimoRango, "Estudio", ValorEstudio * FactorGrupo(p));
     }
 }
 

@@ -133,7 +133,7 @@ namespace PRIRONOR.Magia
             {
                 UsoMagia.AlGolpear(p, __instance, hit);
             }
-            else if (__instance is Player && hit.GetAttacker() != null && !(hit.GetAttacker() is Player))
+            else if (__instance == p && hit.GetAttacker() != null && !(hit.GetAttacker() is Player))
             {
                 UsoMagia.AlRecibirGolpe(p);
             }

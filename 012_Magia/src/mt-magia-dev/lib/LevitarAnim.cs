@@ -176,6 +176,8 @@ namespace PRIRONOR.Magia
             if (clip == null) clip = Clip(MTMagiaPlugin.AnimVuelo.Value);
             if (clip != null && clip != Slot[_active])
                 Play(p, clip, true);
+            else if (clip != null)
+                _outTarget = 1f;
         }
 
         public static void OnStop(Player p)
@@ -241,6 +243,7 @@ namespace PRIRONOR.Magia
             if (_landingPending && (p.IsOnGround() || p.IsSwimming()))
             {
                 _landingPending = false;
+                _until = Time.time;
                 if (!p.IsSwimming()) Play(p, Clip(MTMagiaPlugin.AnimAterrizaje.Value), false);
             }
             // En suelo: al acabar el aterrizaje, atacar o moverse, volver al render normal.

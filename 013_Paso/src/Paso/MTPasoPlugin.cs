@@ -143,6 +143,7 @@ namespace PRIRONOR.Paso
         {
             Player p = Player.m_localPlayer;
             if (p != null) Aire.Tick(p); // los impulsos aéreos se rearman al aterrizar
+            if (p != null && (p.IsOnGround() || p.IsSwimming())) _usadoEnAire = false;
             if (p == null || p.IsDead() || !CanTakeInput()) return;
             if (!MTKeys.Down(MTKeys.Paso)) return;
             HabilidadPaso.Instancia.Usar(p);

@@ -225,12 +225,13 @@ namespace PRIRONOR.Gremio.Bolsa
                 || !int.TryParse(t[6], out deposito) || deposito < 0) return;
 
             var todos = AnunciosRules.Leer(r.Leer(KAnuncios));
-            bool ok = AnunciosRules.Valido((AnunciosRules.Tipo)tipo, oficio, precio, dias)
-                      && todos.Count < AnunciosRules.MaxTotal
-                      && AnunciosRules.DelJugador(todos, jugador) < AnunciosRules.MaxPorJugador
+            bool cuadra = AnunciosRules.Valido((AnunciosRules.Tipo)tipo, oficio, precio, dias)
                       && deposito == ((AnunciosRules.Tipo)tipo == AnunciosRules.Tipo.Contrato
                           ? precio * dias : 0);
-            if (!ok) { Abonar(r, jugador, deposito); return; }
+            bool ok = cuadra
+                      && todos.Count < AnunciosRules.MaxTotal
+                      && AnunciosRules.DelJugador(todos, jugador) < AnunciosRules.MaxPorJugador;
+            if (!ok) { if (cuadra) Abonar(r, jugador, deposito); return; }
 
             int rol;
             todos.Add(new AnunciosRules.Anuncio
@@ -262,7 +263,7 @@ namespace PRIRONOR.Gremio.Bolsa
             AnunciosRules.Anuncio a = Buscar(todos, t[1]);
             int esperado = a != null && a.Tipo == AnunciosRules.Tipo.BuscoTrabajo ? a.Total : 0;
             if (a == null || a.Estado != AnunciosRules.Estado.Abierto || a.Autor == jugador
-                || deposito != esperado) { Abonar(r, jugador, deposito); return; }
+                || deposito != esperado) { if (deposito == esperado) Abonar(r, jugador, deposito); return; }
 
             a.Otro = jugador;
             a.NombreOtro = AnunciosRules.Limpio(t[2]);

@@ -23,7 +23,7 @@ namespace PRIRONOR.Gremio.Viajes {
         public static void Anotar(Player p, Vector3 circulo) {
             if (p == null) return;
             List<Vector3> lista = Vendidos(p);
-            if (lista.Count == 0 && !p.m_customData.ContainsKey(ClaveSemana + Mundo))
+            if (lista.Count == 0)
                 p.m_customData[ClaveSemana + Mundo] = Semana.ToString(CultureInfo.InvariantCulture);
             lista.Add(circulo);
             Guardar(p, lista);

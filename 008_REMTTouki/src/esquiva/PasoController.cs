@@ -71,6 +71,7 @@ namespace PRIRONOR.Paso
         {
             Player p = Player.m_localPlayer;
             if (p != null) Aire.Tick(p);
+            if (p != null && (p.IsOnGround() || p.IsSwimming())) _usadoEnAire = false;
 
             if (p == null || p.IsDead() || !CanTakeInput()) return;
 

@@ -264,10 +264,12 @@ namespace MT.Tests
                 // Switching puts that group's arts on the bar.
                 Assert.True(PacksArtes.Cambiar(P, kit, 2));
                 Assert.Equal(",salto,,", P.m_customData[kit.Clave(P)]);
-                // Deleting the middle group moves the last one left, still active.
+                // Deleting the middle group moves the last one left, still active, with its mouse preset.
+                PacksArtes.PonerRaton(P, kit.Clave(P), 2, 0, 3);
                 Assert.True(PacksArtes.Eliminar(P, kit, 1));
                 Assert.Equal(2, PacksArtes.Cantidad(P, kit));
                 Assert.Equal(1, PacksArtes.Activo(P, kit));
+                Assert.Equal(new[] { 3, 1 }, PacksArtes.Raton(P, kit.Clave(P), 1));
                 PacksArtes.Llenar(P, kit, 0, buf);
                 Assert.Same(KitPrueba.Tajo, buf[0]?.Dato);
                 // One group always stays.
@@ -412,6 +414,38 @@ namespace MT.Tests
                 MarcasLugares.Olvidar("prueba_ruina", go.transform.position, 30f);
                 Object.Destroy(go);
             }
+        }
+
+        [Fact]
+        public void LugarRaroOcultoSigueGuardadoAlGuardarOtro()
+        {
+            LugaresMapa.Registrar("prueba_ruina", null, "core_hint_diario");
+            LugaresMapa.Registrar("prueba_oculta", null, "core_hint_diario", null, (p, pos) => false);
+            const string Clave = "PRIRONOR.Core.Lugares", Oculta = "prueba_oculta|3000|3000";
+            string habia = P.m_customData.TryGetValue(Clave, out string h) ? h : "";
+            Vector3 lejos = P.transform.position + new Vector3(500f, 0f, 0f);
+            try
+            {
+                P.m_customData[Clave] = habia.Length > 0 ? habia + ";" + Oculta : Oculta;
+                RecargarLugares();
+                // A sighting saves the places: the hidden one stays saved, for when it is seen again.
+                MarcasLugares.Avistar("prueba_ruina", lejos);
+                Assert.Contains(Oculta, P.m_customData[Clave].Split(';'));
+            }
+            finally
+            {
+                MarcasLugares.Olvidar("prueba_ruina", lejos, 30f);
+                P.m_customData[Clave] = habia;
+                RecargarLugares();
+            }
+        }
+
+        // The places are read again from the character, as when it spawns.
+        private void RecargarLugares()
+        {
+            MarcasLugares marcas = Object.FindObjectsByType<MarcasLugares>(FindObjectsSortMode.None).Single();
+            typeof(MarcasLugares).GetField("_de", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(marcas, null);
+            _mundo.Ejecutar("/wait 1.1");
         }
 
         // ---- Companions: party sheet (CORE-53), panel and map pins (CORE-54), gift dialog (CORE-61) ----

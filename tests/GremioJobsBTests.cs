@@ -113,16 +113,20 @@ namespace MT.Tests
                 _mundo.Ejecutar("/interact");
                 ICirculoMundo circulo = Circulos.Cercano(P.transform.position, 4f);
                 Assert.Equal(DuenoCirculo.Libre, circulo.Dueno);
+                // Circles sold weeks ago and all released since: the new one's rent starts next week.
+                string mundo = ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
+                long semana = (long)(ZNet.instance.GetTimeSeconds() / 1800d) / CirculosRules.DiasSemana;
+                P.m_customData["mt_gremio_vendidos." + mundo] = "";
+                P.m_customData["mt_gremio_renta_semana." + mundo] = (semana - 5).ToString(CultureInfo.InvariantCulture);
                 try
                 {
                     string salida = _mundo.Ejecutar("/place MT_EstandarteGuardia", "/frames 2");
                     Assert.Contains("You sold this circle to the Guild.", salida);
                     Assert.Equal(DuenoCirculo.Gremio, circulo.Dueno);
                     Assert.Single(RentaCirculos.Vendidos(P));
+                    Assert.False(RentaCirculos.Cobrar(P));
 
                     // A week later the rent comes by mail.
-                    string mundo = ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
-                    long semana = (long)(ZNet.instance.GetTimeSeconds() / 1800d) / CirculosRules.DiasSemana;
                     P.m_customData["mt_gremio_renta_semana." + mundo] = (semana - 1).ToString(CultureInfo.InvariantCulture);
                     Assert.True(RentaCirculos.Cobrar(P));
                     CorreoRules.Carta carta = Buzon.Cartas(P).Last();

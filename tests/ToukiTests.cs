@@ -325,6 +325,25 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void TOK08_ElPasoEnElAireSeRearmaAlAterrizarSinPulsarF()
+        {
+            Despertado(6);
+            for (int salto = 0; salto < 2; salto++)
+            {
+                MantoEncendido();
+                _mundo.Ejecutar("/wait " + (Esperas.Restante(P, HabilidadPaso.Instancia) + 0.5f).ToString(System.Globalization.CultureInfo.InvariantCulture), "/frames 30");
+                _mundo.Ejecutar("/key Space", "/frames 6");
+                Assert.False(P.IsOnGround());
+                float carga = Manto.Charge;
+                string salida = _mundo.Ejecutar("/key F", "/frames 1");
+                Assert.DoesNotContain("You already stepped in the air.", salida);
+                Assert.True(Manto.Charge < carga, salida);
+                _mundo.Ejecutar("/wait 3");
+                Assert.True(P.IsOnGround());
+            }
+        }
+
+        [Fact]
         public void TOK09_DobleSaltoYImpulsoEnElAire()
         {
             Despertado(8);

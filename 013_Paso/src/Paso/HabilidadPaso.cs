@@ -9,7 +9,7 @@ using UnityEngine;
 namespace PRIRONOR.Paso;
 
 /// <summary>
-/// DataPack Paso como dueño de su activación (fase 2 del rediseño de comandos).
+/// DataPack Paso como dueño de su activación.
 /// Sin prefab propio: el icono de slot sigue siendo el del core hasta el paso de los assets.
 /// </summary>
 public sealed class HabilidadPaso : Habilidad

@@ -27,7 +27,7 @@ namespace PRIRONOR.Paso
         public const string Guid = "mushokutensei.paso";
         // 2.5.0: Paso migrado a Habilidades/ acto único.
         // 2.5.0: dominio de la familia Paso forzado al tope.
-        // 2.5.1 (fase 2): activación en archivo propio (HabilidadPaso), atajo en [Comandos].
+        // 2.5.1: activación en archivo propio (HabilidadPaso), atajo en [Comandos].
         public const string Version = "2.5.3";
         public const string ButtonName = "MT_Paso"; // InputManager
 
@@ -81,7 +81,7 @@ namespace PRIRONOR.Paso
                 Name = ButtonName, Key = KeyCode.F, ActiveInCustomGUI = false
             });
             gameObject.AddComponent<PasoController>();
-            // Fase 2: la activación vive en su archivo (HabilidadPaso).
+            // La activación vive en su archivo (HabilidadPaso).
             Catalogo.Registrar(HabilidadPaso.Instancia);
             gameObject.AddComponent<VelocidadLineas>();
             // La barra de enfriamiento del Dash en el HUD común.

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace PRIRONOR.Gremio.Quests
 {
     /// <summary>
-    /// Contratos activos — servicio (fase 14).
+    /// Contratos activos — servicio.
     /// Antes era uno solo y cerrabas → cobras aquí. Ahora hay hasta tres, con
     /// pruebas o sin ellas, y cada uno se cobra a su modo: sin pruebas lo pide un
     /// carteado, con pruebas el aventurero apunta a mano lo que caza y lo deja en
@@ -189,8 +189,8 @@ namespace PRIRONOR.Gremio.Quests
             var oro = ContratosRules.Oro(q.RewardGold, a.ConPruebas);
             var puntos = ContratosRules.Puntos(q.RewardPoints, a.ConPruebas);
 
-            // El mediador no cuela oro al retirarse: da su parte fija y la cuenta del cofre
-            // (fase 21). Por carta B también de mercader se lleva el pellizco del papel.
+            // El mediador no cuela oro al retirarse: da su parte fija y la cuenta del cofre.
+            // Por carta B también de mercader se lleva el pellizco del papel.
             var aJugador = oro - MochilaNpc.ParteBotin(p, oro);
             if (porCarta && !Buzon.Enviar(p, CorreoRules.Tipo.ContratoCumplido, aJugador, q.QuestId, puntos.ToString()))
                 return false;

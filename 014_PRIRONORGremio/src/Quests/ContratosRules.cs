@@ -6,7 +6,7 @@ using System.Text;
 namespace PRIRONOR.Gremio.Quests
 {
     /// <summary>
-    /// Contratos activos — naturaleza (fase 14).
+    /// Contratos activos — naturaleza.
     /// Hasta tres a la vez, con pruebas o sin ellas. El contrato con pruebas paga más:
     /// tienes contrincantes carteados y un gremio que se entera.
     /// Todo a nivel de función, por tests y headless.

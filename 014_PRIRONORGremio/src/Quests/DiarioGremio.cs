@@ -25,14 +25,14 @@ namespace PRIRONOR.Gremio.Quests
         private static void Misiones(Player p, DiarioEscritor e)
         {
             e.Subtitulo(Tr.Get("gremio_diary_missions"));
-            // Te falta el «cuáles», no el tema: hay de los tres a la vez (fase 14).
+            // Te falta el «cuáles», no el tema: hay de los tres a la vez.
             var algo = Contrato(p, e);
             algo |= Cartel(p, e);
             algo |= Pedido(p, e);
             if (!algo) e.Parrafo(Tr.Get("gremio_diary_no_contract"), color: DiarioEscritor.TintaSuave);
         }
 
-        /// <summary>Son hasta tres (fase 14): uno por contrato, no el activo y punto.</summary>
+        /// <summary>Son hasta tres: uno por contrato, no el activo y punto.</summary>
         private static bool Contrato(Player p, DiarioEscritor e)
         {
             var lista = Contratos.Activos(p);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Comercio (issue 7) jobs reached through the pieces of the other parts now in the build.</summary>
+    /// <summary>MT Comercio jobs reached through the pieces of the other parts now in the build.</summary>
     [Collection("Mundo")]
     public class ComercioJobsTests
     {

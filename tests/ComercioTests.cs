@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Comercio (issue 7): merchants, haggling, the world market and the guild bank, as the player reaches them.</summary>
+    /// <summary>MT Comercio: merchants, haggling, the world market and the guild bank, as the player reaches them.</summary>
     [Collection("Mundo")]
     public class ComercioTests
     {

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Core's console commands as the player types them (issue 3), and the rules they rest on.</summary>
+    /// <summary>MT Core's console commands as the player types them, and the rules they rest on.</summary>
     [Collection("Mundo")]
     public class CoreComandosTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Core's companions (CORE-55 to CORE-66) as the player reaches them in the stand-in world (issue 5).</summary>
+    /// <summary>MT Core's companions (CORE-55 to CORE-66) as the player reaches them in the stand-in world.</summary>
     [Collection("Mundo")]
     public class CoreCompanerosTests
     {

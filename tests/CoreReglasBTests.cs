@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Core's gameplay rules, second part (issue 5): regen and carry, talent, rest, food slots, specialties, sleep,
+    /// <summary>MT Core's gameplay rules, second part: regen and carry, talent, rest, food slots, specialties, sleep,
     /// swimming and jumping, tōki, status effects, visuals, attack speed, charged arts, the guild shield, duels and the network hooks.</summary>
     [Collection("Mundo")]
     public class CoreReglasBTests

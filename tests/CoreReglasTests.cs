@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Core's gameplay rules as the player reaches them in the stand-in world (issue 5).</summary>
+    /// <summary>MT Core's gameplay rules as the player reaches them in the stand-in world.</summary>
     [Collection("Mundo")]
     public class CoreReglasTests
     {

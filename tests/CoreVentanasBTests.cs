@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Core's wheel and packs editor driven by the mouse (issue 4), with MT Espada's real sword techniques.</summary>
+    /// <summary>MT Core's wheel and packs editor driven by the mouse, with MT Espada's real sword techniques.</summary>
     [Collection("Mundo")]
     public class CoreVentanasBTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Core's windows, HUD pieces, keys and map marks as the player reaches them (issue 4), and the rules behind them.</summary>
+    /// <summary>MT Core's windows, HUD pieces, keys and map marks as the player reaches them, and the rules behind them.</summary>
     [Collection("Mundo")]
     public class CoreVentanasTests
     {

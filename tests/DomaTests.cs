@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>Taming in the stand-in game (issue 35): a companion feeds a wild Boar, which grows tame.</summary>
+    /// <summary>Taming in the stand-in game: a companion feeds a wild Boar, which grows tame.</summary>
     [Collection("Mundo")]
     public class DomaTests
     {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Gremio (issue 19): healer, boss rewards, rank, banner and circle rent, shops, bands and camps.</summary>
+    /// <summary>MT Gremio: healer, boss rewards, rank, banner and circle rent, shops, bands and camps.</summary>
     [Collection("Mundo")]
     public class GremioJobsBTests
     {

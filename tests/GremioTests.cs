@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Gremio (issue 18): the Guild's status and ranking reports from the console.</summary>
+    /// <summary>MT Gremio: the Guild's status and ranking reports from the console.</summary>
     [Collection("Mundo")]
     public class GremioTests
     {
@@ -46,7 +46,7 @@ namespace MT.Tests
             }
         }
 
-        // ---- Issue 19: the Guild's jobs as a player reaches them ----
+        // ---- The Guild's jobs as a player reaches them ----
 
         /// <summary>A spot of the world for one test: the player goes there as a Guild member, and everything comes back
         /// afterwards (position, the player's saved data, the bag, pieces and creatures left around, the board and mail windows).</summary>

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>The HUD's hover text under the crosshair (issue 37).</summary>
+    /// <summary>The HUD's hover text under the crosshair.</summary>
     [Collection("Mundo")]
     public class HudHoverTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Magia (012, issue 17), jobs MAG-18 to MAG-35: drops, consumables, clothes, magic status effects, combat and world
+    /// <summary>MT Magia (012), jobs MAG-18 to MAG-35: drops, consumables, clothes, magic status effects, combat and world
     /// rules, Haldor's stock, the journal pages and the console commands, as the player reaches them.</summary>
     [Collection("Mundo")]
     public class MagiaJobsBTests

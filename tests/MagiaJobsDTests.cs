@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Magia (012, issue 17): an upgrade-only staff raised at the Galdr table (MAG-17), a potion base fermented
+    /// <summary>MT Magia (012): an upgrade-only staff raised at the Galdr table (MAG-17), a potion base fermented
     /// in the vanilla Fermenter (MAG-19) and a Magia item bought from Haldor's store (MAG-25), as the player reaches them.</summary>
     [Collection("Mundo")]
     public class MagiaJobsDTests

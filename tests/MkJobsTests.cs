@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Mk (003, issue 15) with its (blank) models in place: the armour powers up, the cannon fires stone bullets,
+    /// <summary>MT Mk (003) with its (blank) models in place: the armour powers up, the cannon fires stone bullets,
     /// the armour's modifiers, body and eject; then the power, wear and heat rules.</summary>
     [Collection("Mundo")]
     public class MkJobsTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Mk (003, issue 15): the Mk armour, its shield and cannon, eject and the mt_mk1_* commands, as the player reaches them.</summary>
+    /// <summary>MT Mk (003): the Mk armour, its shield and cannon, eject and the mt_mk1_* commands, as the player reaches them.</summary>
     [Collection("Mundo")]
     public class MkTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Potencias (issue 14) fought as a player fights: swings of a real weapon (/attack) in real armour, no health set by hand.</summary>
+    /// <summary>MT Potencias fought as a player fights: swings of a real weapon (/attack) in real armour, no health set by hand.</summary>
     [Collection("Mundo")]
     public class PotenciasJobsTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MT.Tests
 {
-    /// <summary>MT Potencias (issue 14): Orsted, Aleksander Kalman, the monument of the Seven Powers, as the player reaches them.</summary>
+    /// <summary>MT Potencias: Orsted, Aleksander Kalman, the monument of the Seven Powers, as the player reaches them.</summary>
     [Collection("Mundo")]
     public class PotenciasTests
     {

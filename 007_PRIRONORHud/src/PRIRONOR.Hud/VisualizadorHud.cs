@@ -1,552 +1,489 @@
-using System.Collections.Generic;
-using PRIRONOR.Core;
-using PRIRONOR.Core.Barra;
-using PRIRONOR.Core.Interfaz;
+using System;
+using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace PRIRONOR.Hud
 {
+    /// <summary>
+    /// HUD Muelle Nórdico: un canvas propio, con los elementos anclados a un muelle abajo en el centro.
+    /// Visualiza; no decide nada del juego.
+    /// </summary>
     internal sealed partial class VisualizadorHud : MonoBehaviour
     {
-        // --- Sprites de Valheim ----------------------------------------------
+        private const float RefrescoCada = 0.10f;
+        private const int Barras = 4;
 
-        // Imagen hija de un padre: anclada dentro de él, sin raycast.
-        // Todos los sprites de realce (marco, resaltado) nacen igual.
-        private static Image HijaImagen(Transform padre, string nombre, Sprite sprite, Vector2 anclaMin, Vector2 anclaMax, Vector2 desdeMin, Vector2 desdeMax)
-        {
-            GameObject go = new GameObject(nombre, typeof(RectTransform), typeof(Image));
-            RectTransform rt = (RectTransform)go.transform;
-            rt.SetParent(padre, false);
-            rt.anchorMin = anclaMin;
-            rt.anchorMax = anclaMax;
-            rt.offsetMin = desdeMin;
-            rt.offsetMax = desdeMax;
-            Image img = go.GetComponent<Image>();
-            img.sprite = sprite;
-            img.preserveAspect = true;
-            img.raycastTarget = false;
-            return img;
-        }
+        private const float Margen = 20f;
+        private const float AnchoRecurso = 410f;
+        private const float AltoRecurso = 58f;
+        private const float PasoRecurso = 58f;
+        private const float LadoComida = 48f;
+        private const float PasoComida = PasoRecurso * 2f;
+        private const float LadoEstado = 46f;
+        private const float PasoEstado = 60f;
+        private const float Lado = 60f;
+        private const float Hueco8 = 8f;
+        private const float Separacion = 24f;
+        private const float AlturaBarra = 125f;
+        private const float AnchoHechizo = 420f;
+        private const float AltoHechizo = AlturaBarra * 1.12f;
+        private const float PasoCasilla = 84f;
+        private const float HuecoCasilla = 52f;
+        private const float BajoMarco = 11f;
+        private const float AltoMarco = 74f;
+        private const float CajaObjeto = 40f;
+        private const float BajoRotulo = 75f;
+        private const float XCaja = 24f;
+        private const float YCaja = -59f;
+        private const float HuecoCaja = 34f;
+        private const float KMarco = 1f;
+        private bool _conMarco;
+        private const float YRecursos = 14f;
+        private const float AnchoLado = 118f;
+        private Canvas _canvas;
+        private RectTransform _muelle;
+        private RectTransform _arribaIzq;
+        private const float AltoArriba = 255f + 30f;
+        private const float LadoMano = 84f;
+        private const float HuecoMano = 14f;
+        private const float LadoFila = 84f;
+        private bool _esquinerasAplicadas;
 
-        // Lo equipado se marca: marco dorado, resaltado y color de pergamino
-        // propio en lo que el jugador lleva puesto; el resto, el marco normal.
-        private void MarcarEquipadosValheim()
+        private int _cambiosVistos;
+        private float _anchoCanvas, _altoCanvas;
+        private RectTransform _izquierda, _derecha, _abajoIzq, _barra, _hechizo, _contador;
+        private GameObject _paso, _manto, _grupoArtes, _grupoValheim, _grupoTodo;
+        private GameObject _adornoIzq, _adornoDer;
+        private const string NombreMarcoBarra = "MT_BarFrame";
+        private const string NombreMarcoComida = "MT_FoodFrame", NombreMarcoEstado = "MT_StatusFrame";
+        private const float HuecoMarcoBarra = 80f;
+        private const float BordeMarcoX = 28f, BordeMarcoY = 12f, AltoEfecto = 30f, GrosorMarcoBarra = 0.55f, GrosorMarcoVida = 0.45f;
+        private const string NombreMarcoVida = "MT_LifeFrame";
+        private const float HuecoMarcoVida = 43f;
+        private const int ParticulasPorFila = 10;
+        private bool _barrasV1;
+        private RectTransform _filaEsperas, _filaEstados;
+        private GameObject _manos;
+        private Image _mantoIcono;
+        private Image _mantoCarga;
+        private Image _mantoBrillo, _mantoReloj;
+        private Text _mantoTecla;
+        private Text _mantoTiempo;
+        private Sprite _mantoSprite, _mantoApagarSprite, _mantoFatigaSprite;
+        private Image _mantoFondo;
+        private Image _pasoIcono;
+        private Image _pasoEnfriamiento;
+        private Image _hechizoIcono;
+        private Image _hechizoProgreso;
+        private GameObject _hechizoBarra, _hechizoDetalle;
+        private Text _rotuloArtes;
+        private Text _ayudaBarra;
+        private Text _rotuloEstados;
+        private GameObject _ayudaFondo;
+        private string _rotuloBase;
+        private Text _rotuloValheim, _rotuloTodo;
+        private Text _hechizoNombre;
+        private Text _hechizoEscuela;
+        private Text _hechizoCoste;
+        private Text _hechizoEstado;
+        private Text _hechizoDano;
+        private Text _hechizoDescripcion;
+        private Text _hechizoTipoEspera;
+        private Text _contadorTexto;
+        private Text _pasoTecla;
+        private Text _pasoTiempo;
+        private float _refresco;
+        private Sprite _slot;
+        private Sprite _slotActiva, _slotApagada;
+        private Sprite _espera;
+        private Sprite _rellenoRecurso;
+        private Sprite _marcoRecursos, _marcoComida;
+        private Sprite _cargada;
+        private Sprite _conflicto;
+        private Sprite _grupoArtesSprite, _grupoValheimSprite;
+        private Sprite _rotuloSprite;
+        private Sprite _estadoSprite, _panelHechizo, _barraHechizo, _pocion, _placa, _pasoSprite, _pasoMkSprite;
+        private bool _oculto;
+        private MessageHud _mensajesMovidos;
+        private Image _fondoHechizo;
+        private Sprite _fondoHechizoArte, _detalleMarcoArte;
+        private bool? _estiloValheim;
+        private bool _libro;
+        private float _avisoLento;
+        private Image _hechizoModo;
+        private Text _hechizoTecla, _libroDescripcion;
+        private const float AnchoLibro = 480f, AltoLibro = 165f;
+        private GameObject _preparada;
+        private Image _preparadaIcono;
+        private Text _preparadaTexto, _preparadaSub, _preparadaTitulo;
+        private const float AnchoPreparada = 330f, AltoPreparada = 64f, AnchoMira = 150f, AltoMira = 6f;
+        private string _preparadaNombre, _preparadaComo;
+        private RectTransform _mira;
+        private Image _miraRelleno;
+        private Sprite _pasoAnilloAzul;
+
+        private const float PiedraMult = 6f;
+        private static Sprite _anilloBlanco;
+        private bool _piedraBarra;
+        private bool _ocultosSoloBarras;
+        private GameObject _panelPiedra;
+
+        private const float AltoTarjeta = 104f;
+        private static FieldInfo[] _campos;
+        private const string AtlasCasillas = "hud_hotbar_states";
+        private const string AtlasTarjetas = "hud_utility_cards";
+        private bool _altAntes;
+        private string _descripcionMedida;
+        private const string AtlasMagia = "hud_magic_panels";
+        private const string AtlasPiedra = "hud_stone_frame_backplate";
+        private const float Ancho1536 = 1536f, Ancho2172 = 2172f, CasW = 322f, CasH = 310f;
+        private const float CasHx = 58f, CasHy = 55f, CasHw = 206f, CasHh = 198f;
+        private const string AtlasBarraPiedra = "hud_hotbar_stone";
+        private const float BpX0 = 28f, BpY0 = 106f, BpW = 2002f, BpH = 578f, BpK = 0.36073178f;
+        private const float BpHuecoX = 126f, BpHuecoW = 175f;
+        private const float BpArribaAbajo = 373f, BpArribaH = 165f, BpAbajoAbajo = 606f, BpAbajoH = 162f;
+        private const float BpPestanaX = 158f, BpPestanaW = 108f, BpPestanaArriba = 110f, BpPestanaAbajo = 185f;
+        private const float BpAltX = 160f, BpAltW = 125f, BpAltArriba = 398f, BpAltAbajo = 432f;
+        private Image _detalleFondo;
+        private Image _detalleMarco;
+        private const int VhSlots = 10;
+        private const int VhPaso = 8;
+        private const int VhManto = 9;
+        private const float VhHuecoUtil = 18f;
+        private HotkeyBar _vhBarra;
+        private RectTransform _vhFila;
+        private CanvasGroup _vhFilaGrupo, _vhBarraGrupo;
+        private const float VhLadoModo = 28f, VhLadoToki = 22f;
+        private const float VhSobraMarco = 0f;
+        private float _vhContornoTeclaJuego;
+        private TMP_Text _vhAyuda;
+        private RectTransform _vhToki, _vhEitr;
+        private GuiBar _vhTokiRapida, _vhTokiLenta;
+        private TMP_Text _vhTokiTexto;
+        private CanvasGroup _vhTokiGrupo;
+        private float _vhTokiOculta, _vhTokiAlfa;
+        private TMP_FontAsset _vhFuente;
+        private Material _vhMaterial, _vhMaterialTiempo;
+        private bool _vhFuenteBuscada, _vhFilaRotulada;
+        private TMP_FontAsset _vhFuenteTecla;
+        private bool _vhFuenteTeclaBuscada;
+        private RectTransform _vhMensaje;
+        private Vector2 _vhMensajeOriginal, _vhIconoOriginal;
+        private RectTransform _vhIconoMensaje;
+
+        private static float XCasilla(int i) => i * PasoCasilla;
+
+        private static float AnchoBarra => 648f;
+
+        private static float XRecursosIzq => -AnchoBarra / 2f - 26f - AnchoLado - 10f - AnchoRecurso;
+        private static float XRecursosDer => AnchoBarra / 2f + 26f + AnchoLado + 10f;
+
+        private static float ExtraDerecha => Margen;
+        private static float AnchoArriba => AnchoBarra + 2f * ExtraDerecha;
+
+        private void Update()
         {
-            Transform padre = _vhBarra.transform;
-            for (int i = 0; i < padre.childCount; i++)
+            if (_canvas == null) Crear();
+            if (Time.unscaledDeltaTime > 0.5f && Player.m_localPlayer != null)
+                MTHudPlugin.Log.LogDebug($"Tirón de {Time.unscaledDeltaTime:0.00} s (arma: {Player.m_localPlayer.GetCurrentWeapon()?.m_shared.m_name ?? "-"})");
+            if (!MTHudPlugin.Mostrar.Value)
             {
-                Transform casilla = padre.GetChild(i);
-                Transform frame = casilla.Find("MT_Frame");
-                if (frame == null || !frame.gameObject.activeSelf) continue; // casilla sin decorar
-                Transform eq = casilla.Find("equiped");
-                bool equipada = eq != null && eq.gameObject.activeSelf;
-
-                // El marco de cada pieza: dorado si está equipada.
-                Image mf = frame.GetComponent<Image>();
-                Color colorM = equipada ? VhMarcoPreparada : VhMarcoNormal;
-                if (mf != null && mf.color != colorM) mf.color = colorM;
-
-                Elegido(casilla, equipada);
-
-                // El pergamino del botón: su color según esté equipada o no.
-                Button bt = casilla.GetComponent<Button>();
-                if (bt != null && bt.targetGraphic != null)
+                if (_canvas.enabled) _canvas.enabled = false;
+                if (!_oculto)
                 {
-                    Color c = equipada ? VhPergaminoEquipado : VhPergamino;
-                    if (bt.targetGraphic.color != Color.white) bt.targetGraphic.color = Color.white;
-                    ColorBlock col = bt.colors;
-                    if (col.normalColor != c)
-                    {
-                        col.normalColor = c;
-                        col.highlightedColor = c;
-                        col.selectedColor = c;
-                        bt.colors = col;
-                    }
+                    _oculto = true;
+                    ActivarValheim(false);
+                    RestaurarValheim();
                 }
-            }
-        }
-        private void PonerColorMarco(int i, bool dorado)
-        {
-            Image frame = _vhMarco[i];
-            if (frame == null) return;
-            Color c = dorado ? VhMarcoPreparada : VhMarcoNormal;
-            if (frame.color != c) frame.color = c;
-            Elegido(frame.transform.parent, dorado);
-        }
-
-        // Resaltado de la casilla elegida: uno por pieza, hijo de la pieza.
-        // Se crea al encenderse por primera vez y se pone encima del icono.
-        private static void Elegido(Transform casilla, bool on)
-        {
-            if (casilla == null) return;
-            Transform sel = casilla.Find("MT_Selected");
-            if (sel == null)
-            {
-                if (!on || SpritesHud.BordeElegido == null) return;   // ni enciende ni crea
-                // Un poco más grande que la casilla.
-                Image img = HijaImagen(casilla, "MT_Selected", SpritesHud.BordeElegido,
-                    Vector2.zero, Vector2.one, new Vector2(-6f, -6f), new Vector2(6f, 6f));
-                img.preserveAspect = false;
-                img.type = Image.Type.Sliced;
-                img.color = OroElegido;
-                sel = img.transform;
-            }
-            if (sel.gameObject.activeSelf != on)
-            {
-                sel.gameObject.SetActive(on);
-                if (on) sel.SetAsLastSibling(); // encima del icono
-            }
-        }
-        private static void PonerMarca(Image img, Sprite s)
-        {
-            if (img == null) return;
-            Activar(img.gameObject, s != null);
-            if (s != null && img.sprite != s) img.sprite = s;
-        }
-
-        // Ruta del transform bajo la raíz, con '/'. Enlaza hijos de barras gemelas
-        // (la original y su clon) que comparten ruta.
-        private static string Ruta(Transform t, Transform raiz)
-        {
-            string r = t.name;
-            while (t.parent != null && t.parent != raiz)
-            {
-                t = t.parent;
-                r = t.name + "/" + r;
-            }
-            return r;
-        }
-
-        // Barra del Toki: clon de la barra del Eitr de Valheim, al lado de ella.
-        // Se le quitan los Animator, se enlazan sus barras rápida y lenta y su
-        // texto por la misma ruta que en la original, y se pintan con los
-        // colores del Toki.
-        private void CrearTokiValheim(global::Hud hud)
-        {
-            _vhEitr = hud.m_eitrBarRoot;
-            GameObject go = UnityEngine.Object.Instantiate(_vhEitr.gameObject, _vhEitr.parent);
-            go.name = "MT_ToukiBar";
-            foreach (Animator an in go.GetComponentsInChildren<Animator>(true))
-                UnityEngine.Object.DestroyImmediate(an);
-            _vhToki = (RectTransform)go.transform;
-            _vhToki.localScale = Vector3.one;
-            foreach (CanvasGroup g in go.GetComponentsInChildren<CanvasGroup>(true)) g.alpha = 1f;
-            _vhTokiGrupo = go.GetComponent<CanvasGroup>() ?? go.AddComponent<CanvasGroup>();
-            _vhTokiGrupo.blocksRaycasts = false;
-            // Nace apagada.
-            _vhTokiGrupo.alpha = 0f;
-
-            // Las barras y el valor: el clon se enlaza por su ruta dentro de la
-            // barra de Valheim.
-            if (hud.m_eitrBarFast != null)
-                _vhTokiRapida = go.transform.Find(Ruta(hud.m_eitrBarFast.transform, _vhEitr))?.GetComponent<global::GuiBar>();
-            if (hud.m_eitrBarSlow != null)
-                _vhTokiLenta = go.transform.Find(Ruta(hud.m_eitrBarSlow.transform, _vhEitr))?.GetComponent<global::GuiBar>();
-            if (hud.m_eitrText != null)
-                _vhTokiTexto = go.transform.Find(Ruta(hud.m_eitrText.transform, _vhEitr))?.GetComponent<TMP_Text>();
-
-            _vhTokiRapida?.SetColor(TokiColor);
-            _vhTokiLenta?.SetColor(TokiLento);
-
-            foreach (Image im in go.GetComponentsInChildren<Image>(true)) im.raycastTarget = false;
-        }
-
-        private void ActivarValheim(bool ver)
-        {
-            // La fila se enciende o se apaga; al apagarse, la barra del Toki se
-            // oculta y la barra de Valheim vuelve a su aspecto original.
-            if (_vhFila != null) _vhFila.gameObject.SetActive(ver);
-            if (_vhToki != null && !ver) _vhToki.gameObject.SetActive(false);
-            if (_vhBarraGrupo != null && !ver) _vhBarraGrupo.alpha = 1f;
-            if (!ver) { DecorarBarraValheim(false); DecorarPiezasValheim(false); RestaurarTeclasValheim(); }
-
-            // Los mensajes vuelven a su sitio original.
-            if (!ver)
-            {
-                if (_vhMensaje != null) _vhMensaje.anchoredPosition = _vhMensajeOriginal;
-                if (_vhIconoMensaje != null) _vhIconoMensaje.anchoredPosition = _vhIconoOriginal;
-            }
-        }
-
-        // Las teclas de la barra vuelven a sus números.
-        private void RestaurarTeclasValheim()
-        {
-            if (_vhBarra == null) return;
-            for (int i = 0; i < 8; i++) _vhTeclaPuesta[i] = null;
-            PonerTeclasValheim(null);
-        }
-
-        // La barra de Valheim decorada: un marco detrás de cada pieza, el color
-        // de pergamino en su botón y la tipografía del HUD en la tecla y la
-        // cantidad. Con poner = false se devuelve todo a lo original.
-        private void DecorarBarraValheim(bool poner)
-        {
-            if (_vhBarra == null) return;
-            Sprite sBorde = SpritesHud.BordeRedondeado;
-            Transform padre = _vhBarra.transform;
-            for (int i = 0; i < padre.childCount; i++)
-            {
-                Transform casilla = padre.GetChild(i);
-                if (casilla.Find("icon") == null) continue; // no es una pieza
-                // El marco, hijo de la pieza real, detrás del icono. Si ya está,
-                // sólo se enciende o se apaga.
-                Transform frame = casilla.Find("MT_Frame");
-                if (poner && frame == null && sBorde != null)
-                {
-                    Image img = HijaImagen(casilla, "MT_Frame", sBorde,
-                        Vector2.zero, Vector2.one, new Vector2(-0f, -0f), new Vector2(0f, 0f));
-                    img.preserveAspect = false;
-                    img.type = Image.Type.Sliced;
-                    img.color = VhMarcoNormal;
-                    img.transform.SetSiblingIndex(0);
-                    frame = img.transform;
-                }
-                if (frame != null && frame.gameObject.activeSelf != poner) frame.gameObject.SetActive(poner);
-
-                // El pergamino del botón: un color para normal, resaltado y
-                // seleccionado. Los colores originales se guardan para volver.
-                Button bt = casilla.GetComponent<Button>();
-                if (bt != null)
-                {
-                    int id = bt.GetInstanceID();
-                    if (poner && !_vhColoresOriginales.ContainsKey(id))
-                    {
-                        _vhColoresOriginales[id] = bt.colors;
-                        ColorBlock cb = bt.colors;
-                        cb.normalColor = VhPergamino;
-                        cb.highlightedColor = VhPergamino;
-                        cb.selectedColor = VhPergamino;
-                        cb.colorMultiplier = 1f;
-                        bt.colors = cb;
-                    }
-                    else if (!poner && _vhColoresOriginales.TryGetValue(id, out ColorBlock orig))
-                    {
-                        bt.colors = orig;
-                        _vhColoresOriginales.Remove(id);
-                    }
-                }
-
-                // Tecla (= binding) y cantidad: tipografía y tono del HUD.
-                Rotular(casilla.Find("binding")?.GetComponent<TMP_Text>(), poner, false, true);
-                Rotular(casilla.Find("amount")?.GetComponent<TMP_Text>(), poner, false, false);
-            }
-        }
-
-        // Fuente, material y colores de los textos de los estados del juego
-        // (nombre y tiempo), sacados de su plantilla una sola vez.
-        private bool FuenteEstados()
-        {
-            if (_vhFuenteBuscada) return _vhFuente != null;
-            RectTransform plantilla = global::Hud.instance != null ? global::Hud.instance.m_statusEffectTemplate : null;
-            if (plantilla == null) return false;
-            _vhFuenteBuscada = true;
-            TMP_Text nombre = null;
-            TMP_Text tiempo = null;
-            foreach (TMP_Text t in plantilla.GetComponentsInChildren<TMP_Text>(true))
-            {
-                string n = t.name.ToLowerInvariant();
-                if (tiempo == null && (n.Contains("time") || n.Contains("timer")))
-                {
-                    tiempo = t;
-                    continue;
-                }
-                if (nombre == null && n.Contains("name")) nombre = t;
-            }
-            if (nombre == null) nombre = tiempo;
-            if (tiempo == null) tiempo = nombre;
-            if (nombre == null) return false;
-            _vhFuente = nombre.font;
-            _vhMaterial = nombre.fontSharedMaterial;
-            _vhColorNombre = nombre.color;
-            _vhMaterialTiempo = tiempo.fontSharedMaterial;
-            _vhColorTiempo = tiempo.color;
-            return _vhFuente != null;
-        }
-
-        // La fuente de las teclas, buscada una sola vez entre las cargadas.
-        private TMP_FontAsset FuenteTecla()
-        {
-            if (_vhFuenteTeclaBuscada) return _vhFuenteTecla;
-            _vhFuenteTeclaBuscada = true;
-            foreach (TMP_FontAsset f in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
-            {
-                if (f != null && f.name.StartsWith("AveriaSerifLibre-Bold"))
-                {
-                    _vhFuenteTecla = f;
-                    break;
-                }
-            }
-            return _vhFuenteTecla;
-        }
-
-        // Aplica al texto la tipografía del HUD (o la de las teclas, en negrita y
-        // blanco) guardando su estilo original; con poner = false lo restaura.
-        private void Rotular(TMP_Text t, bool poner, bool cantidad, bool tecla = false)
-        {
-            if (t == null) return;
-            int id = t.GetInstanceID();
-            if (poner)
-            {
-                if (!FuenteEstados()) return;
-                if (!_vhEstiloOriginal.ContainsKey(id))
-                    _vhEstiloOriginal[id] = new EstiloTexto { Fuente = t.font, Material = t.fontSharedMaterial, Color = t.color, Contorno = t.outlineWidth, Estilo = t.fontStyle };
-                TMP_FontAsset ft = tecla ? FuenteTecla() : null;
-                if (ft != null)
-                {
-                    if (t.font != ft)
-                    {
-                        t.font = ft;
-                        t.fontSharedMaterial = ft.material;
-                    }
-                    if (t.color != Color.white) t.color = Color.white;
-                    t.fontStyle |= FontStyles.Bold;
-                    return;
-                }
-                Material mat = cantidad ? _vhMaterialTiempo : _vhMaterial;
-                if (t.font != _vhFuente) t.font = _vhFuente;
-                if (mat != null && t.fontSharedMaterial != mat) t.fontSharedMaterial = mat;
-                Color col = cantidad ? _vhColorTiempo : _vhColorNombre;
-                if (t.color != col) t.color = col;
-                t.fontStyle &= ~FontStyles.Bold;
                 return;
             }
-            if (_vhEstiloOriginal.TryGetValue(id, out EstiloTexto orig))
+
+            if (_oculto)
             {
-                t.font = orig.Fuente;
-                t.fontSharedMaterial = orig.Material;
-                t.color = orig.Color;
-                t.outlineWidth = orig.Contorno;
-                t.fontStyle = orig.Estilo;
-                _vhEstiloOriginal.Remove(id);
+                _oculto = false;
+                _refresco = 0f;
             }
-        }
 
-        private void PonerTeclasValheim(bool[] conArte)
-        {
-            Transform padre = _vhBarra.transform;
-            for (int i = 0; i < padre.childCount; i++)
+            Aplicar(MTHudPlugin.Escala.Value);
+            var player = Player.m_localPlayer;
+            var visible = player != null && !player.IsDead() && global::Hud.instance != null
+                          && global::Hud.instance.IsVisible() && !global::Hud.IsUserHidden()
+                          && !Menu.IsVisible() && !InventoryGui.IsVisible() && !Minimap.IsOpen();
+            if (_canvas.enabled != visible) _canvas.enabled = visible;
+            if (!visible) return;
+
+            var domina = MTHudPlugin.HudCompleta.Value;
+            var reemplaza = domina || MTHudPlugin.ReemplazarValheim.Value;
+            _refresco -= Time.unscaledDeltaTime;
+            var alt = PRIRONOR.Core.Barra.BarraArtes.AltHeld();
+            if (alt != _altAntes)
             {
-                Transform casilla = padre.GetChild(i);
-                int slot = Mathf.RoundToInt(casilla.localPosition.x / Mathf.Max(1f, _vhEspacio));
-                if (slot < 0 || slot >= 8) continue;
-                TMP_Text rotulo = casilla.Find("binding")?.GetComponent<TMP_Text>();
-                if (rotulo == null || ZInput.IsGamepadActive()) continue;
-                string s = conArte != null && conArte[slot] && !BarraArtes.PoderesConAlt ? AltN[slot] : NumN[slot];
-                if (rotulo.enableWordWrapping) { rotulo.enableWordWrapping = false; rotulo.overflowMode = TextOverflowModes.Overflow; }
-                if (rotulo.text != s) rotulo.text = s;
+                _altAntes = alt;
+                if (HayIntercambio()) PRIRONOR.Core.Tono.Clic(alt);
+                _refresco = 0f;
             }
-        }
-
-        // --- Pintado ---------------------------------------------------------
-
-        private void PintarValheim()
-        {
-            if (!CrearValheim()) return;
-            _vhFila.gameObject.SetActive(true);
-
-            // La fila, debajo de la barra de Valheim.
-            RectTransform barra = (RectTransform)_vhBarra.transform;
-            _vhFila.anchoredPosition = barra.anchoredPosition - new Vector2(0f, _vhEspacio + 14f);
-            MarcarEquipadosValheim();
-
-            bool conFila = _estado.BarraArtesVisible && !_estado.Libre;
-            bool modoA = BarraArtes.ModoObjeto(); // modo A: la barra de artes se atenúa; el juego al frente
-            bool altA = BarraArtes.PoderesConAlt;
-
-            bool conArte = false;
-            for (int i = 0; i < 8; i++)
+            AnimarBarras();
+            if (PRIRONOR.Core.Interfaz.Hud.Cambios != _cambiosVistos)
             {
-                CasillaHud c = _estado.Casillas[i];
-                bool mg = conFila && c.EsArte && c.Icono != null;
-                _vhConArte[i] = mg;
-                conArte |= mg;
-                Activar(_vhCasilla[i], mg);
-                if (mg)
+                _cambiosVistos = PRIRONOR.Core.Interfaz.Hud.Cambios;
+                _refresco = 0f;   // lo que cambió se repinta ya, sin esperar al refresco
+            }
+            if (_refresco > 0f) { Destellos(); return; }
+            _refresco = RefrescoCada;
+
+            if (domina)
+            {
+                // El tablero manda: apaga lo del juego y recoloca sus avisos y desbloqueos.
+                OcultarValheim(false);
+                MensajesBajoBrujula();
+                DesbloqueosBajoBarra();
+            }
+            else if (reemplaza)
+            {
+                OcultarValheim(true);
+            }
+            else
+            {
+                RestaurarValheim();
+            }
+
+            _reloj.Reset();
+            _reloj.Start();
+            PRIRONOR.Core.Interfaz.Hud.Llenar(player, _estado);   // el HUD solo mira y lee
+            var tLlenado = _reloj.ElapsedMilliseconds;
+
+            Pintar(domina, reemplaza);
+
+            // El refresco se adapta a cuánto cuesta pintar; si pasa de 40 ms se avisa,
+            // como mucho cada 5 s.
+            if (_reloj.ElapsedMilliseconds > 40)
+            {
+                _refresco = Mathf.Min(1f, RefrescoCada + _reloj.ElapsedMilliseconds * 0.004f);
+                if (Time.unscaledTime > _avisoLento)
                 {
-                    if (_vhIcono[i] != null)
-                    {
-                        Activar(_vhIcono[i].gameObject, mg);
-                        if (mg)
-                        {
-                            if (_vhIcono[i].sprite != c.Icono) _vhIcono[i].sprite = c.Icono;
-                            // No disponible: el icono se atenúa.
-                            Color col = c.Disponible ? Color.white : new Color(0.5f, 0.5f, 0.5f, 0.8f);
-                            if (_vhIcono[i].color != col) _vhIcono[i].color = col;
-                        }
-                    }
-                    if (_vhEspera[i] != null) _vhEspera[i].fillAmount = mg ? c.Espera : 0f;
-                    if (_vhEquipado[i] != null) Activar(_vhEquipado[i], mg && c.Cargada && _vhMarco[i] == null);
-                    PonerColorMarco(i, c.Cargada);
-                    if (_vhCargada[i] != null) Activar(_vhCargada[i].gameObject, false);
-                    PonerMarca(_vhModo[i], c.Modo);
-                    PonerMarca(_vhMarcaToki[i], c.Toki);
-                    PonerTmp(_vhTecla[i], altA ? AltN[i] : c.Tecla);
-                    if (_vhTecla[i] != null) _vhTecla[i].alpha = mg ? 1f : GrosorMarcoVida;
-                    PonerTmp(_vhCant[i], c.Raton && mg ? (c.Boton == 1 ? Raton(MTKeys.BotonBarra1) : Raton(MTKeys.BotonBarra2)) : ""); // ratón, teclado sigue en la tecla
+                    _avisoLento = Time.unscaledTime + 5f;
+                    MTHudPlugin.Log.LogWarning($"HUD lento: llenar {tLlenado} ms, total {_reloj.ElapsedMilliseconds} ms");
                 }
             }
-
-            bool pasoS = _estado.PasoVisible;
-            Activar(_vhCasilla[8], pasoS);
-            if (pasoS)
-            {
-                bool listo = _estado.PasoEspera <= 0f;
-                PonerIcono(8, _pasoIcono != null ? _pasoIcono.sprite : null, listo ? Color.white : new Color(0.7f, 0.7f, 0.7f, 0.9f));
-                if (_vhEspera[8] != null) _vhEspera[8].fillAmount = listo ? 0f : _estado.PasoEspera;
-                KeyCode tp = MTKeys.Paso != null ? MTKeys.Paso.Value : KeyCode.F;
-                PonerTmp(_vhTecla[8], tp == KeyCode.None ? "" : tp.ToString());
-                PonerTmp(_vhCant[8], "");
-            }
-
-            // El Manto, en la última casilla cuando está visible.
-            bool mantoS = _estado.MantoVisible;
-            Activar(_vhCasilla[9], mantoS);
-            if (mantoS)
-            {
-                // Icono propio del estado si lo hay; si no, el de apagar cuando
-                // está activo, el de fatiga cuando espera, o el normal.
-                bool activo = _estado.MantoActivo;
-                bool fuera = activo && _mantoApagarSprite != null;
-                bool fatiga = !activo && _estado.MantoEspera > 0f && _mantoFatigaSprite != null;
-                Sprite icon = (_estado.MantoIcono != null) ? _estado.MantoIcono
-                    : fuera ? _mantoApagarSprite : fatiga ? _mantoFatigaSprite : _mantoSprite;
-                PonerIcono(9, icon, activo ? Color.white : new Color(0.7f, 0.7f, 0.7f, 0.9f));
-                if (_vhEspera[9] != null) _vhEspera[9].fillAmount = _estado.MantoEspera;
-                if (_vhEquipado[9] != null) Activar(_vhEquipado[9], activo && _vhMarco[9] == null);
-                PonerColorMarco(9, activo);
-                string mt = !string.IsNullOrEmpty(_estado.MantoTeclaTexto) ? _estado.MantoTeclaTexto
-                    : (MTKeys.Manto != null && MTKeys.Manto.Value != KeyCode.None) ? MTKeys.Manto.Value.ToString() : "B";
-                PonerTmp(_vhTecla[9], mt);
-                PonerTmp(_vhCant[9], "");
-            }
-
-            float fx = 8f * _vhEspacio + VhHuecoUtil;
-            float cy = _vhFila.InverseTransformPoint(barra.position).y;
-            if (pasoS)
-            {
-                _vhCasilla[8].transform.localPosition = new Vector3(fx, cy, 0f);
-                fx += _vhEspacio;
-            }
-            if (mantoS) _vhCasilla[9].transform.localPosition = new Vector3(fx, cy, 0f);
-            DecorarBarraValheim(true);
-            if (!_vhFilaRotulada && FuenteEstados())
-            {
-                // Una sola vez: la tipografía del HUD en las teclas y las
-                // cantidades de la fila.
-                _vhFilaRotulada = true;
-                for (int i = 0; i < 10; i++) { Rotular(_vhTecla[i], true, false, true); Rotular(_vhCant[i], true, i >= 8, false); }
-            }
-            DecorarPiezasValheim(true);
-            PonerTeclasValheim(conArte ? _vhConArte : null);
-            float ma = conArte && modoA ? 0.4f : 1f;    // modo A: la fila atenuada, el juego manda
-            float am = conArte && !modoA ? 0.85f : 1f;   // si no: la barra de Valheim atenuada
-            if (_vhBarraGrupo != null) _vhBarraGrupo.alpha = am;
-            for (int i = 0; i < 8; i++) if (_vhCasilla[i] != null) SetAlfa(_vhCasilla[i], ma);
-
-            if (_vhAyuda != null)
-            {
-                // La pista al pie de la fila: rueda · paquete · teclas alternativas.
-                Activar(_vhAyuda.gameObject, conFila);
-                ((RectTransform)_vhAyuda.transform).anchoredPosition = new Vector2(0f, -_vhEspacio + 2f);
-                string rotulo = _estado.PackTexto ?? _rotuloBase;
-                string rueda = MTKeys.Rueda != null ? MTKeys.Rueda.Value.ToString() : "Q";
-                string tail = PRIRONOR.Core.I18n.Tr.Get(altA ? "hud_alt_skills" : "hud_alt_items");
-                PonerTmp(_vhAyuda, modoA ? tail : rueda + " · " + rotulo + "   ·   " + tail);
-            }
-
-            PintarTokiValheim();
-            MensajesBajoFila(conFila || pasoS || mantoS);
         }
 
-        // El texto y el icono de los mensajes del juego van bajo la fila cuando
-        // se pinta, y en su sitio original cuando no. El desplazamiento se
-        // aplica siempre sobre el sitio original, no sobre el de la vez anterior.
-        private void MensajesBajoFila(bool fila)
+        private void OnDestroy()
         {
-            MessageHud mh = MessageHud.instance;
-            Component txt = mh != null ? CampoTextoMensaje?.GetValue(mh) as Component : null;
-            if (txt == null) return; // MessageHud todavía no despertó
-            RectTransform rt = (RectTransform)txt.transform;
-            Image icono = CampoIconoMensaje?.GetValue(mh) as Image;
-            RectTransform rtIcono = icono != null ? ((Graphic)icono).rectTransform : null;
-            if (rt != _vhMensaje)
-            {
-                _vhMensaje = rt;
-                _vhMensajeOriginal = rt.anchoredPosition;
-                _vhIconoMensaje = rtIcono;
-                if (rtIcono != null) _vhIconoOriginal = rtIcono.anchoredPosition;
-            }
-            rt.anchoredPosition = _vhMensajeOriginal;
-            if (rtIcono != null) rtIcono.anchoredPosition = _vhIconoOriginal;
-            if (!fila) return;
-            // Si el borde superior del mensaje queda por encima del suelo de la
-            // fila, se baja lo necesario más un margen.
-            float suelo = SueloFila();
-            rt.GetWorldCorners(_vhEsquinas); // [1] esquina sup-izda
-            float arriba = _vhEsquinas[1].y;
-            if (rtIcono != null)
-            {
-                rtIcono.GetWorldCorners(_vhEsquinas);
-                arriba = Mathf.Max(arriba, _vhEsquinas[1].y);
-            }
-            if (arriba > suelo && rt.lossyScale.y > 0f)
-            {
-                float px = arriba - suelo + 6f;
-                rt.anchoredPosition = _vhMensajeOriginal - new Vector2(0f, px / rt.lossyScale.y);
-                if (rtIcono != null && rtIcono.lossyScale.y > 0f)
-                    rtIcono.anchoredPosition = _vhIconoOriginal - new Vector2(0f, px / rtIcono.lossyScale.y);
-            }
-            DesbloqueosBajo(suelo);
+            RestaurarValheim();
+            if (_canvas != null) Destroy(_canvas.gameObject);
         }
 
-        // El suelo de la fila, en coordenadas de mundo: el borde inferior de la
-        // pista si se ve, el de la primera casilla si no.
-        private float SueloFila()
+        /// <summary>Lleva los avisos del juego arriba, centrados bajo la brújula.</summary>
+        private void MensajesBajoBrujula()
         {
-            RectTransform area = _vhAyuda != null && _vhAyuda.gameObject.activeInHierarchy
-                ? (RectTransform)_vhAyuda.transform
-                : (RectTransform)_vhCasilla[0].transform;
-            area.GetWorldCorners(_vhEsquinas); // [0] esquina inf-izda
-            return _vhEsquinas[0].y;
+            var mensajes = MessageHud.instance;
+            if (mensajes == null || mensajes == _mensajesMovidos) return;
+            _mensajesMovidos = mensajes;
+            try
+            {
+                var texto = CampoTextoMensaje?.GetValue(mensajes) as Component;
+                if (texto == null) return;
+                var canvas = texto.GetComponentInParent<Canvas>()?.rootCanvas;
+                var rt = (RectTransform)texto.transform;
+                if (canvas != null) rt.SetParent(canvas.transform, false);
+                rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 1f);
+                rt.sizeDelta = new Vector2(900f, rt.sizeDelta.y);
+                rt.anchoredPosition = new Vector2(0f, -100f);
+                var alinea = texto.GetType().GetProperty("alignment");
+                alinea?.SetValue(texto, Enum.Parse(alinea.PropertyType, "Top"), null);
+                var icono = CampoIconoMensaje?.GetValue(mensajes) as Image;
+                if (icono != null)
+                {
+                    var rtIcono = icono.rectTransform;
+                    if (canvas != null) rtIcono.SetParent(canvas.transform, false);
+                    rtIcono.anchorMin = rtIcono.anchorMax = rtIcono.pivot = new Vector2(0.5f, 1f);
+                    // El icono del mensaje queda a la izquierda del texto.
+                    rtIcono.anchoredPosition = new Vector2(-480f, -100f);
+                }
+            }
+            catch (Exception e)
+            {
+                MTHudPlugin.Log?.LogWarning($"PRIRONOR HUD: no se pudieron mover los avisos: {e.Message}");
+            }
         }
 
-        // Los iconos de la cola de desbloqueos, bajo la fila: cada hijo nuevo
-        // se mueve una sola vez.
-        private void DesbloqueosBajo(float suelo)
+        /// <summary>Baja cada aviso de desbloqueo por debajo de la barra, apilados por su hueco.
+        /// Los ya movidos se recuerdan hasta un máximo de 64.</summary>
+        private void DesbloqueosBajoBarra()
         {
-            if (MessageHud.instance == null) return;
-            List<GameObject> lista = Desbloqueos.De(MessageHud.instance);
-            if (lista == null) return;
+            var mensajes = MessageHud.instance;
+            var lista = mensajes != null ? Desbloqueos.De(mensajes) : null;
+            if (lista == null || _barra == null) return;
             for (int i = 0; i < lista.Count; i++)
             {
-                GameObject go = lista[i];
-                if (go == null || !_desbloqueosMovidos.Add(go.GetInstanceID())) continue;
-                BajarDesbloqueo((RectTransform)go.transform, i, suelo);
+                var marco = lista[i];
+                if (marco == null || !_desbloqueosMovidos.Add(marco.GetInstanceID())) continue;
+                (_panelPiedra != null && _panelPiedra.activeInHierarchy ? (RectTransform)_panelPiedra.transform : _barra).GetWorldCorners(_esquinas);
+                BajarDesbloqueo(marco.transform as RectTransform, i, _esquinas[0].y);
+            }
+            if (_desbloqueosMovidos.Count > 64) _desbloqueosMovidos.Clear();
+        }
+
+        /// <summary>Baja el aviso hasta que su hueco quede por debajo del suelo de la barra.</summary>
+        private void BajarDesbloqueo(RectTransform rt, int hueco, float suelo)
+        {
+            if (rt == null || rt.lossyScale.y <= 0f) return;
+            rt.GetWorldCorners(_esquinas);
+            var espacio = (MessageHud.instance != null ? MessageHud.instance.m_maxUnlockMsgSpace : 110) * rt.lossyScale.y;
+            float tope = _esquinas[1].y + hueco * espacio;
+            if (tope > suelo)
+                rt.anchoredPosition -= new Vector2(0f, (tope - suelo + 8f) / rt.lossyScale.y);
+        }
+
+        // --- construcción del canvas ---
+
+        private void Crear()
+        {
+            _slot = SpritesHud.Nordico("casilla");
+            _slotActiva = SpritesHud.Nordico("casilla");
+            _slotApagada = SpritesHud.Nordico("casilla");
+            _espera = SpritesHud.Obtener("hud_cooldown_fill", 0f, false);
+            _rellenoRecurso = SpritesHud.Obtener("hud_resource_fill", 0f, false);
+            _marcoRecursos = SpritesHud.Obtener("hud_resource_ornate", 0f, true);
+            _marcoComida = SpritesHud.Nordico("casilla");
+            _cargada = SpritesHud.Obtener("hud_charged_mark", 0f, false);
+            _conflicto = SpritesHud.Obtener("hud_conflict_mark", 0f, false);
+            _grupoArtesSprite = SpritesHud.Obtener("hud_group_ornate", 0f, true);
+            _grupoValheimSprite = SpritesHud.Obtener("hud_group_frame_valheim", CajaObjeto, true);
+            _rotuloSprite = SpritesHud.Nordico("placa");
+            _estadoSprite = SpritesHud.Nordico("casilla");
+            _panelHechizo = SpritesHud.Obtener("hud_spell_nordic", 100f, false);
+            _barraHechizo = SpritesHud.Obtener("hud_cast_bar_frame", 14f, true);
+            _pocion = SpritesHud.Obtener("hud_potion_slot", 0f, true) ?? _marcoComida;
+            _placa = SpritesHud.Obtener("hud_counter_plate", 24f, true);
+            _pasoSprite = SpritesHud.Obtener("hud_step_icon", 0f, true);
+            _pasoMkSprite = SpritesHud.Obtener("hud_step_mk_icon", 0f, true);
+            _mantoSprite = SpritesHud.Obtener("hud_mantle_icon", 0f, true);
+            _mantoApagarSprite = SpritesHud.Obtener("hud_manto_apagar", 0f, true);
+            _mantoFatigaSprite = SpritesHud.Obtener("hud_manto_fatiga", 0f, true);
+
+            var go = new GameObject("PRIRONOR HUD Canvas");
+            DontDestroyOnLoad(go);     // el canvas sobrevive a los cambios de escena
+            _canvas = go.AddComponent<Canvas>();
+            _canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            _canvas.sortingOrder = 50;
+            var scaler = go.AddComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1760, 990);
+            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Expand;
+            scaler.matchWidthOrHeight = 1f;
+            var root = (RectTransform)go.transform;
+
+            // Todo va colgado de un muelle abajo en el centro de la pantalla.
+            _muelle = Rt(Nodo("HUD_NordicDock", root,
+                new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), Vector2.zero, Vector2.zero));
+            CrearIzquierda(_muelle);
+            CrearBarra(_muelle);
+            CrearHechizo(_muelle);
+            CrearPreparada(_muelle);
+            CrearContador(root);
+            CrearMira(root);
+            CrearPaso(_muelle);
+            _arribaIzq = Rt(Nodo("HUD_TopLeftDock", root, new Vector2(0f, 1f), new Vector2(0f, 1f),
+                new Vector2(Margen, -20f), new Vector2(AnchoArriba, AltoArriba)));
+            _arribaIzq.pivot = new Vector2(0f, 1f);
+            _arribaIzq.anchoredPosition = new Vector2(Margen, -20f);
+            _barra.SetParent(_arribaIzq, false);
+            Aplicar(MTHudPlugin.Escala.Value);
+        }
+
+
+        private static int Perfil()
+            => !MTHudPlugin.HudCompleta.Value ? (MTHudPlugin.ReemplazarValheim.Value ? 1 : 0) : 2;
+
+
+
+        private void EstiloHechizo(bool valheim)
+        {
+            if (_estiloValheim == valheim || _fondoHechizo == null) return;
+            if (_estiloValheim == null)
+            {
+                _fondoHechizoArte = _fondoHechizo.sprite;
+                _detalleMarcoArte = _detalleMarco != null ? _detalleMarco.sprite : null;
+            }
+            _estiloValheim = valheim;
+            bool artisticoDisponibile = _fondoHechizoArte != null;
+            _fondoHechizo.sprite = artisticoDisponibile ? _fondoHechizoArte : SpritesHud.Blanco;
+            _fondoHechizo.type = Image.Type.Simple;
+            _fondoHechizo.color = artisticoDisponibile ? Color.white : new Color(0f, 0f, 0f, GrosorMarcoBarra);
+            if (_detalleMarco != null) _detalleMarco.enabled = !valheim;
+            if (_detalleFondo != null)
+                _detalleFondo.color = valheim ? new Color(0f, 0f, 0f, GrosorMarcoBarra) : new Color(0.06f, 0.045f, 0.03f, 0.92f);
+        }
+
+        // --- tamaño y posición ---
+
+        private void Aplicar(float escala)
+        {
+            var r = ((RectTransform)_canvas.transform).rect;
+            if (r.width <= 0f || r.height <= 0f) return;
+            float escalaBarraM = MTHudPlugin.EscalaBarra is { } sB ? sB.Value : 1f;
+            float escalaEstadosM = MTHudPlugin.EscalaEstados is { } sE ? sE.Value : 1f;
+            if (_anchoCanvas == r.width && _altoCanvas == r.height && _escalaAplicada == escala
+                && _escalaBarraAplicada == escalaBarraM && _escalaEstadosAplicada == escalaEstadosM
+                && _reemplazoAplicado == Perfil() && _esquinerasAplicadas == MTHudPlugin.Esquineras.Value) return;
+            _reemplazoAplicado = Perfil();
+            _esquinerasAplicadas = MTHudPlugin.Esquineras.Value;
+            _anchoCanvas = r.width;
+            _altoCanvas = r.height;
+            _escalaAplicada = escala;
+            _escalaBarraAplicada = escalaBarraM;
+            _escalaEstadosAplicada = escalaEstadosM;
+
+            float g = Mathf.Min(Mathf.Clamp(escala, 0.5f, 2f) * 0.85f, r.width / 1760f);
+            _muelle.localScale = new Vector3(g, g, 1f);
+            float escalaContador = Mathf.Min(g, r.width / 1050f);
+            float escalaEstados = escalaContador * Mathf.Clamp(_escalaEstadosAplicada, 0.6f, 2.5f);
+            _filaEstados.localScale = new Vector3(escalaEstados, escalaEstados, 1f);
+            _contador.localScale = new Vector3(escalaContador, escalaContador, 1f);
+            var izq = Rt(_adornoIzq);
+            var der = Rt(_adornoDer);
+            izq.localScale = der.localScale = new Vector3(g, g, 1f);
+            float anchoArriba = AnchoBarra + Margen + ExtraDerecha;
+            float escalaArriba = (r.width * 0.36f - BordeMarcoY) / anchoArriba * Mathf.Clamp(_escalaBarraAplicada, 0.5f, 1f);
+            _arribaIzq.localScale = new Vector3(escalaArriba, escalaArriba, 1f);
+            float altoVisible = 199f;
+            _arribaIzq.anchoredPosition = new Vector2(10f - (ExtraDerecha - Margen) * escalaArriba,
+                (AltoArriba - altoVisible) * escalaArriba - 4f);
+            float mitadX = r.width / 2f / g;
+            float ladoRec = MTHudPlugin.Esquineras.Value ? 144.8f : 16f;
+            float izqX = -mitadX + ladoRec;
+            float derX = mitadX - ladoRec - AnchoRecurso;
+            _izquierda.anchoredPosition = new Vector2(izqX, YRecursos);
+            _derecha.anchoredPosition = new Vector2(derX, YRecursos);
+            float nivelFila = 156f;
+            float xFila = izqX + AltoEfecto;
+            Rt(_paso).anchoredPosition = new Vector2(xFila, nivelFila);
+            Rt(_manto).anchoredPosition = new Vector2(xFila + LadoMano + HuecoMano, nivelFila);
+            Rt(_manos).anchoredPosition = new Vector2(xFila + 2f * (LadoMano + HuecoMano), nivelFila);
+            Rt(_ayudaFondo).anchoredPosition = new Vector2(izqX + Margen, nivelFila + AltoTarjeta + 6f);
+            _abajoIzq.anchoredPosition = new Vector2(izqX + Margen, nivelFila + AltoTarjeta + 32f);
+            _hechizo.anchoredPosition = new Vector2(derX + AnchoRecurso, 138f);
+            if (Perfil() == 0)
+            {
+                _hechizo.anchoredPosition = new Vector2(derX + AnchoRecurso, BpY0);
+            }
+            bool sinContornoBajo = Perfil() == 1;
+            if (sinContornoBajo)
+            {
+                _abajoIzq.anchoredPosition = new Vector2(izqX - 8f, 154f);
+            }
+            for (int i = 0; i < _comidas.Length; i++)
+            {
+                Rt(_comidas[i]).anchoredPosition = sinContornoBajo
+                    ? new Vector2(0f, i * 56f)
+                    : new Vector2((i % 3) * PasoComida, -(i / 3) * 50f);
             }
         }
 
-        private void PonerIcono(int i, Sprite s, Color c)
-        {
-            if (_vhIcono[i] == null) return;
-            Activar(_vhIcono[i].gameObject, s != null);
-            if (s != null && _vhIcono[i].sprite != s) _vhIcono[i].sprite = s;
-            if (_vhIcono[i].color != c) _vhIcono[i].color = c;
-        }
-
-        // Sólo escribe el texto si cambió.
-        private static void PonerTmp(TMP_Text t, string s)
-        {
-            if (t == null) return;
-            s = s ?? "";
-            if (t.text != s) t.text = s;
-        }
-
-        private static void SetAlfa(GameObject go, float a)
-        {
-            CanvasGroup g = go.GetComponent<CanvasGroup>() ?? go.AddComponent<CanvasGroup>();
-            if (g.alpha != a) g.alpha = a;
-        }
+        private static bool EsDerecha(int fila) => fila == 0 || fila == 2;
     }
 }

@@ -294,6 +294,26 @@ namespace MT.Tests
             Assert.InRange(ganado, 1, 8);
         }
 
+        // ESP-09: an attack whose roll passes leaves the school's slash in the air, sent to the other clients too.
+        [Fact]
+        public void ESP09_ElAtaqueQueSuperaLaTiradaDejaElTajoDeEscuela()
+        {
+            Rango(1);
+            _mundo.Ejecutar("/equip SwordIron", "/wait 1.5");
+            var intentos = HarmonyLib.AccessTools.Field(typeof(PRIRONOR.Core.RedVfx), "Intentos");
+            int antes = (int)intentos.GetValue(null);
+            UnityEngine.Random.InitState(9);
+            float tajo = -999f;
+            for (int i = 0; i < 20 && tajo < 0f; i++)
+            {
+                TajoEscuela.UltimoTajo = -999f;
+                TajoEscuela.AlAtacar(P, P.GetCurrentWeapon(), false);
+                tajo = TajoEscuela.UltimoTajo;
+            }
+            Assert.True(tajo >= 0f);
+            Assert.Equal(antes + 1, (int)intentos.GetValue(null));
+        }
+
         // ---- ESP-10 ----
 
         [Fact]

@@ -351,9 +351,28 @@ namespace MT.Tests
             using (new Escena(_mundo, -300f, -700f))
             {
                 P.m_customData["mt_guild_contracts"] = "q_mist_patrol_2:1:0:0;q_seeker_6:0:0:0";
-                GuildQuestManager.OnMonsterKilled(P, "Seeker");
+                GuildQuestManager.OnMonsterKilled(P, "Seeker", P.transform.position);
                 Assert.Equal("q_seeker_6:1:0:0", P.m_customData["mt_guild_contracts"]);
                 Assert.Contains(PRIRONOR.Gremio.Correo.Buzon.Cartas(P), c => c.Tipo == PRIRONOR.Gremio.Correo.CorreoRules.Tipo.ContratoCumplido && c.A == "q_mist_patrol_2");
+            }
+        }
+
+        // GRE-02: a prey shot from 40 m away leaves its proof where it fell, and picking it up there counts.
+        [Fact]
+        public void Gre02_LaPruebaDeUnaPresaCazadaDeLejosCuentaDondeCayo()
+        {
+            using (new Escena(_mundo, -820f, -700f))
+            {
+                P.m_customData["mt_guild_contracts"] = "q_boar_5:0:1:0";
+                _mundo.Ejecutar("/give ArrowWood 10", "/equip Bow", "/wait 1.5");
+                Character jabali = _mundo.Poner<Character>("/spawn Boar 40");
+                string salida = _mundo.Ejecutar("/attack");
+                for (int i = 0; i < 10 && jabali != null && !jabali.IsDead(); i++) salida += _mundo.Ejecutar("/wait 1");
+                Assert.Contains("Boar cull: 1/5", salida);
+                UnityEngine.Vector3 carne = Mundo.Cercano<ItemDrop>("RawMeat").transform.position;
+                salida += _mundo.Ejecutar(System.FormattableString.Invariant($"/goto {carne.x} {carne.z}"), "/wait 2");
+                Assert.Contains("Added RawMeat", salida);
+                Assert.Contains("Contrato: Boar cull (1/5, pruebas 1/3)", _mundo.Ejecutar("gremio_status"));
             }
         }
 

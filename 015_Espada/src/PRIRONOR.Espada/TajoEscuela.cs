@@ -71,6 +71,7 @@ namespace PRIRONOR.Espada
             TrazoArma.Realzar(p, color, r);
             float alcanceGolpe = GolpeTajo(p, arma, r, fwd, color);
             var origen = p.transform.position + Vector3.up * 1.1f + fwd * alcanceGolpe * 0.6f;
+            Tajo.SpawnAt(origen, fwd, color, alcanceGolpe, 0.35f, 30f * _roll);
             if (escuela == Estilo.Agua && r >= 2) PasivasNuevasVfx.Gotas(origen, color);
             else if (escuela == Estilo.Norte && r >= 2)
             {

@@ -368,6 +368,7 @@ namespace PRIRONOR.Core.Especialidades
             pkg.Write(__instance.GetLevel());
             pkg.Write(__instance.IsBoss());
             pkg.Write(porCompanero);
+            pkg.Write(__instance.transform.position);
             if (ZRoutedRpc.instance != null)
                 ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, pkg);
             else { pkg.SetPos(0); Recibir(0L, pkg); }
@@ -383,8 +384,9 @@ namespace PRIRONOR.Core.Especialidades
             int nivel = pkg.ReadInt();
             bool jefe = pkg.ReadBool();
             bool porCompanero = pkg.ReadBool();
+            Vector3 sitio = pkg.ReadVector3();
             var baja = new BajaGremio { Prefab = prefab, Nivel = nivel, Jefe = jefe,
-                PorCompanero = porCompanero };
+                PorCompanero = porCompanero, Sitio = sitio };
             Gremio.Vencido(p, baja);
         }
 

@@ -8,5 +8,6 @@ namespace PRIRONOR.Core.Especialidades
         public int Nivel;
         public bool Jefe;
         public bool PorCompanero;
+        public UnityEngine.Vector3 Sitio;
     }
 }

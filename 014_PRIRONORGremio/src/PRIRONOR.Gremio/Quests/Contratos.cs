@@ -83,7 +83,7 @@ namespace PRIRONOR.Gremio.Quests
         }
 
         /// <summary>Baja contra contrato. El gremio la anota solo; la presa no es de nadie, llegue quien llegue.</summary>
-        public static void Baja(Player p, string presa)
+        public static void Baja(Player p, string presa, Vector3 sitio)
         {
             if (p == null) return;
             var lista = Activos(p);
@@ -95,7 +95,7 @@ namespace PRIRONOR.Gremio.Quests
 
                 // La prueba se anota TAMBIÉN sobre una presa ya cumplida: puede llegar
                 // después de la baja y el contrato no caduca, igual que la baja.
-                if (a.ConPruebas) PruebasContrato.Baja(a.Id, p.transform.position);
+                if (a.ConPruebas) PruebasContrato.Baja(a.Id, sitio);
 
                 if (a.Bajas >= q.TargetCount) continue;
                 a.Bajas++;

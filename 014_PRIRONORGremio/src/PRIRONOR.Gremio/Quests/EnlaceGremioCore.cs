@@ -58,7 +58,7 @@ namespace PRIRONOR.Gremio.Quests
 
         private static void AlVencer(Player p, BajaGremio baja)
         {
-            GuildQuestManager.OnMonsterKilled(p, baja.Prefab);
+            GuildQuestManager.OnMonsterKilled(p, baja.Prefab, baja.Sitio);
             PRIRONOR.Gremio.Bounties.BountyHumanoManager.OnPrefabVencido(p, baja.Prefab);
         }
     }

@@ -87,9 +87,9 @@ namespace PRIRONOR.Gremio.Quests
             return 0;
         }
 
-        public static void OnMonsterKilled(Player player, string monsterPrefabName)
+        public static void OnMonsterKilled(Player player, string monsterPrefabName, UnityEngine.Vector3 sitio)
         {
-            PRIRONOR.Gremio.Quests.Contratos.Baja(player, monsterPrefabName);
+            PRIRONOR.Gremio.Quests.Contratos.Baja(player, monsterPrefabName, sitio);
         }
 
         internal static void SumarRegistro(Player player, int puntos, int bajas)
